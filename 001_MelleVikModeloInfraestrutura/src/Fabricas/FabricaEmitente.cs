@@ -1,0 +1,18 @@
+using MelleVik.Modelo.Entidades;
+using MelleVik.Modelo.Fabricas;
+
+namespace MelleVik.Modelo.Infraestrutura.Fabricas
+{
+    public class FabricaEmitente : IFabricaEmitente
+    {
+        public Emitente ObterEntidade()
+        {
+            // New issuers always start at VersaoSchema.Versao310.
+            var e = new Emitente
+            {
+                VersaoSchema = VersaoSchema.Versao310
+            };
+            return e;
+        }
+    }
+}

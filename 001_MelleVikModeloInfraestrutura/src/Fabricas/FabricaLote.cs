@@ -1,0 +1,15 @@
+using MelleVik.Modelo.Entidades;
+using MelleVik.Modelo.Fabricas;
+
+namespace MelleVik.Modelo.Infraestrutura.Fabricas
+{
+    public class FabricaLote : IFabricaLote
+    {
+        public Lote ObterEntidade()
+        {
+            // New batches always start in the Criado status.
+            var e = new Lote { StatusLote = StatusLote.Criado };
+            return e;
+        }
+    }
+}

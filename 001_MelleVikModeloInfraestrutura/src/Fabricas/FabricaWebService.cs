@@ -1,0 +1,20 @@
+using MelleVik.Modelo.Entidades;
+using MelleVik.Modelo.Fabricas;
+
+namespace MelleVik.Modelo.Infraestrutura.Fabricas
+{
+    public class FabricaWebService : IFabricaWebService
+    {
+        public WebService ObterEntidade()
+        {
+            // Both the environment and the service type start at Nenhum, so nothing is selected
+            // yet.
+            var ws = new WebService
+                         {
+                             TipoAmbiente = TipoAmbiente.Nenhum,
+                             TipoWebService = TipoWebService.Nenhum
+                         };
+            return ws;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace MelleVik.Modelo.Entidades
+{
+    /// <summary>
+    /// Only one log type exists. Stored values depend on these numbers.
+    /// </summary>
+    public enum EnumTipoLog
+    {
+        AvisoCertificado = 0
+    }
+}

@@ -1,0 +1,7 @@
+namespace MelleVik.Aplicacao.Sefaz.GnreEnvioLoteHomologacao {
+    
+    
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.9037.0")]
+    public delegate void processarCompletedEventHandler(object sender, processarCompletedEventArgs e);
+}

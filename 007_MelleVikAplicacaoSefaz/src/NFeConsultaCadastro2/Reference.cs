@@ -1,0 +1,7 @@
+namespace MelleVik.Aplicacao.Sefaz.NFeConsultaCadastro2 {
+    
+    
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.9037.0")]
+    public delegate void consultaCadastro2CompletedEventHandler(object sender, consultaCadastro2CompletedEventArgs e);
+}
