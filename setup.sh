@@ -1,0 +1,14 @@
+#!/usr/bin/env bash
+# Setup of a Debian machine for MelleVik: packages, the Firebird server and the Host's database,
+# the test certificate. Run as root from the repository root; safe to run again.
+set -euo pipefail
+cd "$(dirname "$0")"
+
+need=""
+for p in mono-complete xvfb firebird3.0-server poppler-utils; do
+  dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"
+done
+if [ -n "$need" ]; then
+  apt-get update -qq
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need >/dev/null
+fi
