@@ -12,3 +12,6 @@ if [ -n "$need" ]; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need >/dev/null
 fi
+
+# Firebird server and the Host's database (schema and seed data)
+bash 005_MelleVikInfraestruturaPersistenc/sql/criar-banco.sh

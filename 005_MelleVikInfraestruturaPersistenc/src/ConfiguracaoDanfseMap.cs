@@ -21,7 +21,7 @@ namespace MelleVik.Infraestrutura.Persistencia.Mapeamento
             Map(x => x.LayoutRptNFSe).Length(int.MaxValue).Nullable();
             // Both enums go through custom types and are required, so they must be set before
             // saving.
-            Map(x => x.TipoLayoutNFSe).CustomType(typeof(TipoLayoutDanfe)).Not.Nullable();
+            Map(x => x.TipoLayoutNFSe).CustomType(typeof(TipoLayoutDanfse)).Not.Nullable();
             Map(x => x.ModeloLogo).CustomType(typeof(EnumModeloLogo)).Not.Nullable();
             // These flags may be null, so code reading them must handle a missing value.
             Map(x => x.SepararDescricaoValor).Nullable();

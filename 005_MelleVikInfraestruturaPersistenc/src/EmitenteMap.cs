@@ -1,3 +1,4 @@
+using FluentNHibernate;
 using FluentNHibernate.Mapping;
 
 using MelleVik.Modelo.Entidades;
@@ -42,7 +43,7 @@ namespace MelleVik.Infraestrutura.Persistencia.Mapeamento
             // mapping at startup. Inverse means Certificado.Emitente writes IdEmitente.
             // AllDeleteOrphan deletes a certificate when it is removed from the set or its issuer
             // is deleted.
-            HasMany(Reveal.Member<Emitente>("Certificados")).Cascade.AllDeleteOrphan()
+            HasMany<Certificado>(Reveal.Member<Emitente>("Certificados")).Cascade.AllDeleteOrphan()
                 .Inverse().KeyColumn("IdEmitente");
         }
     }

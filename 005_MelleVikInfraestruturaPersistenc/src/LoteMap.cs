@@ -1,3 +1,4 @@
+using FluentNHibernate;
 using FluentNHibernate.Mapping;
 
 using MelleVik.Modelo.Entidades;
@@ -33,7 +34,7 @@ namespace MelleVik.Infraestrutura.Persistencia.Mapeamento
 
             // Inverse: each NotaFiscal writes IdLote through its Lote. Removing a note from the
             // batch, or deleting the batch, deletes that note.
-            HasMany(Reveal.Member<Lote>("NotasFiscais")).Cascade.AllDeleteOrphan().Inverse().KeyColumn("IdLote");
+            HasMany<NotaFiscal>(Reveal.Member<Lote>("NotasFiscais")).Cascade.AllDeleteOrphan().Inverse().KeyColumn("IdLote");
         }
     }
 }

@@ -1,3 +1,4 @@
+using FluentNHibernate;
 using FluentNHibernate.Mapping;
 
 using MelleVik.Modelo.Entidades;
@@ -40,7 +41,7 @@ namespace MelleVik.Infraestrutura.Persistencia.Mapeamento
 
             // Download records are deleted along with their invoice. Inverse means
             // DownloadNota.NotaFiscal writes IdNotaFiscal.
-            HasMany(Reveal.Member<NotaFiscal>("InformacoesDownloadNota")).Cascade.AllDeleteOrphan()
+            HasMany<DownloadNota>(Reveal.Member<NotaFiscal>("InformacoesDownloadNota")).Cascade.AllDeleteOrphan()
                 .Inverse().KeyColumn("IdNotaFiscal");
         }
     }

@@ -66,7 +66,7 @@ namespace MelleVik.Modelo.Infraestrutura.Repositorios
 
 
            var sql = new StringBuilder();
-            if(NHibernateHelper.Tipo == TipoBanco.Firebird2_5)
+            if(NHibernateHelper.Tipo == TipoBanco.Firebird)
                 sql.Append("Select FIRST 1 from Emitente");
         }
 

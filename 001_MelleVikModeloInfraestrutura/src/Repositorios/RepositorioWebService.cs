@@ -67,17 +67,17 @@ namespace MelleVik.Modelo.Infraestrutura.Repositorios
 
                 ListaWebServices = new List<WebService>();
 
-                // V310 entries are stored as VersaoMDF301. GetNovaVersaoEnum maps
+                // V310 entries are stored as V310. GetNovaVersaoEnum maps
                 // VersaoSchema.V310 to the same value, so the two must change together.
                 if (producaoV310Element != null)
-                    AddWebservicesXML(producaoV310Element, TipoAmbiente.Producao, NovaVersaoEnum.VersaoMDF301);
+                    AddWebservicesXML(producaoV310Element, TipoAmbiente.Producao, NovaVersaoEnum.V310);
                 if (producaoV400Element != null)
-                    AddWebservicesXML(producaoV400Element, TipoAmbiente.Producao, NovaVersaoEnum.Versao400);
+                    AddWebservicesXML(producaoV400Element, TipoAmbiente.Producao, NovaVersaoEnum.V400);
 
                 if (homologacaoV310Element != null)
-                    AddWebservicesXML(homologacaoV310Element, TipoAmbiente.Homologacao, NovaVersaoEnum.VersaoMDF301);
+                    AddWebservicesXML(homologacaoV310Element, TipoAmbiente.Homologacao, NovaVersaoEnum.V310);
                 if (homologacaoV400Element != null)
-                    AddWebservicesXML(homologacaoV400Element, TipoAmbiente.Homologacao, NovaVersaoEnum.Versao400);
+                    AddWebservicesXML(homologacaoV400Element, TipoAmbiente.Homologacao, NovaVersaoEnum.V400);
 
                 xDoc = null;
             }
@@ -244,12 +244,12 @@ namespace MelleVik.Modelo.Infraestrutura.Repositorios
 
             if (element.Attribute("Tipo").Value.Equals("NfeRetAutorizacaoNFCe", StringComparison.InvariantCultureIgnoreCase))
             {
-                tipo = TipoWebService.ConsultaProtocoloNFCe;
+                tipo = TipoWebService.ConsultaReciboNFCe;
             }
 
             if (element.Attribute("Tipo").Value.Equals("NfeConsultaProtocoloNFCe", StringComparison.InvariantCultureIgnoreCase))
             {
-                tipo = TipoWebService.ConsultaReciboNFCe;
+                tipo = TipoWebService.ConsultaProtocoloNFCe;
             }
 
             if (element.Attribute("Tipo").Value.Equals("RecepcaoEventoNFCe", StringComparison.InvariantCultureIgnoreCase))
@@ -276,23 +276,23 @@ namespace MelleVik.Modelo.Infraestrutura.Repositorios
 
         /// <summary>
         /// The result is compared with WebService.Versao. Any schema other than V310 falls to
-        /// Versao400, for example VersaoSchema.V310 gives (int)VersaoMDF301 and everything else
-        /// gives (int)Versao400.
+        /// V400, for example VersaoSchema.V310 gives (int)V310 and everything else
+        /// gives (int)V400.
         /// </summary>
         public int GetNovaVersaoEnum(VersaoSchema versaoSchema)
         {
-            NovaVersaoEnum novaVersao = NovaVersaoEnum.Versao000;
+            NovaVersaoEnum novaVersao = NovaVersaoEnum.Indefinido;
 
             switch (versaoSchema)
             {
                 case VersaoSchema.V310:
-                    novaVersao = NovaVersaoEnum.VersaoMDF301;
+                    novaVersao = NovaVersaoEnum.V310;
                     break;
                 case VersaoSchema.V400:
-                    novaVersao = NovaVersaoEnum.Versao400;
+                    novaVersao = NovaVersaoEnum.V400;
                     break;
                 default:
-                    novaVersao = NovaVersaoEnum.Versao400;
+                    novaVersao = NovaVersaoEnum.V400;
                     break;
             }
 

@@ -140,8 +140,6 @@ namespace MelleVik.Modelo.Infraestrutura.Repositorios
         public WebServiceNFSeXml ObterWebService(TipoAmbiente ambiente, EnumTipoSistema tipoSistema,
                                              TipoWebServiceNFSe tipoWebService, string codIbge, string schema = null)
         {
-            // Only this method loads on demand. The other lookups expect a load to have happened
-            // already.
             if (ListaWebServiceNFSe == null)
                 CarregarWebServiceDoArquivo();
 
@@ -162,15 +160,24 @@ namespace MelleVik.Modelo.Infraestrutura.Repositorios
         public IList<WebServiceNFSeXml> ObterListaWebService(TipoAmbiente ambiente, EnumTipoSistema tipoSistema,
                                                          TipoWebServiceNFSe tipoWebService)
         {
+            if (ListaWebServiceNFSe == null)
+                CarregarWebServiceDoArquivo();
+
             return ListaWebServiceNFSe.FindAll(x => x.TipoAmbiente == ambiente && x.TipoSistema == tipoSistema
                                                     && x.TipoWebService == tipoWebService);
         }
         public IList<WebServiceNFSeXml> ObterListaWebService(TipoAmbiente tipoAmbiente)
         {
+            if (ListaWebServiceNFSe == null)
+                CarregarWebServiceDoArquivo();
+
             return ListaWebServiceNFSe.FindAll(x => x.TipoAmbiente == tipoAmbiente);
         }
         public IList<WebServiceNFSeXml> ObterListaWebService(TipoAmbiente ambiente, EnumTipoSistema tipoSistema)
         {
+            if (ListaWebServiceNFSe == null)
+                CarregarWebServiceDoArquivo();
+
             return ListaWebServiceNFSe.FindAll(x => x.TipoAmbiente == ambiente && x.TipoSistema == tipoSistema);
         }
         /// <summary>

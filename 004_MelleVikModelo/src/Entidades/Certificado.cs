@@ -8,7 +8,10 @@ namespace MelleVik.Modelo.Entidades
         public enum Local
         {
             LocalMachine = 0,
-            CurrentUser = 1
+            CurrentUser = 1,
+            // Sinônimos (mesmo valor) dos nomes que as outras partes usam.
+            MaquinaLocal = LocalMachine,
+            USUARIO = CurrentUser
         }
 
         public virtual string Nome { get; set; }

@@ -36,6 +36,8 @@ namespace MelleVik.Modelo.Entidades
             Aplicacao = 0,
             [XmlEnum]
             Servico = 1,
+            // Valores acrescentados (nunca renumerar): nomes usados pelas outras partes.
+            CONSOLE_FILE = 2
         }
 
         #region Propriedades XML
@@ -403,7 +405,7 @@ namespace MelleVik.Modelo.Entidades
             sb.AppendLine("         <property name=\"dialect\">NHibernate.Dialect.MsSql2005Dialect</property>");
             sb.AppendLine("         <property name=\"adonet.batch_size\">10</property>");
             sb.AppendLine("         <property name=\"show_sql\">true</property>");
-            sb.AppendLine("         <property name=\"proxyfactory.factory_class\">NHibernate.ByteCode.LinFu.ProxyFactoryFactory, NHibernate.ByteCode.LinFu</property>");
+            sb.AppendLine("         <property name=\"proxyfactory.factory_class\">NHibernate.Bytecode.DefaultProxyFactoryFactory, NHibernate</property>");
             sb.AppendLine("       </session-factory>");
             sb.AppendLine("    </hibernate-configuration>");
 
@@ -425,7 +427,7 @@ namespace MelleVik.Modelo.Entidades
             sb.AppendLine("     <session-factory>");
             sb.AppendLine("       <property name=\"connection.provider\">NHibernate.Connection.DriverConnectionProvider</property>");
             sb.AppendLine("       <property name=\"adonet.batch_size\">10</property>");
-            sb.AppendLine("       <property name=\"proxyfactory.factory_class\">NHibernate.ByteCode.LinFu.ProxyFactoryFactory, NHibernate.ByteCode.LinFu</property>");
+            sb.AppendLine("       <property name=\"proxyfactory.factory_class\">NHibernate.Bytecode.DefaultProxyFactoryFactory, NHibernate</property>");
             sb.AppendLine("       <property name=\"connection.driver_class\">NHibernate.Driver.FirebirdClientDriver</property>");
             sb.AppendLine("       <property name=\"connection.isolation\">ReadCommitted</property>");
             // SecurityElement.Escape keeps the connection string valid XML text, so "a&b" is
@@ -459,7 +461,7 @@ namespace MelleVik.Modelo.Entidades
             sb.AppendLine("         <property name=\"dialect\">NHibernate.Dialect.MsSql2005Dialect</property>");
             sb.AppendLine("         <property name=\"adonet.batch_size\">10</property>");
             sb.AppendLine("         <property name=\"show_sql\">true</property>");
-            sb.AppendLine("         <property name=\"proxyfactory.factory_class\">NHibernate.ByteCode.LinFu.ProxyFactoryFactory, NHibernate.ByteCode.LinFu</property>");
+            sb.AppendLine("         <property name=\"proxyfactory.factory_class\">NHibernate.Bytecode.DefaultProxyFactoryFactory, NHibernate</property>");
             sb.AppendLine("       </session-factory>");
             sb.AppendLine("    </hibernate-configuration>");
 

@@ -6,35 +6,13 @@ using Utils.Criptografia;
 
 namespace MelleVik.Modelo.Entidades
 {
-    [XmlRoot]
-    public class ConfiguracaoProxy
+    public partial class ConfiguracaoProxy
     {
         private const string NomeArquivoConfig = "IxviniaConfigProxy.xml";
         private const string ChavePrivada = "CHAVE_PRIVADA_PLACEHOLDER";
 
         [XmlElement]
-        public bool UsaProxy { get; set; }
-
-        [XmlElement]
-        public string Endereco { get; set; }
-
-        [XmlElement]
-        public string Usuario { get; set; }
-
-        [XmlElement]
-        public string Senha { get; set; }
-
-        [XmlElement]
         public bool Criptografado { get; set; }
-
-        [XmlElement]
-        public bool UsaPorta { get; set; }
-
-        [XmlElement]
-        public int PortaProxy { get; set; }
-
-        [XmlElement]
-        public bool RequerAutenticacao { get; set; }
 
 
         public void SalvarConfiguracao()
@@ -137,33 +115,5 @@ namespace MelleVik.Modelo.Entidades
             }
         }
 
-        public bool Validar()
-        {
-            if (UsaProxy)
-            {
-                if (string.IsNullOrEmpty(Endereco))
-                {
-                    return false;
-                }
-            }
-
-            if (UsaPorta)
-            {
-                if (PortaProxy == 0)
-                {
-                    return false;
-                }
-            }
-
-            if (RequerAutenticacao)
-            {
-                if (string.IsNullOrEmpty(Usuario))
-                {
-                    return false;
-                }
-            }
-
-            return true;
-        }
     }
 }

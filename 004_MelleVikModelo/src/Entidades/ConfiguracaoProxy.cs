@@ -4,7 +4,7 @@ using System.Xml.Serialization;
 namespace MelleVik.Modelo.Entidades
 {
     [XmlRoot]
-    public class ConfiguracaoProxy
+    public partial class ConfiguracaoProxy
     {
         [XmlElement]
         public bool UsaProxy { get; set; }

@@ -80,5 +80,11 @@ namespace MelleVik.Modelo.Entidades
             Senha = Utils.Criptografia.TDES.Decrypt(Senha, chavePrivada);
             Criptografado = false;
         }
+
+        /// <summary>
+        /// The name the DANFE settings use for NaoUsarSSL (same value; not written to the XML).
+        /// </summary>
+        [XmlIgnore]
+        public bool NaoUsarSsl { get { return NaoUsarSSL; } set { NaoUsarSSL = value; } }
     }
 }

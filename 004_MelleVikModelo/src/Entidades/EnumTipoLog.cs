@@ -5,6 +5,8 @@ namespace MelleVik.Modelo.Entidades
     /// </summary>
     public enum EnumTipoLog
     {
-        AvisoCertificado = 0
+        AvisoCertificado = 0,
+        // Sinônimos (mesmo valor) dos nomes que as outras partes usam.
+        AVISO_SEMANAL_CERTIFICADO = AvisoCertificado
     }
 }

@@ -24,12 +24,12 @@ namespace MelleVik.Modelo.Entidades
 		public virtual StatusLote StatusLote { get; set; }
 		public virtual string NumeroRecibo { get; set; }
 		protected virtual IList<NotaFiscal> NotasFiscais { get; set; }
-		public virtual string XmlLoteGerado { get; private set; }
+		public virtual string XmlLoteGerado { get; protected set; }
 		public virtual string MensagemErro { get; set; }
 		public virtual TipoAmbiente TipoAmbiente { get; set; }
 		public virtual TipoServico TipoServico { get; set; }
 		public virtual TipoWebService TipoWebService { get; set; }
-		public virtual string XmlRetEvento { get; private set; }
+		public virtual string XmlRetEvento { get; protected set; }
 		public virtual DateTime? DataHora { get; set; }
 		public virtual string TempoMedioResposta { get; set; }
 

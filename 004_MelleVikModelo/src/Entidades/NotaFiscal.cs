@@ -63,19 +63,23 @@ namespace MelleVik.Modelo.Entidades
 
         /// <summary>
         /// Equality depends only on NumeroDocumento, so Serie and Id are ignored.
-        /// Lote.IncluirNotaFiscal uses this to skip duplicates. obj must be a non-null NotaFiscal,
-        /// or the cast or the field access throws.
+        /// Lote.IncluirNotaFiscal uses this to skip duplicates. A null or foreign obj is not equal.
         /// </summary>
         public override bool Equals(object obj)
         {
-            NotaFiscal outronotaFiscal = (NotaFiscal)obj;
+            var notaFiscal = obj as NotaFiscal;
 
-            if (this.NumeroDocumento == outronotaFiscal.NumeroDocumento)
-                return true;
-            else
+            if (notaFiscal == null)
             {
                 return false;
             }
+
+            if (NumeroDocumento == notaFiscal.NumeroDocumento)
+            {
+                return true;
+            }
+
+            return false;
         }
 
         public override int GetHashCode()

@@ -6,6 +6,9 @@ namespace MelleVik.Modelo.Entidades
     public enum StatusConsultaCTe
     {
         OK = 1,
-        Erro = 2
+        Erro = 2,
+        // Sinônimos (mesmo valor) dos nomes que as outras partes usam.
+        ErroGeral = Erro,
+        Sucesso = OK
     }
 }

@@ -6,6 +6,10 @@ namespace MelleVik.Modelo.Entidades
     public enum StatusEventoCTe
     {
         OK = 1,
-        Erro = 2
+        Erro = 2,
+        // Sinônimos (mesmo valor) dos nomes que as outras partes usam.
+        ErroGeral = Erro,
+        Ok = OK,
+        Sucesso = OK
     }
 }

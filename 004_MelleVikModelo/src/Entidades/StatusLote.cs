@@ -24,6 +24,47 @@ namespace MelleVik.Modelo.Entidades
         /// <summary>
         /// Identifica que o Lote foi enviado para a SEFAZ, porém o CNPJ do Requisitante informado no CNPJ do Emitente da NFe é Inválido para o autorizador do emitente do Lote. Deve-se verificar se o cadastro do Emitente está correto.
         /// </summary>
-        RequisitanteComProblema
+        RequisitanteComProblema,
+        // Valores acrescentados (nunca renumerar): nomes usados pelas outras partes.
+        Criado = 5,
+        NaoEnviado = 6,
+        Erro = 7,
+        PreValidado = 8,
+        Cancelado = 9,
+        NaoAutorizado = 10,
+        // Sinônimos (mesmo valor) dos nomes que as outras partes usam.
+        Aberto = Criado,
+        CriadoParaEnvio = Criado,
+        Gerado = Criado,
+        GerandoCrendo = Criado,
+        Pronto = Criado,
+        Aceito = Processado,
+        Autorizado = Processado,
+        DistribuicaoSucesso = Processado,
+        PROCESSADO = Processado,
+        AguardandoProcessamento = Processamento,
+        EmProcessamento = Processamento,
+        Enviado = Processamento,
+        EnviadoSucesso = Processamento,
+        ComDenegacao = RequisitanteComProblema,
+        ProcessadoComProblemas = RequisitanteComProblema,
+        ERRO = Erro,
+        EmErro = Erro,
+        ErroConvertidoEntrada = Erro,
+        ErroLayout = Erro,
+        ErroSchema = Erro,
+        Escrita_Dados_Erro_DadosInconsistentes = Erro,
+        Falha = Erro,
+        FalhaValidacao = Erro,
+        Invalido = Erro,
+        Processado_Com_Erro = Erro,
+        RetornoComErro = Erro,
+        RpsComErro = Erro,
+        ErroEnvioLote = NaoEnviado,
+        ErroNoEnvio = NaoEnviado,
+        FalhaEnviarRps = NaoEnviado,
+        NAO_ENVIADO_SEFAZ = NaoEnviado,
+        ProblemasComEnvio = NaoEnviado,
+        NaoEncontrado = NaoLocalizado
     }
 }

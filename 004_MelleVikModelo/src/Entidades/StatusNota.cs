@@ -11,6 +11,24 @@ namespace MelleVik.Modelo.Entidades
         NaoProcessada,
         SchemaInvalido,
         Cancelada,
-        EPECAutorizada
+        EPECAutorizada,
+        // Valores acrescentados (nunca renumerar): nomes usados pelas outras partes.
+        CriadaParaEnvio = 7,
+        DuplicidadeCancelamento = 8,
+        NaoAutorizada = 9,
+        // Sinônimos (mesmo valor) dos nomes que as outras partes usam.
+        AguardandoProcessamento = NaoProcessada,
+        NaoExisteNaSefaz = NaoProcessada,
+        TransmitidaAutorizacao = NaoProcessada,
+        AutorizadaEPEC = EPECAutorizada,
+        Autorizado = Autorizada,
+        AutorizadoComSucesso = Autorizada,
+        Normal = Autorizada,
+        NotaAutorizada = Autorizada,
+        Processado = Autorizada,
+        Criada = CriadaParaEnvio,
+        NaoEnviado = CriadaParaEnvio,
+        NaoAutorizado = NaoAutorizada,
+        Rejeitada = SchemaInvalido
     }
 }

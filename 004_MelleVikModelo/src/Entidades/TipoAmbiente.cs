@@ -7,6 +7,10 @@ namespace MelleVik.Modelo.Entidades
     {
         Indefinido = 0,
         Producao = 1,
-        Homologacao = 2
+        Homologacao = 2,
+        // Sinônimos (mesmo valor) dos nomes que as outras partes usam.
+        Nenhum = Indefinido,
+        None = Indefinido,
+        TAHomologacao = Homologacao
     }
 }

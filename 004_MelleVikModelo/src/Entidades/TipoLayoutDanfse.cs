@@ -7,6 +7,13 @@ namespace MelleVik.Modelo.Entidades
     {
         Padrao = 0,
         Personalizado,
-        PadraoModII
+        PadraoModII,
+        // Valores acrescentados (nunca renumerar): nomes usados pelas outras partes.
+        Dalterel = 3,
+        FS_GO_Goiania = 4,
+        P3a05A044 = 5,
+        // Sinônimos (mesmo valor) dos nomes que as outras partes usam.
+        LayoutPadrao2 = PadraoModII,
+        LayoutPersonalizado = Personalizado
     }
 }

@@ -9,6 +9,15 @@ namespace MelleVik.Modelo.Entidades
         Indefinido = 0,
         NFe = 55,
         NFCe = 65,
-        CTe = 57
+        CTe = 57,
+        // Sinônimos (mesmo valor) dos nomes que as outras partes usam.
+        G65 = NFCe,
+        ModeloNFCe = NFCe,
+        NFCE = NFCe,
+        Nfce = NFCe,
+        NFE = NFe,
+        Nfe = NFe,
+        NotaFiscalModelo55 = NFe,
+        modelo_55 = NFe
     }
 }

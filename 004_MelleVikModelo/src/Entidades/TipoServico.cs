@@ -10,6 +10,19 @@ namespace MelleVik.Modelo.Entidades
         SCAN,
         SVC_AN,
         SVC_RS,
-        AN
+        AN,
+        // Sinônimos (mesmo valor) dos nomes que as outras partes usam.
+        Autorizacao = Normal,
+        NFE = Normal,
+        NFe = Normal,
+        NotaFiscal = Normal,
+        Producao = Normal,
+        CTe = AN,
+        ConsultaDistribuicaoDFe = AN,
+        EPEC = AN,
+        ConsultaCadastroContribuinte = SVC_RS,
+        SVCRS = SVC_RS,
+        RecepcaoEvento = SVC_AN,
+        SVCAN = SVC_AN
     }
 }

@@ -1,3 +1,4 @@
+using FluentNHibernate;
 using FluentNHibernate.Mapping;
 using MelleVik.Modelo.Entidades.NFSe;
 using MelleVik.Modelo.Entidades;
@@ -39,7 +40,7 @@ namespace MelleVik.Infraestrutura.Persistencia.Mapeamento.NFSe
 
             // Service invoices are deleted with their batch or when removed from it. Their own
             // mapping writes IdLote.
-            HasMany(Reveal.Member<LoteNFSe>("NotasFiscaisServico")).Cascade.AllDeleteOrphan().Inverse().KeyColumn("IdLote");
+            HasMany<NotaFiscalServico>(Reveal.Member<LoteNFSe>("NotasFiscaisServico")).Cascade.AllDeleteOrphan().Inverse().KeyColumn("IdLote");
         }
     }
 }

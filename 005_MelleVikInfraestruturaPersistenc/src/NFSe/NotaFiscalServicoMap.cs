@@ -13,7 +13,7 @@ namespace MelleVik.Infraestrutura.Persistencia.Mapeamento.NFSe
             Table("NotaFiscalServico");
             // Tipo is read when this map is built, so it must be set before the session factory is
             // configured. An Id of 0 marks an invoice not yet inserted.
-            if (NHibernateHelper.Tipo == TipoBanco.Sqlserver)
+            if (NHibernateHelper.Tipo == TipoBanco.SqlServer)
                 Id(x => x.Id).Column("IdNotaFiscalServico").GeneratedBy.Identity().UnsavedValue("0");
             else
                 Id(x => x.Id).Column("IdNotaFiscalServico").GeneratedBy.Native("GEN_NotaFiscalServico_ID").UnsavedValue("0");

@@ -15,7 +15,7 @@ namespace MelleVik.Infraestrutura.Persistencia.Mapeamento.NFSe
 
             // As with invoices, Tipo must be set before mapping, and an Id of 0 means not yet
             // inserted.
-            if (NHibernateHelper.Tipo == TipoBanco.Sqlserver)
+            if (NHibernateHelper.Tipo == TipoBanco.SqlServer)
                 Id(x => x.Id).Column("IdWebService").GeneratedBy.Identity().UnsavedValue("0");
 
             else

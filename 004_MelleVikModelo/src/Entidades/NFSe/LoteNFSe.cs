@@ -24,7 +24,7 @@ namespace MelleVik.Modelo.Entidades.NFSe
 		public virtual string NumeroRecibo { get; set; }
 		public virtual string XmlReciboProtocolo { get; set; }
 		protected virtual IList<NotaFiscalServico> NotasFiscaisServico { get; set; }
-		public virtual string XmlLoteGerado { get; private set; }
+		public virtual string XmlLoteGerado { get; protected set; }
 		public virtual string MensagemErro { get; set; }
 		public virtual string MensagemLote { get; set; }
 		public virtual string MensagemPreValidacao { get; set; }

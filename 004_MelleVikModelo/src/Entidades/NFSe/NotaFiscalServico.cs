@@ -23,16 +23,14 @@ namespace MelleVik.Modelo.Entidades.NFSe
 
 		public override bool Equals(object obj)
 		{
-			// Equality depends only on NumeroRps. obj must be a non-null NotaFiscalServico, or
-			// this throws.
-			NotaFiscalServico outronotaFiscal = (NotaFiscalServico)obj;
-
-			if (this.NumeroRps == outronotaFiscal.NumeroRps)
-				return true;
-			else
+			// Equality depends only on NumeroRps. A null or foreign obj is not equal.
+			NotaFiscalServico obj2 = obj as NotaFiscalServico;
+			if (obj2 != null && this.NumeroRps == obj2.NumeroRps)
 			{
-				return false;
+				return true;
 			}
+
+			return false;
 		}
 
 		public override int GetHashCode()

@@ -14,6 +14,31 @@ namespace MelleVik.Modelo.Entidades.NFSe
         StatusServico,
         GerarNFse,
         ImprimirNFSe,
-        ConsultarSituacaoLote
+        ConsultarSituacaoLote,
+        // Valores acrescentados (nunca renumerar): nomes usados pelas outras partes.
+        ConsultaGinfes = 10,
+        ConsultaNota = 11,
+        ConsultaSeqRps = 12,
+        ConsultarNFSe = 13,
+        EnvioLoteUnico = 14,
+        // Sinônimos (mesmo valor) dos nomes que as outras partes usam.
+        CONSULTAR_LOTE_RPS_ENVIO = ConsultarLote,
+        CONSULTAR_SITUACAO_LOTE_RPS_ENVIO = ConsultarSituacaoLote,
+        NFSeConsultaSituacaoLoteRPS = ConsultarSituacaoLote,
+        SOLICITAR_STATUS_PROCESSAMENTO_LOTE = ConsultarSituacaoLote,
+        CancelarNFSe = Cancelamento,
+        CancelarNFe = Cancelamento,
+        ConsultaRPS = ConsultaProtocolo,
+        EnvioLote = RecepcaoLoteAssincrono,
+        NFSeEnvioLote = RecepcaoLoteAssincrono,
+        RecepcionarAssincrono = RecepcaoLoteAssincrono,
+        GerarNota = GerarNFse,
+        GerarNotaSincrono = GerarNFse,
+        NotaEspecifica = GerarNFse,
+        NFSeEnvioLoteSincronoSeiva = RecepcaoLoteSincrono,
+        Recepcionar = RecepcaoLoteSincrono,
+        Sincrono = RecepcaoLoteSincrono,
+        NFSeNull = Indefinido,
+        Nenhum = Indefinido
     }
 }

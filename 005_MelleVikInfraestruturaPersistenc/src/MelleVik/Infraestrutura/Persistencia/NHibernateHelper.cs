@@ -38,7 +38,7 @@ namespace MelleVik.Infraestrutura.Persistencia
         static NHibernateHelper()
         {
             var config = new Configuration();
-            string caminhoConfiguracoes = string.Format("{0}{1}", AppDomain.CurrentDomain.BaseDirectory, "hibernate.cfg.xml");
+            string caminhoConfiguracoes = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hibernate.cfg.xml");
 
             config.Configure(caminhoConfiguracoes);
 

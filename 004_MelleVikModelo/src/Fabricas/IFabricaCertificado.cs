@@ -1,0 +1,8 @@
+using MelleVik.Modelo.Entidades;
+
+namespace MelleVik.Modelo.Fabricas
+{
+    public interface IFabricaCertificado : IFabricaBase<Certificado>
+    {
+    }
+}
