@@ -5,7 +5,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 
 need=""
-for p in mono-complete xvfb firebird3.0-server poppler-utils; do
+for p in mono-complete xvfb firebird3.0-server poppler-utils fonts-dejavu-core; do
   dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"
 done
 if [ -n "$need" ]; then

@@ -223,11 +223,12 @@ namespace MelleVik.Danfe.Utils
         {
             ushort idNotaFiscal = 0;
             bool retorno = false;
-            ListaIdNotaFiscal.Clear();
             RegistrosPorPagina = Configuracao.RegistroPorPagina;
             foreach (var item in xmlsDanfe)
             {
                 idNotaFiscal++;
+                // Each note is exported on its own, so the list holds only this note's pages.
+                ListaIdNotaFiscal.Clear();
                 ListaIdNotaFiscal.Add(idNotaFiscal);
 
                 // Without this reset, each note with an entrega block would lower the capacity by
@@ -398,7 +399,9 @@ namespace MelleVik.Danfe.Utils
                 if (!Web)
                     ProcessarNotaParaExportacao(idNotaFiscal);
             }
-            
+
+            // The shared settings get back the configured capacity the last note may have lowered.
+            Configuracao.RegistroPorPagina = RegistrosPorPagina;
 
             // Nothing in this class clears dsDanfe, so this count also includes notes added by
             // earlier calls on the same instance.
@@ -419,7 +422,6 @@ namespace MelleVik.Danfe.Utils
         {
             ushort idNotaFiscal = 0;
             bool retorno = false;
-            ListaIdNotaFiscal.Clear();
             // While the flag is set, GerarExportacaoReport skips the opcaoAgrupar parameter. That
             // holds for later calls on this instance as well.
             fl_simplificado = true;
@@ -427,6 +429,7 @@ namespace MelleVik.Danfe.Utils
             foreach (var item in xmlsDanfe)
             {
                 idNotaFiscal++;
+                ListaIdNotaFiscal.Clear();
                 ListaIdNotaFiscal.Add(idNotaFiscal);
 
                 using (DataSet ds = ObterDataSet(item.XmlDanfe))
@@ -923,7 +926,7 @@ namespace MelleVik.Danfe.Utils
         private DataSetDanfe CriarDataSet()
         {
             // The report gets a new DataSetDanfe filled for every id currently in
-            // ListaIdNotaFiscal. That list is cleared only at the start of each processing call.
+            // ListaIdNotaFiscal, that is, the pages of the note being exported.
             DataSetDanfe dsNota = dsDanfe.Copy() as DataSetDanfe;
             DataSetDanfe dsDanfeNovo = new DataSetDanfe();
             DsNotaFiscalUtil dsNFUtil = new DsNotaFiscalUtil();
@@ -1348,7 +1351,7 @@ namespace MelleVik.Danfe.Utils
                             // The key is still unformatted here, because the spacing mask is
                             // applied at the end. On the desktop, cancellation is detected by this
                             // file. In web mode the caller's flag decides instead.
-                            string arquivoCanc = Configuracao.PastaMonitoramento + @"\\Cancelado\\" + nf.ChaveAcesso.Trim() + "-can.xml";
+                            string arquivoCanc = Path.Combine(Configuracao.PastaMonitoramento, "Cancelado", nf.ChaveAcesso.Trim() + "-can.xml");
 
                             if (File.Exists(arquivoCanc))
                             {
@@ -3899,7 +3902,7 @@ namespace MelleVik.Danfe.Utils
                 {
                     if (Configuracao.OpcaoAgruparItens)
                     {
-                        string caminho = AppDomain.CurrentDomain.BaseDirectory + "crAgrupado.rpt";
+                        string caminho = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "crAgrupado.rpt");
                         caminhoArquivo = caminho;
 
                         ReportDocument crtRpt = new ReportDocument();
@@ -3911,7 +3914,7 @@ namespace MelleVik.Danfe.Utils
                     }
                     else
                     {
-                        string caminho = AppDomain.CurrentDomain.BaseDirectory + "crPrincipal.rpt";
+                        string caminho = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "crPrincipal.rpt");
                         caminhoArquivo = caminho;
 
                         ReportDocument crtRpt = new ReportDocument();
@@ -4010,19 +4013,19 @@ namespace MelleVik.Danfe.Utils
                 numeroNota = "SEM_NUMERONOTA";
             }
 
-            // Options 1 and 2 both use the note number. Option 0 and any other value use the
-            // protocol number.
+            // Option 1 uses the note number and option 2 the access key. Option 0 and any other
+            // value use the protocol number.
             switch (Configuracao.NomeArquivoPDF)
             {
                 case 0:
                 default:
-                    pdf = caminho + @"\" + protocoloNota + ".pdf";
+                    pdf = Path.Combine(caminho, protocoloNota + ".pdf");
                     break;
                 case 1:
-                    pdf = caminho + @"\" + numeroNota + ".pdf";
+                    pdf = Path.Combine(caminho, numeroNota + ".pdf");
                     break;
                 case 2:
-                    pdf = caminho + @"\" + numeroNota + ".pdf";
+                    pdf = Path.Combine(caminho, sbChaveNota + ".pdf");
                     break;
             }
 

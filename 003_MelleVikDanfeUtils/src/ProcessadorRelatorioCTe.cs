@@ -222,7 +222,7 @@ namespace MelleVik.Danfe.Utils
         private ReportDocument GerarExportacaoReport(DataSetDACTE dsDacte)
         {
             string caminhoReport;
-            caminhoReport = AppDomain.CurrentDomain.BaseDirectory + "LayoutPadraoCTe.rpt";
+            caminhoReport = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LayoutPadraoCTe.rpt");
 
             var report = new ReportDocument();
             report.Load(caminhoReport);

@@ -130,7 +130,7 @@ namespace MelleVik.Danfe.Utils
                 // The logo is written to one fixed file in the application directory and
                 // overwritten on every call. Calls running at the same time share that file. Only
                 // the path goes into the logo column.
-                var arquivoTemporario = AppDomain.CurrentDomain.BaseDirectory + "Logotipo.jpg";
+                var arquivoTemporario = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logotipo.jpg");
                 File.WriteAllBytes(arquivoTemporario, umEmitente.Logotipo);
                 LogoTopoCupom = arquivoTemporario;
             }

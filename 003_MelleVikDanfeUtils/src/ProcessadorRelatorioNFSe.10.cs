@@ -5,8 +5,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
-using MelleVik.Danfe.Utils.TraducaoDescricoesNFSe;
-using MelleVik.Danfe.Utils.Service;
 using System.Net.Http;
 using System.Net;
 

@@ -1058,6 +1058,11 @@ namespace MelleVik.Danfe.Utils
 			return TratarCampo(elemento, tipo, null);
 		}
 
+		private static string TratarCampo(XElement elemento)
+		{
+			return TratarCampo(elemento, TipoCampo.Texto);
+		}
+
 		private static string TratarCampo(XElement elemento, TipoCampo tipo, string formatacao, string mascara)
 		{
 			var valor = elemento?.Value;
@@ -1329,9 +1334,9 @@ namespace MelleVik.Danfe.Utils
 				{
 					string localRelatorioPadrao;
 					if (UmEmitente.ConfigDanfse != null && UmEmitente.ConfigDanfse.TipoLayoutNFSe == MelleVik.Modelo.Entidades.TipoLayoutDanfse.LayoutPadrao2)
-						localRelatorioPadrao = AppDomain.CurrentDomain.BaseDirectory + "LayoutPadraoNFSeModII.rpt";
+						localRelatorioPadrao = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LayoutPadraoNFSeModII.rpt");
 					else
-						localRelatorioPadrao = AppDomain.CurrentDomain.BaseDirectory + "LayoutPadraoNFSe.rpt";
+						localRelatorioPadrao = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LayoutPadraoNFSe.rpt");
 					
 					rptCrystal.Load(localRelatorioPadrao);
 				}
@@ -1352,7 +1357,7 @@ namespace MelleVik.Danfe.Utils
 			try
 			{
 				ReportDocument rptCrystal = new ReportDocument();
-				string localRelatorioPadraoRPS = AppDomain.CurrentDomain.BaseDirectory + "LayoutRPSUberlandia.rpt";
+				string localRelatorioPadraoRPS = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LayoutRPSUberlandia.rpt");
 				rptCrystal.Load(localRelatorioPadraoRPS);
 				rptCrystal.SetDataSource(dsRps);
 				return rptCrystal;

@@ -6,7 +6,6 @@ using CrystalDecisions.Shared;
 using System.Data;
 using System.Xml.XPath;
 using System.Text;
-using MelleVik.Modelo.Enumerados;
 using MelleVik.Modelo.Entidades;
 
 namespace MelleVik.Danfe.Utils

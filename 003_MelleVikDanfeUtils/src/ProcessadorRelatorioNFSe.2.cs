@@ -1,8 +1,5 @@
 using BarcodeLib;
 using MelleVik.Modelo.Entidades;
-using MelleVik.Modelo.Entidades.Exceptions;
-using MelleVik.Danfe.Utils.Properties;
-using MelleVik.Xsd;
 using System;
 using System.Xml.Linq;
 using System.Xml.Serialization;

@@ -14,8 +14,6 @@ using System.Xml.Linq;
 using System.Xml.Serialization;
 using CrystalDecisions.CrystalReports.Engine;
 using MelleVik.Modelo.Entidades;
-using MelleVik.Modelo.EntidadesTemporarias;
-using MelleVik.Util;
 
 #endregion
 
@@ -67,7 +65,7 @@ namespace MelleVik.Danfe.Utils
 
                 string textoDescricao = string.Empty;
                 if (elServicos != null)
-                    textoDescricao = this.TratarCampo(elServicos.Element(XName.Get("discriminacao")), TipoCampo.Texto);
+                    textoDescricao = TratarCampo(elServicos.Element(XName.Get("discriminacao")), TipoCampo.Texto);
 
                 int totalPaginas = 0;
 
@@ -136,10 +134,10 @@ namespace MelleVik.Danfe.Utils
 
             var linhaIdentificacao = dsNFSeDanfe.IdentificacaoNF.NewIdentificacaoNFRow();
             linhaIdentificacao.IdNotaFiscal = idNotaFiscal.ToString();
-            linhaIdentificacao.Numero = this.TratarCampo(nfse.Element(XName.Get("numero")), TipoCampo.NumeroInteiro);
+            linhaIdentificacao.Numero = TratarCampo(nfse.Element(XName.Get("numero")), TipoCampo.NumeroInteiro);
             linhaIdentificacao.CodigoVerificacao =
-                this.TratarCampo(nfse.Element(XName.Get("codverificacao")), TipoCampo.Texto);
-            linhaIdentificacao.DataEmissao = this.TratarCampo(nfse.Element(XName.Get("datahoraemissao")),
+                TratarCampo(nfse.Element(XName.Get("codverificacao")), TipoCampo.Texto);
+            linhaIdentificacao.DataEmissao = TratarCampo(nfse.Element(XName.Get("datahoraemissao")),
                 TipoCampo.Data,
                 "dd/MM/yyyy");
             linhaIdentificacao.RegimeEspecialTributacao = String.Empty;
@@ -148,7 +146,7 @@ namespace MelleVik.Danfe.Utils
             linhaIdentificacao.Serie = String.Empty;
             linhaIdentificacao.Tipo = String.Empty;
             linhaIdentificacao.NumeroRps =
-                this.TratarCampo(nfse.Element(XName.Get("rps_numero")), TipoCampo.NumeroInteiro);
+                TratarCampo(nfse.Element(XName.Get("rps_numero")), TipoCampo.NumeroInteiro);
             linhaIdentificacao.IdNaturezaOperacao = String.Empty;
             linhaIdentificacao.NaturezaOperacao = String.Empty;
             // DataEmissao is "dd/MM/yyyy", so Substring(3, 7) leaves "MM/yyyy". Any other length
@@ -172,15 +170,15 @@ namespace MelleVik.Danfe.Utils
             // The logo always comes from the emitter record, never from the XML.
             linhaPrestador.Imagem = UmEmitente.Logotipo;
 
-            linhaPrestador.RazaoSocial = this.TratarCampo(elPrestador.Element(XName.Get("prestador_razao")),
+            linhaPrestador.RazaoSocial = TratarCampo(elPrestador.Element(XName.Get("prestador_razao")),
                 TipoCampo.Texto);
-            linhaPrestador.Cnpj = this.TratarCampo(elPrestador.Element(XName.Get("prestador_cnpj_cpf")),
+            linhaPrestador.Cnpj = TratarCampo(elPrestador.Element(XName.Get("prestador_cnpj_cpf")),
                 TipoCampo.NumeroInteiro, "D14",
                 "##.###.###/####-##");
 
 
             //verificar no xinscricao municipal do emitente, se existir, utilizar este.
-            var inscricaoMunicipalPrestadorXML = this.TratarCampo(elPrestador.Element(XName.Get("prestador_insc_municipal")),
+            var inscricaoMunicipalPrestadorXML = TratarCampo(elPrestador.Element(XName.Get("prestador_insc_municipal")),
                 TipoCampo.NumeroInteiro);
 
             // The XML municipal registration wins. The emitter's stored value is used only when
@@ -189,24 +187,24 @@ namespace MelleVik.Danfe.Utils
                 ? inscricaoMunicipalPrestadorXML
                 : UmEmitente.InscricaoMunicipal;
 
-            linhaPrestador.Endereco = this.TratarCampo(elEndereco.Element(XName.Get("prestador_logradouro")),
+            linhaPrestador.Endereco = TratarCampo(elEndereco.Element(XName.Get("prestador_logradouro")),
                 TipoCampo.Texto) + ", "
-                + this.TratarCampo(elEndereco.Element(XName.Get("prestador_numero")), TipoCampo.Texto);
+                + TratarCampo(elEndereco.Element(XName.Get("prestador_numero")), TipoCampo.Texto);
 
-            linhaPrestador.Complemento = this.TratarCampo(elEndereco.Element(XName.Get("prestador_complemento")),
+            linhaPrestador.Complemento = TratarCampo(elEndereco.Element(XName.Get("prestador_complemento")),
                 TipoCampo.Texto);
-            linhaPrestador.Bairro = this.TratarCampo(elEndereco.Element(XName.Get("prestador_bairro")), TipoCampo.Texto);
+            linhaPrestador.Bairro = TratarCampo(elEndereco.Element(XName.Get("prestador_bairro")), TipoCampo.Texto);
 
             // os comandos abaixo podem dar erro, pois caso falte informação no xml, pode dar erro no bairro do prestador
-            linhaPrestador.Cep = this.TratarCampo(elEndereco.Element(XName.Get("prestador_cep")),
+            linhaPrestador.Cep = TratarCampo(elEndereco.Element(XName.Get("prestador_cep")),
                 TipoCampo.NumeroInteiro, "D8",
                 "##.###-###");
-            linhaPrestador.CodMunicipio = this.TratarCampo(elEndereco.Element(XName.Get("prestador_municipio")),
+            linhaPrestador.CodMunicipio = TratarCampo(elEndereco.Element(XName.Get("prestador_municipio")),
                 TipoCampo.Texto);
-            linhaPrestador.Uf = this.TratarCampo(elEndereco.Element(XName.Get("prestador_uf")), TipoCampo.Texto);
+            linhaPrestador.Uf = TratarCampo(elEndereco.Element(XName.Get("prestador_uf")), TipoCampo.Texto);
 
             linhaPrestador.Telefone = String.Empty;
-            linhaPrestador.Email = this.TratarCampo(elPrestador.Element(XName.Get("prestador_email")), TipoCampo.Texto);
+            linhaPrestador.Email = TratarCampo(elPrestador.Element(XName.Get("prestador_email")), TipoCampo.Texto);
 
             dsNFSeDanfe.Prestador.AddPrestadorRow(linhaPrestador);
         }
@@ -220,7 +218,7 @@ namespace MelleVik.Danfe.Utils
             var linhaTomador = dsNFSeDanfe.Tomador.NewTomadorRow();
             linhaTomador.IdNotaFiscal = idNotaFiscal.ToString();
             linhaTomador.RazaoSocial =
-                this.TratarCampo(elTomador.Element(XName.Get("tomador_nome")), TipoCampo.Texto);
+                TratarCampo(elTomador.Element(XName.Get("tomador_nome")), TipoCampo.Texto);
 
             // The tomador code is appended as "Name - (code)".
             if (!String.IsNullOrEmpty(this.CodigoTomador))
@@ -238,37 +236,37 @@ namespace MelleVik.Danfe.Utils
                 // More than 11 characters means a CNPJ with the 14-digit mask; 11 or fewer means a
                 // CPF with the 11-digit mask.
                 if (cnpjcpf.Length > 11)
-                    linhaTomador.CNPJ_CPF = this.TratarCampo(elTomador.Element(XName.Get("tomador_cnpjcpf")),
+                    linhaTomador.CNPJ_CPF = TratarCampo(elTomador.Element(XName.Get("tomador_cnpjcpf")),
                         TipoCampo.NumeroInteiro, "D14",
                         "##.###.###/####-##");
                 else
-                    linhaTomador.CNPJ_CPF = this.TratarCampo(elTomador.Element(XName.Get("tomador_cnpjcpf")),
+                    linhaTomador.CNPJ_CPF = TratarCampo(elTomador.Element(XName.Get("tomador_cnpjcpf")),
                         TipoCampo.NumeroInteiro, "D11",
                         "###.###.###-##");
             }
-            linhaTomador.Endereco = this.TratarCampo(elEndereco.Element(XName.Get("tomador_logradouro")),
+            linhaTomador.Endereco = TratarCampo(elEndereco.Element(XName.Get("tomador_logradouro")),
                     TipoCampo.Texto) + ", "
-                + this.TratarCampo(elEndereco.Element(XName.Get("tomador_numero")), TipoCampo.Texto);
+                + TratarCampo(elEndereco.Element(XName.Get("tomador_numero")), TipoCampo.Texto);
             linhaTomador.Complemento =
-                this.TratarCampo(elEndereco.Element(XName.Get("tomador_complemento")), TipoCampo.Texto);
-            linhaTomador.Bairro = this.TratarCampo(elEndereco.Element(XName.Get("tomador_bairro")), TipoCampo.Texto);
-            linhaTomador.Uf = this.TratarCampo(elEndereco.Element(XName.Get("tomador_uf")), TipoCampo.Texto);
-            linhaTomador.Cep = this.TratarCampo(elEndereco.Element(XName.Get("tomador_cep")),
+                TratarCampo(elEndereco.Element(XName.Get("tomador_complemento")), TipoCampo.Texto);
+            linhaTomador.Bairro = TratarCampo(elEndereco.Element(XName.Get("tomador_bairro")), TipoCampo.Texto);
+            linhaTomador.Uf = TratarCampo(elEndereco.Element(XName.Get("tomador_uf")), TipoCampo.Texto);
+            linhaTomador.Cep = TratarCampo(elEndereco.Element(XName.Get("tomador_cep")),
                 TipoCampo.NumeroInteiro, "D8", "##.###-###");
             // The customer's municipality comes from the host identification element, not from the
             // tomador XML, so elIxviniaId must not be null here.
-            linhaTomador.CodMunicipio = this.TratarCampo(elIxviniaId.Element(XName.Get("Ixvinia_MunicipioTomador", xmlnsHost)),
+            linhaTomador.CodMunicipio = TratarCampo(elIxviniaId.Element(XName.Get("Ixvinia_MunicipioTomador", xmlnsHost)),
                     TipoCampo.Texto);
 
             linhaTomador.Telefone = String.Empty;
             linhaTomador.Email =
-                this.TratarCampo(elTomador.Element(XName.Get("tomador_email")), TipoCampo.Texto);
+                TratarCampo(elTomador.Element(XName.Get("tomador_email")), TipoCampo.Texto);
 
             // LocalPrestacao is written here and read by GerarDadosServicoEddyData. The tomador
             // must therefore be generated before the service on every page. When elTomador is
             // null, the previous value is kept.
             LocalPrestacao =
-                this.TratarCampo(elTomador.Element(XName.Get("tomador_municipio_prestado")), TipoCampo.Texto);
+                TratarCampo(elTomador.Element(XName.Get("tomador_municipio_prestado")), TipoCampo.Texto);
 
             dsNFSeDanfe.Tomador.AddTomadorRow(linhaTomador);
         }
@@ -290,8 +288,8 @@ namespace MelleVik.Danfe.Utils
             // Servico row.
             linhaServico.IdServico = idNotaFiscal.ToString();
             linhaServico.ItemListaServico =
-                this.TratarCampo(elServicos.Element(XName.Get("codigo_atividade")), TipoCampo.Texto);
-            linhaServico.CodigoTributacaoMunicipio = this.TratarCampo(
+                TratarCampo(elServicos.Element(XName.Get("codigo_atividade")), TipoCampo.Texto);
+            linhaServico.CodigoTributacaoMunicipio = TratarCampo(
                 elIxviniaId.Element(XName.Get("Ixvinia_CodigoTributacaoMunicipio", xmlnsHost)), TipoCampo.Texto);
             linhaServico.DescricaoTributacao = this.DescricaoTributacao;
             linhaServico.CodigoMunicipio = this.LocalPrestacao;
@@ -314,51 +312,51 @@ namespace MelleVik.Danfe.Utils
             var retencaoISS = Convert.ToInt32(elServicos.Element(XName.Get("IssRetido")).Value);
 
             linhaValor.ValorServicos = tipoPagina == TipoPagina.Normal
-                ? this.TratarCampo(elValores.Element(XName.Get("valortotal")), TipoCampo.NumeroValor, "N2")
+                ? TratarCampo(elValores.Element(XName.Get("valortotal")), TipoCampo.NumeroValor, "N2")
                 : textoAsterisco;
             linhaValor.BaseCalculo = tipoPagina == TipoPagina.Normal
-                ? this.TratarCampo(elValores.Element(XName.Get("basecalculo")), TipoCampo.NumeroValor, "N2")
+                ? TratarCampo(elValores.Element(XName.Get("basecalculo")), TipoCampo.NumeroValor, "N2")
                 : textoAsterisco;
             linhaValor.ValorIss = tipoPagina == TipoPagina.Normal
-                ? this.TratarCampo(elValores.Element(XName.Get("valoriss")), TipoCampo.NumeroValor, "N2")
+                ? TratarCampo(elValores.Element(XName.Get("valoriss")), TipoCampo.NumeroValor, "N2")
                 : textoAsterisco;
             linhaValor.ValorDeducoes = tipoPagina == TipoPagina.Normal
-                ? this.TratarCampo(elValores.Element(XName.Get("valor_deducoes")), TipoCampo.NumeroValor, "N2")
+                ? TratarCampo(elValores.Element(XName.Get("valor_deducoes")), TipoCampo.NumeroValor, "N2")
                 : textoAsterisco;
             linhaValor.ValorIssRetido = tipoPagina == TipoPagina.Normal
-                ? this.TratarCampo(elValores.Element(XName.Get("issretido")), TipoCampo.NumeroValor, "N2")
+                ? TratarCampo(elValores.Element(XName.Get("issretido")), TipoCampo.NumeroValor, "N2")
                 : textoAsterisco;
             linhaValor.ValorInss = tipoPagina == TipoPagina.Normal
-                ? this.TratarCampo(elValores.Element(XName.Get("valorinss")), TipoCampo.NumeroValor, "N2")
+                ? TratarCampo(elValores.Element(XName.Get("valorinss")), TipoCampo.NumeroValor, "N2")
                 : textoAsterisco;
             linhaValor.ValorIr = tipoPagina == TipoPagina.Normal
-                ? this.TratarCampo(elValores.Element(XName.Get("valorirrf")), TipoCampo.NumeroValor, "N2")
+                ? TratarCampo(elValores.Element(XName.Get("valorirrf")), TipoCampo.NumeroValor, "N2")
                 : textoAsterisco;
             linhaValor.ValorCsll = tipoPagina == TipoPagina.Normal
-                ? this.TratarCampo(elValores.Element(XName.Get("csll")), TipoCampo.NumeroValor, "N2")
+                ? TratarCampo(elValores.Element(XName.Get("csll")), TipoCampo.NumeroValor, "N2")
                 : textoAsterisco;
             linhaValor.ValorCofins = tipoPagina == TipoPagina.Normal
-                ? this.TratarCampo(elValores.Element(XName.Get("cofins")), TipoCampo.NumeroValor, "N2")
+                ? TratarCampo(elValores.Element(XName.Get("cofins")), TipoCampo.NumeroValor, "N2")
                 : textoAsterisco;
             linhaValor.ValorPis = tipoPagina == TipoPagina.Normal
-                ? this.TratarCampo(elValores.Element(XName.Get("pis")), TipoCampo.NumeroValor, "N2")
+                ? TratarCampo(elValores.Element(XName.Get("pis")), TipoCampo.NumeroValor, "N2")
                 : textoAsterisco;
             // Fixed amounts use a comma decimal separator to match the N2 output.
             linhaValor.OutrasRetencoes = tipoPagina == TipoPagina.Normal ? "0,00" : textoAsterisco;
 
             linhaValor.ValorLiquidoNfse = tipoPagina == TipoPagina.Normal
-                ? this.TratarCampo(elIxviniaId.Element(XName.Get("Ixvinia_ValorLiquidoNFSe", xmlnsHost)), TipoCampo.NumeroValor, "N2")
+                ? TratarCampo(elIxviniaId.Element(XName.Get("Ixvinia_ValorLiquidoNFSe", xmlnsHost)), TipoCampo.NumeroValor, "N2")
                 : textoAsterisco;
 
             linhaValor.Aliquota = tipoPagina == TipoPagina.Normal
-                ? this.TratarCampo(elValores.Element(XName.Get("valor_aliquota_servico")), TipoCampo.NumeroValor,
+                ? TratarCampo(elValores.Element(XName.Get("valor_aliquota_servico")), TipoCampo.NumeroValor,
                     "N2")
                 : textoAsterisco;
 
             linhaValor.DescontoCondicionado = tipoPagina == TipoPagina.Normal ? "0,00" : textoAsterisco;
             linhaValor.DescontoIncondicionado = tipoPagina == TipoPagina.Normal ? "0,00" : textoAsterisco;
             linhaValor.IssRetido =
-                this.TratarCampo(elServicos.Element(XName.Get("IssRetido")), TipoCampo.NumeroInteiro);
+                TratarCampo(elServicos.Element(XName.Get("IssRetido")), TipoCampo.NumeroInteiro);
 
             // When ISS is withheld (1), the ISS amount is moved into ValorIssRetido, overwriting
             // the issretido value read above, and ValorIss is blanked. On non-Normal pages this
@@ -658,25 +656,25 @@ namespace MelleVik.Danfe.Utils
                 // TryParse leaves numero at 0 when the text is not a valid Int32, so a non-numeric
                 // or overflowing number is formatted from 0. Leading zeros in the text are lost.
                 Int32.TryParse(dsXml.Element(XName.Get("NumeroNota")).Value, out numero);
-                linhaIdentificacao.Numero = this.Formatar(numero.ToString(), "#########");
+                linhaIdentificacao.Numero = Formatar(numero.ToString(), "#########");
             }
 
             linhaIdentificacao.CodigoVerificacao =
-                this.TratarCampo(dsXml.Element(XName.Get("ChaveValidacao")), TipoCampo.Texto);
-            linhaIdentificacao.DataEmissao = this.TratarCampo(dsXml.Element(XName.Get("DataEmissao")),
+                TratarCampo(dsXml.Element(XName.Get("ChaveValidacao")), TipoCampo.Texto);
+            linhaIdentificacao.DataEmissao = TratarCampo(dsXml.Element(XName.Get("DataEmissao")),
                 TipoCampo.Data, "dd/MM/yyyy");
             // These three flags are fixed at "2" for this layout.
             linhaIdentificacao.RegimeEspecialTributacao = "2";
             linhaIdentificacao.OptanteSimplesNacional = "2";
             linhaIdentificacao.IncentivadorCultural = "2";
             linhaIdentificacao.NumeroRps =
-                this.TratarCampo(dsXml.Element(XName.Get("NumeroRps")), TipoCampo.NumeroInteiro);
+                TratarCampo(dsXml.Element(XName.Get("NumeroRps")), TipoCampo.NumeroInteiro);
             linhaIdentificacao.Serie =
-                this.TratarCampo(dsXml.Element(XName.Get("CodigoSerie")), TipoCampo.NumeroInteiro);
+                TratarCampo(dsXml.Element(XName.Get("CodigoSerie")), TipoCampo.NumeroInteiro);
             linhaIdentificacao.Tipo = String.Empty;
             linhaIdentificacao.NaturezaOperacao =
                 this.ObterNaturezaOperacaoSilTecnologia(dsXml.Element(XName.Get("NaturezaOperacao"))?.Value);
-            linhaIdentificacao.Competencia = this.TratarCampo(dsXml.Element(XName.Get("fatorgerador")),
+            linhaIdentificacao.Competencia = TratarCampo(dsXml.Element(XName.Get("fatorgerador")),
                 TipoCampo.NumeroInteiro, "00/0000");
 
             dsNFSeDanfe.IdentificacaoNF.AddIdentificacaoNFRow(linhaIdentificacao);
@@ -772,14 +770,14 @@ namespace MelleVik.Danfe.Utils
             var linhaTomador = dsNFSeDanfe.Tomador.NewTomadorRow();
             linhaTomador.IdNotaFiscal = idNotaFiscal.ToString();
             linhaTomador.RazaoSocial =
-                this.TratarCampo(dsXml.Element(XName.Get("ClienteNomeRazaoSocial")), TipoCampo.Texto);
+                TratarCampo(dsXml.Element(XName.Get("ClienteNomeRazaoSocial")), TipoCampo.Texto);
 
             if (!String.IsNullOrEmpty(this.CodigoTomador))
                 linhaTomador.RazaoSocial += " - (" + this.CodigoTomador.Trim() + ")";
 
             // The customer's municipal registration is filled only in this layout.
             linhaTomador.InscricaoMunicipal =
-                this.TratarCampo(dsXml.Element(XName.Get("ClienteInscricaoMunicipal")), TipoCampo.Texto);
+                TratarCampo(dsXml.Element(XName.Get("ClienteInscricaoMunicipal")), TipoCampo.Texto);
 
             var elCNPJ_CPF = dsXml.Element(XName.Get("ClienteCNPJCPF"));
 
@@ -789,13 +787,13 @@ namespace MelleVik.Danfe.Utils
                 // CNPJ mask, unlike the EddyData layout, which chooses by length greater than 11.
                 if (elCNPJ_CPF.Value.Length == 11) //Trata-se de um CPF
                 {
-                    linhaTomador.CNPJ_CPF = this.TratarCampo(elCNPJ_CPF,
+                    linhaTomador.CNPJ_CPF = TratarCampo(elCNPJ_CPF,
                         TipoCampo.NumeroInteiro, "D11",
                         "###.###.###-##");
                 }
                 else //Trata-se de um CNPJ
                 {
-                    linhaTomador.CNPJ_CPF = this.TratarCampo(elCNPJ_CPF,
+                    linhaTomador.CNPJ_CPF = TratarCampo(elCNPJ_CPF,
                         TipoCampo.NumeroInteiro, "D14",
                         "##.###.###/####-##");
                 }
@@ -809,11 +807,11 @@ namespace MelleVik.Danfe.Utils
                 dsXml.Element(XName.Get("ClienteNumeroLogradouro"))?.Value;
             linhaTomador.Complemento = String.Empty;
             linhaTomador.Bairro = dsXml.Element(XName.Get("ClienteBairro"))?.Value;
-            linhaTomador.Cep = this.Formatar(dsXml.Element(XName.Get("ClienteCEP"))?.Value, "##.###-###");
+            linhaTomador.Cep = Formatar(dsXml.Element(XName.Get("ClienteCEP"))?.Value, "##.###-###");
             linhaTomador.CodMunicipio =
-                this.TratarCampo(dsXml.Element(XName.Get("ClienteCidade")), TipoCampo.Texto);
+                TratarCampo(dsXml.Element(XName.Get("ClienteCidade")), TipoCampo.Texto);
             linhaTomador.Uf =
-                this.TratarCampo(dsXml.Element(XName.Get("ClienteUF")), TipoCampo.Texto);
+                TratarCampo(dsXml.Element(XName.Get("ClienteUF")), TipoCampo.Texto);
 
             // Telefone is set only when ClienteFone exists; otherwise the column stays unset.
             if (dsXml.Element(XName.Get("ClienteFone")) != null)
@@ -823,7 +821,7 @@ namespace MelleVik.Danfe.Utils
             }
 
             linhaTomador.Email =
-                this.TratarCampo(dsXml.Element(XName.Get("ClienteEmail")), TipoCampo.Texto);
+                TratarCampo(dsXml.Element(XName.Get("ClienteEmail")), TipoCampo.Texto);
 
             dsNFSeDanfe.Tomador.AddTomadorRow(linhaTomador);
         }

@@ -185,10 +185,10 @@ namespace MelleVik.Danfe.Utils
             // asterisks in its values, and only a single-page note prints real amounts.
             if (totalPaginas > 1) tipoPagina = TipoPagina.Ultima;
             this.ListaIdNotaFiscal.Add(idNotaFiscal);
-            this.GerarDadosNotaFiscalWebIss(infNfse, idNotaFiscal, 1, xmlns);
-            this.GerarDadosPrestadorWebIss(infNfse, idNotaFiscal, xmlns);
-            this.GerarDadosTomadorWebIss(infNfse, idNotaFiscal, xmlns);
-            this.GerarDadosServicoWebIss(infNfse, idNotaFiscal, xmlns, tipoPagina);
+            this.GerarDadosNotaFiscalGinfes(infNfse, idNotaFiscal, 1, xmlns);
+            this.GerarDadosPrestadorGinfes(infNfse, idNotaFiscal, xmlns);
+            this.GerarDadosTomadorGinfes(infNfse, idNotaFiscal, xmlns);
+            this.GerarDadosServicoGinfes(infNfse, idNotaFiscal, xmlns, tipoPagina);
             this.GerarDadosNFSeCancelada(idNotaFiscal);
             // The description rows go only under the first page's id. The later pages get header,
             // parties, service and values, but no description rows of their own.
@@ -200,10 +200,10 @@ namespace MelleVik.Danfe.Utils
                 ++idNotaFiscal;
                 this.ListaIdNotaFiscal.Add(idNotaFiscal);
                 if (i == totalPaginas) tipoPagina = TipoPagina.Ultima;
-                this.GerarDadosNotaFiscalWebIss(infNfse, idNotaFiscal, i, xmlns);
-                this.GerarDadosPrestadorWebIss(infNfse, idNotaFiscal, xmlns);
-                this.GerarDadosTomadorWebIss(infNfse, idNotaFiscal, xmlns);
-                this.GerarDadosServicoWebIss(infNfse, idNotaFiscal, xmlns, tipoPagina);
+                this.GerarDadosNotaFiscalGinfes(infNfse, idNotaFiscal, i, xmlns);
+                this.GerarDadosPrestadorGinfes(infNfse, idNotaFiscal, xmlns);
+                this.GerarDadosTomadorGinfes(infNfse, idNotaFiscal, xmlns);
+                this.GerarDadosServicoGinfes(infNfse, idNotaFiscal, xmlns, tipoPagina);
                 this.GerarDadosNFSeCancelada(idNotaFiscal);
             }
             // Runs after every page id has been added, and receives the page count that was used

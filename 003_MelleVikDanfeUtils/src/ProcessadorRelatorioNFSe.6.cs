@@ -29,14 +29,14 @@ namespace MelleVik.Danfe.Utils
             var numero = identificacaoRow.Numero;
             identificacaoRow.CodigoVerificacao = TratarCampo(nfse.Element(XName.Get("CodigoVerificacao", xmlNs)), TipoCampo.NumeroInteiro);
             identificacaoRow.DataEmissao = TratarCampo(nfse.Element(XName.Get("DataEmissao", xmlNs)), TipoCampo.Data, "dd/MM/yyyy");
-            identificacaoRow.RegimeEspecialTributacao = this.TratarCampo(nfse.Element(XName.Get("RegimeEspecialTributacao", xmlNs)), TipoCampo.NumeroInteiro);
-            identificacaoRow.OptanteSimplesNacional = this.TratarCampo(nfse.Element(XName.Get("OptanteSimplesNacional", xmlNs)), TipoCampo.NumeroInteiro);
-            identificacaoRow.IncentivadorCultural = this.TratarCampo(nfse.Element(XName.Get("IncentivadorCultural", xmlNs)), TipoCampo.NumeroInteiro);
+            identificacaoRow.RegimeEspecialTributacao = TratarCampo(nfse.Element(XName.Get("RegimeEspecialTributacao", xmlNs)), TipoCampo.NumeroInteiro);
+            identificacaoRow.OptanteSimplesNacional = TratarCampo(nfse.Element(XName.Get("OptanteSimplesNacional", xmlNs)), TipoCampo.NumeroInteiro);
+            identificacaoRow.IncentivadorCultural = TratarCampo(nfse.Element(XName.Get("IncentivadorCultural", xmlNs)), TipoCampo.NumeroInteiro);
             var identDps = nfse.Element(XName.Get("IdentificacaoRps", xmlNs));
             if (identDps != null)
             {
                 identificacaoRow.Serie = TratarCampo(identDps.Element(XName.Get("Serie", xmlNs)), TipoCampo.Texto);
-                identificacaoRow.Tipo = this.TratarCampo(identDps.Element(XName.Get("Tipo", xmlNs)), TipoCampo.NumeroInteiro);
+                identificacaoRow.Tipo = TratarCampo(identDps.Element(XName.Get("Tipo", xmlNs)), TipoCampo.NumeroInteiro);
                 identificacaoRow.NumeroRps = TratarCampo(identDps.Element(XName.Get("Numero", xmlNs)), TipoCampo.NumeroInteiro);
                 // In this layout NaturezaOperacao is read inside IdentificacaoRps. Without that
                 // element, neither the code nor its description is set.
@@ -45,7 +45,7 @@ namespace MelleVik.Danfe.Utils
                 identificacaoRow.NaturezaOperacao = this.ObterNaturezaOperacaoDSFGinfes(natOp);
             }
 
-            var comp = this.TratarCampo(nfse.Element(XName.Get("Competencia", xmlNs)), TipoCampo.Texto);
+            var comp = TratarCampo(nfse.Element(XName.Get("Competencia", xmlNs)), TipoCampo.Texto);
             comp = comp.Replace("-", "");
             // Dashes are removed first, so only an 8-character value (yyyy-MM-dd or yyyyMMdd)
             // becomes MM/yyyy. A year-month value, or one with a time part, has another length and
@@ -70,13 +70,13 @@ namespace MelleVik.Danfe.Utils
             var prestadorRow = this.dsNFSeDanfe.Prestador.NewPrestadorRow();
             prestadorRow.IdNotaFiscal = idNotaFiscal.ToString();
             prestadorRow.Imagem = this.UmEmitente.Logotipo;
-            prestadorRow.RazaoSocial = this.TratarCampo(dados.Element(XName.Get("RazaoSocial", xmlNs)), TipoCampo.Texto);
-            prestadorRow.Cnpj = this.TratarCampo(identPrestador.Element(XName.Get("Cnpj", xmlNs)), TipoCampo.NumeroInteiro, "D14", "##.###.###/####-##");
+            prestadorRow.RazaoSocial = TratarCampo(dados.Element(XName.Get("RazaoSocial", xmlNs)), TipoCampo.Texto);
+            prestadorRow.Cnpj = TratarCampo(identPrestador.Element(XName.Get("Cnpj", xmlNs)), TipoCampo.NumeroInteiro, "D14", "##.###.###/####-##");
             prestadorRow.InscricaoMunicipal = TratarCampo(identPrestador.Element(XName.Get("InscricaoMunicipal", xmlNs)), TipoCampo.NumeroInteiro);
-            prestadorRow.Endereco = this.TratarCampo(endPrestador.Element(XName.Get("Endereco", xmlNs)), TipoCampo.Texto) + ", " + this.TratarCampo(endPrestador.Element(XName.Get("Numero", xmlNs)), TipoCampo.NumeroInteiro);
-            prestadorRow.Bairro = this.TratarCampo(endPrestador.Element(XName.Get("Bairro", xmlNs)), TipoCampo.Texto);
-            prestadorRow.Cep = this.TratarCampo(endPrestador.Element(XName.Get("Cep", xmlNs)), TipoCampo.NumeroInteiro, "D8", "##.###-###");
-            prestadorRow.Numero = this.TratarCampo(endPrestador.Element(XName.Get("Numero", xmlNs)), TipoCampo.NumeroInteiro);
+            prestadorRow.Endereco = TratarCampo(endPrestador.Element(XName.Get("Endereco", xmlNs)), TipoCampo.Texto) + ", " + TratarCampo(endPrestador.Element(XName.Get("Numero", xmlNs)), TipoCampo.NumeroInteiro);
+            prestadorRow.Bairro = TratarCampo(endPrestador.Element(XName.Get("Bairro", xmlNs)), TipoCampo.Texto);
+            prestadorRow.Cep = TratarCampo(endPrestador.Element(XName.Get("Cep", xmlNs)), TipoCampo.NumeroInteiro, "D8", "##.###-###");
+            prestadorRow.Numero = TratarCampo(endPrestador.Element(XName.Get("Numero", xmlNs)), TipoCampo.NumeroInteiro);
             var mun = TratarCampo(endPrestador.Element(XName.Get("CodigoMunicipio", xmlNs)), TipoCampo.NumeroInteiro);
             // A provider municipality set on this instance overrides the code read from the XML.
             if (string.IsNullOrEmpty(this.MunicipioPrestador))
@@ -84,7 +84,7 @@ namespace MelleVik.Danfe.Utils
             else
                 prestadorRow.CodMunicipio = this.MunicipioPrestador;
 
-            prestadorRow.Uf = this.TratarCampo(endPrestador.Element(XName.Get("Uf", xmlNs)), TipoCampo.Texto);
+            prestadorRow.Uf = TratarCampo(endPrestador.Element(XName.Get("Uf", xmlNs)), TipoCampo.Texto);
 
             // With no Contato the phone is set to empty. With a Contato but no Telefone element,
             // Telefone is not assigned here.
@@ -103,7 +103,7 @@ namespace MelleVik.Danfe.Utils
 
             // Email is read only from Contato. When Contato is absent, null is passed to
             // TratarCampo.
-            prestadorRow.Email = this.TratarCampo(contatoPrestador != null ? contatoPrestador.Element(XName.Get("Email", xmlNs)) : null, TipoCampo.Texto);
+            prestadorRow.Email = TratarCampo(contatoPrestador != null ? contatoPrestador.Element(XName.Get("Email", xmlNs)) : null, TipoCampo.Texto);
 
             this.dsNFSeDanfe.Prestador.AddPrestadorRow(prestadorRow);
         }
@@ -124,8 +124,8 @@ namespace MelleVik.Danfe.Utils
 
             var tomadorRow = this.dsNFSeDanfe.Tomador.NewTomadorRow();
             tomadorRow.IdNotaFiscal = idNotaFiscal.ToString();
-            tomadorRow.InscricaoMunicipal = this.TratarCampo(identTomador.Element(XName.Get("InscricaoMunicipal", xmlns)), TipoCampo.NumeroInteiro);
-            tomadorRow.RazaoSocial = this.TratarCampo(tomador.Element(XName.Get("RazaoSocial", xmlns)), TipoCampo.Texto);
+            tomadorRow.InscricaoMunicipal = TratarCampo(identTomador.Element(XName.Get("InscricaoMunicipal", xmlns)), TipoCampo.NumeroInteiro);
+            tomadorRow.RazaoSocial = TratarCampo(tomador.Element(XName.Get("RazaoSocial", xmlns)), TipoCampo.Texto);
             
             // A customer code set on this instance is appended to the name, for example "Name"
             // with code " 123 " becomes "Name - (123)".
@@ -139,19 +139,19 @@ namespace MelleVik.Danfe.Utils
             if (cpfCnpj.Element(XName.Get("Cnpj", xmlns)) == null)
             {
                 var cpf = cpfCnpj.Element(XName.Get("Cpf", xmlns));
-                tomadorRow.CNPJ_CPF = this.TratarCampo(cpf, TipoCampo.NumeroInteiro, "D11", "###.###.###-##");
+                tomadorRow.CNPJ_CPF = TratarCampo(cpf, TipoCampo.NumeroInteiro, "D11", "###.###.###-##");
             }
             else
             {
                 var cnpj = cpfCnpj.Element(XName.Get("Cnpj", xmlns));
-                tomadorRow.CNPJ_CPF = this.TratarCampo(cnpj, TipoCampo.NumeroInteiro, "D14", "##.###.###/####-##");
+                tomadorRow.CNPJ_CPF = TratarCampo(cnpj, TipoCampo.NumeroInteiro, "D14", "##.###.###/####-##");
             }
             
-            tomadorRow.Endereco = this.TratarCampo(endTomador.Element(XName.Get("Endereco", xmlns)), TipoCampo.Texto) + ", " + TratarCampo(endTomador.Element(XName.Get("Numero", xmlns)), TipoCampo.NumeroInteiro);
-            tomadorRow.Complemento = this.TratarCampo(endTomador.Element(XName.Get("Complemento", xmlns)), TipoCampo.Texto);
-            tomadorRow.Bairro = this.TratarCampo(endTomador.Element(XName.Get("Bairro", xmlns)), TipoCampo.Texto);
-            tomadorRow.Cep = this.TratarCampo(endTomador.Element(XName.Get("Cep", xmlns)), TipoCampo.NumeroInteiro, "D8", "##.###-###");
-            var mun = this.TratarCampo(endTomador.Element(XName.Get("CodigoMunicipio", xmlns)), TipoCampo.NumeroInteiro);
+            tomadorRow.Endereco = TratarCampo(endTomador.Element(XName.Get("Endereco", xmlns)), TipoCampo.Texto) + ", " + TratarCampo(endTomador.Element(XName.Get("Numero", xmlns)), TipoCampo.NumeroInteiro);
+            tomadorRow.Complemento = TratarCampo(endTomador.Element(XName.Get("Complemento", xmlns)), TipoCampo.Texto);
+            tomadorRow.Bairro = TratarCampo(endTomador.Element(XName.Get("Bairro", xmlns)), TipoCampo.Texto);
+            tomadorRow.Cep = TratarCampo(endTomador.Element(XName.Get("Cep", xmlns)), TipoCampo.NumeroInteiro, "D8", "##.###-###");
+            var mun = TratarCampo(endTomador.Element(XName.Get("CodigoMunicipio", xmlns)), TipoCampo.NumeroInteiro);
             // A customer municipality set on this instance overrides the code read from the XML.
             if (string.IsNullOrEmpty(this.MunicipioTomador))
                 tomadorRow.CodMunicipio = mun;
@@ -169,10 +169,10 @@ namespace MelleVik.Danfe.Utils
                     tomadorRow.Telefone = TratarTelefone(telefone);
                 }
 
-                tomadorRow.Email = this.TratarCampo(contato.Element(XName.Get("Email", xmlns)), TipoCampo.Texto);
+                tomadorRow.Email = TratarCampo(contato.Element(XName.Get("Email", xmlns)), TipoCampo.Texto);
             }
             
-            tomadorRow.Uf = this.TratarCampo(endTomador.Element(XName.Get("Uf", xmlns)), TipoCampo.Texto);
+            tomadorRow.Uf = TratarCampo(endTomador.Element(XName.Get("Uf", xmlns)), TipoCampo.Texto);
 
             this.dsNFSeDanfe.Tomador.AddTomadorRow(tomadorRow);
         }
@@ -191,10 +191,10 @@ namespace MelleVik.Danfe.Utils
             // IdServico reuses the note id, so each note has exactly one service. The values row
             // is linked to it through this id.
             servicoRow.IdServico = idNotaFiscal.ToString();
-            servicoRow.ItemListaServico = this.TratarCampo(dados.Element(XName.Get("ItemListaServico", xmlns)), TipoCampo.Texto);
-            servicoRow.CodigoTributacaoMunicipio = this.TratarCampo(dados.Element(XName.Get("CodigoTributacaoMunicipio", xmlns)), TipoCampo.Texto);
+            servicoRow.ItemListaServico = TratarCampo(dados.Element(XName.Get("ItemListaServico", xmlns)), TipoCampo.Texto);
+            servicoRow.CodigoTributacaoMunicipio = TratarCampo(dados.Element(XName.Get("CodigoTributacaoMunicipio", xmlns)), TipoCampo.Texto);
             servicoRow.DescricaoTributacao = this.DescricaoTributacao;
-            var prestServ = this.TratarCampo(dados.Element(XName.Get("CodigoMunicipio", xmlns)), TipoCampo.NumeroInteiro);
+            var prestServ = TratarCampo(dados.Element(XName.Get("CodigoMunicipio", xmlns)), TipoCampo.NumeroInteiro);
             // A place of service set on this instance overrides the municipality read from the
             // XML.
             if (string.IsNullOrEmpty(this.LocalPrestacao))
@@ -215,23 +215,23 @@ namespace MelleVik.Danfe.Utils
             valoresRow.IdServico = idServico;
             // Every amount is read only on Normal pages. On the other pages the field holds
             // textoAsterisco instead.
-            valoresRow.ValorCofins = tipoPagina == TipoPagina.Normal ? this.TratarCampo(nfseServico.Element(XName.Get("ValorCofins", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
-            valoresRow.ValorCsll = tipoPagina == TipoPagina.Normal ? this.TratarCampo(nfseServico.Element(XName.Get("ValorCsll", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
-            valoresRow.ValorDeducoes = tipoPagina == TipoPagina.Normal ? this.TratarCampo(nfseServico.Element(XName.Get("ValorDeducoes", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
-            valoresRow.IssRetido = tipoPagina == TipoPagina.Normal ? this.TratarCampo(nfseServico.Element(XName.Get("IssRetido", xmlns)), TipoCampo.NumeroInteiro) : textoAsterisco;
-            valoresRow.ValorInss = tipoPagina == TipoPagina.Normal ? this.TratarCampo(nfseServico.Element(XName.Get("ValorInss", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
-            valoresRow.ValorIr = tipoPagina == TipoPagina.Normal ? this.TratarCampo(nfseServico.Element(XName.Get("ValorIr", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
-            valoresRow.ValorIss = tipoPagina == TipoPagina.Normal ? this.TratarCampo(nfseServico.Element(XName.Get("ValorIss", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
-            valoresRow.ValorIssRetido = tipoPagina == TipoPagina.Normal ? this.TratarCampo(nfseServico.Element(XName.Get("ValorIssRetido", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
-            valoresRow.ValorLiquidoNfse = tipoPagina == TipoPagina.Normal ? this.TratarCampo(nfseServico.Element(XName.Get("ValorLiquidoNfse", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
-            valoresRow.ValorPis = tipoPagina == TipoPagina.Normal ? this.TratarCampo(nfseServico.Element(XName.Get("ValorPis", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
-            valoresRow.ValorServicos = tipoPagina == TipoPagina.Normal ? this.TratarCampo(nfseServico.Element(XName.Get("ValorServicos", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
+            valoresRow.ValorCofins = tipoPagina == TipoPagina.Normal ? TratarCampo(nfseServico.Element(XName.Get("ValorCofins", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
+            valoresRow.ValorCsll = tipoPagina == TipoPagina.Normal ? TratarCampo(nfseServico.Element(XName.Get("ValorCsll", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
+            valoresRow.ValorDeducoes = tipoPagina == TipoPagina.Normal ? TratarCampo(nfseServico.Element(XName.Get("ValorDeducoes", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
+            valoresRow.IssRetido = tipoPagina == TipoPagina.Normal ? TratarCampo(nfseServico.Element(XName.Get("IssRetido", xmlns)), TipoCampo.NumeroInteiro) : textoAsterisco;
+            valoresRow.ValorInss = tipoPagina == TipoPagina.Normal ? TratarCampo(nfseServico.Element(XName.Get("ValorInss", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
+            valoresRow.ValorIr = tipoPagina == TipoPagina.Normal ? TratarCampo(nfseServico.Element(XName.Get("ValorIr", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
+            valoresRow.ValorIss = tipoPagina == TipoPagina.Normal ? TratarCampo(nfseServico.Element(XName.Get("ValorIss", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
+            valoresRow.ValorIssRetido = tipoPagina == TipoPagina.Normal ? TratarCampo(nfseServico.Element(XName.Get("ValorIssRetido", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
+            valoresRow.ValorLiquidoNfse = tipoPagina == TipoPagina.Normal ? TratarCampo(nfseServico.Element(XName.Get("ValorLiquidoNfse", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
+            valoresRow.ValorPis = tipoPagina == TipoPagina.Normal ? TratarCampo(nfseServico.Element(XName.Get("ValorPis", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
+            valoresRow.ValorServicos = tipoPagina == TipoPagina.Normal ? TratarCampo(nfseServico.Element(XName.Get("ValorServicos", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
             // ValorServicos is the only amount given a currency prefix. On masked pages this line
             // masks it again, so the asterisks never get the prefix.
             valoresRow.ValorServicos = tipoPagina == TipoPagina.Normal ? "R$ " + valoresRow.ValorServicos : textoAsterisco;            
-            valoresRow.DescontoCondicionado = tipoPagina == TipoPagina.Normal ? this.TratarCampo(nfseServico.Element(XName.Get("DescontoCondicionado", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
-            valoresRow.DescontoIncondicionado = tipoPagina == TipoPagina.Normal ? this.TratarCampo(nfseServico.Element(XName.Get("DescontoIncondicionado", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
-            valoresRow.BaseCalculo = tipoPagina == TipoPagina.Normal ? this.TratarCampo(nfseServico.Element(XName.Get("BaseCalculo", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
+            valoresRow.DescontoCondicionado = tipoPagina == TipoPagina.Normal ? TratarCampo(nfseServico.Element(XName.Get("DescontoCondicionado", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
+            valoresRow.DescontoIncondicionado = tipoPagina == TipoPagina.Normal ? TratarCampo(nfseServico.Element(XName.Get("DescontoIncondicionado", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
+            valoresRow.BaseCalculo = tipoPagina == TipoPagina.Normal ? TratarCampo(nfseServico.Element(XName.Get("BaseCalculo", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
             var elmAliq = nfseServico.Element(XName.Get("Aliquota", xmlns));
             var strAliq = elmAliq == null ? string.Empty : elmAliq.Value;
             var partesAliq = strAliq.Split('.');
@@ -258,7 +258,7 @@ namespace MelleVik.Danfe.Utils
                     valoresRow.Aliquota = TratarCampo(nfseServico.Element(XName.Get("Aliquota", xmlns)), TipoCampo.NumeroValor, "N2");
             }
             
-            valoresRow.OutrasRetencoes = tipoPagina == TipoPagina.Normal ? this.TratarCampo(nfseServico.Element(XName.Get("OutrasRetencoes", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
+            valoresRow.OutrasRetencoes = tipoPagina == TipoPagina.Normal ? TratarCampo(nfseServico.Element(XName.Get("OutrasRetencoes", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
 
             this.dsNFSeDanfe.Valores.AddValoresRow(valoresRow);
         }
@@ -442,29 +442,29 @@ namespace MelleVik.Danfe.Utils
             #region IdentificacaoNF
             var identificacaoRow = this.dsNFSeDanfe.IdentificacaoNF.NewIdentificacaoNFRow();
             identificacaoRow.IdNotaFiscal = idNotaFiscal.ToString();
-            identificacaoRow.Numero = this.TratarCampo(nfse.Element(XName.Get("Numero", xmlnstc)), TipoCampo.NumeroInteiro);
+            identificacaoRow.Numero = TratarCampo(nfse.Element(XName.Get("Numero", xmlnstc)), TipoCampo.NumeroInteiro);
             var numero = identificacaoRow.Numero;
-            identificacaoRow.CodigoVerificacao = this.TratarCampo(nfse.Element(XName.Get("CodigoVerificacao", xmlnstc)), TipoCampo.Texto);
-            identificacaoRow.DataEmissao = this.TratarCampo(nfse.Element(XName.Get("DataEmissao", xmlnstc)), TipoCampo.Data, "dd/MM/yyyy");
-            identificacaoRow.RegimeEspecialTributacao = this.TratarCampo(nfse.Element(XName.Get("RegimeEspecialTributacao", xmlnstc)), TipoCampo.NumeroInteiro);
-            identificacaoRow.OptanteSimplesNacional = this.TratarCampo(nfse.Element(XName.Get("OptanteSimplesNacional", xmlnstc)), TipoCampo.NumeroInteiro);
-            identificacaoRow.IncentivadorCultural = this.TratarCampo(nfse.Element(XName.Get("IncentivadorCultural", xmlnstc)), TipoCampo.NumeroInteiro);
-            identificacaoRow.OutrasInformacoes = this.TratarCampo(nfse.Element(XName.Get("OutrasInformacoes", xmlnstc)), TipoCampo.Texto);
+            identificacaoRow.CodigoVerificacao = TratarCampo(nfse.Element(XName.Get("CodigoVerificacao", xmlnstc)), TipoCampo.Texto);
+            identificacaoRow.DataEmissao = TratarCampo(nfse.Element(XName.Get("DataEmissao", xmlnstc)), TipoCampo.Data, "dd/MM/yyyy");
+            identificacaoRow.RegimeEspecialTributacao = TratarCampo(nfse.Element(XName.Get("RegimeEspecialTributacao", xmlnstc)), TipoCampo.NumeroInteiro);
+            identificacaoRow.OptanteSimplesNacional = TratarCampo(nfse.Element(XName.Get("OptanteSimplesNacional", xmlnstc)), TipoCampo.NumeroInteiro);
+            identificacaoRow.IncentivadorCultural = TratarCampo(nfse.Element(XName.Get("IncentivadorCultural", xmlnstc)), TipoCampo.NumeroInteiro);
+            identificacaoRow.OutrasInformacoes = TratarCampo(nfse.Element(XName.Get("OutrasInformacoes", xmlnstc)), TipoCampo.Texto);
             var identDps = nfse.Element(XName.Get("IdentificacaoRps", xmlnstc));
             if (identDps != null)
             {
-                identificacaoRow.Serie = this.TratarCampo(identDps.Element(XName.Get("Serie", xmlnstc)), TipoCampo.Texto);
-                identificacaoRow.Tipo = this.TratarCampo(identDps.Element(XName.Get("Tipo", xmlnstc)), TipoCampo.NumeroInteiro);
-                identificacaoRow.NumeroRps = this.TratarCampo(identDps.Element(XName.Get("Numero", xmlnstc)), TipoCampo.NumeroInteiro);
+                identificacaoRow.Serie = TratarCampo(identDps.Element(XName.Get("Serie", xmlnstc)), TipoCampo.Texto);
+                identificacaoRow.Tipo = TratarCampo(identDps.Element(XName.Get("Tipo", xmlnstc)), TipoCampo.NumeroInteiro);
+                identificacaoRow.NumeroRps = TratarCampo(identDps.Element(XName.Get("Numero", xmlnstc)), TipoCampo.NumeroInteiro);
             }
 
             // In this layout NaturezaOperacao sits directly under InfNfse, not under
             // IdentificacaoRps, and is mapped with the Abrasf table.
-            var testenatop = this.TratarCampo(nfse.Element(XName.Get("NaturezaOperacao", xmlnstc)), TipoCampo.NumeroInteiro);
+            var testenatop = TratarCampo(nfse.Element(XName.Get("NaturezaOperacao", xmlnstc)), TipoCampo.NumeroInteiro);
             identificacaoRow.IdNaturezaOperacao = testenatop;
             identificacaoRow.NaturezaOperacao = this.ObterNaturezaOperacaoAbrasf(testenatop);
 
-            var comp = this.TratarCampo(nfse.Element(XName.Get("Competencia", xmlnstc)), TipoCampo.Texto);
+            var comp = TratarCampo(nfse.Element(XName.Get("Competencia", xmlnstc)), TipoCampo.Texto);
             // The first four characters are taken as the year and the next two as the month, with
             // no dash removal and no length check. A value shorter than six characters makes
             // Substring throw.
@@ -490,18 +490,18 @@ namespace MelleVik.Danfe.Utils
             var prestadorRow = this.dsNFSeDanfe.Prestador.NewPrestadorRow();
             prestadorRow.IdNotaFiscal = idNotaFiscal.ToString();
             prestadorRow.Imagem = this.UmEmitente.Logotipo;
-            prestadorRow.RazaoSocial = this.TratarCampo(dados.Element(XName.Get("RazaoSocial", xmlnstc)), TipoCampo.Texto);
-            prestadorRow.Cnpj = this.TratarCampo(cpfcnpj.Element(XName.Get("Cnpj", xmlnstc)), TipoCampo.NumeroInteiro, "D14", "##.###.###/####-##");
-            prestadorRow.InscricaoMunicipal = this.TratarCampo(identPrestador.Element(XName.Get("InscricaoMunicipal", xmlnstc)), TipoCampo.NumeroInteiro);
-            prestadorRow.Endereco = this.TratarCampo(endPrestador.Element(XName.Get("Endereco", xmlnstc)), TipoCampo.Texto) + ", " + this.TratarCampo(endPrestador.Element(XName.Get("Numero", xmlnstc)), TipoCampo.Texto);
-            prestadorRow.Complemento = this.TratarCampo(endPrestador.Element(XName.Get("Complemento", xmlnstc)), TipoCampo.Texto);
-            prestadorRow.Bairro = this.TratarCampo(endPrestador.Element(XName.Get("Bairro", xmlnstc)), TipoCampo.Texto);
+            prestadorRow.RazaoSocial = TratarCampo(dados.Element(XName.Get("RazaoSocial", xmlnstc)), TipoCampo.Texto);
+            prestadorRow.Cnpj = TratarCampo(cpfcnpj.Element(XName.Get("Cnpj", xmlnstc)), TipoCampo.NumeroInteiro, "D14", "##.###.###/####-##");
+            prestadorRow.InscricaoMunicipal = TratarCampo(identPrestador.Element(XName.Get("InscricaoMunicipal", xmlnstc)), TipoCampo.NumeroInteiro);
+            prestadorRow.Endereco = TratarCampo(endPrestador.Element(XName.Get("Endereco", xmlnstc)), TipoCampo.Texto) + ", " + TratarCampo(endPrestador.Element(XName.Get("Numero", xmlnstc)), TipoCampo.Texto);
+            prestadorRow.Complemento = TratarCampo(endPrestador.Element(XName.Get("Complemento", xmlnstc)), TipoCampo.Texto);
+            prestadorRow.Bairro = TratarCampo(endPrestador.Element(XName.Get("Bairro", xmlnstc)), TipoCampo.Texto);
             // In this layout the state and municipality come from Estado and Cidade, not Uf and
             // CodigoMunicipio.
-            prestadorRow.Uf = this.TratarCampo(endPrestador.Element(XName.Get("Estado", xmlnstc)), TipoCampo.Texto);
-            prestadorRow.Cep = this.TratarCampo(endPrestador.Element(XName.Get("Cep", xmlnstc)), TipoCampo.NumeroInteiro, "D8", "##.###-###");
+            prestadorRow.Uf = TratarCampo(endPrestador.Element(XName.Get("Estado", xmlnstc)), TipoCampo.Texto);
+            prestadorRow.Cep = TratarCampo(endPrestador.Element(XName.Get("Cep", xmlnstc)), TipoCampo.NumeroInteiro, "D8", "##.###-###");
             // A provider municipality set on this instance overrides the code read from the XML.
-            var mun = this.TratarCampo(endPrestador.Element(XName.Get("Cidade", xmlnstc)), TipoCampo.NumeroInteiro);
+            var mun = TratarCampo(endPrestador.Element(XName.Get("Cidade", xmlnstc)), TipoCampo.NumeroInteiro);
             if (string.IsNullOrEmpty(this.MunicipioPrestador))
                 prestadorRow.CodMunicipio = mun;
             else
@@ -517,7 +517,7 @@ namespace MelleVik.Danfe.Utils
                 else
                     prestadorRow.Telefone = string.Empty;
 
-                prestadorRow.Email = this.TratarCampo(contatoPrestador.Element(XName.Get("Email", xmlnstc)), TipoCampo.Texto);
+                prestadorRow.Email = TratarCampo(contatoPrestador.Element(XName.Get("Email", xmlnstc)), TipoCampo.Texto);
             }
             this.dsNFSeDanfe.Prestador.AddPrestadorRow(prestadorRow);
         }

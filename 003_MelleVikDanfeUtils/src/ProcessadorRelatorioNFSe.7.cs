@@ -3,14 +3,10 @@ using System;
 using System.Xml;
 using System.Xml.Linq;
 
-using MelleVik.Danfe.NFSe;
-using MelleVik.Danfe.Utils.Auxiliares;
 using MelleVik.Modelo.Entidades;
 
-using DevExpress.XtraPrinting;
 using DevExpress.XtraReports.UI;
 
-using MelleVik.Danfe.Utils.EntidadesAuxiliares;
 
 #endregion
 

@@ -1,0 +1,82 @@
+using System.Collections.Generic;
+using System.IO;
+using MelleVik.Danfe.Utils;
+using Xunit;
+
+namespace MelleVik.Tests.Relatorios
+{
+    public class DanfeTests
+    {
+        /// <summary>The service's path (ImpressaoDanfe): web mode, one combined PDF stream at position 0.</summary>
+        private static string Imprimir(string xml, bool cancelada)
+        {
+            Amostras.EmPortugues();
+            var processador = new ProcessadorRelatorio(new Configuracoes(), true);
+            processador.SetarConfigDanfe(null, null);
+            processador.SetarCnpjImpressao("12345678000195", "12345678000195");
+            Assert.True(processador.ProcessarDanfe(new List<ListaDanfe> { new ListaDanfe { XmlDanfe = xml, FlagCancelada = cancelada } }));
+            var stream = processador.GetListDanfeStream()[0];
+            var pdf = new byte[stream.Length];
+            stream.Read(pdf, 0, pdf.Length);
+            return Amostras.Texto(pdf);
+        }
+
+        [Fact]
+        public void NotaAutorizadaComDoisItensSaiComChaveNumeroItensETotal()
+        {
+            var texto = Imprimir(Amostras.NFe(), false);
+
+            Assert.Contains("ChaveAcesso: 3524 1212 3456 7800 0195 5500 1000 0012 3410 0001 2345", texto);
+            Assert.Contains("nNF: 000001234", texto);
+            Assert.Contains("NumeroProtocolo: 135240000012345", texto);
+            Assert.Contains("xProd: PARAFUSO", texto);
+            Assert.Contains("xProd: PORCA", texto);
+            Assert.Contains("vNF: 35,00", texto);
+            Assert.Contains("TotalPaginas: 1", texto);
+            Assert.DoesNotContain("CANCELADA", texto);
+        }
+
+        [Fact]
+        public void NotaCanceladaSaiMarcadaCancelada()
+        {
+            Assert.Contains("Mensagem: NOTA FISCAL CANCELADA", Imprimir(Amostras.NFe(), true));
+        }
+
+        /// <summary>
+        /// The monitor's export (desktop mode): one PDF per note named by its access key, holding
+        /// only that note; a note whose "-can.xml" lies in the Cancelado folder prints cancelled;
+        /// a delivery place does not leave the shared rows-per-page lowered.
+        /// </summary>
+        [Fact]
+        public void ExportacaoGeraUmPdfPorNotaPelaChaveEMarcaCanceladaPelaPasta()
+        {
+            Amostras.EmPortugues();
+            var pasta = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            const string outraChave = "35241212345678000195550010000012351000012340";
+            Directory.CreateDirectory(Path.Combine(pasta, "Cancelado"));
+            File.WriteAllText(Path.Combine(pasta, "Cancelado", outraChave + "-can.xml"), "<procEventoNFe/>");
+            try
+            {
+                var configuracao = new Configuracoes
+                {
+                    PastaMonitoramento = pasta, HabilitarExportacao = true, CaminhoExportacao = pasta,
+                    NomeArquivoPDF = 2, RegistroPorPagina = 17
+                };
+                var processador = new ProcessadorRelatorio(configuracao, false);
+                processador.SetarCnpjImpressao("12345678000195", "12345678000195");
+                Assert.True(processador.ProcessarDanfe(new List<string> { Amostras.NFe(), Amostras.NFe(outraChave, entrega: true) }));
+
+                var primeira = Amostras.Texto(File.ReadAllBytes(Path.Combine(pasta, Amostras.Chave + ".pdf")));
+                var segunda = Amostras.Texto(File.ReadAllBytes(Path.Combine(pasta, outraChave + ".pdf")));
+                Assert.DoesNotContain("CANCELADA", primeira);
+                Assert.Contains("Mensagem: NOTA FISCAL CANCELADA", segunda);
+                Assert.DoesNotContain("3410 0001 2345", segunda);
+                Assert.Equal(17, configuracao.RegistroPorPagina);
+            }
+            finally
+            {
+                Directory.Delete(pasta, true);
+            }
+        }
+    }
+}
