@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using System.Net.Mail;
 using System.Net;
 using MelleVik.Danfe.Utils;
+using MelleVik.Modelo.Entidades;
 
 namespace MelleVik.Danfe
 {

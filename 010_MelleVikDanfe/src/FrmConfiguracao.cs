@@ -1,4 +1,5 @@
 using MelleVik.Danfe.Utils;
+using MelleVik.Modelo.Entidades;
 using System;
 using System.Drawing;
 using System.Drawing.Printing;

@@ -75,6 +75,8 @@ namespace MelleVik.Danfe
             {
                // Building the new path for the Ressembly
                String sPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.System);
+               if (sPath.LastIndexOf("\\") < 0)
+                  break;
                String sPath2 = sPath.Substring(0, sPath.LastIndexOf("\\"));
                strTempAssmbPath = sPath2 + @"\assembly\GAC_MSIL\" + args.Name.Substring(0, args.Name.IndexOf(",")) + @"\13.0.2000.0__692fbea5521e1304\" + args.Name.Substring(0, args.Name.IndexOf(",")) + ".dll";
                break;
@@ -202,6 +204,8 @@ namespace MelleVik.Danfe
       {
          if (this.Configuracao.VersaoNFe == "3.10")
             return string.Format("{0}\\{1}\\{2}\\{3}", AppDomain.CurrentDomain.BaseDirectory, "Schemas", "V_310", "procNFe_V3.10.xsd");
+         else if (this.Configuracao.VersaoNFe == "4.00")
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Schemas", "V_400", "procNFe_v4.00.xsd");
          else
             return string.Format("{0}\\{1}\\{2}", AppDomain.CurrentDomain.BaseDirectory, "Schemas", "procNFe_v1.10.xsd");
       }
@@ -210,6 +214,8 @@ namespace MelleVik.Danfe
       {
          if (this.Configuracao.VersaoNFe == "3.10")
             return String.Format("{0}\\{1}\\{2}\\{3}", AppDomain.CurrentDomain.BaseDirectory, "Schemas", "V_310", "procNFe_V3.10.xsd");
+         else if (this.Configuracao.VersaoNFe == "4.00")
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Schemas", "V_400", "procNFe_v4.00.xsd");
          else
             return String.Format("{0}\\{1}\\{2}", AppDomain.CurrentDomain.BaseDirectory, "Schemas", "leiauteNFe_v1.10.xsd");
       }
@@ -271,7 +277,7 @@ namespace MelleVik.Danfe
 
       private String ObterData(XElement elemento, String namespaceArquivo)
       {
-         if (this.Configuracao.VersaoNFe == "3.10")
+         if (this.Configuracao.VersaoNFe == "3.10" || this.Configuracao.VersaoNFe == "4.00")
          {
             return (elemento.Name != namespaceArquivo) ? elemento.Element(namespaceArquivo).Element("{http://www.portalfiscal.inf.br/nfe}infNFe").Element("{http://www.portalfiscal.inf.br/nfe}ide").Element("{http://www.portalfiscal.inf.br/nfe}dhEmi").Value : elemento.Element("{http://www.portalfiscal.inf.br/nfe}infNFe").Element("{http://www.portalfiscal.inf.br/nfe}ide").Element("{http://www.portalfiscal.inf.br/nfe}dhEmi").Value;
          }
@@ -393,6 +399,8 @@ namespace MelleVik.Danfe
 
 
                SalvarConfiguracoesSerializado();
+               if (Configuracao.ConfigEmail != null && Configuracao.ConfigEmail.Criptografado)
+                  Configuracao.ConfigEmail.Descriptografar();
                btnImprimir.Enabled = !Configuracao.OpcaoImpressao;
                gridDanfes.Enabled = !Configuracao.OpcaoImpressao;
                IniciarMonitoramento();
@@ -489,6 +497,7 @@ namespace MelleVik.Danfe
          }
          else
          {
+            Configuracao = new Configuracoes();
             if (!Configuracao.DetalharEmbalagens.HasValue)
                Configuracao.DetalharEmbalagens = true;
          }
@@ -545,7 +554,8 @@ namespace MelleVik.Danfe
 
             gridDanfes.Rows.Clear();
 
-            ImprimirDanfe(nomesXml);
+            if (!ImprimirDanfe(nomesXml))
+               return;
 
             foreach (String nome in arqs)
             {
@@ -584,7 +594,7 @@ namespace MelleVik.Danfe
          }
       }
 
-      private void ImprimirDanfe(List<String> item)
+      private Boolean ImprimirDanfe(List<String> item)
       {
          try
          {
@@ -613,12 +623,15 @@ namespace MelleVik.Danfe
             if (Configuracao.HabilitarExportacao && Configuracao.GerarPdfSemImpressao)
             {
                GravarLog(mensagem);
+               return false;
             }
             else
             {
                throw new ApplicationException(mensagem);
             }
          }
+
+         return true;
       }
 
       private Configuracoes ObterPreferencias()

@@ -33,6 +33,8 @@ namespace MelleVik.Danfe
         public bool ProcessarDanfe(List<string> arquivosDanfe)
         {
             var processadorRelatorio = new ProcessadorRelatorio(Configuracao, false);
+            // O monitor imprime as notas do próprio emitente.
+            processadorRelatorio.SetarCnpjImpressao(String.Empty, String.Empty);
             var conteudoDanfe = new List<string>();
             foreach (var arquivo in arquivosDanfe)
             {

@@ -164,10 +164,10 @@ namespace MelleVik.Danfe
             var currentProcess = Process.GetCurrentProcess();
 
             //busca lista de programas em execução
-            var processes = Process.GetProcesses();
+            var processes = Process.GetProcessesByName(Application.ProductName);
 
             //verifica quantas instancias do programa está em execução
-            bool existeProcessoEmExecucao = processes.Where(x => x.ProcessName == Application.ProductName).Count() > 1;
+            bool existeProcessoEmExecucao = processes.Count() > 1;
             
             //se true mais de um programa está em execução, o que pode ser um problema
             if (existeProcessoEmExecucao)
