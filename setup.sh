@@ -15,3 +15,6 @@ fi
 
 # Firebird server and the Host's database (schema and seed data)
 bash 005_MelleVikInfraestruturaPersistenc/sql/criar-banco.sh
+
+# Test A1 certificate of the seed emitter, in Mono's certificate store
+bash stubs/Certificado/criar-certificado.sh

@@ -455,9 +455,16 @@ namespace MelleVik.Aplicacao.Sefaz
 
         private static StatusNota ObterStatusNota(string cStat)
         {
-            // Any other code, including an empty string, maps to Rejeitada.
+            // Denial codes map to Denegada; any other code, including an empty string, maps to
+            // Rejeitada.
             switch (cStat)
             {
+                case "110":
+                case "205":
+                case "301":
+                case "302":
+                case "303":
+                    return StatusNota.Denegada;
                 case "100":
                 case "150":
                     return StatusNota.Autorizada;

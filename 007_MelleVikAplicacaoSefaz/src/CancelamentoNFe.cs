@@ -165,25 +165,21 @@ namespace MelleVik.Aplicacao.Sefaz
         /// <param name="xmlNode">Arquivo de retorno do SEFAZ.</param>
         private RetornoCancelamento LeituraXML(XmlNode xmlNode)
         {
-            // XmlSolicitacaoCancelamento is rebuilt here by GeradorXml, not copied from
-            // xmlCancelamento.
+            // XmlSolicitacaoCancelamento is the evento taken from xmlCancelamento.
             try
             {
                 var node = xmlNode;
                 var retornoEnvio = new RetornoCancelamento();
 
-                // "ID110111" plus the access key plus sequence 1 padded to "01".
-                var idEventoCancelamento = string.Format("ID110111{0}{1:00}", chaveAcesso, 1);
-                var geraEvento =
-                    new GeradorXml(idEventoCancelamento, numeroLote, chaveAcesso, tipoAmbiente, emitente.CNPJ,
-                        numeroProtocolo, justificativa, diferencaHora, certificado);
-                var xmlSolicitacaoCancelamento = XDocument.Parse(geraEvento.CriaEvento());
+                // The evento actually sent in xmlCancelamento, kept unformatted so its signature
+                // still verifies.
+                var xmlSolicitacaoCancelamento = new XDocument(XDocument.Parse(xmlCancelamento, LoadOptions.PreserveWhitespace).Root.Element(XName.Get("evento", "http://www.portalfiscal.inf.br/nfe")));
                 dataEvento = Util.GetDateTime(diferencaHora);
 
                 // The local time is written with its offset, so an offset of -03:00 ends the text
                 // with "-03:00".
                 retornoEnvio.DataCriacaoEvento = dataEvento.ToString("yyyy-MM-ddTHH:mm:sszzz");
-                retornoEnvio.XmlSolicitacaoCancelamento = xmlSolicitacaoCancelamento.Root.ToString(SaveOptions.None);
+                retornoEnvio.XmlSolicitacaoCancelamento = xmlSolicitacaoCancelamento.Root.ToString(SaveOptions.DisableFormatting);
 
                 // Later fields override earlier ones, so a cStat inside infEvento is final.
                 // xEvento is appended with the cStat read so far: cStat 135 with xEvento "X"

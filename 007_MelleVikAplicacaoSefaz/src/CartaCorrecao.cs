@@ -120,19 +120,15 @@ namespace MelleVik.Aplicacao.Sefaz
 
                 RetornoCartaCorrecao retorno = new RetornoCartaCorrecao();
 
-                // The Id is "ID110110 " followed by the access key and the sequence padded to two
-                // digits. For example, sequence 3 gives suffix "03"; 100 gives "100".
-                string id = string.Format("ID110110 {0}{1:00}", chaveAcesso, sequenciaEvento);
-                // The request is regenerated from the same fields only to return it in
-                // XmlSolicitacaoCartaCorrecao. The payload actually sent was xmlCartaCorrecao.
-                GeradorXml geradorCce = new GeradorXml(id, numeroLote, chaveAcesso, tipoAmbiente, emitente.CNPJ, diferencaHora, certificado, correcao, sequenciaEvento);
-                XDocument createXmlSolicitacao = XDocument.Parse(geradorCce.CriaEventoCartaCorrecao());
+                // XmlSolicitacaoCartaCorrecao is the evento actually sent in xmlCartaCorrecao, kept
+                // unformatted so its signature still verifies.
+                XDocument createXmlSolicitacao = new XDocument(XDocument.Parse(xmlCartaCorrecao, LoadOptions.PreserveWhitespace).Root.Element(XName.Get("evento", "http://www.portalfiscal.inf.br/nfe")));
 
 
 
                 // "zzz" writes the UTC offset with a colon, for example -03:00.
                 retorno.DataCriacaoEvento = dataEvento.ToString("yyyy-MM-ddTHH:mm:sszzz");
-                retorno.XmlSolicitacaoCartaCorrecao = createXmlSolicitacao.Root.ToString(SaveOptions.None);
+                retorno.XmlSolicitacaoCartaCorrecao = createXmlSolicitacao.Root.ToString(SaveOptions.DisableFormatting);
 
                 // Names are matched without namespaces. retEvento's cStat and xMotivo overwrite
                 // the lot-level ones whenever retEvento comes later in the reply.

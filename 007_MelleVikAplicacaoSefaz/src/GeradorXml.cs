@@ -178,8 +178,7 @@ namespace MelleVik.Aplicacao.Sefaz
         }
 
         /// <summary>
-        /// Values are inserted unescaped, so text such as justificativa must not contain '&lt;' or
-        /// '&amp;'.
+        /// The justificativa is escaped; the other values are inserted as they are.
         /// </summary>
         public string CriaEvento()
         {
@@ -204,7 +203,7 @@ namespace MelleVik.Aplicacao.Sefaz
             xml.Append("<detEvento versao=\"1.00\">");
             xml.Append("<descEvento>Cancelamento</descEvento>");
             xml.Append("<nProt>" + numeroProtocolo + "</nProt>");
-            xml.Append("<xJust>" + justificativa.Trim() + "</xJust>");
+            xml.Append("<xJust>" + System.Security.SecurityElement.Escape(justificativa.Trim()) + "</xJust>");
             xml.Append("</detEvento>");
             xml.Append("</infEvento>");
             xml.Append("</evento>");
@@ -261,7 +260,7 @@ namespace MelleVik.Aplicacao.Sefaz
 
             xml.Append(string.Format("<nNFIni>{0}</nNFIni>", numeroInicial));
             xml.Append(string.Format("<nNFFin>{0}</nNFFin>", numeroFinal));
-            xml.Append("<xJust>" + justificativa.Trim() + "</xJust>");
+            xml.Append("<xJust>" + System.Security.SecurityElement.Escape(justificativa.Trim()) + "</xJust>");
             xml.Append("</infInut>");
             xml.Append("</inutNFe>");
 
@@ -395,7 +394,7 @@ namespace MelleVik.Aplicacao.Sefaz
             xml.Append("<verEvento>1.00</verEvento>");
             xml.Append("<detEvento versao=\"1.00\">");
             xml.Append("<descEvento>Carta de Correção</descEvento>");
-            xml.Append("<xCorrecao>" + correcao.Trim() + "</xCorrecao>");
+            xml.Append("<xCorrecao>" + System.Security.SecurityElement.Escape(correcao.Trim()) + "</xCorrecao>");
             xml.Append("<xCondUso>" + textoPadrao.Trim() + "</xCondUso>");
             xml.Append("</detEvento>");
             xml.Append("</infEvento>");

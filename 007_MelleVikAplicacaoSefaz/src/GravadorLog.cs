@@ -129,9 +129,9 @@ namespace MelleVik.Aplicacao.Sefaz
                 sr.Close();
                 sr.Dispose();
 
-                // Only the first line is checked. It is compared with today's date in the current
-                // culture's short date format.
-                if (HEADER.Contains(String.Format("{0}", DateTime.Now.ToShortDateString())))
+                // Only the first line is checked, against today's date in the format ObterMensagem
+                // writes.
+                if (HEADER.Contains(DateTime.Now.ToString("dd/MM/yyyy")))
                 {
                     return true;
                 }

@@ -75,7 +75,8 @@ namespace MelleVik.Aplicacao.Sefaz
                     }
                 }
 
-                return null;
+                var xmlRetorno = ((V4_RecepcaoEvento.NFeRecepcaoEvento4)nfeRecepcaoEPEC).nfeRecepcaoEvento(Util.GetXmlStringAs_XmlNode(xmlEnvioEPEC));
+                return LeituraRetornoRecepcaoEPEC(xmlRetorno);
             }
             catch (Exception excecao)
             {

@@ -77,9 +77,12 @@ namespace MelleVik.Aplicacao.Sefaz.ValidadorSchema
                 }
             }
 
-            var versaoSchema = loteAValidar.Emitente.VersaoSchema.ToString();
+            // The folder is named after the package; ToString() of a value with several names
+            // may give any of them.
+            var versaoSchema = string.Empty;
             if (loteAValidar.Emitente.VersaoSchema == VersaoSchema.PL_005d)
             {
+                versaoSchema = "PL_005d";
                 nfev101 = "MelleVik.Aplicacao.Sefaz.Schemas." + pasta + "." + versaoSchema + ".nfe_v1.10.xsd";
                 leiauteNfev101 = "MelleVik.Aplicacao.Sefaz.Schemas." + pasta + "." + versaoSchema + ".leiauteNFe_v1.10.xsd";
                 tiposbasicov102 = "MelleVik.Aplicacao.Sefaz.Schemas." + pasta + "." + versaoSchema + ".tiposBasico_v1.02.xsd";
@@ -87,6 +90,7 @@ namespace MelleVik.Aplicacao.Sefaz.ValidadorSchema
             }
             else if (loteAValidar.Emitente.VersaoSchema == VersaoSchema.PL_006b)
             {
+                versaoSchema = "PL_006b";
                 nfev101 = "MelleVik.Aplicacao.Sefaz.Schemas." + pasta + "." + versaoSchema + ".nfe_v2.00.xsd";
                 leiauteNfev101 = "MelleVik.Aplicacao.Sefaz.Schemas." + pasta + "." + versaoSchema + ".leiauteNFe_v2.00.xsd";
                 tiposbasicov102 = "MelleVik.Aplicacao.Sefaz.Schemas." + pasta + "." + versaoSchema + ".tiposBasico_v1.03.xsd";
@@ -94,6 +98,7 @@ namespace MelleVik.Aplicacao.Sefaz.ValidadorSchema
             }
             else if (loteAValidar.Emitente.VersaoSchema == VersaoSchema.PL_007a)
             {
+                versaoSchema = "PL_007a";
                 nfev101 = "MelleVik.Aplicacao.Sefaz.Schemas." + pasta + "." + versaoSchema + ".nfe_v3.10.xsd";
                 leiauteNfev101 = "MelleVik.Aplicacao.Sefaz.Schemas." + pasta + "." + versaoSchema + ".leiauteNFe_v3.10.xsd";
                 tiposbasicov102 = "MelleVik.Aplicacao.Sefaz.Schemas." + pasta + "." + versaoSchema + ".tiposBasico_v3.10.xsd";
@@ -101,6 +106,7 @@ namespace MelleVik.Aplicacao.Sefaz.ValidadorSchema
             }
             else if (loteAValidar.Emitente.VersaoSchema == VersaoSchema.PL_008i)
             {
+                versaoSchema = "PL_008i";
                 tipobasicov200 = "MelleVik.Aplicacao.Sefaz.Schemas." + pasta + "." + versaoSchema + ".DFeTiposBasicos_v1.00.xsd";
                 nfev101 = "MelleVik.Aplicacao.Sefaz.Schemas." + pasta + "." + versaoSchema + ".nfe_v4.00.xsd";
                 leiauteNfev101 = "MelleVik.Aplicacao.Sefaz.Schemas." + pasta + "." + versaoSchema + ".leiauteNFe_v4.00.xsd";
