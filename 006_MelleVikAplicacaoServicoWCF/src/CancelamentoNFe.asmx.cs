@@ -1,6 +1,7 @@
 using MelleVik.Aplicacao.Sefaz;
 using MelleVik.Modelo;
 using MelleVik.Modelo.Entidades;
+using WebService = MelleVik.Modelo.Entidades.WebService;
 using MelleVik.Modelo.Repositorios;
 using System;
 using System.Collections.Generic;
@@ -218,12 +219,12 @@ namespace MelleVik.Aplicacao.ServicoWCF
 
                 if (tipoEmissao == 6)
                 {
-                    webService = this.repositorioWebService.ObterWebServiceNacional(tipoAmbiente, TipoServico.SVCAN, TipoWebService.NFeConsultaProtocolo, emitente.VersaoSchema);
+                    webService = this.repositorioWebService.ObterWebServiceNacional(tipoAmbiente, TipoServico.SVCAN, TipoWebService.RecepcaoEvento, emitente.VersaoSchema);
                 }
 
                 if (tipoEmissao == 7)
                 {
-                    webService = this.repositorioWebService.ObterWebServiceNacional(tipoAmbiente, TipoServico.SVCRS, TipoWebService.NFeConsultaProtocolo, emitente.VersaoSchema);
+                    webService = this.repositorioWebService.ObterWebServiceNacional(tipoAmbiente, TipoServico.SVCRS, TipoWebService.RecepcaoEvento, emitente.VersaoSchema);
                 }
 
                 if (webService == null)
@@ -259,9 +260,9 @@ namespace MelleVik.Aplicacao.ServicoWCF
 
             this.tipoAmbiente = (TipoAmbiente)Enum.Parse(typeof(TipoAmbiente), tipoAmbiente.ToString());
             if (this.tipoModeloNF == TipoModeloNF.NFCe)
-                this.webService = this.repositorioWebService.ObterWebServiceEstado(this.emitente.Estado, this.tipoAmbiente, TipoServico.Autorizacao, TipoWebService.NFCeConsultaProtocolo, emitente.VersaoSchema);
+                this.webService = this.repositorioWebService.ObterWebServiceEstado(this.emitente.Estado, this.tipoAmbiente, TipoServico.Autorizacao, TipoWebService.RecepcaoEventoNFCe, emitente.VersaoSchema);
             else
-                this.webService = this.repositorioWebService.ObterWebServiceEstado(this.emitente.Estado, this.tipoAmbiente, TipoServico.Autorizacao, TipoWebService.NFeConsultaProtocolo, emitente.VersaoSchema);
+                this.webService = this.repositorioWebService.ObterWebServiceEstado(this.emitente.Estado, this.tipoAmbiente, TipoServico.Autorizacao, TipoWebService.RecepcaoEvento, emitente.VersaoSchema);
             if (this.webService == null)
             {
                 throw new ServicoException("Nao foi localizado nenhum Web Service com os dados informados");

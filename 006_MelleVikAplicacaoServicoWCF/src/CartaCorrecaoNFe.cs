@@ -129,7 +129,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
                 try
                 {                   
                     Sefaz.CartaCorrecaoNFe ccnfe = new Sefaz.CartaCorrecaoNFe(chaveAcesso, numeroLote, correcao, tipoAmbiente,
-                        new Modelo.Fabricas.CertificadoX509().ObterCertificadoX509(certificado), emitente, webService.URL, tempoAjuste, proxy, sequenciaEvento, xmlCartaCorrecao);
+                        new CertificadoX509().ObterCertificadoX509(certificado), emitente, webService.URL, tempoAjuste, proxy, sequenciaEvento, xmlCartaCorrecao);
 
                     OnStartProcessing("Ínicio: Carta Correcao NFe - Comunicação WebService");
                     cce = ccnfe.RetCartaCorrecaoNFe();
@@ -257,7 +257,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
             {
                 // Checks only that the certificate can be loaded, so the error names its store
                 // location; the loaded value is discarded.
-                new Modelo.Fabricas.CertificadoX509().ObterCertificadoX509(certificado);
+                new CertificadoX509().ObterCertificadoX509(certificado);
             }
             catch (Exception exc)
             {
@@ -269,7 +269,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
             // Acessa o certificado e solicita leitura da propriedade Private Key, isso para verificar se o certificado ou senha estao corretos
             try
             {
-                certificadoX509 = new Modelo.Fabricas.CertificadoX509().ObterCertificadoX509(certificado);
+                certificadoX509 = new CertificadoX509().ObterCertificadoX509(certificado);
 
                 if (certificado != null)
                 {
@@ -295,7 +295,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
         {
             try
             {
-                string strDataVencimentoCertificado = new Modelo.Fabricas.CertificadoX509().ObterCertificadoX509(certificado).GetExpirationDateString();
+                string strDataVencimentoCertificado = new CertificadoX509().ObterCertificadoX509(certificado).GetExpirationDateString();
 
                 // The day is capped at 28 so every month can hold it. On 31 January the limit is
                 // 28 February; on 15 December it is 15 January of the next year.

@@ -279,7 +279,6 @@ namespace MelleVik.Aplicacao.ServicoWCF
         {
             if (string.IsNullOrEmpty(_xmlConsultaCTe)) throw new ServerException("XmlConsultaCTe está vazio ou nulo!");
 
-            System.IO.File.AppendAllText(@"C:\Temp\TesteConsultaCTe.txt", Environment.NewLine + _xmlConsultaCTe);
 
             ObterSiglaEstado(_xmlConsultaCTe);
 
@@ -297,17 +296,14 @@ namespace MelleVik.Aplicacao.ServicoWCF
 
                 var chaveXML = root.Element(XName.Get("chCTe", "http://www.portalfiscal.inf.br/cte"))?.Value;
 
-                System.IO.File.AppendAllText(@"C:\Temp\TesteConsultaCTe.txt", Environment.NewLine + "Chave do XML CTe: " + chaveXML);
 
                 if (string.IsNullOrEmpty(chaveXML)) throw new Exception("Chave de acesso do CTe não informada no xml!");
 
                 var codUF = chaveXML.Substring(0, 2);
 
-                System.IO.File.AppendAllText(@"C:\Temp\TesteConsultaCTe.txt", Environment.NewLine + "Código UF da Chave: " + codUF);
 
                 siglaEstado = Aplicacao.Sefaz.Util.ObtemSiglaEstado(codUF);
 
-                System.IO.File.AppendAllText(@"C:\Temp\TesteConsultaCTe.txt", Environment.NewLine + "Sigla da UF: " + siglaEstado);
             }
             catch (Exception ex)
             {

@@ -89,7 +89,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
                 xmlRetornoConsulta = string.Empty;
                 try
                 {
-                    Sefaz.DistribuicaoDFe distribuicaoDFe = new Sefaz.DistribuicaoDFe(new Modelo.Fabricas.CertificadoX509().ObterCertificadoX509(certificado), webService.URL, proxy, _xmlConsultaDistribuicaoDFe);
+                    Sefaz.DistribuicaoDFe distribuicaoDFe = new Sefaz.DistribuicaoDFe(new CertificadoX509().ObterCertificadoX509(certificado), webService.URL, proxy, _xmlConsultaDistribuicaoDFe);
 
                     OnStartProcessing("Ínicio: Consultar Distribuição de documentos fiscais eletrônicos - Comunicação WebService");
                     retDistribuicaoDFe = distribuicaoDFe.RetDistribuicaoDFe();
@@ -168,7 +168,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
             {
                 // Checks only that the certificate can be loaded; RealizarConsultaDistribuicaoDFe
                 // loads it again for the call.
-                new Modelo.Fabricas.CertificadoX509().ObterCertificadoX509(certificado);
+                new CertificadoX509().ObterCertificadoX509(certificado);
             }
             catch (Exception exc)
             {

@@ -7,6 +7,7 @@ using System.Web.Services;
 using System.Xml.Linq;
 using MelleVik.Aplicacao.Sefaz;
 using MelleVik.Modelo.Entidades;
+using WebService = MelleVik.Modelo.Entidades.WebService;
 using MelleVik.Modelo.Repositorios;
 using ConfiguracaoHost = MelleVik.Modelo.Entidades.ConfiguracaoHost;
 
@@ -395,15 +396,6 @@ namespace MelleVik.Aplicacao.ServicoWCF
                 // de ambiente" message below.
                 this.tipoAmbiente = (TipoAmbiente)Enum.Parse(typeof(TipoAmbiente), tipoAmbiente.ToString());
 
-                // tipoModeloNF is set only by ObterLote, which runs after this. Here it holds the
-                // value from an earlier call on this instance, or the enum's default.
-                if (tipoModeloNF == TipoModeloNF.Nfce) webService = repositorioWebService.ObterWebServiceEstado(emitente.Estado, this.tipoAmbiente, TipoServico.NotaFiscal, TipoWebService.RecepcaoNFCe, emitente.VersaoSchema);
-                else webService = repositorioWebService.ObterWebServiceEstado(emitente.Estado, this.tipoAmbiente, TipoServico.NotaFiscal, TipoWebService.RecepcaoLote, emitente.VersaoSchema);
-
-                if (webService == null)
-                {
-                    throw new ServicoException(string.Format("Nao foi localizado nenhum Web Service com os dados informados"));
-                }
 
                 try
                 {
@@ -484,9 +476,18 @@ namespace MelleVik.Aplicacao.ServicoWCF
             }
 
             // Depends on TipoWebService's numeric values: anything above 12 selects Nfce.
-            // Reordering that enum changes which endpoint SetarDados picks on later calls.
+            // Reordering that enum changes which endpoint is picked below.
             if ((int)lote.TipoWebService > 12) tipoModeloNF = TipoModeloNF.Nfce;
             else tipoModeloNF = TipoModeloNF.Nfe;
+
+            // O recibo é consultado no serviço de retorno da autorização, do modelo do lote
+            if (tipoModeloNF == TipoModeloNF.Nfce) webService = repositorioWebService.ObterWebServiceEstado(emitente.Estado, this.tipoAmbiente, TipoServico.NotaFiscal, TipoWebService.RetornoRecepcaoNFCe, emitente.VersaoSchema);
+            else webService = repositorioWebService.ObterWebServiceEstado(emitente.Estado, this.tipoAmbiente, TipoServico.NotaFiscal, TipoWebService.RetRecepcaoLote, emitente.VersaoSchema);
+
+            if (webService == null)
+            {
+                throw new ServicoException(string.Format("Nao foi localizado nenhum Web Service com os dados informados"));
+            }
         }
 
         /// <summary>
@@ -560,13 +561,13 @@ namespace MelleVik.Aplicacao.ServicoWCF
                 var notasSVCRS = lote.ListaDeNotasFiscais.Where(x => x.TipoEmissaoChave == (int)TipoEmissao.EmissaoEmContingencia_SVC_RS);
                 if (notasSVCAN.Count() > 0)
                 {
-                    webService = repositorioWebService.ObterWebServiceNacional(tipoAmbiente, TipoServico.SVCAN, TipoWebService.RecepcaoLote, lote.Emitente.VersaoSchema);
+                    webService = repositorioWebService.ObterWebServiceNacional(tipoAmbiente, TipoServico.SVCAN, TipoWebService.RetRecepcaoLote, lote.Emitente.VersaoSchema);
                 }
 
                 // This overwrites any endpoint chosen for SVC-AN just above.
                 if (notasSVCRS.Count() > 0)
                 {
-                    webService = repositorioWebService.ObterWebServiceNacional(tipoAmbiente, TipoServico.SVCRS, TipoWebService.RecepcaoLote, lote.Emitente.VersaoSchema);
+                    webService = repositorioWebService.ObterWebServiceNacional(tipoAmbiente, TipoServico.SVCRS, TipoWebService.RetRecepcaoLote, lote.Emitente.VersaoSchema);
                 }
 
                 // Also fires when SetarDados left webService null, but SetarDados already rejects

@@ -8,9 +8,9 @@ using System.Xml.Serialization;
 using System.Xml.Linq;
 using System.Linq;
 using MelleVik.Modelo.Entidades;
+using WebService = MelleVik.Modelo.Entidades.WebService;
 using MelleVik.Aplicacao.Sefaz;
 using MelleVik.Modelo.Repositorios;
-using MelleVik.Infraestrutura.Persistencia.Entidades;
 using System.ServiceModel.Web;
 using MelleVik.Danfe.Utils;
 

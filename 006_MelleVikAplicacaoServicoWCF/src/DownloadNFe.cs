@@ -11,7 +11,6 @@ using MelleVik.Infraestrutura.Persistencia;
 using MelleVik.Modelo.Entidades;
 using MelleVik.Modelo.Repositorios;
 
-using MelleVik.Modelo.Util;
 
 namespace MelleVik.Aplicacao.ServicoWCF
 {

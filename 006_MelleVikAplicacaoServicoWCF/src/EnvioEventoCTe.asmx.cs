@@ -15,6 +15,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
     using MelleVik.Aplicacao.NFSe;
     using MelleVik.Infraestrutura.Persistencia;
     using MelleVik.Modelo.Entidades;
+    using WebService = MelleVik.Modelo.Entidades.WebService;
     using MelleVik.Modelo.Repositorios;
 
     [WebService(Namespace = "http://MelleVik.WebServices/CTeEnvioEvento/")]
@@ -241,7 +242,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
                 throw new ServicoException(errorResult.ToString());
             }
 
-            var signature = elementEventoCTe.Element(XName.Get("{http://www.portalfiscal.inf.br/cte}Signature"));
+            var signature = elementEventoCTe.Element(XName.Get("{http://www.w3.org/2000/09/xmldsig#}Signature"));
             if (signature != null) signature.Remove();
 
             var reader = elementEventoCTe.CreateReader();

@@ -11,6 +11,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
     using MelleVik.Aplicacao.Sefaz.ValidadorSchema;
     using MelleVik.Infraestrutura.Persistencia;
     using MelleVik.Modelo.Entidades;
+    using WebService = MelleVik.Modelo.Entidades.WebService;
     using MelleVik.Modelo.Repositorios;
 
     [WebService(Namespace = "http://MelleVik.WebServices/EnvioEvento")]

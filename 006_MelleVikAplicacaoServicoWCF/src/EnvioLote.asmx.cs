@@ -12,11 +12,12 @@ using System.Web;
 using System.Web.Services;
 using System.Xml;
 using System.Xml.Linq;
-using Microsoft.Practices.Unity;
+using Unity;
 using MelleVik.Aplicacao.Processador;
 using MelleVik.Aplicacao.Sefaz;
 using MelleVik.Aplicacao.Sefaz.ValidadorSchema;
 using MelleVik.Modelo.Entidades;
+using WebService = MelleVik.Modelo.Entidades.WebService;
 using MelleVik.Modelo.Repositorios;
 using MelleVik.Modelo.Tools;
 
@@ -95,12 +96,9 @@ namespace MelleVik.Aplicacao.ServicoWCF
                 if (ValidarParametros())
                 {
                     certificadoValido = VerificarValidadeCertificado();
-                    if (string.IsNullOrEmpty(certificadoValido))
-                    {
-                        string data = new CertificadoX509().ObterCertificadoX509(this.certificado).GetExpirationDateString();
-                        if (Convert.ToDateTime(data).Date < DateTime.Now.Date)
-                            throw new Exception("Certificado vencido em " + data);
-                    }
+                    string data = new CertificadoX509().ObterCertificadoX509(this.certificado).GetExpirationDateString();
+                    if (Convert.ToDateTime(data).Date < DateTime.Now.Date)
+                        throw new Exception("Certificado vencido em " + data);
 
                     ProcessarEnvio();
                 }
@@ -660,7 +658,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
                 }
 
                 if (this.tipoModeloNF == TipoModeloNF.NFCE)
-                    this.webServiceStatus = repositorioWebService.ObterWebServiceEstado(this.emitente.Estado, this.tipoAmbiente, TipoServico.NFE, TipoWebService.TIPO_WEBSERVICE_DISTRIBUICAO, emitente.VersaoSchema);
+                    this.webServiceStatus = repositorioWebService.ObterWebServiceEstado(this.emitente.Estado, this.tipoAmbiente, TipoServico.NFE, TipoWebService.StatusServicoNFCe, emitente.VersaoSchema);
                 else
                     this.webServiceStatus = repositorioWebService.ObterWebServiceEstado(this.emitente.Estado, this.tipoAmbiente, TipoServico.NFE, TipoWebService.TIPO_WEBSERVICE_STATUS_SERVICO, emitente.VersaoSchema);
 
@@ -811,7 +809,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
             }
 
             this.webServiceStatus = repositorioWebService.ObterWebServiceEstado(
-                          emitente.Estado, (TipoAmbiente)tipoAmbiente, TipoServico.NFE, TipoWebService.TIPO_WEBSERVICE_DISTRIBUICAO, emitente.VersaoSchema);
+                          emitente.Estado, (TipoAmbiente)tipoAmbiente, TipoServico.NFE, TipoWebService.StatusServicoNFCe, emitente.VersaoSchema);
 
             if (this.webServiceStatus == null)
             {
@@ -926,12 +924,17 @@ namespace MelleVik.Aplicacao.ServicoWCF
                 if (TestaEmail != null)
                     return;
 
-                var sender = new SmtpClient("smtp.gmail.com");
-                sender.Credentials = new NetworkCredential("suporte@empresa-exemplo.example", "<SMTP_PASSWORD>");
-                sender.Port = 587;
-                sender.EnableSsl = true;
+                // Servidor, porta e credenciais vêm da configuração de e-mail do emitente
+                emitente.ConfigDanfe.Deserialize();
+                Email configEmail = emitente.ConfigDanfe.ConfigDanfe.ConfigEmail;
+                if (configEmail.Criptografado)
+                    configEmail.Descriptografar();
 
-                MailAddress sendeEmail = new MailAddress("suporte@empresa-exemplo.example", "Suporte Exemplo");
+                var sender = new SmtpClient(configEmail.ServidorSmtp, configEmail.Porta);
+                sender.Credentials = new NetworkCredential(configEmail.Usuario, configEmail.Senha);
+                sender.EnableSsl = !configEmail.NaoUsarSSL;
+
+                MailAddress sendeEmail = new MailAddress(configEmail.EmailRemetente, "Suporte Exemplo");
                 MailAddress receiveEmail = new MailAddress("suporte@empresa-exemplo.example", "Suporte Exemplo");
 
                 var email = new MailMessage()

@@ -7,11 +7,9 @@ using System.Runtime.Remoting;
 using System.Web.Services;
 using System.Xml.Linq;
 using System.Xml.Serialization;
-using MelleVik.Aplicacao.ServicoWCF.Entidade.Mensagem;
 using MelleVik.Danfe.Utils;
 using MelleVik.Modelo.Entidades;
 using MelleVik.Modelo.Repositorios;
-using MelleVik.Modelo.Entidades.NFCe;
 
 namespace MelleVik.Aplicacao.ServicoWCF
 {

@@ -1,5 +1,6 @@
 using MelleVik.Aplicacao.Processador;
 using MelleVik.Modelo.Entidades;
+using WebService = MelleVik.Modelo.Entidades.WebService;
 using MelleVik.Modelo.Repositorios;
 using System;
 using System.Collections.Generic;

@@ -12,8 +12,6 @@ using MelleVik.Aplicacao.Sefaz;
 using MelleVik.Infraestrutura.Persistencia;
 using MelleVik.Modelo.Entidades;
 using MelleVik.Modelo.Repositorios;
-using MelleVik.Modelo.Util;
-using MelleVik.Modelo.Configuracao;
 using System.Security.Cryptography.X509Certificates;
 
 namespace MelleVik.Aplicacao.ServicoWCF

@@ -1,4 +1,4 @@
-using Microsoft.Practices.Unity;
+using Unity;
 using MelleVik.Aplicacao.NFSe;
 using MelleVik.Aplicacao.Processador;
 using MelleVik.Infraestrutura.Persistencia;

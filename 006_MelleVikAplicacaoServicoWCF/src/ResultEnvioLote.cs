@@ -13,7 +13,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
         private readonly Modelo.Entidades.Lote LoteRetorno;
 
         /// <summary>
-        /// lote must not be null, because its StatusLote is read here.
+        /// A null lote (the send failed before the batch was built) gives NaoEnviado.
         /// </summary>
         public ResultEnvioLote(Modelo.Entidades.Lote lote)
         {
@@ -21,7 +21,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
 
             StackTrace = string.Empty;
 
-            switch (lote.StatusLote)
+            switch (lote?.StatusLote)
             {
                 case Modelo.Entidades.StatusLote.Enviado:
                     StatusLote = StatusEnvioLote.Enviado;

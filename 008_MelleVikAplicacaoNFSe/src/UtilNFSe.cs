@@ -11,6 +11,12 @@ namespace MelleVik.Aplicacao.NFSe
 {
     public class UtilNFSe
     {
+        //Define o protocolo de segurança padrão, de um sistema sem protocolo próprio
+        public SecurityProtocolType DefinirProtocoloSegurancaNFSe()
+        {
+            return DefinirProtocoloSegurancaNFSe(null, EnumTipoSistema.Indefinido);
+        }
+
         //Define o protocolo de segurança que será usado na autenticação do cliente para se comunicar via SSL/TLS
         public SecurityProtocolType DefinirProtocoloSegurancaNFSe(Emitente emitente, EnumTipoSistema tipoSistema)
         {

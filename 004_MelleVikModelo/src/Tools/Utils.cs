@@ -9,7 +9,7 @@ namespace MelleVik.Modelo.Tools
         /// the first 14 characters are used and no digit check is made, so "12345678000195" becomes
         /// "12.345.678/0001-95".
         /// </summary>
-        public static string FormatarCNPJ(string numCNPJ)
+        public static string FormatarCNPJ(this string numCNPJ)
         {
             if (string.IsNullOrEmpty(numCNPJ) || numCNPJ.Length < 14)
                 return numCNPJ;

@@ -7,7 +7,6 @@ using System.Xml.Linq;
 using MelleVik.Aplicacao.NFSe;
 using MelleVik.Aplicacao.NFSe.Factories;
 using MelleVik.Aplicacao.NFSe.Interfaces;
-using MelleVik.Aplicacao.NFSe.Service.Ginfes;
 using MelleVik.Modelo.Entidades;
 using MelleVik.Modelo.Entidades.NFSe;
 using MelleVik.Modelo.Repositorios;
@@ -1076,7 +1075,7 @@ namespace MelleVik.Aplicacao.ServicoWCF.NFSe
                 };
             else
                 _webService = _repositorioWebService.ObterPorTipo(_emitente.TipoSistema, _tipoAmbiente,
-                    TipoWebServiceNFSe.CONSULTAR_LOTE_RPS_ENVIO);
+                    tipoWebServiceNFSe);
 
             if (_webService == null)
             {

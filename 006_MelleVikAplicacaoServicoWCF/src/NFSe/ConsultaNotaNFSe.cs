@@ -852,8 +852,8 @@ namespace MelleVik.Aplicacao.ServicoWCF.NFSe
                             consultaWebIssUberaba.SetarCodigoIbgePrestador(ibgePrestador);
 
 
-                        xmlConsultaNotaPorRps = consultaNota.ConverteXmlConsultaNFSePorRps(xmlConsultaNFSePorRps);
-                        consultaNota.SetarNotaFiscal(_notaFiscal);
+                        xmlConsultaNotaPorRps = ((IConverteXmlNFSePadrao)consultaNota).ConverteXmlConsultaNFSePorRps(xmlConsultaNFSePorRps);
+                        ((IConverteXmlNFSePadrao)consultaNota).SetarNotaFiscal(_notaFiscal);
                     }
 
                     // For DSF schemas other than V1, the converted request is signed on its "Lote"
@@ -889,8 +889,8 @@ namespace MelleVik.Aplicacao.ServicoWCF.NFSe
 
                     if(_emitente.TipoSistema == EnumTipoSistema.ISSNet && _emitente.VersaoNfse == VersaoSchemaNfse.NFSeNacional)
                     {
-                        xmlConsultaNotaPorRps = consultaNota.ConverteXmlConsultaNFSePorRps(xmlConsultaNFSePorRps);
-                        consultaNota.SetarNotaFiscal(_notaFiscal);
+                        xmlConsultaNotaPorRps = ((IConverteXmlNFSePadrao)consultaNota).ConverteXmlConsultaNFSePorRps(xmlConsultaNFSePorRps);
+                        ((IConverteXmlNFSePadrao)consultaNota).SetarNotaFiscal(_notaFiscal);
                     }
 
 

@@ -3,9 +3,7 @@ using MelleVik.Aplicacao.Sefaz;
 using System.Xml.Serialization;
 using MelleVik.Aplicacao.NFSe.Interfaces;
 using MelleVik.Modelo.Repositorios;
-using MelleVik.Modelo.Repositorios.Sefaz;
 using MelleVik.Aplicacao.NFSe.Factories;
-using MelleVik.Aplicacao.ServicoWCF.Integradores;
 using MelleVik.Modelo.Entidades;
 using MelleVik.Modelo.Entidades.NFSe;
 using System.Linq;
@@ -79,7 +77,7 @@ namespace MelleVik.Aplicacao.ServicoWCF.NFSe
             // Parsing the integer's text accepts any number, including one with no TipoAmbiente
             // member. Undefined values are not rejected.
             _tipoAmbiente = (TipoAmbiente)Enum.Parse(typeof(TipoAmbiente), tipoAmbiente.ToString());
-            _webService = _repositorioWebService.ObterPorTipo(_emitente.TipoSistema, _tipoAmbiente, TipoWebServiceNFSe.ConsultaSeqRps);
+            _webService = _repositorioWebService.ObterPorTipo(_emitente.TipoSistema, _tipoAmbiente, TipoWebServiceNFSe.ConsultaNota);
             if (_webService == null)
                 throw new ServicoException(string.Format("Nao foi localizado nenhum Web Service com os dados informados"));
         }

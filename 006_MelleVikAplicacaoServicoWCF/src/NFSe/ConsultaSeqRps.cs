@@ -4,9 +4,7 @@ using MelleVik.Aplicacao.Sefaz;
 using System.Xml.Serialization;
 using MelleVik.Aplicacao.NFSe.Interfaces;
 using MelleVik.Modelo.Repositorios;
-using MelleVik.Modelo.Repositorios.Sefaz;
 using MelleVik.Aplicacao.NFSe.Factories;
-using MelleVik.Aplicacao.ServicoWCF.Integradores;
 using MelleVik.Modelo.Entidades;
 using MelleVik.Modelo.Entidades.NFSe;
 using System.Linq;
@@ -67,8 +65,8 @@ namespace MelleVik.Aplicacao.ServicoWCF.NFSe
                     if (retorno.Erro)
                         throw new ServicoException(retorno.MensagemRetorno);
 
-                    // Always Sucesso here, because an error result has already thrown above.
-                    var _statusConsulta = (retorno.Erro ? StatusConsultaNFe.Erro : StatusConsultaNFe.Sucesso);
+                    // Always Ok here, because an error result has already thrown above.
+                    var _statusConsulta = (retorno.Erro ? StatusConsultaNFe.Erro : StatusConsultaNFe.Ok);
 
                     var result = new ResultConsultaSeqRps(retorno.NroUltimoRPS, retorno.SeriePrestacao, _statusConsulta, retorno.MensagemRetorno);
                     return result.ToString();

@@ -11,7 +11,7 @@ using MelleVik.Modelo.Entidades.NFSe;
 using MelleVik.Infraestrutura.Persistencia;
 using MelleVik.Aplicacao.NFSe.Processador;
 using MelleVik.Modelo.Repositorios;
-using Microsoft.Practices.Unity;
+using Unity;
 using System.Security.Cryptography.X509Certificates;
 using MelleVik.Aplicacao.NFSe;
 using System.Xml.Linq;
@@ -1028,7 +1028,7 @@ namespace MelleVik.Aplicacao.ServicoWCF.NFSe
             try
             {
                 //definindo o namespace do xml padrão
-                string ns = "http://www.hostnfe.example/HostNFe";
+                string ns = "http://www.ixvinia.com.br/HostNFe";
                 //pegando a tag raiz do xml padrão
                 XDocument xmlPadrao = XDocument.Parse(_xmlPadrao);
                 XElement xmlPadraoRoot = xmlPadrao.Root
@@ -1182,7 +1182,7 @@ namespace MelleVik.Aplicacao.ServicoWCF.NFSe
         private void ObterXmlNota(string _xmlPadrao, TipoProcessamento _tipoProcessamento)
         {
             //definindo o namespace do xml padrão
-            string ns = "http://www.hostnfe.example/HostNFe";
+            string ns = "http://www.ixvinia.com.br/HostNFe";
 
             try
             {
@@ -1351,7 +1351,7 @@ namespace MelleVik.Aplicacao.ServicoWCF.NFSe
         private void ObterXmlConsultaAtividade(string _xmlPadrao, TipoProcessamento _tipoProcessamento)
         {
             //definindo o namespace do xml padrão
-            string ns = "http://www.hostnfe.example/HostNFe";
+            string ns = "http://www.ixvinia.com.br/HostNFe";
 
             try
             {
@@ -1551,7 +1551,7 @@ namespace MelleVik.Aplicacao.ServicoWCF.NFSe
         private NotaFiscalServico ObterDadosXmlLinkImpressao(string _xmlUnificado)
         {
             //definindo o namespace do xml de solicitação de link unificado
-            string ns = "http://www.hostnfe.example/HostNFe";
+            string ns = "http://www.ixvinia.com.br/HostNFe";
 
             try
             {

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Xml.Linq;
 using System.Security.Cryptography.X509Certificates;
 using MelleVik.Aplicacao.NFSe.Interfaces;
-using MelleVik.Aplicacao.ServicoWCF.Integradores;
 using MelleVik.Danfe.Utils;
 using MelleVik.Modelo.Entidades;
 using MelleVik.Modelo.Entidades.NFSe;
@@ -75,7 +74,7 @@ namespace MelleVik.Aplicacao.ServicoWCF.NFSe
             }
             catch (Exception ex)
             {
-                var result = new ResultCancelamentoNFSe(StatusConsultaNFe.Erro, ex.Message, _notaFiscal.NumeroNota, false, string.Empty);
+                var result = new ResultCancelamentoNFSe(StatusConsultaNFe.Erro, ex.Message, _notaFiscal?.NumeroNota ?? 0, false, string.Empty);
                 return result.ToString();
             }
 

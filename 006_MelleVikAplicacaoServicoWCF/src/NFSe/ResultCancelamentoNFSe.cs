@@ -1,5 +1,4 @@
 using System.Text;
-using MelleVik.Danfe.Utils.Sefaz;
 
 namespace MelleVik.Aplicacao.ServicoWCF.NFSe
 {

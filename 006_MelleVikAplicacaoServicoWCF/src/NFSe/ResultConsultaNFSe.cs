@@ -1,4 +1,3 @@
-using MelleVik.Aplicacao.ServicoWCF.Utils;
 using MelleVik.Modelo.Entidades.NFSe;
 using System;
 using System.Linq;

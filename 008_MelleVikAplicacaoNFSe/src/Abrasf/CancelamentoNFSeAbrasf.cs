@@ -1,6 +1,5 @@
 using MelleVik.Aplicacao.NFSe.Interfaces;
 using MelleVik.Aplicacao.NFSe.Schema;
-using MelleVik.Comunicacao;
 using MelleVik.Modelo.Entidades;
 using System;
 using System.Collections.Generic;

@@ -75,6 +75,14 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                 switch (_emitente.TipoSistema)
                 {
                     case EnumTipoSistema.Ipm:
+                    case EnumTipoSistema.Abrasf202:
+                    case EnumTipoSistema.Abrasf203:
+                    case EnumTipoSistema.Abrasf204:
+                    case EnumTipoSistema.Abaco:
+                    case EnumTipoSistema.ABRASF:
+                    case EnumTipoSistema.ABRASFV2:
+                    case EnumTipoSistema.CDATAV2:
+                    case EnumTipoSistema.NotaBlu:
                     case EnumTipoSistema.WebFisco:
                     case EnumTipoSistema.Betha:
                     case EnumTipoSistema.Thema:

@@ -1006,6 +1006,14 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                     case EnumTipoSistema.MSnet:
                     case EnumTipoSistema.Siat:
                     case EnumTipoSistema.WebIss:
+                    case EnumTipoSistema.Abrasf202:
+                    case EnumTipoSistema.Abrasf203:
+                    case EnumTipoSistema.Abrasf204:
+                    case EnumTipoSistema.Abaco:
+                    case EnumTipoSistema.ABRASF:
+                    case EnumTipoSistema.ABRASFV2:
+                    case EnumTipoSistema.CDATAV2:
+                    case EnumTipoSistema.NotaBlu:
                     case EnumTipoSistema.AgnusSistemas:
                     case EnumTipoSistema.Makersoft:
                     case EnumTipoSistema.Cphsolutions:
@@ -1068,6 +1076,14 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                     case EnumTipoSistema.MSnet:
                     case EnumTipoSistema.Siat:
                     case EnumTipoSistema.WebIss:
+                    case EnumTipoSistema.Abrasf202:
+                    case EnumTipoSistema.Abrasf203:
+                    case EnumTipoSistema.Abrasf204:
+                    case EnumTipoSistema.Abaco:
+                    case EnumTipoSistema.ABRASF:
+                    case EnumTipoSistema.ABRASFV2:
+                    case EnumTipoSistema.CDATAV2:
+                    case EnumTipoSistema.NotaBlu:
                     case EnumTipoSistema.AgnusSistemas:
                     case EnumTipoSistema.Makersoft:
                     case EnumTipoSistema.Cphsolutions:

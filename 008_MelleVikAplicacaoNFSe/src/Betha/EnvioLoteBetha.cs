@@ -48,7 +48,7 @@ namespace MelleVik.Aplicacao.NFSe.Betha
                 // ServicePointManager settings are process-wide. The protocol and callback apply
                 // to every later HTTP connection in the AppDomain, not only this client, and they
                 // must be set before the first request.
-                ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(null, EnumTipoSistema.Si);
+                ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(null, EnumTipoSistema.Betha);
                 // Accepts the server certificate only when there are no SSL policy errors. It
                 // replaces any callback set elsewhere in the process.
                 ServicePointManager.ServerCertificateValidationCallback = (sender1, cert, chain, errors) => errors == SslPolicyErrors.None;

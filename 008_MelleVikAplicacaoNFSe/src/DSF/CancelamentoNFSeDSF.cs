@@ -1,7 +1,6 @@
 using MelleVik.Aplicacao.NFSe.Interfaces;
 using MelleVik.Aplicacao.NFSe.Schema;
 using MelleVik.Modelo.Entidades;
-using MelleVik.Modelo.Entidades.V401;
 using System;
 using System.Linq;
 using System.Net;
@@ -53,7 +52,7 @@ namespace MelleVik.Aplicacao.NFSe.DSF
                 _xmlCancelamento = AssinarXmlCancelamento();
 
                 //Define o protocolo de segurança para a comunicação SSL com o Webservice.
-                System.Net.ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(null, EnumTipoSistema.WebService);
+                System.Net.ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(null, EnumTipoSistema.DSF);
 
                 //Inclui o certificado no HEADER da comunicação
                 using (var cabecalho = new LoteRpsService())

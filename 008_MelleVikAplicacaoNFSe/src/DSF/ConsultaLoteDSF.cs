@@ -71,7 +71,7 @@ namespace MelleVik.Aplicacao.NFSe.DSF
                 // ServicePointManager.SecurityProtocol applies to the whole AppDomain, so it must
                 // be set before the client opens its connection, and it also affects other
                 // outgoing connections.
-                ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(null, EnumTipoSistema.NFSe);
+                ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(null, EnumTipoSistema.DSF);
 
                 using (LoteRpsService loteRpsService = new LoteRpsService())
                 {

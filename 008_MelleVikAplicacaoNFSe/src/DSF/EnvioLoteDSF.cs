@@ -45,7 +45,7 @@ namespace MelleVik.Aplicacao.NFSe.DSF
                 // SecurityProtocol is process-wide: this changes the TLS versions for every later
                 // HttpWebRequest in the process, not only this client. It must be set before the
                 // client opens its connection.
-                ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(null, EnumTipoSistema.MelleVik_NFSe);
+                ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(null, EnumTipoSistema.DSF);
 
                 // Only 2 selects testeEnviar; every other value, including unexpected ones,
                 // reaches the production operation enviar.

@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using MelleVik.Aplicacao.Interface;
 using MelleVik.Aplicacao.NFSe.Interfaces;
 using MelleVik.Modelo.Entidades;
 using MelleVik.Modelo.Entidades.NFSe;

@@ -41,6 +41,7 @@ namespace MelleVik.Aplicacao.NFSe.Factories
             switch (tipoSistema)
             {
                 case EnumTipoSistema.GinfessPrestaNota:
+                case EnumTipoSistema.Ginfes:
                     atualiza = new AtualizaLoteNFSeGinfes();
                     break;
                 // GovDigital and DesenhoProprioPublica share the São Paulo updater.
@@ -60,6 +61,10 @@ namespace MelleVik.Aplicacao.NFSe.Factories
                 case EnumTipoSistema.NotaBlu:
                 case EnumTipoSistema.CDATAV2:
                 case EnumTipoSistema.ABRASFV2:
+                case EnumTipoSistema.Abrasf202:
+                case EnumTipoSistema.Abrasf203:
+                case EnumTipoSistema.Abrasf204:
+                case EnumTipoSistema.Abaco:
                     atualiza = new AtualizaLoteNFSeAbrasf();
                     break;
                 case EnumTipoSistema.eTransparencia:

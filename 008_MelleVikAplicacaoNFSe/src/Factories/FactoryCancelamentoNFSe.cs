@@ -56,6 +56,7 @@ namespace MelleVik.Aplicacao.NFSe.Factories
             switch (emitente.TipoSistema)
             {
                 case EnumTipoSistema.GinfessPrestaNota:
+                case EnumTipoSistema.Ginfes:
                     cancelamento = new CancelamentoNFSeGinfes(emitente, tipoAmbiente, urlWebService, certificado, configProxy, xmlCancelamento);
                     break;
                 case EnumTipoSistema.GovDigital:
@@ -74,6 +75,10 @@ namespace MelleVik.Aplicacao.NFSe.Factories
                 case EnumTipoSistema.CDATAV2:
                 case EnumTipoSistema.ABRASFV2:
                 case EnumTipoSistema.NotaBlu:
+                case EnumTipoSistema.Abrasf202:
+                case EnumTipoSistema.Abrasf203:
+                case EnumTipoSistema.Abrasf204:
+                case EnumTipoSistema.Abaco:
                     cancelamento = new CancelamentoNFSeAbrasf(emitente, tipoAmbiente,
                                                                 urlWebService, certificado,
                                                                 configProxy, xmlCancelamento);

@@ -30,6 +30,7 @@ namespace MelleVik.Aplicacao.NFSe.Factories
             switch (emitente.TipoSistema)
             {
                 case EnumTipoSistema.Ginfes:
+                case EnumTipoSistema.GinfessPrestaNota:
                     consultaLote = new ConsultaLoteGinfes(emitente, tipoAmbiente, urlWebService, certificado, configProxy);
                     break;
                 case EnumTipoSistema.GovDigital:

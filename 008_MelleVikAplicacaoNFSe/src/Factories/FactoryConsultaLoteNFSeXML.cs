@@ -46,6 +46,10 @@ namespace MelleVik.Aplicacao.NFSe.Factories
                 case EnumTipoSistema.Abrasf202:
                 case EnumTipoSistema.Abrasf203:
                 case EnumTipoSistema.Abrasf204:
+                case EnumTipoSistema.ABRASF:
+                case EnumTipoSistema.ABRASFV2:
+                case EnumTipoSistema.CDATAV2:
+                case EnumTipoSistema.NotaBlu:
                     consultaLote = new ConsultaLoteAbrasf(emitente, tipoAmbiente, urlWebService, certificado, configProxy);
                     break;
                 case EnumTipoSistema.Transparencia:
@@ -62,6 +66,7 @@ namespace MelleVik.Aplicacao.NFSe.Factories
                     consultaLote = new ConsultaLoteSmarAPD(emitente, tipoAmbiente, urlWebService, certificado, configProxy);
                     break;
                 case EnumTipoSistema.Ginfes:
+                case EnumTipoSistema.GinfessPrestaNota:
                     consultaLote = new ConsultaLoteGinfes(emitente, tipoAmbiente, urlWebService, certificado, configProxy);
                     break;
                 case EnumTipoSistema.Eddydata:

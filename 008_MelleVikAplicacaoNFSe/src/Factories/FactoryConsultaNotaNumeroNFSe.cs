@@ -39,6 +39,7 @@ namespace MelleVik.Aplicacao.NFSe.Factories
             switch (emitente.TipoSistema)
             {
                 case EnumTipoSistema.GinfessPrestaNota:
+                case EnumTipoSistema.Ginfes:
                     // Qualified with Ginfes because that namespace is not imported in this file.
                     // The same class is returned by FactoryConsultaNotaNumeroNFSeXML.
                     consulta = new Ginfes.ConsultaNotaPorNumeroNFSeGinfes(emitente, tipoAmbiente,

@@ -66,6 +66,7 @@ namespace MelleVik.Aplicacao.NFSe.Factories
                     consulta = new ConsultaNotaSigISS(emitente, tipoAmbiente, urlWebService, certificateX509, configProxy);
                     break;
                 case EnumTipoSistema.GinfessPrestaNota:
+                case EnumTipoSistema.Ginfes:
                     consulta = new Ginfes.ConsultaNotaPorNumeroNFSeGinfes(emitente, tipoAmbiente, urlWebService, certificateX509, configProxy);
                     break;
                 // Only Nacional maps to the access-key lookup here. Ginfess, which shares it in

@@ -51,6 +51,7 @@ namespace MelleVik.Aplicacao.NFSe.Factories
             switch (emitente.TipoSistema)
             {
                 case EnumTipoSistema.GinfessPrestaNota:
+                case EnumTipoSistema.Ginfes:
                     consulta = new ConsultaNotaRpsNFSeGinfes(emitente, tipoAmbiente,
                                                                 urlWebService, certificado,
                                                                 configProxy);
@@ -77,6 +78,10 @@ namespace MelleVik.Aplicacao.NFSe.Factories
                 case EnumTipoSistema.ABRASF:
                 case EnumTipoSistema.CDATAV2:
                 case EnumTipoSistema.ABRASFV2:
+                case EnumTipoSistema.Abrasf202:
+                case EnumTipoSistema.Abrasf203:
+                case EnumTipoSistema.Abrasf204:
+                case EnumTipoSistema.Abaco:
                     consulta = new ConsultaNotaRpsNFSeAbrasf(emitente, tipoAmbiente,
                                                                 urlWebService, certificado,
                                                                 configProxy);

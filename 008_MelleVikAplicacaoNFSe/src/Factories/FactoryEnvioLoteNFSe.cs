@@ -36,6 +36,7 @@ namespace MelleVik.Aplicacao.NFSe.Factories
             switch (tipoSistema)
             {
                 case EnumTipoSistema.Ginfes:
+                case EnumTipoSistema.GinfessPrestaNota:
                     envioLote = new EnvioLoteGinfes(tipoAmbiente, urlWebService, certificado, configProxy);
                     break;
                 case EnumTipoSistema.GovDigital:
@@ -50,6 +51,10 @@ namespace MelleVik.Aplicacao.NFSe.Factories
                 case EnumTipoSistema.Abrasf203:
                 case EnumTipoSistema.Abrasf204:
                 case EnumTipoSistema.Abaco:
+                case EnumTipoSistema.ABRASF:
+                case EnumTipoSistema.ABRASFV2:
+                case EnumTipoSistema.CDATAV2:
+                case EnumTipoSistema.NotaBlu:
                     envioLote = new EnvioLoteAbrasf(tipoAmbiente, urlWebService, certificado, configProxy, tipoSistema);
                     break;
                 case EnumTipoSistema.SmarAPD:

@@ -6,7 +6,6 @@ using System.Text;
 using System.Xml.Linq;
 using System.Xml.Serialization;
 using MelleVik.Aplicacao.NFSe.Interfaces;
-using MelleVik.Modelo.Attributes.NFe;
 using MelleVik.Modelo.Entidades;
 using MelleVik.Modelo.Entidades.NFSe;
 

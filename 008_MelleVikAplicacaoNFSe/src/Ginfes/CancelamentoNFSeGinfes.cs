@@ -3,7 +3,6 @@ using System.Text;
 using System.Xml.Linq;
 using MelleVik.Aplicacao.NFSe.Interfaces;
 using MelleVik.Aplicacao.NFSe.Schema;
-using MelleVik.Cross.Excecoes;
 using MelleVik.Modelo.Entidades;
 using MelleVik.Aplicacao.NFSe.Schema.Ginfes;
 
@@ -64,7 +63,7 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
                 // SecurityProtocol is process-wide, so this setting also applies to every later
                 // connection in the AppDomain. It has to be set before the service call opens its
                 // connection.
-                System.Net.ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(_emitente, EnumTipoSistema.NFSe);
+                System.Net.ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(_emitente, EnumTipoSistema.GINFES);
 
                 // Only the value 2 selects the homologacao client. Any other value, including 0 or
                 // an unexpected number, goes to producao.
@@ -143,7 +142,7 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
                 string xmlAssinado = AssinarXmlCancelamentoGissOnLine();
                 CabecalhoGinfes cabecalho = new CabecalhoGinfes(TipoWebServiceGinfes.CancelamentoRps);
                 string cabec = cabecalho.MensagemXml();
-                System.Net.ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(_emitente, EnumTipoSistema.NFSe);
+                System.Net.ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(_emitente, EnumTipoSistema.GINFES);
 
                 if (_tipoAmbiente == 2)
                 {
@@ -207,7 +206,7 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
                 string xmlAssinado = AssinarXmlCancelamentoGissOnLineV204();
                 CabecalhoGinfes cabecalho = new CabecalhoGinfes(TipoWebServiceGinfes.CancelamentoRps);
                 string cabec = cabecalho.MensagemXmlV204();
-                System.Net.ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(_emitente, EnumTipoSistema.NFSe);
+                System.Net.ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(_emitente, EnumTipoSistema.GINFES);
 
                 if (_tipoAmbiente == 2)
                 {

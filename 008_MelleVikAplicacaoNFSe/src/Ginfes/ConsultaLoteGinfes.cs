@@ -84,7 +84,7 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
                 // applies to every other connection opened afterwards in the same AppDomain. The
                 // system type is fixed to IxviNia here, whereas the v2.04 path passes the
                 // emitter's own TipoSistema.
-                ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(_emitente, EnumTipoSistema.IxviNia);
+                ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(_emitente, EnumTipoSistema.GINFES);
 
                 // A value of 2 selects the homologacao client; every other value uses the producao
                 // client.
@@ -445,7 +445,7 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
                 string mensagemErro = string.Empty;
                 RetornoConsultaLoteNFSe retorno = null;
 
-                ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(_emitente, EnumTipoSistema.IxviNia);
+                ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(_emitente, EnumTipoSistema.GINFES);
 
                 if (_tipoAmbiente == 2)
                 {

@@ -63,7 +63,7 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
             {
                 // ServicePointManager.SecurityProtocol is process-wide, so this also changes the
                 // TLS versions used by every other connection in the AppDomain.
-                System.Net.ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(_emitente, EnumTipoSistema.NFe);
+                System.Net.ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(_emitente, EnumTipoSistema.GINFES);
 
                 // Value 2 uses the client from the imported homologacao namespace. Any other value
                 // uses the producao client.
@@ -134,7 +134,7 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
         {
             try
             {
-                System.Net.ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(_emitente, EnumTipoSistema.NFe);
+                System.Net.ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(_emitente, EnumTipoSistema.GINFES);
 
                 if (_tipoAmbiente == 2)
                 {

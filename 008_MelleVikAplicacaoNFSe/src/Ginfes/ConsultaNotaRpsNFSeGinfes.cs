@@ -74,7 +74,7 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
                 // This sets the protocol for the whole process through ServicePointManager, so it
                 // affects every later connection, not just this one. It has to happen before the
                 // client is created.
-                ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(_emitente, EnumTipoSistema.NFSe);
+                ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(_emitente, EnumTipoSistema.GINFES);
 
                 // Only 2 selects the homologação client. Any other value goes to production.
                 if (_tipoAmbiente == 2) //Homologação

@@ -41,7 +41,7 @@ namespace MelleVik.Aplicacao.NFSe.GovDigital
                 // Signing runs first and replaces _xmlCancelamento. A signing failure therefore
                 // stops the call before anything is sent.
                 _xmlCancelamento = AssinarXmlCancelamento();
-                ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(null, EnumTipoSistema.NFSe);
+                ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(null, EnumTipoSistema.GovDigital);
 
                 var xmlCabecalho = new CabecalhoGovDigital(TipoWebServiceGovDigital.CancelamentoRps).MensagemXml();
 

@@ -44,7 +44,7 @@ namespace MelleVik.Aplicacao.NFSe.GovDigital
             {
                 // ServicePointManager settings are process-wide. They also apply to every other
                 // HTTP call made in the process from here on.
-                ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(null, EnumTipoSistema.NFSe);
+                ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(null, EnumTipoSistema.GovDigital);
                 // A server certificate is accepted only when it has no policy errors.
                 ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(CertificateValidation);
                 // Sends the request body at once instead of waiting for a 100-Continue reply.

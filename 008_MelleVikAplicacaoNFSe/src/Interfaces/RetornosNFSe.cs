@@ -61,7 +61,14 @@ namespace MelleVik.Aplicacao.NFSe.Interfaces
             NaoRecebido = 1,
             NaoProcessado = 2,
             ProcessadoComErro = 3,
-            ProcessadoComSucesso = 4
+            ProcessadoComSucesso = 4,
+            // Sinônimos usados pelos provedores e pelo serviço.
+            NaoEncontradoLote = NaoRecebido,
+            Processando = NaoProcessado,
+            AguardandoProcessamento = NaoProcessado,
+            ProcessandoComErro = ProcessadoComErro,
+            ComErro = ProcessadoComErro,
+            ProcessadoSucesso = ProcessadoComSucesso
         }
 
         public RetornoConsultaLoteNFSe()

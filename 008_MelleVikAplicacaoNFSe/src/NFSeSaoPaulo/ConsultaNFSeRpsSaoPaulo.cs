@@ -118,6 +118,8 @@ namespace MelleVik.Aplicacao.NFSe.NFSeSaoPaulo
         /// The caller's XML is sent as given, with no signing here, so it must already be complete
         /// and signed.
         /// </summary>
+        public RetornoConsultaNFSe ConsultarNFseRpsXml(string xmlConsulta) => ConsultarNFsePorNumeroXML(xmlConsulta);
+
         public RetornoConsultaNFSe ConsultarNFsePorNumeroXML(string xmlConsulta)
         {
             try

@@ -16,7 +16,7 @@ namespace MelleVik.Aplicacao.NFSe.Publica
     /// The reply is held in a field between the send and the parse, so one instance should not run
     /// two queries at once.
     /// </summary>
-    public class ConsultaLoteNFSePublica : IConsultaLoteXML, IConsultaNotaRpsNFSe, IConsultaLoteXmlPublica
+    public class ConsultaLoteNFSePublica : IConsultaLoteXML, IConsultaLoteXmlPublica
     {
         private string _xmlRetornoServico;
         private readonly X509Certificate2 _certificado;

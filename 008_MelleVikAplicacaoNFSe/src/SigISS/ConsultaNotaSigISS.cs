@@ -78,6 +78,8 @@ namespace MelleVik.Aplicacao.NFSe.SigISS
             return ObterRetornoConsultaNota();
         }
 
+        public RetornoConsultaNFSe ConsultarNFseRpsXml(string xmlConsulta) => ConsultarNFsePorNumeroXML(xmlConsulta);
+
         public RetornoConsultaNFSe ConsultarNFsePorNumeroXML(String xmlConsulta)
         {
             #region Preparando dados da NFSE 

@@ -183,7 +183,7 @@ namespace MelleVik.Aplicacao.NFSe.SilTecnologia
 
                 // Homologation and production use separate generated service classes. Any
                 // environment value other than homologation goes to production.
-                if (_tipoAmbiente == (int)NfeTipoAmbiente.taHomologacao)
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     using (var sT = new SilTecnologiaNacional.Homologacao.NotaFiscalNacionalService())
                     {
@@ -437,12 +437,12 @@ namespace MelleVik.Aplicacao.NFSe.SilTecnologia
             sb.AppendLine("<Numero>" + _numeroNota + "</Numero>");
             sb.AppendLine("<CpfCnpj>");
             // In homologation, fixed CNPJ and inscription values replace the issuer's own.
-            if (_tipoAmbiente == (int)NfeTipoAmbiente.taHomologacao)
+            if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 sb.AppendLine("<Cnpj>99999999999999</Cnpj>");
             else
                 sb.AppendLine("<Cnpj>" + _emitente.CNPJ + "</Cnpj>");
             sb.AppendLine("</CpfCnpj>");
-            if (_tipoAmbiente == (int)NfeTipoAmbiente.taHomologacao)
+            if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 sb.AppendLine("<InscricaoMunicipal>113532</InscricaoMunicipal>");
             else
                 sb.AppendLine("<InscricaoMunicipal>" + _emitente.InscricaoMunicipal + "</InscricaoMunicipal>");

@@ -4,7 +4,6 @@ using MelleVik.Aplicacao.NFSe.Interfaces;
 using MelleVik.Aplicacao.NFSe.WSSilTecnologiaEntrada;
 using MelleVik.Aplicacao.NFSe.WebServiceSilTecnologia;
 using MelleVik.Modelo.Entidades;
-using MelleVik.Modelo.Entidades.Interfaces.NFSe;
 using MelleVik.Modelo.Entidades.NFSe;
 using System;
 using System.Collections.Generic;

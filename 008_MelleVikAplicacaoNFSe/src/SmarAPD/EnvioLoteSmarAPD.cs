@@ -80,7 +80,7 @@ namespace MelleVik.Aplicacao.NFSe.SmarAPD
                     ((s, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None);
 
                 //Define o tipo de autenticaçao usada pelo servidor (cliente)
-                ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(null, EnumTipoSistema.IxviniaBoleto);
+                ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(null, EnumTipoSistema.SmarAPD);
 
                 using (NfseWSService ws = new NfseWSService())
                 {
@@ -161,7 +161,7 @@ namespace MelleVik.Aplicacao.NFSe.SmarAPD
                     ((s, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None);
 
                 //Define o tipo de autenticaçao usada pelo servidor (cliente)
-                ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(null, EnumTipoSistema.IxviniaBoleto);
+                ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(null, EnumTipoSistema.SmarAPD);
 
                 using (Abrasf24 ws = new Abrasf24())
                 {

@@ -3,6 +3,7 @@ using System.Net;
 using System.Xml.Linq;
 using MelleVik.Aplicacao.NFSe.Interfaces;
 using MelleVik.Modelo.Entidades;
+using MelleVik.Aplicacao.NFSe.WSETransparencia;
 using Sdt_RetornoCancelaNFE = MelleVik.Aplicacao.NFSe.WSETransparencia.Sdt_RetornoCancelaNFE;
 using Sdt_RetornoCancelaNFEMessage = MelleVik.Aplicacao.NFSe.WSETransparencia.Sdt_RetornoCancelaNFEMessage;
 

@@ -12,6 +12,7 @@ using SDT_ConsultaNotasProtocoloOut = MelleVik.Aplicacao.NFSe.WSETransparencia.S
 using SDT_ConsultaNotasProtocoloOutMessage = MelleVik.Aplicacao.NFSe.WSETransparencia.SDT_ConsultaNotasProtocoloOutMessage;
 using SDT_ConsultaProtocoloIn = MelleVik.Aplicacao.NFSe.WSETransparencia.SDT_ConsultaProtocoloIn;
 using SDT_ConsultaProtocoloInLogin = MelleVik.Aplicacao.NFSe.WSETransparencia.SDT_ConsultaProtocoloInLogin;
+using ws_nfe = MelleVik.Aplicacao.NFSe.WSETransparencia.ws_nfe;
 
 namespace MelleVik.Aplicacao.NFSe.eTransparencia
 {

@@ -1,6 +1,7 @@
 using MelleVik.Aplicacao.NFSe;
 using MelleVik.Aplicacao.NFSe.Interfaces;
 using MelleVik.Aplicacao.NFSe.eTransparencia;
+using MelleVik.Aplicacao.NFSe.WSETransparencia;
 using MelleVik.Modelo;
 using MelleVik.Modelo.Entidades;
 using MelleVik.Modelo.Entidades.NFSe;
@@ -66,7 +67,7 @@ namespace MelleVik.Aplicacao.NFSe.eTransparencia
             {
                 //Define o nivel do Protocolo de Segurança/Criptografia
                 //para Transport Layer Security ou em inglês TLS, que é uma atualização da SSL, ou Secure Sockets Layer.
-                ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(null, EnumTipoSistema.NFSe);
+                ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(null, EnumTipoSistema.ETRANSPARENCIA);
 
                 // Both branches build the same client, so the test or live endpoint comes only
                 // from the URL given to the constructor. Any value other than Homologacao takes
@@ -172,7 +173,7 @@ namespace MelleVik.Aplicacao.NFSe.eTransparencia
             {
                 ////Define o nivel do Protocolo de Segurança/Criptografia
                 ////para Transport Layer Security ou em inglês TLS, que é uma atualização da SSL, ou Secure Sockets Layer.
-                ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(null, EnumTipoSistema.NFSe);
+                ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(null, EnumTipoSistema.ETRANSPARENCIA);
 
                 string retorno = string.Empty;
 

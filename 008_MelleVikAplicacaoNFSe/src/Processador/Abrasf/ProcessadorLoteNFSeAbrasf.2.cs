@@ -1,6 +1,5 @@
 using MelleVik.Modelo.Entidades;
 using MelleVik.Modelo.Entidades.NFSe;
-using MelleVik.Modelo.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -10,14 +10,10 @@ using System.Xml.Linq;
 using System.Security.Cryptography.X509Certificates;
 using MelleVik.Modelo.Entidades;
 using MelleVik.Aplicacao.NFSe.Schema;
-using MelleVik.Aplicacao.NFSe.Processador.WSSPNFSE110;
-using static MelleVik.Modelo.Entidades.NFSe.Enumeradores;
 using MelleVik.Modelo.Entidades.NFSe;
 using MelleVik.Aplicacao.NFSe.WSSimpliss;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using MelleVik.Aplicacao.NFSe.WSPublica;
-using MelleVik.Aplicacao.NFSe.WSEliseia;
 using System.Security;
 
 

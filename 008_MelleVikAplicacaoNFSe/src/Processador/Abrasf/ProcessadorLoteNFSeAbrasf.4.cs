@@ -1,11 +1,6 @@
 using Microsoft.Win32;
-using MelleVik.Aplicacao.NFSe.NF.Processador.WebIss;
-using MelleVik.Aplicacao.NFSe.WebISS;
-using MelleVik.Aplicacao.NFSe.WSABRAsf;
-using MelleVik.Aplicacao.NFSe.WSABRAsf.v202;
 using MelleVik.Aplicacao.NFSe.WSSimpliss;
 using MelleVik.Aplicacao.NFSe.Schema;
-using MelleVik.Modelo.Arquitetura;
 using MelleVik.Modelo.Entidades;
 using MelleVik.Modelo.Entidades.NFSe;
 using System;

@@ -1,8 +1,4 @@
-using MelleVik.Aplicacao.NFSe.EnvioRps;
-using MelleVik.Comum.Util;
 using MelleVik.Modelo.Entidades;
-using MelleVik.Modelo.Retorno.MetodoNFSe;
-using MelleVik.Modelo.UF.RN;
 using System;
 using System.Linq;
 using System.Text;
@@ -182,6 +178,14 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Abrasf
       switch (_emitente.TipoSistema)
       {
         case EnumTipoSistema.webiss_cep:
+        case EnumTipoSistema.Abrasf202:
+        case EnumTipoSistema.Abrasf203:
+        case EnumTipoSistema.Abrasf204:
+        case EnumTipoSistema.Abaco:
+        case EnumTipoSistema.ABRASF:
+        case EnumTipoSistema.ABRASFV2:
+        case EnumTipoSistema.CDATAV2:
+        case EnumTipoSistema.NotaBlu:
           xml = ObterXmlWebIssDoXmlPadrao(xmlPadrao);
           break;
         case EnumTipoSistema.pjbank:

@@ -298,6 +298,11 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Fiorilli
             }
         }
 
+        public string TransformarXmlLotePadraoEmXmlEspecifico(string xmlPadrao)
+        {
+            throw new NotImplementedException("Envio de lote no padrão Fiorilli: somente GerarNFSe é permitido!");
+        }
+
         public string TransformarXmlGerarNFSePadraoEmXmlEspecifico(string xmlPadrao)
         {
             try

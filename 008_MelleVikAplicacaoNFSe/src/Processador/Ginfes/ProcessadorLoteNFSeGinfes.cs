@@ -1736,7 +1736,7 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Ginfes
       // Under TAHomologacao the declaration is written without an Id attribute. In any other
       // environment it gets "ID" plus the input Id. _webService comes from SetConfiguracao and
       // must not be null at this point.
-      if (_webService.TipoAmbiente == TipoAmbiente.TAHomologacao)
+      if (_webService.TipoAmbiente == TipoAmbiente.Homologacao)
         retorno.AppendLine( "<ns2:InfDeclaracaoPrestacaoServico>" );
       else
         retorno.AppendLine( "<ns2:InfDeclaracaoPrestacaoServico Id=\"" + EscaparXml( idInfDec ) + "\">" );

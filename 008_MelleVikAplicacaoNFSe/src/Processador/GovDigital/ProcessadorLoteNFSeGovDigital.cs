@@ -308,6 +308,11 @@ namespace MelleVik.Aplicacao.NFSe.Processador.GovDigital
         /// ListaRps is converted. An empty ListaRps makes ElementAt throw, and the outer catch
         /// wraps that.
         /// </summary>
+        public string TransformarXmlLotePadraoEmXmlEspecifico(string xmlPadrao)
+        {
+            throw new NotImplementedException("Envio de lote no padrão GovDigital: somente GerarNFSe é permitido!");
+        }
+
         public string TransformarXmlGerarNFSePadraoEmXmlEspecifico(string xmlPadrao)
         {
             try

@@ -1,5 +1,4 @@
 using MelleVik.Aplicacao;
-using MelleVik.Aplicacao.Auxiliares;
 using MelleVik.Aplicacao.NFSe.Schema;
 using MelleVik.Modelo.Entidades;
 using MelleVik.Modelo.Entidades.NFSe;

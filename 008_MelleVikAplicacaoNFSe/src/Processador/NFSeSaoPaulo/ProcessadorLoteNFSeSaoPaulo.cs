@@ -58,6 +58,14 @@ namespace MelleVik.Aplicacao.NFSe.Processador.NFSeSaoPaulo
             throw new Exception("Tipo de Processamento inválido para este serviço: Somente GerarNFSe é permitido!");
         }
 
+        /// <summary>
+        /// São Paulo receives the RPS in its own layout (PedidoEnvioRPS), so the XML is handed on
+        /// unchanged to ObterLote.
+        /// </summary>
+        public string TransformarXmlLotePadraoEmXmlEspecifico(string xmlPadrao) => xmlPadrao;
+
+        public string TransformarXmlGerarNFSePadraoEmXmlEspecifico(string xmlPadrao) => xmlPadrao;
+
         public void SetConfiguracao(Emitente emitente, Certificado certificado, System.Security.Cryptography.X509Certificates.X509Certificate2 certificadoX509, IRepositorioLoteNFSe repoLoteNFSe, WebServiceNFSe webService, string xmlAdicional)
         {
             _emitente = emitente;

@@ -11,7 +11,7 @@ namespace MelleVik.Aplicacao.HostWCF.ServicoWCF
     
         private static INetFwMgr GetFirewallManager()
         {
-            Type objectType = Type.GetTypeFromCLSID(new Guid(CLSID_FIREWALL_MANAGER));
+            Type objectType = FirewallCom.GetTypeFromCLSID(new Guid(CLSID_FIREWALL_MANAGER));
             return Activator.CreateInstance(objectType) as INetFwMgr;
         }
 
@@ -39,7 +39,7 @@ namespace MelleVik.Aplicacao.HostWCF.ServicoWCF
         )
         {
             //Instancio a classe de NetFwAuthorizedApplication para poder adicionar uma aplicação ao Firewall
-            Type type = Type.GetTypeFromProgID(PROGID_AUTHORIZED_APPLICATION);
+            Type type = FirewallCom.GetTypeFromProgID(PROGID_AUTHORIZED_APPLICATION);
             INetFwAuthorizedApplication auth = Activator.CreateInstance(type) as INetFwAuthorizedApplication;
 
             auth.Name = title;
@@ -76,7 +76,7 @@ namespace MelleVik.Aplicacao.HostWCF.ServicoWCF
         )
         {
             //Instancio a classe de NetFwOpenPort para poder liberar uma porta 'tcp' ou 'udp' no Firewall
-            Type type = Type.GetTypeFromProgID(PROGID_OPEN_PORT);
+            Type type = FirewallCom.GetTypeFromProgID(PROGID_OPEN_PORT);
             INetFwOpenPort port = Activator.CreateInstance(type) as INetFwOpenPort;
 
             port.Name = title;
@@ -108,7 +108,7 @@ namespace MelleVik.Aplicacao.HostWCF.ServicoWCF
         {
             try
             {
-                Type tNetFwPolicy2 = Type.GetTypeFromProgID("HNetCfg.FwPolicy2");
+                Type tNetFwPolicy2 = FirewallCom.GetTypeFromProgID("HNetCfg.FwPolicy2");
                 INetFwPolicy2 fwPolicy2 = (INetFwPolicy2)Activator.CreateInstance(tNetFwPolicy2);
 
                 int CurrentProfileTypes = fwPolicy2.CurrentProfileTypes;

@@ -130,6 +130,8 @@ namespace MelleVik.Aplicacao.HostWCF.ServicoWCF
                 binding1 = new BasicHttpBinding(BasicHttpSecurityMode.None);
                 binding1.Namespace = "http://MelleVik.WebServices/IxviniaServicoNFe";
                 binding1.TextEncoding = System.Text.Encoding.UTF8;
+                // Exact: only the configured host name (Mono otherwise listens on every address).
+                binding1.HostNameComparisonMode = HostNameComparisonMode.Exact;
 
                 binding1.ReaderQuotas.MaxStringContentLength = int.MaxValue;
                 binding1.ReaderQuotas.MaxArrayLength = int.MaxValue;
@@ -143,6 +145,7 @@ namespace MelleVik.Aplicacao.HostWCF.ServicoWCF
                 binding2.UseDefaultWebProxy = true;
                 binding2.Namespace = "http://MelleVik.WebServices/IxviniaServicosNFe";
                 binding2.AllowCookies = true;
+                binding2.HostNameComparisonMode = HostNameComparisonMode.Exact;
                
 
                 binding2.ReaderQuotas.MaxStringContentLength = int.MaxValue;
@@ -162,18 +165,24 @@ namespace MelleVik.Aplicacao.HostWCF.ServicoWCF
                 "Web");
                 Web.Behaviors.Add(webBehavior);
 
+                // "mex" comes before "": Mono hands /mex to the "" listener when it is added after it.
+                CustomBinding bindingMex = new CustomBinding(MetadataExchangeBindings.CreateMexHttpBinding());
+                bindingMex.Elements.Find<HttpTransportBindingElement>().HostNameComparisonMode = HostNameComparisonMode.Exact;
+                ServiceHostNFe.AddServiceEndpoint(
+                typeof(IMetadataExchange),
+                bindingMex,
+                "mex");
+
                 ServiceEndpoint sE = ServiceHostNFe.AddServiceEndpoint(typeof(IIxviniaServicoNFe), binding1, "");
+                if (Type.GetType("Mono.Runtime") != null)
+                    sE.Behaviors.Add(new ComportamentoRpcMono());
 
                 ServiceMetadataBehavior sB = new ServiceMetadataBehavior();
                 sB.HttpGetEnabled = true;
-                sB.MetadataExporter.PolicyVersion = System.ServiceModel.Description.PolicyVersion.Policy12;
+                // Mono's MetadataExporter has no PolicyVersion.
+                typeof(MetadataExporter).GetProperty("PolicyVersion")?.SetValue(sB.MetadataExporter, System.ServiceModel.Description.PolicyVersion.Policy12);
 
                 ServiceHostNFe.Description.Behaviors.Add(sB);
-
-                ServiceHostNFe.AddServiceEndpoint(
-                typeof(IMetadataExchange),
-                MetadataExchangeBindings.CreateMexHttpBinding(),
-                "mex");
 
                 ServiceHostNFe.Open();
 

@@ -1,0 +1,9 @@
+namespace MelleVik.Aplicacao.NFSe.Abrasf
+{
+    public enum TipoWebServiceAbrasf
+    {
+        RecepcaoRps,
+        ConsultaRps,
+        CancelamentoRps
+    }
+}

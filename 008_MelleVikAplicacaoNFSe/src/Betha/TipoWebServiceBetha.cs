@@ -1,0 +1,9 @@
+namespace MelleVik.Aplicacao.NFSe.Betha
+{
+    public enum TipoWebServiceBetha
+    {
+        RecepcaoRps,
+        ConsultaRps,
+        CancelamentoRps
+    }
+}

@@ -1,0 +1,7 @@
+namespace MelleVik.Aplicacao.NFSe.DSF
+{
+    public enum TipoWebServiceDSF
+    {
+        RecepcaoRps
+    }
+}

@@ -1,0 +1,9 @@
+namespace MelleVik.Aplicacao.NFSe.Ginfes
+{
+    public enum TipoWebServiceGinfes
+    {
+        RecepcaoRps,
+        ConsultaRps,
+        CancelamentoRps
+    }
+}

@@ -1,0 +1,9 @@
+namespace MelleVik.Aplicacao.NFSe.GovDigital
+{
+    public enum TipoWebServiceGovDigital
+    {
+        RecepcaoRps,
+        ConsultaRps,
+        CancelamentoRps
+    }
+}

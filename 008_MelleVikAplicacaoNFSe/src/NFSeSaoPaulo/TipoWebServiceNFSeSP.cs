@@ -1,0 +1,9 @@
+namespace MelleVik.Aplicacao.NFSe.NFSeSaoPaulo
+{
+    public enum TipoWebServiceNFSeSP
+    {
+        RecepcaoRps,
+        ConsultaRps,
+        CancelamentoRps
+    }
+}

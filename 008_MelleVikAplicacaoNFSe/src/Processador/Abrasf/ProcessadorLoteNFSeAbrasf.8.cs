@@ -1,0 +1,53 @@
+using System;
+using System.Security;
+using System.Text;
+using System.Xml.Linq;
+
+namespace MelleVik.Aplicacao.NFSe.Processador.Abrasf
+{
+    /// <summary>
+    /// Blocks of the ISSNet layouts (ABRASF 2.04 and padrão nacional v1.01) called by the other
+    /// partial files. The 2.04 blocks share the WebISS 2.02 element layout.
+    /// </summary>
+    public partial class ProcessadorLoteNFSeAbrasf
+    {
+        private string MontaXmlServico(XElement servico, XElement xmlRPS)
+        {
+            return MontarServicosWebIssV202(servico);
+        }
+
+        private string GetXmlTomadorServico(XElement infTomadorServico)
+        {
+            return MontarTomadorWebIssV202(infTomadorServico);
+        }
+
+        private string ObterXmlIssNetConstrucao(XElement construcaoCivil)
+        {
+            var codObra = construcaoCivil.Element(XName.Get("CodigoObra", xmlnsHost))?.Value;
+            var art = construcaoCivil.Element(XName.Get("Art", xmlnsHost))?.Value;
+            if (string.IsNullOrEmpty(codObra) && string.IsNullOrEmpty(art))
+                return string.Empty;
+
+            var sbXML = new StringBuilder();
+            sbXML.AppendLine("<ConstrucaoCivil>");
+            if (!string.IsNullOrEmpty(codObra))
+                sbXML.AppendLine("<CodigoObra>" + SecurityElement.Escape(codObra) + "</CodigoObra>");
+            if (!string.IsNullOrEmpty(art))
+                sbXML.AppendLine("<Art>" + SecurityElement.Escape(art) + "</Art>");
+            sbXML.AppendLine("</ConstrucaoCivil>");
+            return sbXML.ToString();
+        }
+
+        private string MontarPrestadorValidadorISSNetNacionalV101() => throw NaoImplementadoIssNetNacional();
+        private string MontarPrestadorISSNetNacionalV101(XElement elPrestador, int optanteSimplesNacional) => throw NaoImplementadoIssNetNacional();
+        private string MontarTomadorIssNetNacional(XElement elTomador) => throw NaoImplementadoIssNetNacional();
+        private string MontarServicosIssNetNacionalV202(XElement elServico, XElement elConstrucaoCivil) => throw NaoImplementadoIssNetNacional();
+        private string MontarValoresIssNetNacional(XElement elValores, XElement elServico, int optanteSimplesNacional, bool prestadorForaMunicipio) => throw NaoImplementadoIssNetNacional();
+        private string MontarIbsCbsIssNetNacional(XElement elIbsCbs) => throw NaoImplementadoIssNetNacional();
+
+        private static Exception NaoImplementadoIssNetNacional()
+        {
+            return new NotImplementedException("Emissão de NFSe ISSNet no padrão nacional v1.01 não implementada.");
+        }
+    }
+}

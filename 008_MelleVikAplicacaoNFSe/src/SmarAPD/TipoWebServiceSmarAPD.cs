@@ -1,0 +1,14 @@
+namespace MelleVik.Aplicacao.NFSe.SmarAPD
+{
+    public enum TipoWebServiceSmarAPD
+    {
+        EnviarLoteRps,
+        EnviarLoteRpsSincrono,
+        GerarNFSe,
+        CancelarNFSe,
+        SubstituirNFSe,
+        ConsultarLote,
+        ConsultarNFSePorRps,
+        ConsultarNFSePorFaixa
+    }
+}

@@ -1,0 +1,420 @@
+// Stand-in (NFS-e): loopback server of the ABRASF SOAP layout (2.0x, one namespace) and of its 1.0 form used by Ginfes (see ServidorGinfes).
+// Operations: RecepcionarLoteRps(Sincrono), GerarNfse, ConsultarSituacaoLoteRps, ConsultarLoteRps, ConsultarNfsePorRps,
+// ConsultarNfse(Faixa/ServicoPrestado), CancelarNfse; parameters nfseCabecMsg + nfseDadosMsg (or the data message alone);
+// the answer goes back in an unqualified outputXML element ({operação}Result for WCF-style requests in tempuri.org). The message is chosen by the data message's root element.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Linq;
+
+namespace NFSeStub
+{
+    public class ServidorAbrasf : ServidorSoap
+    {
+        public const string NsAbrasf = "http://www.abrasf.org.br/nfse.xsd";
+        public const string NsDsig = "http://www.w3.org/2000/09/xmldsig#";
+
+        public readonly Armazem Armazem;
+
+        /// <summary>Namespace of the types (Nfse, MensagemRetorno...).</summary>
+        protected string NsTipos = NsAbrasf;
+        /// <summary>ABRASF 1.0 form (Ginfes): per-message answer namespaces, RPS data inside InfNfse, cancel answered with Sucesso.</summary>
+        protected bool Versao1;
+        protected string VersaoLayout = "2.02";
+        protected string Retorno = "outputXML";
+
+        public ServidorAbrasf(int porta) : base(porta)
+        {
+            Armazem = new Armazem(100000000 + porta * 1000);
+        }
+
+        /// <summary>
+        /// Unqualified outputXML (return for Ginfes); a request in http://tempuri.org/ (the WCF-hosted ABRASF servers,
+        /// WebISS style) gets the WCF answer {operação}Result in that namespace.
+        /// </summary>
+        protected override XName ElementoRetorno(string operacao, XNamespace nsOperacao)
+        {
+            return nsOperacao == "http://tempuri.org/" ? nsOperacao + (operacao + "Result") : XName.Get(Retorno);
+        }
+
+        /// <summary>Namespace of the answer's root and of its own children, from the request's.</summary>
+        protected virtual XNamespace NsResposta(XNamespace nsEnvio)
+        {
+            return Versao1 ? XNamespace.Get(nsEnvio.NamespaceName.Replace("_envio", "_resposta")) : XNamespace.Get(NsTipos);
+        }
+
+        protected override string Operar(string operacao, IList<string> argumentos)
+        {
+            var dados = argumentos.Count == 0 ? "" : argumentos[argumentos.Count - 1];
+            XElement raiz;
+            try { raiz = XDocument.Parse(dados).Root; }
+            catch (Exception ex)
+            {
+                var nomeResposta = operacao.Replace("Recepcionar", "Enviar").Replace("V3", "") + "Resposta";
+                return Erro(XNamespace.Get(NsTipos), nomeResposta, new Mensagem("E160", "Arquivo em desacordo com o XML Schema: " + ex.Message, "Envie a mensagem XML do serviço em nfseDadosMsg"));
+            }
+
+            var ns = raiz.Name.Namespace;
+            switch (raiz.Name.LocalName)
+            {
+                case "EnviarLoteRpsEnvio": return Recepcionar(raiz, dados, false);
+                case "EnviarLoteRpsSincronoEnvio": return Recepcionar(raiz, dados, true);
+                case "GerarNfseEnvio": return Gerar(raiz, dados);
+                case "ConsultarSituacaoLoteRpsEnvio": return ConsultarSituacao(raiz);
+                case "ConsultarLoteRpsEnvio": return ConsultarLote(raiz);
+                case "ConsultarNfseRpsEnvio": return ConsultarRps(raiz);
+                case "ConsultarNfseEnvio":
+                case "ConsultarNfseFaixaEnvio":
+                case "ConsultarNfseServicoPrestadoEnvio": return ConsultarNfse(raiz);
+                case "CancelarNfseEnvio": return Cancelar(raiz, dados);
+            }
+            throw new FalhaSoap("Mensagem não reconhecida pelo serviço " + operacao + ": " + raiz.Name);
+        }
+
+        // ---------- recepção ----------
+
+        private string Recepcionar(XElement raiz, string dados, bool sincrono)
+        {
+            var nsR = NsResposta(raiz.Name.Namespace);
+            var nomeResposta = sincrono ? "EnviarLoteRpsSincronoResposta" : "EnviarLoteRpsResposta";
+            var elLote = raiz.Desc("LoteRps");
+            var numeroLote = elLote.Filho("NumeroLote").Texto();
+            var cnpj = Cnpj(elLote.Filho("Cnpj") ?? elLote.Filho("CpfCnpj"));
+            var listaRps = elLote.Filho("ListaRps").Filhos("Rps").ToList();
+
+            var erros = new List<Mensagem>();
+            if (elLote == null) erros.Add(new Mensagem("E160", "Arquivo em desacordo com o XML Schema: LoteRps não informado"));
+            if (string.IsNullOrEmpty(numeroLote)) erros.Add(new Mensagem("E88", "Número do lote não informado", "Informe o número do lote"));
+            if (string.IsNullOrEmpty(cnpj)) erros.Add(new Mensagem("E46", "CNPJ do prestador não informado", "Informe o CNPJ do prestador no lote"));
+            if (listaRps.Count == 0) erros.Add(new Mensagem("E160", "Lote sem RPS", "Informe ao menos um RPS em ListaRps"));
+            if (erros.Count == 0 && Armazem.Lotes.Any(l => l.Cnpj == cnpj && l.NumeroLote == numeroLote))
+                erros.Add(new Mensagem("E10", "Lote " + numeroLote + " já enviado por este prestador", "Informe um número de lote ainda não utilizado"));
+            if (erros.Count == 0)
+                VerificarAssinatura(dados, erros);
+            if (erros.Count > 0)
+                return Erro(nsR, nomeResposta, erros.ToArray());
+
+            var lote = new LoteArmazenado { Protocolo = Armazem.NovoProtocolo(), NumeroLote = numeroLote, Cnpj = cnpj, DataRecebimento = DateTime.Now };
+            Armazem.Lotes.Add(lote);
+
+            int quantidade;
+            if (!int.TryParse(elLote.Filho("QuantidadeRps").Texto(), out quantidade) || quantidade != listaRps.Count)
+                lote.Erros.Add(new Mensagem("E69", "Quantidade de RPS do lote (" + elLote.Filho("QuantidadeRps").Texto() + ") diferente da quantidade enviada (" + listaRps.Count + ")", "Corrija QuantidadeRps"));
+            Processar(lote, listaRps, elLote.Filho("InscricaoMunicipal").Texto());
+            Log(string.Format("lote {0} do CNPJ {1}: protocolo {2}, situação {3}, {4} nota(s)", numeroLote, cnpj, lote.Protocolo, lote.Situacao, lote.Notas.Count));
+
+            var resposta = new XElement(nsR + nomeResposta,
+                new XElement(nsR + "NumeroLote", numeroLote),
+                new XElement(nsR + "DataRecebimento", lote.DataRecebimento.ToString("yyyy-MM-ddTHH:mm:ss")),
+                new XElement(nsR + "Protocolo", lote.Protocolo));
+            if (sincrono)
+                resposta.Add(lote.Situacao == 4
+                    ? new XElement(nsR + "ListaNfse", lote.Notas.Select(n => CompNfse(nsR, n)))
+                    : ListaMensagens(nsR, lote.Erros));
+            return resposta.ToString(SaveOptions.DisableFormatting);
+        }
+
+        private string Gerar(XElement raiz, string dados)
+        {
+            var nsR = NsResposta(raiz.Name.Namespace);
+            var rps = raiz.Filho("Rps") ?? raiz.Desc("Rps");
+            var erros = new List<Mensagem>();
+            if (rps == null) erros.Add(new Mensagem("E160", "Arquivo em desacordo com o XML Schema: Rps não informado"));
+            else VerificarAssinatura(dados, erros);
+            if (erros.Count > 0)
+                return Erro(nsR, "GerarNfseResposta", erros.ToArray());
+
+            var inf = Inf(rps);
+            var cnpj = Cnpj(inf.Filho("Prestador"));
+            var lote = new LoteArmazenado { Protocolo = Armazem.NovoProtocolo(), NumeroLote = "", Cnpj = cnpj, DataRecebimento = DateTime.Now };
+            Armazem.Lotes.Add(lote);
+            Processar(lote, new List<XElement> { rps }, inf.Filho("Prestador").Desc("InscricaoMunicipal").Texto());
+            if (lote.Situacao != 4)
+                return Erro(nsR, "GerarNfseResposta", lote.Erros.ToArray());
+            return new XElement(nsR + "GerarNfseResposta",
+                new XElement(nsR + "ListaNfse", lote.Notas.Select(n => CompNfse(nsR, n)))).ToString(SaveOptions.DisableFormatting);
+        }
+
+        /// <summary>Checks every RPS; with any error the whole batch stays unissued (situação 3), else each RPS becomes a note.</summary>
+        private void Processar(LoteArmazenado lote, List<XElement> listaRps, string inscricaoLote)
+        {
+            var lidos = new List<NotaArmazenada>();
+            foreach (var rps in listaRps)
+            {
+                var inf = Inf(rps);
+                var id = inf.Desc("IdentificacaoRps");
+                var nota = new NotaArmazenada
+                {
+                    Cnpj = Cnpj(inf.Filho("Prestador")) ?? lote.Cnpj,
+                    InscricaoMunicipal = inf.Filho("Prestador").Desc("InscricaoMunicipal").Texto() ?? inscricaoLote,
+                    SerieRps = id.Filho("Serie").Texto(),
+                    TipoRps = id.Filho("Tipo").Texto(),
+                    ValorServicos = Xml.Decimal(inf.Desc("ValorServicos").Texto()),
+                    Aliquota = Xml.Decimal(inf.Desc("Aliquota").Texto()),
+                    Discriminacao = inf.Desc("Discriminacao").Texto(),
+                    CodigoMunicipio = inf.Filho("Servico").Desc("CodigoMunicipio").Texto() ?? inf.Desc("CodigoMunicipio").Texto(),
+                    Protocolo = lote.Protocolo,
+                    NumeroLote = lote.NumeroLote,
+                    Rps = inf
+                };
+                var rotulo = "RPS " + id.Filho("Numero").Texto() + "/" + nota.SerieRps + ": ";
+                if (id == null || !int.TryParse(id.Filho("Numero").Texto(), out nota.NumeroRps))
+                    lote.Erros.Add(new Mensagem("E11", rotulo + "número do RPS não informado ou inválido", "Informe IdentificacaoRps/Numero"));
+                if (!Xml.Data((inf.Filho("DataEmissao") ?? inf.Desc("DataEmissao")).Texto(), out nota.DataEmissaoRps))
+                    lote.Erros.Add(new Mensagem("E14", rotulo + "data de emissão do RPS não informada ou inválida", "Informe DataEmissao"));
+                if (nota.ValorServicos <= 0)
+                    lote.Erros.Add(new Mensagem("E28", rotulo + "valor dos serviços não informado", "Informe Servico/Valores/ValorServicos maior que zero"));
+                if (nota.Cnpj != lote.Cnpj)
+                    lote.Erros.Add(new Mensagem("E45", rotulo + "CNPJ do prestador (" + nota.Cnpj + ") diferente do CNPJ do lote (" + lote.Cnpj + ")", "Use o mesmo prestador no lote e nos RPS"));
+                if (Armazem.NotaPorRps(nota.Cnpj, nota.NumeroRps, nota.SerieRps) != null || lidos.Any(n => n.NumeroRps == nota.NumeroRps && n.SerieRps == nota.SerieRps))
+                    lote.Erros.Add(new Mensagem("E10", rotulo + "RPS já informado", "Informe um número de RPS ainda não convertido em NFS-e"));
+                lidos.Add(nota);
+            }
+            if (lote.Erros.Count > 0)
+            {
+                lote.Situacao = 3;
+                return;
+            }
+            foreach (var nota in lidos)
+                lote.Notas.Add(Armazem.Emitir(nota));
+            lote.Situacao = 4;
+        }
+
+        // ---------- consultas ----------
+
+        private string ConsultarSituacao(XElement raiz)
+        {
+            var nsR = NsResposta(raiz.Name.Namespace);
+            var lote = LoteDoPrestador(raiz);
+            if (lote == null)
+                return Erro(nsR, "ConsultarSituacaoLoteRpsResposta", ProtocoloInexistente(raiz));
+            return new XElement(nsR + "ConsultarSituacaoLoteRpsResposta",
+                new XElement(nsR + "NumeroLote", lote.NumeroLote),
+                new XElement(nsR + "Situacao", lote.Situacao)).ToString(SaveOptions.DisableFormatting);
+        }
+
+        private string ConsultarLote(XElement raiz)
+        {
+            var nsR = NsResposta(raiz.Name.Namespace);
+            var lote = LoteDoPrestador(raiz);
+            if (lote == null)
+                return Erro(nsR, "ConsultarLoteRpsResposta", ProtocoloInexistente(raiz));
+            if (lote.Situacao != 4)
+                return Erro(nsR, "ConsultarLoteRpsResposta", lote.Erros.ToArray());
+            var resposta = new XElement(nsR + "ConsultarLoteRpsResposta");
+            if (!Versao1) resposta.Add(new XElement(nsR + "Situacao", lote.Situacao));
+            resposta.Add(new XElement(nsR + "ListaNfse", lote.Notas.Select(n => CompNfse(nsR, n))));
+            return resposta.ToString(SaveOptions.DisableFormatting);
+        }
+
+        private string ConsultarRps(XElement raiz)
+        {
+            var nsR = NsResposta(raiz.Name.Namespace);
+            var id = raiz.Desc("IdentificacaoRps");
+            var cnpj = Cnpj(raiz.Desc("Prestador"));
+            int numero;
+            int.TryParse(id.Filho("Numero").Texto(), out numero);
+            var nota = Armazem.NotaPorRps(cnpj, numero, id.Filho("Serie").Texto());
+            if (nota == null)
+                return Erro(nsR, "ConsultarNfseRpsResposta", new Mensagem("E92", "RPS " + id.Filho("Numero").Texto() + "/" + id.Filho("Serie").Texto() + " não encontrado para o prestador " + cnpj, "Confira número, série e prestador do RPS"));
+            return new XElement(nsR + "ConsultarNfseRpsResposta", CompNfse(nsR, nota)).ToString(SaveOptions.DisableFormatting);
+        }
+
+        private string ConsultarNfse(XElement raiz)
+        {
+            var nsR = NsResposta(raiz.Name.Namespace);
+            var nomeResposta = raiz.Name.LocalName.Replace("Envio", "Resposta");
+            var cnpj = Cnpj(raiz.Desc("Prestador"));
+            IEnumerable<NotaArmazenada> notas = Armazem.Notas.Where(n => n.Cnpj == cnpj);
+            var numero = raiz.Desc("NumeroNfse").Texto();
+            var inicial = raiz.Desc("NumeroNfseInicial").Texto();
+            var final = raiz.Desc("NumeroNfseFinal").Texto();
+            DateTime de, ate;
+            if (!string.IsNullOrEmpty(numero))
+                notas = notas.Where(n => n.Numero == NumeroNota(numero));
+            else if (!string.IsNullOrEmpty(inicial))
+                notas = notas.Where(n => n.Numero >= NumeroNota(inicial) && n.Numero <= (string.IsNullOrEmpty(final) ? NumeroNota(inicial) : NumeroNota(final)));
+            if (Xml.Data(raiz.Desc("DataInicial").Texto(), out de) && Xml.Data(raiz.Desc("DataFinal").Texto(), out ate))
+                notas = notas.Where(n => n.DataEmissao.Date >= de.Date && n.DataEmissao.Date <= ate.Date);
+            var lista = notas.ToList();
+            if (lista.Count == 0)
+                return Erro(nsR, nomeResposta, new Mensagem("E78", "Não existe NFS-e para os parâmetros informados (prestador " + cnpj + (numero != null ? ", número " + numero : "") + ")", "Confira o número da NFS-e e o prestador"));
+            return new XElement(nsR + nomeResposta, new XElement(nsR + "ListaNfse", lista.Select(n => CompNfse(nsR, n)))).ToString(SaveOptions.DisableFormatting);
+        }
+
+        // ---------- cancelamento ----------
+
+        private string Cancelar(XElement raiz, string dados)
+        {
+            var nsR = NsResposta(raiz.Name.Namespace);
+            var inf = raiz.Desc("InfPedidoCancelamento") ?? raiz;
+            var idNfse = inf.Desc("IdentificacaoNfse") ?? inf;
+            var numeroTexto = idNfse.Filho("Numero").Texto() ?? inf.Desc("NumeroNfse").Texto();
+            var cnpj = Cnpj(idNfse) ?? Cnpj(raiz.Desc("Prestador"));
+            var erros = new List<Mensagem>();
+            if (string.IsNullOrEmpty(numeroTexto)) erros.Add(new Mensagem("E77", "Número da NFS-e não informado", "Informe IdentificacaoNfse/Numero"));
+            else VerificarAssinatura(dados, erros);
+            var nota = erros.Count == 0 ? Armazem.NotaPorNumero(cnpj, NumeroNota(numeroTexto)) : null;
+            if (erros.Count == 0 && nota == null)
+                erros.Add(new Mensagem("E78", "Número da NFS-e " + numeroTexto + " inexistente na base de dados para o prestador " + cnpj, "Confira o número da NFS-e"));
+            if (nota != null && nota.Cancelada)
+                erros.Add(new Mensagem("E79", "Essa NFS-e já está cancelada", "Confira o número da NFS-e"));
+            if (erros.Count > 0)
+                return Erro(nsR, "CancelarNfseResposta", erros.ToArray());
+
+            nota.Cancelada = true;
+            nota.DataCancelamento = DateTime.Now;
+            nota.CodigoCancelamento = inf.Desc("CodigoCancelamento").Texto();
+            Log("NFS-e " + nota.Numero + " do CNPJ " + nota.Cnpj + " cancelada");
+            if (Versao1)
+                return new XElement(nsR + "CancelarNfseResposta",
+                    new XElement(nsR + "Sucesso", "true"),
+                    new XElement(nsR + "DataHora", nota.DataCancelamento.ToString("yyyy-MM-ddTHH:mm:ss"))).ToString(SaveOptions.DisableFormatting);
+            return new XElement(nsR + "CancelarNfseResposta",
+                new XElement(nsR + "RetCancelamento", Cancelamento(nota))).ToString(SaveOptions.DisableFormatting);
+        }
+
+        // ---------- montagem ----------
+
+        protected XElement CompNfse(XNamespace nsR, NotaArmazenada n)
+        {
+            XNamespace t = NsTipos;
+            var inf = new XElement(t + "InfNfse", new XAttribute("Id", "nfse" + n.Numero),
+                new XElement(t + "Numero", NumeroFormatado(n)),
+                new XElement(t + "CodigoVerificacao", n.CodigoVerificacao),
+                new XElement(t + "DataEmissao", n.DataEmissao.ToString("yyyy-MM-ddTHH:mm:ss")),
+                new XElement(t + "IdentificacaoRps",
+                    new XElement(t + "Numero", n.NumeroRps),
+                    new XElement(t + "Serie", n.SerieRps),
+                    new XElement(t + "Tipo", n.TipoRps)),
+                new XElement(t + "DataEmissaoRps", n.DataEmissaoRps.ToString("yyyy-MM-dd")));
+            if (Versao1)
+            {
+                inf.Add(Copia(n.Rps.Filho("Servico"), t),
+                    new XElement(t + "ValorCredito", "0.00"),
+                    new XElement(t + "PrestadorServico",
+                        new XElement(t + "IdentificacaoPrestador", new XElement(t + "Cnpj", n.Cnpj), new XElement(t + "InscricaoMunicipal", n.InscricaoMunicipal))),
+                    Copia(n.Rps.Filho("Tomador"), t, "TomadorServico"),
+                    new XElement(t + "OrgaoGerador", new XElement(t + "CodigoMunicipio", n.CodigoMunicipio)));
+            }
+            else
+            {
+                var iss = Math.Round(n.ValorServicos * (n.Aliquota > 1 ? n.Aliquota / 100 : n.Aliquota), 2);
+                inf.Add(new XElement(t + "ValoresNfse",
+                        new XElement(t + "BaseCalculo", Xml.Valor(n.ValorServicos)),
+                        new XElement(t + "Aliquota", n.Aliquota.ToString(System.Globalization.CultureInfo.InvariantCulture)),
+                        new XElement(t + "ValorIss", Xml.Valor(iss)),
+                        new XElement(t + "ValorLiquidoNfse", Xml.Valor(n.ValorServicos))),
+                    new XElement(t + "PrestadorServico",
+                        new XElement(t + "IdentificacaoPrestador",
+                            new XElement(t + "CpfCnpj", new XElement(t + "Cnpj", n.Cnpj)),
+                            new XElement(t + "InscricaoMunicipal", n.InscricaoMunicipal))),
+                    new XElement(t + "OrgaoGerador", new XElement(t + "CodigoMunicipio", n.CodigoMunicipio)),
+                    new XElement(t + "DeclaracaoPrestacaoServico", Copia(n.Rps, t, "InfDeclaracaoPrestacaoServico")));
+            }
+            var comp = new XElement(nsR + "CompNfse", new XElement(t + "Nfse", new XAttribute("versao", VersaoLayout), inf));
+            if (n.Cancelada)
+                comp.Add(Cancelamento(n));
+            return comp;
+        }
+
+        private XElement Cancelamento(NotaArmazenada n)
+        {
+            XNamespace t = NsTipos;
+            var pedido = new XElement(t + "Pedido",
+                new XElement(t + "InfPedidoCancelamento",
+                    new XElement(t + "IdentificacaoNfse",
+                        new XElement(t + "Numero", NumeroFormatado(n)),
+                        Versao1 ? new XElement(t + "Cnpj", n.Cnpj) : new XElement(t + "CpfCnpj", new XElement(t + "Cnpj", n.Cnpj)),
+                        new XElement(t + "InscricaoMunicipal", n.InscricaoMunicipal),
+                        new XElement(t + "CodigoMunicipio", n.CodigoMunicipio)),
+                    new XElement(t + "CodigoCancelamento", n.CodigoCancelamento)));
+            var dataHora = n.DataCancelamento.ToString("yyyy-MM-ddTHH:mm:ss");
+            var confirmacao = Versao1
+                ? new XElement(t + "Confirmacao", pedido, new XElement(t + "InfConfirmacaoCancelamento", new XElement(t + "Sucesso", "true"), new XElement(t + "DataHora", dataHora)))
+                : new XElement(t + "Confirmacao", pedido, new XElement(t + "DataHora", dataHora));
+            return new XElement(t + "NfseCancelamento", confirmacao);
+        }
+
+        protected string Erro(XNamespace nsR, string nomeResposta, params Mensagem[] mensagens)
+        {
+            return new XElement(nsR + nomeResposta, ListaMensagens(nsR, mensagens)).ToString(SaveOptions.DisableFormatting);
+        }
+
+        protected virtual XElement ListaMensagens(XNamespace nsR, IEnumerable<Mensagem> mensagens)
+        {
+            XNamespace t = NsTipos;
+            return new XElement(nsR + "ListaMensagemRetorno", mensagens.Select(m =>
+                new XElement(t + "MensagemRetorno",
+                    new XElement(t + "Codigo", m.Codigo),
+                    new XElement(t + "Mensagem", m.Texto),
+                    new XElement(t + "Correcao", m.Correcao))));
+        }
+
+        /// <summary>
+        /// ABRASF 2.0x: year and 6 digits, e.g. 2026000001 (the 008 readers drop the first 4 or 6 characters, or read it
+        /// whole as an int); 1.0: the plain number.
+        /// </summary>
+        protected string NumeroFormatado(NotaArmazenada n)
+        {
+            return Versao1 ? n.Numero.ToString() : n.DataEmissao.Year + n.Numero.ToString("000000");
+        }
+
+        protected int NumeroNota(string texto)
+        {
+            var digitos = Xml.SoDigitos(texto) ?? "";
+            if (!Versao1 && digitos.Length >= 10) digitos = digitos.Substring(4);
+            int numero;
+            return int.TryParse(digitos, out numero) ? numero : -1;
+        }
+
+        private LoteArmazenado LoteDoPrestador(XElement raiz)
+        {
+            var lote = Armazem.Lote(raiz.Desc("Protocolo").Texto());
+            var cnpj = Cnpj(raiz.Desc("Prestador"));
+            return lote != null && (cnpj == null || cnpj == lote.Cnpj) ? lote : null;
+        }
+
+        private static Mensagem ProtocoloInexistente(XElement raiz)
+        {
+            return new Mensagem("E86", "Número do protocolo de recebimento " + raiz.Desc("Protocolo").Texto() + " inexistente para o prestador", "Confira o protocolo devolvido na recepção do lote");
+        }
+
+        private static void VerificarAssinatura(string dados, List<Mensagem> erros)
+        {
+            System.Security.Cryptography.X509Certificates.X509Certificate2 cert;
+            var falha = Assinatura.Verificar(dados, out cert);
+            if (falha != null)
+                erros.Add(new Mensagem("E1", falha, "Assine a mensagem com o certificado do prestador"));
+        }
+
+        protected static XElement Inf(XElement rps)
+        {
+            return rps.Filho("InfRps") ?? rps.Filho("InfDeclaracaoPrestacaoServico") ?? rps;
+        }
+
+        /// <summary>CNPJ (or CPF) held directly in el or in its CpfCnpj/IdentificacaoPrestador child.</summary>
+        protected static string Cnpj(XElement el)
+        {
+            if (el == null) return null;
+            if (el.Name.LocalName == "Cnpj" || el.Name.LocalName == "Cpf") return Xml.SoDigitos(el.Value);
+            var achado = el.Filho("Cnpj") ?? el.Filho("Cpf") ?? el.Filho("CpfCnpj").Filho("Cnpj") ?? el.Filho("CpfCnpj").Filho("Cpf")
+                         ?? el.Desc("Cnpj") ?? el.Desc("Cpf");
+            return achado == null ? null : Xml.SoDigitos(achado.Value);
+        }
+
+        /// <summary>Copy of a received element in the answer's types namespace, without its signatures.</summary>
+        protected static XElement Copia(XElement el, XNamespace ns, string nome = null)
+        {
+            if (el == null) return null;
+            return new XElement(ns + (nome ?? el.Name.LocalName),
+                el.Attributes().Where(a => !a.IsNamespaceDeclaration),
+                el.Nodes().Select(n =>
+                {
+                    var filho = n as XElement;
+                    if (filho == null) return (object)(n is XText ? new XText(((XText)n).Value) : null);
+                    return filho.Name.LocalName == "Signature" ? null : Copia(filho, ns);
+                }));
+        }
+    }
+}
