@@ -1,4 +1,4 @@
-// Stand-in (NFS-e): starts the five loopback NFS-e servers (ports 18091-18095, or from the first argument on) until Enter or Ctrl+C.
+// Stand-in (NFS-e): starts the five loopback NFS-e servers (ports 18091-18095, or from the first argument on) until Ctrl+C.
 using System;
 using System.Threading;
 

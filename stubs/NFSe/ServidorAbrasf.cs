@@ -1,7 +1,7 @@
 // Stand-in (NFS-e): loopback server of the ABRASF SOAP layout (2.0x, one namespace) and of its 1.0 form used by Ginfes (see ServidorGinfes).
 // Operations: RecepcionarLoteRps(Sincrono), GerarNfse, ConsultarSituacaoLoteRps, ConsultarLoteRps, ConsultarNfsePorRps,
 // ConsultarNfse(Faixa/ServicoPrestado), CancelarNfse; parameters nfseCabecMsg + nfseDadosMsg (or the data message alone);
-// the answer goes back in an unqualified outputXML element ({operação}Result for WCF-style requests in tempuri.org). The message is chosen by the data message's root element.
+// the answer goes back in an unqualified outputXML element ({operação}Result to the .NET-style clients, see ElementoRetorno). The message is chosen by the data message's root element.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,6 +13,7 @@ namespace NFSeStub
     {
         public const string NsAbrasf = "http://www.abrasf.org.br/nfse.xsd";
         public const string NsDsig = "http://www.w3.org/2000/09/xmldsig#";
+        public const string NsWsdlAbrasf = "http://nfse.abrasf.org.br";
 
         public readonly Armazem Armazem;
 
@@ -21,7 +22,8 @@ namespace NFSeStub
         /// <summary>ABRASF 1.0 form (Ginfes): per-message answer namespaces, RPS data inside InfNfse, cancel answered with Sucesso.</summary>
         protected bool Versao1;
         protected string VersaoLayout = "2.02";
-        protected string Retorno = "outputXML";
+        /// <summary>Fixed name of the unqualified return element (Ginfes: return); null chooses by the request (see ElementoRetorno).</summary>
+        protected string RetornoFixo;
 
         public ServidorAbrasf(int porta) : base(porta)
         {
@@ -29,12 +31,15 @@ namespace NFSeStub
         }
 
         /// <summary>
-        /// Unqualified outputXML (return for Ginfes); a request in http://tempuri.org/ (the WCF-hosted ABRASF servers,
-        /// WebISS style) gets the WCF answer {operação}Result in that namespace.
+        /// The ABRASF WSDL (operations in http://nfse.abrasf.org.br) answers in an unqualified outputXML; the .NET-hosted
+        /// servers (operations in their own namespace: tempuri.org, issnetonline...) in {operação}Result of that namespace;
+        /// Ginfes (RetornoFixo set) in an unqualified return.
         /// </summary>
         protected override XName ElementoRetorno(string operacao, XNamespace nsOperacao)
         {
-            return nsOperacao == "http://tempuri.org/" ? nsOperacao + (operacao + "Result") : XName.Get(Retorno);
+            if (RetornoFixo != null) return RetornoFixo;
+            if (nsOperacao == NsWsdlAbrasf || nsOperacao == XNamespace.None) return "outputXML";
+            return nsOperacao + (operacao + "Result");
         }
 
         /// <summary>Namespace of the answer's root and of its own children, from the request's.</summary>
@@ -330,9 +335,10 @@ namespace NFSeStub
                         new XElement(t + "CodigoMunicipio", n.CodigoMunicipio)),
                     new XElement(t + "CodigoCancelamento", n.CodigoCancelamento)));
             var dataHora = n.DataCancelamento.ToString("yyyy-MM-ddTHH:mm:ss");
+            var id = new XAttribute("Id", "canc" + n.Numero);
             var confirmacao = Versao1
-                ? new XElement(t + "Confirmacao", pedido, new XElement(t + "InfConfirmacaoCancelamento", new XElement(t + "Sucesso", "true"), new XElement(t + "DataHora", dataHora)))
-                : new XElement(t + "Confirmacao", pedido, new XElement(t + "DataHora", dataHora));
+                ? new XElement(t + "Confirmacao", id, pedido, new XElement(t + "InfConfirmacaoCancelamento", new XElement(t + "Sucesso", "true"), new XElement(t + "DataHora", dataHora)))
+                : new XElement(t + "Confirmacao", id, pedido, new XElement(t + "DataHora", dataHora));
             return new XElement(t + "NfseCancelamento", confirmacao);
         }
 

@@ -20,7 +20,7 @@ namespace NFSeStub
             NsTipos = NsTiposGinfes;
             Versao1 = true;
             VersaoLayout = "3";
-            Retorno = "return";
+            RetornoFixo = "return";
         }
 
         /// <summary>

@@ -306,7 +306,7 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
                         retorno.Situacao = (RetornoConsultaLoteNFSe.SituacaoLote)Enum.Parse(typeof(RetornoConsultaLoteNFSe.SituacaoLote), tempVal);
 
                     if (retorno.Situacao == RetornoConsultaLoteNFSe.SituacaoLote.NaoProcessado ||
-                        retorno.Situacao == RetornoConsultaLoteNFSe.SituacaoLote.NaoProcessado)
+                        retorno.Situacao == RetornoConsultaLoteNFSe.SituacaoLote.NaoRecebido)
                     {
                         retorno.MensagemRetorno = retorno.Situacao == RetornoConsultaLoteNFSe.SituacaoLote.NaoProcessado
                                                       ? "Lote ainda não processado."

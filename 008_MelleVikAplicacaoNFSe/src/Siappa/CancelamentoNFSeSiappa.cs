@@ -143,7 +143,7 @@ namespace MelleVik.Aplicacao.NFSe.Siappa
         {
             try
             {
-                var nameSpace = "http://www.hostnfe.example/HostNFe";
+                var nameSpace = "http://www.ixvinia.com.br/HostNFe";
 
                 var doc = XDocument.Parse(_xmlCancelaPadrao);
                 var raiz = doc.Root;

@@ -131,7 +131,7 @@ namespace MelleVik.Aplicacao.NFSe.SigIssWeb
         /// </summary>
         public string ConverteXmlConsultaNFSePorRps(string _xmlConsultaPadrao)
         {
-            var nameSpace = "http://www.hostnfe.example/HostNFe";
+            var nameSpace = "http://www.ixvinia.com.br/HostNFe";
 
             var doc = XDocument.Parse(_xmlConsultaPadrao);
             var raiz = doc.Root;

@@ -39,7 +39,7 @@ namespace MelleVik.Aplicacao.NFSe.SilTecnologia
         Certificado OCertificado;
 
         #region Namespace
-        private const string xmlns = "http://www.hostnfe.example/HostNFe";
+        private const string xmlns = "http://www.ixvinia.com.br/HostNFe";
         #endregion
 
 

@@ -248,7 +248,7 @@ namespace MelleVik.Aplicacao.NFSe.SilTecnologia
                 // The store location is picked from TipoLocal. The certificate must be installed
                 // in that location's My store, because SetCertificate below searches it by subject
                 // name.
-                StoreLocation local = _umCertificado.TipoLocal == Certificado.Local.MaquinaLocal ? StoreLocation.CurrentUser : StoreLocation.LocalMachine;
+                StoreLocation local = _umCertificado.TipoLocal == Certificado.Local.LocalMachine ? StoreLocation.LocalMachine : StoreLocation.CurrentUser;
 
                 Uri enderecoWebService = new Uri(this._urlWebService);
                 BasicHttpsBinding httpsBinding = new BasicHttpsBinding();
@@ -285,7 +285,7 @@ namespace MelleVik.Aplicacao.NFSe.SilTecnologia
         {
             try
             {
-                StoreLocation local = _umCertificado.TipoLocal == Certificado.Local.MaquinaLocal ? StoreLocation.CurrentUser : StoreLocation.LocalMachine;
+                StoreLocation local = _umCertificado.TipoLocal == Certificado.Local.LocalMachine ? StoreLocation.LocalMachine : StoreLocation.CurrentUser;
 
                 Uri enderecoWebService = new Uri(this._urlWebService);
                 BasicHttpsBinding httpsBinding = new BasicHttpsBinding();

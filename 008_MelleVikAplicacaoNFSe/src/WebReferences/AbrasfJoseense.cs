@@ -14,7 +14,6 @@ namespace MelleVik.Aplicacao.NFSe.AbrasfJoseense.Homologacao
     {
         public NotaFiscalSoap()
         {
-            this.Url = "";
         }
 
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://tempuri.org/RecepcionarLoteRpsV3", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
@@ -147,7 +146,6 @@ namespace MelleVik.Aplicacao.NFSe.AbrasfJoseense.Producao
     {
         public NotaFiscalSoap()
         {
-            this.Url = "";
         }
 
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://tempuri.org/RecepcionarLoteRpsV3", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]

@@ -14,7 +14,6 @@ namespace MelleVik.Aplicacao.NFSe.Betha.homologacao
     {
         public NfseWSService()
         {
-            this.Url = "";
         }
 
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Bare)]
@@ -104,7 +103,6 @@ namespace MelleVik.Aplicacao.NFSe.Betha.producao
     {
         public NfseWSService()
         {
-            this.Url = "";
         }
 
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Bare)]

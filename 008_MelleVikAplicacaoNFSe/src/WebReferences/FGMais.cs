@@ -14,7 +14,6 @@ namespace MelleVik.Aplicacao.NFSe.FGMaisEnvio.homologacao
     {
         public webservice()
         {
-            this.Url = "";
         }
 
         [System.Web.Services.Protocols.SoapRpcMethodAttribute("urn:webservice#EnvNfe", RequestNamespace="urn:webservice", ResponseNamespace="urn:webservice")]
@@ -43,7 +42,6 @@ namespace MelleVik.Aplicacao.NFSe.FGMaisEnvio.producao
     {
         public webservice()
         {
-            this.Url = "";
         }
 
         [System.Web.Services.Protocols.SoapRpcMethodAttribute("urn:webservice#EnvNfe", RequestNamespace="urn:webservice", ResponseNamespace="urn:webservice")]
@@ -72,7 +70,6 @@ namespace MelleVik.Aplicacao.NFSe.FGMaisConsulta.producao
     {
         public webservice()
         {
-            this.Url = "";
         }
 
         [System.Web.Services.Protocols.SoapRpcMethodAttribute("urn:webservice#ConsultaNfe", RequestNamespace="urn:webservice", ResponseNamespace="urn:webservice")]
@@ -101,7 +98,6 @@ namespace MelleVik.Aplicacao.NFSe.FGMaisCancelamento.producao
     {
         public webservice()
         {
-            this.Url = "";
         }
 
         [System.Web.Services.Protocols.SoapRpcMethodAttribute("urn:webservice#CancelaNfe", RequestNamespace="urn:webservice", ResponseNamespace="urn:webservice")]

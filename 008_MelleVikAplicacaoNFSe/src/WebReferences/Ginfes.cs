@@ -14,7 +14,6 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes.homologacao
     {
         public ServiceGinfesImplService()
         {
-            this.Url = "";
         }
 
         [System.Web.Services.Protocols.SoapRpcMethodAttribute("", RequestNamespace="http://homologacao.ginfes.com.br", ResponseNamespace="http://homologacao.ginfes.com.br", Use=System.Web.Services.Description.SoapBindingUse.Literal)]
@@ -85,7 +84,6 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes.producao
     {
         public ServiceGinfesImplService()
         {
-            this.Url = "";
         }
 
         [System.Web.Services.Protocols.SoapRpcMethodAttribute("", RequestNamespace="http://producao.ginfes.com.br", ResponseNamespace="http://producao.ginfes.com.br", Use=System.Web.Services.Description.SoapBindingUse.Literal)]

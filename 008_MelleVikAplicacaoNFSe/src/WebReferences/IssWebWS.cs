@@ -16,7 +16,6 @@ namespace MelleVik.Aplicacao.NFSe.Fiorilli
     {
         public IssWebWS()
         {
-            this.Url = "";
         }
 
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("", RequestNamespace="http://ws.issweb.fiorilli.com.br/", ResponseNamespace="http://ws.issweb.fiorilli.com.br/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]

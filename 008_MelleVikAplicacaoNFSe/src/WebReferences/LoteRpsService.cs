@@ -14,7 +14,6 @@ namespace MelleVik.Aplicacao.NFSe.DSF
     {
         public LoteRpsService()
         {
-            this.Url = "";
         }
 
         [System.Web.Services.Protocols.SoapRpcMethodAttribute("", RequestNamespace="http://proces.wsnfe2.dsfnet.com.br", ResponseNamespace="http://proces.wsnfe2.dsfnet.com.br")]

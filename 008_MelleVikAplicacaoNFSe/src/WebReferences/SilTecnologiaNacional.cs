@@ -14,7 +14,6 @@ namespace MelleVik.Aplicacao.NFSe.SilTecnologiaNacional.Homologacao
     {
         public NotaFiscalNacionalService()
         {
-            this.Url = "";
         }
 
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("", RequestNamespace="http://nfse.siltecnologia.com.br/nacional", ResponseNamespace="http://nfse.siltecnologia.com.br/nacional", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
@@ -45,7 +44,6 @@ namespace MelleVik.Aplicacao.NFSe.SilTecnologiaNacional.Producao
     {
         public NotaFiscalNacionalService()
         {
-            this.Url = "";
         }
 
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("", RequestNamespace="http://nfse.siltecnologia.com.br/nacional", ResponseNamespace="http://nfse.siltecnologia.com.br/nacional", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]

@@ -14,7 +14,6 @@ namespace MelleVik.Aplicacao.NFSe.WSETransparencia
     {
         public ws_nfe()
         {
-            this.Url = "";
         }
 
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("NFeaction/AWS_NFE.PROCESSARPS", RequestElementName="ws_nfe.PROCESSARPS", ResponseElementName="ws_nfe.PROCESSARPSResponse", RequestNamespace="NFe", ResponseNamespace="NFe", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
@@ -356,7 +355,6 @@ namespace MelleVik.Aplicacao.NFSe.WSETransparencia_V400
     {
         public ws_nfe()
         {
-            this.Url = "";
         }
 
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("NFeaction/AWS_NFE.CONSULTANOTASPROTOCOLO", RequestElementName="ws_nfe.CONSULTANOTASPROTOCOLO", ResponseElementName="ws_nfe.CONSULTANOTASPROTOCOLOResponse", RequestNamespace="NFe", ResponseNamespace="NFe", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]

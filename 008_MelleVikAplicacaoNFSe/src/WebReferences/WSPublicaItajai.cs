@@ -14,7 +14,6 @@ namespace MelleVik.Aplicacao.NFSe.WSPublicaItajai
     {
         public ServicesService()
         {
-            this.Url = "";
         }
 
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("", RequestNamespace="http://service.nfse.integracao.ws.publica/", ResponseNamespace="http://service.nfse.integracao.ws.publica/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]

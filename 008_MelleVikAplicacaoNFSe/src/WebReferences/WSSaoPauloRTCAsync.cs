@@ -14,7 +14,6 @@ namespace MelleVik.Aplicacao.NFSe.WSSaoPauloRTCAsync
     {
         public LoteNFeAsync()
         {
-            this.Url = "";
         }
 
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://www.prefeitura.sp.gov.br/nfe/ws/envioLoteRpsAsync", RequestElementName="EnvioLoteRpsAsyncRequest", RequestNamespace="http://www.prefeitura.sp.gov.br/nfe", ResponseElementName="EnvioLoteRpsAsyncResponse", ResponseNamespace="http://www.prefeitura.sp.gov.br/nfe", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]

@@ -14,7 +14,6 @@ namespace MelleVik.Aplicacao.NFSe.WSSiappaCancelarNFSe
     {
         public ws_cancela_nfse_x_pnfse()
         {
-            this.Url = "";
         }
 
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("Siappaaction/AWS_CANCELA_NFSE_X_PNFSE.Execute", RequestElementName="ws_cancela_nfse_x_pnfse.Execute", ResponseElementName="ws_cancela_nfse_x_pnfse.ExecuteResponse", RequestNamespace="Siappa", ResponseNamespace="Siappa", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
@@ -76,7 +75,6 @@ namespace MelleVik.Aplicacao.NFSe.WSSiappaGerarNFSe
     {
         public ws_gera_nfse_x_pnfse()
         {
-            this.Url = "";
         }
 
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("Siappaaction/AWS_GERA_NFSE_X_PNFSE.Execute", RequestElementName="ws_gera_nfse_x_pnfse.Execute", ResponseElementName="ws_gera_nfse_x_pnfse.ExecuteResponse", RequestNamespace="Siappa", ResponseNamespace="Siappa", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]

@@ -14,7 +14,6 @@ namespace MelleVik.Aplicacao.NFSe.WSSilTecnologiaEntrada
     {
         public WSEntradaService()
         {
-            this.Url = "";
         }
 
         [System.Web.Services.Protocols.SoapRpcMethodAttribute("", RequestNamespace="http://ws.nfd.siltecnologia.com.br", ResponseNamespace="http://ws.nfd.siltecnologia.com.br")]
@@ -53,7 +52,6 @@ namespace MelleVik.Aplicacao.NFSe.WSSilTecnologiaSaida
     {
         public WSSaidaService()
         {
-            this.Url = "";
         }
 
         [System.Web.Services.Protocols.SoapRpcMethodAttribute("", RequestNamespace="http://ws.nfd.siltecnologia.com.br", ResponseNamespace="http://ws.nfd.siltecnologia.com.br")]

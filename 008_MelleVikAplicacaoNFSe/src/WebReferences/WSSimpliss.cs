@@ -14,7 +14,6 @@ namespace MelleVik.Aplicacao.NFSe.WSSimpliss
     {
         public NfseService()
         {
-            this.Url = "";
         }
 
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://www.sistema.com.br/Sistema.Ws.Nfse/INfseService/RecepcionarLoteRps", RequestNamespace="http://www.sistema.com.br/Sistema.Ws.Nfse", ResponseNamespace="http://www.sistema.com.br/Sistema.Ws.Nfse", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]

@@ -14,7 +14,6 @@ namespace MelleVik.Aplicacao.NFSe.WebServiceIssNet.homologacao
     {
         public Servicos()
         {
-            this.Url = "";
         }
 
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://www.issnetonline.com.br/webservice/nfd/RecepcionarLoteRps", RequestNamespace="http://www.issnetonline.com.br/webservice/nfd", ResponseNamespace="http://www.issnetonline.com.br/webservice/nfd", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
@@ -77,7 +76,6 @@ namespace MelleVik.Aplicacao.NFSe.WebServiceIssNet.Producao
     {
         public Servicos()
         {
-            this.Url = "";
         }
 
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://www.issnetonline.com.br/webservice/nfd/RecepcionarLoteRps", RequestNamespace="http://www.issnetonline.com.br/webservice/nfd", ResponseNamespace="http://www.issnetonline.com.br/webservice/nfd", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]

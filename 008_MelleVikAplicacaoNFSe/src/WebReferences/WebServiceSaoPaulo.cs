@@ -14,7 +14,6 @@ namespace MelleVik.Aplicacao.NFSe.WebServiceSaoPaulo
     {
         public LoteNFe()
         {
-            this.Url = "";
         }
 
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://www.prefeitura.sp.gov.br/nfe/ws/envioRPS", RequestElementName="EnvioRPSRequest", RequestNamespace="http://www.prefeitura.sp.gov.br/nfe", ResponseElementName="EnvioRPSResponse", ResponseNamespace="http://www.prefeitura.sp.gov.br/nfe", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]

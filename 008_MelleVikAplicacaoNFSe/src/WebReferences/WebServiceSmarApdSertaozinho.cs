@@ -14,7 +14,6 @@ namespace MelleVik.Aplicacao.NFSe.WebServiceSmarApdSertaozinho
     {
         public NfseWSService()
         {
-            this.Url = "";
         }
 
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://nfse.abrasf.org.br/GerarNfse", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Bare)]

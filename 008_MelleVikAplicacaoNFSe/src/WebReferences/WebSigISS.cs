@@ -14,7 +14,6 @@ namespace MelleVik.Aplicacao.NFSe.WebSigISS
     {
         public WebServiceSigISS()
         {
-            this.Url = "";
         }
 
         [System.Web.Services.Protocols.SoapRpcMethodAttribute("urn:sigiss_ws#GerarNota", RequestNamespace="urn:sigiss_ws", ResponseNamespace="urn:sigiss_ws")]

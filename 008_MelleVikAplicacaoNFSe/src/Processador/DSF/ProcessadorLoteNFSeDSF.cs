@@ -39,7 +39,7 @@ namespace MelleVik.Aplicacao.NFSe.Processador.DSF
         /// <summary>
         /// Namespace of the standard input layout, used for every lookup in the transform methods.
         /// </summary>
-        private const string xmlnsHost = "http://www.hostnfe.example/HostNFe";
+        private const string xmlnsHost = "http://www.ixvinia.com.br/HostNFe";
 
         /// <summary>
         /// The processing type picks between single-RPS and batch handling in the older layout. It

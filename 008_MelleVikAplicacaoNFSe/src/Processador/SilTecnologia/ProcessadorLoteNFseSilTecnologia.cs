@@ -33,7 +33,7 @@ namespace MelleVik.Aplicacao.NFSe.Processador.SilTecnologia
     private Modelo.Entidades.NFSe.WebServiceNFSe _webService;
     private Modelo.Entidades.TipoAmbiente _tipoAmbiente;
     private Modelo.Entidades.NFSe.NotaFiscalServico nota;
-    private const string xmlnsHost = "http://www.hostnfe.example/HostNFe";
+    private const string xmlnsHost = "http://www.ixvinia.com.br/HostNFe";
     private const string xmlns = "http://www.abrasf.org.br/nfse.xsd";
 
     public ProcessadorLoteNFseSilTecnologia(Modelo.Entidades.TipoProcessamento tipoProcessamento)
