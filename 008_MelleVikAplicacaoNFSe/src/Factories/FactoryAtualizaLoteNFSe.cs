@@ -55,7 +55,7 @@ namespace MelleVik.Aplicacao.NFSe.Factories
                 case EnumTipoSistema.DSFSistemas:
                     atualiza = new AtualizaLoteNFSeDSF();
                     break;
-                // Four system types share one updater, so a change to AtualizaLoteNFSeAbrasf
+                // The ABRASF system types share one updater, so a change to AtualizaLoteNFSeAbrasf
                 // affects all of them.
                 case EnumTipoSistema.ABRASF:
                 case EnumTipoSistema.NotaBlu:

@@ -69,7 +69,7 @@ namespace MelleVik.Aplicacao.NFSe.Factories
                                                                 urlWebService, certificado,
                                                                 configProxy, xmlCancelamento);
                     break;
-                // These four system types share one cancellation class, so a change to
+                // The ABRASF system types share one cancellation class, so a change to
                 // CancelamentoNFSeAbrasf affects all of them.
                 case EnumTipoSistema.ABRASF:
                 case EnumTipoSistema.CDATAV2:

@@ -127,7 +127,7 @@ namespace MelleVik.Aplicacao.NFSe.Factories
                 case EnumTipoSistema.Publica:
                     consulta = new ConsultaNotaRpsNFSePublica(emitente, tipoAmbiente, urlWebService, certificado, configProxy);
                     break;
-                // NotaBlu gets the same ABRASF class as the three labels above, in a separate
+                // NotaBlu gets the same ABRASF class as the labels above, in a separate
                 // case.
                 case EnumTipoSistema.NotaBlu:
                     consulta = new ConsultaNotaRpsNFSeAbrasf(emitente, tipoAmbiente, urlWebService, certificado, configProxy);

@@ -45,7 +45,7 @@ namespace MelleVik.Aplicacao.NFSe.Factories
                 case EnumTipoSistema.DSF:
                     envioLote = new EnvioLoteDSF(tipoAmbiente, urlWebService, certificado, configProxy);
                     break;
-                // The four standards share one implementation. tipoSistema is passed on so it can
+                // The ABRASF standards share one implementation. tipoSistema is passed on so it can
                 // tell them apart.
                 case EnumTipoSistema.Abrasf202:
                 case EnumTipoSistema.Abrasf203:

@@ -108,6 +108,14 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Abrasf
                 case EnumTipoSistema.iiSystem:
                 case EnumTipoSistema.Equiplano:
                 case EnumTipoSistema.WebIss:
+                case EnumTipoSistema.Abrasf202:
+                case EnumTipoSistema.Abrasf203:
+                case EnumTipoSistema.Abrasf204:
+                case EnumTipoSistema.Abaco:
+                case EnumTipoSistema.ABRASF:
+                case EnumTipoSistema.ABRASFV2:
+                case EnumTipoSistema.CDATAV2:
+                case EnumTipoSistema.NotaBlu:
                 case EnumTipoSistema.Recife:
                 case EnumTipoSistema.Taubate:
                 case EnumTipoSistema.Fiorilli:
@@ -155,6 +163,14 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Abrasf
                     case EnumTipoSistema.iiSystem:
                     case EnumTipoSistema.Equiplano:
                     case EnumTipoSistema.WebIss:
+                    case EnumTipoSistema.Abrasf202:
+                    case EnumTipoSistema.Abrasf203:
+                    case EnumTipoSistema.Abrasf204:
+                    case EnumTipoSistema.Abaco:
+                    case EnumTipoSistema.ABRASF:
+                    case EnumTipoSistema.ABRASFV2:
+                    case EnumTipoSistema.CDATAV2:
+                    case EnumTipoSistema.NotaBlu:
                     case EnumTipoSistema.Recife:
                     case EnumTipoSistema.Taubate:
                     case EnumTipoSistema.Fiorilli:
@@ -293,6 +309,14 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Abrasf
                 case EnumTipoSistema.iiSystem:
                 case EnumTipoSistema.Equiplano:
                 case EnumTipoSistema.WebIss:
+                case EnumTipoSistema.Abrasf202:
+                case EnumTipoSistema.Abrasf203:
+                case EnumTipoSistema.Abrasf204:
+                case EnumTipoSistema.Abaco:
+                case EnumTipoSistema.ABRASF:
+                case EnumTipoSistema.ABRASFV2:
+                case EnumTipoSistema.CDATAV2:
+                case EnumTipoSistema.NotaBlu:
                 case EnumTipoSistema.Recife:
                 case EnumTipoSistema.Taubate:
                 case EnumTipoSistema.Fiorilli:

@@ -59,12 +59,18 @@ namespace MelleVik.Aplicacao.NFSe.Processador.NFSeSaoPaulo
         }
 
         /// <summary>
-        /// São Paulo receives the RPS in its own layout (PedidoEnvioRPS), so the XML is handed on
-        /// unchanged to ObterLote.
+        /// São Paulo takes the RPS only in its own layout (PedidoEnvioRPS) through ObterLote; there
+        /// is no XML padrão conversion for it.
         /// </summary>
-        public string TransformarXmlLotePadraoEmXmlEspecifico(string xmlPadrao) => xmlPadrao;
+        public string TransformarXmlLotePadraoEmXmlEspecifico(string xmlPadrao)
+        {
+            throw new NotImplementedException("Sistema SaoPaulo não implementado Xml Padrão");
+        }
 
-        public string TransformarXmlGerarNFSePadraoEmXmlEspecifico(string xmlPadrao) => xmlPadrao;
+        public string TransformarXmlGerarNFSePadraoEmXmlEspecifico(string xmlPadrao)
+        {
+            throw new NotImplementedException("Sistema SaoPaulo não implementado Xml Padrão");
+        }
 
         public void SetConfiguracao(Emitente emitente, Certificado certificado, System.Security.Cryptography.X509Certificates.X509Certificate2 certificadoX509, IRepositorioLoteNFSe repoLoteNFSe, WebServiceNFSe webService, string xmlAdicional)
         {
