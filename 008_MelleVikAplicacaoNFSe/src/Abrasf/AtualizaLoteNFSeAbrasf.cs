@@ -23,8 +23,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
         {
             try
             {
-                // Every response in the batch is written onto the first note of the list. With
-                // several responses, the last one parsed wins.
+                // Each response is written onto the note of the batch with the same RPS number.
                 foreach (string xmlNota in retornoConsulta.XmlNotas)
                 {
                     // XDocument.Parse throws XmlException on empty or malformed text, which is
@@ -48,11 +47,10 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                     {
                         throw new ApplicationException("Ocorreram problemas ao ler o xml (Elemento InfNfse) de Retorno da Consulta na atualizacao do Lote");
                     }
-                    NotaFiscalServico nota = null;
-                    // With an empty list the response is still parsed, so malformed XML is still
-                    // reported, but no note is updated.
-                    if (lote.ListaDeNotasFiscaisServico.Count() > 0)
-                        nota = lote.ListaDeNotasFiscaisServico.First();
+                    // A response whose RPS is not in the batch is still parsed, so malformed XML is
+                    // still reported, but no note is updated.
+                    string numeroRps = x2.Descendants(XName.Get("IdentificacaoRps", "http://www.abrasf.org.br/nfse.xsd")).Elements(XName.Get("Numero", "http://www.abrasf.org.br/nfse.xsd")).FirstOrDefault()?.Value;
+                    NotaFiscalServico nota = lote.ListaDeNotasFiscaisServico.FirstOrDefault(n => n.NumeroRps.ToString() == numeroRps);
 
                     XElement y1 = x2.Element(XName.Get("CodigoVerificacao", "http://www.abrasf.org.br/nfse.xsd"));
                     string codVerificacao = y1.Value;

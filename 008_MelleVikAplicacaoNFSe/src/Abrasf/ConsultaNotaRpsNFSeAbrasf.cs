@@ -563,7 +563,9 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
 
                     _mensagemRetorno.XmlNotas = notaFiscal.ToString(SaveOptions.DisableFormatting);
                     _mensagemRetorno.Erro = false;
-                    _mensagemRetorno.MensagemRetorno = "A Nota Fiscal Autorizada";
+                    // A CompNfse carrying NfseCancelamento is a cancelled note.
+                    _mensagemRetorno.NotaCancelada = notaFiscal.Element(XName.Get("NfseCancelamento", "http://www.abrasf.org.br/nfse.xsd")) != null;
+                    _mensagemRetorno.MensagemRetorno = _mensagemRetorno.NotaCancelada ? "Nota Fiscal Cancelada" : "A Nota Fiscal Autorizada";
                 }
             }
 

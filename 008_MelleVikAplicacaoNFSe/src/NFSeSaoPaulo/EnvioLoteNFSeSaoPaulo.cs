@@ -431,6 +431,7 @@ namespace MelleVik.Aplicacao.NFSe.NFSeSaoPaulo
                         sbErro.Append("; Codigo: " + cod + " - " + msg);
                 }
             }
+            retorno.MensagemRetorno = $"{sbAlerta} - {sbErro}";
 
             return retorno;
         }

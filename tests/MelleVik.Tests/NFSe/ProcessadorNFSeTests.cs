@@ -13,10 +13,10 @@ namespace MelleVik.Tests.NFSe
     /// <summary>The host's unified XML taken through the city processors, and the NFS-e factories.</summary>
     public class ProcessadorNFSeTests
     {
-        const string Host = "http://www.ixvinia.com.br/HostNFe";
+        internal const string Host = "http://www.ixvinia.com.br/HostNFe";
         const string Valores = "<Ixvinia_BaseCalculo>100.00</Ixvinia_BaseCalculo><Ixvinia_CSTPisCofins>01</Ixvinia_CSTPisCofins><Ixvinia_BasePisCofins>0</Ixvinia_BasePisCofins><Ixvinia_BasePisCofins_Escriturado>0</Ixvinia_BasePisCofins_Escriturado><Ixvinia_AliqPis>0</Ixvinia_AliqPis><Ixvinia_AliqPis_Escriturado>0</Ixvinia_AliqPis_Escriturado><Ixvinia_ValorPis_Escriturado>0</Ixvinia_ValorPis_Escriturado><Ixvinia_AliqCofins>0</Ixvinia_AliqCofins><Ixvinia_AliqCofins_Escriturado>0</Ixvinia_AliqCofins_Escriturado><Ixvinia_ValorCofins_Escriturado>0</Ixvinia_ValorCofins_Escriturado><Ixvinia_AliqInss>0</Ixvinia_AliqInss><Ixvinia_AliqIr>0</Ixvinia_AliqIr><Ixvinia_AliqCsll>0</Ixvinia_AliqCsll><ValTotTributos>0</ValTotTributos><Ixvinia_ValorLiquidoNfse>100.00</Ixvinia_ValorLiquidoNfse><Ixvinia_ValorIssRetido>0</Ixvinia_ValorIssRetido>";
-        static readonly string Unificado = "<Ixvinia xmlns=\"" + Host + "\"><Ixvinia_Identificacao><Ixvinia_Ambiente>Homologacao</Ixvinia_Ambiente><Ixvinia_IbgePrestador>3550308</Ixvinia_IbgePrestador></Ixvinia_Identificacao>"
-            + "<EnviarLoteRpsEnvio><LoteRps><NumeroLote>7</NumeroLote><Quantidade>1</Quantidade><ListaRps><InfDeclaracaoPrestacaoServico Id=\"1\">"
+        internal static readonly string Unificado = "<Ixvinia xmlns=\"" + Host + "\"><Ixvinia_Identificacao><Ixvinia_CNPJEmitente>10426147000100</Ixvinia_CNPJEmitente><Ixvinia_CodSiafiPrestador>7107</Ixvinia_CodSiafiPrestador><Ixvinia_Ambiente>Homologacao</Ixvinia_Ambiente><Ixvinia_IbgePrestador>3550308</Ixvinia_IbgePrestador></Ixvinia_Identificacao>"
+            + "<EnviarLoteRpsEnvio><LoteRps><NumeroLote>7</NumeroLote><QuantidadeRps>1</QuantidadeRps><ListaRps><InfDeclaracaoPrestacaoServico Id=\"1\">"
             + "<Rps Id=\"1\"><IdentificacaoRps><Numero>15</Numero><Serie>1</Serie><TipoRps>1</TipoRps></IdentificacaoRps><DataEmissao>2026-12-14T10:00:00</DataEmissao><Status>1</Status></Rps><Competencia>2026-12-14</Competencia>"
             + "<Servico><Valores><ValorServicos>100.00</ValorServicos><ValorDeducoes>0</ValorDeducoes><ValorPis>0</ValorPis><ValorCofins>0</ValorCofins><ValorInss>0</ValorInss><ValorIr>0</ValorIr><ValorCsll>0</ValorCsll><OutrasRetencoes>0</OutrasRetencoes><ValorIss>2.00</ValorIss><Aliquota>2.00</Aliquota><DescontoIncondicionado>0</DescontoIncondicionado><DescontoCondicionado>0</DescontoCondicionado>" + Valores
             + "<Ixvinia_TotTrib><Ixvinia_vTotTrib><Ixvinia_vTotTribFed>0</Ixvinia_vTotTribFed><Ixvinia_vTotTribEst>0</Ixvinia_vTotTribEst><Ixvinia_vTotTribMun>0</Ixvinia_vTotTribMun></Ixvinia_vTotTrib></Ixvinia_TotTrib></Valores>"
@@ -28,7 +28,7 @@ namespace MelleVik.Tests.NFSe
             + "<RegimeEspecialTributacao>0</RegimeEspecialTributacao><OptanteSimplesNacional>2</OptanteSimplesNacional><IncentivoFiscal>2</IncentivoFiscal><ConstrucaoCivil><CodigoObra/><Art/></ConstrucaoCivil>"
             + "<IBSCBS><valores><trib><gIBSCBS><CST>000</CST><cClassTrib>000001</cClassTrib></gIBSCBS></trib></valores></IBSCBS></InfDeclaracaoPrestacaoServico></ListaRps></LoteRps></EnviarLoteRpsEnvio></Ixvinia>";
 
-        static IProcessadorLoteNFSe Processador(EnumTipoSistema sistema, TipoProcessamento tipo, VersaoSchemaNfse versao, X509Certificate2 certificado = null)
+        internal static IProcessadorLoteNFSe Processador(EnumTipoSistema sistema, TipoProcessamento tipo, VersaoSchemaNfse versao, X509Certificate2 certificado = null)
         {
             var emitente = new Emitente { CNPJ = "10426147000100", InscricaoMunicipal = "12345", RazaoSocial = "MELLEVIK EMISSOR DE TESTE LTDA", TipoSistema = sistema, VersaoNfse = versao };
             var processador = FactoryProcessadorLoteNFSe.NewProcessadorLoteNFSe(sistema, tipo);
@@ -56,7 +56,7 @@ namespace MelleVik.Tests.NFSe
             Assert.Contains(doc.Descendants(), e => e.Name.LocalName == elementoNumeroRps && e.Value == "15");
         }
 
-        static X509Certificate2 CertificadoDeTeste()
+        internal static X509Certificate2 CertificadoDeTeste()
         {
             var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadOnly);

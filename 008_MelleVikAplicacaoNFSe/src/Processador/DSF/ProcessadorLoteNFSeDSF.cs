@@ -786,7 +786,7 @@ namespace MelleVik.Aplicacao.NFSe.Processador.DSF
                 // padded to "NF   ".
                 infRecebido.AppendLine("<SerieRPS>NF</SerieRPS>");
                 infRecebido.AppendLine("<NumeroRPS>" + SecurityElement.Escape(idRps) + "</NumeroRPS>");
-                infRecebido.AppendLine("<DataEmissaoRPS>" + SecurityElement.Escape(infIdentificacaoRps.Element(XName.Get("DataEmissao", xmlnsHost))?.Value) + "</DataEmissaoRPS>");
+                infRecebido.AppendLine("<DataEmissaoRPS>" + SecurityElement.Escape(infRPS.Element(XName.Get("DataEmissao", xmlnsHost))?.Value) + "</DataEmissaoRPS>");
                 infRecebido.AppendLine("<SituacaoRPS>N</SituacaoRPS>");
                 infRecebido.AppendLine("<SeriePrestacao>99</SeriePrestacao>");
 
@@ -959,7 +959,7 @@ namespace MelleVik.Aplicacao.NFSe.Processador.DSF
                 DateTime.TryParse(elRps.Element(XName.Get("DataEmissao", xmlnsHost))?.Value, out var dataEmissao);
                 DateTime competencia = new DateTime(dataEmissao.Year, dataEmissao.Month, 1);
 
-                var typeTag = _tipoProcessamento == TipoProcessamento.Lote_Assincrono ? "EnviarLoteRpsSincrono" : "EnviarLoteRpsEnvio";
+                var typeTag = _tipoProcessamento == TipoProcessamento.Lote_Assincrono ? "EnviarLoteRpsEnvio" : "EnviarLoteRpsSincrono";
                 // Number, series and type are concatenated, so 42, "NF" and "1" give "ID_42NF1".
                 // The signing step derives the SignatureValue Id from this value.
                 string id = string.Format("ID_{0}{1}{2}", nroRps, serieRps, tipoRps);

@@ -46,9 +46,9 @@ namespace MelleVik.Aplicacao.NFSe.Processador.NFSeSaoPaulo
             _loteAProcessar.Emitente = _emitente;
             _loteAProcessar.Certificado = _certificado;
             _loteAProcessar.WebService = _webService;
-            // Only Assincrono and Sincrono are accepted. Any other type throws before the XML is
-            // read.
-            if (_tipoProcessamento == TipoProcessamento.Assincrono || _tipoProcessamento == TipoProcessamento.Sincrono)
+            // Assincrono, Sincrono and GerarNFSe (the single RPS the message names) are accepted.
+            // Any other type throws before the XML is read.
+            if (_tipoProcessamento == TipoProcessamento.Assincrono || _tipoProcessamento == TipoProcessamento.Sincrono || _tipoProcessamento == TipoProcessamento.GerarNFSe)
             {
                 // The unsigned RPS text is kept in xmlEnvio. ProcessarNotas, GerarTagAssinatura
                 // and AssinarRPS all read it.

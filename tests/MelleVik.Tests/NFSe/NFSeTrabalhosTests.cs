@@ -1,0 +1,163 @@
+using System;
+using System.Linq;
+using MelleVik.Aplicacao.NFSe.Factories;
+using MelleVik.Aplicacao.NFSe.Ginfes;
+using MelleVik.Aplicacao.NFSe.Interfaces;
+using MelleVik.Aplicacao.NFSe.Schema;
+using MelleVik.Modelo.Entidades;
+using MelleVik.Modelo.Entidades.NFSe;
+using NFSeStub;
+using Xunit;
+using T = MelleVik.Tests.NFSe.ProcessadorNFSeTests;
+
+namespace MelleVik.Tests.NFSe
+{
+    /// <summary>
+    /// The NFS-e jobs as 006 runs them: the processor of the factory with the processing type 006 passes, the
+    /// send, query, update, cancel and print clients, against the loopback stand-ins (stubs/NFSe) on test ports.
+    /// </summary>
+    public class NFSeTrabalhosTests
+    {
+        const string NsAbrasf = "http://www.abrasf.org.br/nfse.xsd";
+
+        static Emitente Emitente(EnumTipoSistema sistema, VersaoSchemaNfse versao)
+        {
+            return new Emitente { CNPJ = "10426147000100", InscricaoMunicipal = "12345", TipoSistema = sistema, VersaoNfse = versao };
+        }
+
+        [Fact]
+        public void Abrasf_lote_de_dois_rps_numera_cada_nota_e_a_consulta_por_rps_ve_o_cancelamento()
+        {
+            var servidor = new ServidorAbrasf(18181);
+            servidor.Iniciar();
+            try
+            {
+                var certificado = T.CertificadoDeTeste();
+                var url = servidor.Endereco + "nfse";
+                var emitente = Emitente(EnumTipoSistema.Abrasf202, VersaoSchemaNfse.V202);
+                Func<int, string> rps = n => "<Rps><InfDeclaracaoPrestacaoServico Id=\"rps" + n + "\"><Rps><IdentificacaoRps><Numero>" + n + "</Numero><Serie>A</Serie><Tipo>1</Tipo></IdentificacaoRps>"
+                    + "<DataEmissao>2026-12-14</DataEmissao><Status>1</Status></Rps><Servico><Valores><ValorServicos>100.00</ValorServicos><Aliquota>2</Aliquota></Valores><Discriminacao>Servico</Discriminacao>"
+                    + "<CodigoMunicipio>3301009</CodigoMunicipio></Servico><Prestador><CpfCnpj><Cnpj>10426147000100</Cnpj></CpfCnpj><InscricaoMunicipal>12345</InscricaoMunicipal></Prestador></InfDeclaracaoPrestacaoServico></Rps>";
+                var lote = T.Processador(EnumTipoSistema.Abrasf202, TipoProcessamento.Assincrono, VersaoSchemaNfse.V202, certificado).ObterLote(
+                    "<EnviarLoteRpsEnvio xmlns=\"" + NsAbrasf + "\"><LoteRps Id=\"lote1\" versao=\"2.02\"><NumeroLote>1</NumeroLote><CpfCnpj><Cnpj>10426147000100</Cnpj></CpfCnpj>"
+                    + "<InscricaoMunicipal>12345</InscricaoMunicipal><QuantidadeRps>2</QuantidadeRps><ListaRps>" + rps(1) + rps(2) + "</ListaRps></LoteRps></EnviarLoteRpsEnvio>");
+                Assert.True(string.IsNullOrEmpty(lote.MensagemPreValidacao), lote.MensagemPreValidacao);
+
+                var envio = FactoryEnvioLoteNFSe.NewEnvioLote(EnumTipoSistema.Abrasf202, 2, url, certificado, null);
+                ((IEnvioLoteAbrasf)envio).SetarDadosAcesso(null, null, emitente);
+                var protocolo = envio.TransmitirEnviarLote(TipoProcessamento.Assincrono, lote).Protocolo;
+                var consulta = FactoryConsultaLoteNFSeXML.NewConsultaLoteXML(emitente, 2, url, certificado, null).ConsultarLoteXML("<ConsultarLoteRpsEnvio xmlns=\"" + NsAbrasf + "\"><Prestador>"
+                    + "<CpfCnpj><Cnpj>10426147000100</Cnpj></CpfCnpj><InscricaoMunicipal>12345</InscricaoMunicipal></Prestador><Protocolo>" + protocolo + "</Protocolo></ConsultarLoteRpsEnvio>");
+                FactoryAtualizaLoteNFSe.NewAtualizaLoteNFSe(EnumTipoSistema.Abrasf202).RealizaAtualizacaoLote(lote, consulta);
+                Assert.Equal(new[] { "1:1", "2:2" }, lote.ListaDeNotasFiscaisServico.Select(n => n.NumeroRps + ":" + n.NumeroNota));
+
+                var pedido = new AssinadorXMLAbrasf(certificado, "<CancelarNfseEnvio xmlns=\"" + NsAbrasf + "\"><Pedido><InfPedidoCancelamento Id=\"C1\"><IdentificacaoNfse><Numero>"
+                    + DateTime.Now.Year + "000002</Numero><CpfCnpj><Cnpj>10426147000100</Cnpj></CpfCnpj><InscricaoMunicipal>12345</InscricaoMunicipal><CodigoMunicipio>3301009</CodigoMunicipio>"
+                    + "</IdentificacaoNfse><CodigoCancelamento>1</CodigoCancelamento></InfPedidoCancelamento></Pedido></CancelarNfseEnvio>").AssinarMensagemXml("InfPedidoCancelamento", "Pedido");
+                Assert.True(FactoryCancelamentoNFSe.NewCancelamentoNFSe(emitente, 2, url, certificado, null, pedido).CancelarNFse().Sucesso);
+                Assert.True(FactoryConsultaNotaRpsNFSe.NewConsultaNotaRpsNFSe(emitente, 2, url, certificado, null).ConsultarNFseRps(2, "A").NotaCancelada);
+            }
+            finally
+            {
+                servidor.Parar();
+            }
+        }
+
+        [Fact]
+        public void Ginfes_lote_validado_consultado_impresso_duas_vezes_e_cancelado()
+        {
+            var servidor = new ServidorGinfes(18182);
+            servidor.Iniciar();
+            try
+            {
+                var certificado = T.CertificadoDeTeste();
+                var url = servidor.Endereco + "ServiceGinfesImpl";
+                var emitente = Emitente(EnumTipoSistema.Ginfes, VersaoSchemaNfse.V201);
+                var lote = T.Processador(EnumTipoSistema.Ginfes, TipoProcessamento.Assincrono, VersaoSchemaNfse.V201, certificado).ObterLote(
+                    "<EnviarLoteRpsEnvio xmlns=\"http://www.ginfes.com.br/servico_enviar_lote_rps_envio_v03.xsd\" xmlns:t=\"http://www.ginfes.com.br/tipos_v03.xsd\"><LoteRps Id=\"L1\"><t:NumeroLote>1</t:NumeroLote>"
+                    + "<t:Cnpj>10426147000100</t:Cnpj><t:InscricaoMunicipal>12345</t:InscricaoMunicipal><t:QuantidadeRps>1</t:QuantidadeRps><t:ListaRps><t:Rps><t:InfRps Id=\"r1\"><t:IdentificacaoRps><t:Numero>1</t:Numero>"
+                    + "<t:Serie>A</t:Serie><t:Tipo>1</t:Tipo></t:IdentificacaoRps><t:DataEmissao>2026-12-14T10:00:00</t:DataEmissao><t:NaturezaOperacao>1</t:NaturezaOperacao><t:Status>1</t:Status><t:Servico><t:Valores>"
+                    + "<t:ValorServicos>100.00</t:ValorServicos><t:IssRetido>2</t:IssRetido><t:Aliquota>0.02</t:Aliquota></t:Valores><t:ItemListaServico>0107</t:ItemListaServico><t:Discriminacao>Suporte</t:Discriminacao>"
+                    + "<t:CodigoMunicipio>3550308</t:CodigoMunicipio></t:Servico><t:Prestador><t:Cnpj>10426147000100</t:Cnpj><t:InscricaoMunicipal>12345</t:InscricaoMunicipal></t:Prestador></t:InfRps></t:Rps></t:ListaRps></LoteRps></EnviarLoteRpsEnvio>");
+
+                var envio = FactoryEnvioLoteNFSe.NewEnvioLote(EnumTipoSistema.Ginfes, 2, url, certificado, null);
+                ((IEnvioGinfes)envio).SetarEmitente(emitente);
+                var protocolo = envio.TransmitirEnviarLote(TipoProcessamento.Assincrono, lote).Protocolo;
+                var consulta = FactoryConsultaLoteNFSe.NewConsultaLote(emitente, 2, url, certificado, null).ConsultarLote(protocolo);
+                Assert.Equal(RetornoConsultaLoteNFSe.SituacaoLote.ProcessadoComSucesso, consulta.Situacao);
+                FactoryAtualizaLoteNFSe.NewAtualizaLoteNFSe(EnumTipoSistema.Ginfes).RealizaAtualizacaoLote(lote, consulta);
+                var nota = lote.ListaDeNotasFiscaisServico.Single();
+                Assert.Equal(1, nota.NumeroNota);
+
+                // Two prints in one process: the first must have closed its responses.
+                nota.NumeroProtocolo = protocolo;
+                for (var i = 0; i < 2; i++)
+                    Assert.NotEmpty(new ImpressaoNFSeGinfes(emitente, 2, servidor.Endereco + "consultarNota/", nota).ImprimirNFse().Arquivo);
+
+                var pedido = "<CancelarNfseEnvio xmlns=\"http://www.ginfes.com.br/servico_cancelar_nfse_envio\" xmlns:t=\"http://www.ginfes.com.br/tipos\"><Prestador><t:Cnpj>10426147000100</t:Cnpj>"
+                    + "<t:InscricaoMunicipal>12345</t:InscricaoMunicipal></Prestador><NumeroNfse>1</NumeroNfse></CancelarNfseEnvio>";
+                Assert.True(FactoryCancelamentoNFSe.NewCancelamentoNFSe(emitente, 2, url, certificado, null, pedido).CancelarNFse().Sucesso);
+            }
+            finally
+            {
+                servidor.Parar();
+            }
+        }
+
+        // 006 hands DSF the whole unified XML; the lot goes out by enviar, the single note by the same call for GerarNotaFiscal.
+        [Theory]
+        [InlineData(TipoProcessamento.Assincrono)]
+        [InlineData(TipoProcessamento.NotaEspecifica)]
+        public void Dsf_xml_padrao_vira_lote_assinado_e_e_recebido(TipoProcessamento tipo)
+        {
+            var servidor = new ServidorDsf(18183);
+            servidor.Iniciar();
+            try
+            {
+                var certificado = T.CertificadoDeTeste();
+                var processador = T.Processador(EnumTipoSistema.DSF, tipo, VersaoSchemaNfse.V201, certificado);
+                var lote = processador.ObterLote(tipo == TipoProcessamento.NotaEspecifica
+                    ? processador.TransformarXmlGerarNFSePadraoEmXmlEspecifico(T.Unificado)
+                    : processador.TransformarXmlLotePadraoEmXmlEspecifico(T.Unificado));
+
+                var envio = FactoryEnvioLoteNFSe.NewEnvioLote(EnumTipoSistema.DSF, 1, servidor.Endereco + "WsNFe2/LoteRps", certificado, null);
+                var retorno = tipo == TipoProcessamento.NotaEspecifica ? envio.TransmitirGerarNota(lote) : envio.TransmitirEnviarLote(tipo, lote);
+
+                Assert.False(retorno.Erro, retorno.MensagemRetorno);
+                Assert.False(string.IsNullOrEmpty(retorno.Protocolo));
+            }
+            finally
+            {
+                servidor.Parar();
+            }
+        }
+
+        [Fact]
+        public void Sao_Paulo_gera_a_nota_do_rps()
+        {
+            var servidor = new ServidorSaoPaulo(18184);
+            servidor.Iniciar();
+            try
+            {
+                var certificado = T.CertificadoDeTeste();
+                var emitente = Emitente(EnumTipoSistema.SaoPaulo, VersaoSchemaNfse.V201);
+                var lote = T.Processador(EnumTipoSistema.SaoPaulo, TipoProcessamento.NotaEspecifica, VersaoSchemaNfse.V201, certificado).ObterLote(
+                    "<PedidoEnvioRPS xmlns=\"http://www.prefeitura.sp.gov.br/nfe\"><Cabecalho xmlns=\"\" Versao=\"1\"><CPFCNPJRemetente><CNPJ>10426147000100</CNPJ></CPFCNPJRemetente></Cabecalho>"
+                    + "<RPS xmlns=\"\"><Assinatura></Assinatura><ChaveRPS><InscricaoPrestador>12345678</InscricaoPrestador><SerieRPS>A</SerieRPS><NumeroRPS>15</NumeroRPS></ChaveRPS><TipoRPS>RPS</TipoRPS>"
+                    + "<DataEmissao>2026-12-14</DataEmissao><StatusRPS>N</StatusRPS><TributacaoRPS>T</TributacaoRPS><ValorServicos>100.00</ValorServicos><ValorDeducoes>0.00</ValorDeducoes><CodigoServico>02660</CodigoServico>"
+                    + "<AliquotaServicos>0.02</AliquotaServicos><ISSRetido>false</ISSRetido><CPFCNPJTomador><CNPJ>11222333000181</CNPJ></CPFCNPJTomador><Discriminacao>Suporte tecnico</Discriminacao></RPS></PedidoEnvioRPS>");
+
+                var envio = FactoryEnvioLoteNFSe.NewEnvioLote(EnumTipoSistema.SaoPaulo, 1, servidor.Endereco + "ws/lotenfe.asmx", certificado, null);
+                ((IEnvioSaoPaulo)envio).SetarDados(emitente, TipoProcessamento.NotaEspecifica);
+                var retorno = envio.TransmitirGerarNota(lote);
+
+                Assert.False(retorno.Erro, retorno.MensagemRetorno);
+                Assert.Equal(1, lote.ListaDeNotasFiscaisServico.Single().NumeroNota);
+            }
+            finally
+            {
+                servidor.Parar();
+            }
+        }
+    }
+}
