@@ -71,6 +71,8 @@ namespace MelleVik.Aplicacao.NFSe.WebSigISS
         public string cnpj { get; set; }
 
         public string senha { get; set; }
+
+        public int nota { get; set; }
     }
 
     [System.Xml.Serialization.SoapTypeAttribute(Namespace="urn:sigiss_ws")]
