@@ -64,6 +64,8 @@ namespace NFSeStub
     public class Armazem
     {
         private readonly Random _sorteio = new Random();
+        /// <summary>Where the protocol and note counters start; Program sets it from the clock so that they don't repeat after a restart.</summary>
+        public static int Inicio;
         private int _ultimoProtocolo;
         private readonly Dictionary<string, int> _ultimoNumero = new Dictionary<string, int>();
 
@@ -72,7 +74,7 @@ namespace NFSeStub
 
         public Armazem(int primeiroProtocolo)
         {
-            _ultimoProtocolo = primeiroProtocolo;
+            _ultimoProtocolo = primeiroProtocolo + Inicio;
         }
 
         public string NovoProtocolo()
@@ -90,7 +92,7 @@ namespace NFSeStub
         public NotaArmazenada Emitir(NotaArmazenada nota)
         {
             int ultimo;
-            _ultimoNumero.TryGetValue(nota.Cnpj, out ultimo);
+            if (!_ultimoNumero.TryGetValue(nota.Cnpj, out ultimo)) ultimo = Inicio;
             nota.Numero = ++ultimo;
             _ultimoNumero[nota.Cnpj] = ultimo;
             nota.CodigoVerificacao = NovoCodigoVerificacao();

@@ -9,6 +9,7 @@ namespace NFSeStub
         public static int Main(string[] args)
         {
             var porta = args.Length > 0 ? int.Parse(args[0]) : 18091;
+            Armazem.Inicio = (int)(DateTime.Now - new DateTime(DateTime.Now.Year, 1, 1)).TotalSeconds;
             var servidores = new ServidorHttp[]
             {
                 new ServidorAbrasf(porta),

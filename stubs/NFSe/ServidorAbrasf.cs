@@ -358,12 +358,12 @@ namespace NFSeStub
         }
 
         /// <summary>
-        /// ABRASF 2.0x: year and 6 digits, e.g. 2026000001 (the 008 readers drop the first 4 or 6 characters, or read it
-        /// whole as an int); 1.0: the plain number.
+        /// ABRASF 2.0x: year and 11 digits (15 in all), e.g. 202600000000001 (the 008 readers drop the first 4 or 6
+        /// characters); 1.0: the plain number.
         /// </summary>
         protected string NumeroFormatado(NotaArmazenada n)
         {
-            return Versao1 ? n.Numero.ToString() : n.DataEmissao.Year + n.Numero.ToString("000000");
+            return Versao1 ? n.Numero.ToString() : n.DataEmissao.Year + n.Numero.ToString("00000000000");
         }
 
         protected int NumeroNota(string texto)

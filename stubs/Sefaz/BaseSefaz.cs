@@ -43,7 +43,7 @@ namespace SefazStub
         private readonly List<string[]> inutilizacoes = new List<string[]>();
         private readonly List<DocumentoDFe> documentos = new List<DocumentoDFe>();
         private readonly XmlDocument contribuintes = new XmlDocument();
-        private long sequencia;
+        private long sequencia = (DateTime.UtcNow.Ticks - new DateTime(2020, 1, 1).Ticks) / TimeSpan.TicksPerSecond * 10;
 
         public BaseSefaz(string pastaDados)
         {

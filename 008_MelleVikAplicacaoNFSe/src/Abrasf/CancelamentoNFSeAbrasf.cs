@@ -889,7 +889,8 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
 
         /// <summary>
         /// Rewrites _xmlCancelamento from the standard request, so it must run before CancelarNFse.
-        /// Only IssNet, WebIssUberaba above v1.00 and Simpliss get a rebuilt request; every other
+        /// Only IssNet, WebIssUberaba above v1.00, Simpliss and the ABRASF 2.0x family (in the ABRASF 2.04
+        /// form of IssNet v2.04) get a rebuilt request; every other
         /// system keeps the XML passed to the constructor. Pedido, InfPedidoCancelamento and
         /// IdentificacaoNfse must exist in the msp namespace or an ApplicationException is thrown.
         /// Leaf values that are missing come through as null.
@@ -930,6 +931,10 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                     else
                     if (_emitente.TipoSistema == EnumTipoSistema.Simpliss)
                         MontarXmlCancelamentoSimpliss(numeroNFSe, _ibgePrestador, codigoCancelamento);
+                    else
+                    if (_emitente.TipoSistema is EnumTipoSistema.Abrasf202 or EnumTipoSistema.Abrasf203 or EnumTipoSistema.Abrasf204 or EnumTipoSistema.Abaco
+                        or EnumTipoSistema.ABRASFV2 or EnumTipoSistema.CDATAV2 or EnumTipoSistema.NotaBlu)
+                        MontarXmlCancelamentoIssNetV204(numeroNFSe, _ibgePrestador, codigoCancelamento);
                 }
             }
             catch (Exception ex)

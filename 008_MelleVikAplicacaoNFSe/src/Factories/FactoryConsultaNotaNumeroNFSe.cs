@@ -72,6 +72,10 @@ namespace MelleVik.Aplicacao.NFSe.Factories
                     throw new ApplicationException("Sistema Siappa não possui Consulta por Número de Nota");
                 case EnumTipoSistema.CDATAV2:
                 case EnumTipoSistema.ABRASFV2:
+                case EnumTipoSistema.Abrasf202:
+                case EnumTipoSistema.Abrasf203:
+                case EnumTipoSistema.Abrasf204:
+                case EnumTipoSistema.Abaco:
                     consulta = new ConsultaNotaPorNumeroAbrasf(emitente, tipoAmbiente, urlWebService, certificateX509, configProxy);
                     break;
                 // Ginfess, a separate value from GinfessPrestaNota, shares the access-key lookup

@@ -19,7 +19,12 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
             {
                 foreach (var xmlNota in retornoConsulta.XmlNotas)
                 {
-                    NotaFiscalServico notaFiscalServico = lote.ListaDeNotasFiscaisServico.First();
+                    // Each reply goes onto the note of the batch with the same RPS number; a reply whose RPS is not in the batch is skipped.
+                    string numeroRps = XDocument.Parse(xmlNota).Descendants().FirstOrDefault(e => e.Name.LocalName == "IdentificacaoRps")?
+                                                .Elements().FirstOrDefault(e => e.Name.LocalName == "Numero")?.Value;
+                    NotaFiscalServico notaFiscalServico = lote.ListaDeNotasFiscaisServico.FirstOrDefault(n => n.NumeroRps.ToString() == numeroRps);
+                    if (notaFiscalServico == null)
+                        continue;
 
                     AtualizaNota(notaFiscalServico, xmlNota);
                     notaFiscalServico.StatusNota = StatusNota.Autorizada;

@@ -3,6 +3,7 @@ using MelleVik.Aplicacao.NFSe.Interfaces;
 using MelleVik.Aplicacao.NFSe.Schema;
 using MelleVik.Modelo.Entidades;
 using System;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography.X509Certificates;
@@ -57,6 +58,11 @@ namespace MelleVik.Aplicacao.NFSe.Nacional
 
                 var retorno = ObterRetornoConsultaNFSe();
 
+                // A cancelled note keeps its XML; the cancellation is its event 101101 in GET {url}/nfse/{key}/eventos.
+                if (!retorno.Erro)
+                    retorno.NotaCancelada = (JObject.Parse(httpClient.GetAsync(requestUri + "/eventos").Result.Content.ReadAsStringAsync().Result)["eventos"] as JArray)?
+                                            .Any(e => (int?)e["tipoEvento"] == 101101) == true;
+
                 return retorno;
             }
             catch (Exception e)
@@ -69,7 +75,7 @@ namespace MelleVik.Aplicacao.NFSe.Nacional
 
         /// <summary>
         /// Success depends only on chaveAcesso being present, and then nfseXmlGZipB64 is
-        /// decompressed. NotaCancelada is never set to true here.
+        /// decompressed. NotaCancelada is set by the caller from the note's events.
         /// </summary>
         private RetornoConsultaNFSe ObterRetornoConsultaNFSe()
         {
