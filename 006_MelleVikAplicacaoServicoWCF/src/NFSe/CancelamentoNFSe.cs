@@ -172,7 +172,18 @@ namespace MelleVik.Aplicacao.ServicoWCF.NFSe
                         numeroNotaReference = RecuperarNumeroNotaGinfes(xmlCancelamento);
                     break;
                 }
+                case EnumTipoSistema.Ginfes:
+                    numeroNotaReference = RecuperarNumeroNotaGinfes(xmlCancelamento);
+                    break;
                 case EnumTipoSistema.GinfesPadraoGov:
+                case EnumTipoSistema.Abrasf202:
+                case EnumTipoSistema.Abrasf203:
+                case EnumTipoSistema.Abrasf204:
+                case EnumTipoSistema.Abaco:
+                case EnumTipoSistema.ABRASF:
+                case EnumTipoSistema.ABRASFV2:
+                case EnumTipoSistema.CDATAV2:
+                case EnumTipoSistema.NotaBlu:
                     numeroNotaReference = RecuperarNumeroNotaGovDigital(xmlCancelamento);
                     break;
                 case EnumTipoSistema.SistemaDsf:

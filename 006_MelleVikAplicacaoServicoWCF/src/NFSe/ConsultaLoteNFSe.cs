@@ -170,6 +170,14 @@ namespace MelleVik.Aplicacao.ServicoWCF.NFSe
                         numeroRecibo = RecuperarNumeroReciboGinfes(xmlConsultaLote);
                         break;
                     case EnumTipoSistema.WEBISS:
+                    case EnumTipoSistema.Abrasf202:
+                    case EnumTipoSistema.Abrasf203:
+                    case EnumTipoSistema.Abrasf204:
+                    case EnumTipoSistema.Abaco:
+                    case EnumTipoSistema.ABRASF:
+                    case EnumTipoSistema.ABRASFV2:
+                    case EnumTipoSistema.CDATAV2:
+                    case EnumTipoSistema.NotaBlu:
                         numeroRecibo = RecuperarNumeroReciboWebIss(xmlConsultaLote);
                         break;
                     case EnumTipoSistema.eTransparencia:

@@ -9,8 +9,9 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
 {
     /// <summary>
     /// Handles the ABRASF, DSF/Ginfes, IssNet, WebIss Uberaba, Simpliss and IssNet national
-    /// layouts. Each batch method writes onto the first note of the batch. Each single-note method
-    /// writes onto the note it is given.
+    /// layouts. The ABRASF batch method writes each response onto the note with the same RPS
+    /// number; the other batch methods write onto the first note of the batch. Each single-note
+    /// method writes onto the note it is given.
     /// </summary>
     public class AtualizaLoteNFSeAbrasf : IAtualizaLoteNFSe, IAtualizaLoteNFSeDSFGinfes,
                                             IAtualizaLoteNFSeIssNet, IAtualizaLoteNFSeWebIssUberaba, IAtualizaLoteNFSeSimpliss

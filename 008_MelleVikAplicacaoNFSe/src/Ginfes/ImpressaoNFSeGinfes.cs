@@ -59,98 +59,97 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
             _request.ServicePoint.Expect100Continue = false;
             _request.Method = "GET";
             _request.KeepAlive = true; // Retém a conexão, para não derrubar antes de finalizar.
-            using (response = _request.GetResponse())
+            response = _request.GetResponse();
+
+            MemoryStream ms = new MemoryStream();
+
+            if (response != null)
             {
+                Stream stream = response.GetResponseStream();
 
-                MemoryStream ms = new MemoryStream();
+                Int32 iSize = 1024;
+                Byte[] btBuffer = new Byte[iSize];
 
-                if (response != null)
+                Int32 iOffset = 0;
+                Int32 iCurPos = 0;
+                int size = 0;
+                // iSize never changes, so the loop ends only on a read of 0 bytes. A read that
+                // throws also counts as end of stream, and the bytes read so far are kept.
+                while (iSize > 0)
                 {
-                    Stream stream = response.GetResponseStream();
-
-                    Int32 iSize = 1024;
-                    Byte[] btBuffer = new Byte[iSize];
-
-                    Int32 iOffset = 0;
-                    Int32 iCurPos = 0;
-                    int size = 0;
-                    // iSize never changes, so the loop ends only on a read of 0 bytes. A read that
-                    // throws also counts as end of stream, and the bytes read so far are kept.
-                    while (iSize > 0)
+                    try
                     {
-                        try
-                        {
-                            size = stream.Read(btBuffer, iOffset, iSize);
-                        }
-                        catch
-                        {
-                            size = 0;
-                        }
-                        if (size > 0)
-                        {
-                            iCurPos += size;
-                            ms.Write(btBuffer, 0, size);
-                        }
-                        else
-                        {
-                            break;
-                        }
+                        size = stream.Read(btBuffer, iOffset, iSize);
                     }
-
-
-                    // ms.GetBuffer() can be longer than the data. Copying into a stream of capacity
-                    // iCurPos yields an array of exactly iCurPos bytes, and an empty one when nothing
-                    // was read.
-                    MemoryStream msFinal = new MemoryStream(iCurPos);
-                    msFinal.Write(ms.GetBuffer(), 0, iCurPos);
-
-                    byte[] barrFinal = msFinal.GetBuffer();
-
-                    _pagina = System.Text.Encoding.UTF8.GetString(barrFinal);
-
-                    // Error pages are recognised by exact text, so these literals must match the
-                    // portal's wording.
-                    if (_pagina.Contains("Nota Fiscal inexistente!"))
+                    catch
                     {
-                        rin.Sucesso = false;
-                        rin.MensagemRetorno = "Nota Fiscal inexistente";
+                        size = 0;
                     }
-                    else if (_pagina.Contains("Ocorreu um erro no momento da geração deste relatório!"))
+                    if (size > 0)
                     {
-                        rin.Sucesso = false;
-                        rin.MensagemRetorno = "Falha no acesso de impressão do Ginfes";
-                    }
-                    else if (_pagina.Contains("imagens/erro.gif"))
-                    {
-                        string msgErr = ExtraiDado("<td class=\"mensagem\">", "");
-                        rin.Sucesso = false;
-                        rin.MensagemRetorno = msgErr;
+                        iCurPos += size;
+                        ms.Write(btBuffer, 0, size);
                     }
                     else
                     {
-                        // Every ExtraiDado call cuts _pagina past the value it found. These fields
-                        // must therefore be read in the order they appear on the page.
-                        string nfs = ExtraiDado("name=\"nfs\" value=\"", "\">");
-                        string nomeRelatorio = ExtraiDado("name=\"nomeRelatorio\" value=\"", "\">");
-                        string imprime = ExtraiDado("name=\"imprime\" value=\"", "\" id=");
-                        string tipo = ExtraiDado("name=\"tipo\" value=\"", "\" id=");
-                        string path = ExtraiDado("name=\"path\" value=\"", "\" id=");
-
-                        // ParseQueryString(string.Empty) returns a collection whose ToString
-                        // URL-encodes the pairs as a=b&c=d for the form body.
-                        NameValueCollection nvc = HttpUtility.ParseQueryString(string.Empty);
-                        nvc.Add("nfs", nfs);
-                        nvc.Add("nomeRelatorio", nomeRelatorio);
-                        nvc.Add("imprime", imprime);
-                        nvc.Add("tipo", tipo);
-                        nvc.Add("path", path);
-                        // Everything from "consultarNota" onward is replaced with "exportacao". If the
-                        // address lacks that text, IndexOf returns -1 and Substring throws.
-                        endereco = endereco.Substring(0, endereco.IndexOf("consultarNota")) + "exportacao";
-
-                        AcessarPDF(endereco, nvc.ToString(), rin);
-                        retorno = true;
+                        break;
                     }
+                }
+
+
+                // ms.GetBuffer() can be longer than the data. Copying into a stream of capacity
+                // iCurPos yields an array of exactly iCurPos bytes, and an empty one when nothing
+                // was read.
+                response.Close();
+                MemoryStream msFinal = new MemoryStream(iCurPos);
+                msFinal.Write(ms.GetBuffer(), 0, iCurPos);
+
+                byte[] barrFinal = msFinal.GetBuffer();
+
+                _pagina = System.Text.Encoding.UTF8.GetString(barrFinal);
+
+                // Error pages are recognised by exact text, so these literals must match the
+                // portal's wording.
+                if (_pagina.Contains("Nota Fiscal inexistente!"))
+                {
+                    rin.Sucesso = false;
+                    rin.MensagemRetorno = "Nota Fiscal inexistente";
+                }
+                else if (_pagina.Contains("Ocorreu um erro no momento da geração deste relatório!"))
+                {
+                    rin.Sucesso = false;
+                    rin.MensagemRetorno = "Falha no acesso de impressão do Ginfes";
+                }
+                else if (_pagina.Contains("imagens/erro.gif"))
+                {
+                    string msgErr = ExtraiDado("<td class=\"mensagem\">", "");
+                    rin.Sucesso = false;
+                    rin.MensagemRetorno = msgErr;
+                }
+                else
+                {
+                    // Every ExtraiDado call cuts _pagina past the value it found. These fields
+                    // must therefore be read in the order they appear on the page.
+                    string nfs = ExtraiDado("name=\"nfs\" value=\"", "\">");
+                    string nomeRelatorio = ExtraiDado("name=\"nomeRelatorio\" value=\"", "\">");
+                    string imprime = ExtraiDado("name=\"imprime\" value=\"", "\" id=");
+                    string tipo = ExtraiDado("name=\"tipo\" value=\"", "\" id=");
+                    string path = ExtraiDado("name=\"path\" value=\"", "\" id=");
+
+                    // ParseQueryString(string.Empty) returns a collection whose ToString
+                    // URL-encodes the pairs as a=b&c=d for the form body.
+                    NameValueCollection nvc = HttpUtility.ParseQueryString(string.Empty);
+                    nvc.Add("nfs", nfs);
+                    nvc.Add("nomeRelatorio", nomeRelatorio);
+                    nvc.Add("imprime", imprime);
+                    nvc.Add("tipo", tipo);
+                    nvc.Add("path", path);
+                    // Everything from "consultarNota" onward is replaced with "exportacao". If the
+                    // address lacks that text, IndexOf returns -1 and Substring throws.
+                    endereco = endereco.Substring(0, endereco.IndexOf("consultarNota")) + "exportacao";
+
+                    AcessarPDF(endereco, nvc.ToString(), rin);
+                    retorno = true;
                 }
             }
             return retorno;
@@ -175,55 +174,54 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
             postData.Write(btPostData, 0, btPostData.Length);
             postData.Close();
 
-            using (response = _request.GetResponse())
+            response = _request.GetResponse();
+
+            MemoryStream ms = new MemoryStream();
+
+            if (response != null)
             {
+                Stream stream = response.GetResponseStream();
 
-                MemoryStream ms = new MemoryStream();
+                Int32 iSize = 1024;
+                Byte[] btBuffer = new Byte[iSize];
 
-                if (response != null)
+                Int32 iOffset = 0;
+                Int32 iCurPos = 0;
+                int size = 0;
+                while (iSize > 0)
                 {
-                    Stream stream = response.GetResponseStream();
-
-                    Int32 iSize = 1024;
-                    Byte[] btBuffer = new Byte[iSize];
-
-                    Int32 iOffset = 0;
-                    Int32 iCurPos = 0;
-                    int size = 0;
-                    while (iSize > 0)
+                    try
                     {
-                        try
-                        {
-                            size = stream.Read(btBuffer, iOffset, iSize);
-                        }
-                        catch
-                        {
-                            size = 0;
-                        }
-                        if (size > 0)
-                        {
-                            iCurPos += size;
-                            ms.Write(btBuffer, 0, size);
-                        }
-                        else
-                        {
-                            break;
-                        }
+                        size = stream.Read(btBuffer, iOffset, iSize);
                     }
-
-                    MemoryStream msFinal = new MemoryStream(iCurPos);
-                    msFinal.Write(ms.GetBuffer(), 0, iCurPos);
-
-                    byte[] barrFinal = msFinal.GetBuffer();
-
-                    _pagina = System.Text.Encoding.UTF8.GetString(barrFinal);
-
-                    // The body is not inspected here. Any response is reported as success and stored
-                    // as the file.
-                    rin.MensagemRetorno = "SUCESSO";
-                    rin.Sucesso = true;
-                    rin.Arquivo = barrFinal;
+                    catch
+                    {
+                        size = 0;
+                    }
+                    if (size > 0)
+                    {
+                        iCurPos += size;
+                        ms.Write(btBuffer, 0, size);
+                    }
+                    else
+                    {
+                        break;
+                    }
                 }
+
+                response.Close();
+                MemoryStream msFinal = new MemoryStream(iCurPos);
+                msFinal.Write(ms.GetBuffer(), 0, iCurPos);
+
+                byte[] barrFinal = msFinal.GetBuffer();
+
+                _pagina = System.Text.Encoding.UTF8.GetString(barrFinal);
+
+                // The body is not inspected here. Any response is reported as success and stored
+                // as the file.
+                rin.MensagemRetorno = "SUCESSO";
+                rin.Sucesso = true;
+                rin.Arquivo = barrFinal;
             }
             retorno = true;
             return retorno;

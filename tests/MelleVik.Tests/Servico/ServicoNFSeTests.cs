@@ -52,5 +52,15 @@ namespace MelleVik.Tests.Servico
             var retorno = new IxviniaServicoNFe2().NFSeConsultarPorRps(Cnpj, ServicoFixture.Certificado, 2, 999999, "1", Adicional);
             Assert.Contains("E92 - Mensagem: RPS 999999/1", retorno);
         }
+
+        [Fact]
+        public void CancelamentoAbrasfLeONumeroDaNotaEChegaAoServidor()
+        {
+            // The ABRASF family reads IdentificacaoNfse/Numero before cancelling; the stand-in refuses a note it never issued.
+            var xml = "<CancelarNfseEnvio xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Pedido><InfPedidoCancelamento Id=\"C1\"><IdentificacaoNfse><Numero>987654</Numero><CpfCnpj><Cnpj>" + Cnpj +
+                "</Cnpj></CpfCnpj><InscricaoMunicipal>1234501</InscricaoMunicipal><CodigoMunicipio>3301009</CodigoMunicipio></IdentificacaoNfse><CodigoCancelamento>1</CodigoCancelamento></InfPedidoCancelamento></Pedido></CancelarNfseEnvio>";
+            var retorno = new IxviniaServicoNFe2().NFSeCancelarNota(Cnpj, ServicoFixture.Certificado, 2, xml, Adicional);
+            Assert.Contains("E78", retorno);
+        }
     }
 }
