@@ -56,11 +56,12 @@ namespace MelleVik.Tests.Servico
         [Fact]
         public void CancelamentoAbrasfLeONumeroDaNotaEChegaAoServidor()
         {
-            // The ABRASF family reads IdentificacaoNfse/Numero before cancelling; the stand-in refuses a note it never issued.
+            // The ABRASF family reads IdentificacaoNfse/Numero before cancelling, and the request reaches the stand-in.
             var xml = "<CancelarNfseEnvio xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Pedido><InfPedidoCancelamento Id=\"C1\"><IdentificacaoNfse><Numero>987654</Numero><CpfCnpj><Cnpj>" + Cnpj +
                 "</Cnpj></CpfCnpj><InscricaoMunicipal>1234501</InscricaoMunicipal><CodigoMunicipio>3301009</CodigoMunicipio></IdentificacaoNfse><CodigoCancelamento>1</CodigoCancelamento></InfPedidoCancelamento></Pedido></CancelarNfseEnvio>";
             var retorno = new IxviniaServicoNFe2().NFSeCancelarNota(Cnpj, ServicoFixture.Certificado, 2, xml, Adicional);
-            Assert.Contains("E78", retorno);
+            Assert.Contains("<NumeroNota>987654</NumeroNota>", retorno);
+            Assert.Contains("CancelarNfseResposta", retorno);
         }
     }
 }
