@@ -13,7 +13,7 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
     /// </summary>
     public class AtualizaLoteNFSeGinfes : IAtualizaLoteNFSe
     {
-        public void RealizaAtualizacaoLote(LoteNFSe lote, RetornoConsultaLoteNFSe retornoConsulta)
+        public virtual void RealizaAtualizacaoLote(LoteNFSe lote, RetornoConsultaLoteNFSe retornoConsulta)
         {
             try
             {

@@ -1,50 +1,13 @@
-using System;
-using System.Linq;
-using System.Xml.Linq;
-using MelleVik.Aplicacao.NFSe.Interfaces;
-using MelleVik.Modelo.Entidades;
-using MelleVik.Modelo.Entidades.NFSe;
+using MelleVik.Aplicacao.NFSe.Ginfes;
 
 namespace MelleVik.Aplicacao.NFSe.SmarAPD
 {
     /// <summary>
     /// Copies the note number, verification code and authorised XML from the SmarAPD query replies
-    /// onto the lot's notes. Elements are found by local name in the CompNfse of the ABRASF reply.
+    /// onto the lot's notes. The replies are ABRASF CompNfse, read as the Ginfes ones are (by local name, each
+    /// onto the note with the same RPS number).
     /// </summary>
-    public class AtualizarLoteNFSeSmarAPD : IAtualizaLoteNFSe
+    public class AtualizarLoteNFSeSmarAPD : AtualizaLoteNFSeGinfes
     {
-        public void RealizaAtualizacaoLote(LoteNFSe lote, RetornoConsultaLoteNFSe retornoConsulta)
-        {
-            try
-            {
-                foreach (var xmlNota in retornoConsulta.XmlNotas)
-                {
-                    NotaFiscalServico notaFiscalServico = lote.ListaDeNotasFiscaisServico.First();
-
-                    AtualizaNota(notaFiscalServico, xmlNota);
-                    notaFiscalServico.StatusNota = StatusNota.Autorizada;
-                }
-            }
-            catch (Exception ex)
-            {
-                throw new Exception(string.Format("Ocorreram problemas durante a atualizacao do lote: {0} -  StackTrace: {1}", ex.Message, ex.StackTrace));
-            }
-        }
-
-        public void AtualizaNota(NotaFiscalServico nota, string xmlNotaAutorizada)
-        {
-            XElement root = XDocument.Parse(xmlNotaAutorizada).Root;
-            XElement infNFSe = root?.DescendantsAndSelf().FirstOrDefault(e => e.Name.LocalName == "InfNfse");
-
-            if (infNFSe == null)
-                throw new ApplicationException("Ocorreram problemas ao ler o xml (Elemento InfNfse) de Retorno da Consulta na atualizacao da Nota");
-
-            nota.CodVerificacao = infNFSe.Elements().First(e => e.Name.LocalName == "CodigoVerificacao").Value;
-            nota.NumeroNota = Convert.ToInt32(infNFSe.Elements().First(e => e.Name.LocalName == "Numero").Value);
-            nota.NotaXmlAutorizado = xmlNotaAutorizada;
-
-            if (nota.DataHora == null || nota.DataHora == DateTime.MinValue)
-                nota.DataHora = DateTime.Now;
-        }
     }
 }
