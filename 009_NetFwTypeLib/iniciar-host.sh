@@ -17,4 +17,5 @@ for s in Sefaz/SefazStub NFSe/NFSeStub Smtp/SmtpStub; do
 done
 
 construir 009_NetFwTypeLib/MelleVik.Aplicacao.HostWCF.csproj
-mono 009_NetFwTypeLib/bin/Debug/MelleVik.Aplicacao.HostWCF.exe
+# pt-BR, as on the Host's machines: the report code reads amounts with a comma as decimal separator
+LANG=pt_BR.UTF-8 mono 009_NetFwTypeLib/bin/Debug/MelleVik.Aplicacao.HostWCF.exe

@@ -363,7 +363,7 @@ namespace MelleVik.Danfe.Utils
                         break;
                 }
 
-                identificacaoCTe.tpEmis = identificacaoCTe.cDV = this.TratarCampo(row, "cDV", TipoCampo.NumeroInteiro);
+                identificacaoCTe.cDV = this.TratarCampo(row, "cDV", TipoCampo.NumeroInteiro);
 
                 int tipoAmbiente;
 

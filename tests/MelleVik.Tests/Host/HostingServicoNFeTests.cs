@@ -29,6 +29,7 @@ namespace MelleVik.Tests.Host
                 Assert.Equal(1, iniciado);
                 // Reply part read unqualified, as a standard RPC client reads it.
                 Assert.Equal(IxviniaServicoNFe2.VersaoHostNFe, Chamar(config.EnderecoCompletoHost, "GetVersao", "").Element("GetVersaoResult").Value);
+                Assert.StartsWith("1.0.", IxviniaServicoNFe2.VersaoHostNFe);
                 // Parameters sent unqualified reach the operation: the unknown CNPJ comes back in the fault.
                 Assert.Contains("CNPJ: 99888777000166", Chamar(config.EnderecoCompletoHost, "StatusServico",
                     "<cnpj>99888777000166</cnpj><nomeCertificado>x</nomeCertificado><tipoAmbiente>2</tipoAmbiente>").ToString());

@@ -20,6 +20,8 @@ namespace MelleVik.Tests.Relatorios
 
             Assert.Contains("chaveAcesso: 3524 1212 3456 7800 0195 5700 1000 0000 5610 0000 0563", texto);
             Assert.Contains("nCT: 56", texto);
+            Assert.Contains("tpEmis: 1-Normal", texto);
+            Assert.Contains("cDV: 3", texto);
             Assert.Contains("nProt: 135240000056789", texto);
             Assert.Contains("vTPrest: 150,00", texto);
         }
