@@ -118,6 +118,20 @@ namespace SefazStub
             return "<ns1:" + nome + ">" + ServidorSefaz.Escapar(valor) + "</ns1:" + nome + ">";
         }
 
+        /// <summary>UF initials and their IBGE codes: the agency field of the GNRE barcode.</summary>
+        private const string UfsGnre = "RO11AC12AM13RR14PA15AP16TO17MA21PI22CE23RN24PB25PE26AL27SE28BA29MG31ES32RJ33SP35PR41SC42RS43MS50MT51GO52DF53";
+
+        /// <summary>44-digit collection barcode: 8 (collection), 5 (government), 8 (value in reais, check digit by module 11, as the
+        /// guia's linha digitavel checks each field), the check digit, then the 40 digits given (value in cents, agency, free field).</summary>
+        private static string CodigoBarrasGnre(string campos)
+        {
+            string codigo = "858" + campos;
+            int soma = 0, peso = 2;
+            for (int i = codigo.Length - 1; i >= 0; i--, peso = peso == 9 ? 2 : peso + 1)
+                soma += (codigo[i] - '0') * peso;
+            return "858" + (soma % 11 < 2 ? 0 : 11 - soma % 11) + campos;
+        }
+
         /// <summary>TLote_GNRE: each guia needs the UF it is due to and a value; the batch gets a receipt.</summary>
         private string GnreLote(XmlElement msg)
         {
@@ -148,10 +162,10 @@ namespace SefazStub
             {
                 string uf = Valor(guia, "ufFavorecida");
                 string valor = Valor(guia, "valor");
-                decimal v;
-                bool ok = uf.Length == 2 && decimal.TryParse(valor, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out v) && v > 0;
+                decimal v = 0;
+                bool ok = uf.Length == 2 && UfsGnre.IndexOf(uf) % 4 == 0 && decimal.TryParse(valor, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out v) && v > 0;
                 sb.Append("<ns1:guia>" + G("situacaoGuia", ok ? "0" : "1") + G("sequencialGuia", (++seq).ToString()) + G("ufFavorecida", uf)
-                    + (ok ? G("codigoBarras", "85" + recibo + seq.ToString("00") + valor.Replace(".", "").PadLeft(11, '0')) : G("motivosRejeicao", "UF favorecida ou valor invalido")) + "</ns1:guia>");
+                    + (ok ? G("codigoBarras", CodigoBarrasGnre(((long)(v * 100)).ToString().PadLeft(11, '0') + UfsGnre.Substring(UfsGnre.IndexOf(uf) + 2, 2).PadLeft(4, '0') + (recibo + seq.ToString("00")).PadLeft(25, '0'))) : G("motivosRejeicao", "UF favorecida ou valor invalido")) + "</ns1:guia>");
             }
             sb.Append("</ns1:resultado></ns1:TResultLote_GNRE>");
             return sb.ToString();

@@ -281,6 +281,10 @@ namespace MelleVik.Tests.Sefaz
             var resultado = new Aplicacao.Sefaz.GnreConsultaGuiasHomologacao.GnreResultadoLote { Url = f.Servidor.Endereco + "gnre", SoapVersion = System.Web.Services.Protocols.SoapProtocolVersion.Soap12 }.consultar(consulta);
             Assert.Contains("<ns1:codigo>402</ns1:codigo>", resultado.InnerXml);
             Assert.Contains("<ns1:situacaoGuia>0</ns1:situacaoGuia>", resultado.InnerXml);
+
+            var barras = resultado.SelectSingleNode("//*[local-name()='codigoBarras']").InnerText;
+            var guia = Relatorios.Amostras.Texto(new Danfe.Utils.ProcessadorRelatorioGNRE(new Danfe.Utils.Configuracoes()).ImprimirGNRE("<guias><guia><cCodigoBarra>" + barras + "</cCodigoBarra></guia></guias>"));
+            Assert.Contains("LinhaDigitavel: " + barras.Substring(0, 11) + " ", guia);
         }
 
         private static string XDocumentValor(string xml, string caminho)
