@@ -305,3 +305,20 @@ insert into Emitente (IdEmitente, Versao, RazaoSocial, CNPJ, VersaoSchema, Estad
 insert into Certificado (IdCertificado, Versao, Nome, IdEmitente, TipoLocal) select gen_id(GEN_CERTIFICADO_ID, 1), 1, 'MELLEVIK EMISSOR DE TESTE LTDA', e.IdEmitente, 1 from Emitente e where e.CNPJ = '50607080000116' and not exists (select 1 from Certificado c where c.IdEmitente = e.IdEmitente);
 update Certificado set Nome = 'MELLEVIK EMISSOR DE TESTE LTDA' where Nome <> 'MELLEVIK EMISSOR DE TESTE LTDA' and IdEmitente in (select IdEmitente from Emitente where CNPJ in ('10203040000194', '20304050000170', '30405060000155', '40506070000130', '50607080000116'));
 commit;
+
+-- ISSNet padrão nacional v1.01 (EnumTipoSistema.IssNet = 17, VersaoNfse 4 = Nacional_101): its send rows point at the ABRASF stand-in, port 18091.
+insert into WebServiceNFSe (IdWebService, Versao, TipoAmbiente, TipoWebService, TipoSistema, URL) select gen_id(GEN_WebServiceNFSe_ID, 1), 1, 1, 1, 17, 'http://127.0.0.1:18091/nfse' from rdb$database where not exists (select 1 from WebServiceNFSe where TipoAmbiente = 1 and TipoWebService = 1 and TipoSistema = 17); -- Recepcionar
+insert into WebServiceNFSe (IdWebService, Versao, TipoAmbiente, TipoWebService, TipoSistema, URL) select gen_id(GEN_WebServiceNFSe_ID, 1), 1, 1, 2, 17, 'http://127.0.0.1:18091/nfse' from rdb$database where not exists (select 1 from WebServiceNFSe where TipoAmbiente = 1 and TipoWebService = 2 and TipoSistema = 17); -- RecepcionarAssincrono
+insert into WebServiceNFSe (IdWebService, Versao, TipoAmbiente, TipoWebService, TipoSistema, URL) select gen_id(GEN_WebServiceNFSe_ID, 1), 1, 2, 1, 17, 'http://127.0.0.1:18091/nfse' from rdb$database where not exists (select 1 from WebServiceNFSe where TipoAmbiente = 2 and TipoWebService = 1 and TipoSistema = 17); -- Recepcionar
+insert into WebServiceNFSe (IdWebService, Versao, TipoAmbiente, TipoWebService, TipoSistema, URL) select gen_id(GEN_WebServiceNFSe_ID, 1), 1, 2, 2, 17, 'http://127.0.0.1:18091/nfse' from rdb$database where not exists (select 1 from WebServiceNFSe where TipoAmbiente = 2 and TipoWebService = 2 and TipoSistema = 17); -- RecepcionarAssincrono
+insert into Emitente (IdEmitente, Versao, RazaoSocial, CNPJ, VersaoSchema, Estado, InscricaoMunicipal, TipoSistema, VersaoNfse) select gen_id(GEN_EMITENTE_ID, 1), 1, 'EMITENTE NFSE ISSNET NACIONAL LTDA', '60708090000100', 5, 'GO', '6789006', 17, 4 from rdb$database where not exists (select 1 from Emitente where CNPJ = '60708090000100'); -- IssNet
+insert into Certificado (IdCertificado, Versao, Nome, IdEmitente, TipoLocal) select gen_id(GEN_CERTIFICADO_ID, 1), 1, 'MELLEVIK EMISSOR DE TESTE LTDA', e.IdEmitente, 1 from Emitente e where e.CNPJ = '60708090000100' and not exists (select 1 from Certificado c where c.IdEmitente = e.IdEmitente);
+commit;
+
+-- DANFSE setting (ConfiguracaoDanfse) read by NFSeImprimirNotaXml and NFSeVisualizarPreNota: the standard layout
+-- (TipoLayoutDanfse.Padrao = 0, LayoutPadraoNFSe.rpt beside the Host, no layout file kept), no logo (EnumModeloLogo.Nenhum = 0),
+-- both flags off. Given to the seed emitters whose system ProcessadorRelatorioNFSe prints: Nacional, Ginfes, DSF, SaoPaulo,
+-- IssNet (it has no print for Abrasf202).
+insert into ConfiguracaoDanfse (IdConfiguracaoNFSe, NomeConfiguracao, TipoLayoutNFSe, ModeloLogo, SepararDescricaoValor, ImprimirCodigoTomador) select gen_id(GEN_CONFIGURACAODANFENFSE_ID, 1), 'PADRAO', 0, 0, 0, 0 from rdb$database where not exists (select 1 from ConfiguracaoDanfse where NomeConfiguracao = 'PADRAO');
+update Emitente set IdConfiguracaoDanfse = (select min(IdConfiguracaoNFSe) from ConfiguracaoDanfse where NomeConfiguracao = 'PADRAO') where IdConfiguracaoDanfse is null and CNPJ in ('20304050000170', '30405060000155', '40506070000130', '50607080000116', '60708090000100');
+commit;

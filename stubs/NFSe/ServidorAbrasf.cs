@@ -1,6 +1,6 @@
 // Stand-in (NFS-e): loopback server of the ABRASF SOAP layout (2.0x, one namespace) and of its 1.0 form used by Ginfes (see ServidorGinfes).
 // Operations: RecepcionarLoteRps(Sincrono), GerarNfse, ConsultarSituacaoLoteRps, ConsultarLoteRps, ConsultarNfsePorRps,
-// ConsultarNfse(Faixa/ServicoPrestado), CancelarNfse; parameters nfseCabecMsg + nfseDadosMsg (or the data message alone);
+// ConsultarNfse(Faixa/ServicoPrestado), CancelarNfse, and RecepcionarLoteDps of ISSNet's padrão nacional v1.01; parameters nfseCabecMsg + nfseDadosMsg (or the data message alone);
 // the answer goes back in an unqualified outputXML element ({operação}Result to the .NET-style clients, see ElementoRetorno). The message is chosen by the data message's root element.
 using System;
 using System.Collections.Generic;
@@ -14,6 +14,7 @@ namespace NFSeStub
         public const string NsAbrasf = "http://www.abrasf.org.br/nfse.xsd";
         public const string NsDsig = "http://www.w3.org/2000/09/xmldsig#";
         public const string NsWsdlAbrasf = "http://nfse.abrasf.org.br";
+        public const string NsNacional = "http://www.sped.fazenda.gov.br/nfse";
 
         public readonly Armazem Armazem;
 
@@ -38,6 +39,7 @@ namespace NFSeStub
         protected override XName ElementoRetorno(string operacao, XNamespace nsOperacao)
         {
             if (RetornoFixo != null) return RetornoFixo;
+            if (nsOperacao == NsNacional) return null;   // padrão nacional (ISSNet): the answer's XML right inside the response
             if (nsOperacao == NsWsdlAbrasf || nsOperacao == XNamespace.None) return "outputXML";
             return nsOperacao + (operacao + "Result");
         }
@@ -72,6 +74,7 @@ namespace NFSeStub
                 case "ConsultarNfseFaixaEnvio":
                 case "ConsultarNfseServicoPrestadoEnvio": return ConsultarNfse(raiz);
                 case "CancelarNfseEnvio": return Cancelar(raiz, dados);
+                case "EnviarLoteDpsEnvio": return RecepcionarDps(raiz, dados);
             }
             throw new FalhaSoap("Mensagem não reconhecida pelo serviço " + operacao + ": " + raiz.Name);
         }
@@ -117,6 +120,41 @@ namespace NFSeStub
                     ? new XElement(nsR + "ListaNfse", lote.Notas.Select(n => CompNfse(nsR, n)))
                     : ListaMensagens(nsR, lote.Erros));
             return resposta.ToString(SaveOptions.DisableFormatting);
+        }
+
+        /// <summary>ISSNet padrão nacional v1.01: a batch of signed DPS gets a protocol; each DPS is logged with its provider, taker, service and values.</summary>
+        private string RecepcionarDps(XElement raiz, string dados)
+        {
+            XNamespace ns = NsNacional;
+            var elLote = raiz.Filho("LoteDps");
+            var numeroLote = elLote.Filho("NumeroLote").Texto();
+            var cnpj = elLote.Filho("Prestador").Filho("CNPJ").Texto();
+            var listaDps = elLote.Filho("ListaDps").Filhos("DPS").Select(d => d.Filho("infDPS")).ToList();
+
+            var erros = new List<Mensagem>();
+            if (string.IsNullOrEmpty(numeroLote)) erros.Add(new Mensagem("E88", "Número do lote não informado", "Informe o número do lote"));
+            if (string.IsNullOrEmpty(cnpj)) erros.Add(new Mensagem("E46", "CNPJ do prestador não informado", "Informe o CNPJ do prestador no lote"));
+            if (listaDps.Count == 0 || listaDps.Contains(null) || elLote.Filho("QuantidadeDps").Texto() != listaDps.Count.ToString())
+                erros.Add(new Mensagem("E69", "Quantidade de DPS do lote diferente da quantidade enviada (" + listaDps.Count + ")", "Corrija QuantidadeDps"));
+            if (erros.Count == 0 && Armazem.Lotes.Any(l => l.Cnpj == cnpj && l.NumeroLote == numeroLote))
+                erros.Add(new Mensagem("E10", "Lote " + numeroLote + " já enviado por este prestador", "Informe um número de lote ainda não utilizado"));
+            if (erros.Count == 0)
+                VerificarAssinatura(dados, erros);
+            if (erros.Count > 0)
+                return new XElement(ns + "EnviarLoteDpsResposta", new XElement(ns + "ListaMensagemRetorno", erros.Select(m => new XElement(ns + "MensagemRetorno",
+                    new XElement(ns + "Codigo", m.Codigo), new XElement(ns + "Mensagem", m.Texto), new XElement(ns + "Correcao", m.Correcao))))).ToString(SaveOptions.DisableFormatting);
+
+            var lote = new LoteArmazenado { Protocolo = Armazem.NovoProtocolo(), NumeroLote = numeroLote, Cnpj = cnpj, DataRecebimento = DateTime.Now };
+            Armazem.Lotes.Add(lote);
+            foreach (var inf in listaDps)
+                Log(string.Format("lote {0}, protocolo {1}: DPS {2} série {3}, prestador {4}, tomador {5} {6}, serviço {7} \"{8}\", vServ {9}, cClassTrib {10}",
+                    numeroLote, lote.Protocolo, inf.Filho("nDPS").Texto(), inf.Filho("serie").Texto(), inf.Filho("prest").Filho("CNPJ").Texto(),
+                    (inf.Filho("toma").Filho("CNPJ") ?? inf.Filho("toma").Filho("CPF")).Texto(), inf.Filho("toma").Filho("xNome").Texto(),
+                    inf.Desc("cTribNac").Texto(), inf.Desc("xDescServ").Texto(), inf.Desc("vServ").Texto(), inf.Desc("cClassTrib").Texto()));
+            return new XElement(ns + "EnviarLoteDpsResposta",
+                new XElement(ns + "NumeroLote", numeroLote),
+                new XElement(ns + "DataRecebimento", lote.DataRecebimento.ToString("yyyy-MM-ddTHH:mm:ss")),
+                new XElement(ns + "Protocolo", lote.Protocolo)).ToString(SaveOptions.DisableFormatting);
         }
 
         private string Gerar(XElement raiz, string dados)

@@ -11,7 +11,7 @@ namespace NFSeStub
     {
         protected ServidorSoap(int porta) : base(porta) { }
 
-        /// <summary>The answer's return element (e.g. unqualified outputXML or return, RetornoXML in the operation's namespace).</summary>
+        /// <summary>The answer's return element (e.g. unqualified outputXML or return, RetornoXML in the operation's namespace); null puts the answer's XML itself in the response.</summary>
         protected abstract XName ElementoRetorno(string operacao, XNamespace nsOperacao);
 
         /// <summary>Runs one operation; argumentos are the operation's parameters in order, as XML text.</summary>
@@ -43,7 +43,8 @@ namespace NFSeStub
 
             var nsOp = op.Name.Namespace;
             var nomeResposta = nomeOp.EndsWith("Request") ? operacao + "Response" : nomeOp + "Response";
-            var elRetorno = new XElement(ElementoRetorno(operacao, nsOp), retorno);
+            var nomeRetorno = ElementoRetorno(operacao, nsOp);
+            var elRetorno = nomeRetorno == null ? XElement.Parse(retorno) : new XElement(nomeRetorno, retorno);
             var elResposta = new XElement(nsOp + nomeResposta, elRetorno);
             if (nsOp != XNamespace.None)
                 elResposta.Add(new XAttribute(XNamespace.Xmlns + "ns2", nsOp.NamespaceName));

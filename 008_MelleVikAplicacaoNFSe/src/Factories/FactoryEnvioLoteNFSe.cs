@@ -55,6 +55,7 @@ namespace MelleVik.Aplicacao.NFSe.Factories
                 case EnumTipoSistema.ABRASFV2:
                 case EnumTipoSistema.CDATAV2:
                 case EnumTipoSistema.NotaBlu:
+                case EnumTipoSistema.IssNet:
                     envioLote = new EnvioLoteAbrasf(tipoAmbiente, urlWebService, certificado, configProxy, tipoSistema);
                     break;
                 case EnumTipoSistema.SmarAPD:

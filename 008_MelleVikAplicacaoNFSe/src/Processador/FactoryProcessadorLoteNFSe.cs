@@ -52,6 +52,7 @@ namespace MelleVik.Aplicacao.NFSe.Processador
                 case EnumTipoSistema.CDATAV2:
                 case EnumTipoSistema.NotaBlu:
                 case EnumTipoSistema.webiss_cep:
+                case EnumTipoSistema.IssNet:
                 case EnumTipoSistema.pjbank:
                 case EnumTipoSistema.vevd_abrasf:
                     processador = new ProcessadorLoteNFSeAbrasf(tipoProcessamento);

@@ -78,6 +78,26 @@ namespace MelleVik.Tests.NFSe
             Assert.Single(lote.ListaDeNotasFiscaisServico);
         }
 
+        // ISSNet padrão nacional v1.01: the first RPS becomes the lot's one DPS, built and signed.
+        [Fact]
+        public void IssNet_nacional_leva_o_rps_a_dps_assinada_do_lote()
+        {
+            var processador = (Aplicacao.NFSe.Processador.Abrasf.ProcessadorLoteNFSeAbrasf)Aplicacao.NFSe.Processador.FactoryProcessadorLoteNFSe.NewProcessadorLoteNFSe(EnumTipoSistema.IssNet, TipoProcessamento.Assincrono);
+            processador.SetConfiguracao(new Emitente { CNPJ = "10426147000100", InscricaoMunicipal = "12345", TipoSistema = EnumTipoSistema.IssNet, VersaoNfse = VersaoSchemaNfse.Nacional_101 },
+                new Certificado(), CertificadoDeTeste(), null, new WebServiceNFSe { TipoSistema = EnumTipoSistema.IssNet }, null);
+            processador.SetarCodIbge("3550308");
+            var lote = processador.ObterLote(processador.TransformarXmlLotePadraoEmXmlEspecifico(Unificado.Replace(">01.07<", ">010701<")));
+
+            XNamespace ns = "http://www.sped.fazenda.gov.br/nfse", ds = "http://www.w3.org/2000/09/xmldsig#";
+            var dps = XDocument.Parse(lote.XmlLoteGerado).Root.Descendants(ns + "DPS").Single();
+            var inf = dps.Element(ns + "infDPS");
+            Assert.Equal(new[] { "10426147000100", "11222333000181", "Suporte tecnico", "100.00", "000001" }, new[] { inf.Element(ns + "prest").Element(ns + "CNPJ").Value,
+                inf.Element(ns + "toma").Element(ns + "CNPJ").Value, inf.Element(ns + "serv").Descendants(ns + "xDescServ").Single().Value,
+                inf.Element(ns + "valores").Descendants(ns + "vServ").Single().Value, inf.Element(ns + "IBSCBS").Descendants(ns + "cClassTrib").Single().Value });
+            Assert.NotNull(dps.Element(ds + "Signature"));
+            Assert.Equal(15, lote.ListaDeNotasFiscaisServico.Single().NumeroRps);
+        }
+
         [Fact]
         // São Paulo has no XML padrão conversion: its lot is built from the city layout the client sends.
         public void Lote_de_Sao_Paulo_leva_o_RPS_com_a_assinatura_da_prefeitura()

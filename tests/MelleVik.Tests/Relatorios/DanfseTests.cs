@@ -1,3 +1,4 @@
+using MelleVik.Aplicacao.ServicoWCF;
 using MelleVik.Danfe.Utils;
 using MelleVik.Modelo.Entidades;
 using Xunit;
@@ -53,22 +54,19 @@ namespace MelleVik.Tests.Relatorios
             Assert.Contains("Mensagem: NOTA FISCAL CANCELADA | Sucesso: True", texto);
         }
 
-        /// <summary>The pre-view of an RPS batch in the service's own layout (ImpressaoNFSe pre-view).</summary>
+        /// <summary>The pre-view of an RPS batch in the service's own layout, through the service for the Nacional emitter of
+        /// seed-nfse.sql and its DANFSE setting.</summary>
         [Fact]
         public void PreVisualizacaoDoLoteSaiComRpsTomadorEValores()
         {
             Amostras.EmPortugues();
-            var processador = new ProcessadorRelatorioNFSe(new Emitente { CNPJ = "12345678000195", RazaoSocial = "PRESTADOR TESTE LTDA", ConfigDanfse = new ConfiguracaoDanfse() });
-            Assert.True(processador.VisualizarPreNota(
+            var pdf = new IxviniaServicoNFe2().NFSeVisualizarPreNota("20304050000170",
 @"<Ixvinia_PreVisualizacao xmlns=""http://www.ixvinia.com.br/HostNFe""><Ixvinia_Identificacao /><EnviarLoteRpsEnvio><LoteRps><ListaRps><InfDeclaracaoPrestacaoServico>
 <Rps><IdentificacaoRps><Numero>16</Numero><Serie>A</Serie><TipoRps>1</TipoRps></IdentificacaoRps><DataEmissao>2024-12-10</DataEmissao></Rps>
 <Servico><Valores><ValorServicos>250.00</ValorServicos><ValorIss>5.00</ValorIss><Aliquota>2.00</Aliquota></Valores><IssRetido>2</IssRetido><ItemListaServico>01.07</ItemListaServico><Discriminacao>CONSULTORIA</Discriminacao></Servico>
 <Prestador><Ixvinia_EnderecoPrestador><Ixvinia_Logradouro>RUA A</Ixvinia_Logradouro><Ixvinia_Numero>10</Ixvinia_Numero></Ixvinia_EnderecoPrestador></Prestador>
 <TomadorServico><IdentificacaoTomador><CpfCnpj><Cnpj>98765432000198</Cnpj></CpfCnpj></IdentificacaoTomador><RazaoSocial>TOMADOR TESTE</RazaoSocial><Endereco><Endereco>RUA B</Endereco></Endereco></TomadorServico>
-</InfDeclaracaoPrestacaoServico></ListaRps></LoteRps></EnviarLoteRpsEnvio></Ixvinia_PreVisualizacao>"));
-            var stream = processador.GetDanfseStream();
-            var pdf = new byte[stream.Length];
-            stream.Read(pdf, 0, pdf.Length);
+</InfDeclaracaoPrestacaoServico></ListaRps></LoteRps></EnviarLoteRpsEnvio></Ixvinia_PreVisualizacao>");
             var texto = Amostras.Texto(pdf);
 
             Assert.Contains("CodigoVerificacao: PRÉ VISUALIZACAO", texto);
@@ -76,6 +74,7 @@ namespace MelleVik.Tests.Relatorios
             Assert.Contains("RazaoSocial: TOMADOR TESTE", texto);
             Assert.Contains("Discriminacao: CONSULTORIA", texto);
             Assert.Contains("ValorServicos: 250,00", texto);
+            Assert.Contains("Aliquota: 2,00", texto);
         }
     }
 }

@@ -188,6 +188,7 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Abrasf
         case EnumTipoSistema.NotaBlu:
           xml = ObterXmlWebIssDoXmlPadrao(xmlPadrao);
           break;
+        case EnumTipoSistema.IssNet:
         case EnumTipoSistema.pjbank:
           xml = ConvertXmlUnificadoToIssNet(xmlPadrao);
           break;

@@ -1,4 +1,3 @@
-using System;
 using System.Security;
 using System.Text;
 using System.Xml.Linq;
@@ -38,16 +37,13 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Abrasf
             return sbXML.ToString();
         }
 
-        private string MontarPrestadorValidadorISSNetNacionalV101() => throw NaoImplementadoIssNetNacional();
-        private string MontarPrestadorISSNetNacionalV101(XElement elPrestador, int optanteSimplesNacional) => throw NaoImplementadoIssNetNacional();
-        private string MontarTomadorIssNetNacional(XElement elTomador) => throw NaoImplementadoIssNetNacional();
-        private string MontarServicosIssNetNacionalV202(XElement elServico, XElement elConstrucaoCivil) => throw NaoImplementadoIssNetNacional();
-        private string MontarValoresIssNetNacional(XElement elValores, XElement elServico, int optanteSimplesNacional, bool prestadorForaMunicipio) => throw NaoImplementadoIssNetNacional();
-        private string MontarIbsCbsIssNetNacional(XElement elIbsCbs) => throw NaoImplementadoIssNetNacional();
-
-        private static Exception NaoImplementadoIssNetNacional()
-        {
-            return new NotImplementedException("Emissão de NFSe ISSNet no padrão nacional v1.01 não implementada.");
-        }
+        // Padrão nacional v1.01: the DPS blocks are the national-layout builders of .6 and .7.
+        private string MontarPrestadorValidadorISSNetNacionalV101() => MontaRpsPrestador();
+        private string MontarPrestadorISSNetNacionalV101(XElement elPrestador, int optanteSimplesNacional) => MontaRpsPrestador(elPrestador, optanteSimplesNacional);
+        private string MontarTomadorIssNetNacional(XElement elTomador) => MontaRpsTomadorSimpliss(elTomador);
+        private string MontarServicosIssNetNacionalV202(XElement elServico, XElement elConstrucaoCivil) => MontaRpsServicoSimpliss(elServico, elConstrucaoCivil);
+        // pAliq goes with the rate when the provider is outside the municipality of incidence.
+        private string MontarValoresIssNetNacional(XElement elValores, XElement elServico, int optanteSimplesNacional, bool prestadorForaMunicipio) => MontarXmlValores(elValores, elServico, optanteSimplesNacional, prestadorForaMunicipio);
+        private string MontarIbsCbsIssNetNacional(XElement elIbsCbs) => MontarXmlIbsCbs(elIbsCbs);
     }
 }
