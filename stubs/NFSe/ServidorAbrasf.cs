@@ -141,8 +141,7 @@ namespace NFSeStub
             if (erros.Count == 0)
                 VerificarAssinatura(dados, erros);
             if (erros.Count > 0)
-                return new XElement(ns + "EnviarLoteDpsResposta", new XElement(ns + "ListaMensagemRetorno", erros.Select(m => new XElement(ns + "MensagemRetorno",
-                    new XElement(ns + "Codigo", m.Codigo), new XElement(ns + "Mensagem", m.Texto), new XElement(ns + "Correcao", m.Correcao))))).ToString(SaveOptions.DisableFormatting);
+                return new XElement(ns + "EnviarLoteDpsResposta", ListaMensagens(ns, erros, ns)).ToString(SaveOptions.DisableFormatting);
 
             var lote = new LoteArmazenado { Protocolo = Armazem.NovoProtocolo(), NumeroLote = numeroLote, Cnpj = cnpj, DataRecebimento = DateTime.Now };
             Armazem.Lotes.Add(lote);
@@ -385,9 +384,10 @@ namespace NFSeStub
             return new XElement(nsR + nomeResposta, ListaMensagens(nsR, mensagens)).ToString(SaveOptions.DisableFormatting);
         }
 
-        protected virtual XElement ListaMensagens(XNamespace nsR, IEnumerable<Mensagem> mensagens)
+        /// <summary>The message list in nsR; each message's fields in nsTipos (default: the types namespace, NsTipos).</summary>
+        protected virtual XElement ListaMensagens(XNamespace nsR, IEnumerable<Mensagem> mensagens, XNamespace nsTipos = null)
         {
-            XNamespace t = NsTipos;
+            XNamespace t = nsTipos ?? NsTipos;
             return new XElement(nsR + "ListaMensagemRetorno", mensagens.Select(m =>
                 new XElement(t + "MensagemRetorno",
                     new XElement(t + "Codigo", m.Codigo),

@@ -27,9 +27,9 @@ namespace NFSeStub
         /// The message list goes unqualified (its messages in the types namespace): the one form every Ginfes reader of
         /// 008 accepts (ConsultaNotaPorNumeroNFSeGinfes reads only that one).
         /// </summary>
-        protected override XElement ListaMensagens(XNamespace nsR, IEnumerable<Mensagem> mensagens)
+        protected override XElement ListaMensagens(XNamespace nsR, IEnumerable<Mensagem> mensagens, XNamespace nsTipos = null)
         {
-            return base.ListaMensagens(XNamespace.None, mensagens);
+            return base.ListaMensagens(XNamespace.None, mensagens, nsTipos);
         }
 
         protected override Resposta Atender(HttpListenerRequest requisicao, string corpo)

@@ -162,10 +162,11 @@ namespace SefazStub
             {
                 string uf = Valor(guia, "ufFavorecida");
                 string valor = Valor(guia, "valor");
+                int posicaoUf = UfsGnre.IndexOf(uf);
                 decimal v = 0;
-                bool ok = uf.Length == 2 && UfsGnre.IndexOf(uf) % 4 == 0 && decimal.TryParse(valor, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out v) && v > 0;
+                bool ok = uf.Length == 2 && posicaoUf % 4 == 0 && decimal.TryParse(valor, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out v) && v > 0;
                 sb.Append("<ns1:guia>" + G("situacaoGuia", ok ? "0" : "1") + G("sequencialGuia", (++seq).ToString()) + G("ufFavorecida", uf)
-                    + (ok ? G("codigoBarras", CodigoBarrasGnre(((long)(v * 100)).ToString().PadLeft(11, '0') + UfsGnre.Substring(UfsGnre.IndexOf(uf) + 2, 2).PadLeft(4, '0') + (recibo + seq.ToString("00")).PadLeft(25, '0'))) : G("motivosRejeicao", "UF favorecida ou valor invalido")) + "</ns1:guia>");
+                    + (ok ? G("codigoBarras", CodigoBarrasGnre(((long)(v * 100)).ToString().PadLeft(11, '0') + UfsGnre.Substring(posicaoUf + 2, 2).PadLeft(4, '0') + (recibo + seq.ToString("00")).PadLeft(25, '0'))) : G("motivosRejeicao", "UF favorecida ou valor invalido")) + "</ns1:guia>");
             }
             sb.Append("</ns1:resultado></ns1:TResultLote_GNRE>");
             return sb.ToString();
