@@ -53,7 +53,13 @@ subjectKeyIdentifier = hash
 CNF
 
 openssl req -x509 -newkey rsa:2048 -nodes -sha256 -days 3650 -keyout ca.key -out ca.crt -config ca.cnf 2>/dev/null
-openssl req -new -newkey rsa:2048 -nodes -sha256 -keyout a1.key -out a1.csr -config a1.cnf 2>/dev/null
+# Mono hands the key to BoringSSL with d, dp, dq and qinv at full length (256, 128 bytes); one that
+# starts with a zero byte is refused there and the certificate then has no private key: draw again.
+until [ -f a1.key ] && openssl rsa -in a1.key -traditional -outform DER 2>/dev/null | openssl asn1parse -inform DER \
+    | awk '/INTEGER/ { n++; sub(/.*l= */, ""); l = $1 + 0; if ((n == 4 && l < 256) || (n >= 7 && l < 128)) ruim = 1 } END { exit ruim }'; do
+  openssl genrsa -out a1.key 2048 2>/dev/null
+done
+openssl req -new -key a1.key -sha256 -out a1.csr -config a1.cnf 2>/dev/null
 openssl x509 -req -in a1.csr -CA ca.crt -CAkey ca.key -CAcreateserial -sha256 -days 1825 \
   -extfile a1.cnf -extensions v3_a1 -out a1.crt 2>/dev/null
 # PKCS#12 with 3DES/SHA1, the algorithms Mono reads (newer openssl defaults to AES).
