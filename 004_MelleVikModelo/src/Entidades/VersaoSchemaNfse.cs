@@ -28,7 +28,6 @@ namespace MelleVik.Modelo.Entidades
         v02 = 20,
         v03 = 21,
         v04 = 22,
-        v101 = 23,
         v2 = 24,
         v3_01 = 25,
         v3_02 = 26,
@@ -67,9 +66,10 @@ namespace MelleVik.Modelo.Entidades
         pnNacionalV101 = Nacional101,
         v_Nacional = Nacional101,
         nfse_v1_01 = Nacional101,
+        v101 = Nacional101,
+        v100 = Nacional101,
         Versao201 = V201,
         Versao_4 = Versao4,
-        v100 = V100,
         v_1_00 = V100,
         v_1_01 = v101
     }

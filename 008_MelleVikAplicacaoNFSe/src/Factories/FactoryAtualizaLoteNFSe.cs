@@ -65,6 +65,7 @@ namespace MelleVik.Aplicacao.NFSe.Factories
                 case EnumTipoSistema.Abrasf203:
                 case EnumTipoSistema.Abrasf204:
                 case EnumTipoSistema.Abaco:
+                case EnumTipoSistema.IssNet:
                     atualiza = new AtualizaLoteNFSeAbrasf();
                     break;
                 case EnumTipoSistema.eTransparencia:

@@ -79,6 +79,7 @@ namespace MelleVik.Aplicacao.NFSe.Factories
                 case EnumTipoSistema.Abrasf203:
                 case EnumTipoSistema.Abrasf204:
                 case EnumTipoSistema.Abaco:
+                case EnumTipoSistema.IssNet:
                     cancelamento = new CancelamentoNFSeAbrasf(emitente, tipoAmbiente,
                                                                 urlWebService, certificado,
                                                                 configProxy, xmlCancelamento);

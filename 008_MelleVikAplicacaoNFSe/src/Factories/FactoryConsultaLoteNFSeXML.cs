@@ -50,6 +50,7 @@ namespace MelleVik.Aplicacao.NFSe.Factories
                 case EnumTipoSistema.ABRASFV2:
                 case EnumTipoSistema.CDATAV2:
                 case EnumTipoSistema.NotaBlu:
+                case EnumTipoSistema.IssNet:
                     consultaLote = new ConsultaLoteAbrasf(emitente, tipoAmbiente, urlWebService, certificado, configProxy);
                     break;
                 case EnumTipoSistema.Transparencia:
