@@ -371,7 +371,9 @@ namespace MelleVik.Danfe.Utils
 			valorIss = valor(new[] { "ValorIss", "vISSQN" });
 			aliquotaServico = valor(new[] { "Aliquota", "pAliqAplic" });
 			valorPis = valor(new[] { "ValorPis", "vPis" });
-			valorServicos = valor(new[] { "ValorServicos", "vServ" });
+			// Nacional: infNFSe/valores has no vServ; the declared value is the DPS one (infDPS/valores/vServPrest/vServ).
+			var vServDps = GetElement("vServ", elValores, xmlns) == null ? elValores?.Parent?.Descendants(XName.Get("vServ", xmlns)).FirstOrDefault() : null;
+			valorServicos = vServDps != null && tipoPagina == TipoPagina.Normal ? TratarCampo(vServDps, TipoCampo.NumeroValor, "N2") : valor(new[] { "ValorServicos", "vServ" });
 			descontoCondicionado = valor(new[] { "DescontoCondicionado", "vDescCond" });
 			descontoIncondicionado = valor(new[] { "DescontoIncondicionado", "vDescIncond" });
 			baseCalculo = valor(new[] { "BaseCalculo", "vBC" });

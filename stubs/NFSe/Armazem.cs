@@ -47,6 +47,8 @@ namespace NFSeStub
         /// <summary>Nacional: access key and the note's XML.</summary>
         public string ChaveAcesso;
         public string Xml;
+        /// <summary>ISSNet padrão nacional: the cancel event (Evento/infEvento with the signed pedRegEvento), shown by ConsultarLoteDps.</summary>
+        public XElement Evento;
     }
 
     public class LoteArmazenado

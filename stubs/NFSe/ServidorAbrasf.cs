@@ -1,6 +1,7 @@
 // Stand-in (NFS-e): loopback server of the ABRASF SOAP layout (2.0x, one namespace) and of its 1.0 form used by Ginfes (see ServidorGinfes).
 // Operations: RecepcionarLoteRps(Sincrono), GerarNfse, ConsultarSituacaoLoteRps, ConsultarLoteRps, ConsultarNfsePorRps,
-// ConsultarNfse(Faixa/ServicoPrestado), CancelarNfse, and RecepcionarLoteDps of ISSNet's padrão nacional v1.01; parameters nfseCabecMsg + nfseDadosMsg (or the data message alone);
+// ConsultarNfse(Faixa/ServicoPrestado), CancelarNfse, and of ISSNet's padrão nacional v1.01 (sped namespace) RecepcionarLoteDps (each DPS issued
+// as a national NFSe with a 50-digit access key), ConsultarLoteDps and CancelarNfse (event e101101 by access key); parameters nfseCabecMsg + nfseDadosMsg (or the data message alone);
 // the answer goes back in an unqualified outputXML element ({operação}Result to the .NET-style clients, see ElementoRetorno). The message is chosen by the data message's root element.
 using System;
 using System.Collections.Generic;
@@ -73,8 +74,9 @@ namespace NFSeStub
                 case "ConsultarNfseEnvio":
                 case "ConsultarNfseFaixaEnvio":
                 case "ConsultarNfseServicoPrestadoEnvio": return ConsultarNfse(raiz);
-                case "CancelarNfseEnvio": return Cancelar(raiz, dados);
+                case "CancelarNfseEnvio": return ns == NsNacional ? CancelarDps(raiz, dados) : Cancelar(raiz, dados);
                 case "EnviarLoteDpsEnvio": return RecepcionarDps(raiz, dados);
+                case "ConsultarLoteDpsEnvio": return ConsultarLoteDps(raiz);
             }
             throw new FalhaSoap("Mensagem não reconhecida pelo serviço " + operacao + ": " + raiz.Name);
         }
@@ -122,7 +124,10 @@ namespace NFSeStub
             return resposta.ToString(SaveOptions.DisableFormatting);
         }
 
-        /// <summary>ISSNet padrão nacional v1.01: a batch of signed DPS gets a protocol; each DPS is logged with its provider, taker, service and values.</summary>
+        /// <summary>
+        /// ISSNet padrão nacional v1.01: a batch of signed DPS gets a protocol; each DPS is checked and, when none has an error, becomes a note
+        /// with the national NFSe XML (else the batch stays unissued, situação 3). Each DPS is logged with its provider, taker, service and values.
+        /// </summary>
         private string RecepcionarDps(XElement raiz, string dados)
         {
             XNamespace ns = NsNacional;
@@ -145,11 +150,48 @@ namespace NFSeStub
 
             var lote = new LoteArmazenado { Protocolo = Armazem.NovoProtocolo(), NumeroLote = numeroLote, Cnpj = cnpj, DataRecebimento = DateTime.Now };
             Armazem.Lotes.Add(lote);
+            var lidas = new List<NotaArmazenada>();
             foreach (var inf in listaDps)
-                Log(string.Format("lote {0}, protocolo {1}: DPS {2} série {3}, prestador {4}, tomador {5} {6}, serviço {7} \"{8}\", vServ {9}, cClassTrib {10}",
+            {
+                var idDps = (string)inf.Attribute("Id");
+                var nota = new NotaArmazenada
+                {
+                    Cnpj = inf.Filho("prest").Filho("CNPJ").Texto() ?? cnpj,
+                    InscricaoMunicipal = inf.Filho("prest").Filho("IM").Texto(),
+                    SerieRps = inf.Filho("serie").Texto(),
+                    ValorServicos = Xml.Decimal(inf.Filho("valores").Filho("vServPrest").Filho("vServ").Texto()),
+                    Discriminacao = inf.Desc("xDescServ").Texto(),
+                    CodigoMunicipio = inf.Filho("cLocEmi").Texto(),
+                    Protocolo = lote.Protocolo,
+                    NumeroLote = numeroLote,
+                    Rps = inf
+                };
+                var rotulo = idDps + ": ";
+                if (!int.TryParse(inf.Filho("nDPS").Texto(), out nota.NumeroRps))
+                    lote.Erros.Add(new Mensagem("E11", rotulo + "número da DPS (nDPS) não informado ou inválido", "Informe nDPS"));
+                if (!Xml.Data(inf.Filho("dhEmi").Texto(), out nota.DataEmissaoRps))
+                    lote.Erros.Add(new Mensagem("E14", rotulo + "data de emissão da DPS (dhEmi) não informada ou inválida", "Informe dhEmi"));
+                if (nota.ValorServicos <= 0)
+                    lote.Erros.Add(new Mensagem("E28", rotulo + "valor do serviço não informado", "Informe valores/vServPrest/vServ maior que zero"));
+                if (Armazem.Notas.Where(n => n.ChaveAcesso != null).Concat(lidas).Any(n => (string)n.Rps.Attribute("Id") == idDps))
+                    lote.Erros.Add(new Mensagem("E10", rotulo + "DPS já convertida em NFS-e", "Informe uma DPS ainda não convertida em NFS-e"));
+                lidas.Add(nota);
+            }
+            lote.Situacao = lote.Erros.Count > 0 ? 3 : 4;
+            foreach (var nota in lidas)
+            {
+                var inf = nota.Rps;
+                if (lote.Situacao == 4)
+                {
+                    lote.Notas.Add(Armazem.Emitir(nota));
+                    ServidorNacional.Autorizar(nota, inf.Parent);
+                }
+                Log(string.Format("lote {0}, protocolo {1}: DPS {2} série {3}, prestador {4}, tomador {5} {6}, serviço {7} \"{8}\", vServ {9}, cClassTrib {10}: {11}",
                     numeroLote, lote.Protocolo, inf.Filho("nDPS").Texto(), inf.Filho("serie").Texto(), inf.Filho("prest").Filho("CNPJ").Texto(),
                     (inf.Filho("toma").Filho("CNPJ") ?? inf.Filho("toma").Filho("CPF")).Texto(), inf.Filho("toma").Filho("xNome").Texto(),
-                    inf.Desc("cTribNac").Texto(), inf.Desc("xDescServ").Texto(), inf.Desc("vServ").Texto(), inf.Desc("cClassTrib").Texto()));
+                    inf.Desc("cTribNac").Texto(), inf.Desc("xDescServ").Texto(), inf.Desc("vServ").Texto(), inf.Desc("cClassTrib").Texto(),
+                    lote.Situacao == 4 ? "NFS-e " + nota.Numero + ", chave " + nota.ChaveAcesso : "não emitida (" + string.Join("; ", lote.Erros) + ")"));
+            }
             return new XElement(ns + "EnviarLoteDpsResposta",
                 new XElement(ns + "NumeroLote", numeroLote),
                 new XElement(ns + "DataRecebimento", lote.DataRecebimento.ToString("yyyy-MM-ddTHH:mm:ss")),
@@ -249,6 +291,19 @@ namespace NFSeStub
             return resposta.ToString(SaveOptions.DisableFormatting);
         }
 
+        /// <summary>ISSNet padrão nacional v1.01: the batch's notes (each CompNfse with its NFSe, and a cancelled one's event) or its errors.</summary>
+        private string ConsultarLoteDps(XElement raiz)
+        {
+            XNamespace ns = NsNacional;
+            var lote = Armazem.Lote(raiz.Filho("Protocolo").Texto());
+            if (lote == null || lote.Cnpj != raiz.Filho("Prestador").Filho("CNPJ").Texto())
+                return new XElement(ns + "ConsultarLoteDpsResposta", ListaMensagens(ns, new[] { ProtocoloInexistente(raiz) }, ns)).ToString(SaveOptions.DisableFormatting);
+            if (lote.Situacao != 4)
+                return new XElement(ns + "ConsultarLoteDpsResposta", ListaMensagens(ns, lote.Erros, ns)).ToString(SaveOptions.DisableFormatting);
+            return new XElement(ns + "ConsultarLoteDpsResposta", new XElement(ns + "ListaNfse", lote.Notas.Select(n =>
+                new XElement(ns + "CompNfse", XElement.Parse(n.Xml), n.Evento == null ? null : new XElement(ns + "ListaEvento", n.Evento))))).ToString(SaveOptions.DisableFormatting);
+        }
+
         private string ConsultarRps(XElement raiz)
         {
             var nsR = NsResposta(raiz.Name.Namespace);
@@ -314,6 +369,35 @@ namespace NFSeStub
                     new XElement(nsR + "DataHora", nota.DataCancelamento.ToString("yyyy-MM-ddTHH:mm:ss"))).ToString(SaveOptions.DisableFormatting);
             return new XElement(nsR + "CancelarNfseResposta",
                 new XElement(nsR + "RetCancelamento", Cancelamento(nota))).ToString(SaveOptions.DisableFormatting);
+        }
+
+        /// <summary>ISSNet padrão nacional v1.01: the signed cancel event (pedRegEvento with e101101) of a note issued from a DPS, found by its access key.</summary>
+        private string CancelarDps(XElement raiz, string dados)
+        {
+            XNamespace ns = NsNacional;
+            var pedido = raiz.Filho("pedRegEvento");
+            var inf = pedido.Filho("infPedReg");
+            var chave = inf.Filho("chNFSe").Texto();
+            var erros = new List<Mensagem>();
+            VerificarAssinatura(dados, erros);
+            var nota = erros.Count == 0 && chave != null ? Armazem.NotaPorChave(chave) : null;
+            if (erros.Count == 0 && nota == null)
+                erros.Add(new Mensagem("E78", "NFS-e de chave de acesso " + chave + " inexistente na base de dados", "Confira a chave de acesso (chNFSe)"));
+            else if (nota != null && inf.Filho("CNPJAutor").Texto() != nota.Cnpj)
+                erros.Add(new Mensagem("E45", "Autor do evento (CNPJAutor " + inf.Filho("CNPJAutor").Texto() + ") não é o emitente da NFS-e", "Informe o CNPJ do prestador em CNPJAutor"));
+            else if (nota != null && inf.Filho("e101101") == null)
+                erros.Add(new Mensagem("E160", "Evento de cancelamento (e101101) não informado", "Informe infPedReg/e101101"));
+            else if (nota != null && nota.Cancelada)
+                erros.Add(new Mensagem("E79", "Essa NFS-e já está cancelada", "Confira a chave de acesso (chNFSe)"));
+            if (erros.Count > 0)
+                return new XElement(ns + "CancelarNfseResposta", ListaMensagens(ns, erros, ns)).ToString(SaveOptions.DisableFormatting);
+
+            nota.Cancelada = true;
+            nota.DataCancelamento = DateTime.Now;
+            nota.CodigoCancelamento = inf.Filho("e101101").Filho("cMotivo").Texto();
+            nota.Evento = new XElement(ns + "Evento", ServidorNacional.InfEvento(nota, pedido, nota.DataCancelamento));
+            Log("NFS-e " + nota.Numero + " do CNPJ " + nota.Cnpj + " (chave " + chave + ") cancelada, motivo " + nota.CodigoCancelamento);
+            return new XElement(ns + "CancelarNfseResposta", new XElement(ns + "ListaEvento", nota.Evento)).ToString(SaveOptions.DisableFormatting);
         }
 
         // ---------- montagem ----------

@@ -89,23 +89,8 @@ namespace NFSeStub
                 CodigoMunicipio = cLocEmi,
                 Rps = inf
             });
-            nota.ChaveAcesso = Chave(cLocEmi, tpAmb, cnpj, nota);
+            Autorizar(nota, dps);
             nota.Protocolo = nota.ChaveAcesso;
-            var nfse = new XElement(N + "NFSe", new XAttribute("versao", "1.00"),
-                new XElement(N + "infNFSe", new XAttribute("Id", "NFS" + nota.ChaveAcesso),
-                    new XElement(N + "xLocEmi", cLocEmi),
-                    new XElement(N + "nNFSe", nota.Numero),
-                    new XElement(N + "cLocIncid", inf.Element(N + "serv")?.Element(N + "locPrest")?.Element(N + "cLocPrestacao")?.Value ?? cLocEmi),
-                    new XElement(N + "verAplic", "NFSeStub 1.0"),
-                    new XElement(N + "ambGer", "2"),
-                    new XElement(N + "tpEmis", "1"),
-                    new XElement(N + "cStat", "100"),
-                    new XElement(N + "dhProc", nota.DataEmissao.ToString("yyyy-MM-ddTHH:mm:sszzz")),
-                    new XElement(N + "nDFSe", nota.Numero),
-                    new XElement(N + "emit", new XElement(N + "CNPJ", cnpj)),
-                    new XElement(N + "valores", new XElement(N + "vBC", Xml.Valor(vServ)), new XElement(N + "vLiq", Xml.Valor(vServ))),
-                    XElement.Parse(xml)));
-            nota.Xml = nfse.ToString(SaveOptions.DisableFormatting);
             Log("DPS " + idDps + " autorizada: NFS-e " + nota.Numero + ", chave " + nota.ChaveAcesso);
             return Json(201, new JObject
             {
@@ -175,14 +160,7 @@ namespace NFSeStub
             nota.Cancelada = true;
             nota.DataCancelamento = agora;
             nota.CodigoCancelamento = inf.Element(N + "e101101").Element(N + "cMotivo")?.Value;
-            var evento = new XElement(N + "evento", new XAttribute("versao", "1.00"),
-                new XElement(N + "infEvento", new XAttribute("Id", "EVT" + chave + "101101001"),
-                    new XElement(N + "verAplic", "NFSeStub 1.0"),
-                    new XElement(N + "ambGer", "2"),
-                    new XElement(N + "nSeqEvento", "1"),
-                    new XElement(N + "dhProc", agora.ToString("yyyy-MM-ddTHH:mm:sszzz")),
-                    new XElement(N + "nDFe", nota.Numero),
-                    XElement.Parse(xml)));
+            var evento = new XElement(N + "evento", new XAttribute("versao", "1.00"), InfEvento(nota, XElement.Parse(xml), agora));
             Log("NFS-e " + chave + " cancelada");
             return Json(201, new JObject
             {
@@ -236,8 +214,46 @@ namespace NFSeStub
             }
         }
 
+        /// <summary>
+        /// Gives an issued note its access key and its NFSe XML (infNFSe with the received DPS copied in); also used by
+        /// ServidorAbrasf for ISSNet's padrão nacional lots.
+        /// </summary>
+        internal static void Autorizar(NotaArmazenada nota, XElement dps)
+        {
+            var inf = dps.Element(N + "infDPS");
+            var cLocEmi = nota.CodigoMunicipio;
+            nota.ChaveAcesso = Chave(cLocEmi, inf.Element(N + "tpAmb")?.Value == "1" ? "1" : "2", nota.Cnpj, nota);
+            var nfse = new XElement(N + "NFSe", new XAttribute("versao", "1.00"),
+                new XElement(N + "infNFSe", new XAttribute("Id", "NFS" + nota.ChaveAcesso),
+                    new XElement(N + "xLocEmi", cLocEmi),
+                    new XElement(N + "nNFSe", nota.Numero),
+                    new XElement(N + "cLocIncid", inf.Element(N + "serv")?.Element(N + "locPrest")?.Element(N + "cLocPrestacao")?.Value ?? cLocEmi),
+                    new XElement(N + "verAplic", "NFSeStub 1.0"),
+                    new XElement(N + "ambGer", "2"),
+                    new XElement(N + "tpEmis", "1"),
+                    new XElement(N + "cStat", "100"),
+                    new XElement(N + "dhProc", nota.DataEmissao.ToString("yyyy-MM-ddTHH:mm:sszzz")),
+                    new XElement(N + "nDFSe", nota.Numero),
+                    new XElement(N + "emit", new XElement(N + "CNPJ", nota.Cnpj)),
+                    new XElement(N + "valores", new XElement(N + "vBC", Xml.Valor(nota.ValorServicos)), new XElement(N + "vLiq", Xml.Valor(nota.ValorServicos))),
+                    new XElement(dps)));
+            nota.Xml = nfse.ToString(SaveOptions.DisableFormatting);
+        }
+
+        /// <summary>The registered cancel event (infEvento holding the received pedRegEvento); also used by ServidorAbrasf.</summary>
+        internal static XElement InfEvento(NotaArmazenada nota, XElement pedRegEvento, DateTime agora)
+        {
+            return new XElement(N + "infEvento", new XAttribute("Id", "EVT" + nota.ChaveAcesso + "101101001"),
+                new XElement(N + "verAplic", "NFSeStub 1.0"),
+                new XElement(N + "ambGer", "2"),
+                new XElement(N + "nSeqEvento", "1"),
+                new XElement(N + "dhProc", agora.ToString("yyyy-MM-ddTHH:mm:sszzz")),
+                new XElement(N + "nDFe", nota.Numero),
+                pedRegEvento);
+        }
+
         /// <summary>50 digits: municipality 7, environment 1, registration type 1, CNPJ 14, number 13, year-month 4, code 9, check digit 1.</summary>
-        private string Chave(string cLocEmi, string tpAmb, string cnpj, NotaArmazenada nota)
+        private static string Chave(string cLocEmi, string tpAmb, string cnpj, NotaArmazenada nota)
         {
             var codigo = Math.Abs(nota.CodigoVerificacao.GetHashCode() % 1000000000).ToString("000000000");
             var corpo = cLocEmi.PadLeft(7, '0').Substring(0, 7) + tpAmb.Substring(0, 1) + (cnpj.Length == 11 ? "1" : "2")

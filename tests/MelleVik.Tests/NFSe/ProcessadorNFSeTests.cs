@@ -78,13 +78,14 @@ namespace MelleVik.Tests.NFSe
             Assert.Single(lote.ListaDeNotasFiscaisServico);
         }
 
-        // ISSNet padrão nacional v1.01: the first RPS becomes the lot's one DPS, built and signed.
+        // ISSNet padrão nacional v1.01: the first RPS becomes the lot's one DPS, built and signed; the lot's
+        // query by protocol takes the national route (ConsultarLoteDps) and gives the note its number.
         [Fact]
         public void IssNet_nacional_leva_o_rps_a_dps_assinada_do_lote()
         {
+            var emitente = new Emitente { CNPJ = "10426147000100", InscricaoMunicipal = "12345", TipoSistema = EnumTipoSistema.IssNet, VersaoNfse = VersaoSchemaNfse.Nacional_101 };
             var processador = (Aplicacao.NFSe.Processador.Abrasf.ProcessadorLoteNFSeAbrasf)Aplicacao.NFSe.Processador.FactoryProcessadorLoteNFSe.NewProcessadorLoteNFSe(EnumTipoSistema.IssNet, TipoProcessamento.Assincrono);
-            processador.SetConfiguracao(new Emitente { CNPJ = "10426147000100", InscricaoMunicipal = "12345", TipoSistema = EnumTipoSistema.IssNet, VersaoNfse = VersaoSchemaNfse.Nacional_101 },
-                new Certificado(), CertificadoDeTeste(), null, new WebServiceNFSe { TipoSistema = EnumTipoSistema.IssNet }, null);
+            processador.SetConfiguracao(emitente, new Certificado(), CertificadoDeTeste(), null, new WebServiceNFSe { TipoSistema = EnumTipoSistema.IssNet }, null);
             processador.SetarCodIbge("3550308");
             var lote = processador.ObterLote(processador.TransformarXmlLotePadraoEmXmlEspecifico(Unificado.Replace(">01.07<", ">010701<")));
 
@@ -96,6 +97,25 @@ namespace MelleVik.Tests.NFSe
                 inf.Element(ns + "valores").Descendants(ns + "vServ").Single().Value, inf.Element(ns + "IBSCBS").Descendants(ns + "cClassTrib").Single().Value });
             Assert.NotNull(dps.Element(ds + "Signature"));
             Assert.Equal(15, lote.ListaDeNotasFiscaisServico.Single().NumeroRps);
+
+            var servidor = new NFSeStub.ServidorAbrasf(18185);
+            servidor.Iniciar();
+            try
+            {
+                var url = servidor.Endereco + "nfse";
+                var envio = FactoryEnvioLoteNFSe.NewEnvioLote(EnumTipoSistema.IssNet, 2, url, CertificadoDeTeste(), null);
+                ((Aplicacao.NFSe.Interfaces.IEnvioLoteAbrasf)envio).SetarDadosAcesso(null, null, emitente);
+                lote.NumeroRecibo = envio.TransmitirEnviarLote(TipoProcessamento.Assincrono, lote).Protocolo;
+                var consulta = FactoryConsultaLoteNFSeXML.NewConsultaLoteXML(emitente, 2, url, CertificadoDeTeste(), null);
+                var retorno = consulta.ConsultarLoteXML(((Aplicacao.NFSe.Interfaces.IConsultaLoteXmlIssNet)consulta).ObterXmlConsultaLoteIssNetNacionalV101(lote.NumeroRecibo));
+                ((Aplicacao.NFSe.Interfaces.IAtualizaLoteNFSeIssNet)FactoryAtualizaLoteNFSe.NewAtualizaLoteNFSe(EnumTipoSistema.IssNet)).RealizaAtualizacaoLoteIssNetNacional(lote, retorno);
+                var nota = lote.ListaDeNotasFiscaisServico.Single();
+                Assert.True(nota.NumeroNota > 0 && nota.StatusNota == StatusNota.Autorizada && nota.CodVerificacao.Length == 50, retorno.MensagemRetorno);
+            }
+            finally
+            {
+                servidor.Parar();
+            }
         }
 
         [Fact]
