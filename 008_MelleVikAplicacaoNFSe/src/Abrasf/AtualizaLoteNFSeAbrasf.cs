@@ -763,10 +763,9 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
 
                     nota.NumeroNota = numeroNota;
                     nota.NotaXmlAutorizado = XmlNota;
-                    // A cancellation event in the CompNfse's ListaEvento (the form the RPS query
-                    // reads) keeps the note cancelled.
-                    nota.StatusNota = xRoot.Element(XName.Get("ListaEvento", sNamespace))?.Descendants(XName.Get("e101101", sNamespace)).Any() == true
-                        ? StatusNota.Cancelada : StatusNota.Autorizada;
+                    // A cancellation event in the CompNfse's ListaEvento (as the RPS query reads it)
+                    // keeps the note cancelled.
+                    nota.StatusNota = ConsultaNotaRpsNFSeAbrasf.EventoCancelamento(xRoot, sNamespace) ? StatusNota.Cancelada : StatusNota.Autorizada;
                     if (nota.DataHora == null || nota.DataHora == DateTime.MinValue)
                         nota.DataHora = DateTime.Now;
                 }

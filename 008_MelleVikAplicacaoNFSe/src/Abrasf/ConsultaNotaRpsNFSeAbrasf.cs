@@ -866,37 +866,10 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
 
                         if (_lstEventos != null)
                         {
-                            var listaEventos = _lstEventos.Elements(XName.Get("Evento", nsRetorno));
-
-                            foreach (var evento in listaEventos)
+                            if (EventoCancelamento(compNfse, nsRetorno))
                             {
-                                var _infEvento = evento.Element(XName.Get("infEvento", nsRetorno));
-
-                                if (_infEvento == null)
-                                    continue;
-
-                                var _pedRegEvento = _infEvento.Element(XName.Get("pedRegEvento", nsRetorno));
-
-                                if (_pedRegEvento == null)
-                                    continue;
-
-                                var _infPedReg = _pedRegEvento.Element(XName.Get("infPedReg", nsRetorno));
-
-                                if (_infPedReg == null)
-                                    continue;
-
-                                // An event counts as a cancellation when its infPedReg holds any
-                                // of these three child elements. The loop stops at the first
-                                // match. Events missing infEvento, pedRegEvento or infPedReg are
-                                // skipped.
-                                if (_infPedReg.Element(XName.Get("e101101", nsRetorno)) != null ||
-                                    _infPedReg.Element(XName.Get("e105102", nsRetorno)) != null ||
-                                    _infPedReg.Element(XName.Get("e105104", nsRetorno)) != null)
-                                {
-                                    _retorno.NotaCancelada = true;
-                                    _retorno.MensagemRetorno = "Nota Fiscal Cancelada.";
-                                    break;
-                                }
+                                _retorno.NotaCancelada = true;
+                                _retorno.MensagemRetorno = "Nota Fiscal Cancelada.";
                             }
                         }
                         else
@@ -906,6 +879,29 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
             }
 
             return _retorno;
+        }
+
+        /// <summary>
+        /// National layout: whether the CompNfse's ListaEvento holds a cancellation. An event counts
+        /// as one when its infPedReg holds any of these three child elements; events missing
+        /// infEvento, pedRegEvento or infPedReg are skipped. Also read by the batch update.
+        /// </summary>
+        internal static bool EventoCancelamento(XElement compNfse, string nsRetorno)
+        {
+            var _lstEventos = compNfse.Element(XName.Get("ListaEvento", nsRetorno));
+            if (_lstEventos == null)
+                return false;
+
+            foreach (var evento in _lstEventos.Elements(XName.Get("Evento", nsRetorno)))
+            {
+                var _infPedReg = evento.Element(XName.Get("infEvento", nsRetorno))?.Element(XName.Get("pedRegEvento", nsRetorno))?.Element(XName.Get("infPedReg", nsRetorno));
+
+                if (_infPedReg != null && (_infPedReg.Element(XName.Get("e101101", nsRetorno)) != null ||
+                    _infPedReg.Element(XName.Get("e105102", nsRetorno)) != null ||
+                    _infPedReg.Element(XName.Get("e105104", nsRetorno)) != null))
+                    return true;
+            }
+            return false;
         }
 
         private RetornoConsultaNFSe ObterRetornoConsultaWebIssUberaba()
