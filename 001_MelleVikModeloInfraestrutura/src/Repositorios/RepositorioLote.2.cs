@@ -112,14 +112,14 @@ namespace MelleVik.Modelo.Infraestrutura.Repositorios
             {
                 // Firebird has no INFORMATION_SCHEMA, so the column count of one sample row stands
                 // in for a schema check.
-                sql.AppendLine("SELECT FIRST 1 * from NotaFiscal");
+                sql.AppendLine("SELECT FIRST 1 n.* from RDB$DATABASE LEFT JOIN NotaFiscal n ON 1 = 1");
                 ISQLQuery query = Session.CreateSQLQuery(sql.ToString());
                 // Clears the builder so that, when nothing needs adding, the empty text below
                 // skips execution.
                 sql.Remove(0, sql.Length);
                 var notaFiscal = query.UniqueResult<object[]>();
-                // An empty table returns null, and then the column is never added, even if it is
-                // missing.
+                // The join on RDB$DATABASE yields one row of nulls for an empty table, so the column
+                // count is still available.
                 if (notaFiscal != null)
                 {
                     // Fewer than 12 columns is read as the column being absent; any other column
@@ -144,7 +144,7 @@ namespace MelleVik.Modelo.Infraestrutura.Repositorios
                 sql.AppendLine("   END");              
             }
 
-            // Empty only on the Firebird path when the table is empty or already has the column.
+            // Empty only on the Firebird path when the table already has the column.
             if (!string.IsNullOrEmpty(sql.ToString()))
             {
                 ISQLQuery query = Session.CreateSQLQuery(sql.ToString());
