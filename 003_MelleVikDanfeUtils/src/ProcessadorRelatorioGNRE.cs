@@ -141,8 +141,8 @@ namespace MelleVik.Danfe.Utils
 
             row.RazaoSocialDestinatario = TratarCampo(dsXml.Tables["guia"].Rows[0], "cRazaoSocialDestinatario");
 
-            // dsGnre is shared by every call on this instance, so rows added by earlier calls stay
-            // in it.
+            // dsGnre is shared by every call on this instance; ImprimirGNRE clears it before each
+            // guide is added.
             dsGnre.Guia.AddGuiaRow(row);
             return true;
         }
@@ -377,6 +377,7 @@ namespace MelleVik.Danfe.Utils
 
                 using (DataSet ds = ObterDataSet(ArquivoXml))
                 {
+                    dsGnre.Clear();
                     // The temporary DataSet from the XML can be disposed here because its values
                     // have already been copied into dsGnre.
                     AdicionaGuia(ds);
