@@ -152,7 +152,7 @@ namespace MelleVik.Danfe.Utils
             string EstadoEmitente = drEnderEmitente["UF"] != System.DBNull.Value ? drEnderEmitente["UF"].ToString() : string.Empty;
             string CEPEmitente = drEnderEmitente["CEP"] != System.DBNull.Value ? drEnderEmitente["CEP"].ToString() : string.Empty;
             string EnderecoMontado = $"{LogradouroEmitente}, {NroEmitente}, {BairroEmitente} - CEP: {CEPEmitente}";
-            string TelefoneEmitente = drEnderEmitente["fone"] != System.DBNull.Value ? drEnderEmitente["fone"].ToString() : string.Empty;
+            string TelefoneEmitente = drEnderEmitente.Table.Columns.Contains("fone") && drEnderEmitente["fone"] != System.DBNull.Value ? drEnderEmitente["fone"].ToString() : string.Empty;
             string CidadeTelefone = $"{CidadeEmitente} - {EstadoEmitente} - {TelefoneEmitente}";
             string InscricaoEstadual = drEmitente["IE"] != System.DBNull.Value ? drEmitente["IE"].ToString() : string.Empty;
 
