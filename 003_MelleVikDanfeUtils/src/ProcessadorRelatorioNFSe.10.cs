@@ -157,8 +157,8 @@ namespace MelleVik.Danfe.Utils {
             tipoPagina = TipoPagina.Normal;
             int TotalPaginas = 0;
 
-            // With items, the page count is only ever 1 or 2: one page, plus one more if items
-            // plus the Ixvinia count exceed totalItensPorPagina. For example, with 24 per page,
+            // With items, the page count is the items plus the Ixvinia count divided by
+            // totalItensPorPagina, rounded up. For example, with 24 per page,
             // 20 items plus 10 from ObterTotalPaginasIxvinia gives 30 > 24, so 2 pages; 20 plus 3
             // gives 23, so 1 page.
             if (elItens != null && elItens.Elements().Count() > 0) {
@@ -174,7 +174,7 @@ namespace MelleVik.Danfe.Utils {
 
                 //se o total de itens a serem impressos for maior que o total de itens por pagina incrementar o total de paginas
                 if (TotalItens > this.totalItensPorPagina)
-                    TotalPaginas++;
+                    TotalPaginas = (TotalItens + this.totalItensPorPagina - 1) / this.totalItensPorPagina;
             }
             else {
                 TotalPaginas = ObterTotalPaginasIxvinia(elIxviniaItens, elIxviniaVencimentos, dadosAdicionais);                
@@ -690,10 +690,10 @@ namespace MelleVik.Danfe.Utils {
             string discriminacao = elServico.Element(XName.Get("Discriminacao", xmlns))?.Value;
 
             // Discriminacao falls back to the unqualified element when the qualified one is
-            // missing or empty. If the unqualified one is also missing, this line throws a
-            // NullReferenceException.
+            // missing or empty. If the unqualified one is also missing, the qualified value is
+            // kept as it is.
             if (String.IsNullOrEmpty(discriminacao)) {
-                discriminacao = elServico.Element(XName.Get("Discriminacao")).Value;
+                discriminacao = elServico.Element(XName.Get("Discriminacao"))?.Value ?? discriminacao;
             }
 
             ushort idNotaFiscal = 1;
