@@ -885,9 +885,9 @@ namespace MelleVik.Danfe.Utils
 				else
 				{
 					// R16o encontrou Xml dentro do campo Ixvinia_XmlAutorizado, so descarta o campo que nao interessa e pega o valor
-					xCompNFSe = ixvinia_XmlAutorizado.Element(XName.Get("Nfse", xmlns_v201_alterado));
+					xCompNFSe = (ixvinia_XmlAutorizado ?? root).Element(XName.Get("Nfse", xmlns_v201_alterado));
 					if (xCompNFSe == null)
-						xCompNFSe = ixvinia_XmlAutorizado.Element(XName.Get("Nfse", xmlns_v201_v202));
+						xCompNFSe = (ixvinia_XmlAutorizado ?? root).Element(XName.Get("Nfse", xmlns_v201_v202));
 				}
 				// So para dar a certeza de que tera algo pra ser usado
 				if (xCompNFSe == null)
@@ -974,9 +974,9 @@ namespace MelleVik.Danfe.Utils
 				else
 				{
 					// R16o encontrou Xml dentro do campo Ixvinia_XmlAutorizado, so descarta o campo que nao interessa e pega o valor
-					xCompNFSe = ixvinia_XmlAutorizado.Element(XName.Get("Nfse", xmlns_v203));
+					xCompNFSe = (ixvinia_XmlAutorizado ?? root).Element(XName.Get("Nfse", xmlns_v203));
 					if (xCompNFSe == null)
-						xCompNFSe = ixvinia_XmlAutorizado.Element(XName.Get("Nfse"));
+						xCompNFSe = (ixvinia_XmlAutorizado ?? root).Element(XName.Get("Nfse"));
 				}
 				// So para dar a certeza de que tera algo pra ser usado
 				if (xCompNFSe == null)
