@@ -98,7 +98,7 @@ namespace MelleVik.Danfe.Utils
 							}
 							else
 							{
-								item.ValorUnitario = itemDescricao.Substring(idxValorUnitario + textoValorUnitario);
+								item.ValorUnitario = idxValorUnitario > -1 ? itemDescricao.Substring(idxValorUnitario + textoValorUnitario) : string.Empty;
 								item.ValorTotal = string.Empty;
 							}
 						}
@@ -368,8 +368,8 @@ namespace MelleVik.Danfe.Utils
 									temDec = false;
 									campoTitulos = string.Empty;
 
-									// A pair is counted only when at least one token follows it.
-									if ((posicao + 1) <= arrayVencimentos.Length)
+									// Every completed pair is counted, as each one adds a row.
+									if ((posicao + 1) <= arrayVencimentos.Length || posicao == arrayVencimentos.Length)
 									{
 										x++;
 									}
@@ -683,7 +683,7 @@ namespace MelleVik.Danfe.Utils
 							{
 								if (row.Pagina.Equals("1"))
 								{
-									if (contador >= totalPagina)
+									if (contador >= totalItensPorPagina)
 										break;
 
 								}
@@ -693,8 +693,8 @@ namespace MelleVik.Danfe.Utils
 										break;
 								}
 
-								// This lookup passes only IdServico as the key value.
-								var rowItens = (DsDanfeNFSe.ItensRow)dsNFSeDanfe.Itens.Rows.Find(dr2["IdServico"].ToString());
+								// This lookup passes IdServico and the still empty IdNotaFiscal as the key values.
+								var rowItens = (DsDanfeNFSe.ItensRow)dsNFSeDanfe.Itens.Rows.Find(new object[] { dr2["IdServico"].ToString(), dr2["IdNotaFiscal"].ToString() });
 
 								rowItens.BeginEdit();
 								rowItens.IdNotaFiscal = row.IdNotaFiscal;
@@ -783,7 +783,7 @@ namespace MelleVik.Danfe.Utils
 				if (i == totalPaginas)
 					tipoPagina = TipoPagina.Normal;
 
-				GerarIdentificacaoNota(1, ref dados);
+				GerarIdentificacaoNota(i, ref dados);
 				GerarPrestador(ref dados);
 				GerarTomador(ref dados);
 				GerarDadosServico(ref dados);
