@@ -88,7 +88,7 @@ namespace MelleVik.Danfe.Utils
                 string strVtt = TratarCampo(valoresElement.Element(XName.Get("ValTotTributos", xmlnsHost)), TipoCampo.NumeroValor);
                 string strVi = TratarCampo(valoresElement.Element(XName.Get("ValorIss", xmlnsHost)), TipoCampo.NumeroValor);
                 string strDi = TratarCampo(valoresElement.Element(XName.Get("DescontoIncondicionado", xmlnsHost)), TipoCampo.NumeroValor);
-                string strDc = TratarCampo(valoresElement.Element(XName.Get("DescontoCondicionao", xmlnsHost)), TipoCampo.NumeroValor);
+                string strDc = TratarCampo(valoresElement.Element(XName.Get("DescontoCondicionado", xmlnsHost)), TipoCampo.NumeroValor);
                 string strVln = TratarCampo(obj.elServico.Element(XName.Get("Ixvinia_ValorLiquidoNfse", xmlnsHost)), TipoCampo.NumeroValor);
                 string strBc = TratarCampo(obj.elServico.Element(XName.Get("Ixvinia_BaseCalculo", xmlnsHost)), TipoCampo.NumeroValor);
                 string strVir2 = TratarCampo(obj.elServico.Element(XName.Get("Ixvinia_ValorIssRetido", xmlnsHost)), TipoCampo.NumeroValor);
@@ -183,7 +183,7 @@ namespace MelleVik.Danfe.Utils
                             str3 = strA.ToLower().Contains("valor total") ? "valor total" : "vlrtotal";
                         // Example: for "Servico X qt: 2 vlritem 10,00 vlrtotal 20,00", num1 is 10,
                         // num2 is 16 and num3 is 30. This gives Discriminacao "Servico X ",
-                        // Quantidade " 2 " (from after the first colon up to the space before
+                        // Quantidade " 2 " (from after the keyword's colon up to the space before
                         // vlritem), ValorUnitario "10,00" and ValorTotal "20,00".
                         int num1 = strA.ToLower().IndexOf(str1);
                         int num2 = strA.ToLower().IndexOf(str2);
@@ -202,7 +202,7 @@ namespace MelleVik.Danfe.Utils
                             itensRow.Discriminacao = strA.Remove(num1);
                             if (num2 > -1)
                             {
-                                int num6 = strA.IndexOf(":");
+                                int num6 = strA.IndexOf(":", num1);
                                 if (num6 > -1)
                                 {
                                     length1 = num2 - 1 - num6;
@@ -218,13 +218,18 @@ namespace MelleVik.Danfe.Utils
                                 itensRow.Quantidade = string.Empty;
                             if (num3 > -1)
                             {
-                                length1 = num3 - 1 - (num2 + num4);
-                                itensRow.ValorUnitario = strA.Substring(num2 + num4, length1);
+                                if (num2 > -1)
+                                {
+                                    length1 = num3 - 1 - (num2 + num4);
+                                    itensRow.ValorUnitario = strA.Substring(num2 + num4, length1);
+                                }
+                                else
+                                    itensRow.ValorUnitario = string.Empty;
                                 itensRow.ValorTotal = strA.Substring(num3 + num5);
                             }
                             else
                             {
-                                itensRow.ValorUnitario = strA.Substring(num2 + num4);
+                                itensRow.ValorUnitario = num2 > -1 ? strA.Substring(num2 + num4) : string.Empty;
                                 itensRow.ValorTotal = string.Empty;
                             }
                         }
@@ -233,7 +238,8 @@ namespace MelleVik.Danfe.Utils
                     {
                         // For due-date lines, the whole discriminacao (not just this line) is
                         // split on ':'. The segment after the first piece that mentions
-                        // "vencimento" is then scanned word by word. If there is no ':', index1
+                        // "vencimento" (or that piece itself when it is the last) is then scanned
+                        // word by word. If there is no ':', index1
                         // stays 0 and the whole text is scanned.
                         if (strA.Trim().ToLower().StartsWith("vencimento"))
                         {
@@ -245,7 +251,7 @@ namespace MelleVik.Danfe.Utils
                                 {
                                     if (strArray2[index2].Trim().ToLower().Contains("vencimento"))
                                     {
-                                        index1 = index2 + 1;
+                                        index1 = Math.Min(index2 + 1, strArray2.Length - 1);
                                         break;
                                     }
                                 }
