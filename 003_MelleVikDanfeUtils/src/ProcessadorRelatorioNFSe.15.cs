@@ -354,11 +354,11 @@ namespace MelleVik.Danfe.Utils
                         prestador.Numero = TratarCampo(e.elDadosPrestador.Element(XName.Get("Ixvinia_Numero", xmlnsHost)), TipoCampo.Texto);
 
                     prestador.Complemento = TratarCampo(e.elDadosPrestador.Element(XName.Get("Ixvinia_Complemento", xmlnsHost)), TipoCampo.Texto);
-                    prestador.Bairro = TratarCampo(e.elDadosPrestador.Element(XName.Get("Ixvinia_Bairro", e.xmlns)), TipoCampo.Texto);
-                    prestador.Uf = TratarCampo(e.elDadosPrestador.Element(XName.Get("Ixvinia_UF", e.xmlns)), TipoCampo.Texto);
-                    prestador.Cep = TratarCampo(e.elDadosPrestador.Element(XName.Get("Ixvinia_CEP", e.xmlns)), TipoCampo.NumeroValor, "D8", "##.###-###");
-                    prestador.Telefone = TratarTelefone(TratarCampo(e.elDadosPrestador.Element(XName.Get("Ixvinia_Telefone", e.xmlns)), TipoCampo.Texto));
-                    prestador.Email = TratarCampo(e.elDadosPrestador.Element(XName.Get("Ixvinia_Email", e.xmlns)), TipoCampo.Texto);
+                    prestador.Bairro = TratarCampo(e.elDadosPrestador.Element(XName.Get("Ixvinia_Bairro", xmlnsHost)), TipoCampo.Texto);
+                    prestador.Uf = TratarCampo(e.elDadosPrestador.Element(XName.Get("Ixvinia_UF", xmlnsHost)), TipoCampo.Texto);
+                    prestador.Cep = TratarCampo(e.elDadosPrestador.Element(XName.Get("Ixvinia_CEP", xmlnsHost)), TipoCampo.NumeroValor, "D8", "##.###-###");
+                    prestador.Telefone = TratarTelefone(TratarCampo(e.elDadosPrestador.Element(XName.Get("Ixvinia_Telefone", xmlnsHost)), TipoCampo.Texto));
+                    prestador.Email = TratarCampo(e.elDadosPrestador.Element(XName.Get("Ixvinia_Email", xmlnsHost)), TipoCampo.Texto);
                 }
 
                 this.dsNFSeDanfe.Prestador.AddPrestadorRow(prestador);
@@ -377,7 +377,7 @@ namespace MelleVik.Danfe.Utils
 
             // toma
             var elEndereco = e.elTomador.Element(XName.Get("end", e.xmlns));
-            var elEnderNac = elEndereco.Element(XName.Get("endNac", e.xmlns));
+            var elEnderNac = elEndereco?.Element(XName.Get("endNac", e.xmlns));
             tomador.RazaoSocial = TratarCampo(e.elTomador.Element(XName.Get("xNome", e.xmlns)), TipoCampo.Texto);
 
             // A name "X" with code 77 prints as "X - (77)".
