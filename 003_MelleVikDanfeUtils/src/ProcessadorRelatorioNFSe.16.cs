@@ -45,14 +45,14 @@ namespace MelleVik.Danfe.Utils
             rowIBS.CodigoNBS = TratarCampo(e.elCServ.Element(XName.Get("cNBS", e.xmlns)), TipoCampo.Texto);
             rowIBS.DescricaoNBS = TratarCampo(e.elInfNfse.Element(XName.Get("xNBS", e.xmlns)), TipoCampo.Texto);
             rowIBS.CST = TratarCampo(elGIBSCBS.Element(XName.Get("CST", e.xmlns)), TipoCampo.Texto);
-            rowIBS.DescricaoCST = TratarCampo(e.elIxviniaIdentificacao.Element(XName.Get("Ixvinia_Descricao_CST_RTC")), TipoCampo.Texto);
+            rowIBS.DescricaoCST = TratarCampo(e.elIxviniaIdentificacao.Element(XName.Get("Ixvinia_Descricao_CST_RTC", xmlnsHost)), TipoCampo.Texto);
             // The classification code comes from gIBSCBS when that element is present. Otherwise
             // it falls back to the Ixvinia identification element.
             if (elGIBSCBS.Element(XName.Get("cClassTrib", e.xmlns)) != null)
                 rowIBS.cClassTrib = TratarCampo(elGIBSCBS.Element(XName.Get("cClassTrib", e.xmlns)), TipoCampo.Texto);
             else
                 rowIBS.cClassTrib = TratarCampo(e.elIxviniaIdentificacao.Element(XName.Get("Ixvinia_CodClassTrib", xmlnsHost)), TipoCampo.Texto);
-            rowIBS.DescricaoClassTrib = TratarCampo(e.elIxviniaIdentificacao.Element(XName.Get("Ixvinia_Descricao_CClassTrib")), TipoCampo.Texto);
+            rowIBS.DescricaoClassTrib = TratarCampo(e.elIxviniaIdentificacao.Element(XName.Get("Ixvinia_Descricao_CClassTrib", xmlnsHost)), TipoCampo.Texto);
             rowIBS.IndOP = TratarCampo(e.elIbsCbs.Element(XName.Get("cIndOp", e.xmlns)), TipoCampo.Texto);
             rowIBS.DescricaoIndOP = TratarCampo(e.elIxviniaIdentificacao.Element(XName.Get("Ixvinia_Descricao_IndOP", xmlnsHost)), TipoCampo.Texto);
             rowIBS.ConsumoPessoal = consumoPessoal.Equals("1", StringComparison.InvariantCultureIgnoreCase) ? "Sim" : "Não";
