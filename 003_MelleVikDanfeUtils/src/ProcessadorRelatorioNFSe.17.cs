@@ -113,10 +113,10 @@ namespace MelleVik.Danfe.Utils
             {
                 valorRow.ValorPis = TratarCampo(dadosServico.elValores.Element(XName.Get("ValorPis", dadosServico.xmlns)), TipoCampo.NumeroValor, "N2");
                 valorRow.ValorCofins = TratarCampo(dadosServico.elValores.Element(XName.Get("ValorCofins", dadosServico.xmlns)), TipoCampo.NumeroValor, "N2");
-                valorRow.ValorInss = TratarCampo(dadosServico.elValores.Element(XName.Get("ValoInss", dadosServico.xmlns)), TipoCampo.NumeroValor, "N2");
+                valorRow.ValorInss = TratarCampo(dadosServico.elValores.Element(XName.Get("ValorInss", dadosServico.xmlns)), TipoCampo.NumeroValor, "N2");
                 valorRow.ValorDeducoes = TratarCampo(dadosServico.elValores.Element(XName.Get("ValorDeducoes", dadosServico.xmlns)), TipoCampo.NumeroValor, "N2");
                 valorRow.ValorIr = TratarCampo(dadosServico.elValores.Element(XName.Get("ValorIr", dadosServico.xmlns)), TipoCampo.NumeroValor, "N2");
-                valorRow.ValorIssRetido = TratarCampo(dadosServico.elValores.Element(XName.Get("ValoIssRetido", dadosServico.xmlns)), TipoCampo.NumeroValor, "N2");
+                valorRow.ValorIssRetido = TratarCampo(dadosServico.elValores.Element(XName.Get("ValorIssRetido", dadosServico.xmlns)), TipoCampo.NumeroValor, "N2");
                 // ValorLiquidoNfse, ValorIss and BaseCalculo come from elValoresNfse. The other
                 // amounts come from elValores.
                 valorRow.ValorLiquidoNfse = TratarCampo(dadosServico.elValoresNfse.Element(XName.Get("ValorLiquidoNfse", dadosServico.xmlns)), TipoCampo.NumeroValor, "N2");
