@@ -81,7 +81,7 @@ namespace MelleVik.Danfe.Utils
             if(!string.IsNullOrEmpty(this.MunicipioTomador))
                 umTomador.CodMunicipio = this.MunicipioTomador;
             else
-                umTomador.CodMunicipio = TratarCampo(elEnderecoTomador.Element(XName.Get("CodigoMuncipio", e.xmlns)), TipoCampo.Texto);
+                umTomador.CodMunicipio = TratarCampo(elEnderecoTomador.Element(XName.Get("CodigoMunicipio", e.xmlns)), TipoCampo.Texto);
 
             if(!string.IsNullOrEmpty(CodigoTomador))
                 umTomador.RazaoSocial = $"{umTomador.RazaoSocial} - ({CodigoTomador})";
@@ -481,9 +481,9 @@ namespace MelleVik.Danfe.Utils
                                     inserirValor = false;
                                     observacaoVencimento = string.Empty;
 
-                                    // A due-date pair is counted only when at least one token
-                                    // follows the token that completed it.
-                                    if (tentativadeInserirDataValor + 1 <= varreduraVencimento.Length)
+                                    // Every completed due-date pair is counted, as GerarDadosItens
+                                    // adds a row for each one.
+                                    if (tentativadeInserirDataValor + 1 <= varreduraVencimento.Length || tentativadeInserirDataValor == varreduraVencimento.Length)
                                         totalLinhasDescricao++;
                                 }
                             }
