@@ -132,7 +132,7 @@ namespace MelleVik.Danfe.Utils
       linhaTomador.RazaoSocial = TratarCampo(e.elNotaFiscal.Element("razao_social_destinatario"), TipoCampo.Texto);
       // The code is appended as " - code" only when it is set and the layout configuration asks
       // for it.
-      if (!string.IsNullOrEmpty(CodigoTomador) && UmEmitente.ConfigDanfse.ImprimirCodigoTomador)
+      if (!string.IsNullOrEmpty(CodigoTomador) && UmEmitente.ConfigDanfse != null && UmEmitente.ConfigDanfse.ImprimirCodigoTomador)
         linhaTomador.RazaoSocial = linhaTomador.RazaoSocial+" - "+ CodigoTomador;
 
       var pessoa_util = TratarCampo(e.elNotaFiscal.Element("pessoa_destinatario"), TipoCampo.Texto);
@@ -301,7 +301,7 @@ namespace MelleVik.Danfe.Utils
           linhaValores.ValorIr = TratarCampo(e.elNotaFiscal.Element("valor_irrf"), TipoCampo.NumeroValor, "N2");
           linhaValores.TotalImpFedRetidos = totalImpostoFedRetidos.ToString("N2");
           linhaValores.TotalPisCofinsDevido = totalPisCofinsDevido.ToString("N2");
-          if(linhaValores.IssRetido == "1")
+          if(iss_retido)
           {
               linhaValores.ValorIssRetido = validaValorIss;
               linhaValores.ValorIss = "0.00";
