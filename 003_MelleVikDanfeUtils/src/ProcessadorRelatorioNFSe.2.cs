@@ -56,12 +56,13 @@ namespace MelleVik.Danfe.Utils
             umValores.BaseCalculo = (tipoPagina == TipoPagina.Normal) ? TratarCampo(nfseServico.Element(XName.Get("BaseCalculo", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
             XElement aliquota = nfseServico.Element(XName.Get("Aliquota", xmlns));
             string fAliquota = (aliquota != null) ? aliquota.Value : string.Empty;
-            // The split only counts the dots in the rate text. A value with at most one dot, such
-            // as "2.50" or "5", takes the else branch and is formatted by TratarCampo with N2.
+            // The split separates the rate text at its dots. A value that is not one dot followed
+            // by more than two decimals, such as "2.50" or "5", takes the else branch and is
+            // formatted by TratarCampo with N2.
             string[] array = fAliquota.Split(new char[] { '.' });
             if (tipoPagina == TipoPagina.Normal)
             {
-                if (array.Length > 2)
+                if (array.Length == 2 && array[1].Length > 2)
                 {
                     if (array[1].Length > 2)
                     {
@@ -244,8 +245,7 @@ namespace MelleVik.Danfe.Utils
             // Every page id is recorded here, one per generated page.
             ListaIdNotaFiscal.Add(idNotaFiscal);
 
-            // The pagina argument is 1 for every page. The first page and the later pages all pass
-            // the same value.
+            // The pagina argument is the page number: 1 here, and the loop index for later pages.
             GerarDadosNotaFiscalSmarApd(infNfseXml, idNotaFiscal, 1, xmlns);
             GerarDadosPrestadorSmarApd(infNfseXml, idNotaFiscal, xmlns);
             GerarDadosTomadorSmarApd(infNfseXml, idNotaFiscal, xmlns);
@@ -270,7 +270,7 @@ namespace MelleVik.Danfe.Utils
                     if (i == totalPaginas)
                         tipoPagina = TipoPagina.Normal;
 
-                    GerarDadosNotaFiscalSmarApd(infNfseXml, idNotaFiscal, 1, xmlns);
+                    GerarDadosNotaFiscalSmarApd(infNfseXml, idNotaFiscal, i, xmlns);
                     GerarDadosPrestadorSmarApd(infNfseXml, idNotaFiscal, xmlns);
                     GerarDadosTomadorSmarApd(infNfseXml, idNotaFiscal, xmlns);
                     GerarDadosServicoSmarApd(infNfseXml, idNotaFiscal, xmlns, tipoPagina);
