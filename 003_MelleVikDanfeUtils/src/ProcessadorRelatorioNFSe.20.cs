@@ -62,9 +62,12 @@ namespace MelleVik.Danfe.Utils
             tipoPagina = TipoPagina.Normal;
             var totalPaginas = 1;
             var qtdItens = ObterQtdItensNota(e.discriminacao);
-            // This layout yields at most two pages, since the count is raised once when the items
-            // exceed totalItensPorPagina, however many items there are.
-            if (qtdItens > totalItensPorPagina) totalPaginas++;
+            // Each pass takes one page's worth of items, giving the rounded-up quotient.
+            while (qtdItens > totalItensPorPagina)
+            {
+                totalPaginas++;
+                qtdItens = qtdItens - totalItensPorPagina;
+            }
             // With more than one page the first page is marked Ultima, so its tax values become
             // asterisks. The loop below switches back to Normal on the final page, so only that
             // page shows the real values.
