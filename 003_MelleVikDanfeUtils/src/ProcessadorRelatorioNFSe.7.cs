@@ -64,11 +64,11 @@ namespace MelleVik.Danfe.Utils
                 }
             }
 
-            linha.Endereco = TratarCampo(elEndereco.Element(XName.Get("Endereco", xmlnstc)), TipoCampo.Texto) + ", " + TratarCampo(elEndereco.Element(XName.Get("Numero", xmlnstc)), TipoCampo.Texto);
-            linha.Complemento = TratarCampo(elEndereco.Element(XName.Get("Complemento", xmlnstc)), TipoCampo.Texto);
-            linha.Bairro = TratarCampo(elEndereco.Element(XName.Get("Bairro", xmlnstc)), TipoCampo.Texto);
-            linha.Cep = TratarCampo(elEndereco.Element(XName.Get("Cep", xmlnstc)), TipoCampo.NumeroInteiro, "D8", "##.###-###");
-            var municipio = TratarCampo(elEndereco.Element(XName.Get("Cidade", xmlnstc)), TipoCampo.NumeroInteiro);
+            linha.Endereco = TratarCampo(elEndereco?.Element(XName.Get("Endereco", xmlnstc)), TipoCampo.Texto) + ", " + TratarCampo(elEndereco?.Element(XName.Get("Numero", xmlnstc)), TipoCampo.Texto);
+            linha.Complemento = TratarCampo(elEndereco?.Element(XName.Get("Complemento", xmlnstc)), TipoCampo.Texto);
+            linha.Bairro = TratarCampo(elEndereco?.Element(XName.Get("Bairro", xmlnstc)), TipoCampo.Texto);
+            linha.Cep = TratarCampo(elEndereco?.Element(XName.Get("Cep", xmlnstc)), TipoCampo.NumeroInteiro, "D8", "##.###-###");
+            var municipio = TratarCampo(elEndereco?.Element(XName.Get("Cidade", xmlnstc)), TipoCampo.NumeroInteiro);
             // A non-empty MunicipioTomador overrides the Cidade code read from the XML.
             if (string.IsNullOrEmpty(MunicipioTomador))
                 linha.CodMunicipio = municipio;
@@ -83,7 +83,7 @@ namespace MelleVik.Danfe.Utils
                 }
                 linha.Email = TratarCampo(elContato.Element(XName.Get("Email", xmlnstc)), TipoCampo.Texto);
             }
-            linha.Uf = TratarCampo(elEndereco.Element(XName.Get("Estado", xmlnstc)), TipoCampo.Texto);
+            linha.Uf = TratarCampo(elEndereco?.Element(XName.Get("Estado", xmlnstc)), TipoCampo.Texto);
 
             dsNFSeDanfe.Tomador.AddTomadorRow(linha);
         }
@@ -645,7 +645,7 @@ namespace MelleVik.Danfe.Utils
                 if (x == totalPaginas)
                     this.tipoPagina = TipoPagina.Normal;
 
-                this.GerarDadosNotaFiscalWebIssV202(infNfseI, eledeclaracao, idNotaFiscal, 1, xmlns);
+                this.GerarDadosNotaFiscalWebIssV202(infNfseI, eledeclaracao, idNotaFiscal, x, xmlns);
                 this.GerarDadosPrestadorWebIssV202(infNfseI, idNotaFiscal, xmlns);
                 this.GerarDadosTomadorWebIssV202(eledeclaracao, idNotaFiscal, xmlns);
                 this.GerarDadosServicoWebIssV202(infNfseI, eledeclaracao, idNotaFiscal, xmlns, this.tipoPagina);
@@ -680,7 +680,6 @@ namespace MelleVik.Danfe.Utils
             DsDanfeNFSe.NotaFiscalRow linhaPessoa = dsNFSeDanfe.NotaFiscal.NewNotaFiscalRow();
             linhaPessoa.IdNotaFiscal = idNotaFiscal.ToString();
             // TotalPaginas is left empty and Pagina is whatever the caller passes.
-            // AdicionarNotaWebIssV202 passes 1 for every page.
             linhaPessoa.TotalPaginas = string.Empty;
             linhaPessoa.Pagina = pagina.ToString();
 
