@@ -39,7 +39,7 @@ namespace MelleVik.Danfe.Utils
                 var noofertatomador = dsNFSeDanfe.Tomador.NewTomadorRow();
                 noofertatomador.IdNotaFiscal = idNotaFiscal.ToString();
                 noofertatomador.RazaoSocial = TratarCampo(eltomador.Element(XName.Get("RazaoSocial", xmlns)), TipoCampo.Texto);
-                noofertatomador.InscricaoMunicipal = TratarCampo(eltomadorIde.Element(XName.Get("InscricaoMunicipal", xmlns)), TipoCampo.Texto);
+                noofertatomador.InscricaoMunicipal = TratarCampo(eltomadorIde?.Element(XName.Get("InscricaoMunicipal", xmlns)), TipoCampo.Texto);
 
                 // This runs after RazaoSocial is read from the XML and appends the configured code
                 // to it. For example, "ACME" and " 123 " give "ACME - 123".
@@ -55,14 +55,14 @@ namespace MelleVik.Danfe.Utils
 
                 // The comma separator is always inserted, even when the street or number is
                 // missing.
-                noofertatomador.Endereco = TratarCampo(eltomadorEndereco.Element(XName.Get("Endereco", xmlns)), TipoCampo.Texto) + ", " +
-                    TratarCampo(eltomadorEndereco.Element(XName.Get("Numero", xmlns)), TipoCampo.Texto);
-                noofertatomador.Complemento = TratarCampo(eltomadorEndereco.Element(XName.Get("Complemento", xmlns)), TipoCampo.Texto);
-                noofertatomador.Bairro = TratarCampo(eltomadorEndereco.Element(XName.Get("Bairro", xmlns)), TipoCampo.Texto);
-                noofertatomador.Cep = TratarCampo(eltomadorEndereco.Element(XName.Get("Cep", xmlns)), TipoCampo.NumeroInteiro, "D8", "##.###-###");
-                noofertatomador.Uf = TratarCampo(eltomadorEndereco.Element(XName.Get("Uf", xmlns)), TipoCampo.Texto);
+                noofertatomador.Endereco = TratarCampo(eltomadorEndereco?.Element(XName.Get("Endereco", xmlns)), TipoCampo.Texto) + ", " +
+                    TratarCampo(eltomadorEndereco?.Element(XName.Get("Numero", xmlns)), TipoCampo.Texto);
+                noofertatomador.Complemento = TratarCampo(eltomadorEndereco?.Element(XName.Get("Complemento", xmlns)), TipoCampo.Texto);
+                noofertatomador.Bairro = TratarCampo(eltomadorEndereco?.Element(XName.Get("Bairro", xmlns)), TipoCampo.Texto);
+                noofertatomador.Cep = TratarCampo(eltomadorEndereco?.Element(XName.Get("Cep", xmlns)), TipoCampo.NumeroInteiro, "D8", "##.###-###");
+                noofertatomador.Uf = TratarCampo(eltomadorEndereco?.Element(XName.Get("Uf", xmlns)), TipoCampo.Texto);
 
-                string codigoMunicipioAux = TratarCampo(eltomadorEndereco.Element(XName.Get("CodigoMunicipio", xmlns)), TipoCampo.NumeroInteiro);
+                string codigoMunicipioAux = TratarCampo(eltomadorEndereco?.Element(XName.Get("CodigoMunicipio", xmlns)), TipoCampo.NumeroInteiro);
                 // A configured MunicipioTomador replaces the municipality code read from the XML.
                 if (string.IsNullOrEmpty(this.MunicipioTomador))
                     noofertatomador.CodMunicipio = codigoMunicipioAux;
@@ -158,7 +158,7 @@ namespace MelleVik.Danfe.Utils
                 aliquota = aliquota * 100;
 
             //Se não for final da página, preenche com "*", caso contrário realiza impressão dos valores.
-            valores.BaseCalculo = ((int)tipoPagina == 0 ? TratarCampo(elValoresNfse.Element(XName.Get("BaseCalculo", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco);
+            valores.BaseCalculo = ((int)tipoPagina == 0 ? TratarCampo(elValoresNfse?.Element(XName.Get("BaseCalculo", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco);
             valores.Aliquota = ((int)tipoPagina == 0 ? aliquota.ToString("N2") : textoAsterisco);
             valores.ValorIss = ((int)tipoPagina == 0 ? TratarCampo(elValoresNfse?.Element(XName.Get("ValorIss", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco);
             valores.ValorLiquidoNfse = ((int)tipoPagina == 0 ? TratarCampo(elValoresNfse?.Element(XName.Get("ValorLiquidoNfse", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco);
@@ -287,7 +287,7 @@ namespace MelleVik.Danfe.Utils
                     if (infNfse == null)
                         throw new ApplicationException("XMl não contém elementos de nota para Impressão!");
                     else
-                        xmlns3 = xmlns2;
+                        xmlns3 = string.Empty;
                 }
                 else
                     xmlns3 = xmlns2;
@@ -328,7 +328,7 @@ namespace MelleVik.Danfe.Utils
 
             // Each further page repeats the header, issuer, customer and service rows from the
             // same infNfse under the next id.
-            for (int contador = 2; contador < total; contador++)
+            for (int contador = 2; contador <= total; contador++)
             {
                 idNotaFiscal = (UInt16)(idNotaFiscal + 1);
                 ListaIdNotaFiscal.Add(idNotaFiscal);
@@ -336,7 +336,7 @@ namespace MelleVik.Danfe.Utils
                 if (contador == total)
                     tipoPagina = TipoPagina.Normal;
 
-                GerarDadosNotaFiscalIssIntegra(infNfse, idNotaFiscal, 1, xmlns3);
+                GerarDadosNotaFiscalIssIntegra(infNfse, idNotaFiscal, contador, xmlns3);
                 GerarDadosPrestadorIssIntegra(infNfse, idNotaFiscal, xmlns3);
                 GerarDadosTomadorIssIntegra(infNfse, idNotaFiscal, xmlns3);
                 GerarDadosServicoIssIntegra(infNfse, idNotaFiscal, xmlns3, tipoPagina);
@@ -350,7 +350,7 @@ namespace MelleVik.Danfe.Utils
 
         /// <summary>
         /// Adds the NotaFiscal and IdentificacaoNF rows for one page. TotalPaginas is left empty,
-        /// and both callers pass 1 as the page.
+        /// and the caller passes the page number.
         /// </summary>
         private void GerarDadosNotaFiscalIssIntegra(XElement elNfse, UInt16 idNotaFiscal, int pagina, string xmlns)
         {
