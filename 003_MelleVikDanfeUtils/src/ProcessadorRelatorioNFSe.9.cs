@@ -53,6 +53,7 @@ namespace MelleVik.Danfe.Utils
             if (elReg20Item == null) elReg20Item = root.Element(XName.Get("Reg20Item"));
 
             if (elReg20Item == null) throw new ApplicationException("Não encontrado elemento principal para impressão!");
+            xmlns = elReg20Item.Name.NamespaceName;
             
             // The three combined-XML parts are independent. When the item element is missing, the
             // page count and description come from the service description alone.
@@ -349,7 +350,7 @@ namespace MelleVik.Danfe.Utils
                 ListaIdNotaFiscal.Add(IdNotaFiscal);
                 if (i == totalPaginasNFe) tipoPagina = TipoPagina.Normal;
 
-                GerarDadosNotaFiscalSimpliss(infNfse, IdNotaFiscal, 1, xmlns);
+                GerarDadosNotaFiscalSimpliss(infNfse, IdNotaFiscal, i, xmlns);
                 GerarDadosPrestadorSimpliss(infNfse, IdNotaFiscal, xmlns);
                 GerarDadosTomadorSimpliss(infNfse, IdNotaFiscal, xmlns);
                 GerarDadosServicoSimpliss(infNfse, IdNotaFiscal, xmlns, tipoPagina);
