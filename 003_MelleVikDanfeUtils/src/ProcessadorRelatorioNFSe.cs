@@ -69,6 +69,7 @@ namespace MelleVik.Danfe.Utils
         public bool ProcessarDanfeNFSe(string _xmlNFSe)
         {
             ListaIdNotaFiscal = new List<int>();
+            dsNFSeDanfe.Clear();
 
             try
             {
@@ -204,6 +205,7 @@ namespace MelleVik.Danfe.Utils
             // Clearing the list stops page ids from an earlier call on this instance from being
             // exported again.
             ListaIdNotaFiscal = new List<int>();
+            dsNFSeDanfe.Clear();
 
             try
             {
@@ -235,6 +237,7 @@ namespace MelleVik.Danfe.Utils
         public bool VisualizarPreNota(string arquivoXml)
         {
             ListaIdNotaFiscal = new List<int>();
+            dsNFSeDanfe.Clear();
             try
             {
                 // A pre-note is the draft batch as it will be sent, so it is read from the host
@@ -703,13 +706,13 @@ namespace MelleVik.Danfe.Utils
             if (tomadorElemento == null)
                 return;
             var identificacaoTomador = tomadorElemento.Element(XName.Get("IdentificacaoTomador", xmlns));
-            var cpfCnpjTomador = identificacaoTomador.Element(XName.Get("CpfCnpj", xmlns));
+            var cpfCnpjTomador = identificacaoTomador?.Element(XName.Get("CpfCnpj", xmlns));
             var enderecoTomador = tomadorElemento.Element(XName.Get("Endereco", xmlns));
             var contatoTomador = tomadorElemento.Element(XName.Get("Contato", xmlns));
 
             var dsTomador = dsNFSeDanfe.Tomador.NewTomadorRow();
             dsTomador.IdNotaFiscal = idNotaFiscal.ToString();
-            dsTomador.InscricaoMunicipal = TratarCampo(identificacaoTomador.Element(XName.Get("InscricaoMunicipal", xmlns)), TipoCampo.NumeroInteiro);
+            dsTomador.InscricaoMunicipal = TratarCampo(identificacaoTomador?.Element(XName.Get("InscricaoMunicipal", xmlns)), TipoCampo.NumeroInteiro);
             dsTomador.RazaoSocial = TratarCampo(tomadorElemento.Element(XName.Get("RazaoSocial", xmlns)), TipoCampo.Texto);
 
             // When a taker code is set, it is appended to the name as "Name - (code)". Surrounding
@@ -719,9 +722,9 @@ namespace MelleVik.Danfe.Utils
 
             // CPF is printed only when no Cnpj element exists. CPF uses the 11-digit pattern and
             // CNPJ the 14-digit one.
-            if (cpfCnpjTomador.Element(XName.Get("Cnpj", xmlns)) == null)
+            if (cpfCnpjTomador?.Element(XName.Get("Cnpj", xmlns)) == null)
             {
-                var cpf = cpfCnpjTomador.Element(XName.Get("Cpf", xmlns));
+                var cpf = cpfCnpjTomador?.Element(XName.Get("Cpf", xmlns));
                 dsTomador.CNPJ_CPF = TratarCampo(cpf, TipoCampo.NumeroInteiro, "D11", "###.###.###-##");
             }
             else
