@@ -89,24 +89,21 @@ namespace MelleVik.Danfe.Utils
 
             var aliquota = elValores.Element(XName.Get("Aliquota", xmlns));
             string aliquotaValor = aliquota == null ? string.Empty : aliquota.Value;
-            // The value is split on dots only to count them. With one dot or none, it goes through
-            // the N2 formatting. With two or more, it takes the branch below.
+            // The value is split on dots only to count them. With exactly one dot and more than
+            // two decimals, it takes the branch below. Otherwise it goes through the N2 formatting.
             string[] split = aliquotaValor.Split(new char[] { '.' });
 
             if (tipoPagina == TipoPagina.Normal)
             {
-                if (split.Length > 2)
+                if (split.Length == 2 && split[1].Length > 2)
                 {
-                    if (split[1].Length > 2)
-                    {
-                        decimal tempAliq;
-                        // Text that does not parse is shown as it stands. Otherwise it is parsed
-                        // with commas and multiplied by 100.
-                        if (!decimal.TryParse(aliquotaValor, out tempAliq))
-                            valoresRow.Aliquota = aliquotaValor;
-                        else
-                            valoresRow.Aliquota = string.Format("{0:f2}", decimal.Parse(aliquotaValor.Replace(".", ",")) * 100);
-                    }
+                    decimal tempAliq;
+                    // Text that does not parse is shown as it stands. Otherwise it is parsed
+                    // with commas and multiplied by 100.
+                    if (!decimal.TryParse(aliquotaValor.Replace(".", ","), out tempAliq))
+                        valoresRow.Aliquota = aliquotaValor;
+                    else
+                        valoresRow.Aliquota = string.Format("{0:f2}", tempAliq * 100);
                 }              
                 else
                     valoresRow.Aliquota = TratarCampo(elValores.Element(XName.Get("Aliquota", xmlns)), TipoCampo.NumeroValor, "N2");
