@@ -213,8 +213,8 @@ namespace MelleVik.Modelo.Entidades
         /// <summary>
         /// Reads NomeArquivoConfig and first writes a default file if none exists. Loaded values
         /// are copied into this instance and this is returned. Any failure, including the exception
-        /// thrown inside, is caught by the outer handler, which returns a new default instance
-        /// instead of this.
+        /// thrown inside, is caught by the outer handler, which closes the reader and writer and
+        /// rethrows it.
         /// </summary>
         public ConfiguracaoHost ObterConfiguracao()
         {
@@ -256,8 +256,7 @@ namespace MelleVik.Modelo.Entidades
                 if (writer != null) writer.Close();
                 if (reader != null) reader.Close();
 
-                var host = new ConfiguracaoHost();
-                return host;
+                throw;
             }
         }
 
@@ -302,8 +301,7 @@ namespace MelleVik.Modelo.Entidades
                 if (writer != null) writer.Close();
                 if (reader != null) reader.Close();
 
-                var host = new ConfiguracaoHost();
-                return host;
+                throw;
             }
         }
 
