@@ -19,18 +19,20 @@ namespace MelleVik.Modelo.Entidades
         {
             var caminho = string.Format(@"{0}\{1}", Environment.CurrentDirectory, NomeArquivoConfig);
 
-            if (!Criptografado)
+            var copia = (ConfiguracaoProxy)MemberwiseClone();
+
+            if (!copia.Criptografado)
             {
                 if (UsaProxy)
                 {
-                    Endereco = TDES.Encrypt(Endereco, ChavePrivada);
-                    Usuario = TDES.Encrypt(Usuario, ChavePrivada);
-                    Senha = TDES.Encrypt(Senha, ChavePrivada);
-                    Criptografado = true;
+                    copia.Endereco = TDES.Encrypt(Endereco, ChavePrivada);
+                    copia.Usuario = TDES.Encrypt(Usuario, ChavePrivada);
+                    copia.Senha = TDES.Encrypt(Senha, ChavePrivada);
+                    copia.Criptografado = true;
                 }
                 else
                 {
-                    Criptografado = false;
+                    copia.Criptografado = false;
                 }
             }
 
@@ -44,7 +46,7 @@ namespace MelleVik.Modelo.Entidades
                 var serializer = new XmlSerializer(typeof(ConfiguracaoProxy));
                 var ns = new XmlSerializerNamespaces();
                 ns.Add(string.Empty, string.Empty);
-                serializer.Serialize(writer, this, ns);
+                serializer.Serialize(writer, copia, ns);
                 writer.Flush();
                 writer.Close();
             }
