@@ -26,7 +26,7 @@ namespace MelleVik.Modelo.Entidades
 
             if (outro == null) return false;
             if (ReferenceEquals(this, obj)) return true;
-            if (!Id.Equals(outro.Id)) return false;
+            if (Id == 0 || !Id.Equals(outro.Id)) return false;
 
             return true;
         }
