@@ -35,8 +35,8 @@ namespace MelleVik.Modelo.Entidades.NFSe
 
 		public override int GetHashCode()
 		{
-			// Hash comes from EntidadeBase, which is based on Id.
-			return base.GetHashCode();
+			// Hash comes from NumeroRps, matching Equals.
+			return this.NumeroRps.GetHashCode();
 		}
 
         public NotaFiscalServico()
