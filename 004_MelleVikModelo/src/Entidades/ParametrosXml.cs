@@ -46,7 +46,7 @@ namespace MelleVik.Modelo.Entidades
 
         /// <summary>
         /// Attribute values are in single quotes, and the whole element is wrapped in literal
-        /// double-quote characters. Update is written as True or False.
+        /// double-quote characters. Update is written as true or false.
         /// </summary>
         public string GerarXml()
         {
@@ -58,7 +58,7 @@ namespace MelleVik.Modelo.Entidades
             xmlSaida.Append(string.Format(@" Data='{0}'", Data));
             xmlSaida.Append(string.Format(@" Download='{0}'", Download));
             xmlSaida.Append(string.Format(@" Origem='{0}'", Origem));
-            xmlSaida.Append(string.Format(@" Update='{0}'", Update));
+            xmlSaida.Append(string.Format(@" Update='{0}'", Update ? "true" : "false"));
             xmlSaida.Append(string.Format(@" VersaoBase='{0}'", VersaoBase));
             xmlSaida.Append(string.Format(@" NomeExecutavel='{0}'", NomeExecutavel));
             xmlSaida.Append(" />"+@"""");
@@ -92,7 +92,7 @@ namespace MelleVik.Modelo.Entidades
                 xml.Append(string.Format(@" Data='{0}'", Data));
                 xml.Append(string.Format(@" Download='{0}'", Download));
                 xml.Append(string.Format(@" Origem='{0}'", Origem));
-                xml.Append(string.Format(@" Update='{0}'", Update));
+                xml.Append(string.Format(@" Update='{0}'", Update ? "true" : "false"));
                 xml.Append(string.Format(@" VersaoBase='{0}'", VersaoBase));
                 xml.Append(string.Format(@" NomeExecutavel='{0}'", NomeExecutavel));
                 xml.Append(" />");
