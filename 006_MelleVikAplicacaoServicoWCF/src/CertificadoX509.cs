@@ -65,7 +65,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
 
             X509Certificate2Collection xDate = xSubject.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
 
-            X509Certificate2Collection xCertSelec = xSubject.Find(X509FindType.FindByKeyUsage, X509KeyUsageFlags.DigitalSignature, false);
+            X509Certificate2Collection xCertSelec = xDate.Find(X509FindType.FindByKeyUsage, X509KeyUsageFlags.DigitalSignature, false);
             X509Certificate2Collection xCertSel = X509Certificate2UI.SelectFromCollection(xCertSelec, "Certificado(s) Digital(is) disponível(is)", "Selecione o certificado digital para uso no aplicativo", X509SelectionFlag.SingleSelection, handleParent);
 
             if (xCertSel.Count > 0)
