@@ -24,7 +24,10 @@ namespace MelleVik.Aplicacao.ServicoWCF
             string _paginaOrigem = "";
             try
             {
-                _paginaOrigem = _pagina.Substring(_pagina.IndexOf(tk) + tk.Length);			    // __________________Localiza a tk
+                int indexStart = _pagina.IndexOf(tk);
+                if (indexStart == -1)
+                    return "";
+                _paginaOrigem = _pagina.Substring(indexStart + tk.Length);			    // __________________Localiza a tk
 
                 if (_paginaOrigem.Length > 0)
                 {
