@@ -60,17 +60,21 @@ namespace MelleVik.Aplicacao.ServicoWCF
                 {
                     XDocument doclote = XDocument.Parse(arquivoXml);
                     XElement raizlote = doclote.Root;
-                    string documentLote = raizlote.Elements().First().ToString();
+                    List<string> docLote = new List<string>();
+                    foreach (XElement x in raizlote.Elements())
+                    {
+                        docLote.Add(x.ToString());
+                    }
+                    string documentLote = docLote[0];
 
 
                     if (this.ChecarTipoImpressao(documentLote) == TipoModeloNF.NFCe)
-                        return this.ProcessarImpressaoDanfeNFCe(cnpj, documentLote, cfgDanfe);
+                        return this.ProcessarImpressaoDanfeNFCe(cnpj, docLote, cfgDanfe);
 
                     this.ObterCnpjDoXml(documentLote);
                     this.SetarDados(cnpj, cfgDanfe);
-                    bool flagCancelada = this.ChecarNotaCancelada(documentLote);
 
-                    return (ProcessarImpressao(documentLote, flagCancelada));
+                    return (ProcessarImpressao(docLote));
                 }
                 else
                 {
@@ -315,7 +319,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
 
                     if ((configuracaoDanfe.LayoutDanfe.Length > 300) || (arrArquivoLayout!=null))
                     {
-                        if (!File.Exists(Arquivo))
+                        if (!File.Exists(Arquivo) || configuracaoDanfe.LayoutDanfe.Length > 300)
                         {
                             if (arrArquivoLayout == null)
                                 arrArquivoLayout = Convert.FromBase64String(configuracaoDanfe.LayoutDanfe);
@@ -528,7 +532,8 @@ namespace MelleVik.Aplicacao.ServicoWCF
             {
                 this.configuracaoDanfe.NumeroDeCopias = 1;
                 processadorDanfe = new ProcessadorRelatorio(configuracaoDanfe, true);
-                processadorDanfe.SetarConfigDanfe(NomeArquivoLayout, DanfeEmitente.LayoutRpt);
+                if (DanfeEmitente != null)
+                    processadorDanfe.SetarConfigDanfe(NomeArquivoLayout, DanfeEmitente.LayoutRpt);
                 List<ListaDanfe> listaDanfe = ObterListaDanfe(lista);
 
                 processadorDanfe.SetarCnpjImpressao(emitente.CNPJ,this.CnpjDoXml);
