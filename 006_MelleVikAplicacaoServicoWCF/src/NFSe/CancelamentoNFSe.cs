@@ -391,7 +391,7 @@ namespace MelleVik.Aplicacao.ServicoWCF.NFSe
         {
             var xDoc = XDocument.Parse(xmlCancelamento);
             var elementRoot = xDoc.Root;
-            var strNamespace = "http:/www.abrasf.org.br/nfse.xsd";
+            var strNamespace = "http://www.abrasf.org.br/nfse.xsd";
 
             var pedido = elementRoot.Element(XName.Get("Pedido", strNamespace));
             var infPedidoCancelamento = pedido.Element(XName.Get("InfPedidoCancelamento", strNamespace));
