@@ -391,6 +391,7 @@ namespace MelleVik.Aplicacao.ServicoWCF.NFSe
             WebServiceNFSeXml webServiceXml = null;
             // The IBGE code comes from CodIbgePrestador in the extra XML. The system-specific
             // assignments below run afterwards, so they take precedence.
+            ibgePrestador = string.Empty;
             if(!string.IsNullOrEmpty(_xmlAdicional))
                 ibgePrestador = ObterCodIbgeCidade();
 
@@ -1021,9 +1022,9 @@ namespace MelleVik.Aplicacao.ServicoWCF.NFSe
                 ResultConsultaNFSe resultado2;
 
                 if (!string.IsNullOrEmpty(mensagemValidade))
-                    resultado2 = new ResultConsultaNFSe(_notaFiscal.NumeroRps.ToString(), StatusConsultaNFe.Ok, _notaFiscal, retorno.MensagemRetorno + ". " + mensagemValidade);
+                    resultado2 = new ResultConsultaNFSe(_notaFiscal?.NumeroRps.ToString() ?? string.Empty, StatusConsultaNFe.Ok, _notaFiscal, retorno.MensagemRetorno + ". " + mensagemValidade);
                 else
-                    resultado2 = new ResultConsultaNFSe(_notaFiscal.NumeroRps.ToString(), StatusConsultaNFe.Ok, _notaFiscal, retorno.MensagemRetorno);
+                    resultado2 = new ResultConsultaNFSe(_notaFiscal?.NumeroRps.ToString() ?? string.Empty, StatusConsultaNFe.Ok, _notaFiscal, retorno.MensagemRetorno);
 
                 return resultado2.ToString();
             }
@@ -1140,12 +1141,15 @@ namespace MelleVik.Aplicacao.ServicoWCF.NFSe
                     numero = eleIdNumero != null ? Convert.ToInt32(eleIdNumero.Value) : 0;
                 }
 
+                Usuario = string.Empty;
+                Senha = string.Empty;
+                Token = string.Empty;
                 if (elePrestador != null)
                 {
                     Usuario = elePrestador.Element(XName.Get("Ixvinia_UsuarioAcesso", versao))?.Value;
                     Senha = elePrestador.Element(XName.Get("Ixvinia_SenhaAcesso", versao))?.Value;
-                    // Token is replaced only when the element is present. Otherwise it keeps its
-                    // current value.
+                    // Token is replaced only when the element is present. Otherwise it stays
+                    // empty.
                     if(elePrestador.Element(XName.Get("Ixvinia_Token", versao)) != null)
                         Token = elePrestador.Element(XName.Get("Ixvinia_Token", versao))?.Value;
                     // In homologation, fixed credentials replace those read from the XML. For
