@@ -914,7 +914,9 @@ namespace MelleVik.Aplicacao.ServicoWCF.NFSe
                     mensagemCertificadoExpirado = VerificarValidadeCertificado();
                     ProcessarEnvioLote(TipoProcessamento.Sincrono, null);
                 }
-                var retornoOK = new ResultEnvioLoteNFSe(StatusEnvioLote.Enviado, "Lote enviado com sucesso", _loteASalvar)
+                StatusEnvioLote retStatusEnvio = _loteASalvar.StatusLote == StatusLote.Erro ? StatusEnvioLote.NaoEnviado : StatusEnvioLote.Enviado;
+                string mensagemRetorno = retStatusEnvio == StatusEnvioLote.Enviado ? "Lote enviado com sucesso" : _loteASalvar.MensagemErro;
+                var retornoOK = new ResultEnvioLoteNFSe(retStatusEnvio, mensagemRetorno, _loteASalvar)
                 {
                     NumeroRecibo = _loteASalvar.NumeroRecibo,
                     MensagemCertificadoExpirado= mensagemCertificadoExpirado
