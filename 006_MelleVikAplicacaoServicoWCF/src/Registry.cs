@@ -15,7 +15,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
     /// Builds a Unity container per instance, and each new Registry opens its own NHibernate
     /// session.
     /// </summary>
-    public class Registry
+    public class Registry : System.IDisposable
     {
         private readonly IUnityContainer container;
 
@@ -33,6 +33,9 @@ namespace MelleVik.Aplicacao.ServicoWCF
             }
             catch (System.Exception ex)
             {
+                if (container != null)
+                    container.Dispose();
+
                 // Any failure here, including one raised by IniciarContainer, is reported as a
                 // database configuration error.
                 throw new System.ApplicationException("Erro: configuração da conexão com banco de dados não está válida.\n" + ex.Message + "-" + (ex.InnerException != null ? ex.InnerException.Message : string.Empty));
@@ -79,6 +82,11 @@ namespace MelleVik.Aplicacao.ServicoWCF
         public virtual T ObterDependencia<T>()
         {
             return container.Resolve<T>();
+        }
+
+        public void Dispose()
+        {
+            container.Dispose();
         }
     }
 }
