@@ -53,9 +53,9 @@ namespace MelleVik.Aplicacao.ServicoWCF
             
             sb.Append(string.Format("<NumeroRecibo>{0}</NumeroRecibo>", this._numeroRecibo));
             // The certificate warning follows the return message with no separator. Both pass
-            // through ConverterCaractersEspeciais, while StackTrace below does not.
+            // through ConverterCaractersEspeciais, as does StackTrace below.
             sb.Append("<MensagemStatus>" + this.ConverterCaractersEspeciais(this._mensagemRetorno) +this.ConverterCaractersEspeciais( this.mensagemValidadeCertificado) + "</MensagemStatus>");
-            sb.Append("<StackTrace>" + stackTrace + "</StackTrace>");
+            sb.Append("<StackTrace>" + this.ConverterCaractersEspeciais(stackTrace) + "</StackTrace>");
             // The notes list is written only for a batch with Autorizado status. This if has no
             // braces, so the next if is its whole body.
             if(_loteRetorno!= null)
