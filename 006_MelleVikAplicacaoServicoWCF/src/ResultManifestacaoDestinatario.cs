@@ -32,7 +32,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
             StringBuilder s = new StringBuilder();
             s.Append("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
             s.Append("<ManifestacaoDestinatario>");
-            s.Append(string.Format("<Mensagem>{0}</Mensagem>", mensagem));
+            s.Append(string.Format("<Mensagem>{0}</Mensagem>", ConverterCaractersEspeciais(mensagem)));
             s.Append(string.Format("<Status>{0}</Status>", (int)statusManifestacao));
             // StatusNota and the returned XML are written only on Ok. An Erro answer carries just
             // the message and the status.
