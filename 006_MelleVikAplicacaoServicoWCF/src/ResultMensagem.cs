@@ -26,8 +26,8 @@ namespace MelleVik.Aplicacao.ServicoWCF
         {
             StringBuilder s = new StringBuilder();
             s.Append("<MensagemErro>");
-            s.Append("<Codigo>" + CodigoErro + "</Codigo>");
-            s.Append("<Mensagem>" + MensagemErro + "</Mensagem>");
+            s.Append("<Codigo>" + ConverterCaractersEspeciais(CodigoErro) + "</Codigo>");
+            s.Append("<Mensagem>" + ConverterCaractersEspeciais(MensagemErro) + "</Mensagem>");
             // Without a NotaFiscal, the Nota block is left out entirely. With one, each field is
             // appended as-is.
             if (NotaFiscalErro != null)
