@@ -53,7 +53,7 @@ namespace MelleVik.Aplicacao.Sefaz
                         {
                             var cStat = infProtElement.Element("{http://www.portalfiscal.inf.br/nfe}cStat");
                             // cStat must be present. 100 and 150 map to Autorizada, 101 and 151 to
-                            // Cancelada, and anything else to Rejeitada.
+                            // Cancelada, 110, 205 and 301 to 303 to Denegada, and anything else to Rejeitada.
                             nota.StatusNota = ObterStatusNota(cStat.Value);
 
                             var nProt = infProtElement.Element("{http://www.portalfiscal.inf.br/nfe}nProt");
