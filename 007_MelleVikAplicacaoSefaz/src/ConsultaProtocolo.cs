@@ -45,7 +45,13 @@ namespace MelleVik.Aplicacao.Sefaz
         public ConsultaProtocolo(string _chaveAcesso, int _tipoAmbiente, X509Certificate _certificadoX509, Emitente _emitente, string urlWebService, string estadoConsulta, ConfiguracaoProxy _proxy, string _xmlDadosMensagem, TipoModeloNF modeloNF)
             : this(_chaveAcesso, _tipoAmbiente, _certificadoX509, _emitente, urlWebService, _proxy, _xmlDadosMensagem, modeloNF)
         {
-            this.estadoConsulta = estadoConsulta;
+            if (!string.IsNullOrEmpty(estadoConsulta))
+            {
+                this.estadoConsulta = estadoConsulta;
+                nfeConsultaProtocolo = new FabricaWebService.FabricaWebService().ObterConsultaProtocolo(_emitente.VersaoSchema, estadoConsulta, _proxy, modeloNF);
+                nfeConsultaProtocolo.Url = urlWebService;
+                nfeConsultaProtocolo.ClientCertificates.Add(_certificadoX509);
+            }
         }
 
         public RetornoConsultaProtocolo ConsultarNFe()
