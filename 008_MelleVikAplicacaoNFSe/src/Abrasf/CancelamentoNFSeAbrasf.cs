@@ -76,7 +76,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                         break;
                     }
 
-                    retorno = CancelarNFseAbrasf();
+                    retorno = CancelarNFseWebIssUberaba();
                     break;
 
                 case EnumTipoSistema.Smarapd:
@@ -955,8 +955,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
             if (_tipoAmbiente.Equals(2))
                 codMun = "999";
 
-            // Values are concatenated without escaping, so they must not contain XML special
-            // characters such as '&' or '<'.
+            // Values are concatenated as given; only the free-text reason is escaped.
             sbCancelar.AppendLine("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
             sbCancelar.AppendLine("<p1:CancelarNfseEnvio xmlns:p1=\"" + env + "\" xmlns:tc=\"" + tc + "\" xmlns:ts=\"" + ts + "\">");
             // Pedido has no prefix and no default namespace, while its children use tc. The
@@ -972,7 +971,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
             sbCancelar.AppendLine("<tc:CodigoCancelamento>" + codCanc + "</tc:CodigoCancelamento>");
             // The reason element is emitted only when a reason was given.
             if (!string.IsNullOrEmpty(motivoCanc))
-                sbCancelar.AppendLine("<tc:MotivoCancelamentoNfse>" + motivoCanc + "</tc:MotivoCancelamentoNfse>");
+                sbCancelar.AppendLine("<tc:MotivoCancelamentoNfse>" + System.Security.SecurityElement.Escape(motivoCanc) + "</tc:MotivoCancelamentoNfse>");
             sbCancelar.AppendLine("</tc:InfPedidoCancelamento>");
             sbCancelar.AppendLine("</Pedido>");
             sbCancelar.AppendLine("</p1:CancelarNfseEnvio>");
@@ -1040,7 +1039,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
             xmlAssinar.AppendLine("<e101101>");
             xmlAssinar.AppendLine("<xDesc>Cancelamento de NFS-e</xDesc>");
             xmlAssinar.AppendLine("<cMotivo>" + codCanc + "</cMotivo>");
-            xmlAssinar.AppendLine("<xMotivo>" + motivoCanc + "</xMotivo>");
+            xmlAssinar.AppendLine("<xMotivo>" + System.Security.SecurityElement.Escape(motivoCanc) + "</xMotivo>");
             xmlAssinar.AppendLine("</e101101>");
             xmlAssinar.AppendLine("</infPedReg>");
             xmlAssinar.AppendLine("</pedRegEvento>");
@@ -1077,7 +1076,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
             sbCancelar.AppendLine("<InscricaoMunicipal>" + this._emitente.InscricaoMunicipal + "</InscricaoMunicipal>");
             sbCancelar.AppendLine("<CodigoMunicipio>" + codMun + "</CodigoMunicipio>");
             sbCancelar.AppendLine("</IdentificacaoNfse>");
-            sbCancelar.AppendLine("<CodigoCancelamento>1</CodigoCancelamento>");
+            sbCancelar.AppendLine("<CodigoCancelamento>" + codCanc + "</CodigoCancelamento>");
             sbCancelar.AppendLine("</InfPedidoCancelamento>");
             sbCancelar.AppendLine("</Pedido>");
             sbCancelar.AppendLine("</CancelarNfseEnvio>");
