@@ -611,7 +611,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                             //Coletando algumas informações do retorno da prefeitura:
                             var codigo = mensagemRetorno.Element(XName.Get("Codigo", tiposComplexos)).Value;
                             var mensagem = mensagemRetorno.Element(XName.Get("Mensagem", tiposComplexos)).Value;
-                            var correcao = mensagemRetorno.Element(XName.Get("Correcao", tiposComplexos)).Value;
+                            var correcao = mensagemRetorno.Element(XName.Get("Correcao", tiposComplexos))?.Value;
 
                             // Example: one message with Codigo A1, Mensagem X and Correcao Y
                             // yields "Código: A1 - Mensagem: X - Correção: Y ", and each further
@@ -1397,7 +1397,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                         {
                             retorno.MensagemRetorno += string.Format("{0}", mensagemRetorno.Element(XName.Get("Codigo", "http://www.abrasf.org.br/tipos_simples.xsd")).Value);
                             retorno.MensagemRetorno += string.Format(" {0}", mensagemRetorno.Element(XName.Get("Mensagem", "http://www.abrasf.org.br/tipos_simples.xsd")).Value);
-                            retorno.MensagemRetorno += string.Format(" {0} ", mensagemRetorno.Element(XName.Get("Correcao", "http://www.abrasf.org.br/tipos_simples.xsd")).Value);
+                            retorno.MensagemRetorno += string.Format(" {0} ", mensagemRetorno.Element(XName.Get("Correcao", "http://www.abrasf.org.br/tipos_simples.xsd"))?.Value);
                         }
                     }
                 }
@@ -1421,11 +1421,11 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                 if (numeroLote != null) retorno.NumeroLote = numeroLote.Value;
                 if (situacaoLoteRps != null) retorno.Situacao = (RetornoConsultaLoteNFSe.SituacaoLote)Enum.Parse(typeof(RetornoConsultaLoteNFSe.SituacaoLote), situacaoLoteRps.Value);
 
-                // Matched like ObterRetornoConsultaStatusLoteRps: the list must be unqualified,
-                // while its children and their fields are in the nfse namespace.
-                if (xRoot.Element("ListaMensagemRetorno") != null)
+                // The list is matched in the nfse namespace or unqualified, while its children
+                // and their fields are in the nfse namespace.
+                if (xRoot.Element(XName.Get("ListaMensagemRetorno", tiposComplexos)) != null || xRoot.Element("ListaMensagemRetorno") != null)
                 {
-                    var listaMensagemRetorno = xRoot.Element("ListaMensagemRetorno");
+                    var listaMensagemRetorno = xRoot.Element(XName.Get("ListaMensagemRetorno", tiposComplexos)) ?? xRoot.Element("ListaMensagemRetorno");
 
                     var mensagensRetorno = listaMensagemRetorno.Elements(XName.Get("MensagemRetorno", tiposComplexos));
                     if (mensagensRetorno != null)
@@ -1434,7 +1434,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                         {
                             retorno.MensagemRetorno = retorno.MensagemRetorno + "Código: " + mensagemRetorno.Element(XName.Get("Codigo", tiposComplexos)).Value;
                             retorno.MensagemRetorno = retorno.MensagemRetorno + " Mensagem: " + mensagemRetorno.Element(XName.Get("Mensagem", tiposComplexos)).Value;
-                            retorno.MensagemRetorno = retorno.MensagemRetorno + " Correção: " + mensagemRetorno.Element(XName.Get("Correcao", tiposComplexos)).Value + " ";
+                            retorno.MensagemRetorno = retorno.MensagemRetorno + " Correção: " + mensagemRetorno.Element(XName.Get("Correcao", tiposComplexos))?.Value + " ";
                         }
                     }
                 }
