@@ -541,15 +541,15 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                     {
                         foreach (var element in msgRetorno)
                         {
-                            // Each MensagemRetorno must carry Codigo, Mensagem and Correcao, or
-                            // .Value throws. One entry gives "Código: E1 - Mensagem: X - Correção:
-                            // Y ".
+                            // Each MensagemRetorno must carry Codigo and Mensagem, or .Value
+                            // throws; Correcao may be absent. One entry gives "Código: E1 -
+                            // Mensagem: X - Correção: Y ".
                             _mensagemRetorno.MensagemRetorno +=
                                 $"Código: {element.Element(XName.Get("Codigo", "http://www.abrasf.org.br/nfse.xsd")).Value} - ";
                             _mensagemRetorno.MensagemRetorno +=
                                 $"Mensagem: {element.Element(XName.Get("Mensagem", "http://www.abrasf.org.br/nfse.xsd")).Value} - ";
                             _mensagemRetorno.MensagemRetorno +=
-                                $"Correção: {element.Element(XName.Get("Correcao", "http://www.abrasf.org.br/nfse.xsd")).Value} ";
+                                $"Correção: {element.Element(XName.Get("Correcao", "http://www.abrasf.org.br/nfse.xsd"))?.Value} ";
                         }
 
                         _mensagemRetorno.Erro = true;
@@ -604,7 +604,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
 
                 var root = xNotas.Root;
 
-                var notaFiscal = root.Element(XName.Get("CompNfse", "http:/www.abrasf.org.br/nfse.xsd"));
+                var notaFiscal = root.Element(XName.Get("CompNfse", "http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd"));
 
                 _retorno.XmlNotas = notaFiscal.ToString(SaveOptions.DisableFormatting);
                 _retorno.Erro = false;
@@ -642,7 +642,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
 
                 var root = xNotas.Root;
 
-                var notaFiscal = root.Element(XName.Get("CompNfse", "http:/www.abrasf.org.br/nfse.xsd"));
+                var notaFiscal = root.Element(XName.Get("CompNfse", "http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd"));
 
                 _retorno.XmlNotas = notaFiscal.ToString(SaveOptions.DisableFormatting);
                 _retorno.Erro = false;
@@ -933,7 +933,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                             retorno.MensagemRetorno +=
                                 $"Mensagem: {element.Element(XName.Get("Mensagem", ns)).Value} - ";
                             retorno.MensagemRetorno +=
-                                $"Correção: {element.Element(XName.Get("Correcao", ns)).Value} ";
+                                $"Correção: {element.Element(XName.Get("Correcao", ns))?.Value} ";
                         }
 
                         retorno.Erro = true;
