@@ -216,6 +216,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                             }
                             ws.Proxy = proxy;
                         }
+                        ws.ClientCertificates.Add(_certificado);
                         // In this switch, a processing type that is not listed falls through
                         // without any send.
                         switch (tipoProcessamento)
@@ -521,7 +522,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                     {
                         retorno.MensagemRetorno += string.Format("Código: {0} - ", mensagen.Element(XName.Get("Codigo", "http://www.abrasf.org.br/nfse.xsd")).Value);
                         retorno.MensagemRetorno += string.Format("Descrição: {0} - ", mensagen.Element(XName.Get("Mensagem", "http://www.abrasf.org.br/nfse.xsd")).Value);
-                        retorno.MensagemRetorno += string.Format("Correção: {0}  ", mensagen.Element(XName.Get("Correcao", "http://www.abrasf.org.br/nfse.xsd")).Value);
+                        retorno.MensagemRetorno += string.Format("Correção: {0}  ", mensagen.Element(XName.Get("Correcao", "http://www.abrasf.org.br/nfse.xsd"))?.Value);
                     }
                 }
             }
@@ -558,7 +559,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                     {
                         string codigo = mensagen.Element(XName.Get("Codigo", nameSpace)).Value;
                         string mensagemR = mensagen.Element(XName.Get("Mensagem", nameSpace)).Value;
-                        string correcao = mensagen.Element(XName.Get("Correcao", nameSpace)).Value;
+                        string correcao = mensagen.Element(XName.Get("Correcao", nameSpace))?.Value;
                         retorno.MensagemRetorno += "Código: " + codigo + " - ";
                         retorno.MensagemRetorno += "Descrição: " + mensagemR + " - ";
                         retorno.MensagemRetorno += "Correção: " + correcao + " ";
@@ -677,7 +678,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                 RetNotaXMLAutorizado = string.Empty
             };
 
-            string nameSpace = "http:/www.abrasf.org.br/nfse.xsd";
+            string nameSpace = "http://www.abrasf.org.br/nfse.xsd";
             XDocument xdce = XDocument.Parse(_xmlRetornoServico);
             XElement raiz = xdce.Root;
 
@@ -915,7 +916,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                         retorno.MensagemRetorno += "Descrição: " +
                                                    mensagen.Element(XName.Get("Mensagem", nameSpace)).Value + " - ";
                         retorno.MensagemRetorno += "Correção: " +
-                                                   mensagen.Element(XName.Get("Correcao", nameSpace)).Value + " ";
+                                                   mensagen.Element(XName.Get("Correcao", nameSpace))?.Value + " ";
                     }
                 }
             }
@@ -1090,6 +1091,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                     case EnumTipoSistema.IPM:
                     case EnumTipoSistema.BetalSistemas:
                     case EnumTipoSistema.P7:
+                    case EnumTipoSistema.ISSDigital:
                          retorno = ObterRetornoServicoLote();
                         break;
                     case EnumTipoSistema.Simpliss:
