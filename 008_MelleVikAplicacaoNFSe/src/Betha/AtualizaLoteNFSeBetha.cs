@@ -19,8 +19,8 @@ namespace MelleVik.Aplicacao.NFSe.Betha
         {
             try
             {
-                // Each reply updates the first note of the lot. With several replies, the values
-                // from the last one processed remain.
+                // Each reply updates the note of the lot whose RPS number it carries, or the first
+                // note when no note matches.
                 foreach (var xmlNota in retornoConsulta.XmlNotas)
                 {
                     XDocument xmlDocument = XDocument.Parse(xmlNota);
@@ -40,7 +40,19 @@ namespace MelleVik.Aplicacao.NFSe.Betha
 
                     // First throws if the lot holds no notes, and the generic catch below reports
                     // it.
-                    NotaFiscalServico notaFiscalServico = lote.ListaDeNotasFiscaisServico.First();
+                    XElement numeroRpsNota = infNFSe.Elements(XName.Get("DeclaracaoPrestacaoServico", xmlns))
+                        .Elements(XName.Get("InfDeclaracaoPrestacaoServico", xmlns))
+                        .Elements(XName.Get("Rps", xmlns))
+                        .Elements(XName.Get("IdentificacaoRps", xmlns))
+                        .Elements(XName.Get("Numero", xmlns))
+                        .FirstOrDefault();
+
+                    int numRps;
+                    NotaFiscalServico notaFiscalServico = null;
+                    if (numeroRpsNota != null && int.TryParse(numeroRpsNota.Value, out numRps))
+                        notaFiscalServico = lote.ListaDeNotasFiscaisServico.FirstOrDefault(n => n.NumeroRps == numRps);
+                    if (notaFiscalServico == null)
+                        notaFiscalServico = lote.ListaDeNotasFiscaisServico.First();
 
                     // codigo verificacao da nfse
                     XElement cVerificacao = infNFSe.Element(XName.Get("CodigoVerificacao", xmlns));
