@@ -283,8 +283,8 @@ namespace MelleVik.Aplicacao.NFSe.Betha
         #region Métodos Públicos
 
         /// <summary>
-        /// Sends the batch, then reads the reply as a Protocolo response, unlike
-        /// TransmitirGerarNota, which reads a ListaNfse response.
+        /// Sends the batch through GerarNfse, then reads the reply as a ListaNfse response, like
+        /// TransmitirGerarNota.
         /// </summary>
         public RetornoEnvioLoteNFSe TransmitirEnviarLote(TipoProcessamento tipoProcessamento, LoteNFSe loteTransmitir)
         {
@@ -297,7 +297,7 @@ namespace MelleVik.Aplicacao.NFSe.Betha
                 ComunicarWebServiceEnvio(tipoProcessamento, xmlCabecalho, loteTransmitir);
 
                 //Obter Xml Retorno do Envio do Lote
-                return ObterRetornoServicoLote();
+                return ObterRetornoServicoGerarNF(loteTransmitir);
 
             }
             catch (Exception ex)
