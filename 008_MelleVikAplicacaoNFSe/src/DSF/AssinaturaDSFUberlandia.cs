@@ -115,7 +115,7 @@ namespace MelleVik.Aplicacao.NFSe.DSF
                                     idAttributeName = "id";
                                 }
                             }
-                            else if (childElement.GetAttributeNode(idAttributeName) != null)
+                            if (!string.IsNullOrEmpty(idAttributeName) && childElement.GetAttributeNode(idAttributeName) != null)
                             {
                                 reference.Uri = "#" + childElement.GetAttributeNode(idAttributeName).Value;
                             }
