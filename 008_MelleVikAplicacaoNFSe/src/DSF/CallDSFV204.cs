@@ -56,9 +56,9 @@ namespace MelleVik.Aplicacao.NFSe.DSF
                     w_xml.LoadXml(content);
                 }
 
-                // Requires the response's first node to be the Envelope and its last child the
+                // Requires the response's root element to be the Envelope and its last child the
                 // Body. The Body's inner element holds outputXML, whose text is the service's XML.
-                XDocument documento = XDocument.Parse(w_xml.FirstChild.LastChild.InnerXml, LoadOptions.None);
+                XDocument documento = XDocument.Parse(w_xml.DocumentElement.LastChild.InnerXml, LoadOptions.None);
                 string resultado = documento.Root.Element(XName.Get("outputXML"))?.Value;
                 return resultado;
             }
