@@ -409,13 +409,13 @@ namespace MelleVik.Aplicacao.NFSe.DSF
                     sbNfse.AppendLine("<Versao>1</Versao>");
                     sbNfse.AppendLine("</Cabecalho>");
 
-                    sbNfse.AppendLine("<Lote Id=\"" + idLote + "\">");
+                    sbNfse.AppendLine("<Lote Id=\"" + System.Security.SecurityElement.Escape(idLote) + "\">");
                     // The Nota Id is "nota:" plus the invoice number, e.g. 1234 gives "nota:1234".
-                    sbNfse.AppendLine("<Nota Id=\"nota:" + numeroNFSe + "\">");
+                    sbNfse.AppendLine("<Nota Id=\"nota:" + System.Security.SecurityElement.Escape(numeroNFSe) + "\">");
                     sbNfse.AppendLine("<InscricaoMunicipalPrestador>" + _emitente.InscricaoMunicipal + "</InscricaoMunicipalPrestador>");
-                    sbNfse.AppendLine("<NumeroNota>" + numeroNFSe + "</NumeroNota>");
-                    sbNfse.AppendLine("<CodigoVerificacao>" + codigoVerificacao + "</CodigoVerificacao>");
-                    sbNfse.AppendLine("<MotivoCancelamento>" + motivoCanc + "</MotivoCancelamento>");
+                    sbNfse.AppendLine("<NumeroNota>" + System.Security.SecurityElement.Escape(numeroNFSe) + "</NumeroNota>");
+                    sbNfse.AppendLine("<CodigoVerificacao>" + System.Security.SecurityElement.Escape(codigoVerificacao) + "</CodigoVerificacao>");
+                    sbNfse.AppendLine("<MotivoCancelamento>" + System.Security.SecurityElement.Escape(motivoCanc) + "</MotivoCancelamento>");
                     sbNfse.AppendLine("</Nota>");
                     sbNfse.AppendLine("</Lote>");
 
