@@ -146,6 +146,11 @@ namespace MelleVik.Aplicacao.NFSe.EddyData
             return texto.Substring(1, texto.Length - 2);
         }
 
+        private static string EscaparXml(object valor)
+        {
+            return System.Security.SecurityElement.Escape(valor?.ToString() ?? string.Empty);
+        }
+
         /// <summary>
         /// Reads CodVerificacao without a namespace. If that element is missing, .Value throws
         /// NullReferenceException.
@@ -295,14 +300,14 @@ namespace MelleVik.Aplicacao.NFSe.EddyData
 
         /// <summary>
         /// Follows the first element down through nested arrays. For [[{...}]], the inner
-        /// dictionary is returned. A first leaf that is not a dictionary gives null. An empty array
-        /// throws at dados[0], which sits before the try, so that exception is not caught.
+        /// dictionary is returned. A first leaf that is not a dictionary, or an empty array, gives
+        /// null.
         /// </summary>
         private Dictionary<string, object> ObterInformacoesRetorno(ArrayList dados)
         {
-            object obj = dados[0];
             try
             {
+                object obj = dados[0];
                 if (obj is ArrayList)
                     obj = ObterInformacoesRetorno(obj as ArrayList);
 
@@ -364,7 +369,7 @@ namespace MelleVik.Aplicacao.NFSe.EddyData
                     case "rps_data":
                     case "estado_documento":
                     case "motivo_cancelamento":
-                        strBuilderRps.AppendLine(string.Format("<{0}>{1}</{2}>", item.Key, item.Value, item.Key));
+                        strBuilderRps.AppendLine(string.Format("<{0}>{1}</{2}>", item.Key, EscaparXml(item.Value), item.Key));
                         break;
 
                     case "tomador_nome":
@@ -372,7 +377,7 @@ namespace MelleVik.Aplicacao.NFSe.EddyData
                     case "tomador_inscmunicipal":
                     case "tomador_email":
                     case "tomador_municipio_prestado":
-                        strBuilderTomador.AppendLine(string.Format("<{0}>{1}</{2}>", item.Key, item.Value, item.Key));
+                        strBuilderTomador.AppendLine(string.Format("<{0}>{1}</{2}>", item.Key, EscaparXml(item.Value), item.Key));
                         break;
 
                     case "tomador_logradouro":
@@ -382,14 +387,14 @@ namespace MelleVik.Aplicacao.NFSe.EddyData
                     case "tomador_cep":
                     case "tomador_municipio":
                     case "tomador_uf":
-                        strBuilderTomadorEndereco.AppendLine(string.Format("<{0}>{1}</{2}>", item.Key, item.Value, item.Key));
+                        strBuilderTomadorEndereco.AppendLine(string.Format("<{0}>{1}</{2}>", item.Key, EscaparXml(item.Value), item.Key));
                         break;
 
                     case "prestador_razao":
                     case "prestador_cnpj_cpf":
                     case "prestador_insc_municipal":
                     case "prestador_email":
-                        strBuilderPrestador.AppendLine(string.Format("<{0}>{1}</{2}>", item.Key, item.Value, item.Key));
+                        strBuilderPrestador.AppendLine(string.Format("<{0}>{1}</{2}>", item.Key, EscaparXml(item.Value), item.Key));
                         break;
 
 
@@ -400,7 +405,7 @@ namespace MelleVik.Aplicacao.NFSe.EddyData
                     case "prestador_cep":
                     case "prestador_municipio":
                     case "prestador_uf":
-                        strBuilderPrestadorEndereco.AppendLine(string.Format("<{0}>{1}</{2}>", item.Key, item.Value, item.Key));
+                        strBuilderPrestadorEndereco.AppendLine(string.Format("<{0}>{1}</{2}>", item.Key, EscaparXml(item.Value), item.Key));
                         break;
 
                     case "valortotal":
@@ -419,11 +424,11 @@ namespace MelleVik.Aplicacao.NFSe.EddyData
                     case "pis":
                     case "aliq_pis":
                     case "valor_aliquota_servico":
-                        strBuilderValores.AppendLine(string.Format("<{0}>{1}</{2}>", item.Key, item.Value, item.Key));
+                        strBuilderValores.AppendLine(string.Format("<{0}>{1}</{2}>", item.Key, EscaparXml(item.Value), item.Key));
                         break;
 
                     case "discriminacao":
-                        strBuilderServicos.Append(string.Format("<{0}>{1}</{2}>", item.Key, item.Value, item.Key));
+                        strBuilderServicos.Append(string.Format("<{0}>{1}</{2}>", item.Key, EscaparXml(item.Value), item.Key));
                         break;
                 }
 
