@@ -49,11 +49,13 @@ namespace MelleVik.Aplicacao.NFSe.FGMais
 
         /// <summary>
         /// Only the number is set here. _tipoDoc keeps the value from an earlier
-        /// ConsultarNFseRpsXml call, or 0 if there was none.
+        /// ConsultarNFseRpsXml call, or falls back to 2 if there was none.
         /// </summary>
         public RetornoConsultaNFSe ConsultarNFseRps(int numeroRps, string serie)
         {
             _numeroRps = numeroRps;
+            if (_tipoDoc == 0)
+                _tipoDoc = 2;
             return ComunicarWebService();
         }
 
