@@ -50,6 +50,7 @@ namespace MelleVik.Aplicacao.NFSe.Giap
         {
             try
             {
+                _xmlRetornoEnvio = string.Empty;
                 // This is the same process-wide TLS setting used by the other calls.
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
@@ -82,7 +83,15 @@ namespace MelleVik.Aplicacao.NFSe.Giap
             {
 
                 if (!String.IsNullOrEmpty(_xmlRetornoEnvio)) // se o xml é diferente de vazio mesmo repassando uma exception, significa que no retorno da prefeitura tem uma mensagem que pode ser aproveitada
-                    return ObterRetornoWebService();
+                {
+                    try
+                    {
+                        return ObterRetornoWebService();
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
 
                 return new RetornoEnvioLoteNFSe
                 {
