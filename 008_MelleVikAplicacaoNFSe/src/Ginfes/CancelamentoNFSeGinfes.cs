@@ -510,7 +510,7 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
                 if (itemCancelamento != null)
                 {
                     var itemNFSeCanc = itemCancelamento.Element(XName.Get("NfseCancelamento", nsTipoV204));
-                    var itemConfirmacao = itemNFSeCanc.Element(XName.Get("Confirmacao", nsTipoV204));
+                    var itemConfirmacao = itemNFSeCanc?.Element(XName.Get("Confirmacao", nsTipoV204));
                     if(itemConfirmacao != null)
                     {
                         retCanc.Sucesso = true;
