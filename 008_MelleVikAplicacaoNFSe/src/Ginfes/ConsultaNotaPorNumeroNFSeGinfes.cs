@@ -212,8 +212,8 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
 
         /// <summary>
         /// Order matters here. Accents are stripped before parsing, the error list is checked
-        /// before ListaNfse, and within each note the Nfse block runs after the cancellation block,
-        /// so it replaces the cancellation message whenever InfNfse is present.
+        /// before ListaNfse, and within each note the Nfse block runs after the cancellation block
+        /// and is skipped when the cancellation was confirmed.
         /// </summary>
         private RetornoConsultaNFSe ObterRetornoConsultaSituacao()
         {
@@ -227,11 +227,12 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
 
             if (root != null)
             {
-                // This lookup uses no namespace, unlike the namespaced lookups below, so it only
-                // matches an unqualified ListaMensagemRetorno element.
-                if (root.Element("ListaMensagemRetorno") != null)
+                // ListaMensagemRetorno is looked up in the response namespace, like ListaNfse below,
+                // then in the tipos namespace and unqualified, like the other Ginfes readers.
+                var listaMensagem = root.Element(XName.Get("ListaMensagemRetorno", "http://www.ginfes.com.br/servico_consultar_nfse_resposta_v03.xsd"))
+                    ?? root.Element(XName.Get("ListaMensagemRetorno", "http://www.ginfes.com.br/tipos_v03.xsd")) ?? root.Element("ListaMensagemRetorno");
+                if (listaMensagem != null)
                 {
-                    var listaMensagem = root.Element("ListaMensagemRetorno");
 
                     var mensagemRetorno = listaMensagem.Elements(XName.Get("MensagemRetorno", "http://www.ginfes.com.br/tipos_v03.xsd"));
 
@@ -270,9 +271,10 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
                         var nfseCancelamento = rowNode.Element(XName.Get("NfseCancelamento", "http://www.ginfes.com.br/tipos_v03.xsd"));
                         var nfseSubstituicao = rowNode.Element(XName.Get("NfseSubstituicao", "http://www.ginfes.com.br/tipos_v03.xsd"));
                         var nfse = rowNode.Element(XName.Get("Nfse", "http://www.ginfes.com.br/tipos_v03.xsd"));
+                        var notaCancelada = false;
 
-                        // When both NfseCancelamento and Nfse are present, MensagemRetorno is set
-                        // here and then overwritten by the Nfse block below.
+                        // When both NfseCancelamento and Nfse are present and the cancellation is
+                        // confirmed, the Nfse block below is skipped.
                         if (nfseCancelamento != null)
                         {
                             // Assumes Confirmacao and InfConfirmacaoCancelamento both exist. A
@@ -288,6 +290,8 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
                                 var blSucesso = Convert.ToBoolean(sucesso.Value);
                                 if (blSucesso)
                                 {
+                                    notaCancelada = true;
+                                    retornoConsulta.NotaCancelada = true;
                                     var dataHora = confirmacaoCancelamento.Element(XName.Get("DataHora", "http://www.ginfes.com.br/tipos_v03.xsd"));
                                     // The date is parsed with the current culture and printed as
                                     // dd/MM/yyyy. If DataHora is absent, dataHora is null and this
@@ -307,7 +311,7 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
                             var nfseSubstituidora = substituicaoNfse.Element(XName.Get("NfseSubstituidora", "http://www.ginfes.com.br/tipos_v03.xsd"));
                         }
 
-                        if (nfse != null)
+                        if (nfse != null && !notaCancelada)
                         {
                             var infNfse = nfse.Element(XName.Get("InfNfse", "http://www.ginfes.com.br/tipos_v03.xsd"));
 
