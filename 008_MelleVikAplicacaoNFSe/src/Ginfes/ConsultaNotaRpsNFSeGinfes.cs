@@ -249,9 +249,11 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
                     // tipos namespace held in ns.
                     var nsConsultarNfseRpsResposta = "http://www.ginfes.com.br/servico_consultar_nfse_rps_resposta_v03.xsd";
                     var eCompNfse = root.Element(XName.Get("CompNfse", nsConsultarNfseRpsResposta));
+                    if (eCompNfse == null)
+                        retornoConsulta.MensagemRetorno = root.ToString(SaveOptions.DisableFormatting);
 
-                    var eNfseCancelamento = eCompNfse.Element(XName.Get("NfseCancelamento", ns.NamespaceName));
-                    var eNfseSubstituicao = eCompNfse.Element(XName.Get("NfseSubstituicao", ns.NamespaceName));
+                    var eNfseCancelamento = eCompNfse?.Element(XName.Get("NfseCancelamento", ns.NamespaceName));
+                    var eNfseSubstituicao = eCompNfse?.Element(XName.Get("NfseSubstituicao", ns.NamespaceName));
 
                     // Cancellation is checked before substitution, so at most one branch runs.
                     if (eNfseCancelamento != null)
@@ -293,7 +295,7 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
                     
 
                     // The compact CompNfse XML is stored whether or not the note is cancelled.
-                    retornoConsulta.XmlNotas = eCompNfse.ToString(SaveOptions.DisableFormatting);
+                    retornoConsulta.XmlNotas = eCompNfse?.ToString(SaveOptions.DisableFormatting);
                 }
             }
             // Any text makes Erro true, and that includes the cancellation messages written above.
