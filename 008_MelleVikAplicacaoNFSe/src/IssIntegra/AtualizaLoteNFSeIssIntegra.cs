@@ -104,9 +104,9 @@ namespace MelleVik.Aplicacao.NFSe.IssIntegra
                 {
                     xNfse = xRoot.Element(XName.Get("Nfse"));
                     if (xNfse == null)
-                        if (xRoot.Name.LocalName == XName.Get("Nfse", xmlnsII))
+                        if (xRoot.Name == XName.Get("Nfse", xmlnsII))
                             xNfse = xRoot;
-                        else if (xRoot.Name.Equals("Nfse"))
+                        else if (xRoot.Name.LocalName.Equals("Nfse"))
                             xNfse = xRoot;
                 }
             }
