@@ -50,9 +50,8 @@ namespace MelleVik.Aplicacao.NFSe.IssIntegra
         }
 
         /// <summary>
-        /// Returns whatever RetornoConsulta holds after the call. If a SOAP Fault is treated as
-        /// handled, no parser runs, so the value is the one left by an earlier call, or null on the
-        /// first call.
+        /// Returns whatever RetornoConsulta holds after the call. A recognised SOAP Fault is
+        /// thrown like any other failure, so no earlier result is returned for it.
         /// </summary>
         public RetornoConsultaLoteNFSe ConsultarLoteXML(string xmlConsultaLote)
 		{
@@ -137,8 +136,7 @@ namespace MelleVik.Aplicacao.NFSe.IssIntegra
 				catch (Exception ex)
 				{
 					// Only exceptions with an inner exception go to TratarInnerException. When it
-					// recognises a Fault, the error is swallowed and the method returns normally
-					// without parsing a response.
+					// recognises a Fault, the Fault text is thrown instead of a parsed response.
 					if (ex.InnerException != null)
 					{
 						var exception = TratarExcecao(ex);
@@ -146,6 +144,7 @@ namespace MelleVik.Aplicacao.NFSe.IssIntegra
 
 						if (!tratada)
 							throw new Exception(ex.Message + " - " + ex.InnerException.Message);
+						throw new Exception(exception);
 					}
 					else
 					{
@@ -212,6 +211,7 @@ namespace MelleVik.Aplicacao.NFSe.IssIntegra
 
 						if (!tratada)
 							throw new Exception(ex.Message + " - " + ex.InnerException.Message);
+						throw new Exception(exception);
 					}
 					else
 					{
