@@ -224,6 +224,7 @@ namespace MelleVik.Aplicacao.NFSe.IssIntegra
                 var dataRecebimento = enviarLoteResposta.Element(XName.Get("DataRecebimento", xmlns));
                 var protocolo = enviarLoteResposta.Element(XName.Get("Protocolo", xmlns));
                 var listaMensagem = enviarLoteResposta.Elements(XName.Get("ListaMensagemRetorno", xmlns));
+                var mensagem = listaMensagem.Elements(XName.Get("MensagemRetorno", xmlns)).FirstOrDefault();
                 var data = DateTime.Now;
                 // TryParse sets data to DateTime.MinValue when DataRecebimento is missing or
                 // unparseable, so the DateTime.Now value does not survive.
@@ -233,7 +234,16 @@ namespace MelleVik.Aplicacao.NFSe.IssIntegra
                 {
                     DataRecebimento = data,
                     NumeroLote = numeroLote?.Value,
-                    Protocolo = protocolo?.Value
+                    Protocolo = protocolo?.Value,
+                    ListaMensagemRetorno = mensagem == null ? null : new EnviarLoteRpsRespostaListaMensagemRetorno
+                    {
+                        MensagemRetorno = new tcMensagemRetorno
+                        {
+                            Codigo = mensagem.Element(XName.Get("Codigo", xmlns))?.Value,
+                            Mensagem = mensagem.Element(XName.Get("Mensagem", xmlns))?.Value,
+                            Correcao = mensagem.Element(XName.Get("Correcao", xmlns))?.Value
+                        }
+                    }
                 };
             }
         }
