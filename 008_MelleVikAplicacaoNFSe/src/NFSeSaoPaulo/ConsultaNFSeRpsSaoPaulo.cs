@@ -320,9 +320,11 @@ namespace MelleVik.Aplicacao.NFSe.NFSeSaoPaulo
                     if (erros != null)
                     {
                         retornoConsultaNfse.MensagemRetorno = ObterMensagemRetorno(erros);
+                        retornoConsultaNfse.Erro = true;
                     }
                     if (errosAlertas != null)
                     {
+                        retornoConsultaNfse.Erro = true;
                         // Errors come first and alerts after, joined with no separator.
                         if(!string.IsNullOrEmpty(retornoConsultaNfse.MensagemRetorno))
                             retornoConsultaNfse.MensagemRetorno += ObterMensagemRetorno(errosAlertas);
