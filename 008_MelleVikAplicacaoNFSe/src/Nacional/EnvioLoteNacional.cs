@@ -145,6 +145,13 @@ namespace MelleVik.Aplicacao.NFSe.Nacional
                 ret.RetNotaXMLAutorizado = xmlAutorizado;
                 ret.XmlReciboProtocolo = retornoObject.ToString();
             }
+            else
+            {
+                ret.Erro = true;
+                ret.MensagemRetorno = "Portal Nacional retornou um Json sem erros e sem chave de acesso: " + _xmlRetornoServico;
+                lote.MensagemLote = "DPS não processado por erro.";
+                lote.MensagemErro = ret.MensagemRetorno;
+            }
 
             return ret;
         }
