@@ -66,7 +66,7 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Abrasf
                     throw new ApplicationException("Elemento Discriminacao do XML não pode ter mais de 2000 caracteres. Verifique quantidade de itens e observações do pedido: " + xmlPadrao);
                 XElement construcaoCivil = xmlRPS.Element(XName.Get("ConstrucaoCivil", xmlnsHost));
                 XElement infIdTomador = infTomadorServico.Element(XName.Get("IdentificacaoTomador", xmlnsHost));
-                XElement infCpfCnpj = infIdTomador.Element(XName.Get("CpfCnpj", xmlnsHost));
+                XElement infCpfCnpj = infIdTomador?.Element(XName.Get("CpfCnpj", xmlnsHost));
                 string cpf = string.Empty;
                 string cnpj = string.Empty;
                 if (infCpfCnpj != null)
