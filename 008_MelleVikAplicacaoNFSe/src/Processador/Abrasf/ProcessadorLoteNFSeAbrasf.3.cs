@@ -61,7 +61,7 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Abrasf
                 XElement elAmbinete = elIxviniaIdentificacao.Element(XName.Get("Ixvinia_Ambiente", xmlnsHost));
                 XElement elConstrucaoCivil = ellistaRps.Element(XName.Get("ConstrucaoCivil", xmlnsHost));
                 XElement elIdTomador = elTomadoRps.Element(XName.Get("IdentificacaoTomador", xmlnsHost));
-                XElement elCpfCnpjTomador = elIdTomador.Element(XName.Get("CpfCnpj", xmlnsHost));
+                XElement elCpfCnpjTomador = elIdTomador?.Element(XName.Get("CpfCnpj", xmlnsHost));
                 var ibgePS = elIxviniaIdentificacao.Element(XName.Get("Ixvinia_IbgePrestador", xmlnsHost))?.Value;
                 var municIncid = elServicoRps.Element(XName.Get("MunicipioIncidencia", xmlnsHost))?.Value;
                 municIncid = _codIbge;
@@ -587,7 +587,7 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Abrasf
                 var codTributacaoMun = elServico.Element(XName.Get("CodigoTributacaoMunicipio", xmlnsHost))?.Value;
                 if (!string.IsNullOrEmpty(codTributacaoMun))
                 {
-                    sbXML.AppendLine("<CodigoTributacaoMunicipio>" + SecurityElement.Escape(itemListaServico) + "</CodigoTributacaoMunicipio>");
+                    sbXML.AppendLine("<CodigoTributacaoMunicipio>" + SecurityElement.Escape(codTributacaoMun) + "</CodigoTributacaoMunicipio>");
                 }
             }
 
