@@ -34,40 +34,40 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Abrasf
             xValores.AppendLine("<ValorServicos>" + elValores.Element(XName.Get("ValorServicos", xmlnsHost))?.Value + "</ValorServicos>");
 
             decimal vValorDeducoes;
-            // The dot is swapped for a comma so host values like "12.50" parse under a culture
-            // whose decimal separator is a comma. A missing element or unparsable text leaves the
+            // Host values like "12.50" are parsed with the invariant culture, whose decimal
+            // separator is the dot. A missing element or unparsable text leaves the
             // value at zero.
-            decimal.TryParse(elValores.Element(XName.Get("ValorDeducoes", xmlnsHost))?.Value.Replace('.', ','), out vValorDeducoes);
+            decimal.TryParse(elValores.Element(XName.Get("ValorDeducoes", xmlnsHost))?.Value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out vValorDeducoes);
 
             decimal vValorPIS;
-            decimal.TryParse(elValores.Element(XName.Get("ValorPis", xmlnsHost))?.Value.Replace('.', ','), out vValorPIS);
+            decimal.TryParse(elValores.Element(XName.Get("ValorPis", xmlnsHost))?.Value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out vValorPIS);
 
             decimal vValorCofins;
-            decimal.TryParse(elValores.Element(XName.Get("ValorCofins", xmlnsHost))?.Value.Replace('.', ','), out vValorCofins);
+            decimal.TryParse(elValores.Element(XName.Get("ValorCofins", xmlnsHost))?.Value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out vValorCofins);
 
             decimal vValorINSS;
-            decimal.TryParse(elValores.Element(XName.Get("ValorInss", xmlnsHost))?.Value.Replace('.', ','), out vValorINSS);
+            decimal.TryParse(elValores.Element(XName.Get("ValorInss", xmlnsHost))?.Value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out vValorINSS);
 
             decimal vValorIR;
-            decimal.TryParse(elValores.Element(XName.Get("ValorIr", xmlnsHost))?.Value.Replace('.', ','), out vValorIR);
+            decimal.TryParse(elValores.Element(XName.Get("ValorIr", xmlnsHost))?.Value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out vValorIR);
 
             decimal vValorCSLL;
-            decimal.TryParse(elValores.Element(XName.Get("ValorCsll", xmlnsHost))?.Value.Replace('.', ','), out vValorCSLL);
+            decimal.TryParse(elValores.Element(XName.Get("ValorCsll", xmlnsHost))?.Value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out vValorCSLL);
 
             decimal vValorIss;
-            decimal.TryParse(elValores.Element(XName.Get("ValorIss", xmlnsHost))?.Value.Replace('.', ','), out vValorIss);
+            decimal.TryParse(elValores.Element(XName.Get("ValorIss", xmlnsHost))?.Value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out vValorIss);
 
             decimal vOutrasRetencoes;
-            decimal.TryParse(elValores.Element(XName.Get("OutrasRetencoes", xmlnsHost))?.Value.Replace('.', ','), out vOutrasRetencoes);
+            decimal.TryParse(elValores.Element(XName.Get("OutrasRetencoes", xmlnsHost))?.Value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out vOutrasRetencoes);
 
             decimal vDescontoIncondicionado;
-            decimal.TryParse(elValores.Element(XName.Get("DescontoIncondicionado", xmlnsHost))?.Value.Replace('.', ','), out vDescontoIncondicionado);
+            decimal.TryParse(elValores.Element(XName.Get("DescontoIncondicionado", xmlnsHost))?.Value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out vDescontoIncondicionado);
 
             decimal vDescontoCondicionado;
-            decimal.TryParse(elValores.Element(XName.Get("DescontoCondicionado", xmlnsHost))?.Value.Replace('.', ','), out vDescontoCondicionado);
+            decimal.TryParse(elValores.Element(XName.Get("DescontoCondicionado", xmlnsHost))?.Value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out vDescontoCondicionado);
 
             decimal vAliquota;
-            decimal.TryParse(elValores.Element(XName.Get("Aliquota", xmlnsHost))?.Value.Replace('.', ','), out vAliquota);
+            decimal.TryParse(elValores.Element(XName.Get("Aliquota", xmlnsHost))?.Value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out vAliquota);
 
             // Only positive amounts are written; zero, negative or unparsed ones are omitted.
             // Output always uses a dot and two decimals, e.g. 1234.5 becomes "1234.50" and 0.5
