@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using System.Security;
 using System.Text;
 using System.Xml.Linq;
 using MelleVik.Modelo.Entidades;
@@ -60,7 +61,7 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Abrasf {
                 var nbsServ = elServico.Element(XName.Get("CodigoNbs", xmlnsHost))?.Value.Replace(".", "");
                 sb.AppendLine("<CodigoNbs>" + nbsServ + "</CodigoNbs>");
             }
-            sb.AppendLine("<Discriminacao>" + elServico.Element(XName.Get("Discriminacao", xmlnsHost))?.Value + "</Discriminacao>");
+            sb.AppendLine("<Discriminacao>" + SecurityElement.Escape(elServico.Element(XName.Get("Discriminacao", xmlnsHost))?.Value) + "</Discriminacao>");
             sb.AppendLine("<CodigoMunicipio>" + elServico.Element(XName.Get("CodigoMunicipio", xmlnsHost))?.Value + "</CodigoMunicipio>");
             if (exigibilidade.Equals("4")) sb.AppendLine("<CodigoPais>" + elServico.Element(XName.Get("CodigoPais", xmlnsHost))?.Value + "</CodigoPais>");
             sb.AppendLine("<ExigibilidadeISS>" + elServico.Element(XName.Get("ExigibilidadeIss", xmlnsHost))?.Value + "</ExigibilidadeISS>");
@@ -271,10 +272,10 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Abrasf {
             sb.AppendLine("</locPrest>");
             sb.AppendLine("<cServ>");
             if (itemListaServico.Length == 6) sb.AppendLine("<cTribNac>" + itemListaServico + "</cTribNac>");
-            else if(strcTribMunicipal.Length == 6) sb.AppendLine("<cTribNac>" + strcTribMunicipal + "</cTribNac>");
+            else if(strcTribMunicipal?.Length == 6) sb.AppendLine("<cTribNac>" + strcTribMunicipal + "</cTribNac>");
             else sb.AppendLine("<cTribNac>" + codigoTributacaoMunicipio + "</cTribNac>");
             sb.AppendLine("<cTribMun>" + elServico.Element(XName.Get("Ixvinia_cTribMun", xmlnsHost))?.Value + "</cTribMun>");
-            sb.AppendLine("<xDescServ>" + elServico.Element(XName.Get("Discriminacao", xmlnsHost))?.Value + "</xDescServ>");
+            sb.AppendLine("<xDescServ>" + SecurityElement.Escape(elServico.Element(XName.Get("Discriminacao", xmlnsHost))?.Value) + "</xDescServ>");
             if (elServico.Element(XName.Get("CodigoNbs", xmlnsHost)) != null)
             {
                 var nbsServ = elServico.Element(XName.Get("CodigoNbs", xmlnsHost))?.Value.Replace(".","");
