@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Security;
 using System.Text;
@@ -370,7 +371,7 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Abrasf
             decimal.TryParse(elServicos.Element(XName.Get("Ixvinia_ValorLiquidoNfse", xmlnsHost))?.Value, out valorLiquidoNfse);
 
             decimal descontoIncondicionado;
-            decimal.TryParse(elValores.Element(XName.Get("DescontoIncondicionado", xmlnsHost))?.Value, out descontoIncondicionado);
+            decimal.TryParse(elValores.Element(XName.Get("DescontoIncondicionado", xmlnsHost))?.Value, NumberStyles.Number, CultureInfo.InvariantCulture, out descontoIncondicionado);
 
             xmlServicos.Append("<tc:Servico><tc:Valores>");
             xmlServicos.Append("<tc:ValorServicos>" + SecurityElement.Escape(elValores.Element(XName.Get("ValorServicos", xmlnsHost))?.Value) + "</tc:ValorServicos>");
@@ -417,9 +418,9 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Abrasf
                 xmlServicos.Append("<tc:ValorLiquidoNfse>" + SecurityElement.Escape(elServicos.Element(XName.Get("Ixvinia_ValorLiquidoNfse", xmlnsHost))?.Value) + "</tc:ValorLiquidoNfse>");
 
             // This element is always written and, unlike the others, comes from the parsed decimal
-            // formatted with the current culture. So an absent or unparsable
+            // formatted with the invariant culture. So an absent or unparsable
             // DescontoIncondicionado is sent as "0".
-            xmlServicos.Append(string.Format("<tc:DescontoIncondicionado>{0}</tc:DescontoIncondicionado>", descontoIncondicionado));
+            xmlServicos.Append(string.Format(CultureInfo.InvariantCulture, "<tc:DescontoIncondicionado>{0}</tc:DescontoIncondicionado>", descontoIncondicionado));
 
             // DescontoCondicionado is always written, empty when absent.
             xmlServicos.Append("<tc:DescontoCondicionado>" + SecurityElement.Escape(elValores.Element(XName.Get("DescontoCondicionado", xmlnsHost))?.Value) + "</tc:DescontoCondicionado>");
