@@ -371,7 +371,7 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Giap
                 stbRetorno.AppendLine("<ir>" + EscaparXml(xmlParsed.ElValores.Element(XName.Get("ValorIr", xmlnsHost)).Value) + "</ir>");
                 stbRetorno.AppendLine("<deducaoMaterial>" + EscaparXml(xmlParsed.ElValores.Element(XName.Get("ValorDeducoes", xmlnsHost)).Value) + "</deducaoMaterial>");
                 stbRetorno.AppendLine("<descontoIncondicionado>" + EscaparXml(xmlParsed.ElValores.Element(XName.Get("DescontoIncondicionado", xmlnsHost)).Value) + "</descontoIncondicionado>");
-                stbRetorno.AppendLine("<issRetido>" + EscaparXml(xmlParsed.ElServico.Element(XName.Get("IssRetido", xmlnsHost))?.Value) + "</issRetido>");
+                stbRetorno.AppendLine($"<issRetido>{issRetido}</issRetido>");
                 stbRetorno.AppendLine("<item>");
                 stbRetorno.AppendLine("<codigo>" + EscaparXml(xmlParsed.ElServico.Element(XName.Get("ItemListaServico", xmlnsHost))?.Value) + "</codigo>");
                 
