@@ -616,8 +616,8 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Ginfes
 
 
       // The Id attribute is looked up in the xmlns namespace. An unqualified Id attribute does not
-      // match, and .Value then throws NullReferenceException.
-      string idInfDec = elInfDec.Attribute( XName.Get( "Id", xmlns ) ).Value;
+      // match, and idInfDec is then null.
+      string idInfDec = elInfDec.Attribute( XName.Get( "Id", xmlns ) )?.Value;
 
       XElement elRps = elInfDec.Element( XName.Get( "Rps", xmlns ) );
 
@@ -776,8 +776,6 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Ginfes
         retorno.AppendLine( "<tipos:ValorIss>" + EscaparXml( valorIss ) + "</tipos:ValorIss>" );
       if (!String.IsNullOrEmpty( outrasRetencoes ))
         retorno.AppendLine( "<tipos:OutrasRetencoes>" + EscaparXml( outrasRetencoes ) + "</tipos:OutrasRetencoes>" );
-      if (!String.IsNullOrEmpty( valorIr ))
-        retorno.AppendLine( "<tipos:ValorIr>" + EscaparXml( valorIr ) + "</tipos:ValorIr>" );
       if (!String.IsNullOrEmpty( BaseCalculo ))
         retorno.AppendLine( "<tipos:BaseCalculo>" + EscaparXml( BaseCalculo ) + "</tipos:BaseCalculo>" );
       if (!String.IsNullOrEmpty( aliquota ))
