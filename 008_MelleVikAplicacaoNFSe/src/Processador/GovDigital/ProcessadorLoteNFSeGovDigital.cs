@@ -424,6 +424,8 @@ namespace MelleVik.Aplicacao.NFSe.Processador.GovDigital
                 sbXmlGovDigital.Append(GerarDadosTomador(eTomadorServ, eServico));
 
                 // --- Campos adicionais GovDigital no fim do InfDeclaracaoPrestacaoServico ---
+                if (regimeEspecialTributacao > 0)
+                    sbXmlGovDigital.AppendLine("<RegimeEspecialTributacao>" + regimeEspecialTributacao + "</RegimeEspecialTributacao>");
                 sbXmlGovDigital.AppendLine("<OptanteSimplesNacional>" + SecurityElement.Escape(eInfRps.Element(XName.Get("OptanteSimplesNacional", xmlnsHost)).Value) + "</OptanteSimplesNacional>");
                 // OptanteSimplesNacional and IncentivoFiscal must exist in the input, or .Value
                 // throws and the outer catch wraps it.
@@ -508,6 +510,8 @@ namespace MelleVik.Aplicacao.NFSe.Processador.GovDigital
             StringBuilder sbValores = new StringBuilder();
             sbValores.AppendLine("<Valores>");
             sbValores.AppendLine("<ValorServicos>" + SecurityElement.Escape(elValores.Element(XName.Get("ValorServicos", xmlnsHost)).Value) + "</ValorServicos>");
+            if (valorDeducoes > decimal.Zero)
+                sbValores.AppendLine("<ValorDeducoes>" + SecurityElement.Escape(elValores.Element(XName.Get("ValorDeducoes", xmlnsHost)).Value) + "</ValorDeducoes>");
 
             // The parsed decimal only decides whether the tag is written. The text written is the
             // original input, escaped. Zero, negative or unparseable values leave the optional tag
