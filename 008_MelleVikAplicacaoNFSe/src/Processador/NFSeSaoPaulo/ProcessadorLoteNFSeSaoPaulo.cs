@@ -280,7 +280,7 @@ namespace MelleVik.Aplicacao.NFSe.Processador.NFSeSaoPaulo
                     if (doc.DocumentElement.GetElementsByTagName("CPFCNPJIntermediario")[0].InnerXml.Contains("CNPJ"))
                     tipoDocIntermediario = 2;
                 cpfcnpjIntermediario = doc.DocumentElement.GetElementsByTagName("CPFCNPJIntermediario")[0].InnerText;
-                issRetidoIntermediario = doc.DocumentElement.GetElementsByTagName("ISSRetidoIntermerdiario")[0].InnerText;
+                issRetidoIntermediario = doc.DocumentElement.GetElementsByTagName("ISSRetidoIntermediario")[0].InnerText;
             }
             string input;
             if (_emitente.VersaoNfse == VersaoSchemaNfse.SaoPauloVersao2Comp)
