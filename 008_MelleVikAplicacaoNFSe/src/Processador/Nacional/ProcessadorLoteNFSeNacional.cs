@@ -33,6 +33,8 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Nacional
         private string _xmlEnvio;
         private string _mensagemErro;
 
+        private static readonly NumberFormatInfo _formatoDecimal = new NumberFormatInfo { NumberDecimalSeparator = ",", NumberGroupSeparator = "." };
+
         #endregion
 
         #region Propriedades
@@ -312,7 +314,7 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Nacional
                 return string.Empty;
             }
 
-            string uf = elTomEnd.Element(XName.Get("Uf", xmlnsHost))?.Value;
+            string uf = elTomEnd?.Element(XName.Get("Uf", xmlnsHost))?.Value;
 
             XElement elCpfCnpjTomador = elTomIdentificacao.Element(XName.Get("CpfCnpj", xmlnsHost)) ?? throw new System.ApplicationException($"Elemento CpfCnpj do Tomador não encontrado no XML: {elTomador}");
 
@@ -343,46 +345,50 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Nacional
 
             xmlDadosTomador.AppendLine("<xNome>" + Escapar(elTomador.Element(XName.Get("RazaoSocial", xmlnsHost))?.Value) + "</xNome>");
 
-            xmlDadosTomador.AppendLine("<end>");
-
-            // A UF of "EX", in any case, selects the foreign address with country, postal code,
-            // city and region. Any other UF selects the national address with municipality code
-            // and CEP.
-            if (uf.Equals("EX", StringComparison.OrdinalIgnoreCase))
+            // Without an Endereco the optional end group is left out.
+            if (elTomEnd != null)
             {
-                xmlDadosTomador.AppendLine("<endExt>");
-                xmlDadosTomador.AppendLine("<cPais>" + Escapar(elTomEnd.Element(XName.Get("CodigoPais", xmlnsHost))?.Value) +
-                                           "</cPais>");
-                xmlDadosTomador.AppendLine("<cEndPost>" + Escapar(elTomEnd.Element(XName.Get("Cep", xmlnsHost))?.Value) + "</cEndPost>");
-                xmlDadosTomador.AppendLine("<xCidade>" + Escapar(elTomEnd.Element(XName.Get("Ixvinia_Cidade", xmlnsHost))?.Value) + "</xCidade>");
-                xmlDadosTomador.AppendLine("<xEstProvReg>" + Escapar(elTomEnd.Element(XName.Get("Ixvinia.UfExterior", xmlnsHost))?.Value) + "</xEstProvReg>");
-                xmlDadosTomador.AppendLine("</endExt>");
+                xmlDadosTomador.AppendLine("<end>");
+
+                // A UF of "EX", in any case, selects the foreign address with country, postal code,
+                // city and region. Any other UF selects the national address with municipality code
+                // and CEP.
+                if (string.Equals(uf, "EX", StringComparison.OrdinalIgnoreCase))
+                {
+                    xmlDadosTomador.AppendLine("<endExt>");
+                    xmlDadosTomador.AppendLine("<cPais>" + Escapar(elTomEnd.Element(XName.Get("CodigoPais", xmlnsHost))?.Value) +
+                                               "</cPais>");
+                    xmlDadosTomador.AppendLine("<cEndPost>" + Escapar(elTomEnd.Element(XName.Get("Cep", xmlnsHost))?.Value) + "</cEndPost>");
+                    xmlDadosTomador.AppendLine("<xCidade>" + Escapar(elTomEnd.Element(XName.Get("Ixvinia_Cidade", xmlnsHost))?.Value) + "</xCidade>");
+                    xmlDadosTomador.AppendLine("<xEstProvReg>" + Escapar(elTomEnd.Element(XName.Get("Ixvinia.UfExterior", xmlnsHost))?.Value) + "</xEstProvReg>");
+                    xmlDadosTomador.AppendLine("</endExt>");
+                }
+                else
+                {
+                    xmlDadosTomador.AppendLine("<endNac>");
+                    xmlDadosTomador.AppendLine("<cMun>" +
+                                               Escapar(elTomEnd.Element(XName.Get("CodigoMunicipio", xmlnsHost))?.Value) + "</cMun>");
+                    xmlDadosTomador.AppendLine("<CEP>" + Escapar(elTomEnd.Element(XName.Get("Cep", xmlnsHost))?.Value) + "</CEP>");
+                    xmlDadosTomador.AppendLine("</endNac>");
+                }
+
+                // Street, number and district are written after either address variant. The complement
+                // is written only when non-empty.
+                xmlDadosTomador.AppendLine("<xLgr>" +
+                                           Escapar(elTomEnd.Element(XName.Get("Endereco", xmlnsHost))?.Value) + "</xLgr>");
+
+                xmlDadosTomador.AppendLine("<nro>" +
+                                           Escapar(elTomEnd.Element(XName.Get("Numero", xmlnsHost))?.Value) + "</nro>");
+
+                if (!string.IsNullOrEmpty(elTomEnd.Element(XName.Get("Complemento", xmlnsHost))?.Value))
+                    xmlDadosTomador.AppendLine("<xCpl>" +
+                                               Escapar(elTomEnd.Element(XName.Get("Complemento", xmlnsHost))?.Value) + "</xCpl>");
+
+                xmlDadosTomador.AppendLine("<xBairro>" +
+                                           Escapar(elTomEnd.Element(XName.Get("Bairro", xmlnsHost))?.Value) + "</xBairro>");
+
+                xmlDadosTomador.AppendLine("</end>");
             }
-            else
-            {
-                xmlDadosTomador.AppendLine("<endNac>");
-                xmlDadosTomador.AppendLine("<cMun>" +
-                                           Escapar(elTomEnd.Element(XName.Get("CodigoMunicipio", xmlnsHost))?.Value) + "</cMun>");
-                xmlDadosTomador.AppendLine("<CEP>" + Escapar(elTomEnd.Element(XName.Get("Cep", xmlnsHost))?.Value) + "</CEP>");
-                xmlDadosTomador.AppendLine("</endNac>");
-            }
-
-            // Street, number and district are written after either address variant. The complement
-            // is written only when non-empty.
-            xmlDadosTomador.AppendLine("<xLgr>" +
-                                       Escapar(elTomEnd.Element(XName.Get("Endereco", xmlnsHost))?.Value) + "</xLgr>");
-
-            xmlDadosTomador.AppendLine("<nro>" +
-                                       Escapar(elTomEnd.Element(XName.Get("Numero", xmlnsHost))?.Value) + "</nro>");
-
-            if (!string.IsNullOrEmpty(elTomEnd.Element(XName.Get("Complemento", xmlnsHost))?.Value))
-                xmlDadosTomador.AppendLine("<xCpl>" +
-                                           Escapar(elTomEnd.Element(XName.Get("Complemento", xmlnsHost))?.Value) + "</xCpl>");
-
-            xmlDadosTomador.AppendLine("<xBairro>" +
-                                       Escapar(elTomEnd.Element(XName.Get("Bairro", xmlnsHost))?.Value) + "</xBairro>");
-
-            xmlDadosTomador.AppendLine("</end>");
 
             if (elTomContato != null)
             {
@@ -412,16 +418,16 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Nacional
 
             // CodigoObra and Art are read from ConstrucaoCivil. CodigoObra decides below whether
             // an obra block is emitted.
-            string inscricaoImobiliaria = elConstrucao.Element(XName.Get("CodigoObra", xmlnsHost))?.Value;
-            string codArt = elConstrucao.Element(XName.Get("Art", xmlnsHost))?.Value;
+            string inscricaoImobiliaria = elConstrucao?.Element(XName.Get("CodigoObra", xmlnsHost))?.Value;
+            string codArt = elConstrucao?.Element(XName.Get("Art", xmlnsHost))?.Value;
 
-            var elItensServico = elServico.Element(XName.Get("Ixvinia_ItensServico", xmlnsHost)).Elements();
+            var elItensServico = elServico.Element(XName.Get("Ixvinia_ItensServico", xmlnsHost))?.Elements();
             string ixviniaContribInterno = string.Empty;
             if (elItensServico != null)
             {
                 // Only the first service item supplies cIntContrib, and the other items are not
                 // read.
-                XElement elIxviniaCodigoInterno = elItensServico.ElementAt(0);
+                XElement elIxviniaCodigoInterno = elItensServico.FirstOrDefault();
                 if (elIxviniaCodigoInterno != null)
                     ixviniaContribInterno = elIxviniaCodigoInterno.Element(XName.Get("Ixvinia_CodigoInterno", xmlnsHost))?.Value;
             }
@@ -563,26 +569,26 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Nacional
             decimal pTotTribEst = 0;
             decimal pTotTribMun = 0;
 
-            // Each decimal source value has its point turned into a comma and is parsed with the
-            // current culture. A missing or unparsable value leaves 0.
+            // Each decimal source value has its point turned into a comma and is parsed with a
+            // comma as the decimal separator. A missing or unparsable value leaves 0.
             int.TryParse(elValores.Element(XName.Get("Ixvinia_PisCofinsRet", xmlnsHost))?.Value, out int tpRetPisCofins);
-            decimal.TryParse(elValores.Element(XName.Get("DescontoIncondicionado", xmlnsHost))?.Value.Replace('.', ','), out decimal vDescIncond);
-            decimal.TryParse(elValores.Element(XName.Get("DescontoCondicionado", xmlnsHost))?.Value.Replace('.', ','), out decimal vDescCond);
-            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_BasePisCofins", xmlnsHost))?.Value.Replace('.', ','), out decimal vBCPisCofins);
-            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_BasePisCofins_Escriturado", xmlnsHost))?.Value.Replace('.', ','), out decimal vBCPisCofins_Esc);
-            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_AliqPis", xmlnsHost))?.Value.Replace('.', ','), out decimal pAliqPis);
-            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_AliqPis_Escriturado", xmlnsHost))?.Value.Replace('.', ','), out decimal pAliqPis_Esc);
-            decimal.TryParse(elValores.Element(XName.Get("ValorPis", xmlnsHost))?.Value.Replace('.', ','), out decimal valorPis);
-            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_ValorPis_Escriturado", xmlnsHost))?.Value.Replace('.', ','), out decimal valorPis_Esc);
-            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_AliqCofins", xmlnsHost))?.Value.Replace('.', ','), out decimal pAliqCofins);
-            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_AliqCofins_Escriturado", xmlnsHost))?.Value.Replace('.', ','), out decimal pAliqCofins_Esc);
-            decimal.TryParse(elValores.Element(XName.Get("ValorCofins", xmlnsHost))?.Value.Replace('.', ','), out decimal valorCofins);
-            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_ValorCofins_Escriturado", xmlnsHost))?.Value.Replace('.', ','), out decimal valorCofins_Esc);
-            decimal.TryParse(elValores.Element(XName.Get("ValorInss", xmlnsHost))?.Value.Replace('.', ','), out decimal valorInss);
-            decimal.TryParse(elValores.Element(XName.Get("ValorIr", xmlnsHost))?.Value.Replace('.', ','), out decimal valorIr);
-            decimal.TryParse(elValores.Element(XName.Get("ValorCsll", xmlnsHost))?.Value.Replace('.', ','), out decimal valorCsll);
-            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_ValorCsll_Escriturado", xmlnsHost))?.Value.Replace('.', ','), out decimal valorCsll_Esc);
-            decimal.TryParse(elValores.Element(XName.Get("Aliquota", xmlnsHost))?.Value.Replace('.', ','), out decimal pAliqIss);
+            decimal.TryParse(elValores.Element(XName.Get("DescontoIncondicionado", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal vDescIncond);
+            decimal.TryParse(elValores.Element(XName.Get("DescontoCondicionado", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal vDescCond);
+            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_BasePisCofins", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal vBCPisCofins);
+            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_BasePisCofins_Escriturado", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal vBCPisCofins_Esc);
+            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_AliqPis", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal pAliqPis);
+            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_AliqPis_Escriturado", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal pAliqPis_Esc);
+            decimal.TryParse(elValores.Element(XName.Get("ValorPis", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal valorPis);
+            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_ValorPis_Escriturado", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal valorPis_Esc);
+            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_AliqCofins", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal pAliqCofins);
+            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_AliqCofins_Escriturado", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal pAliqCofins_Esc);
+            decimal.TryParse(elValores.Element(XName.Get("ValorCofins", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal valorCofins);
+            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_ValorCofins_Escriturado", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal valorCofins_Esc);
+            decimal.TryParse(elValores.Element(XName.Get("ValorInss", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal valorInss);
+            decimal.TryParse(elValores.Element(XName.Get("ValorIr", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal valorIr);
+            decimal.TryParse(elValores.Element(XName.Get("ValorCsll", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal valorCsll);
+            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_ValorCsll_Escriturado", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal valorCsll_Esc);
+            decimal.TryParse(elValores.Element(XName.Get("Aliquota", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal pAliqIss);
             // A source IssRetido of 1 becomes tpRetISSQN 2. Any other value, including a missing
             // or unparsable one, becomes 1.
             int.TryParse(elServico.Element(XName.Get("IssRetido", xmlnsHost))?.Value, out int tpRetIssqn);
@@ -595,16 +601,16 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Nacional
 
             if (vTotTrib != null)
             {
-                decimal.TryParse(vTotTrib.Element(XName.Get("Ixvinia_vTotTribFed", xmlnsHost))?.Value.Replace('.', ','), out vTotTribFed);
-                decimal.TryParse(vTotTrib.Element(XName.Get("Ixvinia_vTotTribEst", xmlnsHost))?.Value.Replace('.', ','), out vTotTribEst);
-                decimal.TryParse(vTotTrib.Element(XName.Get("Ixvinia_vTotTribMun", xmlnsHost))?.Value.Replace('.', ','), out vTotTribMun);
+                decimal.TryParse(vTotTrib.Element(XName.Get("Ixvinia_vTotTribFed", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out vTotTribFed);
+                decimal.TryParse(vTotTrib.Element(XName.Get("Ixvinia_vTotTribEst", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out vTotTribEst);
+                decimal.TryParse(vTotTrib.Element(XName.Get("Ixvinia_vTotTribMun", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out vTotTribMun);
             }
                 
             if (pTotTrib != null)
             {
-                decimal.TryParse(pTotTrib.Element(XName.Get("Ixvinia_pTotTribFed", xmlnsHost))?.Value.Replace('.', ','), out pTotTribFed);
-                decimal.TryParse(pTotTrib.Element(XName.Get("Ixvinia_pTotTribEst", xmlnsHost))?.Value.Replace('.', ','), out pTotTribEst);
-                decimal.TryParse(pTotTrib.Element(XName.Get("Ixvinia_pTotTribMun", xmlnsHost))?.Value.Replace('.', ','), out pTotTribMun);
+                decimal.TryParse(pTotTrib.Element(XName.Get("Ixvinia_pTotTribFed", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out pTotTribFed);
+                decimal.TryParse(pTotTrib.Element(XName.Get("Ixvinia_pTotTribEst", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out pTotTribEst);
+                decimal.TryParse(pTotTrib.Element(XName.Get("Ixvinia_pTotTribMun", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out pTotTribMun);
             }
                 
             #endregion
@@ -645,7 +651,7 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Nacional
             string cLocIncidencia = elServico.Element(XName.Get("MunicipioIncidencia", xmlnsHost))?.Value;
             XElement elEndPrestador = elPrestador.Element(XName.Get("Ixvinia_EnderecoPrestador", xmlnsHost));
             string cMunPrestador = elEndPrestador.Element(XName.Get("Ixvinia_CodMunicipio", xmlnsHost))?.Value;
-            decimal.TryParse(elServico.Element(XName.Get("Ixvinia_ValorIssRetido", xmlnsHost))?.Value.Replace('.', ','), out decimal valorIssRetido);
+            decimal.TryParse(elServico.Element(XName.Get("Ixvinia_ValorIssRetido", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal valorIssRetido);
 
             // && binds tighter than ||. pAliq is written when the rate and the retained ISS are
             // both positive, and also either the provider's Simples option is "3" or the incidence
