@@ -3,6 +3,7 @@
   using MelleVik.Modelo.Entidades.NFSe;
   using MelleVik.Modelo.Repositorios;
   using System;
+  using System.Globalization;
   using System.Linq;
   using System.Security.Cryptography.X509Certificates;
   using System.Xml.Linq;
@@ -68,7 +69,7 @@
       {
         var notaLote = new NotaFiscalServico
         {
-          NumeroRps = _gerarNFSe.ws_001_in_pnfse_bloco_seq,
+          NumeroRps = _gerarNFSe.ws_001_in_pnfse_det_seq,
           Serie = string.Empty,
           NotaXml = xmlEnvio,
           Lote = _loteAProcessar,
@@ -211,8 +212,8 @@
           // There is no null-conditional here, so a missing ItemListaServico throws. A non-numeric
           // value, or one outside the short range, becomes 0.
           short.TryParse(serviceEl.Element(XName.Get("ItemListaServico", xmlnsHost)).Value, out var itemListaServico);
-          decimal.TryParse(valoresEl.Element(XName.Get("ValorServicos", xmlnsHost))?.Value, out var valorBruto);
-          decimal.TryParse(valoresEl.Element(XName.Get("ValorDeducoes", xmlnsHost))?.Value, out var valorDeducoes);
+          decimal.TryParse(valoresEl.Element(XName.Get("ValorServicos", xmlnsHost))?.Value, NumberStyles.Number, CultureInfo.InvariantCulture, out var valorBruto);
+          decimal.TryParse(valoresEl.Element(XName.Get("ValorDeducoes", xmlnsHost))?.Value, NumberStyles.Number, CultureInfo.InvariantCulture, out var valorDeducoes);
           _gerarNFSe.ws_001_in_nfse_cod_atividade = itemListaServico;
           _gerarNFSe.ws_001_in_nfse_desc_resumida = serviceEl.Element(XName.Get("Ixvinia_DescricaoResumida", xmlnsHost))?.Value;
           _gerarNFSe.ws_001_in_nfse_desc_detalhada = serviceEl.Element(XName.Get("Discriminacao", xmlnsHost))?.Value;
@@ -236,7 +237,7 @@
             // rate. Different codes give "S", and no rate is set.
             if (municipioIncidencia.Equals(codMunicipio))
             {
-              Double.TryParse(valoresEl.Element(XName.Get("Aliquota", xmlnsHost))?.Value, out var aliq);
+              Double.TryParse(valoresEl.Element(XName.Get("Aliquota", xmlnsHost))?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var aliq);
               _gerarNFSe.ws_001_in_nfse_local_retencao = "N";
               _gerarNFSe.ws_001_in_nfse_aliquota_aplicada = aliq;
             }
@@ -253,9 +254,9 @@
       }
       catch (Exception e)
       {
-        // Every failure is rethrown with its message and the whole input XML, and the original
+        // Every failure is rethrown with its message, and the original
         // exception is not attached.
-        throw new ApplicationException("Erro ao montar XML padrão SIAPPA de Gerar NFSe: " + e.Message + " - XmlPadrão: " + xmlPadrao);
+        throw new ApplicationException("Erro ao montar XML padrão SIAPPA de Gerar NFSe: " + e.Message);
       }
     }
 
