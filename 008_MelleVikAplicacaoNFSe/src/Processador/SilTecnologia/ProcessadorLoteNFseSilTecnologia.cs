@@ -368,11 +368,11 @@ namespace MelleVik.Aplicacao.NFSe.Processador.SilTecnologia
 
           XElement xmlElConstCivil = rpsEnvio.Element(XName.Get("ConstrucaoCivil", xmlnsHost));
 
-          // Each of these reads .Value directly, so they need an unqualified Id attribute and a
-          // Numero element. If one is absent, a NullReferenceException is thrown and reported by
-          // the catch.
-          int.TryParse(rpsEnvio.Attribute(XName.Get("Id")).Value, out int idNota);
-          int.TryParse(rps.Attribute(XName.Get("Id")).Value, out int idRpsDec);
+          // A missing unqualified Id attribute leaves the value at 0. The Numero read uses .Value
+          // directly, so a missing Numero element throws NullReferenceException, reported by the
+          // catch.
+          int.TryParse(rpsEnvio.Attribute(XName.Get("Id"))?.Value, out int idNota);
+          int.TryParse(rps.Attribute(XName.Get("Id"))?.Value, out int idRpsDec);
           int.TryParse(idRps.Element(XName.Get("Numero", xmlnsHost)).Value, out int numeroRps);
 
           // A missing DataEmissao element throws here. A present but unparseable date falls back
@@ -505,8 +505,8 @@ namespace MelleVik.Aplicacao.NFSe.Processador.SilTecnologia
 
         XElement xmlElCobranca = rpsEnvio.Element(XName.Get("Ixvinia_Cobranca", xmlnsHost));
 
-        int.TryParse(rpsEnvio.Attribute(XName.Get("Id")).Value, out int idNota);
-        int.TryParse(rps.Attribute(XName.Get("Id")).Value, out int idRpsDec);
+        int.TryParse(rpsEnvio.Attribute(XName.Get("Id"))?.Value, out int idNota);
+        int.TryParse(rps.Attribute(XName.Get("Id"))?.Value, out int idRpsDec);
         int.TryParse(idRps.Element(XName.Get("Numero", xmlnsHost)).Value, out int numeroRps);
 
         XElement temp1 = xmlElServico.Element(XName.Get("IssRetido", xmlnsHost));
@@ -1194,10 +1194,10 @@ namespace MelleVik.Aplicacao.NFSe.Processador.SilTecnologia
         decimal.TryParse(xmlElTotTrib.Element(XName.Get("Ixvinia_vTotTribMun", xmlnsHost))?.Value.Replace('.', ','), out vMunTrib);
       }
 
-      // This sum covers deductions, both discounts, the federal taxes and the federal estimate.
-      // The state and municipal estimates are not included. For example, discount 10, PIS 6.50 and
-      // COFINS 30 give 46.50.
-      decimal vTotRet = vDeducoes + vDescIncond + vDescCond + vPis + vCofins + vINSS + vIr + vCsll + vOutros + vFedTrib;
+      // This sum covers the federal taxes, other retentions and the withheld ISS. Deductions,
+      // discounts and the tax estimates are not included. For example, PIS 6.50 and COFINS 30
+      // give 36.50.
+      decimal vTotRet = vPis + vCofins + vINSS + vIr + vCsll + vOutros + vIssRet;
 
       String opSimpNac = elDeclaracao.Element(XName.Get("OptanteSimplesNacional", xmlnsHost))?.Value;
 
@@ -1340,10 +1340,9 @@ namespace MelleVik.Aplicacao.NFSe.Processador.SilTecnologia
     {
       string paisPrestacao = elServico.Element(XName.Get("Ixvinia_PaisPrestacao", xmlnsHost))?.Value;
       string observacoes = elServico.Element(XName.Get("Ixvinia_Observacoes", xmlnsHost))?.Value;
-      // ConstrucaoCivil is dereferenced unconditionally, so the national path requires it even
-      // when no construction data applies.
-      string codigoObra = elConstrucao.Element(XName.Get("CodigoObra", xmlnsHost))?.Value;
-      string art = elConstrucao.Element(XName.Get("Art", xmlnsHost))?.Value;
+      // ConstrucaoCivil is optional. When it is absent, no obra group or ART is written.
+      string codigoObra = elConstrucao?.Element(XName.Get("CodigoObra", xmlnsHost))?.Value;
+      string art = elConstrucao?.Element(XName.Get("Art", xmlnsHost))?.Value;
       // Ixvinia_ItensServico must exist and hold at least one item: Elements() on a missing
       // element throws, and ElementAt(0) throws on an empty list. Only the first item's internal
       // code is used.
