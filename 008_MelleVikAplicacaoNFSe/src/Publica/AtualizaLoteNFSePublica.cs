@@ -81,7 +81,9 @@ namespace MelleVik.Aplicacao.NFSe.Publica
 
                     // First throws InvalidOperationException when the lote has no notes, and the
                     // general catch wraps it.
-                    var notaFiscalServico = lote.ListaDeNotasFiscaisServico.First();
+                    var notaFiscalServico = lote.ListaDeNotasFiscaisServico.Count() == 1
+                        ? lote.ListaDeNotasFiscaisServico.First()
+                        : lote.ListaDeNotasFiscaisServico.First(n => n.NumeroRps == Convert.ToInt32(elementInfNfse.Element(XName.Get("IdentificacaoRps", xmlns)).Element(XName.Get("Numero", xmlns)).Value));
                     var elementCodigoVerificacao = elementInfNfse.Element(XName.Get("CodigoVerificacao", xmlns));
                     var codigoVerificacao = elementCodigoVerificacao.Value;
 
