@@ -211,8 +211,9 @@ namespace MelleVik.Aplicacao.NFSe.Publica
             xml.Append("<ConsultarNfseRpsEnvio xmlns=\"http://www.publica.inf.br\">");
             xml.Append("<IdentificacaoRps>");
             xml.Append(string.Format("<Numero>{0}</Numero>", numeroRps));
-            // Series and type are fixed: every query built here asks for series NFSE, type 1.
-            xml.Append("<Serie>NFSE</Serie>");
+            // Series and type are fixed: every query built here asks for series 5000, type 1, the
+            // series ProcessadorLoteNFSePublica sends every RPS with.
+            xml.Append("<Serie>5000</Serie>");
             xml.Append("<Tipo>1</Tipo>");
             xml.Append("</IdentificacaoRps>");
             xml.Append(MontaDadosPrestador());
