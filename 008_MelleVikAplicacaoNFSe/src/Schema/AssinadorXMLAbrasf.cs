@@ -116,7 +116,7 @@ namespace MelleVik.Aplicacao.NFSe.Schema
         {
             var doc = XDocument.Parse(xmlLote);
 
-            const string xmlns = "http:/www.abrasf.org.br/nfse.xsd";
+            const string xmlns = "http://www.abrasf.org.br/nfse.xsd";
 
             var loteRps = doc.Root.Element(XName.Get("LoteRps", xmlns));
 
@@ -587,7 +587,7 @@ namespace MelleVik.Aplicacao.NFSe.Schema
             var nodes = xmlDoc.ChildNodes;
             var node = nodes[0];
             var firstChild = node.FirstChild;
-            node.InsertBefore(xmlDigitalSignature, firstChild);
+            node.InsertBefore(xmlDoc.ImportNode(xmlDigitalSignature, true), firstChild);
 
             return xmlDoc.OuterXml;
         }
@@ -844,12 +844,11 @@ namespace MelleVik.Aplicacao.NFSe.Schema
                 XmlDocument xmlAssinadoCompleto = new XmlDocument { PreserveWhitespace = false };
                 xmlAssinadoCompleto.LoadXml(xmlAssinado);
 
-                // Unlike the fallback above, this lookup needs an element named
-                // tagPrincipalAdicionar to exist, and rps1 is null otherwise. It takes the first
-                // SignatureValue under that element in document order, so any earlier signature
-                // inside it would be found before the one just appended.
-                XmlElement rps1 = (XmlElement)xmlAssinadoCompleto.GetElementsByTagName(tagPrincipalAdicionar)[0];
-                XmlElement sigValue = (XmlElement)rps1.GetElementsByTagName("SignatureValue")[0];
+                // Like the fallback above, the root is used when no element named
+                // tagPrincipalAdicionar exists. The SignatureValue is taken from that element's
+                // last child, which is the Signature just appended.
+                XmlElement rps1 = (XmlElement)xmlAssinadoCompleto.GetElementsByTagName(tagPrincipalAdicionar)[0] ?? xmlAssinadoCompleto.DocumentElement;
+                XmlElement sigValue = (XmlElement)((XmlElement)rps1.LastChild).GetElementsByTagName("SignatureValue")[0];
 
                 // SignatureValue lies outside SignedInfo, so adding this Id after ComputeSignature
                 // leaves the digest and signature value valid.
