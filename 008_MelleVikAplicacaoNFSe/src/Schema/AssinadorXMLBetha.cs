@@ -172,7 +172,7 @@ namespace MelleVik.Aplicacao.NFSe.Schema
 
          var reference = new Reference();
          // Throws if no element has this tag name. If the element has no Id attribute, Uri is
-         // never set.
+         // left empty so the whole document is referenced.
          var att = doc.GetElementsByTagName(tagAssinar).Item(0).Attributes;
          foreach (XmlAttribute att_loopVariable in att)
          {
@@ -182,6 +182,7 @@ namespace MelleVik.Aplicacao.NFSe.Schema
             }
          }
 
+         if (reference.Uri == null) reference.Uri = string.Empty;
 
          // adiciona as tranformações necessárias conforme o layout da SEFAZ
          reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
