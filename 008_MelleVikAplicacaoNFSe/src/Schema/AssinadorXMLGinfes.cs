@@ -704,7 +704,9 @@ namespace MelleVik.Aplicacao.NFSe.Schema
 
                 {
 
-                    XmlNodeList listAdd = doc.DocumentElement.GetElementsByTagName(tagPrincipalAdicionar, xmlNamespace);
+                    XmlNodeList listAdd = xmlNamespace == null
+                        ? doc.DocumentElement.GetElementsByTagName(tagPrincipalAdicionar)
+                        : doc.DocumentElement.GetElementsByTagName(tagPrincipalAdicionar, xmlNamespace);
 
                     if (listAdd.Count > 0)
 
@@ -815,9 +817,8 @@ namespace MelleVik.Aplicacao.NFSe.Schema
                     foreach (XmlNode node in nodeAssinatura)
                     {
                         // When tagAssinatura and tagAtributoId name the same tag, every child
-                        // passes this test. The Id is then read from the first child node of the
-                        // first matching element, whatever its name. A text node in that place
-                        // fails the cast to XmlElement.
+                        // passes this test. The Id is then read from the first matching element
+                        // itself, not from its children.
                         foreach (XmlNode childNode in node.ChildNodes)
                         {
                             if (!hasIdInSignatureTag)
@@ -833,7 +834,7 @@ namespace MelleVik.Aplicacao.NFSe.Schema
                                 Uri = ""
                             };
 
-                            XmlElement xmlCur = (XmlElement)childNode;
+                            XmlElement xmlCur = (XmlElement)(hasIdInSignatureTag ? node : childNode);
 
                             // With no name given, "Id" is tried before "id". If neither exists,
                             // Uri stays "" and the reference covers the whole document.
