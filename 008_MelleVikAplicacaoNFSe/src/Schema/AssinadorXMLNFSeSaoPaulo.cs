@@ -88,7 +88,7 @@ namespace MelleVik.Aplicacao.NFSe.Schema
             var reference = new Reference();
 
 
-            XmlAttributeCollection rpsAttributes = (doc.GetElementsByTagName(tagAssinar).Item(0)).Attributes;
+            XmlAttributeCollection rpsAttributes = string.IsNullOrEmpty(tagAssinar) ? null : (doc.GetElementsByTagName(tagAssinar).Item(0)).Attributes;
 
             // The reference always covers the whole document, whatever Id the tagAssinar element
             // has. A missing tagAssinar still throws at the attribute lookup above.
