@@ -42,7 +42,7 @@ namespace MelleVik.Aplicacao.NFSe.SigIssWeb
             {
                 // A new token is requested for every cancellation.
                 var token = EnvioLoteSigIssWeb.ObterToken(_usuario, _senha, _urlWebService);
-                var cancelaUrl = _urlWebService + "nfes/cancela/" + _numeroNf + "/serie/" + _serie + "/motivo/" + _motivo;
+                var cancelaUrl = _urlWebService + "nfes/cancela/" + _numeroNf + "/serie/" + _serie + "/motivo/" + Uri.EscapeDataString(_motivo);
                 var httpRequest = WebRequest.CreateHttp(cancelaUrl);
                 httpRequest.Headers.Add("AUTHORIZATION", token);
                 httpRequest.Method = "GET";
