@@ -153,6 +153,7 @@ namespace MelleVik.Aplicacao.NFSe.SilTecnologia
 
                 System.Uri uri = new System.Uri(_urlWebService);
                 BasicHttpsBinding myBinding = new BasicHttpsBinding();
+                myBinding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Certificate;
                 using (ChannelFactory<Abrasf23> remotingFactory = new ChannelFactory<Abrasf23>(myBinding, new EndpointAddress(uri)))
                 {
                     remotingFactory.Credentials.ClientCertificate.SetCertificate(_certificateX509.SubjectName.Name, localStore, System.Security.Cryptography.X509Certificates.StoreName.My);
@@ -423,6 +424,7 @@ namespace MelleVik.Aplicacao.NFSe.SilTecnologia
             // Assina o XML
             var oAssinar = new AssinadorXMLAbrasf(_certificateX509, _xmlCancelar);
             var arquivoAssinado = oAssinar.AssinarMensagemXml("nfd", "nfd");
+            _xmlCancelar = arquivoAssinado;
         }
 
         private void ObterXmlCancelamentoV203()
