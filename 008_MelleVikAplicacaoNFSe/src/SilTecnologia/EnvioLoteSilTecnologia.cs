@@ -192,6 +192,7 @@ namespace MelleVik.Aplicacao.NFSe.SilTecnologia
 
                 System.ServiceModel.BasicHttpsBinding Binding =
                     new System.ServiceModel.BasicHttpsBinding();
+                Binding.Security.Transport.ClientCredentialType = System.ServiceModel.HttpClientCredentialType.Certificate;
                 
                 using (var channelFactory =
                     new System.ServiceModel.ChannelFactory<
@@ -249,6 +250,7 @@ namespace MelleVik.Aplicacao.NFSe.SilTecnologia
 
                 System.ServiceModel.BasicHttpsBinding Binding =
                     new System.ServiceModel.BasicHttpsBinding();
+                Binding.Security.Transport.ClientCredentialType = System.ServiceModel.HttpClientCredentialType.Certificate;
                 
                 using (var channelFactory =
                     new System.ServiceModel.ChannelFactory<
