@@ -203,7 +203,7 @@ namespace MelleVik.Aplicacao.NFSe.SmarAPD
                 strb.AppendLine("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
                 strb.AppendLine("<CancelarNfseEnvio xmlns=\"" + xns + "\">");
                 strb.AppendLine("<Pedido xmlns=\"" + xns + "\" > ");
-                strb.AppendLine("<InfPedidoCancelamento Id=\"" + xns + "\">");
+                strb.AppendLine("<InfPedidoCancelamento Id=\"" + xAtributoId?.Value + "\">");
                 strb.AppendLine("<IdentificacaoNfse>");
                 strb.AppendLine("<Numero>" + xNumero.Value + "</Numero>");
                 strb.AppendLine("<CpfCnpj>");
