@@ -247,7 +247,7 @@ namespace MelleVik.Aplicacao.NFSe.SmarAPD
                         {
                             retorno.MensagemRetorno += $"Código: {element.Element(XName.Get("Codigo", "http://www.abrasf.org.br/nfse")).Value} - ";
                             retorno.MensagemRetorno += $"Mensagem: {element.Element(XName.Get("Mensagem", "http://www.abrasf.org.br/nfse")).Value} - ";
-                            retorno.MensagemRetorno += $"Correção: {element.Element(XName.Get("Correcao", "http://www.abrasf.org.br/nfse")).Value} ";
+                            retorno.MensagemRetorno += $"Correção: {element.Element(XName.Get("Correcao", "http://www.abrasf.org.br/nfse"))?.Value} ";
                         }
                     }
 
