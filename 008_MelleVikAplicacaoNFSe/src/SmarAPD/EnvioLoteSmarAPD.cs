@@ -24,8 +24,8 @@ namespace MelleVik.Aplicacao.NFSe.SmarAPD
     public class EnvioLoteSmarAPD : IEnvioLote
     {
         /// <summary>
-        /// Raw reply of the last call. In the V204 path only GerarNFSe assigns it, so other
-        /// processing types leave the previous value in place.
+        /// Raw reply of the last call. In the V204 path only GerarNFSe fills it; other
+        /// processing types leave it null.
         /// </summary>
         private string _xmlRetornoServico;
         private readonly X509Certificate2 _certificado;
@@ -185,6 +185,7 @@ namespace MelleVik.Aplicacao.NFSe.SmarAPD
                     if (_certificadoSmarAPD != null)
                         ws.ClientCertificates.Add(_certificadoSmarAPD);
 
+                    _xmlRetornoServico = null;
                     switch (tipoProcessamento)
                     {
                         case TipoProcessamento.ConsultarSituacao:
