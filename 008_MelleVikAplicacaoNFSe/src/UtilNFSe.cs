@@ -20,7 +20,7 @@ namespace MelleVik.Aplicacao.NFSe
         //Define o protocolo de segurança que será usado na autenticação do cliente para se comunicar via SSL/TLS
         public SecurityProtocolType DefinirProtocoloSegurancaNFSe(Emitente emitente, EnumTipoSistema tipoSistema)
         {
-            SecurityProtocolType securityProtocolType = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls;
+            SecurityProtocolType securityProtocolType = SecurityProtocolType.Tls;
 
             switch (tipoSistema)
             {
@@ -74,7 +74,7 @@ namespace MelleVik.Aplicacao.NFSe
                     break;
 
                 case EnumTipoSistema.TECNOSISTEMAS:
-                    securityProtocolType = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls12;
+                    securityProtocolType = SecurityProtocolType.Tls12;
                     break;
 
                 case EnumTipoSistema.TIPLAN:
