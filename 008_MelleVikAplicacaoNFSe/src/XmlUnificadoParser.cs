@@ -72,14 +72,14 @@ namespace MelleVik.Aplicacao.NFSe
             xmlUnificadoEl.ElIdenticacaoRps = xmlUnificadoEl.ElRps.Element(XName.Get("IdentificacaoRps", xmlnsHost));
             xmlUnificadoEl.ElServico = xmlUnificadoEl.ElInfDeclaracao.Element(XName.Get("Servico", xmlnsHost));
             xmlUnificadoEl.ElValores = xmlUnificadoEl.ElServico.Element(XName.Get("Valores", xmlnsHost));
-            xmlUnificadoEl.ElItens = xmlUnificadoEl.ElServico.Element(XName.Get("Ixvinia_ItensServico"));
+            xmlUnificadoEl.ElItens = xmlUnificadoEl.ElServico.Element(XName.Get("Ixvinia_ItensServico", xmlnsHost));
             xmlUnificadoEl.ElPrestador = xmlUnificadoEl.ElInfDeclaracao.Element(XName.Get("Prestador", xmlnsHost));
             xmlUnificadoEl.ElEndPrestador = xmlUnificadoEl.ElPrestador.Element(XName.Get("Ixvinia_EnderecoPrestador", xmlnsHost));
             xmlUnificadoEl.ElTomador = xmlUnificadoEl.ElInfDeclaracao.Element(XName.Get("TomadorServico", xmlnsHost));
             xmlUnificadoEl.ElCPFCNPJTomador = xmlUnificadoEl.ElTomador.Element(XName.Get("IdentificacaoTomador", xmlnsHost)).Element(XName.Get("CpfCnpj", xmlnsHost));
             xmlUnificadoEl.ElEndTomador = xmlUnificadoEl.ElTomador.Element(XName.Get("Endereco", xmlnsHost));
             xmlUnificadoEl.ElContato = xmlUnificadoEl.ElTomador.Element(XName.Get("Contato", xmlnsHost));
-            xmlUnificadoEl.ElConstrucaoCivil = xmlUnificadoEl.ElInfDeclaracao.Element(XName.Get("ConstrucaoCivil"));
+            xmlUnificadoEl.ElConstrucaoCivil = xmlUnificadoEl.ElInfDeclaracao.Element(XName.Get("ConstrucaoCivil", xmlnsHost));
             xmlUnificadoEl.ElCobranca = xmlUnificadoEl.ElInfDeclaracao.Element(XName.Get("Ixvinia_Cobranca", xmlnsHost));
             xmlUnificadoEl.ElQuantRps = xmlUnificadoEl.ElLoteRps.Element(XName.Get("Quantidade", xmlnsHost));
 
