@@ -117,15 +117,15 @@ namespace MelleVik.Aplicacao.NFSe.eTransparencia
             };
 
             var xmlSdtNotaCancela = xmlRoot.Element(XName.Get("Nota", "NFe"));
-            // NumeroRps and ValorNota are parsed with the thread's current culture, so the decimal
-            // separator in ValorNota must match it.
+            // NumeroRps is parsed with the thread's current culture; ValorNota is parsed with the
+            // invariant culture, so its decimal separator is a dot.
             var sdtNotaCancela = new Sdt_CancelaNFENota
             {
                 SerieRPS = xmlSdtNotaCancela.Element(XName.Get("SerieRPS", "NFe")).Value
                                                     ,
                 NumeroRps = System.Convert.ToInt32(xmlSdtNotaCancela.Element(XName.Get("NumeroRps", "NFe")).Value)
                                                     ,
-                ValorNota = System.Convert.ToDouble(xmlSdtNotaCancela.Element(XName.Get("ValorNota", "NFe")).Value)
+                ValorNota = System.Convert.ToDouble(xmlSdtNotaCancela.Element(XName.Get("ValorNota", "NFe")).Value, System.Globalization.CultureInfo.InvariantCulture)
                                                     ,
                 MotivoCancelamento = xmlSdtNotaCancela.Element(XName.Get("MotivoCancelamento", "NFe")).Value
                                                     ,
