@@ -66,7 +66,7 @@ namespace MelleVik.Aplicacao.HostWCF.ServicoWCF
                         (
                         "HostNFe",
                         Caminho,
-                        NetFwTypeLib.NET_FW_SCOPE_.NET_FW_SCOPE_ALL,
+                        NetFwTypeLib.NET_FW_SCOPE_.NET_FW_SCOPE_LOCAL_SUBNET,
                         NetFwTypeLib.NET_FW_IP_VERSION_.NET_FW_IP_VERSION_ANY
                         );
 
