@@ -373,26 +373,26 @@ namespace MelleVik.Danfe
                 }
                 else
                 {
-                    // An empty sender address keeps ConfigEmail exactly as it stands. Otherwise a
-                    // new Email is built from the fields and replaces it.
+                    // An empty sender address keeps the settings in ConfigEmail, encrypted before
+                    // saving. Otherwise a new Email is built from the fields and replaces it.
                     if (!string.IsNullOrEmpty(txtEmail.Text))
                     {
-                        ConfigEmail = new Email();
-                        ConfigEmail.EmailRemetente = txtEmail.Text;
-                        ConfigEmail.ServidorSmtp = txtServidorSmtp.Text;
-                        ConfigEmail.Usuario = txtUsuario.Text;
-                        ConfigEmail.Senha = txtSenha.Text;
+                        var email = new Email();
+                        email.EmailRemetente = txtEmail.Text;
+                        email.ServidorSmtp = txtServidorSmtp.Text;
+                        email.Usuario = txtUsuario.Text;
+                        email.Senha = txtSenha.Text;
                         int porta = 0;
                         // An empty or unparsable port leaves porta at 0. Validar decides whether
                         // that is accepted.
                         int.TryParse(txtPorta.Text, out porta);
-                        ConfigEmail.Porta = porta;
-                        ConfigEmail.NaoUsarSsl = ckUsarSsl.Checked;
+                        email.Porta = porta;
+                        email.NaoUsarSsl = ckUsarSsl.Checked;
 
-                        if (!ConfigEmail.Validar())
+                        if (!email.Validar())
                         {
                             string mensagem = string.Format("Validação das configurações do email{0}", Environment.NewLine);
-                            foreach (var item in ConfigEmail.MensagemValidacao)
+                            foreach (var item in email.MensagemValidacao)
                             {
                                 mensagem += string.Format("{0}{1}", item, Environment.NewLine);
                             }
@@ -402,6 +402,11 @@ namespace MelleVik.Danfe
                         }
 
                         // Encrypted only after validation passes, so Validar sees plain values.
+                        email.Criptografar();
+                        ConfigEmail = email;
+                    }
+                    else if (ConfigEmail != null && !ConfigEmail.Criptografado)
+                    {
                         ConfigEmail.Criptografar();
                     }
 
