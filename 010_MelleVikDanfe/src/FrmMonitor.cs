@@ -165,10 +165,15 @@ namespace MelleVik.Danfe
             {
                using (XmlReader readerXml = XmlReader.Create(fullName, settings))
                {
+                  while (readerXml.Read()) { }
                   readerXml.Close();
                }
 
                return true;
+            }
+            catch (System.Xml.Schema.XmlSchemaValidationException)
+            {
+               return false;
             }
             catch (UriFormatException)
             {
@@ -179,10 +184,15 @@ namespace MelleVik.Danfe
                {
                   using (XmlReader readerXml = XmlReader.Create(fullName, settings))
                   {
+                     while (readerXml.Read()) { }
                      readerXml.Close();
                   }
 
                   return true;
+               }
+               catch (System.Xml.Schema.XmlSchemaValidationException)
+               {
+                  return false;
                }
                catch (UriFormatException)
                {
