@@ -145,9 +145,9 @@ namespace MelleVik.Danfe
                 objReader.Dispose();
 
 
-                // An empty file gives a null line, and Contains throws; the exception becomes an
-                // ApplicationException that GravarLog swallows.
-                if (linha.Contains(string.Format("{0}", DateTime.Now.ToShortDateString())))
+                // An empty file gives a null line, which counts as not from today, so the file
+                // is rewritten from the new message.
+                if (linha != null && linha.Contains(string.Format("{0}", DateTime.Now.ToShortDateString())))
                 {
                     return true;
                 }
