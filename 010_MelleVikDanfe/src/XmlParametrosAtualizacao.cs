@@ -1,5 +1,6 @@
 using System.Xml.Serialization;
 using System;
+using System.Security;
 
 namespace MelleVik.Danfe
 {
@@ -110,24 +111,24 @@ namespace MelleVik.Danfe
         /// <summary>
         /// Builds the element text by hand instead of through XmlSerializer. The result starts and
         /// ends with a literal double-quote character, so it is a quoted string rather than bare
-        /// XML. Attribute values are single-quoted and inserted as they are, without escaping. A
+        /// XML. Attribute values are single-quoted and escaped for XML. A
         /// null property gives an empty attribute, so all ten attributes always appear.
         /// </summary>
         public String GerarXml()
         {
             System.Text.StringBuilder aux = new System.Text.StringBuilder();
-            aux.Append(string.Format("\"<xmlParametroAtualizacao VersaoAtual = '{0}'", this.VersaoAtual));
-            aux.Append(string.Format(" DataAtual = '{0}'", this.DataAtual));
-            aux.Append(string.Format(" NomeDaAplicacao = '{0}'", this.NomeDaAplicacao));
-            aux.Append(string.Format(" PastaDeInstalacao = '{0}'", this.PastaDeInstalacao));
-            aux.Append(string.Format(" OrigemArquivoAtualizacao = '{0}'", this.OrigemArquivoAtualizacao));
-            aux.Append(string.Format(" PastaDownloadTemporaria = '{0}'", this.PastaDownloadTemporaria));
-            aux.Append(string.Format(" NomeDoExecutavel = '{0}' ", this.NomeDoExecutavel));
-            aux.Append(string.Format(" SolicitarDescompactacao = '{0}' ", this.SolicitarDescompactacao));
-            aux.Append(string.Format(" SolicitarReinicioAplicacao = '{0}' ", this.SolicitarReinicioAplicacao));
+            aux.Append(string.Format("\"<xmlParametroAtualizacao VersaoAtual = '{0}'", SecurityElement.Escape(this.VersaoAtual)));
+            aux.Append(string.Format(" DataAtual = '{0}'", SecurityElement.Escape(this.DataAtual)));
+            aux.Append(string.Format(" NomeDaAplicacao = '{0}'", SecurityElement.Escape(this.NomeDaAplicacao)));
+            aux.Append(string.Format(" PastaDeInstalacao = '{0}'", SecurityElement.Escape(this.PastaDeInstalacao)));
+            aux.Append(string.Format(" OrigemArquivoAtualizacao = '{0}'", SecurityElement.Escape(this.OrigemArquivoAtualizacao)));
+            aux.Append(string.Format(" PastaDownloadTemporaria = '{0}'", SecurityElement.Escape(this.PastaDownloadTemporaria)));
+            aux.Append(string.Format(" NomeDoExecutavel = '{0}' ", SecurityElement.Escape(this.NomeDoExecutavel)));
+            aux.Append(string.Format(" SolicitarDescompactacao = '{0}' ", SecurityElement.Escape(this.SolicitarDescompactacao)));
+            aux.Append(string.Format(" SolicitarReinicioAplicacao = '{0}' ", SecurityElement.Escape(this.SolicitarReinicioAplicacao)));
             // The closing quote must stay after the self-closing tag so the quoted string wraps
             // the whole element.
-            aux.Append(string.Format(" ChecarVersaoEValidade = '{0}' /> \"", this.ChecarVersaoEValidade));
+            aux.Append(string.Format(" ChecarVersaoEValidade = '{0}' /> \"", SecurityElement.Escape(this.ChecarVersaoEValidade)));
 
             return aux.ToString();
         }
