@@ -252,6 +252,7 @@ namespace MelleVik.Aplicacao.NFSe.SilTecnologia
 
                 Uri enderecoWebService = new Uri(this._urlWebService);
                 BasicHttpsBinding httpsBinding = new BasicHttpsBinding();
+                httpsBinding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Certificate;
 
                 using (var clientWS = new ChannelFactory<Abrasf23>(httpsBinding, new EndpointAddress(enderecoWebService)))
                 {
@@ -289,6 +290,7 @@ namespace MelleVik.Aplicacao.NFSe.SilTecnologia
 
                 Uri enderecoWebService = new Uri(this._urlWebService);
                 BasicHttpsBinding httpsBinding = new BasicHttpsBinding();
+                httpsBinding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Certificate;
 
                 using (var clientWS = new ChannelFactory<Abrasf23>(httpsBinding, new EndpointAddress(enderecoWebService)))
                 {
