@@ -262,13 +262,14 @@ namespace MelleVik.Aplicacao.NFSe.SmarAPD
                     {
                         foreach (var element in itensMensagemRetorno)
                         {
-                            // Codigo, Mensagem and Correcao must all be present, or this throws
-                            // NullReferenceException. Messages are concatenated; for example,
+                            // Codigo and Mensagem must be present, or this throws
+                            // NullReferenceException; a missing Correcao gives empty text.
+                            // Messages are concatenated; for example,
                             // codes A and B give "Código: A - Mensagem: ... - Correção: ...
                             // Código: B - ...".
                             retorno.MensagemRetorno += $"Código: {element.Element(XName.Get("Codigo", nsAbrasf204)).Value} - ";
                             retorno.MensagemRetorno += $"Mensagem: {element.Element(XName.Get("Mensagem", nsAbrasf204)).Value} - ";
-                            retorno.MensagemRetorno += $"Correção: {element.Element(XName.Get("Correcao", nsAbrasf204)).Value} ";
+                            retorno.MensagemRetorno += $"Correção: {element.Element(XName.Get("Correcao", nsAbrasf204))?.Value} ";
                         }
 
                         retorno.Erro = true;
