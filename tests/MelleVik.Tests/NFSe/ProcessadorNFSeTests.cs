@@ -66,6 +66,17 @@ namespace MelleVik.Tests.NFSe
             return achados[0];
         }
 
+        // Giap 2.02 reads the unified XML through XmlUnificadoParser: the construction work's code reaches the note.
+        [Fact]
+        public void Giap_leva_o_codigo_da_obra()
+        {
+            var entrada = Unificado.Replace("<CodigoObra/>", "<CodigoObra>OB77</CodigoObra>")
+                .Replace("<Cep>01002000</Cep>", "<Cep>01002000</Cep><Ixvinia_Cidade>Sao Paulo</Ixvinia_Cidade>")
+                .Replace("<RegimeEspecialTributacao>", "<Ixvinia_LocalPrestacao>Sao Paulo</Ixvinia_LocalPrestacao><RegimeEspecialTributacao>");
+            var xml = Processador(EnumTipoSistema.Giap, TipoProcessamento.Assincrono, VersaoSchemaNfse.v202).TransformarXmlLotePadraoEmXmlEspecifico(entrada);
+            Assert.Contains("<codigoObra>OB77</codigoObra>", xml);
+        }
+
         [Fact]
         public void Lote_nacional_leva_a_DPS_assinada()
         {
