@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Xml.Linq;
+using MelleVik.Aplicacao.NFSe.Abrasf;
 using MelleVik.Aplicacao.NFSe.Factories;
 using MelleVik.Aplicacao.NFSe.Ginfes;
 using MelleVik.Aplicacao.NFSe.Interfaces;
@@ -157,6 +160,37 @@ namespace MelleVik.Tests.NFSe
 
                 Assert.False(retorno.Erro, retorno.MensagemRetorno);
                 Assert.False(string.IsNullOrEmpty(retorno.Protocolo));
+            }
+            finally
+            {
+                servidor.Parar();
+            }
+        }
+
+        // Sao Jose dos Campos (Jose) answers the RPS query with the typed ABRASF 1 reply of its own WSDL.
+        class ServidorJose : ServidorSoap
+        {
+            public ServidorJose(int porta) : base(porta) { }
+            protected override XName ElementoRetorno(string operacao, XNamespace nsOperacao) { return null; }
+            protected override string Operar(string operacao, IList<string> argumentos)
+            {
+                return "<ConsultarNfseRpsResposta xmlns=\"http://tempuri.org/\"><CompNfse xmlns=\"http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd\">"
+                    + "<Nfse><InfNfse><Numero>7</Numero></InfNfse></Nfse></CompNfse></ConsultarNfseRpsResposta>";
+            }
+        }
+
+        [Theory]
+        [InlineData(1)]
+        [InlineData(2)]
+        public void Jose_consulta_por_rps_devolve_a_nota(int ambiente)
+        {
+            var servidor = new ServidorJose(18186);
+            servidor.Iniciar();
+            try
+            {
+                var retorno = new ConsultaNotaRpsNFSeAbrasf(Emitente(EnumTipoSistema.Jose, VersaoSchemaNfse.V201), ambiente, servidor.Endereco + "nfse.asmx", T.CertificadoDeTeste(), null).ConsultarNFseRps(15, "A");
+                Assert.False(retorno.Erro, retorno.MensagemRetorno);
+                Assert.Contains("<Numero>7</Numero>", retorno.XmlNotas);
             }
             finally
             {
