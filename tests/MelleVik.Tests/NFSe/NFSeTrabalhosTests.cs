@@ -100,6 +100,12 @@ namespace MelleVik.Tests.NFSe
                 var pedido = "<CancelarNfseEnvio xmlns=\"http://www.ginfes.com.br/servico_cancelar_nfse_envio\" xmlns:t=\"http://www.ginfes.com.br/tipos\"><Prestador><t:Cnpj>10426147000100</t:Cnpj>"
                     + "<t:InscricaoMunicipal>12345</t:InscricaoMunicipal></Prestador><NumeroNfse>1</NumeroNfse></CancelarNfseEnvio>";
                 Assert.True(FactoryCancelamentoNFSe.NewCancelamentoNFSe(emitente, 2, url, certificado, null, pedido).CancelarNFse().Sucesso);
+
+                // The query by number sees the cancellation, and a number never issued gives the service's message.
+                var porNumero = new ConsultaNotaPorNumeroNFSeGinfes(emitente, 2, url, certificado, null);
+                Assert.True(porNumero.ConsultarNFsePorNumero(1).NotaCancelada);
+                var inexistente = porNumero.ConsultarNFsePorNumero(999);
+                Assert.True(inexistente.Erro && inexistente.MensagemRetorno.StartsWith("E78"), inexistente.MensagemRetorno);
             }
             finally
             {
@@ -120,6 +126,22 @@ namespace MelleVik.Tests.NFSe
             consulta.XmlNotas.Add(comp(2, 11));
             consulta.XmlNotas.Add(comp(1, 10));
             new AtualizaLoteNFSeGinfes().RealizaAtualizacaoLote(lote, consulta);
+            Assert.Equal(new[] { 10, 11 }, lote.ListaDeNotasFiscaisServico.OrderBy(n => n.NumeroRps).Select(n => n.NumeroNota));
+        }
+
+        [Fact]
+        public void Betha_atualizacao_do_lote_casa_cada_nota_pelo_rps()
+        {
+            var lote = new LoteNFSe();
+            lote.IncluirNotaFiscalServico(new NotaFiscalServico { NumeroRps = 1 });
+            lote.IncluirNotaFiscalServico(new NotaFiscalServico { NumeroRps = 2 });
+            Func<int, int, string> nfse = (rps, numero) => "<Nfse xmlns=\"http://www.betha.com.br/e-nota-contribuinte-ws\"><InfNfse><Numero>" + numero + "</Numero><CodigoVerificacao>C" + numero
+                + "</CodigoVerificacao><DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps><IdentificacaoRps><Numero>" + rps + "</Numero><Serie>A</Serie><Tipo>1</Tipo></IdentificacaoRps>"
+                + "</Rps></InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse>";
+            var consulta = new RetornoConsultaLoteNFSe();
+            consulta.XmlNotas.Add(nfse(2, 11));
+            consulta.XmlNotas.Add(nfse(1, 10));
+            new Aplicacao.NFSe.Betha.AtualizaLoteNFSeBetha().RealizaAtualizacaoLote(lote, consulta);
             Assert.Equal(new[] { 10, 11 }, lote.ListaDeNotasFiscaisServico.OrderBy(n => n.NumeroRps).Select(n => n.NumeroNota));
         }
 
