@@ -239,12 +239,12 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
                     {
                         foreach (var element in listaMessagemRetorno)
                         {
-                            // Each MensagemRetorno must carry Codigo, Mensagem and Correcao in the
-                            // tipos namespace; a missing one throws. Items accumulate as "codigo
-                            // mensagem correcao ".
+                            // Each MensagemRetorno must carry Codigo and Mensagem in the tipos
+                            // namespace; a missing one throws, while Correcao may be absent. Items
+                            // accumulate as "codigo mensagem correcao ".
                             string codigo = element.Element(XName.Get("Codigo", ns_tipos)).Value;
                             string mensagem = element.Element(XName.Get("Mensagem", ns_tipos)).Value;
-                            string correcao = element.Element(XName.Get("Correcao", ns_tipos)).Value;
+                            string correcao = element.Element(XName.Get("Correcao", ns_tipos))?.Value;
                             retorno.MensagemRetorno += codigo;
                             retorno.MensagemRetorno += " " + mensagem;
                             retorno.MensagemRetorno += " " + correcao + " ";
@@ -550,7 +550,7 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
                         {
                             retorno.MensagemRetorno += string.Format("{0}", element.Element(XName.Get("Codigo", "http://www.ginfes.com.br/tipos_v03.xsd")).Value);
                             retorno.MensagemRetorno += string.Format(" {0}", element.Element(XName.Get("Mensagem", "http://www.ginfes.com.br/tipos_v03.xsd")).Value);
-                            retorno.MensagemRetorno += string.Format(" {0} ", element.Element(XName.Get("Correcao", "http://www.ginfes.com.br/tipos_v03.xsd")).Value);
+                            retorno.MensagemRetorno += string.Format(" {0} ", element.Element(XName.Get("Correcao", "http://www.ginfes.com.br/tipos_v03.xsd"))?.Value);
                         }
 
                         retorno.Erro = true;
