@@ -241,6 +241,10 @@ namespace MelleVik.Tests.NFSe
 
                 Assert.False(retorno.Erro, retorno.MensagemRetorno);
                 Assert.Equal(1, lote.ListaDeNotasFiscaisServico.Single().NumeroNota);
+
+                // Schema 2.02: an RPS never sent is a failed query.
+                var consulta = FactoryConsultaNotaRpsNFSe.NewConsultaNotaRpsNFSe(Emitente(EnumTipoSistema.SaoPaulo, VersaoSchemaNfse.V202), 1, servidor.Endereco + "ws/lotenfe.asmx", certificado, null).ConsultarNFseRps(99, "A");
+                Assert.True(consulta.Erro, consulta.MensagemRetorno);
             }
             finally
             {
