@@ -101,8 +101,8 @@ namespace MelleVik.Danfe.Utils
                     if (i == totalPaginas)
                         this.tipoPagina = TipoPagina.Normal;
 
-                    // Pagina is always 1, and TotalPaginas is left empty on every page.
-                    this.GerarDadosNotaFiscalEddyData(elRPS, idNotaFiscal, 1);
+                    // Pagina is the loop index, and TotalPaginas is left empty on every page.
+                    this.GerarDadosNotaFiscalEddyData(elRPS, idNotaFiscal, i);
                     this.GerarDadosPrestadorEddyData(elPrestador, idNotaFiscal);
                     this.GerarDadosTomadorEddyData(elIxviniaId, elTomador, idNotaFiscal);
                     this.GerarDadosServicoEddyData(elIxviniaId, elServicos, idNotaFiscal, this.tipoPagina);
@@ -617,8 +617,7 @@ namespace MelleVik.Danfe.Utils
                 if (i == qtdePaginasNota)
                     this.tipoPagina = TipoPagina.Normal;
 
-                // Pagina is passed as 1 for every page here as well.
-                this.GerarDadosNotaFiscalSilTecnologia(dsXml, idNotaFiscal, 1);
+                this.GerarDadosNotaFiscalSilTecnologia(dsXml, idNotaFiscal, i);
                 this.GerarDadosPrestadorSilTecnologia(dsXml, idNotaFiscal);
                 this.GeraDadosTomadorSilTecnologia(dsXml, idNotaFiscal);
                 this.GerarDadosServicoSilTecnologia(dsXml, idNotaFiscal, this.tipoPagina);
