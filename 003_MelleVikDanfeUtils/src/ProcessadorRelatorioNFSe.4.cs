@@ -324,7 +324,7 @@ namespace MelleVik.Danfe.Utils
                 ListaIdNotaFiscal.Add(idNotaFiscal);
                 if (nPagina == totalPaginas)
                     tipoPagina = TipoPagina.Normal;
-                this.GerarDadosNotaFiscalSilTecnologiaV203(elInfNfse, idNotaFiscal, 1);
+                this.GerarDadosNotaFiscalSilTecnologiaV203(elInfNfse, idNotaFiscal, nPagina);
                 this.GerarDadosPrestadorSilTecnologiaV203(elInfNfse, idNotaFiscal);
                 this.GerarDadosTomadorSilTecnologiaV203(elInfNfse, idNotaFiscal);
                 this.GerarDadosServicoSilTecnologiaV203(elInfNfse, idNotaFiscal, tipoPagina);
