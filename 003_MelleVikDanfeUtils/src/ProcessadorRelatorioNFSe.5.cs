@@ -753,7 +753,7 @@ namespace MelleVik.Danfe.Utils
                 // Only the final page goes back to Normal, so the amounts are printed once, after
                 // the whole description.
                 if (i == totalPaginas) tipoPagina = TipoPagina.Normal;
-                this.GerarDadosNotaFiscalDSFGinfes(InfNfse, idNotaFiscal, 1, xmlns);
+                this.GerarDadosNotaFiscalDSFGinfes(InfNfse, idNotaFiscal, i, xmlns);
                 this.GerarDadosPrestadorDSFGinfes(InfNfse, idNotaFiscal, xmlns);
                 this.GerarDadosTomadorDSFGinfes(InfNfse, idNotaFiscal, xmlns);
                 this.GerarDadosServicoDSFGinfes(InfNfse, idNotaFiscal, xmlns, tipoPagina);
