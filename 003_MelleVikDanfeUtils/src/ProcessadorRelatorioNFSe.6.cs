@@ -243,7 +243,7 @@ namespace MelleVik.Danfe.Utils
             }
             else
             {
-                if (partesAliq.Length > 2)
+                if (partesAliq.Length == 2 && partesAliq[1].Length > 2)
                 {
                     if (partesAliq[1].Length > 2)
                     {
@@ -416,7 +416,7 @@ namespace MelleVik.Danfe.Utils
                 if (j == totalPaginas)
                     this.tipoPagina = TipoPagina.Normal;
 
-                this.GerarDadosNotaFiscalIssNet(infNfse, idNotaFiscal, 1, xmlns);
+                this.GerarDadosNotaFiscalIssNet(infNfse, idNotaFiscal, j, xmlns);
                 this.GerarDadosPrestadorIssNet(infNfse, idNotaFiscal, xmlns);
                 this.GerarDadosTomadorIssNet(infNfse, idNotaFiscal, xmlns);
                 this.GerarDadosServicoIssNet(infNfse, idNotaFiscal, xmlns, this.tipoPagina);
