@@ -41,6 +41,19 @@ namespace MelleVik.Tests.Relatorios
             Assert.Contains("valorTotal: 35,00", texto);
         }
 
+        /// <summary>The emitter's phone is optional in enderEmit: the coupon prints without it.</summary>
+        [Fact]
+        public void CupomNFCeSemTelefoneDoEmitenteSaiSemTelefone()
+        {
+            Amostras.EmPortugues();
+            var emitente = new Emitente { CNPJ = "12345678000195", RazaoSocial = "EMITENTE TESTE LTDA" };
+            var xml = Amostras.NFe(modelo: "65").Replace("<fone>1133334444</fone>", "");
+            var texto = Amostras.Texto(new ProcessadorRelatorioNFCe(emitente, new ListaDanfe { XmlDanfe = xml }).ImprimirNFCe());
+
+            Assert.Contains("NroNota: 1234", texto);
+            Assert.Contains("SAO PAULO - SP - ", texto);
+        }
+
         [Fact]
         public void GuiaGnreSaiComControleValorELinhaDigitavel()
         {
