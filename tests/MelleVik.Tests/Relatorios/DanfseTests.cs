@@ -1,3 +1,4 @@
+using System.Linq;
 using MelleVik.Aplicacao.ServicoWCF;
 using MelleVik.Danfe.Utils;
 using MelleVik.Modelo.Entidades;
@@ -52,6 +53,53 @@ namespace MelleVik.Tests.Relatorios
             Assert.Contains("ValorServicos: 300,00", texto);
             Assert.Contains("ValorIss: 9,00", texto);
             Assert.Contains("Mensagem: NOTA FISCAL CANCELADA | Sucesso: True", texto);
+        }
+
+        /// <summary>The taker's identification and address are optional in ABRASF 2.02 (WebISS).</summary>
+        [Fact]
+        public void NotaAbrasfComTomadorSemIdentificacaoNemEnderecoSaiComRazaoSocial()
+        {
+            var xml = Amostras.NFSeAbrasf
+                .Replace("<IdentificacaoTomador><CpfCnpj><Cnpj>98765432000198</Cnpj></CpfCnpj></IdentificacaoTomador>", "")
+                .Replace("<Endereco><Endereco>RUA B</Endereco><Numero>20</Numero><Bairro>BAIRRO</Bairro><CodigoMunicipio>3550308</CodigoMunicipio><Uf>SP</Uf><Cep>01002000</Cep></Endereco></Tomador>", "</Tomador>");
+            var texto = Imprimir(EnumTipoSistema.IssWeb, xml, false);
+
+            Assert.Contains("RazaoSocial: TOMADOR TESTE", texto);
+            Assert.Contains("ValorServicos: 500,00", texto);
+        }
+
+        /// <summary>Ginfes sends the rate as a fraction (0.0500 = 5%); the taker may have no identification (foreign taker).</summary>
+        [Fact]
+        public void NotaGinfesSaiComAliquotaEmPercentualETomadorSemIdentificacao()
+        {
+            var texto = Imprimir(EnumTipoSistema.Ginfes,
+@"<ns3:ConsultarNfseRpsResposta xmlns:ns3=""http://www.ginfes.com.br/servico_consultar_nfse_rps_resposta_v03.xsd"" xmlns:ns4=""http://www.ginfes.com.br/tipos_v03.xsd""><ns3:CompNfse><ns4:Nfse><ns4:InfNfse>
+<ns4:Numero>55</ns4:Numero><ns4:CodigoVerificacao>1234</ns4:CodigoVerificacao><ns4:DataEmissao>2024-12-10T10:00:00</ns4:DataEmissao>
+<ns4:IdentificacaoRps><ns4:Numero>9</ns4:Numero><ns4:Serie>A</ns4:Serie><ns4:Tipo>1</ns4:Tipo></ns4:IdentificacaoRps><ns4:NaturezaOperacao>1</ns4:NaturezaOperacao><ns4:OptanteSimplesNacional>2</ns4:OptanteSimplesNacional><ns4:IncentivadorCultural>2</ns4:IncentivadorCultural><ns4:Competencia>2024-12-10</ns4:Competencia>
+<ns4:Servico><ns4:Valores><ns4:ValorServicos>400.00</ns4:ValorServicos><ns4:IssRetido>2</ns4:IssRetido><ns4:ValorIss>20.00</ns4:ValorIss><ns4:BaseCalculo>400.00</ns4:BaseCalculo><ns4:Aliquota>0.0500</ns4:Aliquota><ns4:ValorLiquidoNfse>400.00</ns4:ValorLiquidoNfse></ns4:Valores><ns4:ItemListaServico>0107</ns4:ItemListaServico><ns4:Discriminacao>MANUTENCAO</ns4:Discriminacao><ns4:CodigoMunicipio>3550308</ns4:CodigoMunicipio></ns4:Servico>
+<ns4:PrestadorServico><ns4:IdentificacaoPrestador><ns4:Cnpj>12345678000195</ns4:Cnpj><ns4:InscricaoMunicipal>12345</ns4:InscricaoMunicipal></ns4:IdentificacaoPrestador><ns4:RazaoSocial>PRESTADOR TESTE LTDA</ns4:RazaoSocial><ns4:Endereco><ns4:Endereco>RUA A</ns4:Endereco><ns4:Numero>10</ns4:Numero><ns4:Bairro>CENTRO</ns4:Bairro><ns4:CodigoMunicipio>3550308</ns4:CodigoMunicipio><ns4:Uf>SP</ns4:Uf><ns4:Cep>01001000</ns4:Cep></ns4:Endereco></ns4:PrestadorServico>
+<ns4:TomadorServico><ns4:RazaoSocial>TOMADOR EXTERIOR</ns4:RazaoSocial><ns4:Endereco><ns4:Endereco>MAIN STREET</ns4:Endereco><ns4:Numero>1</ns4:Numero></ns4:Endereco></ns4:TomadorServico>
+</ns4:InfNfse></ns4:Nfse></ns3:CompNfse></ns3:ConsultarNfseRpsResposta>", false);
+
+            Assert.Contains("Numero: 55", texto);
+            Assert.Contains("RazaoSocial: TOMADOR EXTERIOR", texto);
+            Assert.Contains("Aliquota: 5,00", texto);
+        }
+
+        /// <summary>A description longer than one page: the last page is built and carries the amounts.</summary>
+        [Fact]
+        public void NotaIssIntegraDeDuasPaginasSaiComValoresNaUltima()
+        {
+            var itens = string.Join("\\n", Enumerable.Range(1, 20).Select(i => "ITEM " + i));
+            var texto = Imprimir(EnumTipoSistema.IssIntegra,
+@"<CompNfse xmlns=""urn:IssIntel""><Nfse><InfNfse><Numero>999900000042</Numero><CodigoVerificacao>XY12</CodigoVerificacao><DataEmissao>2024-12-10T10:00:00</DataEmissao>
+<Servico><Valores><ValorServicos>500.00</ValorServicos><BaseCalculo>500.00</BaseCalculo><Aliquota>2.00</Aliquota><ValorIss>10.00</ValorIss><ValorLiquidoNfse>500.00</ValorLiquidoNfse></Valores><ItemListaServico>01.07</ItemListaServico><Discriminacao>" + itens + @"</Discriminacao><CodigoMunicipio>3550308</CodigoMunicipio></Servico>
+<PrestadorServico><IdentificacaoPrestador><Cnpj>12345678000195</Cnpj></IdentificacaoPrestador><RazaoSocial>PRESTADOR TESTE LTDA</RazaoSocial><Endereco><Endereco>RUA A</Endereco><Numero>10</Numero><Bairro>CENTRO</Bairro><CodigoMunicipio>3550308</CodigoMunicipio><Uf>SP</Uf><Cep>01001000</Cep></Endereco><Contato><Telefone>1133334444</Telefone></Contato></PrestadorServico>
+<TomadorServico><IdentificacaoTomador><CpfCnpj><Cnpj>98765432000198</Cnpj></CpfCnpj></IdentificacaoTomador><RazaoSocial>TOMADOR TESTE</RazaoSocial><Endereco><Endereco>RUA B</Endereco><Numero>20</Numero><Bairro>BAIRRO</Bairro><CodigoMunicipio>3550308</CodigoMunicipio><Uf>SP</Uf><Cep>01002000</Cep></Endereco><Contato><Telefone>1144445555</Telefone></Contato></TomadorServico>
+</InfNfse></Nfse></CompNfse>", false);
+
+            Assert.Contains("Discriminacao: ITEM 20", texto);
+            Assert.Contains("ValorIss: 10,00", texto);
         }
 
         /// <summary>The pre-view of an RPS batch in the service's own layout, through the service for the Nacional emitter of
