@@ -56,6 +56,69 @@ namespace MelleVik.Tests.NFSe
             Assert.Contains(doc.Descendants(), e => e.Name.LocalName == elementoNumeroRps && e.Value == "15");
         }
 
+        static string NaCultura(string cultura, Func<string> transformar)
+        {
+            var anterior = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(cultura);
+            try { return transformar(); }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = anterior; }
+        }
+
+        static string Lote(string unificado) => XDocument.Parse(unificado).Root.Element(XName.Get("EnviarLoteRpsEnvio", Host)).ToString();
+
+        static string Valor(string xml, string elemento) => XDocument.Parse(xml).Descendants().Single(e => e.Name.LocalName == elemento).Value;
+
+        // The host's amounts have a dot for decimals, whatever culture the process runs under; the city layouts take
+        // them, and the codes, as the host sent them.
+        [Fact]
+        public void Layouts_da_cidade_levam_valores_e_codigos_do_xml_unificado()
+        {
+            var entrada = Unificado.Replace("<ValorDeducoes>0</ValorDeducoes>", "<ValorDeducoes>5.00</ValorDeducoes>")
+                .Replace("<DescontoIncondicionado>0</DescontoIncondicionado>", "<DescontoIncondicionado>10.50</DescontoIncondicionado>")
+                .Replace("<RegimeEspecialTributacao>0</RegimeEspecialTributacao>", "<RegimeEspecialTributacao>1</RegimeEspecialTributacao>");
+
+            var webIss = NaCultura("en-US", () => Processador(EnumTipoSistema.Abrasf202, TipoProcessamento.Assincrono, VersaoSchemaNfse.v2_02).TransformarXmlLotePadraoEmXmlEspecifico(Lote(entrada)));
+            Assert.Equal(new[] { "010701", "2.00", "5.00" }, new[] { Valor(webIss, "CodigoTributacaoMunicipio"), Valor(webIss, "ValorIss"), Valor(webIss, "ValorDeducoes") });
+
+            var issNet = NaCultura("pt-BR", () => Processador(EnumTipoSistema.IssNet, TipoProcessamento.Assincrono, VersaoSchemaNfse.V202).TransformarXmlLotePadraoEmXmlEspecifico(Lote(entrada)));
+            Assert.Equal("10.50", Valor(issNet, "DescontoIncondicionado"));
+
+            var issIntegra = NaCultura("en-US", () => Processador(EnumTipoSistema.IssIntegra, TipoProcessamento.Assincrono, VersaoSchemaNfse.NaoDefinido).TransformarXmlLotePadraoEmXmlEspecifico(Lote(entrada)));
+            Assert.Equal(new[] { "100.00", "10.50" }, new[] { Valor(issIntegra, "ValorServicos"), Valor(issIntegra, "DescontoIncondicionado") });
+
+            var nacional = NaCultura("en-US", () => Processador(EnumTipoSistema.Nacional, TipoProcessamento.NotaEspecifica, VersaoSchemaNfse.NaoDefinido).TransformarXmlGerarNFSePadraoEmXmlEspecifico(entrada));
+            Assert.Equal("10.50", Valor(nacional, "vDescIncond"));
+
+            var govDigital = Processador(EnumTipoSistema.GovDigital, TipoProcessamento.NotaEspecifica, VersaoSchemaNfse.NaoDefinido).TransformarXmlGerarNFSePadraoEmXmlEspecifico(Lote(entrada.Replace("</CodigoCnae>", "</CodigoCnae><CodigoNbs>101010100</CodigoNbs><cIndOp>100301</cIndOp><cClassTribReg>000001</cClassTribReg>")));
+            Assert.Equal(new[] { "5.00", "1" }, new[] { Valor(govDigital, "ValorDeducoes"), Valor(govDigital, "RegimeEspecialTributacao") });
+        }
+
+        // An ordinary service: no construction group, no item list, a taker without address.
+        [Fact]
+        public void Dps_nacional_sem_obra_itens_e_endereco_do_tomador()
+        {
+            var doc = XDocument.Parse(Unificado);
+            doc.Descendants(XName.Get("ConstrucaoCivil", Host)).Remove();
+            doc.Descendants(XName.Get("Ixvinia_ItensServico", Host)).Remove();
+            doc.Descendants(XName.Get("TomadorServico", Host)).Elements(XName.Get("Endereco", Host)).Remove();
+
+            var dps = Processador(EnumTipoSistema.Nacional, TipoProcessamento.NotaEspecifica, VersaoSchemaNfse.NaoDefinido).TransformarXmlGerarNFSePadraoEmXmlEspecifico(doc.ToString());
+
+            var toma = XDocument.Parse(dps).Descendants().Single(e => e.Name.LocalName == "toma");
+            Assert.Equal("11222333000181", toma.Elements().Single(e => e.Name.LocalName == "CNPJ").Value);
+            Assert.DoesNotContain(toma.Elements(), e => e.Name.LocalName == "end");
+        }
+
+        [Fact]
+        public void Siappa_guarda_o_numero_do_rps_e_le_os_valores_com_ponto()
+        {
+            var processador = (Aplicacao.NFSe.Processador.Siappa.ProcessadorLoteSiappa)Processador(EnumTipoSistema.Siappa, TipoProcessamento.NotaEspecifica, VersaoSchemaNfse.NaoDefinido);
+            var xml = NaCultura("pt-BR", () => processador.TransformarXmlGerarNFSePadraoEmXmlEspecifico(Unificado.Replace("<Serie>1</Serie>", "<Serie>3</Serie>")));
+
+            Assert.Equal(15, processador.ObterLote(xml).ListaDeNotasFiscaisServico.Single().NumeroRps);
+            Assert.Equal(100.0, processador.ObterGerarNFSe().ws_001_in_nfse_valor_bruto);
+        }
+
         internal static X509Certificate2 CertificadoDeTeste()
         {
             var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
