@@ -5,6 +5,7 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Serialization;
 using System.IO;
+using System.Security;
 using MelleVik.Danfe.Utils;
 
 namespace MelleVik.Danfe
@@ -51,17 +52,16 @@ namespace MelleVik.Danfe
             // Unlike SalvarXml, the result is wrapped in double quotes, so the whole element can
             // be passed as one quoted argument.
             resultado.Append("\"<ParametrosXml");
-            // Values are inserted as they are, without escaping, so a single quote or '<' in any
-            // property produces malformed XML.
-            resultado.Append(String.Format(" Aplicacao='{0}'", Aplicacao));
-            resultado.Append(String.Format(" Instalacao='{0}'", Instalacao));
-            resultado.Append(String.Format(" Versao='{0}'", Versao));
-            resultado.Append(String.Format(" Data='{0}'", Data));
-            resultado.Append(String.Format(" Download='{0}'", Download));
-            resultado.Append(String.Format(" Origem='{0}'", Origem));
-            // A bool formats as "True" or "False", not the lowercase xs:boolean form.
-            resultado.Append(String.Format(" Update='{0}'", Update));
-            resultado.Append(String.Format(" VersaoBase='{0}'", VersaoBase));
+            // Values are escaped for XML, so a single quote or '<' in a property stays text.
+            resultado.Append(String.Format(" Aplicacao='{0}'", SecurityElement.Escape(Aplicacao)));
+            resultado.Append(String.Format(" Instalacao='{0}'", SecurityElement.Escape(Instalacao)));
+            resultado.Append(String.Format(" Versao='{0}'", SecurityElement.Escape(Versao)));
+            resultado.Append(String.Format(" Data='{0}'", SecurityElement.Escape(Data)));
+            resultado.Append(String.Format(" Download='{0}'", SecurityElement.Escape(Download)));
+            resultado.Append(String.Format(" Origem='{0}'", SecurityElement.Escape(Origem)));
+            // Written in the lowercase xs:boolean form.
+            resultado.Append(String.Format(" Update='{0}'", Update ? "true" : "false"));
+            resultado.Append(String.Format(" VersaoBase='{0}'", SecurityElement.Escape(VersaoBase)));
             resultado.Append(" />\"");
 
             return resultado.ToString();
@@ -83,14 +83,14 @@ namespace MelleVik.Danfe
                 
                 
                 resultado.Append("<ParametrosXml");
-                resultado.Append(String.Format(" Aplicacao='{0}'", Aplicacao));
-                resultado.Append(String.Format(" Instalacao='{0}'", Instalacao));
-                resultado.Append(String.Format(" Versao='{0}'", Versao));
-                resultado.Append(String.Format(" Data='{0}'", Data));
-                resultado.Append(String.Format(" Download='{0}'", Download));
-                resultado.Append(String.Format(" Origem='{0}'", Origem));
-                resultado.Append(String.Format(" Update='{0}'", Update));
-                resultado.Append(String.Format(" VersaoBase='{0}'", VersaoBase));
+                resultado.Append(String.Format(" Aplicacao='{0}'", SecurityElement.Escape(Aplicacao)));
+                resultado.Append(String.Format(" Instalacao='{0}'", SecurityElement.Escape(Instalacao)));
+                resultado.Append(String.Format(" Versao='{0}'", SecurityElement.Escape(Versao)));
+                resultado.Append(String.Format(" Data='{0}'", SecurityElement.Escape(Data)));
+                resultado.Append(String.Format(" Download='{0}'", SecurityElement.Escape(Download)));
+                resultado.Append(String.Format(" Origem='{0}'", SecurityElement.Escape(Origem)));
+                resultado.Append(String.Format(" Update='{0}'", Update ? "true" : "false"));
+                resultado.Append(String.Format(" VersaoBase='{0}'", SecurityElement.Escape(VersaoBase)));
                 resultado.Append(" />");
 
                 // Overwrites any earlier file of the same name on each save.
