@@ -84,8 +84,8 @@ namespace MelleVik.Modelo.Entidades
 
         public override int GetHashCode()
         {
-            // Hash comes from EntidadeBase, which is based on Id.
-            return base.GetHashCode();
+            // Hash comes from NumeroDocumento, matching Equals.
+            return NumeroDocumento.GetHashCode();
         }
     }
 }
