@@ -41,5 +41,11 @@ namespace MelleVik.Modelo.Entidades.NFSe
             return false;
         }
 
+        public override int GetHashCode()
+        {
+            // Hash comes from NumeroRps, matching Equals.
+            return this.NumeroRps.GetHashCode();
+        }
+
     }
 }
