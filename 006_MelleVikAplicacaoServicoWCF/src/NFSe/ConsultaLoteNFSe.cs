@@ -501,7 +501,7 @@ namespace MelleVik.Aplicacao.ServicoWCF.NFSe
             XDocument doc = XDocument.Parse(xmlConsultaLote);
             XElement root = doc.Root;
 
-            string numeroRecibo = root.Element(XName.Get("Protocolo", "http:/www.abrasf.org.br/nfse.xsd")).Value;
+            string numeroRecibo = root.Element(XName.Get("Protocolo", "http://www.abrasf.org.br/nfse.xsd")).Value;
 
             return numeroRecibo;
         }
