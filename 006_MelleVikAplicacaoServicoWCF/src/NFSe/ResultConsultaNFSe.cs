@@ -34,9 +34,9 @@ namespace MelleVik.Aplicacao.ServicoWCF.NFSe
             // Status is written as its integer value, not its name.
             s.Append($"<StatusConsulta>{(int)_statusConsultaNFe}</StatusConsulta>");
             s.Append($"<NumeroRps>" + _numeroRps + "</NumeroRps>");
-            // The invoice is read only inside this branch, so other statuses never touch
-            // _notaFiscal.
-            if (_statusConsultaNFe == StatusConsultaNFe.Ok)
+            // The invoice is read only inside this branch, so other statuses, and an Ok without
+            // a note, never touch _notaFiscal.
+            if (_statusConsultaNFe == StatusConsultaNFe.Ok && _notaFiscal != null)
             {
                 var xmlValida = _notaFiscal.StatusNota == Modelo.Entidades.StatusNota.Cancelada
                     ? "" : _notaFiscal.NotaXmlAutorizado;
