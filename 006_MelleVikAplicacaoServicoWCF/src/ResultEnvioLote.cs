@@ -64,8 +64,8 @@ namespace MelleVik.Aplicacao.ServicoWCF
             stringBuilder.Append("<EnvioLote>");
             stringBuilder.Append(string.Format("<StatusLote>{0}</StatusLote>", (int)StatusLote));
             // The two messages are joined with no separator.
-            stringBuilder.Append("<MensagemStatus>" + MensagemLote + MensagemCertificadoExpirado + "</MensagemStatus>");
-            stringBuilder.Append("<StackTrace>" + StackTrace + "</StackTrace>");
+            stringBuilder.Append("<MensagemStatus>" + ConverterCaractersEspeciais(MensagemLote + MensagemCertificadoExpirado) + "</MensagemStatus>");
+            stringBuilder.Append("<StackTrace>" + ConverterCaractersEspeciais(StackTrace) + "</StackTrace>");
 
             // The receipt number and average time are sent only while the batch is Enviado, so
             // they are omitted once it is Processado.
