@@ -31,7 +31,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
             StringBuilder sb = new StringBuilder();
             sb.Append("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
             sb.Append("<CancelamentoNFe>");
-            sb.Append(string.Format("<Mensagem>{0}</Mensagem>", this.mensagem));
+            sb.Append(string.Format("<Mensagem>{0}</Mensagem>", ConverterCaractersEspeciais(this.mensagem)));
             sb.Append(string.Format("<Status>{0}</Status>", (int)this.statusCancelamento));
             sb.Append(string.Format("<ChaveAcessoNota>{0}</ChaveAcessoNota>", this.chaveAcesso));
             if (this.statusCancelamento == StatusConsultaNFe.Ok)
