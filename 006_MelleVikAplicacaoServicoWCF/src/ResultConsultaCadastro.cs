@@ -27,7 +27,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
             StringBuilder sb = new StringBuilder();
             sb.Append("<ConsultaCadastro>");
             sb.Append(string.Format("<Status>{0}</Status>", (int)this.statusConsultaCadastro));
-            sb.Append("<Mensagem>" + this.mensagem + "</Mensagem>");
+            sb.Append("<Mensagem>" + ConverterCaractersEspeciais(this.mensagem) + "</Mensagem>");
             sb.Append("<retornoConsSefaz>");
             sb.Append(this.xmlRetConsultaCadastro);
             sb.Append("</retornoConsSefaz>");
