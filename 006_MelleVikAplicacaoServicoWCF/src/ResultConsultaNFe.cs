@@ -35,7 +35,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
             StringBuilder s = new StringBuilder();
 
             s.Append("<ConsultaNFe>");
-            s.Append("<Mensagem>" + Mensagem + "</Mensagem>");
+            s.Append("<Mensagem>" + ConverterCaractersEspeciais(Mensagem) + "</Mensagem>");
             s.Append(string.Format("<StatusConsulta>{0}</StatusConsulta>", (int)StatusConsultaNFe));
             s.Append("<ChaveAcessoNota>" + ChaveAcesso + "</ChaveAcessoNota>");
 
