@@ -30,7 +30,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
             StringBuilder s = new StringBuilder();
             s.Append("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
             s.Append("<DownloadNFe>");
-            s.Append(string.Format("<Mensagem>{0}</Mensagem>", mensagem));
+            s.Append(string.Format("<Mensagem>{0}</Mensagem>", ConverterCaractersEspeciais(mensagem)));
             s.Append(string.Format("<Status>{0}</Status>", (int)statusDownloadNFe));
             if (statusDownloadNFe == StatusDownloadNFe.Ok)
             {
