@@ -35,7 +35,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
             var s = new StringBuilder();
             s.AppendLine("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
             s.AppendLine("<RetEnvioEventoNFe>");
-            s.AppendLine("<Mensagem>"+ mensagem +"</Mensagem>");
+            s.AppendLine("<Mensagem>"+ ConverterCaractersEspeciais(mensagem) +"</Mensagem>");
             s.AppendLine(string.Format("<Status>{0}</Status>",(int) statusEnvioEvento));
             s.AppendLine("<ChaveAcessoNota>" + chaveAcesso + "</ChaveAcessoNota>");
             // The note status and returned XML appear only on Ok. The access key and the sent XML
