@@ -28,7 +28,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
             var s = new StringBuilder();
             s.Append("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
             s.Append("<EventoCTe>");
-            s.Append("<Mensagem>"+ mensagem +"</Mensagem>");
+            s.Append("<Mensagem>"+ ConverterCaractersEspeciais(mensagem) +"</Mensagem>");
             s.Append(string.Format("<Status>{0}</Status>",(int) statusEventoCTe));
             //Status Evento
             if (statusEventoCTe == StatusEventoCTe.Ok)
