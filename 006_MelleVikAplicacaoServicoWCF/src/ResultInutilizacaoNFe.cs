@@ -26,7 +26,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
             StringBuilder stringBuilder = new StringBuilder();
 
             stringBuilder.Append("<InutilizacaoNFe>");
-            stringBuilder.Append(string.Format("<Mensagem>{0}</Mensagem>", mensagem));
+            stringBuilder.Append(string.Format("<Mensagem>{0}</Mensagem>", ConverterCaractersEspeciais(mensagem)));
             stringBuilder.Append(string.Format("<Status>{0}</Status>", (int)statusInutilizacao));
 
             // The return XML is included only when the status is Ok; otherwise the reply carries
