@@ -131,7 +131,7 @@ namespace MelleVik.Aplicacao.Sefaz
 
                 // Only the first line is checked, against today's date in the format ObterMensagem
                 // writes.
-                if (HEADER.Contains(DateTime.Now.ToString("dd/MM/yyyy")))
+                if (HEADER != null && HEADER.Contains(DateTime.Now.ToString("dd/MM/yyyy")))
                 {
                     return true;
                 }
