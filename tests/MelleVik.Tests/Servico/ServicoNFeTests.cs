@@ -172,6 +172,15 @@ namespace MelleVik.Tests.Servico
         }
 
         [Fact]
+        public void ImprimeTodasAsNotasDoLoteDeImpressao()
+        {
+            const string outraChave = "35241212345678000195550010000012351000012340";
+            var texto = Amostras.Texto(f.Servico().ImprimirDanfe(cnpj, "<ImpressaoLote>" + Amostras.NFe() + Amostras.NFe(outraChave) + "</ImpressaoLote>", null));
+            Assert.Contains("3410 0001 2345", texto);
+            Assert.Contains("3510 0001 2340", texto);
+        }
+
+        [Fact]
         public void ConsultaDistribuiEnviaEventoEImprimeCTe()
         {
             var consulta = f.Servico().ConsultarCTe(cnpj, cert, 2, "<consSitCTe xmlns=\"" + Cte + "\" versao=\"4.00\"><tpAmb>2</tpAmb><xServ>CONSULTAR</xServ><chCTe>" + ChaveCTe + "</chCTe></consSitCTe>");
