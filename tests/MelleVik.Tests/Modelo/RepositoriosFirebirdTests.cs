@@ -53,6 +53,27 @@ namespace MelleVik.Tests.Modelo
         }
 
         [Fact]
+        public void EmitenteComDoisCertificadosNovosGuardaOsDois()
+        {
+            var emitente = new Emitente
+            {
+                RazaoSocial = "Emitente de teste",
+                CNPJ = DateTime.Now.Ticks.ToString().Substring(4, 14),
+                Estado = "SP",
+                VersaoSchema = VersaoSchema.V400,
+                TipoSistema = EnumTipoSistema.Abrasf204,
+                VersaoNfse = VersaoSchemaNfse.V204
+            };
+            emitente.IncluirCertificado(new Certificado { Nome = "CN=Primeiro", TipoLocal = Certificado.Local.CurrentUser });
+            emitente.IncluirCertificado(new Certificado { Nome = "CN=Segundo", TipoLocal = Certificado.Local.CurrentUser });
+            using (var sessao = AbrirSessao())
+                new RepositorioEmitente(sessao).Salvar(emitente);
+
+            using (var sessao = AbrirSessao())
+                Assert.Equal(2, new RepositorioEmitente(sessao).ObterPorCNPJ(emitente.CNPJ).ListaDeCertificados.Count());
+        }
+
+        [Fact]
         public void LoteComNotasEhGravadoELidoPeloReciboChaveENumero()
         {
             Emitente emitente;
