@@ -116,7 +116,22 @@ namespace MelleVik.Tests.Monitor
             {
                 Assert.Equal(45, Configuracao(proximaPartida).TempoPesquisa);
                 Assert.Equal("segredo", Configuracao(proximaPartida).ConfigEmail.Senha);
+
+                // An empty sender keeps the stored e-mail settings, still encrypted in the file.
+                EventHandler limpar = null;
+                limpar = (s, e) =>
+                {
+                    var tela = Application.OpenForms.OfType<FrmConfiguracao>().FirstOrDefault();
+                    if (tela == null) return;
+                    Application.Idle -= limpar;
+                    ((TextBox)Campo(tela, "txtEmail")).Text = "";
+                    Chamar(tela, "btnOK_Click", null, EventArgs.Empty);
+                };
+                Application.Idle += limpar;
+                Chamar(proximaPartida, "menuItemConfiguracoes_Click", null, EventArgs.Empty);
             }
+
+            Assert.DoesNotContain("segredo", File.ReadAllText(ArquivoConfig));
         }
 
         private Configuracoes Exportacao(string caminhoPdf) => new Configuracoes
