@@ -33,9 +33,9 @@ namespace MelleVik.Aplicacao.ServicoWCF.NFSe
             // A non-empty certificate message is joined to the batch message. For example, "A" and
             // "B" give "A - B".
             if (!string.IsNullOrEmpty(this.MensagemCertificadoExpirado))
-                returnStr.Append("<MensagemStatus>" + this.MensagemLote + " - "+ this.MensagemCertificadoExpirado +"</MensagemStatus>");
+                returnStr.Append("<MensagemStatus>" + ConverterCaractersEspeciais(this.MensagemLote + " - "+ this.MensagemCertificadoExpirado) +"</MensagemStatus>");
             else
-                returnStr.Append("<MensagemStatus>" + this.MensagemLote + "</MensagemStatus>");
+                returnStr.Append("<MensagemStatus>" + ConverterCaractersEspeciais(this.MensagemLote) + "</MensagemStatus>");
 
             // MensagemPreValidacao is always written, empty when there is no batch. MensagemErro
             // below is left out entirely in that case.
