@@ -54,9 +54,9 @@ namespace MelleVik.Aplicacao.ServicoWCF.NFSe
                 s.Append(string.Format("<StatusLote>{0}</StatusLote>", 0));
             }
 
-            // Values are appended as is, without escaping.
+            // The message is escaped for XML; the receipt number is appended as it is.
             s.Append("<NumeroRecibo>" + _numeroRecibo + "</NumeroRecibo>");
-            s.Append("<MensagemStatus>" + _mensagemRetorno + mensagemValidadeCertificado + "</MensagemStatus>");
+            s.Append("<MensagemStatus>" + ConverterCaractersEspeciais(_mensagemRetorno + mensagemValidadeCertificado) + "</MensagemStatus>");
 
             if (_loteRetorno != null)
             {
