@@ -380,7 +380,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
             var resultado = new StringBuilder();
 
             resultado.Append("<ConsultaNFe>");
-            resultado.Append("<Mensagem>" + Mensagem + "</Mensagem>");
+            resultado.Append("<Mensagem>" + System.Security.SecurityElement.Escape(Mensagem) + "</Mensagem>");
             resultado.Append(string.Format("<StatusConsulta>{0}</StatusConsulta>", 2));
             resultado.Append("<ChaveAcessoNota></ChaveAcessoNota>");
             resultado.Append("<cStat>0</cStat>");
