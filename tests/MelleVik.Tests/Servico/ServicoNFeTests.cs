@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using MelleVik.Aplicacao.ServicoWCF;
 using MelleVik.Tests.Relatorios;
 using SefazStub;
@@ -77,6 +78,10 @@ namespace MelleVik.Tests.Servico
             var envio = f.Servico().EnviarLote("00000000000000", cert, 2, Lote(1, out chave), false);
             Assert.Equal("2", Valor(envio, "StatusLote"));
             Assert.Contains("00000000000000", Valor(envio, "MensagemStatus"));
+
+            // A parser message quoting the broken XML stays text in a reply the client can read.
+            var quebrado = f.Servico().EnviarLote(cnpj, cert, 2, "<enviNFe><<NFe/></enviNFe>", false);
+            Assert.Equal("2", XElement.Parse(quebrado).Element("StatusLote").Value);
         }
 
         [Fact]
