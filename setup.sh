@@ -17,7 +17,7 @@ fi
 locale -a | grep -qx pt_BR.utf8 || localedef -i pt_BR -f UTF-8 pt_BR.UTF-8
 
 # Firebird server and the Host's database (schema and seed data)
-bash 005_MelleVikInfraestruturaPersistenc/sql/criar-banco.sh
+bash MelleVik.Infraestrutura.Persistencia/sql/criar-banco.sh
 
 # Test A1 certificate of the seed emitter, in Mono's certificate store
 bash stubs/Certificado/criar-certificado.sh

@@ -480,7 +480,7 @@ namespace NFSeStub
         }
 
         /// <summary>
-        /// ABRASF 2.0x: year and 11 digits (15 in all), e.g. 202600000000001 (the 008 readers drop the first 4 or 6
+        /// ABRASF 2.0x: year and 11 digits (15 in all), e.g. 202600000000001 (the MelleVik.Aplicacao.NFSe readers drop the first 4 or 6
         /// characters); 1.0: the plain number.
         /// </summary>
         protected string NumeroFormatado(NotaArmazenada n)

@@ -253,7 +253,7 @@ namespace NFSeStub
                 return Retorno("RetornoConsultaSeqRps", null, new[] { new Mensagem("2", "CPFCNPJRemetente não informado") });
             var ultimo = Armazem.Notas.Where(n => n.Cnpj == cnpj && (string.IsNullOrEmpty(inscricao) || n.InscricaoMunicipal == inscricao))
                                       .Select(n => n.NumeroRps).DefaultIfEmpty(0).Max();
-            // 008 reads NroUltimoRps and SeriePrestacao directly under the root; the header carries them as well.
+            // MelleVik.Aplicacao.NFSe reads NroUltimoRps and SeriePrestacao directly under the root; the header carries them as well.
             var retorno = Retorno("RetornoConsultaSeqRps", new XElement("Cabecalho",
                 new XElement("CodCid", cab.Filho("CodCid").Texto() ?? cab.Filho("CodCidade").Texto()),
                 new XElement("IMPrestador", inscricao),

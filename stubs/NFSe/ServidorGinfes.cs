@@ -25,7 +25,7 @@ namespace NFSeStub
 
         /// <summary>
         /// The message list goes unqualified (its messages in the types namespace): the one form every Ginfes reader of
-        /// 008 accepts (ConsultaNotaPorNumeroNFSeGinfes reads only that one).
+        /// MelleVik.Aplicacao.NFSe accepts (ConsultaNotaPorNumeroNFSeGinfes reads only that one).
         /// </summary>
         protected override XElement ListaMensagens(XNamespace nsR, IEnumerable<Mensagem> mensagens, XNamespace nsTipos = null)
         {

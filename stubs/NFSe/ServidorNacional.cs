@@ -1,4 +1,4 @@
-// Stand-in (NFS-e): loopback server of the national NFS-e REST API (Sefin Nacional) as the 008 Nacional clients call it:
+// Stand-in (NFS-e): loopback server of the national NFS-e REST API (Sefin Nacional) as the MelleVik.Aplicacao.NFSe Nacional clients call it:
 // POST {base}/nfse {dpsXmlGZipB64}, GET {base}/nfse/{chave}, POST {base}/nfse/{chave}/eventos {pedidoRegistroEventoXmlGZipB64},
 // plus GET {base}/nfse/{chave}/eventos and GET {base}/dps/{id}. JSON bodies, XML gzip+base64.
 using System;

@@ -40,7 +40,7 @@ namespace MelleVik.Tests.Modelo
             Assert.Throws<Exception>(() => new ProcessadorLote().ObterLote("<enviNFe xmlns='http://www.portalfiscal.inf.br/nfe'><idLote>1</idLote></enviNFe>"));
         }
 
-        // Names that 002, 006, 007 and 008 write and read for one value, and values fixed by the NF-e layout.
+        // Names that the processor, the service, the SEFAZ and the NFS-e clients write and read for one value, and values fixed by the NF-e layout.
         [Fact]
         public void SinonimosTemOValorQueAsOutrasPartesEsperam()
         {

@@ -16,7 +16,7 @@ using T = MelleVik.Tests.NFSe.ProcessadorNFSeTests;
 namespace MelleVik.Tests.NFSe
 {
     /// <summary>
-    /// The NFS-e jobs as 006 runs them: the processor of the factory with the processing type 006 passes, the
+    /// The NFS-e jobs as the service runs them: the processor of the factory with the processing type the service passes, the
     /// send, query, update, cancel and print clients, against the loopback stand-ins (stubs/NFSe) on test ports.
     /// </summary>
     public class NFSeTrabalhosTests
@@ -161,7 +161,7 @@ namespace MelleVik.Tests.NFSe
             Assert.Equal(new[] { 10, 11 }, lote.ListaDeNotasFiscaisServico.OrderBy(n => n.NumeroRps).Select(n => n.NumeroNota));
         }
 
-        // 006 hands DSF the whole unified XML; the lot goes out by enviar, the single note by the same call for GerarNotaFiscal.
+        // The service hands DSF the whole unified XML; the lot goes out by enviar, the single note by the same call for GerarNotaFiscal.
         [Theory]
         [InlineData(TipoProcessamento.Assincrono)]
         [InlineData(TipoProcessamento.NotaEspecifica)]

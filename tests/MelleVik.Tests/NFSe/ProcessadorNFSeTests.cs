@@ -36,7 +36,7 @@ namespace MelleVik.Tests.NFSe
             return processador;
         }
 
-        // The lot-based layouts get the EnviarLoteRpsEnvio element, DSF and Nacional the whole unified XML (as 006 hands them).
+        // The lot-based layouts get the EnviarLoteRpsEnvio element, DSF and Nacional the whole unified XML (as the service hands them).
         [Theory]
         [InlineData(EnumTipoSistema.Abrasf202, TipoProcessamento.Assincrono, VersaoSchemaNfse.v2_02, true, "EnviarLoteRpsEnvio", "http://www.abrasf.org.br/nfse.xsd", "Numero")]
         [InlineData(EnumTipoSistema.Ginfes, TipoProcessamento.Assincrono, VersaoSchemaNfse.VersaoGinfes204, true, "EnviarLoteRpsEnvio", "http://www.giss.com.br/enviar-lote-rps-envio-v2_04.xsd", "Numero")]

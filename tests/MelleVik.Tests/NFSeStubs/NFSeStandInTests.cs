@@ -11,7 +11,7 @@ using Xunit;
 namespace MelleVik.Tests.NFSeStubs
 {
     /// <summary>
-    /// The 008 NFS-e clients, reached through their factories, against the loopback stand-ins of the national
+    /// The MelleVik.Aplicacao.NFSe clients, reached through their factories, against the loopback stand-ins of the national
     /// API and of the ABRASF layout (stubs/NFSe), started in-process on test ports.
     /// </summary>
     public class NFSeStandInTests : IDisposable

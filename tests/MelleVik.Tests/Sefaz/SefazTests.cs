@@ -12,7 +12,7 @@ using Xunit;
 
 namespace MelleVik.Tests.Sefaz
 {
-    /// <summary>The 007 clients against the SEFAZ stand-in: each job sends what the Host sends and reads the answer.</summary>
+    /// <summary>The MelleVik.Aplicacao.Sefaz clients against the SEFAZ stand-in: each job sends what the Host sends and reads the answer.</summary>
     public class SefazTests : IClassFixture<SefazFixture>
     {
         private const string Nfe = "http://www.portalfiscal.inf.br/nfe";

@@ -1,4 +1,4 @@
--- Esquema Firebird do banco do Host: todas as tabelas e generators que os mapas do 005 usam.
+-- Esquema Firebird do banco do Host: todas as tabelas e generators que os mapas de MelleVik.Infraestrutura.Persistencia usam.
 -- Gerado pelo SchemaExport do NHibernate a partir dos mapas; nvarchar(max) trocado por BLOB SUB_TYPE 1.
 -- Carregado por criar-banco.sh (uma vez, quando a tabela Emitente ainda não existe).
 create table Certificado (

@@ -16,6 +16,6 @@ for s in Sefaz/SefazStub NFSe/NFSeStub Smtp/SmtpStub; do
   substitutos+=($!)
 done
 
-construir 009_NetFwTypeLib/MelleVik.Aplicacao.HostWCF.csproj
+construir MelleVik.Aplicacao.HostWCF/MelleVik.Aplicacao.HostWCF.csproj
 # pt-BR, as on the Host's machines: the report code reads amounts with a comma as decimal separator
-LANG=pt_BR.UTF-8 mono 009_NetFwTypeLib/bin/Debug/MelleVik.Aplicacao.HostWCF.exe
+LANG=pt_BR.UTF-8 mono MelleVik.Aplicacao.HostWCF/bin/Debug/MelleVik.Aplicacao.HostWCF.exe
