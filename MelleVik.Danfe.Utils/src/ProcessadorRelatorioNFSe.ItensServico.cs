@@ -460,9 +460,9 @@ namespace MelleVik.Danfe.Utils
 							// The view is rebuilt for every page, so items already given to an
 							// earlier page no longer match the empty IdNotaFiscal filter. Each
 							// page then takes the next unassigned items in order.
-							var dt2 = dvItens.ToTable();
+							var tabelaItens = dvItens.ToTable();
 							var contador = 0;
-							foreach (DataRow dr2 in dt2.Rows)
+							foreach (DataRow linhaItem in tabelaItens.Rows)
 							{
 
 								if (contador >= totalItensPorPagina)
@@ -471,7 +471,7 @@ namespace MelleVik.Danfe.Utils
 								// The key uses the IdNotaFiscal from the snapshot, which is still
 								// empty, because that column is part of the key being changed
 								// below.
-								var pk = new object[] { dr2["IdServico"].ToString(), dr2["IdNotaFiscal"].ToString() };
+								var pk = new object[] { linhaItem["IdServico"].ToString(), linhaItem["IdNotaFiscal"].ToString() };
 								var rowItens = (DsDanfeNFSe.ItensRow)dsNFSeDanfe.Itens.Rows.Find(pk);
 
 								rowItens.BeginEdit();
@@ -677,9 +677,9 @@ namespace MelleVik.Danfe.Utils
 							row.EndEdit();
 							row.AcceptChanges();
 
-							var dt2 = dvItens.ToTable();
+							var tabelaItens = dvItens.ToTable();
 							var contador = 0;
-							foreach (DataRow dr2 in dt2.Rows)
+							foreach (DataRow linhaItem in tabelaItens.Rows)
 							{
 								if (row.Pagina.Equals("1"))
 								{
@@ -694,7 +694,7 @@ namespace MelleVik.Danfe.Utils
 								}
 
 								// This lookup passes IdServico and the still empty IdNotaFiscal as the key values.
-								var rowItens = (DsDanfeNFSe.ItensRow)dsNFSeDanfe.Itens.Rows.Find(new object[] { dr2["IdServico"].ToString(), dr2["IdNotaFiscal"].ToString() });
+								var rowItens = (DsDanfeNFSe.ItensRow)dsNFSeDanfe.Itens.Rows.Find(new object[] { linhaItem["IdServico"].ToString(), linhaItem["IdNotaFiscal"].ToString() });
 
 								rowItens.BeginEdit();
 								rowItens.IdNotaFiscal = row.IdNotaFiscal;
@@ -806,17 +806,17 @@ namespace MelleVik.Danfe.Utils
 			row.Pagina = pagina.ToString();
 			this.dsNFSeDanfe.NotaFiscal.AddNotaFiscalRow(row);
 
-			var row1 = this.dsNFSeDanfe.IdentificacaoNF.NewIdentificacaoNFRow();
+			var identificacaoRow = this.dsNFSeDanfe.IdentificacaoNF.NewIdentificacaoNFRow();
 
-			row1.IdNotaFiscal = dados.IdNotaFiscal.ToString();
-			row1.Numero = "0";
-			row1.CodigoVerificacao = "PRÉ VISUALIZACAO";
-			row1.DataEmissao = DateTime.Now.ToShortDateString();
-			row1.RegimeEspecialTributacao = TratarCampo(dados.elInfDecPrestacao.Element(XName.Get("RegimeEspecialTributacao", xmlnsHost)), TipoCampo.NumeroInteiro);
-			row1.IncentivadorCultural = TratarCampo(dados.elInfDecPrestacao.Element(XName.Get("IncentivoFiscal", xmlnsHost)), TipoCampo.NumeroInteiro);
-			row1.Serie = TratarCampo(elIdentificacaoRps.Element(XName.Get("Serie", xmlnsHost)), TipoCampo.Texto);
-			row1.Tipo = TratarCampo(elIdentificacaoRps.Element(XName.Get("TipoRps", xmlnsHost)), TipoCampo.NumeroInteiro);
-			row1.NumeroRps = TratarCampo(elIdentificacaoRps.Element(XName.Get("Numero", xmlnsHost)), TipoCampo.NumeroInteiro);
+			identificacaoRow.IdNotaFiscal = dados.IdNotaFiscal.ToString();
+			identificacaoRow.Numero = "0";
+			identificacaoRow.CodigoVerificacao = "PRÉ VISUALIZACAO";
+			identificacaoRow.DataEmissao = DateTime.Now.ToShortDateString();
+			identificacaoRow.RegimeEspecialTributacao = TratarCampo(dados.elInfDecPrestacao.Element(XName.Get("RegimeEspecialTributacao", xmlnsHost)), TipoCampo.NumeroInteiro);
+			identificacaoRow.IncentivadorCultural = TratarCampo(dados.elInfDecPrestacao.Element(XName.Get("IncentivoFiscal", xmlnsHost)), TipoCampo.NumeroInteiro);
+			identificacaoRow.Serie = TratarCampo(elIdentificacaoRps.Element(XName.Get("Serie", xmlnsHost)), TipoCampo.Texto);
+			identificacaoRow.Tipo = TratarCampo(elIdentificacaoRps.Element(XName.Get("TipoRps", xmlnsHost)), TipoCampo.NumeroInteiro);
+			identificacaoRow.NumeroRps = TratarCampo(elIdentificacaoRps.Element(XName.Get("Numero", xmlnsHost)), TipoCampo.NumeroInteiro);
 
 			var dataTemp = TratarCampo(dados.elRps.Element(XName.Get("DataEmissao", xmlnsHost)), TipoCampo.Data);
 			DateTime dtTemp;
@@ -826,8 +826,8 @@ namespace MelleVik.Danfe.Utils
 
 			// The period is formatted as MM/yyyy, so a month of 3 becomes "03". An unparsable or
 			// missing emission date falls back to the current date.
-			row1.Competencia = dtTemp.Month.ToString("00") + "/" + dtTemp.Year.ToString("0000");
-			dsNFSeDanfe.IdentificacaoNF.AddIdentificacaoNFRow(row1);
+			identificacaoRow.Competencia = dtTemp.Month.ToString("00") + "/" + dtTemp.Year.ToString("0000");
+			dsNFSeDanfe.IdentificacaoNF.AddIdentificacaoNFRow(identificacaoRow);
 		}
 
 		private void GerarPrestador(ref DadosRps dados)
