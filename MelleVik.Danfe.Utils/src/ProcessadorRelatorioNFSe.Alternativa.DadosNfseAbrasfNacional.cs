@@ -22,7 +22,7 @@ namespace MelleVik.Danfe.Utils
         /// Fills the Valores row for an ABRASF note from e.elValores and ValoresNfse, with every
         /// amount turned into N2 text.
         /// </summary>
-        void DsDanfeNFSe_Resultado(ref DadosNfseAbrasf e)
+        void PreencherValoresAbrasf(ref DadosNfseAbrasf e)
         {
             var resumo = this.dsNFSeDanfe.Valores.NewValoresRow();
             resumo.IdNotaFiscal = e.IdNotaFiscal.ToString();
@@ -42,11 +42,11 @@ namespace MelleVik.Danfe.Utils
             var elAliquotaISSIxvinia = e.elValores.Element(XName.Get("Aliquota", e.xmlns));
             var elIssRetidoIxvinia = e.elValores.Element(XName.Get("ValorIssRetido", e.xmlns));
 
-            decimal valorIssRetidoRsyx;
+            decimal valorIssRetidoIxvinia;
             // The XML dot is swapped for a comma, so the parse expects a culture whose decimal
             // separator is a comma. A missing element passes null and a failed parse leaves zero,
             // so the retained value prints as 0,00 rather than failing.
-            decimal.TryParse(elIssRetidoIxvinia?.Value.Replace('.', ','), out valorIssRetidoRsyx);
+            decimal.TryParse(elIssRetidoIxvinia?.Value.Replace('.', ','), out valorIssRetidoIxvinia);
 
             // The caller keeps tipoPagina at Ultima for every page but the last, so this branch
             // masks all amounts. The row is still added below, so each page id has a Valores row.
@@ -83,7 +83,7 @@ namespace MelleVik.Danfe.Utils
                 resumo.DescontoCondicionado = TratarCampo(e.elValores.Element(XName.Get("DescontoCondicionado", e.xmlns)), TipoCampo.NumeroValor, "N2");
                 resumo.BaseCalculo = TratarCampo(e.elInfNfse.Element(XName.Get("ValoresNfse", e.xmlns)).Element(XName.Get("BaseCalculo", e.xmlns)), TipoCampo.NumeroValor, "N2");
 
-                resumo.ValorIssRetido = valorIssRetidoRsyx.ToString("N2");
+                resumo.ValorIssRetido = valorIssRetidoIxvinia.ToString("N2");
                 // The aliquot from e.elValores wins, and the one under ValoresNfse is only the
                 // fallback.
                 if (elAliquotaISSIxvinia != null)
@@ -104,7 +104,7 @@ namespace MelleVik.Danfe.Utils
                 {
                     // When IssRetido is "1" and ValorIssRetido held nothing or zero, the ISS
                     // amount from e.elValores is shown as the retained ISS.
-                    if (valorIssRetidoRsyx == decimal.Zero && elValorIssIxvinia != null)
+                    if (valorIssRetidoIxvinia == decimal.Zero && elValorIssIxvinia != null)
                         resumo.ValorIssRetido = TratarCampo(elValorIssIxvinia, TipoCampo.NumeroValor, "N2");
 
                     if (elValorISS != null)
@@ -121,7 +121,7 @@ namespace MelleVik.Danfe.Utils
         /// Builds the data set rows for a national-layout note, one set per page, with consecutive
         /// ids after the first page. The Dalterel layout gets a single set whatever countPaginas is.
         /// </summary>
-        void DsDanfeNFSe_Resultado1(ref DadosNfseNacional e)
+        void GerarPaginasNacional(ref DadosNfseNacional e)
         {
             String observacoes = null;
             this.tipoPagina = TipoPagina.Normal;
@@ -189,7 +189,7 @@ namespace MelleVik.Danfe.Utils
             ListaIdNotaFiscal.Add(e.IdNotaFiscal);
 
             // The first page uses the incoming id, and further pages are built in the loop below.
-            NotaFiscal(1, ref e);
+            GerarIdentificacaoNacional(1, ref e);
 
             ObterDadosPrestador(ref e);
 
@@ -224,7 +224,7 @@ namespace MelleVik.Danfe.Utils
                     if (i == countPaginas)
                         this.tipoPagina = TipoPagina.Normal;
 
-                    NotaFiscal(1, ref e);
+                    GerarIdentificacaoNacional(1, ref e);
 
                     ObterDadosPrestador(ref e);
 
@@ -248,7 +248,7 @@ namespace MelleVik.Danfe.Utils
         /// Adds the NotaFiscal and IdentificacaoNF rows for the current id, with TotalPaginas left
         /// empty.
         /// </summary>
-        void NotaFiscal(int pagina, ref DadosNfseNacional e)
+        void GerarIdentificacaoNacional(int pagina, ref DadosNfseNacional e)
         {
             var resumo = dsNFSeDanfe.NotaFiscal.NewNotaFiscalRow();
             resumo.IdNotaFiscal = e.IdNotaFiscal.ToString();

@@ -156,12 +156,12 @@ namespace MelleVik.Danfe.Utils
             string[] strArray1 = obj.discriminacao.Split('\n');
             bool flag;
             int idServicoPag = 1;
-            foreach (string strA in strArray1)
+            foreach (string itemDescricao in strArray1)
             {
                 flag = false;
                 // Blank and whitespace-only lines are skipped without using up an IdServico, so
                 // item ids stay consecutive from 1.
-                if (string.IsNullOrEmpty(strA) || string.IsNullOrWhiteSpace(strA))
+                if (string.IsNullOrEmpty(itemDescricao) || string.IsNullOrWhiteSpace(itemDescricao))
                 {
                     continue;
                 }
@@ -171,65 +171,66 @@ namespace MelleVik.Danfe.Utils
                 itensRow.IdServico = idServicoPag.ToString();
                 if (UmEmitente.ConfigDanfse.SepararDescricaoValor)
                 {
-                    if (strA.ToLower().Contains("qt:") || strA.ToLower().Contains("qtde:"))
+                    if (itemDescricao.ToLower().Contains("qt:") || itemDescricao.ToLower().Contains("qtde:"))
                     {
-                        string str1 = strA.ToLower().Contains("qtde:") ? "qtde:" : "qt:";
-                        string str2 = strA.ToLower().Contains("valor unitario") ? "valor unitario" : "vlritem";
-                        string str3;
+                        string dadoQtd = itemDescricao.ToLower().Contains("qtde:") ? "qtde:" : "qt:";
+                        string dadoValorUnitario = itemDescricao.ToLower().Contains("valor unitario") ? "valor unitario" : "vlritem";
+                        string dadoValorTotal;
                         // When both total keywords are present, "vlrtotal" is used.
-                        if (strA.ToLower().Contains("valor total") && strA.ToLower().Contains("vlrtotal"))
-                            str3 = "vlrtotal";
+                        if (itemDescricao.ToLower().Contains("valor total") && itemDescricao.ToLower().Contains("vlrtotal"))
+                            dadoValorTotal = "vlrtotal";
                         else
-                            str3 = strA.ToLower().Contains("valor total") ? "valor total" : "vlrtotal";
-                        // Example: for "Servico X qt: 2 vlritem 10,00 vlrtotal 20,00", num1 is 10,
-                        // num2 is 16 and num3 is 30. This gives Discriminacao "Servico X ",
-                        // Quantidade " 2 " (from after the keyword's colon up to the space before
-                        // vlritem), ValorUnitario "10,00" and ValorTotal "20,00".
-                        int num1 = strA.ToLower().IndexOf(str1);
-                        int num2 = strA.ToLower().IndexOf(str2);
-                        int num3 = strA.ToLower().IndexOf(str3);
-                        int length1 = 0;
-                        int startIndex = str1.Equals("qtde") ? 6 : 4;
+                            dadoValorTotal = itemDescricao.ToLower().Contains("valor total") ? "valor total" : "vlrtotal";
+                        // Example: for "Servico X qt: 2 vlritem 10,00 vlrtotal 20,00", idxQtd is
+                        // 10, idxValorUnitario is 16 and idxValorTotal is 30. This gives
+                        // Discriminacao "Servico X ", Quantidade " 2 " (from after the keyword's
+                        // colon up to the space before vlritem), ValorUnitario "10,00" and
+                        // ValorTotal "20,00".
+                        int idxQtd = itemDescricao.ToLower().IndexOf(dadoQtd);
+                        int idxValorUnitario = itemDescricao.ToLower().IndexOf(dadoValorUnitario);
+                        int idxValorTotal = itemDescricao.ToLower().IndexOf(dadoValorTotal);
+                        int tamanhoCopia = 0;
+                        int startIndex = dadoQtd.Equals("qtde") ? 6 : 4;
                         // These offsets are the keyword length plus one space: "vlritem " is 8,
                         // "valor unitario " is 15, "vlrtotal " is 9 and "valor total " is 12.
-                        int num4 = str2.Equals("valor unitario") ? 15 : 8;
-                        int num5 = str3.Equals("valor total") ? 12 : 9;
+                        int textoValorUnitario = dadoValorUnitario.Equals("valor unitario") ? 15 : 8;
+                        int textoValorTotal = dadoValorTotal.Equals("valor total") ? 12 : 9;
                         flag = true;
-                        if (num1 == -1)
-                            itensRow.Discriminacao = strA;
+                        if (idxQtd == -1)
+                            itensRow.Discriminacao = itemDescricao;
                         else
                         {
-                            itensRow.Discriminacao = strA.Remove(num1);
-                            if (num2 > -1)
+                            itensRow.Discriminacao = itemDescricao.Remove(idxQtd);
+                            if (idxValorUnitario > -1)
                             {
-                                int num6 = strA.IndexOf(":", num1);
-                                if (num6 > -1)
+                                int idxDoisPontos = itemDescricao.IndexOf(":", idxQtd);
+                                if (idxDoisPontos > -1)
                                 {
-                                    length1 = num2 - 1 - num6;
-                                    itensRow.Quantidade = strA.Substring(num6 + 1, length1);
+                                    tamanhoCopia = idxValorUnitario - 1 - idxDoisPontos;
+                                    itensRow.Quantidade = itemDescricao.Substring(idxDoisPontos + 1, tamanhoCopia);
                                 }
                                 else
                                 {
-                                    length1 = num2 - 1 - (num1 + startIndex);
-                                    itensRow.Quantidade = strA.Substring(num1 + startIndex, length1);
+                                    tamanhoCopia = idxValorUnitario - 1 - (idxQtd + startIndex);
+                                    itensRow.Quantidade = itemDescricao.Substring(idxQtd + startIndex, tamanhoCopia);
                                 }
                             }
                             else
                                 itensRow.Quantidade = string.Empty;
-                            if (num3 > -1)
+                            if (idxValorTotal > -1)
                             {
-                                if (num2 > -1)
+                                if (idxValorUnitario > -1)
                                 {
-                                    length1 = num3 - 1 - (num2 + num4);
-                                    itensRow.ValorUnitario = strA.Substring(num2 + num4, length1);
+                                    tamanhoCopia = idxValorTotal - 1 - (idxValorUnitario + textoValorUnitario);
+                                    itensRow.ValorUnitario = itemDescricao.Substring(idxValorUnitario + textoValorUnitario, tamanhoCopia);
                                 }
                                 else
                                     itensRow.ValorUnitario = string.Empty;
-                                itensRow.ValorTotal = strA.Substring(num3 + num5);
+                                itensRow.ValorTotal = itemDescricao.Substring(idxValorTotal + textoValorTotal);
                             }
                             else
                             {
-                                itensRow.ValorUnitario = num2 > -1 ? strA.Substring(num2 + num4) : string.Empty;
+                                itensRow.ValorUnitario = idxValorUnitario > -1 ? itemDescricao.Substring(idxValorUnitario + textoValorUnitario) : string.Empty;
                                 itensRow.ValorTotal = string.Empty;
                             }
                         }
@@ -241,7 +242,7 @@ namespace MelleVik.Danfe.Utils
                         // "vencimento" (or that piece itself when it is the last) is then scanned
                         // word by word. If there is no ':', index1
                         // stays 0 and the whole text is scanned.
-                        if (strA.Trim().ToLower().StartsWith("vencimento"))
+                        if (itemDescricao.Trim().ToLower().StartsWith("vencimento"))
                         {
                             string[] strArray2 = obj.discriminacao.Split(':');
                             int index1 = 0;
@@ -305,14 +306,14 @@ namespace MelleVik.Danfe.Utils
                         }
                         else
                         {
-                            itensRow.Discriminacao = strA;
+                            itensRow.Discriminacao = itemDescricao;
                             flag = true;
                         }
                     }
                 }
                 else
                 {
-                    itensRow.Discriminacao = strA;
+                    itensRow.Discriminacao = itemDescricao;
                     flag = true;
                 }
                 if (flag)
@@ -366,8 +367,8 @@ namespace MelleVik.Danfe.Utils
                 string[] strArray1 = obj.dadosAdicionais.Split('\n');
                 foreach (string str in strArray1)
                 {
-                    string obj1 = str.Replace("\\n", "\n");
-                    string[] strArray2 = obj1.Split('\n');
+                    string textoComQuebras = str.Replace("\\n", "\n");
+                    string[] strArray2 = textoComQuebras.Split('\n');
                     if (strArray2.Length > 1)
                     {
                         foreach (string str2 in strArray2)
