@@ -370,7 +370,7 @@ namespace MelleVik.Danfe.Utils
                 tipoAmbiente = Convert.ToInt32(this.TratarCampo(row, "tpAmb", TipoCampo.NumeroInteiro));
 
                 // Any environment code other than 1 is shown as homologação.
-                if (tipoAmbiente == 1)
+                if (tipoAmbiente == (int)TipoAmbiente.Producao)
                     identificacaoCTe.tpAmb = "1-Produção";
                 else
                     identificacaoCTe.tpAmb = "2-Homologacação";
