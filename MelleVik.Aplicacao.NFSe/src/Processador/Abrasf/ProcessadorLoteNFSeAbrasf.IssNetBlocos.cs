@@ -37,7 +37,7 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Abrasf
             return sbXML.ToString();
         }
 
-        // Padrão nacional v1.01: the DPS blocks are the national-layout builders of .6 and .7.
+        // Padrão nacional v1.01: the DPS blocks are the national-layout builders of the .MontagemRps.cs and .ValoresIbsCbs.cs pieces.
         private string MontarPrestadorValidadorISSNetNacionalV101() => MontaRpsPrestador();
         private string MontarPrestadorISSNetNacionalV101(XElement elPrestador, int optanteSimplesNacional) => MontaRpsPrestador(elPrestador, optanteSimplesNacional);
         private string MontarTomadorIssNetNacional(XElement elTomador) => MontaRpsTomadorSimpliss(elTomador);
