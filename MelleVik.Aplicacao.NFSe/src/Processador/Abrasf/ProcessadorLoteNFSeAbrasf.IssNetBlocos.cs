@@ -10,12 +10,12 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Abrasf
     /// </summary>
     public partial class ProcessadorLoteNFSeAbrasf
     {
-        private string MontaXmlServico(XElement servico, XElement xmlRPS)
+        private string MontarServicosIssNetV204(XElement servico, XElement xmlRPS)
         {
             return MontarServicosWebIssV202(servico);
         }
 
-        private string GetXmlTomadorServico(XElement infTomadorServico)
+        private string MontarTomadorIssNetV204(XElement infTomadorServico)
         {
             return MontarTomadorWebIssV202(infTomadorServico);
         }
@@ -41,7 +41,7 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Abrasf
         private string MontarPrestadorValidadorISSNetNacionalV101() => MontaRpsPrestador();
         private string MontarPrestadorISSNetNacionalV101(XElement elPrestador, int optanteSimplesNacional) => MontaRpsPrestador(elPrestador, optanteSimplesNacional);
         private string MontarTomadorIssNetNacional(XElement elTomador) => MontaRpsTomadorSimpliss(elTomador);
-        private string MontarServicosIssNetNacionalV202(XElement elServico, XElement elConstrucaoCivil) => MontaRpsServicoSimpliss(elServico, elConstrucaoCivil);
+        private string MontarServicosIssNetNacionalV101(XElement elServico, XElement elConstrucaoCivil) => MontaRpsServicoSimpliss(elServico, elConstrucaoCivil);
         // pAliq goes with the rate when the provider is outside the municipality of incidence.
         private string MontarValoresIssNetNacional(XElement elValores, XElement elServico, int optanteSimplesNacional, bool prestadorForaMunicipio) => MontarXmlValores(elValores, elServico, optanteSimplesNacional, prestadorForaMunicipio);
         private string MontarIbsCbsIssNetNacional(XElement elIbsCbs) => MontarXmlIbsCbs(elIbsCbs);

@@ -118,7 +118,7 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Abrasf
                 newXml.AppendLine($"<Competencia>{dtEmissao:yyyy-MM-dd}</Competencia>");
                 // These appends follow the element sequence that ValidarSchemaIssNetVersao204
                 // checks. Reordering them changes the XML that the schema sees.
-                newXml.Append(this.MontaXmlServico(servico, xmlRPS));
+                newXml.Append(this.MontarServicosIssNetV204(servico, xmlRPS));
 
                 // monta o prestador
                 newXml.AppendLine("<Prestador>");
@@ -129,7 +129,7 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Abrasf
                 newXml.AppendLine("</Prestador>");
                 // With neither CPF nor CNPJ present, the whole TomadorServico group is left out.
                 if (!string.IsNullOrEmpty(cpf) || !string.IsNullOrEmpty(cnpj))
-                    newXml.AppendLine($"{GetXmlTomadorServico(infTomadorServico)}");
+                    newXml.AppendLine($"{MontarTomadorIssNetV204(infTomadorServico)}");
                 if (construcaoCivil != null)
                 {
                     string retornoConstrucao = ObterXmlIssNetConstrucao(construcaoCivil);

@@ -131,7 +131,7 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Abrasf
                 // The append order of these blocks is the child order inside infDPS.
                 sbXML.AppendLine(MontarPrestadorISSNetNacionalV101(elPrestadorRps, usSimpNac));
                 sbXML.AppendLine(MontarTomadorIssNetNacional(elTomadoRps));
-                sbXML.AppendLine(MontarServicosIssNetNacionalV202(elServicoRps, elConstrucaoCivil));
+                sbXML.AppendLine(MontarServicosIssNetNacionalV101(elServicoRps, elConstrucaoCivil));
                 sbXML.AppendLine(MontarValoresIssNetNacional(elValores, elServicoRps, usSimpNac, isPSFora));
                 sbXML.AppendLine(MontarIbsCbsIssNetNacional(ElIBSCBSRps));
 
