@@ -31,37 +31,37 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                     // reported through the generic catch.
                     XDocument xDoc = XDocument.Parse(xmlNota);
 
-                    XElement x = xDoc.Root;
-                    if (x == null)
+                    XElement elRaiz = xDoc.Root;
+                    if (elRaiz == null)
                     {
                         throw new ApplicationException("Ocorreram problemas ao ler o xml de Retorno da Consulta na atualizacao do Lote");
                     }
                     // XName with a namespace matches only elements in exactly that namespace. A
                     // response that declares another namespace, or none, fails at this step.
-                    XElement x1 = x.Element(XName.Get("Nfse", "http://www.abrasf.org.br/nfse.xsd"));
-                    if (x1 == null)
+                    XElement elNfse = elRaiz.Element(XName.Get("Nfse", "http://www.abrasf.org.br/nfse.xsd"));
+                    if (elNfse == null)
                     {
                         throw new ApplicationException("Ocorreram problemas ao ler o xml de Retorno da Consulta na atualizacao do Lote");
                     }
-                    XElement x2 = x1.Element(XName.Get("InfNfse", "http://www.abrasf.org.br/nfse.xsd"));
-                    if (x2 == null)
+                    XElement elInfNfse = elNfse.Element(XName.Get("InfNfse", "http://www.abrasf.org.br/nfse.xsd"));
+                    if (elInfNfse == null)
                     {
                         throw new ApplicationException("Ocorreram problemas ao ler o xml (Elemento InfNfse) de Retorno da Consulta na atualizacao do Lote");
                     }
                     // A response whose RPS is not in the batch is still parsed, so malformed XML is
                     // still reported, but no note is updated.
-                    string numeroRps = x2.Descendants(XName.Get("IdentificacaoRps", "http://www.abrasf.org.br/nfse.xsd")).Elements(XName.Get("Numero", "http://www.abrasf.org.br/nfse.xsd")).FirstOrDefault()?.Value;
+                    string numeroRps = elInfNfse.Descendants(XName.Get("IdentificacaoRps", "http://www.abrasf.org.br/nfse.xsd")).Elements(XName.Get("Numero", "http://www.abrasf.org.br/nfse.xsd")).FirstOrDefault()?.Value;
                     NotaFiscalServico nota = lote.ListaDeNotasFiscaisServico.FirstOrDefault(n => n.NumeroRps.ToString() == numeroRps);
 
-                    XElement y1 = x2.Element(XName.Get("CodigoVerificacao", "http://www.abrasf.org.br/nfse.xsd"));
-                    string codVerificacao = y1.Value;
+                    XElement elCodigoVerificacao = elInfNfse.Element(XName.Get("CodigoVerificacao", "http://www.abrasf.org.br/nfse.xsd"));
+                    string codVerificacao = elCodigoVerificacao.Value;
 
-                    XElement y2 = x2.Element(XName.Get("Numero", "http://www.abrasf.org.br/nfse.xsd"));
+                    XElement elNumero = elInfNfse.Element(XName.Get("Numero", "http://www.abrasf.org.br/nfse.xsd"));
                     // Drops the first six characters of Numero and converts the rest. For example,
                     // "123456000789" becomes "000789" and then 789. A value shorter than six
                     // characters throws ArgumentOutOfRangeException, and a non-numeric remainder
                     // throws FormatException. Both end in the generic catch below.
-                    int numeroNota = Convert.ToInt32(y2.Value.Substring(6, (y2.Value.Length - 6)));
+                    int numeroNota = Convert.ToInt32(elNumero.Value.Substring(6, (elNumero.Value.Length - 6)));
 
                     if (nota != null)
                     {
@@ -102,35 +102,35 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
             {
                 XDocument xDoc = XDocument.Parse(xmlNotaAutorizada);
 
-                XElement x = xDoc.Root;
-                if (x == null)
+                XElement elRaiz = xDoc.Root;
+                if (elRaiz == null)
                 {
                     throw new ApplicationException("Ocorreram problemas ao ler o xml de Retorno da Consulta na atualizacao do Lote");
                 }
-                XElement x1 = x.Element(XName.Get("Nfse", "http://www.abrasf.org.br/nfse.xsd"));
-                if (x1 == null)
+                XElement elNfse = elRaiz.Element(XName.Get("Nfse", "http://www.abrasf.org.br/nfse.xsd"));
+                if (elNfse == null)
                 {
                     throw new ApplicationException("Ocorreram problemas ao ler o xml de Retorno da Consulta na atualizacao do Lote");
                 }
-                XElement x2 = x1.Element(XName.Get("InfNfse", "http://www.abrasf.org.br/nfse.xsd"));
-                if (x2 == null)
+                XElement elInfNfse = elNfse.Element(XName.Get("InfNfse", "http://www.abrasf.org.br/nfse.xsd"));
+                if (elInfNfse == null)
                 {
                     throw new ApplicationException("Ocorreram problemas ao ler o xml (Elemento InfNfse) de Retorno da Consulta na atualizacao da Nota");
                 }
-                XElement y1 = x2.Element(XName.Get("CodigoVerificacao", "http://www.abrasf.org.br/nfse.xsd"));
-                string codVerificacao = y1.Value;
+                XElement elCodigoVerificacao = elInfNfse.Element(XName.Get("CodigoVerificacao", "http://www.abrasf.org.br/nfse.xsd"));
+                string codVerificacao = elCodigoVerificacao.Value;
 
-                XElement y2 = x2.Element(XName.Get("Numero", "http://www.abrasf.org.br/nfse.xsd"));
+                XElement elNumero = elInfNfse.Element(XName.Get("Numero", "http://www.abrasf.org.br/nfse.xsd"));
                 // Only four leading characters are dropped here, not the six dropped by the batch
                 // method. For example, "1234000789" becomes "000789" and then 789. A shorter value
                 // or a non-numeric remainder ends in the generic catch.
-                int numeroNota = Convert.ToInt32(y2.Value.Substring(4, (y2.Value.Length - 4)));
+                int numeroNota = Convert.ToInt32(elNumero.Value.Substring(4, (elNumero.Value.Length - 4)));
 
-                XElement rps1 = x2.Element(XName.Get("IdentificacaoRps", "http://www.abrasf.org.br/nfse.xsd"));
-                XElement rps2 = rps1.Element(XName.Get("Numero", "http://www.abrasf.org.br/nfse.xsd"));
+                XElement elIdentificacaoRps = elInfNfse.Element(XName.Get("IdentificacaoRps", "http://www.abrasf.org.br/nfse.xsd"));
+                XElement elNumeroRps = elIdentificacaoRps.Element(XName.Get("Numero", "http://www.abrasf.org.br/nfse.xsd"));
                 // Convert.ToInt32 throws on a non-numeric RPS number, while the DSF/Ginfes and
                 // IssNet variants store 0 instead.
-                nota.NumeroRps = Convert.ToInt32(rps2.Value);
+                nota.NumeroRps = Convert.ToInt32(elNumeroRps.Value);
 
                 nota.CodVerificacao = codVerificacao;
                 nota.NumeroNota = numeroNota;
@@ -160,18 +160,18 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                 {
                     XDocument xDoc = XDocument.Parse(xmlNota);
 
-                    XElement x = xDoc.Root;
-                    if (x == null)
+                    XElement elRaiz = xDoc.Root;
+                    if (elRaiz == null)
                     {
                         throw new ApplicationException("Ocorreram problemas ao ler o xml de Retorno da Consulta na atualizacao do Lote");
                     }
-                    XElement x1 = x.Element(XName.Get("Nfse", abrasf));
-                    if (x1 == null)
+                    XElement elNfse = elRaiz.Element(XName.Get("Nfse", abrasf));
+                    if (elNfse == null)
                     {
                         throw new ApplicationException("Ocorreram problemas ao ler o xml de Retorno da Consulta na atualizacao do Lote");
                     }
-                    XElement x2 = x1.Element(XName.Get("InfNfse", abrasf));
-                    if (x2 == null)
+                    XElement elInfNfse = elNfse.Element(XName.Get("InfNfse", abrasf));
+                    if (elInfNfse == null)
                     {
                         throw new ApplicationException("Ocorreram problemas ao ler o xml (Elemento InfNfse) de Retorno da Consulta na atualizacao do Lote");
                     }
@@ -179,14 +179,14 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                     // ends in the generic catch.
                     NotaFiscalServico nota = lote.ListaDeNotasFiscaisServico.First();
 
-                    XElement y1 = x2.Element(XName.Get("CodigoVerificacao", abrasf));
-                    string codVerificacao = y1.Value;
+                    XElement elCodigoVerificacao = elInfNfse.Element(XName.Get("CodigoVerificacao", abrasf));
+                    string codVerificacao = elCodigoVerificacao.Value;
 
-                    XElement y2 = x2.Element(XName.Get("Numero", abrasf));
+                    XElement elNumero = elInfNfse.Element(XName.Get("Numero", abrasf));
                     int numeroNota = 0;
                     // TryParse leaves 0 when Numero is not a valid Int32, so an unreadable number
                     // is stored as 0 instead of failing.
-                    Int32.TryParse(y2.Value, out numeroNota);
+                    Int32.TryParse(elNumero.Value, out numeroNota);
 
                     nota.CodVerificacao = codVerificacao;
                     nota.NumeroNota = numeroNota;
@@ -217,23 +217,23 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                 string abrasf = "http://www.abrasf.org.br/nfse.xsd";
                 XDocument xDoc = XDocument.Parse(xmlNotaAutorizada);
 
-                XElement x = xDoc.Root;
-                if (x == null) throw new ApplicationException("Ocorreram problemas ao ler xml de Retorno da Consulta na atualização da Nota");
-                XElement z = x.Element(XName.Get("Nfse", abrasf));
-                if (z == null) throw new ApplicationException("Ocorreram problemas ao ler xml de Retorno da Consulta na atualização da Nota");
-                XElement y = z.Element(XName.Get("InfNfse", abrasf));
-                if (y == null) throw new ApplicationException("Ocorreram problemas ao ler xml de Retorno da Consulta na atualização da Nota");
-                XElement y1 = y.Element(XName.Get("CodigoVerificacao", abrasf));
-                string codVerificacao = y1.Value;
+                XElement elRaiz = xDoc.Root;
+                if (elRaiz == null) throw new ApplicationException("Ocorreram problemas ao ler xml de Retorno da Consulta na atualização da Nota");
+                XElement elNfse = elRaiz.Element(XName.Get("Nfse", abrasf));
+                if (elNfse == null) throw new ApplicationException("Ocorreram problemas ao ler xml de Retorno da Consulta na atualização da Nota");
+                XElement elInfNfse = elNfse.Element(XName.Get("InfNfse", abrasf));
+                if (elInfNfse == null) throw new ApplicationException("Ocorreram problemas ao ler xml de Retorno da Consulta na atualização da Nota");
+                XElement elCodigoVerificacao = elInfNfse.Element(XName.Get("CodigoVerificacao", abrasf));
+                string codVerificacao = elCodigoVerificacao.Value;
 
-                XElement y2 = y.Element(XName.Get("Numero", abrasf));
+                XElement elNumero = elInfNfse.Element(XName.Get("Numero", abrasf));
                 int numeroNota = 0;
-                Int32.TryParse(y2.Value, out numeroNota);
+                Int32.TryParse(elNumero.Value, out numeroNota);
 
-                XElement rps1 = y.Element(XName.Get("IdentificacaoRps", abrasf));
-                XElement rps2 = rps1.Element(XName.Get("Numero", abrasf));
+                XElement elIdentificacaoRps = elInfNfse.Element(XName.Get("IdentificacaoRps", abrasf));
+                XElement elNumeroRps = elIdentificacaoRps.Element(XName.Get("Numero", abrasf));
                 int numeroRps = 0;
-                Int32.TryParse(rps2.Value, out numeroRps);
+                Int32.TryParse(elNumeroRps.Value, out numeroRps);
                 nota.NumeroRps = numeroRps;
 
                 nota.CodVerificacao = codVerificacao;
@@ -263,26 +263,26 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                 {
                     XDocument xDoc = XDocument.Parse(xmlNota);
 
-                    XElement x = xDoc.Root;
-                    if (x == null)
+                    XElement elRaiz = xDoc.Root;
+                    if (elRaiz == null)
                         throw new ApplicationException("Ocorreram problemas ao ler o xml de Retorno da Consulta na atualizacao do Lote");
 
-                    XElement x1 = x.Element(XName.Get("Nfse", namespaceIssNet));
-                    if (x1 == null)
+                    XElement elNfse = elRaiz.Element(XName.Get("Nfse", namespaceIssNet));
+                    if (elNfse == null)
                         throw new ApplicationException("Ocorreram problemas ao ler o xml de Retorno da Consulta na atualizacao do Lote");
 
-                    XElement x2 = x1.Element(XName.Get("InfNfse", namespaceIssNet));
-                    if (x2 == null)
+                    XElement elInfNfse = elNfse.Element(XName.Get("InfNfse", namespaceIssNet));
+                    if (elInfNfse == null)
                         throw new ApplicationException("Ocorreram problemas ao ler o xml (Elemento InfNfse) de Retorno da Consulta na atualizacao do Lote");
 
                     NotaFiscalServico nota = lote.ListaDeNotasFiscaisServico.First();
 
-                    XElement y1 = x2.Element(XName.Get("CodigoVerificacao", namespaceIssNet));
-                    string codVerificacao = y1.Value.Trim();
+                    XElement elCodigoVerificacao = elInfNfse.Element(XName.Get("CodigoVerificacao", namespaceIssNet));
+                    string codVerificacao = elCodigoVerificacao.Value.Trim();
 
-                    XElement y2 = x2.Element(XName.Get("Numero", namespaceIssNet));
+                    XElement elNumero = elInfNfse.Element(XName.Get("Numero", namespaceIssNet));
                     // A missing Numero element passes null to TryParse, which also yields 0.
-                    Int32.TryParse(y2?.Value, out int numeroNota);
+                    Int32.TryParse(elNumero?.Value, out int numeroNota);
 
                     nota.CodVerificacao = codVerificacao;
                     // Always copies the batch receipt into the note protocol, even when the
@@ -320,36 +320,36 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                 {
                     XDocument xDoc = XDocument.Parse(xmlNota);
 
-                    XElement x = xDoc.Root ?? throw new ApplicationException("Ocorreram problemas ao ler o xml de Retorno da consulta na atualização do lote!");
-                    XElement z = x.Element(XName.Get("Nfse", xmlns));
-                    if (z == null)
+                    XElement elRaiz = xDoc.Root ?? throw new ApplicationException("Ocorreram problemas ao ler o xml de Retorno da consulta na atualização do lote!");
+                    XElement elNfse = elRaiz.Element(XName.Get("Nfse", xmlns));
+                    if (elNfse == null)
                     {
                         // Falls back to an unqualified element when the response does not use the
                         // ABRASF namespace. The same fallback applies to InfNfse, Numero and
                         // CodigoVerificacao below.
-                        z = x.Element(XName.Get("Nfse"));
-                        if (z == null)
+                        elNfse = elRaiz.Element(XName.Get("Nfse"));
+                        if (elNfse == null)
                             throw new ApplicationException("Ocorreram problemas ao ler o xml de Retorno da consulta na atualização do lote!");
                     }
-                    XElement y = z.Element(XName.Get("InfNfse", xmlns));
-                    if (y == null)
+                    XElement elInfNfse = elNfse.Element(XName.Get("InfNfse", xmlns));
+                    if (elInfNfse == null)
                     {
-                        y = z.Element(XName.Get("InfNfse"));
-                        if (y == null)
+                        elInfNfse = elNfse.Element(XName.Get("InfNfse"));
+                        if (elInfNfse == null)
                             throw new ApplicationException("Ocorreram problemas ao ler o xml (Elemento InfNfse) de Retorno da consulta na atualização do lote!");
                     }
-                    XElement y2 = y.Element(XName.Get("Numero", xmlns));
-                    if (y2 == null)
-                        y2 = y.Element(XName.Get("Numero"));
+                    XElement elNumero = elInfNfse.Element(XName.Get("Numero", xmlns));
+                    if (elNumero == null)
+                        elNumero = elInfNfse.Element(XName.Get("Numero"));
 
-                    Int32.TryParse(y2?.Value, out int numeroNota);
-                    XElement y1 = y.Element(XName.Get("CodigoVerificacao", xmlns));
-                    if (y1 == null)
-                        y1 = y.Element(XName.Get("CodigoVerificacao"));
+                    Int32.TryParse(elNumero?.Value, out int numeroNota);
+                    XElement elCodigoVerificacao = elInfNfse.Element(XName.Get("CodigoVerificacao", xmlns));
+                    if (elCodigoVerificacao == null)
+                        elCodigoVerificacao = elInfNfse.Element(XName.Get("CodigoVerificacao"));
 
                     // Stays null when CodigoVerificacao is absent under both names, and the note
                     // then gets a null code.
-                    string codVerificacao = y1?.Value;
+                    string codVerificacao = elCodigoVerificacao?.Value;
 
                     // This check runs only after parsing, so a malformed response is reported
                     // before an empty note list.
@@ -384,27 +384,27 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
 
                 XDocument xDoc = XDocument.Parse(xmlNotaAutorizada);
 
-                XElement x = xDoc.Root;
-                if (x == null)
+                XElement elRaiz = xDoc.Root;
+                if (elRaiz == null)
                     throw new ApplicationException("Ocorreram problemas ao ler o xml de Retorno da Consulta na atualizacao do Lote");
 
-                XElement x1 = x.Element(XName.Get("Nfse", namespaceIssNet));
-                if (x1 == null)
+                XElement elNfse = elRaiz.Element(XName.Get("Nfse", namespaceIssNet));
+                if (elNfse == null)
                     throw new ApplicationException("Ocorreram problemas ao ler o xml de Retorno da Consulta na atualizacao do Lote");
 
-                XElement x2 = x1.Element(XName.Get("InfNfse", namespaceIssNet));
-                if (x2 == null)
+                XElement elInfNfse = elNfse.Element(XName.Get("InfNfse", namespaceIssNet));
+                if (elInfNfse == null)
                     throw new ApplicationException("Ocorreram problemas ao ler o xml (Elemento InfNfse) de Retorno da Consulta na atualizacao da Nota");
 
-                XElement y1 = x2.Element(XName.Get("CodigoVerificacao", namespaceIssNet));
-                string codVerificacao = y1?.Value.Trim();
+                XElement elCodigoVerificacao = elInfNfse.Element(XName.Get("CodigoVerificacao", namespaceIssNet));
+                string codVerificacao = elCodigoVerificacao?.Value.Trim();
 
-                XElement y2 = x2.Element(XName.Get("Numero", namespaceIssNet));
-                Int32.TryParse(y2?.Value, out int numeroNota);
+                XElement elNumero = elInfNfse.Element(XName.Get("Numero", namespaceIssNet));
+                Int32.TryParse(elNumero?.Value, out int numeroNota);
 
-                XElement rps1 = x2.Element(XName.Get("IdentificacaoRps", namespaceIssNet));
-                XElement rps2 = rps1.Element(XName.Get("Numero", namespaceIssNet));
-                Int32.TryParse(rps2?.Value, out int numeroRps);
+                XElement elIdentificacaoRps = elInfNfse.Element(XName.Get("IdentificacaoRps", namespaceIssNet));
+                XElement elNumeroRps = elIdentificacaoRps.Element(XName.Get("Numero", namespaceIssNet));
+                Int32.TryParse(elNumeroRps?.Value, out int numeroRps);
                 nota.NumeroRps = numeroRps;
 
                 nota.CodVerificacao = codVerificacao.Trim();
@@ -448,40 +448,40 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
 
                 XDocument xDoc = XDocument.Parse(xmlNotaAutorizada);
 
-                XElement x = xDoc.Root;
-                if (x == null)
+                XElement elRaiz = xDoc.Root;
+                if (elRaiz == null)
                     throw new ApplicationException("Ocorreram problemas ao ler o xml de Retorno da Consulta na atualizacao do Lote");
 
-                XElement x1 = x.Element(XName.Get("Nfse", xmlns));
-                if (x1 == null)
+                XElement elNfse = elRaiz.Element(XName.Get("Nfse", xmlns));
+                if (elNfse == null)
                     throw new ApplicationException("Ocorreram problemas ao ler o xml de Retorno da Consulta na atualizacao do Lote");
 
-                XElement x2 = x1.Element(XName.Get("InfNfse", xmlns));
-                if (x2 == null)
+                XElement elInfNfse = elNfse.Element(XName.Get("InfNfse", xmlns));
+                if (elInfNfse == null)
                     throw new ApplicationException("Ocorreram problemas ao ler o xml (Elemento InfNfse) de Retorno da Consulta na atualizacao da Nota");
 
                 // The RPS number sits under
                 // DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Rps/IdentificacaoRps.
                 // Each level is required, and a missing one raises its own message.
-                XElement x3 = x2.Element(XName.Get("DeclaracaoPrestacaoServico", xmlns));
-                if (x3 == null)
+                XElement elDeclaracao = elInfNfse.Element(XName.Get("DeclaracaoPrestacaoServico", xmlns));
+                if (elDeclaracao == null)
                     throw new ApplicationException("Ocorreram problemas ao ler o xml (Elemento DeclaracaoPrestacaoServico) de Retorno da Consulta na atualizacao da Nota");
 
-                XElement x4 = x3.Element(XName.Get("InfDeclaracaoPrestacaoServico", xmlns));
-                if (x4 == null)
+                XElement elInfDeclaracao = elDeclaracao.Element(XName.Get("InfDeclaracaoPrestacaoServico", xmlns));
+                if (elInfDeclaracao == null)
                     throw new ApplicationException("Ocorreram problemas ao ler o xml (Elemento InfDeclaracaoPrestacaoServico) de Retorno da Consulta na atualizacao da Nota");
 
-                XElement x5 = x4.Element(XName.Get("Rps", xmlns));
-                if (x5 == null)
+                XElement elRps = elInfDeclaracao.Element(XName.Get("Rps", xmlns));
+                if (elRps == null)
                     throw new ApplicationException("Ocorreram problemas ao ler o xml (Elemento Rps) de Retorno da Consulta na atualizacao da Nota");
 
-                XElement x6 = x5.Element(XName.Get("IdentificacaoRps", xmlns));
-                if (x6 == null)
+                XElement elIdentificacaoRps = elRps.Element(XName.Get("IdentificacaoRps", xmlns));
+                if (elIdentificacaoRps == null)
                     throw new ApplicationException("Ocorreram problemas ao ler o xml (Elemento IdentificacaoRps) de Retorno da Consulta na atualizacao da Nota");
 
-                string codVerificacao = x2.Element(XName.Get("CodigoVerificacao", xmlns))?.Value;
-                Int32.TryParse(x2.Element(XName.Get("Numero", xmlns))?.Value, out int numeroNota);
-                Int32.TryParse(x6.Element(XName.Get("Numero", xmlns))?.Value, out int numeroRPS);
+                string codVerificacao = elInfNfse.Element(XName.Get("CodigoVerificacao", xmlns))?.Value;
+                Int32.TryParse(elInfNfse.Element(XName.Get("Numero", xmlns))?.Value, out int numeroNota);
+                Int32.TryParse(elIdentificacaoRps.Element(XName.Get("Numero", xmlns))?.Value, out int numeroRPS);
 
                 nota.NumeroRps = numeroRPS;
                 nota.CodVerificacao = codVerificacao.Trim();
@@ -524,30 +524,30 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                 {
                     XDocument xDoc = XDocument.Parse(xmlNota);
 
-                    XElement x = xDoc.Root;
-                    if (x == null)
+                    XElement elRaiz = xDoc.Root;
+                    if (elRaiz == null)
                     {
                         throw new ApplicationException("Ocorreram problemas ao ler o xml de Retorno da Consulta na atualizacao do Lote");
                     }
-                    XElement x1 = x.Element(XName.Get("Nfse", abrasf));
-                    if (x1 == null)
+                    XElement elNfse = elRaiz.Element(XName.Get("Nfse", abrasf));
+                    if (elNfse == null)
                     {
                         throw new ApplicationException("Ocorreram problemas ao ler o xml de Retorno da Consulta na atualizacao do Lote");
                     }
-                    XElement x2 = x1.Element(XName.Get("InfNfse", abrasf));
-                    if (x2 == null)
+                    XElement elInfNfse = elNfse.Element(XName.Get("InfNfse", abrasf));
+                    if (elInfNfse == null)
                     {
                         throw new ApplicationException("Ocorreram problemas ao ler o xml (Elemento InfNfse) de Retorno da Consulta na atualizacao do Lote");
                     }
                     NotaFiscalServico nota = lote.ListaDeNotasFiscaisServico.First();
 
-                    XElement y1 = x2.Element(XName.Get("CodigoVerificacao", abrasf));
-                    string codVerificacao = y1.Value;
+                    XElement elCodigoVerificacao = elInfNfse.Element(XName.Get("CodigoVerificacao", abrasf));
+                    string codVerificacao = elCodigoVerificacao.Value;
 
-                    XElement y2 = x2.Element(XName.Get("Numero", abrasf));
+                    XElement elNumero = elInfNfse.Element(XName.Get("Numero", abrasf));
                     // Uses the same six-character cut as RealizaAtualizacaoLote, so "123456000789"
                     // yields 789. Fewer than six characters throws ArgumentOutOfRangeException.
-                    int numeroNota = Convert.ToInt32(y2.Value.Substring(6, (y2.Value.Length - 6)));
+                    int numeroNota = Convert.ToInt32(elNumero.Value.Substring(6, (elNumero.Value.Length - 6)));
 
                     nota.CodVerificacao = codVerificacao;
                     nota.NumeroNota = numeroNota;
@@ -581,41 +581,41 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                     sNamespaceXml = "http://www.abrasf.org.br/nfse.xsd";
                 XDocument xDoc = XDocument.Parse(xmlNotaAutorizada);
 
-                XElement x = xDoc.Root;
-                if (x == null)
+                XElement elRaiz = xDoc.Root;
+                if (elRaiz == null)
                 {
                     throw new ApplicationException("Ocorreram problemas ao ler o xml de Retorno da Consulta na atualizacao do Lote");
                 }
-                XElement x1 = x.Element(XName.Get("Nfse", sNamespaceXml));
-                if (x1 == null)
+                XElement elNfse = elRaiz.Element(XName.Get("Nfse", sNamespaceXml));
+                if (elNfse == null)
                 {
                     throw new ApplicationException("Ocorreram problemas ao ler o xml de Retorno da Consulta na atualizacao do Lote");
                 }
-                XElement x2 = x1.Element(XName.Get("InfNfse", sNamespaceXml));
-                if (x2 == null)
+                XElement elInfNfse = elNfse.Element(XName.Get("InfNfse", sNamespaceXml));
+                if (elInfNfse == null)
                 {
                     throw new ApplicationException("Ocorreram problemas ao ler o xml (Elemento InfNfse) de Retorno da Consulta na atualizacao da Nota");
                 }
                 // The three wrapper levels accept either the namespaced or an unqualified element.
                 // IdentificacaoRps and its Numero below are found only in the namespace.
-                XElement x2a = x2.Element(XName.Get("DeclaracaoPrestacaoServico", sNamespaceXml)) ??
-                               x2.Element(XName.Get("DeclaracaoPrestacaoServico"));
-                XElement x3 = x2a.Element(XName.Get("InfDeclaracaoPrestacaoServico", sNamespaceXml)) ??
-                              x2a.Element(XName.Get("InfDeclaracaoPrestacaoServico"));
-                XElement x4 = x3.Element(XName.Get("Rps", sNamespaceXml)) ??
-                              x3.Element(XName.Get("Rps"));
+                XElement elDeclaracao = elInfNfse.Element(XName.Get("DeclaracaoPrestacaoServico", sNamespaceXml)) ??
+                               elInfNfse.Element(XName.Get("DeclaracaoPrestacaoServico"));
+                XElement elInfDeclaracao = elDeclaracao.Element(XName.Get("InfDeclaracaoPrestacaoServico", sNamespaceXml)) ??
+                              elDeclaracao.Element(XName.Get("InfDeclaracaoPrestacaoServico"));
+                XElement elRps = elInfDeclaracao.Element(XName.Get("Rps", sNamespaceXml)) ??
+                              elInfDeclaracao.Element(XName.Get("Rps"));
 
-                XElement y1 = x2.Element(XName.Get("CodigoVerificacao", sNamespaceXml));
-                string codVerificacao = y1.Value;
+                XElement elCodigoVerificacao = elInfNfse.Element(XName.Get("CodigoVerificacao", sNamespaceXml));
+                string codVerificacao = elCodigoVerificacao.Value;
 
-                XElement y2 = x2.Element(XName.Get("Numero", sNamespaceXml));
+                XElement elNumero = elInfNfse.Element(XName.Get("Numero", sNamespaceXml));
                 // Drops four leading characters, as AtualizaNota does: "1234000789" gives 789. The
                 // batch method for this provider drops six instead.
-                int numeroNota = Convert.ToInt32(y2.Value.Substring(4, (y2.Value.Length - 4)));
+                int numeroNota = Convert.ToInt32(elNumero.Value.Substring(4, (elNumero.Value.Length - 4)));
 
-                XElement rps1 = x4.Element(XName.Get("IdentificacaoRps", sNamespaceXml));
-                XElement rps2 = rps1.Element(XName.Get("Numero", sNamespaceXml));
-                nota.NumeroRps = Convert.ToInt32(rps2.Value);
+                XElement elIdentificacaoRps = elRps.Element(XName.Get("IdentificacaoRps", sNamespaceXml));
+                XElement elNumeroRps = elIdentificacaoRps.Element(XName.Get("Numero", sNamespaceXml));
+                nota.NumeroRps = Convert.ToInt32(elNumeroRps.Value);
 
                 nota.CodVerificacao = codVerificacao;
                 if (string.IsNullOrEmpty(nota.NumeroProtocolo))
@@ -674,21 +674,21 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                 string sNamespaceXml = "http://www.sistema.com.br/Nfse/arquivos/nfse_3.xsd";
                 XDocument xDoc = XDocument.Parse(xmlNotaAutorizada);
 
-                XElement x = xDoc.Root ?? throw new ApplicationException("Ocorreram problemas ao ler o xml de Retorno da Consulta na atualização do Lote");
+                XElement elRaiz = xDoc.Root ?? throw new ApplicationException("Ocorreram problemas ao ler o xml de Retorno da Consulta na atualização do Lote");
                 // When there is no Nfse wrapper the root itself is searched, so InfNfse placed
                 // directly under the root is accepted.
-                XElement y = x.Element(XName.Get("Nfse", sNamespaceXml)) ?? x;
-                if (y == null)
+                XElement elNfse = elRaiz.Element(XName.Get("Nfse", sNamespaceXml)) ?? elRaiz;
+                if (elNfse == null)
                 {
                     throw new ApplicationException("Ocorreram problemas ao ler o xml de Retorno da Consulta na atualização do Lote");
                 }
-                XElement y1 = y.Element(XName.Get("InfNfse", sNamespaceXml))
+                XElement elInfNfse = elNfse.Element(XName.Get("InfNfse", sNamespaceXml))
                               ?? throw new ApplicationException("Ocorreram problemas ao ler o xml de Retorno da Consulta na atualização do Lote");
                 // A missing CodigoVerificacao leaves the code null. A missing or invalid Numero
                 // stores 0.
-                nota.CodVerificacao = y1.Element(XName.Get("CodigoVerificacao", sNamespaceXml))?.Value;
+                nota.CodVerificacao = elInfNfse.Element(XName.Get("CodigoVerificacao", sNamespaceXml))?.Value;
 
-                Int32.TryParse(y1.Element(XName.Get("Numero", sNamespaceXml))?.Value, out int numeroNota);
+                Int32.TryParse(elInfNfse.Element(XName.Get("Numero", sNamespaceXml))?.Value, out int numeroNota);
                 nota.NumeroNota = numeroNota;
                 nota.NotaXmlAutorizado = xmlNotaAutorizada;
                 nota.MensagemNota = "Nota autorizada";

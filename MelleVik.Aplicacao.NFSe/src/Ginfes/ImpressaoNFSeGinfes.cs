@@ -32,7 +32,7 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
 
         public RetornoImpressaoNFSe ImprimirNFse()
         {
-            var rin = new RetornoImpressaoNFSe();
+            var retornoImpressao = new RetornoImpressaoNFSe();
             // Pads the protocol to 9 digits, e.g. "12345" becomes "000012345". PadLeft never
             // truncates, so longer values pass through unchanged.
             string protocolo = _notaFiscal.NumeroProtocolo.Length == 9 ? _notaFiscal.NumeroProtocolo.Trim() : _notaFiscal.NumeroProtocolo.PadLeft(9, '0');
@@ -40,16 +40,16 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
             // The parts are joined with no separators, so the configured URL must already end
             // where the protocol goes. It must also contain "consultarNota" for the export address
             // built later.
-            string ewbSgirer1024 = string.Format("{0}{1}{2}{3}", _urlWebService, protocolo, _notaFiscal.NumeroNota, _emitente.CNPJ);
+            string urlImpressao = string.Format("{0}{1}{2}{3}", _urlWebService, protocolo, _notaFiscal.NumeroNota, _emitente.CNPJ);
 
-            // The outcome is carried in rin, and the bool result is ignored.
-            if (Acessar(ewbSgirer1024, rin))
+            // The outcome is carried in retornoImpressao, and the bool result is ignored.
+            if (Acessar(urlImpressao, retornoImpressao))
             { }
 
-            return rin;
+            return retornoImpressao;
         }
 
-        public bool Acessar(string endereco, RetornoImpressaoNFSe rin)
+        public bool Acessar(string endereco, RetornoImpressaoNFSe retornoImpressao)
         {
             bool retorno = false;
 
@@ -112,19 +112,19 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
                 // portal's wording.
                 if (_pagina.Contains("Nota Fiscal inexistente!"))
                 {
-                    rin.Sucesso = false;
-                    rin.MensagemRetorno = "Nota Fiscal inexistente";
+                    retornoImpressao.Sucesso = false;
+                    retornoImpressao.MensagemRetorno = "Nota Fiscal inexistente";
                 }
                 else if (_pagina.Contains("Ocorreu um erro no momento da geração deste relatório!"))
                 {
-                    rin.Sucesso = false;
-                    rin.MensagemRetorno = "Falha no acesso de impressão do Ginfes";
+                    retornoImpressao.Sucesso = false;
+                    retornoImpressao.MensagemRetorno = "Falha no acesso de impressão do Ginfes";
                 }
                 else if (_pagina.Contains("imagens/erro.gif"))
                 {
                     string msgErr = ExtraiDado("<td class=\"mensagem\">", "");
-                    rin.Sucesso = false;
-                    rin.MensagemRetorno = msgErr;
+                    retornoImpressao.Sucesso = false;
+                    retornoImpressao.MensagemRetorno = msgErr;
                 }
                 else
                 {
@@ -148,7 +148,7 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
                     // address lacks that text, IndexOf returns -1 and Substring throws.
                     endereco = endereco.Substring(0, endereco.IndexOf("consultarNota")) + "exportacao";
 
-                    AcessarPDF(endereco, nvc.ToString(), rin);
+                    AcessarPDF(endereco, nvc.ToString(), retornoImpressao);
                     retorno = true;
                 }
             }
@@ -156,7 +156,7 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
         }
 
 
-        public bool AcessarPDF(string endereco, string envioPost, RetornoImpressaoNFSe rin)
+        public bool AcessarPDF(string endereco, string envioPost, RetornoImpressaoNFSe retornoImpressao)
         {
             bool retorno = false;
 
@@ -219,9 +219,9 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
 
                 // The body is not inspected here. Any response is reported as success and stored
                 // as the file.
-                rin.MensagemRetorno = "SUCESSO";
-                rin.Sucesso = true;
-                rin.Arquivo = barrFinal;
+                retornoImpressao.MensagemRetorno = "SUCESSO";
+                retornoImpressao.Sucesso = true;
+                retornoImpressao.Arquivo = barrFinal;
             }
             retorno = true;
             return retorno;
@@ -237,23 +237,23 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
             string tagInicial = tkI;
             string tagFinal = tkF;
             string valor = "";
-            string tempm = "";
+            string restoPagina = "";
             try
             {
-                int posi = _pagina.IndexOf(tagInicial);
-                if (posi == -1)
+                int posInicio = _pagina.IndexOf(tagInicial);
+                if (posInicio == -1)
                     return valor;
-                tempm = _pagina.Substring(_pagina.IndexOf(tagInicial) + tagInicial.Length);
+                restoPagina = _pagina.Substring(_pagina.IndexOf(tagInicial) + tagInicial.Length);
 
-                if (tempm.Length > 0)
+                if (restoPagina.Length > 0)
                 {
-                    _pagina = tempm;
-                    int posf = _pagina.IndexOf(tkF);
-                    valor = _pagina.Substring(0, posf).Trim();
+                    _pagina = restoPagina;
+                    int posFim = _pagina.IndexOf(tkF);
+                    valor = _pagina.Substring(0, posFim).Trim();
 
                     // Only the first character of the end token is skipped, so the rest of the
                     // token stays at the front of _pagina.
-                    _pagina = _pagina.Substring(posf + 1).Trim();
+                    _pagina = _pagina.Substring(posFim + 1).Trim();
 
                     return valor.Replace("&nbsp;", "");
                 }

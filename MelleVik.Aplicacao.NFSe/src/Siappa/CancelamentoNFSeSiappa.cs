@@ -163,8 +163,8 @@ namespace MelleVik.Aplicacao.NFSe.Siappa
                 if (idnfse == null)
                     throw new ApplicationException("Elemento IdentificacaoNfse não encontrado: " + _xmlCancelaPadrao);
 
-                var rsyssiappa = infPedCanc.Element(XName.Get("Ixvinia_Siappa", nameSpace));
-                if (rsyssiappa == null)
+                var elIxviniaSiappa = infPedCanc.Element(XName.Get("Ixvinia_Siappa", nameSpace));
+                if (elIxviniaSiappa == null)
                     throw new ApplicationException("Elemento Ixvinia_Siappa não encontrado: " + _xmlCancelaPadrao);
 
                 var numero = idnfse.Element(XName.Get("Numero", nameSpace));
@@ -172,15 +172,15 @@ namespace MelleVik.Aplicacao.NFSe.Siappa
                 var inscMun = idnfse.Element(XName.Get("InscricaoMunicipal", nameSpace));
                 var codMunicipio = idnfse.Element(XName.Get("CodigoMunicipio", nameSpace));
 
-                var ixviniaBlocoSeq = rsyssiappa.Element(XName.Get("Ixvinia_BlocoSeq", nameSpace));
-                var ixviniaDetSeq = rsyssiappa.Element(XName.Get("Ixvinia_DetSeq", nameSpace));
-                var ixviniaCodValPreNota = rsyssiappa.Element(XName.Get("Ixvinia_CodValPreNota", nameSpace));
-                var ixviniaCodEspecie = rsyssiappa.Element(XName.Get("Ixvinia_CodEspecie", nameSpace));
-                var ixviniaCodAtividade = rsyssiappa.Element(XName.Get("Ixvinia_CodAtividade", nameSpace));
-                var ixviniaCodValidacao = rsyssiappa.Element(XName.Get("Ixvinia_CodValidacao", nameSpace));
-                var ixviniaMesApuracao = rsyssiappa.Element(XName.Get("Ixvinia_MesApuracao", nameSpace));
-                var ixviniaAnoApuracao = rsyssiappa.Element(XName.Get("Ixvinia_AnoApuracao", nameSpace));
-                var ixviniaOpcaoExec = rsyssiappa.Element(XName.Get("Ixvinia_OpcaoExecucao", nameSpace));
+                var ixviniaBlocoSeq = elIxviniaSiappa.Element(XName.Get("Ixvinia_BlocoSeq", nameSpace));
+                var ixviniaDetSeq = elIxviniaSiappa.Element(XName.Get("Ixvinia_DetSeq", nameSpace));
+                var ixviniaCodValPreNota = elIxviniaSiappa.Element(XName.Get("Ixvinia_CodValPreNota", nameSpace));
+                var ixviniaCodEspecie = elIxviniaSiappa.Element(XName.Get("Ixvinia_CodEspecie", nameSpace));
+                var ixviniaCodAtividade = elIxviniaSiappa.Element(XName.Get("Ixvinia_CodAtividade", nameSpace));
+                var ixviniaCodValidacao = elIxviniaSiappa.Element(XName.Get("Ixvinia_CodValidacao", nameSpace));
+                var ixviniaMesApuracao = elIxviniaSiappa.Element(XName.Get("Ixvinia_MesApuracao", nameSpace));
+                var ixviniaAnoApuracao = elIxviniaSiappa.Element(XName.Get("Ixvinia_AnoApuracao", nameSpace));
+                var ixviniaOpcaoExec = elIxviniaSiappa.Element(XName.Get("Ixvinia_OpcaoExecucao", nameSpace));
                 var cnpj = CpfCnpj.Element(XName.Get("Cnpj", nameSpace));
                 var cpf = CpfCnpj.Element(XName.Get("Cpf", nameSpace));
 

@@ -89,9 +89,9 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Giap
             {
                 var docLote = XDocument.Parse(_xmlLote);
                 var elLote = docLote.Root;
-                // tlutform holds the RPS number. It stays 0 when numeroRps is missing or not
+                // numeroRpsLido holds the RPS number. It stays 0 when numeroRps is missing or not
                 // numeric.
-                var tlutform = 0;
+                var numeroRpsLido = 0;
 
                 if (elLote != null)
                 {
@@ -109,14 +109,14 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Giap
                             // the generic catch. For example, "<loteRps>15</loteRps>" gives
                             // Sequencia 15.
                             _loteAProcessar.Sequencia = Convert.ToInt32(loteRps.Value);
-                            int.TryParse(numeroRps?.Value, out tlutform);
+                            int.TryParse(numeroRps?.Value, out numeroRpsLido);
                         }
                     }
                 }
 
                 var notaFiscalServico = new NotaFiscalServico
                 {
-                    NumeroRps = tlutform,
+                    NumeroRps = numeroRpsLido,
                     Serie = "",
                     NotaXml = _xmlLote,
                     IdEmitente = _emitente.Id

@@ -90,12 +90,12 @@ namespace MelleVik.Aplicacao.NFSe.Processador.SilTecnologia
         // namespace, such as the EnviarLoteRpsEnvio built in
         // TransformarXmlLotePadraoEmXmlEspecifico. If any step is missing, the next Element call
         // throws NullReferenceException.
-        XElement temp1 = rps.Element(XName.Get("InfDeclaracaoPrestacaoServico"));
-        XElement temp2 = temp1.Element(XName.Get("Rps"));
-        XElement temp3 = temp2.Element(XName.Get("IdentificacaoRps"));
+        XElement elInfDeclaracao = rps.Element(XName.Get("InfDeclaracaoPrestacaoServico"));
+        XElement elRpsDeclaracao = elInfDeclaracao.Element(XName.Get("Rps"));
+        XElement elIdentificacaoRps = elRpsDeclaracao.Element(XName.Get("IdentificacaoRps"));
         // Convert.ToInt32 returns 0 for a null string, so a missing Numero gives RPS 0. A
         // non-numeric Numero throws FormatException.
-        string numeroRps = temp3.Element(XName.Get("Numero"))?.Value;
+        string numeroRps = elIdentificacaoRps.Element(XName.Get("Numero"))?.Value;
         nota = new Modelo.Entidades.NFSe.NotaFiscalServico
         {
           NumeroRps = Convert.ToInt32(numeroRps),
@@ -509,11 +509,11 @@ namespace MelleVik.Aplicacao.NFSe.Processador.SilTecnologia
         int.TryParse(rps.Attribute(XName.Get("Id"))?.Value, out int idRpsDec);
         int.TryParse(idRps.Element(XName.Get("Numero", xmlnsHost)).Value, out int numeroRps);
 
-        XElement temp1 = xmlElServico.Element(XName.Get("IssRetido", xmlnsHost));
+        XElement elIssRetido = xmlElServico.Element(XName.Get("IssRetido", xmlnsHost));
         bool issRetido = false;
-        if (temp1 != null)
+        if (elIssRetido != null)
         {
-          if (temp1.Value.Equals("1"))
+          if (elIssRetido.Value.Equals("1"))
             issRetido = true;
         }
 
@@ -1347,12 +1347,12 @@ namespace MelleVik.Aplicacao.NFSe.Processador.SilTecnologia
       // element throws, and ElementAt(0) throws on an empty list. Only the first item's internal
       // code is used.
       IEnumerable<XElement> lstItensServico = elServico.Element(XName.Get("Ixvinia_ItensServico", xmlnsHost)).Elements();
-      string cods1 = string.Empty;
+      string codigoInterno = string.Empty;
       if (lstItensServico != null)
       {
         XElement? item = lstItensServico.ElementAt(0);
         if (item != null)
-          cods1 = item.Element(XName.Get("Ixvinia_CodigoInterno", xmlnsHost))?.Value;
+          codigoInterno = item.Element(XName.Get("Ixvinia_CodigoInterno", xmlnsHost))?.Value;
       }
       xml.AppendLine("<serv>");
       xml.AppendLine("<locPrest>");
@@ -1373,8 +1373,8 @@ namespace MelleVik.Aplicacao.NFSe.Processador.SilTecnologia
       string? cNBS = elServico.Element(XName.Get("CodigoNbs", xmlnsHost))?.Value.Replace(".", "");
       xml.AppendLine("<cNBS>" + Escapar(cNBS) + "</cNBS>");
 
-      if (!string.IsNullOrEmpty(cods1))
-        xml.AppendLine("<cIntContrib>" + Escapar(cods1) + "</cIntContrib>");
+      if (!string.IsNullOrEmpty(codigoInterno))
+        xml.AppendLine("<cIntContrib>" + Escapar(codigoInterno) + "</cIntContrib>");
       xml.AppendLine("</cServ>");
 
       // The obra group is written only when CodigoObra has text.
