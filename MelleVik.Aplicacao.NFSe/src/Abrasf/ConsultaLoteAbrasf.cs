@@ -1032,7 +1032,6 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
             var schemaSimpliss = @"http://www.sistema.com.br/Nfse/arquivos/nfse_3.xsd";
             var xListaMensagemRetorno = xRoot.Elements(XName.Get("ListaMensagemRetorno", schemaSimpliss));
             var xListaNfse = xRoot.Element(XName.Get("ListaNfse", schemaSimpliss));
-            var valorTemporarioTag = string.Empty;
             var compNfses = xListaNfse?.Elements(XName.Get("CompNfse", schemaSimpliss));
             // The presence of ListaNfse alone means success, so an empty list still gives
             // ProcessadoComSucesso with zero notes. XmlNotas stays null on every other outcome, so
@@ -1059,12 +1058,9 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                     {
                         foreach (var mensagemRetorno in listaMensagemRetorno)
                         {
-                            valorTemporarioTag = mensagemRetorno.Element(XName.Get("Codigo", schemaSimpliss))?.Value;
-                            var codigo = valorTemporarioTag;
-                            valorTemporarioTag = mensagemRetorno.Element(XName.Get("Mensagem", schemaSimpliss))?.Value;
-                            var mensagem = valorTemporarioTag;
-                            valorTemporarioTag = mensagemRetorno.Element(XName.Get("Correcao", schemaSimpliss))?.Value;
-                            var correcao = valorTemporarioTag;
+                            var codigo = mensagemRetorno.Element(XName.Get("Codigo", schemaSimpliss))?.Value;
+                            var mensagem = mensagemRetorno.Element(XName.Get("Mensagem", schemaSimpliss))?.Value;
+                            var correcao = mensagemRetorno.Element(XName.Get("Correcao", schemaSimpliss))?.Value;
 
                             // Messages are joined with no separator, e.g. "Código: A - Mensagem: B
                             // - Correção: CCódigo: D - ...".
@@ -1097,16 +1093,15 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
             var schemaSimpliss = @"http://www.sistema.com.br/Nfse/arquivos/nfse_3.xsd";
             if (xRoot != null)
             {
-                var valorTemporarioTag = xRoot.Element(XName.Get("NumeroLote", schemaSimpliss))?.Value;
-                var temporarioTag = valorTemporarioTag;
+                var numeroLote = xRoot.Element(XName.Get("NumeroLote", schemaSimpliss))?.Value;
                 // A missing or non-numeric Situacao leaves TryParse at 0, and only positive values
                 // are applied, so the initial NaoProcessado survives. The number is cast straight
                 // to SituacaoLote, so the enum's numbering must match the service's codes. For
                 // example, a reply of 4 becomes whichever member has value 4.
                 int.TryParse(xRoot.Element(XName.Get("Situacao", schemaSimpliss))?.Value, out int valorTemporario);
 
-                if (!string.IsNullOrEmpty(temporarioTag))
-                    retornoLote.NumeroLote = temporarioTag;
+                if (!string.IsNullOrEmpty(numeroLote))
+                    retornoLote.NumeroLote = numeroLote;
 
                 if (valorTemporario > 0)
                     retornoLote.Situacao = (RetornoConsultaLoteNFSe.SituacaoLote)valorTemporario;
@@ -1122,12 +1117,9 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                     {
                         {
                             {
-                                var valorTemporarioTag = mensagemRetorno.Element(XName.Get("Codigo", schemaSimpliss))?.Value;
-                                var codigo = valorTemporarioTag;
-                                valorTemporarioTag = mensagemRetorno.Element(XName.Get("Mensagem", schemaSimpliss))?.Value;
-                                var mensagem = valorTemporarioTag;
-                                valorTemporarioTag = mensagemRetorno.Element(XName.Get("Correcao", schemaSimpliss))?.Value;
-                                var correcao = valorTemporarioTag;
+                                var codigo = mensagemRetorno.Element(XName.Get("Codigo", schemaSimpliss))?.Value;
+                                var mensagem = mensagemRetorno.Element(XName.Get("Mensagem", schemaSimpliss))?.Value;
+                                var correcao = mensagemRetorno.Element(XName.Get("Correcao", schemaSimpliss))?.Value;
 
                                 retornoLote.MensagemRetorno += $"Código: {codigo} - Mensagem: {mensagem} - Correção: {correcao}";
                                 // Any MensagemRetorno forces ProcessadoComErro, overriding the

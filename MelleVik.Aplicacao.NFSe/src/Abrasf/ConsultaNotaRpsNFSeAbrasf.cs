@@ -1369,7 +1369,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                 var xNfseCancelamento = _compNfse.Element(XName.Get("NfseCancelamento", nsRetorno));
                 var xNfse = _compNfse.Element(XName.Get("Nfse", nsRetorno));
                 // Presence of NfseCancelamento alone marks the note as cancelled.
-                _retorno.NotaCancelada = xNfseCancelamento != null ? true : false;
+                _retorno.NotaCancelada = xNfseCancelamento != null;
 
                 if (xNfse != null)
                 {

@@ -116,7 +116,6 @@ namespace MelleVik.Aplicacao.NFSe.Processador.IssIntegra
             {
                 XDocument xDoc = XDocument.Parse(XmlEnvio, LoadOptions.None);
                 XElement xRoot = xDoc.Root;
-                XElement xncfsXml = null;
                 IList<XElement> xRps = null;
 
                 // // Tag LoteRps
@@ -148,7 +147,6 @@ namespace MelleVik.Aplicacao.NFSe.Processador.IssIntegra
                     {
                         IdEmitente = _emitente.Id
                     };
-                    xncfsXml = item;
                     // Reset per receipt so one receipt's layout errors are not repeated for the
                     // next. The lote message still accumulates across all receipts.
                     MensagemErro = null;
@@ -157,7 +155,7 @@ namespace MelleVik.Aplicacao.NFSe.Processador.IssIntegra
                     {
                         // A receipt with layout problems still goes into the lote. Only the lote
                         // status becomes ErroLayout.
-                        SetarDadosGeraisDaNota(xncfsXml, nota, idNota);
+                        SetarDadosGeraisDaNota(item, nota, idNota);
                         if (!string.IsNullOrEmpty(MensagemErro))
                         {
                             LoteAProcessar.StatusLote = StatusLote.ErroLayout;

@@ -762,9 +762,7 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Publica
 
             byte[] utf8Bytes = utf8.GetBytes(mensagem);
 
-            var final = utf8.GetString(utf8Bytes);
-
-            return final;
+            return utf8.GetString(utf8Bytes);
         }
 
         /// <summary>
