@@ -171,7 +171,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                 
                 // _tipoAmbiente 2 selects the homologação proxy; every other value goes to
                 // production. The same rule holds in every call method below.
-                if (_tipoAmbiente == 2)
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     using (WSUberabaHomologacao.NfseServices ws = new WSUberabaHomologacao.NfseServices())
                     {
@@ -258,7 +258,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                 // resolved as Ipm.
                 ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(null,
                                                                                                     _emitente.TipoSistema == EnumTipoSistema.Joinville ? EnumTipoSistema.Joinville : EnumTipoSistema.Ipm);
-                if (_tipoAmbiente == 2)
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     using (AbrasfV202.homologacao.NfseWSService ws = new AbrasfV202.homologacao.NfseWSService())
                     {
@@ -327,7 +327,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
             {
                 ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(null, EnumTipoSistema.DSFGinfes);
 
-                if (_tipoAmbiente == 2)
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     // The DSFGinfes proxies take a typed request, so the text is deserialized
                     // first. Homologation and production use separate generated types that cannot
@@ -666,7 +666,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
             // Must see the same _tipoAmbiente as ConsultaLoteWebServiceDSFGinfes, because each
             // environment fills only its own response field. Notes are read from ListaNfse only
             // when ListaMensagemRetorno is empty.
-            if (_tipoAmbiente == 2)
+            if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
             {
                 if (RespostaLoteRpsEnvioHomo.ListaMensagemRetorno.Length != 0)
                 {
@@ -1206,7 +1206,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                 ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(_emitente, _emitente.TipoSistema);
                 string xmlCabecalho = new CabecalhoAbrasf(TipoWebServiceAbrasf.RecepcaoRps).MensagemXml();
 
-                if (_tipoAmbiente == 2)
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     using (WSUberabaHomologacao.NfseServices ws = new WSUberabaHomologacao.NfseServices())
                     {
@@ -1278,7 +1278,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                 var mensagem = string.Empty;
                 RetornoConsultaLoteNFSe resultado = null;
 
-                if (_tipoAmbiente == 2)
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     using (homologacao.NfseServices ws = new homologacao.NfseServices())
                     {

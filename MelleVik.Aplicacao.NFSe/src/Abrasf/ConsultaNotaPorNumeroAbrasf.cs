@@ -75,7 +75,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
 
                 // Only 2 selects the homologação client, and any other value goes to production.
                 // Both branches must stay identical apart from the client type.
-                if (_tipoAmbiente == 2) //Homologação
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao) //Homologação
                 {
                     using (var consulta = new WebServiceIssNet.homologacao.Servicos())
                     {

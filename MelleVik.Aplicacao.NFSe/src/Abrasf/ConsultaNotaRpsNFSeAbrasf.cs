@@ -188,7 +188,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
             try
             {
                 // Gerar o xml de consulta
-                if (_tipoAmbiente == 2)
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     var consultaRps = GerarConsultaRpsDSFGinfesH(numeroRps, serie);
 
@@ -286,7 +286,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                 ServicePointManager.SecurityProtocol =
                     new UtilNFSe().DefinirProtocoloSegurancaNFSe(null, EnumTipoSistema.Guaruja);
 
-                if (this._tipoAmbiente == 2)
+                if (this._tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     using (var ws = new Servicos())
                     {
@@ -350,7 +350,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
             {
                 ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(null, this._emitente.TipoSistema == EnumTipoSistema.UberlandiaMG ? EnumTipoSistema.UberlandiaMG : EnumTipoSistema.Generico);
 
-                if (_tipoAmbiente == 2)
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     using (var ws = new NfseWSService())
                     {
@@ -414,7 +414,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
             {
                 ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(this._emitente, EnumTipoSistema.UberlandiaMG);
 
-                if (_tipoAmbiente == 2)
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     using (var ws = new NfseServices())
                     {

@@ -62,7 +62,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                 // other HTTPS call made afterwards in the same process. ISSCuritiba keeps its own
                 // setting; every other system here takes the GoianiaSoftdilcombr one.
                 ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(null, _tipoSistema == EnumTipoSistema.ISSCuritiba ? EnumTipoSistema.ISSCuritiba : EnumTipoSistema.GoianiaSoftdilcombr);
-                if (_tipoAmbiente == 2)
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     using (var ws = new Abrasf.homologacao.NfseServices())
                     {
@@ -158,7 +158,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                     return errors == SslPolicyErrors.None;
                 };
 
-                if (_tipoAmbiente == 2)
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     using (var ws = new AbrasfV202.homologacao.NfseWSService())
                     {
@@ -248,7 +248,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
             try
             {
                 ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(null, EnumTipoSistema.DSFGinfesPortoAlegre);
-                if (_tipoAmbiente == 2)
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     using (var ws = new AbrasfJoseense.Homologacao.NotaFiscalSoap())
                     {
@@ -328,7 +328,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
             try
             {
                 ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(null, EnumTipoSistema.ISSNet);
-                if (_tipoAmbiente == 2)
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     using (var ws = new WebServiceIssNet.homologacao.Servicos())
                     {
@@ -394,7 +394,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
             {
                 ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(null, EnumTipoSistema.ISSCuritiba);
 
-                if (_tipoAmbiente == 2)
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     using (var ws = new WSUberabaHomologacao.NfseServices())
                     {

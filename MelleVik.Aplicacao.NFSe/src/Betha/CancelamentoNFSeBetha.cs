@@ -53,7 +53,7 @@ namespace MelleVik.Aplicacao.NFSe.Betha
 
                 // Environment 2 uses the homologation client, and any other value uses production.
                 // The URL still comes from the caller and must match the chosen environment.
-                if (_tipoAmbiente == 2)
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     using (NfseWSService nfseWs = new NfseWSService())
                     {

@@ -91,7 +91,7 @@ namespace MelleVik.Aplicacao.NFSe.Betha
 
                 // A value of 2 selects the homologation client. Any other value, including 0, goes
                 // to production.
-                if (_tipoAmbiente == 2)
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     using (NfseWSService consultaRPS = new NfseWSService())
                     {

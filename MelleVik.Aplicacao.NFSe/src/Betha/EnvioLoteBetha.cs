@@ -55,7 +55,7 @@ namespace MelleVik.Aplicacao.NFSe.Betha
 
                 // A value of 2 selects the homologation client. Any other value goes to
                 // production.
-                if (_tipoAmbiente == 2)
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     using (NfseWSService nfseEnvio = new NfseWSService())
                     {

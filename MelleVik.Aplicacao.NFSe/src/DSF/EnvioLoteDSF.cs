@@ -49,7 +49,7 @@ namespace MelleVik.Aplicacao.NFSe.DSF
 
                 // Only 2 selects testeEnviar; every other value, including unexpected ones,
                 // reaches the production operation enviar.
-                if (_tipoAmbiente == 2)
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     using (var ws = new LoteRpsService())
                     {

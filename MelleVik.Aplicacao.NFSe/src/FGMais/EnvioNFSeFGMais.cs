@@ -88,7 +88,7 @@ namespace MelleVik.Aplicacao.NFSe.FGMais
                 Array retorno = null;
                 
 
-                if (_tipoAmbiente == 2)
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     using (var ws = new MelleVik.Aplicacao.NFSe.FGMaisEnvio.homologacao.webservice())
                     {
@@ -194,7 +194,7 @@ namespace MelleVik.Aplicacao.NFSe.FGMais
 
                 // The array type must match the proxy used in ComunicarWebServiceEnvio, so this
                 // test must stay identical to the one there.
-                if (_tipoAmbiente == 2)
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     if (((MelleVik.Aplicacao.NFSe.FGMaisEnvio.homologacao.EnvNfe[])retorno)[0].okk.ToString().Equals("OK")) retWSEnvioObject.Erro = false;
                     else

@@ -123,7 +123,7 @@ namespace MelleVik.Aplicacao.NFSe.Fiorilli
             // With tipoAmbiente 2 the Prestador is built from the web-service user and a fixed
             // municipal registration. Any other value uses the issuer's CNPJ and
             // InscricaoMunicipal.
-            if (_tipoAmbiente == 2)
+            if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
             {
                 objConsultarNFSeRps.Prestador.CpfCnpj.Cnpj = UsuarioWebService;
                 objConsultarNFSeRps.Prestador.InscricaoMunicipal = "15000";

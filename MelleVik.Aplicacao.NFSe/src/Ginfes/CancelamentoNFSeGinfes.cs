@@ -67,7 +67,7 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
 
                 // Only the value 2 selects the homologacao client. Any other value, including 0 or
                 // an unexpected number, goes to producao.
-                if (_tipoAmbiente == 2)
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     using (var ws = new MelleVik.Aplicacao.NFSe.Ginfes.homologacao.ServiceGinfesImplService())
                     {
@@ -144,7 +144,7 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
                 string cabec = cabecalho.MensagemXml();
                 System.Net.ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(_emitente, EnumTipoSistema.GINFES);
 
-                if (_tipoAmbiente == 2)
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     using (var ws = new MelleVik.Aplicacao.NFSe.Ginfes.homologacao.ServiceGinfesImplService())
                     {
@@ -208,7 +208,7 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
                 string cabec = cabecalho.MensagemXmlV204();
                 System.Net.ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(_emitente, EnumTipoSistema.GINFES);
 
-                if (_tipoAmbiente == 2)
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     using (var ws = new NFSe.GinfesV204.Homologacao.NfseImplService())
                     {

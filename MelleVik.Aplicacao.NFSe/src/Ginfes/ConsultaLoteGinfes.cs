@@ -88,7 +88,7 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
 
                 // A value of 2 selects the homologacao client; every other value uses the producao
                 // client.
-                if (_tipoAmbiente == 2)
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     using (MelleVik.Aplicacao.NFSe.Ginfes.homologacao.ServiceGinfesImplService cliente = new MelleVik.Aplicacao.NFSe.Ginfes.homologacao.ServiceGinfesImplService())
                     {
@@ -447,7 +447,7 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
 
                 ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(_emitente, EnumTipoSistema.GINFES);
 
-                if (_tipoAmbiente == 2)
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     using (MelleVik.Aplicacao.NFSe.Ginfes.homologacao.ServiceGinfesImplService cliente = new MelleVik.Aplicacao.NFSe.Ginfes.homologacao.ServiceGinfesImplService())
                     {

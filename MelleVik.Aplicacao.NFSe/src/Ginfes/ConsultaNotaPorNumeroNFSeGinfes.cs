@@ -67,7 +67,7 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
 
                 // Value 2 uses the client from the imported homologacao namespace. Any other value
                 // uses the producao client.
-                if (_tipoAmbiente == 2)
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     using (var ginfesImplService = new ServiceGinfesImplService())
                     {
@@ -136,7 +136,7 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
             {
                 System.Net.ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(_emitente, EnumTipoSistema.GINFES);
 
-                if (_tipoAmbiente == 2)
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     using (var ginfesImplService = new ServiceGinfesImplService())
                     {

@@ -77,7 +77,7 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
                 ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(_emitente, EnumTipoSistema.GINFES);
 
                 // Only 2 selects the homologação client. Any other value goes to production.
-                if (_tipoAmbiente == 2) //Homologação
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao) //Homologação
                 {
                     using (var servicoConsulta = new homologacao.ServiceGinfesImplService())
                     {
@@ -313,7 +313,7 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
                 // This uses the issuer's TipoSistema, while the v3 path always passes NFSe.
                 ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe(_emitente, _emitente.TipoSistema);
 
-                if (_tipoAmbiente == 2)
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     using (var servicoConsulta = new GinfesV204.Homologacao.NfseImplService())
                     {

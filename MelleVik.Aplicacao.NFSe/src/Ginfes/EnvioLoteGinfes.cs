@@ -43,7 +43,7 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
                 // the application. It must be set before the service call for the call to use it.
                 ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe();
                 // Any value other than 2 selects the production service.
-                if (_tipoAmbiente == 2) //HOMOLOGAÇÃO
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao) //HOMOLOGAÇÃO
                 {
                     using (var _servicoGinfes = new homologacao.ServiceGinfesImplService())
                     {
@@ -249,7 +249,7 @@ namespace MelleVik.Aplicacao.NFSe.Ginfes
                 var xmlCabecalho = cabecalho.MensagemXmlV204();
                 ServicePointManager.SecurityProtocol = new UtilNFSe().DefinirProtocoloSegurancaNFSe();
 
-                if (_tipoAmbiente == 2) //HOMOLOGAÇÃO
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao) //HOMOLOGAÇÃO
                 {
                     using (var servico = new MelleVik.Aplicacao.NFSe.GinfesV204.Homologacao.NfseImplService())
                     {

@@ -46,7 +46,7 @@ namespace MelleVik.Aplicacao.NFSe.GovDigital
                 var xmlCabecalho = new CabecalhoGovDigital(TipoWebServiceGovDigital.CancelamentoRps).MensagemXml();
 
                 // A value of 2 selects homologation. Any other value selects production.
-                if (_tipoAmbiente == 2)
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     using (var service = new MelleVik.Aplicacao.NFSe.GovDigital.homologacao.NfseServiceImplPrataService())
                     {

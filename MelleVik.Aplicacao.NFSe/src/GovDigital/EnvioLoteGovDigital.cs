@@ -50,7 +50,7 @@ namespace MelleVik.Aplicacao.NFSe.GovDigital
                 // Sends the request body at once instead of waiting for a 100-Continue reply.
                 ServicePointManager.Expect100Continue = false;
                 
-                if (_tipoAmbiente == 2)
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     using (var service = new NfseServiceImplPrataService())
                     {

@@ -133,7 +133,7 @@ namespace MelleVik.Aplicacao.NFSe.NFSeSaoPaulo
 
                     // Environment 2 calls the test operation (marked "Homologação" in the async
                     // branch). Any other value is treated as production.
-                    if (_tipoAmbiente == 2)
+                    if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                     {
                         _xmlRetornoServico = ws.TesteEnvioLoteRPS(CabecalhoNFSeSaoPaulo.VersaoSchema(_emitente.VersaoNfse), lote.XmlLoteGerado);
                     }
@@ -198,7 +198,7 @@ namespace MelleVik.Aplicacao.NFSe.NFSeSaoPaulo
                         // =========================================
                         ws.ClientCertificates.Add(_certificado);
 
-                        if (_tipoAmbiente == 2)
+                        if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                         {
                             _xmlRetornoServico = ws.TesteEnvioLoteRPS(CabecalhoNFSeSaoPaulo.VersaoSchema(_emitente.VersaoNfse), lote.XmlLoteGerado);
                             // The sync readers parse _xmlRetornoServico, so they must run after it
@@ -235,7 +235,7 @@ namespace MelleVik.Aplicacao.NFSe.NFSeSaoPaulo
                         // Ajusta para envio de certificado
                         ws.ClientCertificates.Add(_certificado);
 
-                        if (_tipoAmbiente == 2)
+                        if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                         {
                             // Homologação
                             TesteEnvioLoteRPSResponseAsyncRetornoXML retorno = ws.TesteEnvioLoteRpsAsync(CabecalhoNFSeSaoPaulo.VersaoSchema(_emitente.VersaoNfse), lote.XmlLoteGerado);

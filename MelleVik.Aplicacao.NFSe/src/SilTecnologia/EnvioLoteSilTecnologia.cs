@@ -300,7 +300,7 @@ namespace MelleVik.Aplicacao.NFSe.SilTecnologia
                 // Ambiente 2 uses the homologation proxy class; any other value uses production.
                 // Url is overwritten with _urlWebService in both cases, so the class chosen only
                 // decides the contract used.
-                if (_tipoAmbiente == 2)
+                if (_tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     using (var nfseService = new SilTecnologiaNacional.Homologacao.NotaFiscalNacionalService())
                     {
