@@ -256,10 +256,10 @@ namespace MelleVik.Aplicacao.ServicoWCF
 
             elementEventoCTe.Remove();
 
-            var envioEluxmlaborado = XDocument.Parse(xmlAssinado);
-            var eventoCTe = envioEluxmlaborado.Root;
+            var documentoEventoAssinado = XDocument.Parse(xmlAssinado);
+            var eventoCTe = documentoEventoAssinado.Root;
 
-            var reader2 = envioEluxmlaborado.Root.CreateReader();
+            var reader2 = documentoEventoAssinado.Root.CreateReader();
             reader2.MoveToContent();
 
             var xmlCriado = reader2.ReadOuterXml();

@@ -263,8 +263,8 @@ namespace MelleVik.Aplicacao.ServicoWCF
 
             elementEventoCte.Remove();
 
-            var envioEluxmlaborado = XDocument.Parse(xmlAssinado);
-            var elementEventoCTe = envioEluxmlaborado.Root;
+            var documentoEventoAssinado = XDocument.Parse(xmlAssinado);
+            var elementEventoCTe = documentoEventoAssinado.Root;
 
             documentoXMl.Root.Add(elementEventoCTe);
 
