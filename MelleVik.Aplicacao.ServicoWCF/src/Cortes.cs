@@ -16,10 +16,10 @@ namespace MelleVik.Aplicacao.ServicoWCF
             this._pagina = pagina;
         }				
         
-        public string ExtraiDado(string tk0, string tkI, string tkF) {
-            string tk = tk0; //  "CNPJCPF";
-            string tagI = tkI;  // "TextContent";
-            string tagF = tkF;  // "Segment";
+        public string ExtraiDado(string marcador, string textoInicial, string textoFinal) {
+            string tk = marcador; //  "CNPJCPF";
+            string tagI = textoInicial;  // "TextContent";
+            string tagF = textoFinal;  // "Segment";
             string retornaTexto = "";
             string _paginaOrigem = "";
             try
@@ -32,10 +32,10 @@ namespace MelleVik.Aplicacao.ServicoWCF
                 if (_paginaOrigem.Length > 0)
                 {
                     _pagina = _paginaOrigem;
-                    int indexI = _pagina.IndexOf(tkI) + tkI.Length;						// __________________Localiza a tagI __________________Localiza a tagF
-                    int indexF = _pagina.IndexOf(tkF);
+                    int indexI = _pagina.IndexOf(textoInicial) + textoInicial.Length;						// __________________Localiza o textoInicial __________________Localiza o textoFinal
+                    int indexF = _pagina.IndexOf(textoFinal);
                     retornaTexto = _pagina.Substring(indexI, indexF - indexI).Trim();
-                    // Skips only the first character of tkF; the rest of a multi-character tkF
+                    // Skips only the first character of textoFinal; the rest of a multi-character textoFinal
                     // stays at the start of the remaining text.
                     _pagina = _pagina.Substring(indexF + 1).Trim();
                     return retornaTexto;
@@ -48,23 +48,23 @@ namespace MelleVik.Aplicacao.ServicoWCF
             return "";
         }
 
-        public string ExtraiDado2( string tkI, string tkF) 
+        public string ExtraiDadoAteTextoFinal( string marcador, string textoFinal) 
         {
-            string tagF = tkF;
-            string tk = tkI;
+            string tagF = textoFinal;
+            string tk = marcador;
             string retornaTexto = "";
             string _paginaOrigem = "";
             try
             {
                 int indexStart = _pagina.IndexOf(tk);
-                // When tkI is absent nothing is consumed and "" is returned.
+                // When marcador is absent nothing is consumed and "" is returned.
                 if (indexStart != -1)
                 {
                     _paginaOrigem = _pagina.Substring(_pagina.IndexOf(tk) + tk.Length);			// __________________Localiza a tk
                     if (_paginaOrigem.Length > 0)
                     {
                         _pagina = _paginaOrigem;
-                        int indexF = _pagina.IndexOf(tkF);
+                        int indexF = _pagina.IndexOf(textoFinal);
                         retornaTexto = _pagina.Substring(0, indexF).Trim();
                         _pagina = _pagina.Substring(indexF + 1).Trim();
                         // Removes "&nbsp;" entities from the extracted text.
