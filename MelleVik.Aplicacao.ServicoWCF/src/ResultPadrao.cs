@@ -10,9 +10,9 @@ namespace MelleVik.Aplicacao.ServicoWCF
         /// </summary>
         protected string ConvertUTF8(string mensagem)
         {
-            System.Text.Encoding iso = Encoding.UTF8;
-            byte[] bytes = iso.GetBytes(mensagem);
-            string msg = iso.GetString(bytes);
+            System.Text.Encoding utf8 = Encoding.UTF8;
+            byte[] bytes = utf8.GetBytes(mensagem);
+            string msg = utf8.GetString(bytes);
             return msg;
         }
 
