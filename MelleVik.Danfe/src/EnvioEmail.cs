@@ -47,9 +47,9 @@ namespace MelleVik.Danfe
 
                 // The same address is added again as Bcc, so the configured mailbox is both To and
                 // Bcc.
-                MailAddress asd = new MailAddress(configEmail.EmailRemetente);
+                MailAddress copiaOculta = new MailAddress(configEmail.EmailRemetente);
 
-                mail.Bcc.Add(asd);
+                mail.Bcc.Add(copiaOculta);
 
                 //Corpo do email
                 String body = String.Empty;
