@@ -15,7 +15,7 @@ namespace MelleVik.Aplicacao.HostWCF.ServicoWCF
             return Activator.CreateInstance(objectType) as INetFwMgr;
         }
 
-        public static bool CheckarFirewallOn()
+        public static bool FirewallAtivo()
         {
             try
             {

@@ -53,7 +53,7 @@ namespace MelleVik.Aplicacao.HostWCF.ServicoWCF
         {
             try
             {
-                if (ControlerFirewall.CheckarFirewallOn())
+                if (ControlerFirewall.FirewallAtivo())
                 {
                     //Verificar regras já existentes
                     string Caminho = string.Format(@"{0}",Application.ExecutablePath);
