@@ -113,7 +113,7 @@ namespace SefazStub
 
         #region GNRE
 
-        private static string G(string nome, string valor)
+        private static string TagGnre(string nome, string valor)
         {
             return "<ns1:" + nome + ">" + ServidorSefaz.Escapar(valor) + "</ns1:" + nome + ">";
         }
@@ -139,13 +139,13 @@ namespace SefazStub
             if (guias.Count == 0)
                 guias = msg.GetElementsByTagName("dados", NsGnre).OfType<XmlElement>().ToList();
             string ambiente = Valor(msg, "ambiente");
-            var sb = new StringBuilder("<ns1:TRetLote_GNRE xmlns:ns1=\"" + NsGnre + "\">" + G("ambiente", ambiente));
+            var sb = new StringBuilder("<ns1:TRetLote_GNRE xmlns:ns1=\"" + NsGnre + "\">" + TagGnre("ambiente", ambiente));
             if (guias.Count == 0 || guias.Count > 50)
-                return sb + "<ns1:situacaoRecepcao>" + G("codigo", "101") + G("descricao", "Lote rejeitado: nenhuma guia no lote") + "</ns1:situacaoRecepcao></ns1:TRetLote_GNRE>";
+                return sb + "<ns1:situacaoRecepcao>" + TagGnre("codigo", "101") + TagGnre("descricao", "Lote rejeitado: nenhuma guia no lote") + "</ns1:situacaoRecepcao></ns1:TRetLote_GNRE>";
             string recibo = (++sequencia).ToString().PadLeft(10, '0');
             lotesGnre[recibo] = guias;
-            return sb + "<ns1:situacaoRecepcao>" + G("codigo", "100") + G("descricao", "Lote recebido com sucesso") + "</ns1:situacaoRecepcao><ns1:recibo>" + G("numero", recibo)
-                + G("dataHoraRecibo", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")) + G("tempoEstimadoProc", "1") + "</ns1:recibo></ns1:TRetLote_GNRE>";
+            return sb + "<ns1:situacaoRecepcao>" + TagGnre("codigo", "100") + TagGnre("descricao", "Lote recebido com sucesso") + "</ns1:situacaoRecepcao><ns1:recibo>" + TagGnre("numero", recibo)
+                + TagGnre("dataHoraRecibo", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")) + TagGnre("tempoEstimadoProc", "1") + "</ns1:recibo></ns1:TRetLote_GNRE>";
         }
 
         /// <summary>TConsLote_GNRE: the result of each guia of the batch of that receipt.</summary>
@@ -153,10 +153,10 @@ namespace SefazStub
         {
             string recibo = Valor(msg, "numeroRecibo");
             List<XmlElement> guias;
-            var sb = new StringBuilder("<ns1:TResultLote_GNRE xmlns:ns1=\"" + NsGnre + "\">" + G("ambiente", Valor(msg, "ambiente")) + G("numeroRecibo", recibo));
+            var sb = new StringBuilder("<ns1:TResultLote_GNRE xmlns:ns1=\"" + NsGnre + "\">" + TagGnre("ambiente", Valor(msg, "ambiente")) + TagGnre("numeroRecibo", recibo));
             if (!lotesGnre.TryGetValue(recibo, out guias))
-                return sb + "<ns1:situacaoProcess>" + G("codigo", "605") + G("descricao", "Lote nao encontrado") + "</ns1:situacaoProcess></ns1:TResultLote_GNRE>";
-            sb.Append("<ns1:situacaoProcess>" + G("codigo", "402") + G("descricao", "Lote processado com sucesso") + "</ns1:situacaoProcess><ns1:resultado>");
+                return sb + "<ns1:situacaoProcess>" + TagGnre("codigo", "605") + TagGnre("descricao", "Lote nao encontrado") + "</ns1:situacaoProcess></ns1:TResultLote_GNRE>";
+            sb.Append("<ns1:situacaoProcess>" + TagGnre("codigo", "402") + TagGnre("descricao", "Lote processado com sucesso") + "</ns1:situacaoProcess><ns1:resultado>");
             int seq = 0;
             foreach (var guia in guias)
             {
@@ -165,8 +165,8 @@ namespace SefazStub
                 int posicaoUf = UfsGnre.IndexOf(uf);
                 decimal v = 0;
                 bool ok = uf.Length == 2 && posicaoUf % 4 == 0 && decimal.TryParse(valor, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out v) && v > 0;
-                sb.Append("<ns1:guia>" + G("situacaoGuia", ok ? "0" : "1") + G("sequencialGuia", (++seq).ToString()) + G("ufFavorecida", uf)
-                    + (ok ? G("codigoBarras", CodigoBarrasGnre(((long)(v * 100)).ToString().PadLeft(11, '0') + UfsGnre.Substring(posicaoUf + 2, 2).PadLeft(4, '0') + (recibo + seq.ToString("00")).PadLeft(25, '0'))) : G("motivosRejeicao", "UF favorecida ou valor invalido")) + "</ns1:guia>");
+                sb.Append("<ns1:guia>" + TagGnre("situacaoGuia", ok ? "0" : "1") + TagGnre("sequencialGuia", (++seq).ToString()) + TagGnre("ufFavorecida", uf)
+                    + (ok ? TagGnre("codigoBarras", CodigoBarrasGnre(((long)(v * 100)).ToString().PadLeft(11, '0') + UfsGnre.Substring(posicaoUf + 2, 2).PadLeft(4, '0') + (recibo + seq.ToString("00")).PadLeft(25, '0'))) : TagGnre("motivosRejeicao", "UF favorecida ou valor invalido")) + "</ns1:guia>");
             }
             sb.Append("</ns1:resultado></ns1:TResultLote_GNRE>");
             return sb.ToString();
@@ -177,12 +177,12 @@ namespace SefazStub
         {
             string uf = Valor(msg, "uf");
             var config = contribuintes.DocumentElement.ChildNodes.OfType<XmlElement>().FirstOrDefault(e => e.LocalName == "gnre" && e.GetAttribute("uf") == uf);
-            var sb = new StringBuilder("<ns1:TConfigUf xmlns:ns1=\"" + NsGnre + "\">" + G("ambiente", Valor(msg, "ambiente")) + G("uf", uf));
+            var sb = new StringBuilder("<ns1:TConfigUf xmlns:ns1=\"" + NsGnre + "\">" + TagGnre("ambiente", Valor(msg, "ambiente")) + TagGnre("uf", uf));
             if (config == null)
-                return sb + "<ns1:situacaoConsulta>" + G("codigo", "451") + G("descricao", "UF nao habilitada para a GNRE") + "</ns1:situacaoConsulta></ns1:TConfigUf>";
-            sb.Append("<ns1:situacaoConsulta>" + G("codigo", "450") + G("descricao", "Consulta da configuracao da UF realizada com sucesso") + "</ns1:situacaoConsulta><ns1:receitas>");
+                return sb + "<ns1:situacaoConsulta>" + TagGnre("codigo", "451") + TagGnre("descricao", "UF nao habilitada para a GNRE") + "</ns1:situacaoConsulta></ns1:TConfigUf>";
+            sb.Append("<ns1:situacaoConsulta>" + TagGnre("codigo", "450") + TagGnre("descricao", "Consulta da configuracao da UF realizada com sucesso") + "</ns1:situacaoConsulta><ns1:receitas>");
             foreach (var r in config.ChildNodes.OfType<XmlElement>())
-                sb.Append("<ns1:receita codigo=\"" + r.GetAttribute("codigo") + "\" descricao=\"" + ServidorSefaz.Escapar(r.GetAttribute("descricao")) + "\">" + G("exigeDetalhamentoReceita", "N") + G("exigeProduto", "N") + "</ns1:receita>");
+                sb.Append("<ns1:receita codigo=\"" + r.GetAttribute("codigo") + "\" descricao=\"" + ServidorSefaz.Escapar(r.GetAttribute("descricao")) + "\">" + TagGnre("exigeDetalhamentoReceita", "N") + TagGnre("exigeProduto", "N") + "</ns1:receita>");
             sb.Append("</ns1:receitas></ns1:TConfigUf>");
             return sb.ToString();
         }
