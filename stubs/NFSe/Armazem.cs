@@ -133,7 +133,7 @@ namespace NFSeStub
             return el == null ? null : el.Elements().FirstOrDefault(e => e.Name.LocalName == nome);
         }
 
-        public static XElement Desc(this XElement el, string nome)
+        public static XElement Descendente(this XElement el, string nome)
         {
             return el == null ? null : el.Descendants().FirstOrDefault(e => e.Name.LocalName == nome);
         }
@@ -164,7 +164,7 @@ namespace NFSeStub
             return d.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
         }
 
-        public static bool Data(string s, out DateTime data)
+        public static bool TentarLerData(string s, out DateTime data)
         {
             return DateTime.TryParse(s, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out data);
         }

@@ -87,7 +87,7 @@ namespace NFSeStub
         {
             var nsR = NsResposta(raiz.Name.Namespace);
             var nomeResposta = sincrono ? "EnviarLoteRpsSincronoResposta" : "EnviarLoteRpsResposta";
-            var elLote = raiz.Desc("LoteRps");
+            var elLote = raiz.Descendente("LoteRps");
             var numeroLote = elLote.Filho("NumeroLote").Texto();
             var cnpj = Cnpj(elLote.Filho("Cnpj") ?? elLote.Filho("CpfCnpj"));
             var listaRps = elLote.Filho("ListaRps").Filhos("Rps").ToList();
@@ -160,7 +160,7 @@ namespace NFSeStub
                     InscricaoMunicipal = inf.Filho("prest").Filho("IM").Texto(),
                     SerieRps = inf.Filho("serie").Texto(),
                     ValorServicos = Xml.Decimal(inf.Filho("valores").Filho("vServPrest").Filho("vServ").Texto()),
-                    Discriminacao = inf.Desc("xDescServ").Texto(),
+                    Discriminacao = inf.Descendente("xDescServ").Texto(),
                     CodigoMunicipio = inf.Filho("cLocEmi").Texto(),
                     Protocolo = lote.Protocolo,
                     NumeroLote = numeroLote,
@@ -169,7 +169,7 @@ namespace NFSeStub
                 var rotulo = idDps + ": ";
                 if (!int.TryParse(inf.Filho("nDPS").Texto(), out nota.NumeroRps))
                     lote.Erros.Add(new Mensagem("E11", rotulo + "número da DPS (nDPS) não informado ou inválido", "Informe nDPS"));
-                if (!Xml.Data(inf.Filho("dhEmi").Texto(), out nota.DataEmissaoRps))
+                if (!Xml.TentarLerData(inf.Filho("dhEmi").Texto(), out nota.DataEmissaoRps))
                     lote.Erros.Add(new Mensagem("E14", rotulo + "data de emissão da DPS (dhEmi) não informada ou inválida", "Informe dhEmi"));
                 if (nota.ValorServicos <= 0)
                     lote.Erros.Add(new Mensagem("E28", rotulo + "valor do serviço não informado", "Informe valores/vServPrest/vServ maior que zero"));
@@ -189,7 +189,7 @@ namespace NFSeStub
                 Log(string.Format("lote {0}, protocolo {1}: DPS {2} série {3}, prestador {4}, tomador {5} {6}, serviço {7} \"{8}\", vServ {9}, cClassTrib {10}: {11}",
                     numeroLote, lote.Protocolo, inf.Filho("nDPS").Texto(), inf.Filho("serie").Texto(), inf.Filho("prest").Filho("CNPJ").Texto(),
                     (inf.Filho("toma").Filho("CNPJ") ?? inf.Filho("toma").Filho("CPF")).Texto(), inf.Filho("toma").Filho("xNome").Texto(),
-                    inf.Desc("cTribNac").Texto(), inf.Desc("xDescServ").Texto(), inf.Desc("vServ").Texto(), inf.Desc("cClassTrib").Texto(),
+                    inf.Descendente("cTribNac").Texto(), inf.Descendente("xDescServ").Texto(), inf.Descendente("vServ").Texto(), inf.Descendente("cClassTrib").Texto(),
                     lote.Situacao == 4 ? "NFS-e " + nota.Numero + ", chave " + nota.ChaveAcesso : "não emitida (" + string.Join("; ", lote.Erros) + ")"));
             }
             return new XElement(ns + "EnviarLoteDpsResposta",
@@ -201,7 +201,7 @@ namespace NFSeStub
         private string Gerar(XElement raiz, string dados)
         {
             var nsR = NsResposta(raiz.Name.Namespace);
-            var rps = raiz.Filho("Rps") ?? raiz.Desc("Rps");
+            var rps = raiz.Filho("Rps") ?? raiz.Descendente("Rps");
             var erros = new List<Mensagem>();
             if (rps == null) erros.Add(new Mensagem("E160", "Arquivo em desacordo com o XML Schema: Rps não informado"));
             else VerificarAssinatura(dados, erros);
@@ -212,7 +212,7 @@ namespace NFSeStub
             var cnpj = Cnpj(inf.Filho("Prestador"));
             var lote = new LoteArmazenado { Protocolo = Armazem.NovoProtocolo(), NumeroLote = "", Cnpj = cnpj, DataRecebimento = DateTime.Now };
             Armazem.Lotes.Add(lote);
-            Processar(lote, new List<XElement> { rps }, inf.Filho("Prestador").Desc("InscricaoMunicipal").Texto());
+            Processar(lote, new List<XElement> { rps }, inf.Filho("Prestador").Descendente("InscricaoMunicipal").Texto());
             if (lote.Situacao != 4)
                 return Erro(nsR, "GerarNfseResposta", lote.Erros.ToArray());
             return new XElement(nsR + "GerarNfseResposta",
@@ -226,17 +226,17 @@ namespace NFSeStub
             foreach (var rps in listaRps)
             {
                 var inf = Inf(rps);
-                var id = inf.Desc("IdentificacaoRps");
+                var id = inf.Descendente("IdentificacaoRps");
                 var nota = new NotaArmazenada
                 {
                     Cnpj = Cnpj(inf.Filho("Prestador")) ?? lote.Cnpj,
-                    InscricaoMunicipal = inf.Filho("Prestador").Desc("InscricaoMunicipal").Texto() ?? inscricaoLote,
+                    InscricaoMunicipal = inf.Filho("Prestador").Descendente("InscricaoMunicipal").Texto() ?? inscricaoLote,
                     SerieRps = id.Filho("Serie").Texto(),
                     TipoRps = id.Filho("Tipo").Texto(),
-                    ValorServicos = Xml.Decimal(inf.Desc("ValorServicos").Texto()),
-                    Aliquota = Xml.Decimal(inf.Desc("Aliquota").Texto()),
-                    Discriminacao = inf.Desc("Discriminacao").Texto(),
-                    CodigoMunicipio = inf.Filho("Servico").Desc("CodigoMunicipio").Texto() ?? inf.Desc("CodigoMunicipio").Texto(),
+                    ValorServicos = Xml.Decimal(inf.Descendente("ValorServicos").Texto()),
+                    Aliquota = Xml.Decimal(inf.Descendente("Aliquota").Texto()),
+                    Discriminacao = inf.Descendente("Discriminacao").Texto(),
+                    CodigoMunicipio = inf.Filho("Servico").Descendente("CodigoMunicipio").Texto() ?? inf.Descendente("CodigoMunicipio").Texto(),
                     Protocolo = lote.Protocolo,
                     NumeroLote = lote.NumeroLote,
                     Rps = inf
@@ -244,7 +244,7 @@ namespace NFSeStub
                 var rotulo = "RPS " + id.Filho("Numero").Texto() + "/" + nota.SerieRps + ": ";
                 if (id == null || !int.TryParse(id.Filho("Numero").Texto(), out nota.NumeroRps))
                     lote.Erros.Add(new Mensagem("E11", rotulo + "número do RPS não informado ou inválido", "Informe IdentificacaoRps/Numero"));
-                if (!Xml.Data((inf.Filho("DataEmissao") ?? inf.Desc("DataEmissao")).Texto(), out nota.DataEmissaoRps))
+                if (!Xml.TentarLerData((inf.Filho("DataEmissao") ?? inf.Descendente("DataEmissao")).Texto(), out nota.DataEmissaoRps))
                     lote.Erros.Add(new Mensagem("E14", rotulo + "data de emissão do RPS não informada ou inválida", "Informe DataEmissao"));
                 if (nota.ValorServicos <= 0)
                     lote.Erros.Add(new Mensagem("E28", rotulo + "valor dos serviços não informado", "Informe Servico/Valores/ValorServicos maior que zero"));
@@ -307,8 +307,8 @@ namespace NFSeStub
         private string ConsultarRps(XElement raiz)
         {
             var nsR = NsResposta(raiz.Name.Namespace);
-            var id = raiz.Desc("IdentificacaoRps");
-            var cnpj = Cnpj(raiz.Desc("Prestador"));
+            var id = raiz.Descendente("IdentificacaoRps");
+            var cnpj = Cnpj(raiz.Descendente("Prestador"));
             int numero;
             int.TryParse(id.Filho("Numero").Texto(), out numero);
             var nota = Armazem.NotaPorRps(cnpj, numero, id.Filho("Serie").Texto());
@@ -321,17 +321,17 @@ namespace NFSeStub
         {
             var nsR = NsResposta(raiz.Name.Namespace);
             var nomeResposta = raiz.Name.LocalName.Replace("Envio", "Resposta");
-            var cnpj = Cnpj(raiz.Desc("Prestador"));
+            var cnpj = Cnpj(raiz.Descendente("Prestador"));
             IEnumerable<NotaArmazenada> notas = Armazem.Notas.Where(n => n.Cnpj == cnpj);
-            var numero = raiz.Desc("NumeroNfse").Texto();
-            var inicial = raiz.Desc("NumeroNfseInicial").Texto();
-            var final = raiz.Desc("NumeroNfseFinal").Texto();
+            var numero = raiz.Descendente("NumeroNfse").Texto();
+            var inicial = raiz.Descendente("NumeroNfseInicial").Texto();
+            var final = raiz.Descendente("NumeroNfseFinal").Texto();
             DateTime de, ate;
             if (!string.IsNullOrEmpty(numero))
                 notas = notas.Where(n => n.Numero == NumeroNota(numero));
             else if (!string.IsNullOrEmpty(inicial))
                 notas = notas.Where(n => n.Numero >= NumeroNota(inicial) && n.Numero <= (string.IsNullOrEmpty(final) ? NumeroNota(inicial) : NumeroNota(final)));
-            if (Xml.Data(raiz.Desc("DataInicial").Texto(), out de) && Xml.Data(raiz.Desc("DataFinal").Texto(), out ate))
+            if (Xml.TentarLerData(raiz.Descendente("DataInicial").Texto(), out de) && Xml.TentarLerData(raiz.Descendente("DataFinal").Texto(), out ate))
                 notas = notas.Where(n => n.DataEmissao.Date >= de.Date && n.DataEmissao.Date <= ate.Date);
             var lista = notas.ToList();
             if (lista.Count == 0)
@@ -344,10 +344,10 @@ namespace NFSeStub
         private string Cancelar(XElement raiz, string dados)
         {
             var nsR = NsResposta(raiz.Name.Namespace);
-            var inf = raiz.Desc("InfPedidoCancelamento") ?? raiz;
-            var idNfse = inf.Desc("IdentificacaoNfse") ?? inf;
-            var numeroTexto = idNfse.Filho("Numero").Texto() ?? inf.Desc("NumeroNfse").Texto();
-            var cnpj = Cnpj(idNfse) ?? Cnpj(raiz.Desc("Prestador"));
+            var inf = raiz.Descendente("InfPedidoCancelamento") ?? raiz;
+            var idNfse = inf.Descendente("IdentificacaoNfse") ?? inf;
+            var numeroTexto = idNfse.Filho("Numero").Texto() ?? inf.Descendente("NumeroNfse").Texto();
+            var cnpj = Cnpj(idNfse) ?? Cnpj(raiz.Descendente("Prestador"));
             var erros = new List<Mensagem>();
             if (string.IsNullOrEmpty(numeroTexto)) erros.Add(new Mensagem("E77", "Número da NFS-e não informado", "Informe IdentificacaoNfse/Numero"));
             else VerificarAssinatura(dados, erros);
@@ -361,7 +361,7 @@ namespace NFSeStub
 
             nota.Cancelada = true;
             nota.DataCancelamento = DateTime.Now;
-            nota.CodigoCancelamento = inf.Desc("CodigoCancelamento").Texto();
+            nota.CodigoCancelamento = inf.Descendente("CodigoCancelamento").Texto();
             Log("NFS-e " + nota.Numero + " do CNPJ " + nota.Cnpj + " cancelada");
             if (Versao1)
                 return new XElement(nsR + "CancelarNfseResposta",
@@ -498,14 +498,14 @@ namespace NFSeStub
 
         private LoteArmazenado LoteDoPrestador(XElement raiz)
         {
-            var lote = Armazem.Lote(raiz.Desc("Protocolo").Texto());
-            var cnpj = Cnpj(raiz.Desc("Prestador"));
+            var lote = Armazem.Lote(raiz.Descendente("Protocolo").Texto());
+            var cnpj = Cnpj(raiz.Descendente("Prestador"));
             return lote != null && (cnpj == null || cnpj == lote.Cnpj) ? lote : null;
         }
 
         private static Mensagem ProtocoloInexistente(XElement raiz)
         {
-            return new Mensagem("E86", "Número do protocolo de recebimento " + raiz.Desc("Protocolo").Texto() + " inexistente para o prestador", "Confira o protocolo devolvido na recepção do lote");
+            return new Mensagem("E86", "Número do protocolo de recebimento " + raiz.Descendente("Protocolo").Texto() + " inexistente para o prestador", "Confira o protocolo devolvido na recepção do lote");
         }
 
         private static void VerificarAssinatura(string dados, List<Mensagem> erros)
@@ -527,7 +527,7 @@ namespace NFSeStub
             if (el == null) return null;
             if (el.Name.LocalName == "Cnpj" || el.Name.LocalName == "Cpf") return Xml.SoDigitos(el.Value);
             var achado = el.Filho("Cnpj") ?? el.Filho("Cpf") ?? el.Filho("CpfCnpj").Filho("Cnpj") ?? el.Filho("CpfCnpj").Filho("Cpf")
-                         ?? el.Desc("Cnpj") ?? el.Desc("Cpf");
+                         ?? el.Descendente("Cnpj") ?? el.Descendente("Cpf");
             return achado == null ? null : Xml.SoDigitos(achado.Value);
         }
 

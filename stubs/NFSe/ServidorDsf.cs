@@ -96,7 +96,7 @@ namespace NFSeStub
                 var rotulo = "RPS " + rps.Filho("NumeroRPS").Texto() + ": ";
                 if (!int.TryParse(rps.Filho("NumeroRPS").Texto(), out nota.NumeroRps))
                     erros.Add(new Mensagem("10", rotulo + "NumeroRPS não informado ou inválido"));
-                if (!Xml.Data(rps.Filho("DataEmissaoRPS").Texto(), out nota.DataEmissaoRps))
+                if (!Xml.TentarLerData(rps.Filho("DataEmissaoRPS").Texto(), out nota.DataEmissaoRps))
                     erros.Add(new Mensagem("11", rotulo + "DataEmissaoRPS inválida"));
                 if (nota.ValorServicos <= 0)
                     erros.Add(new Mensagem("12", rotulo + "valor dos serviços não informado"));
@@ -175,7 +175,7 @@ namespace NFSeStub
             var cnpj = Xml.SoDigitos(cab.Filho("CPFCNPJRemetente").Texto());
             var achadas = new List<NotaArmazenada>();
             var erros = new List<Mensagem>();
-            foreach (var rps in raiz.Desc("RPSConsulta").Filhos("RPS"))
+            foreach (var rps in raiz.Descendente("RPSConsulta").Filhos("RPS"))
             {
                 int numero;
                 int.TryParse(rps.Filho("NumeroRPS").Texto(), out numero);
@@ -183,7 +183,7 @@ namespace NFSeStub
                 if (n == null) erros.Add(new Mensagem("30", "RPS " + rps.Filho("NumeroRPS").Texto() + " não encontrado para o remetente " + cnpj));
                 else achadas.Add(n);
             }
-            foreach (var nota in raiz.Desc("NotaConsulta").Filhos("Nota"))
+            foreach (var nota in raiz.Descendente("NotaConsulta").Filhos("Nota"))
             {
                 int numero;
                 int.TryParse(nota.Filho("NumeroNota").Texto(), out numero);
@@ -213,7 +213,7 @@ namespace NFSeStub
             var inscricao = cab.Filho("InscricaoPrestador").Texto();
             DateTime de, ate;
             var erros = new List<Mensagem>();
-            if (!Xml.Data(cab.Filho("dtInicio").Texto(), out de) || !Xml.Data(cab.Filho("dtFim").Texto(), out ate))
+            if (!Xml.TentarLerData(cab.Filho("dtInicio").Texto(), out de) || !Xml.TentarLerData(cab.Filho("dtFim").Texto(), out ate))
             {
                 erros.Add(new Mensagem("40", "Período (dtInicio/dtFim) não informado ou inválido"));
                 de = ate = DateTime.MinValue;

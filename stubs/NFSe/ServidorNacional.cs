@@ -68,7 +68,7 @@ namespace NFSeStub
                 return ErroEmissao(400, idDps, "E0120", "Prestador (prest/CNPJ ou prest/CPF) não informado");
             if (!int.TryParse(inf.Element(N + "nDPS")?.Value, out nDps))
                 return ErroEmissao(400, idDps, "E0008", "Número da DPS (nDPS) não informado ou inválido");
-            if (!Xml.Data(inf.Element(N + "dhEmi")?.Value, out dhEmi))
+            if (!Xml.TentarLerData(inf.Element(N + "dhEmi")?.Value, out dhEmi))
                 return ErroEmissao(400, idDps, "E0010", "Data e hora de emissão (dhEmi) inválida");
             if (vServ <= 0)
                 return ErroEmissao(400, idDps, "E0422", "Valor do serviço (valores/vServPrest/vServ) deve ser maior que zero");

@@ -84,7 +84,7 @@ namespace NFSeStub
                     erros.Add(new Mensagem("1102", rotulo + "InscricaoPrestador não informada"));
                 if (string.IsNullOrEmpty(rps.Filho("Assinatura").Texto()))
                     erros.Add(new Mensagem("1103", rotulo + "Assinatura do RPS não informada"));
-                if (!Xml.Data(rps.Filho("DataEmissao").Texto(), out nota.DataEmissaoRps))
+                if (!Xml.TentarLerData(rps.Filho("DataEmissao").Texto(), out nota.DataEmissaoRps))
                     erros.Add(new Mensagem("1104", rotulo + "DataEmissao inválida"));
                 if (nota.ValorServicos <= 0)
                     erros.Add(new Mensagem("1105", rotulo + "ValorServicos não informado"));
