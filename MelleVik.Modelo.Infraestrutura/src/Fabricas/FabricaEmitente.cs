@@ -8,11 +8,10 @@ namespace MelleVik.Modelo.Infraestrutura.Fabricas
         public Emitente ObterEntidade()
         {
             // New issuers always start at VersaoSchema.Versao310.
-            var e = new Emitente
+            return new Emitente
             {
                 VersaoSchema = VersaoSchema.Versao310
             };
-            return e;
         }
     }
 }

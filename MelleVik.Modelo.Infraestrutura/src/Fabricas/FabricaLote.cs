@@ -8,8 +8,7 @@ namespace MelleVik.Modelo.Infraestrutura.Fabricas
         public Lote ObterEntidade()
         {
             // New batches always start in the Criado status.
-            var e = new Lote { StatusLote = StatusLote.Criado };
-            return e;
+            return new Lote { StatusLote = StatusLote.Criado };
         }
     }
 }

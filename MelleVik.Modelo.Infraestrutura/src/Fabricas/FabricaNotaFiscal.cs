@@ -8,8 +8,7 @@ namespace MelleVik.Modelo.Infraestrutura.Fabricas
         public NotaFiscal ObterEntidade()
         {
             // New invoices always start in the Criada status.
-            var e = new NotaFiscal { StatusNota = StatusNota.Criada };
-            return e;
+            return new NotaFiscal { StatusNota = StatusNota.Criada };
         }
     }
 }

@@ -9,12 +9,11 @@ namespace MelleVik.Modelo.Infraestrutura.Fabricas
         {
             // Both the environment and the service type start at Nenhum, so nothing is selected
             // yet.
-            var ws = new WebService
+            return new WebService
                          {
                              TipoAmbiente = TipoAmbiente.Nenhum,
                              TipoWebService = TipoWebService.Nenhum
                          };
-            return ws;
         }
     }
 }
