@@ -17,17 +17,14 @@ namespace MelleVik.Aplicacao.ServicoWCF
         }				
         
         public string ExtraiDado(string marcador, string textoInicial, string textoFinal) {
-            string tk = marcador; //  "CNPJCPF";
-            string tagI = textoInicial;  // "TextContent";
-            string tagF = textoFinal;  // "Segment";
             string retornaTexto = "";
             string _paginaOrigem = "";
             try
             {
-                int indexStart = _pagina.IndexOf(tk);
+                int indexStart = _pagina.IndexOf(marcador);
                 if (indexStart == -1)
                     return "";
-                _paginaOrigem = _pagina.Substring(indexStart + tk.Length);			    // __________________Localiza a tk
+                _paginaOrigem = _pagina.Substring(indexStart + marcador.Length);			    // __________________Localiza o marcador
 
                 if (_paginaOrigem.Length > 0)
                 {
@@ -50,17 +47,15 @@ namespace MelleVik.Aplicacao.ServicoWCF
 
         public string ExtraiDadoAteTextoFinal( string marcador, string textoFinal) 
         {
-            string tagF = textoFinal;
-            string tk = marcador;
             string retornaTexto = "";
             string _paginaOrigem = "";
             try
             {
-                int indexStart = _pagina.IndexOf(tk);
+                int indexStart = _pagina.IndexOf(marcador);
                 // When marcador is absent nothing is consumed and "" is returned.
                 if (indexStart != -1)
                 {
-                    _paginaOrigem = _pagina.Substring(_pagina.IndexOf(tk) + tk.Length);			// __________________Localiza a tk
+                    _paginaOrigem = _pagina.Substring(_pagina.IndexOf(marcador) + marcador.Length);			// __________________Localiza o marcador
                     if (_paginaOrigem.Length > 0)
                     {
                         _pagina = _paginaOrigem;

@@ -12,8 +12,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
         {
             System.Text.Encoding utf8 = Encoding.UTF8;
             byte[] bytes = utf8.GetBytes(mensagem);
-            string msg = utf8.GetString(bytes);
-            return msg;
+            return utf8.GetString(bytes);
         }
 
         public string ConverterCaractersEspeciais(string valor)

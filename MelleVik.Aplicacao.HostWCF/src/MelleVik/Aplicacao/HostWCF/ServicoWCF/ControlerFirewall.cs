@@ -21,8 +21,7 @@ namespace MelleVik.Aplicacao.HostWCF.ServicoWCF
             {
 
                 INetFwMgr fwMgr = GetFirewallManager();
-                bool firewallEnabled  = fwMgr.LocalPolicy.CurrentProfile.FirewallEnabled;
-                return firewallEnabled;
+                return fwMgr.LocalPolicy.CurrentProfile.FirewallEnabled;
             }
             catch (Exception )
             {
