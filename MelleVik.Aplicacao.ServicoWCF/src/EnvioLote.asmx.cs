@@ -343,7 +343,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
                         where x.TipoEmissao == (int)TipoEmissao.CONTIGENCIA_EPEC
                         select x;
 
-            return (lista.Count() > 0) ? true : false;
+            return lista.Any();
         }
 
         private bool VerificarEmissaoNotaFS(Lote lote)
@@ -352,7 +352,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
                         where x.TipoEmissao == (int)TipoEmissao.CONTIGENCIA_SCAN || x.TipoEmissao == (int)TipoEmissao.CONTIGENCIA_FORMULARIO_SEGURANCA_SVRS
                         select x;
 
-            return (lista.Count() > 0) ? true : false;
+            return lista.Any();
         }
 
         private void ProcessarEnvioNotaEPEC()
