@@ -166,7 +166,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
                     try
                     {
                         // Atualiza somente quando o cancelamento foi aceito
-                        if (!(retorno.Cstat != 135 && retorno.Cstat != 136 && retorno.Cstat != 155 && retorno.Cstat != 151) || retorno.Cstat == 128)
+                        if (!(retorno.Cstat != RetornoCancelamento.StatusCancelado && retorno.Cstat != RetornoCancelamento.StatusCanceladoForaPrazo && retorno.Cstat != RetornoCancelamento.CancelamentoHomologadoForaPrazo && retorno.Cstat != RetornoCancelamento.StatusCanceladoEventoForaPrazo) || retorno.Cstat == RetornoCancelamento.StatusLoteEventoProcessado)
                         {
                             // Atualiza os dados da nota fiscal e do lote.
                             AtualizaLote.AtualizaNota(this.notaFiscal, retorno);

@@ -315,7 +315,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
                     try
                     {
                         // Verifica se o retorno é de sucesso para salvar o evento na nota
-                        if (result.CStat == 135 || result.CStat == 136 || result.CStat == 128)
+                        if (result.CStat == RetornoEnvioEventoNFe.StatusRegistradoVinculado || result.CStat == RetornoEnvioEventoNFe.StatusRegistradoNaoVinculado || result.CStat == RetornoEnvioEventoNFe.StatusLoteEventoProcessado)
                         {
                             // Atualiza os dados da nota fiscal e do lote
                             AtualizaLote.AtualizaNota(notaFiscal, result);

@@ -373,7 +373,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
                 var recepcaoEPEC = new RecepcaoEPEC(loteASalvar, tipoAmbiente, webServiceEnvio.URL, new CertificadoX509().ObterCertificadoX509(certificado), emitente, proxy, xmlASalvar);
                 var retornoRecepcao = recepcaoEPEC.EnviarEPEC();
 
-                if (retornoRecepcao.Cstat != 124 && retornoRecepcao.Cstat != 136)
+                if (retornoRecepcao.Cstat != RecepcaoEPEC.EPECAutorizado && retornoRecepcao.Cstat != RecepcaoEPEC.EPECRegistrado)
                 {
                     throw new ServicoException("Não foi possível enviar o lote em EPEC - " + retornoRecepcao.Mensagem);
                 }

@@ -95,7 +95,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
                 // obter o retorno da chamada ao webservice
                 var retorno = string.Empty;
 
-                if (tipoAmbiente == 2)
+                if (tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     var _wsGNRELote = new Sefaz.GnreEnvioLoteHomologacao.GnreLoteRecepcao
                     {
@@ -174,7 +174,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
                 // obter o retorno da chamada ao webservice
                 var retorno = string.Empty;
 
-                if (tipoAmbiente == 2)
+                if (tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     var _wsGNRELote = new Sefaz.GnreConsultaGuiasHomologacao.GnreResultadoLote
                     {
@@ -245,7 +245,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
                 // obter o retorno da chamada ao webservice
                 var retorno = string.Empty;
 
-                if (tipoAmbiente == 2)
+                if (tipoAmbiente == (int)TipoAmbiente.Homologacao)
                 {
                     var _wsGNRELote = new Sefaz.GnreConfigUFHomologacao.GnreConfigUF();
                     var _gnreCabec = new Sefaz.GnreConfigUFHomologacao.gnreCabecMsg();
