@@ -1415,10 +1415,9 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
 
                 // The list is matched in the nfse namespace or unqualified, while its children
                 // and their fields are in the nfse namespace.
-                if (xRoot.Element(XName.Get("ListaMensagemRetorno", tiposComplexos)) != null || xRoot.Element("ListaMensagemRetorno") != null)
+                var listaMensagemRetorno = xRoot.Element(XName.Get("ListaMensagemRetorno", tiposComplexos)) ?? xRoot.Element("ListaMensagemRetorno");
+                if (listaMensagemRetorno != null)
                 {
-                    var listaMensagemRetorno = xRoot.Element(XName.Get("ListaMensagemRetorno", tiposComplexos)) ?? xRoot.Element("ListaMensagemRetorno");
-
                     var mensagensRetorno = listaMensagemRetorno.Elements(XName.Get("MensagemRetorno", tiposComplexos));
                     if (mensagensRetorno != null)
                     {
