@@ -1,5 +1,6 @@
 using MelleVik.Modelo.Entidades;
 using System;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
@@ -11,6 +12,9 @@ namespace MelleVik.Aplicacao.NFSe
 {
     public class UtilNFSe
     {
+        // Reads the unified XML's amounts once their '.' is replaced by ',', whatever the process culture.
+        internal static readonly NumberFormatInfo FormatoDecimalVirgula = new NumberFormatInfo { NumberDecimalSeparator = ",", NumberGroupSeparator = "." };
+
         //Define o protocolo de segurança padrão, de um sistema sem protocolo próprio
         public SecurityProtocolType DefinirProtocoloSegurancaNFSe()
         {

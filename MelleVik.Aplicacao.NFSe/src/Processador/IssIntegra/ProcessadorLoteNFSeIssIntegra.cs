@@ -424,23 +424,22 @@ namespace MelleVik.Aplicacao.NFSe.Processador.IssIntegra
             // Dots are turned into commas and parsed with a fixed comma decimal separator, so
             // "1500.50" reads as 1500.50 whatever the current culture. A missing element
             // or failed parse gives 0.
-            var formatoValor = new NumberFormatInfo { NumberDecimalSeparator = ",", NumberGroupSeparator = "." };
-            _ = decimal.TryParse(elValores.Element(XName.Get("ValorServicos", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, formatoValor, out var valorServicos);
-            _ = decimal.TryParse(elValores.Element(XName.Get("ValorDeducoes", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, formatoValor, out var valorDeducoes);
-            _ = decimal.TryParse(elValores.Element(XName.Get("ValorPis", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, formatoValor, out var valorPis);
-            _ = decimal.TryParse(elValores.Element(XName.Get("ValorCofins", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, formatoValor, out var valorCofins);
-            _ = decimal.TryParse(elValores.Element(XName.Get("ValorInss", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, formatoValor, out var valorInss);
-            _ = decimal.TryParse(elValores.Element(XName.Get("ValorIr", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, formatoValor, out var valorIr);
-            _ = decimal.TryParse(elValores.Element(XName.Get("ValorCsll", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, formatoValor, out var valorCsll);
-            _ = decimal.TryParse(elValores.Element(XName.Get("ValorIss", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, formatoValor, out var valorIss);
+            _ = decimal.TryParse(elValores.Element(XName.Get("ValorServicos", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out var valorServicos);
+            _ = decimal.TryParse(elValores.Element(XName.Get("ValorDeducoes", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out var valorDeducoes);
+            _ = decimal.TryParse(elValores.Element(XName.Get("ValorPis", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out var valorPis);
+            _ = decimal.TryParse(elValores.Element(XName.Get("ValorCofins", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out var valorCofins);
+            _ = decimal.TryParse(elValores.Element(XName.Get("ValorInss", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out var valorInss);
+            _ = decimal.TryParse(elValores.Element(XName.Get("ValorIr", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out var valorIr);
+            _ = decimal.TryParse(elValores.Element(XName.Get("ValorCsll", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out var valorCsll);
+            _ = decimal.TryParse(elValores.Element(XName.Get("ValorIss", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out var valorIss);
             // These Ixvinia_ amounts are read from Servico itself, not from Valores.
-            _ = decimal.TryParse(elServico.Element(XName.Get("Ixvinia_ValorIssRetido", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, formatoValor, out var Ixvinia_ValorIssRetido);
-            _ = decimal.TryParse(elValores.Element(XName.Get("OutrasRetencoes", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, formatoValor, out var outrasRetencoes);
-            _ = decimal.TryParse(elServico.Element(XName.Get("Ixvinia_BaseCalculo", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, formatoValor, out var Ixvinia_BaseCalculo);
-            _ = decimal.TryParse(elServico.Element(XName.Get("Ixvinia_ValorLiquidoNfse", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, formatoValor, out var Ixvinia_ValorLiquidoNfse);
-            _ = decimal.TryParse(elValores.Element(XName.Get("DescontoIncondicionado", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, formatoValor, out var descontoIncondicionado);
-            _ = decimal.TryParse(elValores.Element(XName.Get("DescontoCondicionado", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, formatoValor, out var descontoCondicionado);
-            _ = decimal.TryParse(elValores.Element(XName.Get("Aliquota", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, formatoValor, out var aliquotaPontos);
+            _ = decimal.TryParse(elServico.Element(XName.Get("Ixvinia_ValorIssRetido", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out var Ixvinia_ValorIssRetido);
+            _ = decimal.TryParse(elValores.Element(XName.Get("OutrasRetencoes", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out var outrasRetencoes);
+            _ = decimal.TryParse(elServico.Element(XName.Get("Ixvinia_BaseCalculo", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out var Ixvinia_BaseCalculo);
+            _ = decimal.TryParse(elServico.Element(XName.Get("Ixvinia_ValorLiquidoNfse", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out var Ixvinia_ValorLiquidoNfse);
+            _ = decimal.TryParse(elValores.Element(XName.Get("DescontoIncondicionado", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out var descontoIncondicionado);
+            _ = decimal.TryParse(elValores.Element(XName.Get("DescontoCondicionado", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out var descontoCondicionado);
+            _ = decimal.TryParse(elValores.Element(XName.Get("Aliquota", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out var aliquotaPontos);
 
             sbServico.AppendLine("<Servico>");
             sbServico.AppendLine("<Valores>");

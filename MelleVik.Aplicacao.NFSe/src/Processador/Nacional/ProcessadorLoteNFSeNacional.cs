@@ -33,8 +33,6 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Nacional
         private string _xmlEnvio;
         private string _mensagemErro;
 
-        private static readonly NumberFormatInfo _formatoDecimal = new NumberFormatInfo { NumberDecimalSeparator = ",", NumberGroupSeparator = "." };
-
         #endregion
 
         #region Propriedades
@@ -572,23 +570,23 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Nacional
             // Each decimal source value has its point turned into a comma and is parsed with a
             // comma as the decimal separator. A missing or unparsable value leaves 0.
             int.TryParse(elValores.Element(XName.Get("Ixvinia_PisCofinsRet", xmlnsHost))?.Value, out int tpRetPisCofins);
-            decimal.TryParse(elValores.Element(XName.Get("DescontoIncondicionado", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal vDescIncond);
-            decimal.TryParse(elValores.Element(XName.Get("DescontoCondicionado", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal vDescCond);
-            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_BasePisCofins", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal vBCPisCofins);
-            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_BasePisCofins_Escriturado", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal vBCPisCofins_Esc);
-            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_AliqPis", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal pAliqPis);
-            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_AliqPis_Escriturado", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal pAliqPis_Esc);
-            decimal.TryParse(elValores.Element(XName.Get("ValorPis", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal valorPis);
-            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_ValorPis_Escriturado", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal valorPis_Esc);
-            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_AliqCofins", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal pAliqCofins);
-            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_AliqCofins_Escriturado", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal pAliqCofins_Esc);
-            decimal.TryParse(elValores.Element(XName.Get("ValorCofins", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal valorCofins);
-            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_ValorCofins_Escriturado", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal valorCofins_Esc);
-            decimal.TryParse(elValores.Element(XName.Get("ValorInss", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal valorInss);
-            decimal.TryParse(elValores.Element(XName.Get("ValorIr", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal valorIr);
-            decimal.TryParse(elValores.Element(XName.Get("ValorCsll", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal valorCsll);
-            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_ValorCsll_Escriturado", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal valorCsll_Esc);
-            decimal.TryParse(elValores.Element(XName.Get("Aliquota", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal pAliqIss);
+            decimal.TryParse(elValores.Element(XName.Get("DescontoIncondicionado", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out decimal vDescIncond);
+            decimal.TryParse(elValores.Element(XName.Get("DescontoCondicionado", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out decimal vDescCond);
+            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_BasePisCofins", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out decimal vBCPisCofins);
+            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_BasePisCofins_Escriturado", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out decimal vBCPisCofins_Esc);
+            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_AliqPis", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out decimal pAliqPis);
+            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_AliqPis_Escriturado", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out decimal pAliqPis_Esc);
+            decimal.TryParse(elValores.Element(XName.Get("ValorPis", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out decimal valorPis);
+            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_ValorPis_Escriturado", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out decimal valorPis_Esc);
+            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_AliqCofins", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out decimal pAliqCofins);
+            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_AliqCofins_Escriturado", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out decimal pAliqCofins_Esc);
+            decimal.TryParse(elValores.Element(XName.Get("ValorCofins", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out decimal valorCofins);
+            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_ValorCofins_Escriturado", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out decimal valorCofins_Esc);
+            decimal.TryParse(elValores.Element(XName.Get("ValorInss", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out decimal valorInss);
+            decimal.TryParse(elValores.Element(XName.Get("ValorIr", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out decimal valorIr);
+            decimal.TryParse(elValores.Element(XName.Get("ValorCsll", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out decimal valorCsll);
+            decimal.TryParse(elValores.Element(XName.Get("Ixvinia_ValorCsll_Escriturado", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out decimal valorCsll_Esc);
+            decimal.TryParse(elValores.Element(XName.Get("Aliquota", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out decimal pAliqIss);
             // A source IssRetido of 1 becomes tpRetISSQN 2. Any other value, including a missing
             // or unparsable one, becomes 1.
             int.TryParse(elServico.Element(XName.Get("IssRetido", xmlnsHost))?.Value, out int tpRetIssqn);
@@ -601,16 +599,16 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Nacional
 
             if (vTotTrib != null)
             {
-                decimal.TryParse(vTotTrib.Element(XName.Get("Ixvinia_vTotTribFed", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out vTotTribFed);
-                decimal.TryParse(vTotTrib.Element(XName.Get("Ixvinia_vTotTribEst", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out vTotTribEst);
-                decimal.TryParse(vTotTrib.Element(XName.Get("Ixvinia_vTotTribMun", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out vTotTribMun);
+                decimal.TryParse(vTotTrib.Element(XName.Get("Ixvinia_vTotTribFed", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out vTotTribFed);
+                decimal.TryParse(vTotTrib.Element(XName.Get("Ixvinia_vTotTribEst", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out vTotTribEst);
+                decimal.TryParse(vTotTrib.Element(XName.Get("Ixvinia_vTotTribMun", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out vTotTribMun);
             }
                 
             if (pTotTrib != null)
             {
-                decimal.TryParse(pTotTrib.Element(XName.Get("Ixvinia_pTotTribFed", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out pTotTribFed);
-                decimal.TryParse(pTotTrib.Element(XName.Get("Ixvinia_pTotTribEst", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out pTotTribEst);
-                decimal.TryParse(pTotTrib.Element(XName.Get("Ixvinia_pTotTribMun", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out pTotTribMun);
+                decimal.TryParse(pTotTrib.Element(XName.Get("Ixvinia_pTotTribFed", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out pTotTribFed);
+                decimal.TryParse(pTotTrib.Element(XName.Get("Ixvinia_pTotTribEst", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out pTotTribEst);
+                decimal.TryParse(pTotTrib.Element(XName.Get("Ixvinia_pTotTribMun", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out pTotTribMun);
             }
                 
             #endregion
@@ -651,7 +649,7 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Nacional
             string cLocIncidencia = elServico.Element(XName.Get("MunicipioIncidencia", xmlnsHost))?.Value;
             XElement elEndPrestador = elPrestador.Element(XName.Get("Ixvinia_EnderecoPrestador", xmlnsHost));
             string cMunPrestador = elEndPrestador.Element(XName.Get("Ixvinia_CodMunicipio", xmlnsHost))?.Value;
-            decimal.TryParse(elServico.Element(XName.Get("Ixvinia_ValorIssRetido", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, _formatoDecimal, out decimal valorIssRetido);
+            decimal.TryParse(elServico.Element(XName.Get("Ixvinia_ValorIssRetido", xmlnsHost))?.Value.Replace('.', ','), NumberStyles.Number, UtilNFSe.FormatoDecimalVirgula, out decimal valorIssRetido);
 
             // && binds tighter than ||. pAliq is written when the rate and the retained ISS are
             // both positive, and also either the provider's Simples option is "3" or the incidence
