@@ -417,14 +417,14 @@ namespace MelleVik.Aplicacao.NFSe.Schema
             // Every national schema declares this one namespace; only the signature schema uses a
             // different one.
             string uri = @"http://www.sped.fazenda.gov.br/nfse";
-            string xsdRPS = "MelleVik.Applicacao.NFSe.Schema.Nacional.SchemasV100.DPS_v1.00.xsd";
-            string xsdEvento = "MelleVik.Applicacao.NFSe.Schema.Nacional.SchemasV100.evento_v1.00.xsd";
-            string xsdnfse = "MelleVik.Applicacao.NFSe.Schema.Nacional.SchemasV100.NFSe_v1.00.xsd";
-            string xsdCancelarNFSe = "MelleVik.Applicacao.NFSe.Schema.Nacional.SchemasV100.pedRegEvento_v1.00.xsd";
-            string xsdtipoComplexos = "MelleVik.Applicacao.NFSe.Schema.Nacional.SchemasV100.tiposComplexos_v1.00.xsd";
-            string xsdTipoEventos = "MelleVik.Applicacao.NFSe.Schema.Nacional.SchemasV100.tiposEventos_v1.00.xsd";
-            string xsdTiposSimples = "MelleVik.Applicacao.NFSe.Schema.Nacional.SchemasV100.tiposSimples_v1.00.xsd";
-            string xmldsig_coreSchema = "MelleVik.Applicacao.NFSe.Schema.Nacional.SchemasV100.xmldsig-core-schema_v1.00.xsd";
+            string xsdRPS = "MelleVik.Aplicacao.NFSe.Schema.Nacional.SchemasV100.DPS_v1.00.xsd";
+            string xsdEvento = "MelleVik.Aplicacao.NFSe.Schema.Nacional.SchemasV100.evento_v1.00.xsd";
+            string xsdnfse = "MelleVik.Aplicacao.NFSe.Schema.Nacional.SchemasV100.NFSe_v1.00.xsd";
+            string xsdCancelarNFSe = "MelleVik.Aplicacao.NFSe.Schema.Nacional.SchemasV100.pedRegEvento_v1.00.xsd";
+            string xsdtipoComplexos = "MelleVik.Aplicacao.NFSe.Schema.Nacional.SchemasV100.tiposComplexos_v1.00.xsd";
+            string xsdTipoEventos = "MelleVik.Aplicacao.NFSe.Schema.Nacional.SchemasV100.tiposEventos_v1.00.xsd";
+            string xsdTiposSimples = "MelleVik.Aplicacao.NFSe.Schema.Nacional.SchemasV100.tiposSimples_v1.00.xsd";
+            string xmldsig_coreSchema = "MelleVik.Aplicacao.NFSe.Schema.Nacional.SchemasV100.xmldsig-core-schema_v1.00.xsd";
             string xmldsig_core = "http://www.w3.org/2000/09/xmldsig#";
 
             Stream stream_xsdRPS= Assembly.GetExecutingAssembly().GetManifestResourceStream(xsdRPS);
