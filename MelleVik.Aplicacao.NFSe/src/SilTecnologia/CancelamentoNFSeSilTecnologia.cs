@@ -304,7 +304,7 @@ namespace MelleVik.Aplicacao.NFSe.SilTecnologia
                         string _mensagem = mensagemRetorno.Element(XName.Get("Mensagem"))?.Value;
                         string _correcao = mensagemRetorno.Element(XName.Get("Correcao"))?.Value;
 
-                        oRetorno.MensagemRetorno += $"Código: {_codigo} - Mensagem: {_mensagem.Trim()} - Correção: {_correcao.Trim()}";
+                        oRetorno.MensagemRetorno += $"Código: {_codigo} - Mensagem: {_mensagem?.Trim()} - Correção: {_correcao?.Trim()}";
                     }
 
                     return oRetorno;
