@@ -24,10 +24,9 @@ namespace MelleVik.Danfe.Utils
             var nfIdentificacaoNF = dsNFSeDanfe.IdentificacaoNF.NewIdentificacaoNFRow();
             nfIdentificacaoNF.IdNotaFiscal = e.IdNotaFiscal.ToString();
             var numero = TratarCampo(elNfse.Element(XName.Get("Numero", xmlns)), TipoCampo.NumeroInteiro);
-            // Keeps only the last nine characters, e.g. "202300000000123" becomes "000000123". The
-            // value must be at least nine characters long, or Substring throws
-            // ArgumentOutOfRangeException.
-            numero = numero.Substring(numero.Length - 9);
+            // Keeps only the last nine characters, e.g. "202300000000123" becomes "000000123". A
+            // shorter value is kept as it is.
+            if (numero.Length > 9) numero = numero.Substring(numero.Length - 9);
             int.TryParse(numero, out var _numero);
             // The custom "#" format drops leading zeros and turns zero into an empty string. So
             // "000000123" prints as "123", and an unparsable number (TryParse leaves 0) prints as
@@ -145,7 +144,7 @@ namespace MelleVik.Danfe.Utils
             var nfTomador = dsNFSeDanfe.Tomador.NewTomadorRow();
             nfTomador.IdNotaFiscal = e.IdNotaFiscal.ToString();
             nfTomador.RazaoSocial = TratarCampo(eltomador.Element(XName.Get("RazaoSocial", xmlns)), TipoCampo.Texto);
-            nfTomador.InscricaoMunicipal = TratarCampo(elIdTomador.Element(XName.Get("InscricaoMunicipal", xmlns)), TipoCampo.Texto);
+            nfTomador.InscricaoMunicipal = TratarCampo(elIdTomador?.Element(XName.Get("InscricaoMunicipal", xmlns)), TipoCampo.Texto);
 
             // When CodigoTomador is set, it is trimmed and appended after the name, e.g. "ACME -
             // 42)".
