@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Xml.Linq;
@@ -154,7 +155,7 @@ namespace MelleVik.Aplicacao.NFSe.DSF
                 }
                 else
                 {
-                    if (nodeNotas == null)
+                    if (nodeNotas == null || !nodeNotas.Elements().Any(e => e.Name.LocalName == "Nota"))
                     {
                         retorno.MensagemRetorno =
                             $"Nenhma nota encontrada para o CNPJ {_emitente.CNPJ.FormatarCNPJ()} e Inscrição Municipal {_emitente.InscricaoMunicipal} no período solicitado";
