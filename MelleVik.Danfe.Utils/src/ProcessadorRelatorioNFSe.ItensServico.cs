@@ -868,13 +868,13 @@ namespace MelleVik.Danfe.Utils
 		{
 			var row = this.dsNFSeDanfe.Tomador.NewTomadorRow();
 			var elIdentificacaoTomador = dados.elTomador.Element(XName.Get("IdentificacaoTomador", xmlnsHost));
-			var elCpfCnpj = elIdentificacaoTomador.Element(XName.Get("CpfCnpj", xmlnsHost));
+			var elCpfCnpj = elIdentificacaoTomador?.Element(XName.Get("CpfCnpj", xmlnsHost));
 			var elEndereco = dados.elTomador.Element(XName.Get("Endereco", xmlnsHost));
 			var elContato = dados.elTomador.Element(XName.Get("Contato", xmlnsHost));
 
 			row.IdNotaFiscal = dados.IdNotaFiscal.ToString();
 			row.RazaoSocial = TratarCampo(dados.elTomador.Element(XName.Get("RazaoSocial", xmlnsHost)), TipoCampo.Texto);
-			row.InscricaoMunicipal = TratarCampo(elIdentificacaoTomador.Element(XName.Get("InscricaoMunicipal", xmlnsHost)), TipoCampo.Texto);
+			row.InscricaoMunicipal = TratarCampo(elIdentificacaoTomador?.Element(XName.Get("InscricaoMunicipal", xmlnsHost)), TipoCampo.Texto);
 			row.Endereco = TratarCampo(elEndereco.Element(XName.Get("Endereco", xmlnsHost)), TipoCampo.Texto);
 			row.Numero = TratarCampo(elEndereco.Element(XName.Get("Numero", xmlnsHost)), TipoCampo.Texto);
 			row.Complemento = TratarCampo(elEndereco.Element(XName.Get("Complemento", xmlnsHost)), TipoCampo.Texto);
@@ -883,13 +883,12 @@ namespace MelleVik.Danfe.Utils
 			row.Cep = TratarCampo(elEndereco.Element(XName.Get("Cep", xmlnsHost)), TipoCampo.NumeroInteiro, "D8", "##.###-###");
 			row.Uf = TratarCampo(elEndereco.Element(XName.Get("Uf", xmlnsHost)), TipoCampo.Texto);
 
-			// Cpf takes precedence when both are present. IdentificacaoTomador, CpfCnpj and
-			// Endereco must exist, because they are dereferenced without a check. Only Contato is
-			// optional.
-			if (elCpfCnpj.Element(XName.Get("Cpf", xmlnsHost)) != null)
-				row.CNPJ_CPF = TratarCampo(elCpfCnpj.Element(XName.Get("Cpf", xmlnsHost)), TipoCampo.NumeroInteiro, "D11", "###.###.###-##");
+			// Cpf takes precedence when both are present. Endereco must exist, because it is
+			// dereferenced without a check. IdentificacaoTomador and Contato are optional.
+			if (elCpfCnpj?.Element(XName.Get("Cpf", xmlnsHost)) != null)
+				row.CNPJ_CPF = TratarCampo(elCpfCnpj?.Element(XName.Get("Cpf", xmlnsHost)), TipoCampo.NumeroInteiro, "D11", "###.###.###-##");
 			else
-				row.CNPJ_CPF = TratarCampo(elCpfCnpj.Element(XName.Get("Cnpj", xmlnsHost)), TipoCampo.NumeroInteiro, "D14", "##.###.###/####-##");
+				row.CNPJ_CPF = TratarCampo(elCpfCnpj?.Element(XName.Get("Cnpj", xmlnsHost)), TipoCampo.NumeroInteiro, "D14", "##.###.###/####-##");
 
 			if (elContato != null)
 			{

@@ -108,14 +108,14 @@ namespace MelleVik.Tests.Relatorios
         public void PreVisualizacaoDoLoteSaiComRpsTomadorEValores()
         {
             Amostras.EmPortugues();
-            var pdf = new IxviniaServicoNFe2().NFSeVisualizarPreNota("20304050000170",
+            var xml =
 @"<Ixvinia_PreVisualizacao xmlns=""http://www.ixvinia.com.br/HostNFe""><Ixvinia_Identificacao /><EnviarLoteRpsEnvio><LoteRps><ListaRps><InfDeclaracaoPrestacaoServico>
 <Rps><IdentificacaoRps><Numero>16</Numero><Serie>A</Serie><TipoRps>1</TipoRps></IdentificacaoRps><DataEmissao>2024-12-10</DataEmissao></Rps>
 <Servico><Valores><ValorServicos>250.00</ValorServicos><ValorIss>5.00</ValorIss><Aliquota>2.00</Aliquota></Valores><IssRetido>2</IssRetido><ItemListaServico>01.07</ItemListaServico><Discriminacao>CONSULTORIA</Discriminacao></Servico>
 <Prestador><Ixvinia_EnderecoPrestador><Ixvinia_Logradouro>RUA A</Ixvinia_Logradouro><Ixvinia_Numero>10</Ixvinia_Numero></Ixvinia_EnderecoPrestador></Prestador>
 <TomadorServico><IdentificacaoTomador><CpfCnpj><Cnpj>98765432000198</Cnpj></CpfCnpj></IdentificacaoTomador><RazaoSocial>TOMADOR TESTE</RazaoSocial><Endereco><Endereco>RUA B</Endereco></Endereco></TomadorServico>
-</InfDeclaracaoPrestacaoServico></ListaRps></LoteRps></EnviarLoteRpsEnvio></Ixvinia_PreVisualizacao>");
-            var texto = Amostras.Texto(pdf);
+</InfDeclaracaoPrestacaoServico></ListaRps></LoteRps></EnviarLoteRpsEnvio></Ixvinia_PreVisualizacao>";
+            var texto = Amostras.Texto(new IxviniaServicoNFe2().NFSeVisualizarPreNota("20304050000170", xml));
 
             Assert.Contains("CodigoVerificacao: PRÉ VISUALIZACAO", texto);
             Assert.Contains("NumeroRps: 16", texto);
@@ -123,6 +123,11 @@ namespace MelleVik.Tests.Relatorios
             Assert.Contains("Discriminacao: CONSULTORIA", texto);
             Assert.Contains("ValorServicos: 250,00", texto);
             Assert.Contains("Aliquota: 2,00", texto);
+
+            // A taker with no identification (a consumer without a document) is optional.
+            texto = Amostras.Texto(new IxviniaServicoNFe2().NFSeVisualizarPreNota("20304050000170",
+                xml.Replace("<IdentificacaoTomador><CpfCnpj><Cnpj>98765432000198</Cnpj></CpfCnpj></IdentificacaoTomador>", "")));
+            Assert.Contains("RazaoSocial: TOMADOR TESTE", texto);
         }
     }
 }
