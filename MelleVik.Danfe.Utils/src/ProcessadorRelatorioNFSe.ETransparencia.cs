@@ -443,24 +443,24 @@ namespace MelleVik.Danfe.Utils
             XElement elTomador = elInfNfse.Element(XName.Get("TomadorServico", xmlns));
             if (elTomador == null) return;
             XElement elIdTomador = elTomador.Element(XName.Get("IdentificacaoTomador", xmlns));
-            // IdentificacaoTomador, CpfCnpj and Endereco must be present, because they are
-            // dereferenced without a null check.
-            XElement elIdCnpjCpf = elIdTomador.Element(XName.Get("CpfCnpj", xmlns));
+            // Endereco must be present, because it is dereferenced without a null check. A taker
+            // with no IdentificacaoTomador prints with no document or municipal registration.
+            XElement elIdCnpjCpf = elIdTomador?.Element(XName.Get("CpfCnpj", xmlns));
             XElement elEndereco = elTomador.Element(XName.Get("Endereco", xmlns));
             XElement elContato = elTomador.Element(XName.Get("Contato", xmlns));
 
             DsDanfeNFSe.TomadorRow row = dsNFSeDanfe.Tomador.NewTomadorRow();
             row.IdNotaFiscal = idNotaFiscal.ToString();
-            row.InscricaoMunicipal = TratarCampo(elIdTomador.Element(XName.Get("InscricaoMunicipal", xmlns)));
+            row.InscricaoMunicipal = TratarCampo(elIdTomador?.Element(XName.Get("InscricaoMunicipal", xmlns)));
             row.RazaoSocial = TratarCampo(elTomador.Element(XName.Get("RazaoSocial", xmlns)));
             if (!string.IsNullOrEmpty(CodigoTomador)) row.RazaoSocial += " - (" + CodigoTomador.Trim() + ")";
 
             // When there is no Cnpj, the document is read as a CPF, padded to 11 digits with the
             // CPF mask; a CNPJ uses 14 digits.
-            if (elIdCnpjCpf.Element(XName.Get("Cnpj", xmlns)) == null)
-                row.CNPJ_CPF = TratarCampo(elIdCnpjCpf.Element(XName.Get("Cpf", xmlns)), TipoCampo.NumeroInteiro, "D11", "###.###.###-##");
+            if (elIdCnpjCpf?.Element(XName.Get("Cnpj", xmlns)) == null)
+                row.CNPJ_CPF = TratarCampo(elIdCnpjCpf?.Element(XName.Get("Cpf", xmlns)), TipoCampo.NumeroInteiro, "D11", "###.###.###-##");
             else
-                row.CNPJ_CPF = TratarCampo(elIdCnpjCpf.Element(XName.Get("Cnpj", xmlns)), TipoCampo.NumeroInteiro, "D14", "##.###.###/####-##");
+                row.CNPJ_CPF = TratarCampo(elIdCnpjCpf?.Element(XName.Get("Cnpj", xmlns)), TipoCampo.NumeroInteiro, "D14", "##.###.###/####-##");
 
             row.Endereco = TratarCampo(elEndereco.Element(XName.Get("Endereco", xmlns))) + ", " + TratarCampo(elEndereco.Element(XName.Get("Numero", xmlns)));
             row.Complemento = TratarCampo(elEndereco.Element(XName.Get("Complemento", xmlns)));
