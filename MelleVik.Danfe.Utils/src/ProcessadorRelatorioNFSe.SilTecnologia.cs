@@ -463,14 +463,13 @@ namespace MelleVik.Danfe.Utils
             if (elTomador == null)
                 return;
 
-            // IdentificacaoTomador is required once a Tomador element is found, because the next
-            // line dereferences it.
+            // IdentificacaoTomador is optional: without it the taker prints with no document.
             var elIdentificacaoTomador = elTomador.Element(XName.Get("IdentificacaoTomador"));
-            var elCpfCnpjTomador = elIdentificacaoTomador.Element(XName.Get("CpfCnpj"));
+            var elCpfCnpjTomador = elIdentificacaoTomador?.Element(XName.Get("CpfCnpj"));
             // Address, contact and name each fall back from IdentificacaoTomador to Tomador and
             // then to InfNfse. If no Endereco is found at any level, the address lines below
             // throw.
-            elEnderecoTomador = elIdentificacaoTomador.Element(XName.Get("Endereco"));
+            elEnderecoTomador = elIdentificacaoTomador?.Element(XName.Get("Endereco"));
             if (elEnderecoTomador == null)
             {
                 elEnderecoTomador = elTomador.Element(XName.Get("Endereco"));
@@ -479,7 +478,7 @@ namespace MelleVik.Danfe.Utils
                     elEnderecoTomador = elInfNFse.Element(XName.Get("Endereco"));
                 }
             }
-            elContatoTomador = elIdentificacaoTomador.Element(XName.Get("Contato"));
+            elContatoTomador = elIdentificacaoTomador?.Element(XName.Get("Contato"));
             if (elContatoTomador == null)
             {
                 elContatoTomador = elTomador.Element(XName.Get("Contato"));
@@ -489,8 +488,8 @@ namespace MelleVik.Danfe.Utils
 
             var wTomador = dsNFSeDanfe.Tomador.NewTomadorRow();
             wTomador.IdNotaFiscal = idNotaFiscal.ToString();
-            wTomador.InscricaoMunicipal = TratarCampo(elIdentificacaoTomador.Element(XName.Get("InscricaoMunicipal")), TipoCampo.Texto);
-            var razaoSocial = elIdentificacaoTomador.Element(XName.Get("RazaoSocial"));
+            wTomador.InscricaoMunicipal = TratarCampo(elIdentificacaoTomador?.Element(XName.Get("InscricaoMunicipal")), TipoCampo.Texto);
+            var razaoSocial = elIdentificacaoTomador?.Element(XName.Get("RazaoSocial"));
             if (razaoSocial == null)
             {
                 razaoSocial = elTomador.Element(XName.Get("RazaoSocial"));
