@@ -460,7 +460,7 @@ namespace MelleVik.Danfe.Utils
             if (elIdCnpjCpf?.Element(XName.Get("Cnpj", xmlns)) == null)
                 row.CNPJ_CPF = TratarCampo(elIdCnpjCpf?.Element(XName.Get("Cpf", xmlns)), TipoCampo.NumeroInteiro, "D11", "###.###.###-##");
             else
-                row.CNPJ_CPF = TratarCampo(elIdCnpjCpf?.Element(XName.Get("Cnpj", xmlns)), TipoCampo.NumeroInteiro, "D14", "##.###.###/####-##");
+                row.CNPJ_CPF = TratarCampo(elIdCnpjCpf.Element(XName.Get("Cnpj", xmlns)), TipoCampo.NumeroInteiro, "D14", "##.###.###/####-##");
 
             row.Endereco = TratarCampo(elEndereco.Element(XName.Get("Endereco", xmlns))) + ", " + TratarCampo(elEndereco.Element(XName.Get("Numero", xmlns)));
             row.Complemento = TratarCampo(elEndereco.Element(XName.Get("Complemento", xmlns)));

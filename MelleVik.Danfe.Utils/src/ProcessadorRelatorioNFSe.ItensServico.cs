@@ -886,7 +886,7 @@ namespace MelleVik.Danfe.Utils
 			// Cpf takes precedence when both are present. Endereco must exist, because it is
 			// dereferenced without a check. IdentificacaoTomador and Contato are optional.
 			if (elCpfCnpj?.Element(XName.Get("Cpf", xmlnsHost)) != null)
-				row.CNPJ_CPF = TratarCampo(elCpfCnpj?.Element(XName.Get("Cpf", xmlnsHost)), TipoCampo.NumeroInteiro, "D11", "###.###.###-##");
+				row.CNPJ_CPF = TratarCampo(elCpfCnpj.Element(XName.Get("Cpf", xmlnsHost)), TipoCampo.NumeroInteiro, "D11", "###.###.###-##");
 			else
 				row.CNPJ_CPF = TratarCampo(elCpfCnpj?.Element(XName.Get("Cnpj", xmlnsHost)), TipoCampo.NumeroInteiro, "D14", "##.###.###/####-##");
 
