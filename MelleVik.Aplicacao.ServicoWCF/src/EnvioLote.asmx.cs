@@ -141,7 +141,7 @@ namespace MelleVik.Aplicacao.ServicoWCF
         {
             try
             {
-                if (string.IsNullOrEmpty(senha) || !senha.ToUpper().Equals("SENHA_QRCODE_PLACEHOLDER"))
+                if (string.IsNullOrEmpty(senha) || !senha.Equals("SENHA_QRCODE_PLACEHOLDER", StringComparison.Ordinal))
                     throw new Exception("Usuário não autorizado!");
 
                 if (!Utils.IsCnpjAlphanumeric(cnpj) && !long.TryParse(cnpj, out long result))

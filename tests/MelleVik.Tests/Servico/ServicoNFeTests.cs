@@ -167,6 +167,7 @@ namespace MelleVik.Tests.Servico
             var retorno = f.Servico().GetQrCodeHash(cnpj, chave, 2, "SENHA_QRCODE_PLACEHOLDER");
             Assert.Matches("^[0-9A-F]{40}$", Valor(retorno, "HashQrCode"));
             Assert.StartsWith("http://127.0.0.1:" + ServicoFixture.PortaSefaz + "/SP/homologacao/qrcode?p=" + chave, Valor(retorno, "LinkConsulta"));
+            Assert.Equal("Usuário não autorizado!", f.Servico().GetQrCodeHash(cnpj, chave, 2, "senha_qrcode_placeholder"));
         }
 
         [Fact]
