@@ -230,6 +230,8 @@ namespace MelleVik.Danfe.Utils
                 // Each note is exported on its own, so the list holds only this note's pages.
                 ListaIdNotaFiscal.Clear();
                 ListaIdNotaFiscal.Add(idNotaFiscal);
+                // Each note sums only its own ICMS per rate and CST.
+                ListaAliquotaCST = null;
 
                 // Without this reset, each note with an entrega block would lower the capacity by
                 // another 3 for every note after it in the same batch.
@@ -2536,9 +2538,9 @@ namespace MelleVik.Danfe.Utils
         /// <param name="table"></param>
         private int GerarTotalizacaoAliquotaCST(DataTable table)
         {
-            // Sums vICMS per rate and CST. The dictionary is created once per instance with the
-            // title as its first entry, and nothing here clears it, so the sums carry over between
-            // notes processed by the same instance. Returns the number of keys, title included.
+            // Sums vICMS per rate and CST. The dictionary is created with the title as its first
+            // entry; ProcessarDanfe clears it before each note, so the sums cover one note only.
+            // Returns the number of keys, title included.
             if (table == null) return 0;
 
             decimal vlrIcms = 0, aliqicms = 0;

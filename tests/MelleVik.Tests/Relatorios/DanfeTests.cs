@@ -45,7 +45,8 @@ namespace MelleVik.Tests.Relatorios
         /// <summary>
         /// The monitor's export (desktop mode): one PDF per note named by its access key, holding
         /// only that note; a note whose "-can.xml" lies in the Cancelado folder prints cancelled;
-        /// a delivery place does not leave the shared rows-per-page lowered.
+        /// a delivery place does not leave the shared rows-per-page lowered; the rate/CST totals hold
+        /// only the note's own ICMS.
         /// </summary>
         [Fact]
         public void ExportacaoGeraUmPdfPorNotaPelaChaveEMarcaCanceladaPelaPasta()
@@ -60,7 +61,7 @@ namespace MelleVik.Tests.Relatorios
                 var configuracao = new Configuracoes
                 {
                     PastaMonitoramento = pasta, HabilitarExportacao = true, CaminhoExportacao = pasta,
-                    NomeArquivoPDF = 2, RegistroPorPagina = 17
+                    NomeArquivoPDF = 2, RegistroPorPagina = 17, ImprimirTotalizacaoAliqCST = true
                 };
                 var processador = new ProcessadorRelatorio(configuracao, false);
                 processador.SetarCnpjImpressao("12345678000195", "12345678000195");
@@ -71,6 +72,7 @@ namespace MelleVik.Tests.Relatorios
                 Assert.DoesNotContain("CANCELADA", primeira);
                 Assert.Contains("Mensagem: NOTA FISCAL CANCELADA", segunda);
                 Assert.DoesNotContain("3410 0001 2345", segunda);
+                Assert.Contains("CST: 000 - VALOR: 6,30", segunda);
                 Assert.Equal(17, configuracao.RegistroPorPagina);
             }
             finally
