@@ -313,9 +313,8 @@ namespace MelleVik.Danfe.Utils
             if (servicoXml != null)
                 totalPaginas = this.ObterTotalPaginas(discriminacao);
 
-            // With more than one page, tipoPagina is Ultima from the first page onward and the
-            // loop never sets it back to Normal. Every page of a multi-page note is therefore
-            // masked.
+            // With more than one page, tipoPagina is Ultima (masked) until the loop reaches the
+            // last page, which goes back to Normal and prints the real amounts.
             if (totalPaginas > 1) tipoPagina = TipoPagina.Ultima;
             this.ListaIdNotaFiscal.Add(idNotaFiscal);
             this.GerarDadosNotaFiscalPublica(infNfse, idNotaFiscal, 1, xmlns);
@@ -328,7 +327,7 @@ namespace MelleVik.Danfe.Utils
             {
                 ++idNotaFiscal;
                 this.ListaIdNotaFiscal.Add(idNotaFiscal);
-                if (i == totalPaginas) tipoPagina = TipoPagina.Ultima;
+                if (i == totalPaginas) tipoPagina = TipoPagina.Normal;
                 this.GerarDadosNotaFiscalPublica(infNfse, idNotaFiscal, i, xmlns);
                 this.GerarDadosPrestadorPublica(infNfse, idNotaFiscal, xmlns);
                 this.GerarDadosTomadorPublica(infNfse, idNotaFiscal, xmlns);

@@ -91,15 +91,19 @@ namespace MelleVik.Tests.Relatorios
         public void NotaIssIntegraDeDuasPaginasSaiComValoresNaUltima()
         {
             var itens = string.Join("\\n", Enumerable.Range(1, 20).Select(i => "ITEM " + i));
-            var texto = Imprimir(EnumTipoSistema.IssIntegra,
+            var xml =
 @"<CompNfse xmlns=""urn:IssIntel""><Nfse><InfNfse><Numero>999900000042</Numero><CodigoVerificacao>XY12</CodigoVerificacao><DataEmissao>2024-12-10T10:00:00</DataEmissao>
 <Servico><Valores><ValorServicos>500.00</ValorServicos><BaseCalculo>500.00</BaseCalculo><Aliquota>2.00</Aliquota><ValorIss>10.00</ValorIss><ValorLiquidoNfse>500.00</ValorLiquidoNfse></Valores><ItemListaServico>01.07</ItemListaServico><Discriminacao>" + itens + @"</Discriminacao><CodigoMunicipio>3550308</CodigoMunicipio></Servico>
 <PrestadorServico><IdentificacaoPrestador><Cnpj>12345678000195</Cnpj></IdentificacaoPrestador><RazaoSocial>PRESTADOR TESTE LTDA</RazaoSocial><Endereco><Endereco>RUA A</Endereco><Numero>10</Numero><Bairro>CENTRO</Bairro><CodigoMunicipio>3550308</CodigoMunicipio><Uf>SP</Uf><Cep>01001000</Cep></Endereco><Contato><Telefone>1133334444</Telefone></Contato></PrestadorServico>
 <TomadorServico><IdentificacaoTomador><CpfCnpj><Cnpj>98765432000198</Cnpj></CpfCnpj></IdentificacaoTomador><RazaoSocial>TOMADOR TESTE</RazaoSocial><Endereco><Endereco>RUA B</Endereco><Numero>20</Numero><Bairro>BAIRRO</Bairro><CodigoMunicipio>3550308</CodigoMunicipio><Uf>SP</Uf><Cep>01002000</Cep></Endereco><Contato><Telefone>1144445555</Telefone></Contato></TomadorServico>
-</InfNfse></Nfse></CompNfse>", false);
+</InfNfse></Nfse></CompNfse>";
+            var texto = Imprimir(EnumTipoSistema.IssIntegra, xml, false);
 
             Assert.Contains("Discriminacao: ITEM 20", texto);
             Assert.Contains("ValorIss: 10,00", texto);
+
+            // The same note in Publica's namespace.
+            Assert.Contains("ValorIss: 10,00", Imprimir(EnumTipoSistema.Publica, xml.Replace("urn:IssIntel", "http://www.publica.inf.br"), false));
         }
 
         /// <summary>The pre-view of an RPS batch in the service's own layout, through the service for the Nacional emitter of
