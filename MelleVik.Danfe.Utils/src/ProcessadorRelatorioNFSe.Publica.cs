@@ -180,9 +180,8 @@ namespace MelleVik.Danfe.Utils
             if (servicoXml != null)
                 totalPaginas = this.ObterTotalPaginas(discriminacao);
 
-            // With more than one page, tipoPagina is Ultima from the first page onward and the
-            // loop only ever sets Ultima again. Every page of a multi-page note therefore gets
-            // asterisks in its values, and only a single-page note prints real amounts.
+            // With more than one page, tipoPagina is Ultima (asterisks in the values) until the
+            // loop reaches the last page, which goes back to Normal and prints the real amounts.
             if (totalPaginas > 1) tipoPagina = TipoPagina.Ultima;
             this.ListaIdNotaFiscal.Add(idNotaFiscal);
             this.GerarDadosNotaFiscalGinfes(infNfse, idNotaFiscal, 1, xmlns);
@@ -199,7 +198,7 @@ namespace MelleVik.Danfe.Utils
             {
                 ++idNotaFiscal;
                 this.ListaIdNotaFiscal.Add(idNotaFiscal);
-                if (i == totalPaginas) tipoPagina = TipoPagina.Ultima;
+                if (i == totalPaginas) tipoPagina = TipoPagina.Normal;
                 this.GerarDadosNotaFiscalGinfes(infNfse, idNotaFiscal, i, xmlns);
                 this.GerarDadosPrestadorGinfes(infNfse, idNotaFiscal, xmlns);
                 this.GerarDadosTomadorGinfes(infNfse, idNotaFiscal, xmlns);
