@@ -841,7 +841,7 @@ namespace MelleVik.Danfe.Utils
             remetenteCte.IdCTe = idCte.ToString();
             remetenteCte.CNPJ = TratarCampo(row, "CNPJ", TipoCampo.NumeroInteiro, "D14", "##.###.###/####-##");
 
-            if (string.IsNullOrEmpty(remetenteCte.CNPJ))
+            if (!row.Table.Columns.Contains("CNPJ"))
                 remetenteCte.CNPJ = TratarCampo(row, "CPF", TipoCampo.NumeroInteiro, "D11", "###.###.###-##");
 
             remetenteCte.IE = this.TratarCampo(row, "IE");
@@ -878,7 +878,7 @@ namespace MelleVik.Danfe.Utils
             expedidor.IdCTe = idCte.ToString();
             expedidor.CNPJ = TratarCampo(row, "CNPJ", TipoCampo.NumeroInteiro, "D14", "##.###.###/####-##");
 
-            if (string.IsNullOrEmpty(expedidor.CNPJ))
+            if (!row.Table.Columns.Contains("CNPJ"))
                 expedidor.CNPJ = TratarCampo(row, "CPF", TipoCampo.NumeroInteiro, "D11", "###.###.###-##");
 
             expedidor.IE = this.TratarCampo(row, "IE");
@@ -914,7 +914,7 @@ namespace MelleVik.Danfe.Utils
             recebedor.IdCTe = idCte.ToString();
             recebedor.CNPJ = TratarCampo(row, "CNPJ", TipoCampo.NumeroInteiro, "D14", "##.###.###/####-##");
 
-            if (string.IsNullOrEmpty(recebedor.CNPJ))
+            if (!row.Table.Columns.Contains("CNPJ"))
                 recebedor.CNPJ = TratarCampo(row, "CPF", TipoCampo.NumeroInteiro, "D11", "###.###.###-##");
 
             recebedor.IE = this.TratarCampo(row, "IE");
@@ -950,7 +950,7 @@ namespace MelleVik.Danfe.Utils
             destinatario.IdCTe = idCte.ToString();
             destinatario.CNPJ = TratarCampo(row, "CNPJ", TipoCampo.NumeroInteiro, "D14", "##.###.###/####-##");
 
-            if (string.IsNullOrEmpty(destinatario.CNPJ))
+            if (!row.Table.Columns.Contains("CNPJ"))
                 destinatario.CNPJ = TratarCampo(row, "CPF", TipoCampo.NumeroInteiro, "D11", "###.###.###-##");
 
             destinatario.IE = this.TratarCampo(row, "IE");
@@ -1003,7 +1003,7 @@ namespace MelleVik.Danfe.Utils
             tomador.IdCTe = idCte.ToString();
             tomador.CNPJCPF = this.TratarCampo(row, "CNPJ", TipoCampo.NumeroInteiro, "D14", "##.###.###/####-##");
 
-            if (string.IsNullOrEmpty(tomador.CNPJCPF))
+            if (!row.Table.Columns.Contains("CNPJ"))
                 tomador.CNPJCPF = TratarCampo(row, "CPF", TipoCampo.NumeroInteiro, "D11", "###.###.###-##");
 
             tomador.IE = this.TratarCampo(row, "IE");

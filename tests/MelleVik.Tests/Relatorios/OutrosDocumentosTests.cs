@@ -24,6 +24,14 @@ namespace MelleVik.Tests.Relatorios
             Assert.Contains("cDV: 3", texto);
             Assert.Contains("nProt: 135240000056789", texto);
             Assert.Contains("vTPrest: 150,00", texto);
+
+            // A sender identified by CPF prints its CPF.
+            processador = new ProcessadorRelatorioCTe();
+            Assert.True(processador.ProcessarDacte(Amostras.CTe.Replace("<rem><CNPJ>98765432000198</CNPJ>", "<rem><CPF>12345678909</CPF>")));
+            stream = processador.GetDancteStream();
+            pdf = new byte[stream.Length];
+            stream.Read(pdf, 0, pdf.Length);
+            Assert.Contains("CNPJ: 123.456.789-09", Amostras.Texto(pdf));
         }
 
         [Fact]
