@@ -813,9 +813,8 @@ namespace MelleVik.Danfe.Utils {
 
             XElement elIxviniaItens = rootUnificado.Element(XName.Get("Ixvinia_ItensServico", xmlnsHost));
             XElement elIxviniaIdentificacao = rootUnificado.Element(XName.Get("Ixvinia_Identificacao", xmlnsHost));
-            // Here Ixvinia_DadosPrestador is read straight from the unified root, not from inside
-            // Ixvinia_Identificacao as in the other layouts.
-            XElement elIxviniaDadosPrestador = rootUnificado.Element(XName.Get("Ixvinia_DadosPrestador", xmlnsHost));
+            // Ixvinia_DadosPrestador is read from inside Ixvinia_Identificacao, as in the other layouts.
+            XElement elIxviniaDadosPrestador = elIxviniaIdentificacao?.Element(XName.Get("Ixvinia_DadosPrestador", xmlnsHost));
             XElement elIxviniaVencimentos = rootUnificado.Element(XName.Get("Ixvinia_Cobranca", xmlnsHost));
 
             XElement elNfse = rootAutorizado.Element(XName.Get("NFSe", xmlns));
