@@ -2657,7 +2657,7 @@ namespace MelleVik.Danfe.Utils
                     //Assim inserimos um registro em branco nesses campos para que não dê problema
                     else
                     {
-                        if (itemProduto.cProd == "8888888")
+                        if (TratarCampo(rowProduto, "cProd") == "8888888")
                         {
                             DataSetDanfe.ICMSRow icmsItens = dsDanfe.ICMS.NewICMSRow();
 

@@ -74,6 +74,13 @@ namespace MelleVik.Tests.Relatorios
                 Assert.DoesNotContain("3410 0001 2345", segunda);
                 Assert.Contains("CST: 000 - VALOR: 6,30", segunda);
                 Assert.Equal(17, configuracao.RegistroPorPagina);
+
+                // A service item (ISSQN, no ICMS group) with the rate/CST totals on.
+                processador = new ProcessadorRelatorio(configuracao, false);
+                processador.SetarCnpjImpressao("12345678000195", "12345678000195");
+                Assert.True(processador.ProcessarDanfe(new List<string> { Amostras.NFe().Replace(
+                    "<ICMS><ICMS00><orig>0</orig><CST>00</CST><modBC>3</modBC><vBC>15.00</vBC><pICMS>18.00</pICMS><vICMS>2.70</vICMS></ICMS00></ICMS>",
+                    "<ISSQN><vBC>15.00</vBC><vAliq>2.00</vAliq><vISSQN>0.30</vISSQN><cMunFG>3550308</cMunFG><cListServ>01.07</cListServ></ISSQN>") }));
             }
             finally
             {
