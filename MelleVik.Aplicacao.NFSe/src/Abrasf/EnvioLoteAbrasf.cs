@@ -51,8 +51,8 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
         }
 
         /// <summary>
-        /// Only Assincrono is sent here. Any other processing type throws, and the catch below
-        /// wraps that into an ApplicationException.
+        /// Only Assincrono (RecepcionarLoteRps) and GerarNota (GerarNfse) are sent here. Any other
+        /// processing type throws, and the catch below wraps that into an ApplicationException.
         /// </summary>
         private void ComunicarWebServiceEnvio(TipoProcessamento tipoProcessamento, string xmlCabecalho, LoteNFSe lote)
         {
@@ -95,6 +95,9 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                             case TipoProcessamento.Assincrono:
                                 _xmlRetornoServico = ws.RecepcionarLoteRps(xmlCabecalho, lote.XmlLoteGerado);
                                 break;
+                            case TipoProcessamento.GerarNota:
+                                _xmlRetornoServico = ws.GerarNfse(xmlCabecalho, lote.XmlLoteGerado);
+                                break;
                             default:
                                 throw new ArgumentOutOfRangeException("tipoProcessamento");
                         }
@@ -124,6 +127,9 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                         {
                             case TipoProcessamento.Assincrono:
                                 _xmlRetornoServico = ws.RecepcionarLoteRps(xmlCabecalho, lote.XmlLoteGerado);
+                                break;
+                            case TipoProcessamento.GerarNota:
+                                _xmlRetornoServico = ws.GerarNfse(xmlCabecalho, lote.XmlLoteGerado);
                                 break;
                             default:
                                 throw new ArgumentOutOfRangeException("tipoProcessamento");
@@ -1144,7 +1150,7 @@ namespace MelleVik.Aplicacao.NFSe.Abrasf
                     if (_tipoSistema == EnumTipoSistema.ISSCuritiba && loteTransmitir.Emitente.VersaoNfse > VersaoSchemaNfse.None)
                        ComunicarWebServiceEnvioV202(TipoProcessamento.Sincrono, xmlCabecalho, loteTransmitir);
                     else
-                        ComunicarWebServiceEnvio(TipoProcessamento.Sincrono, xmlCabecalho, loteTransmitir);
+                        ComunicarWebServiceEnvio(TipoProcessamento.GerarNota, xmlCabecalho, loteTransmitir);
                 }               
 
                 return ObterRetornoServicoGerarNF(loteTransmitir);

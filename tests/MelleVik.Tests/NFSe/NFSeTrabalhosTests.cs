@@ -59,6 +59,12 @@ namespace MelleVik.Tests.NFSe
                     + "</IdentificacaoNfse><CodigoCancelamento>1</CodigoCancelamento></InfPedidoCancelamento></Pedido></CancelarNfseEnvio>").AssinarMensagemXml("InfPedidoCancelamento", "Pedido");
                 Assert.True(FactoryCancelamentoNFSe.NewCancelamentoNFSe(emitente, 2, url, certificado, null, pedido).CancelarNFse().Sucesso);
                 Assert.True(FactoryConsultaNotaRpsNFSe.NewConsultaNotaRpsNFSe(emitente, 2, url, certificado, null).ConsultarNFseRps(2, "A").NotaCancelada);
+
+                // One note issued on its own (GerarNfse), as the service's NFSeGerarNota sends it.
+                var nota = T.Processador(EnumTipoSistema.Abrasf202, TipoProcessamento.NotaEspecifica, VersaoSchemaNfse.V202, certificado).ObterLote("<GerarNfseEnvio xmlns=\"" + NsAbrasf + "\">" + rps(3) + "</GerarNfseEnvio>");
+                var gerada = FactoryEnvioLoteNFSe.NewEnvioLote(EnumTipoSistema.Abrasf202, 2, url, certificado, null).TransmitirGerarNota(nota);
+                Assert.False(gerada.Erro, gerada.MensagemRetorno);
+                Assert.Contains("InfNfse", nota.ListaDeNotasFiscaisServico.Single().NotaXmlAutorizado);
             }
             finally
             {
