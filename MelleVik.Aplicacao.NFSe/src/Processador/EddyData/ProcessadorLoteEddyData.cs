@@ -176,10 +176,9 @@ namespace MelleVik.Aplicacao.NFSe.Processador.EddyData
                 sb.Append("</ReqEnvioLoteRPS>");
 
 
-                // Text goes out as bytes in the machine's default code page and comes back decoded
-                // as UTF-8. ASCII passes through unchanged, but accented characters come out
-                // differently depending on that code page.
-                var byteList = Encoding.Default.GetBytes(sb.ToString());
+                // Text goes out as UTF-8 bytes and comes back decoded as UTF-8, so accented
+                // characters pass through unchanged whatever the machine's code page.
+                var byteList = Encoding.UTF8.GetBytes(sb.ToString());
                 return Encoding.UTF8.GetString(byteList);
             }
             catch (Exception ex)
