@@ -147,7 +147,7 @@ namespace MelleVik.Aplicacao.NFSe.EddyData
         // Line breaks and every question mark are stripped before parsing, so a '?' inside the
         // returned message is lost as well.
         verificaCont = verificaCont.Replace("\n", "").Replace("?", "");
-        byte[] acentos = System.Text.Encoding.Default.GetBytes(verificaCont);
+        byte[] acentos = System.Text.Encoding.UTF8.GetBytes(verificaCont);
         resultRestFulAPI = System.Text.Encoding.UTF8.GetString(acentos);
         if (resultRestFulAPI.Substring(0, 1).Equals("?")) resultRestFulAPI = resultRestFulAPI.Remove(0, 1);
       }

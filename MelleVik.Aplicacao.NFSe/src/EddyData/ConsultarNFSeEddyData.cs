@@ -186,7 +186,7 @@ namespace MelleVik.Aplicacao.NFSe.EddyData
                 StringBuilder strRetorno = new StringBuilder();
                 strRetorno.Append(resultRetorno.ToString());
                 strRetorno.Replace("\n", "");
-                byte[] bytes = Encoding.Default.GetBytes(strRetorno.ToString());
+                byte[] bytes = Encoding.UTF8.GetBytes(strRetorno.ToString());
                 RetornoApi = Encoding.UTF8.GetString(bytes);
 
                 // Drops one leading '?' only. An empty body throws ArgumentOutOfRangeException
