@@ -29,7 +29,8 @@ namespace MelleVik.Aplicacao.NFSe.Fiorilli
         public string SenhaWebService { get; private set; }
 
         /// <summary>
-        /// Each reply field is filled only by its own branch in ComunicarWebServiceEnvio. The
+        /// Each reply field is filled only by its own branch in ComunicarWebServiceEnvio, except that
+        /// TransmitirEnviarLote copies a Sincrono reply into retServico for the lot reader. The
         /// Obter*Retorno* readers must run after that call.
         /// </summary>
         private EnviarLoteRpsResposta retServico;
@@ -127,6 +128,11 @@ namespace MelleVik.Aplicacao.NFSe.Fiorilli
             {
                 this.ComunicarWebServiceEnvio(tipoProcessamento, lote);
 
+                if (tipoProcessamento == TipoProcessamento.SjpGerarNota)
+                    return ObterRetornoServicoGerarNF(lote);
+                if (tipoProcessamento == TipoProcessamento.Sincrono)
+                    retServico = new EnviarLoteRpsResposta { NumeroLote = retServicoSincrono.NumeroLote, DataRecebimento = retServicoSincrono.DataRecebimento, Protocolo = retServicoSincrono.Protocolo, ListaMensagemRetorno = retServicoSincrono.ListaMensagemRetorno };
+
                 return ObterRetornoServicoLote();
             }
             catch (Exception e)
@@ -203,7 +209,8 @@ namespace MelleVik.Aplicacao.NFSe.Fiorilli
         }
 
         /// <summary>
-        /// Reads retServico, which only the Assincrono branch assigns. Each return message adds
+        /// Reads retServico, which the Assincrono branch assigns and TransmitirEnviarLote fills
+        /// from the Sincrono reply. Each return message adds
         /// three lines: code, message and correction. For example, two messages give six lines.
         /// </summary>
         private RetornoEnvioLoteNFSe ObterRetornoServicoLote()
