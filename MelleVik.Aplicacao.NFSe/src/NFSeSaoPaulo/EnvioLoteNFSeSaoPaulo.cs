@@ -139,14 +139,18 @@ namespace MelleVik.Aplicacao.NFSe.NFSeSaoPaulo
                     }
                     else
                     {
-                        // In production only NotasSincrono reaches the service. Testes makes no
-                        // call, and any other value throws; the catch below rewraps that throw.
+                        // In production NotasSincrono sends the RPS and NotasAssincrono the batch.
+                        // Testes makes no call, and any other value throws; the catch below
+                        // rewraps that throw.
                         switch (tipoProcessamento)
                         {
                             case TipoProcessamento.Testes:
                                 break;
                             case TipoProcessamento.NotasSincrono:
                                 _xmlRetornoServico = ws.EnvioRPS(CabecalhoNFSeSaoPaulo.VersaoSchema(_emitente.VersaoNfse), lote.XmlLoteGerado);
+                                break;
+                            case TipoProcessamento.NotasAssincrono:
+                                _xmlRetornoServico = ws.EnvioLoteRPS(CabecalhoNFSeSaoPaulo.VersaoSchema(_emitente.VersaoNfse), lote.XmlLoteGerado);
                                 break;
                             default:
                                 throw new ArgumentOutOfRangeException(nameof(tipoProcessamento));

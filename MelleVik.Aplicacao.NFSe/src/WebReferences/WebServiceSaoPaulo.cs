@@ -24,6 +24,14 @@ namespace MelleVik.Aplicacao.NFSe.WebServiceSaoPaulo
             return ((string)(results[0]));
         }
 
+        [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://www.prefeitura.sp.gov.br/nfe/ws/envioLoteRPS", RequestElementName="EnvioLoteRPSRequest", RequestNamespace="http://www.prefeitura.sp.gov.br/nfe", ResponseElementName="EnvioLoteRPSResponse", ResponseNamespace="http://www.prefeitura.sp.gov.br/nfe", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+        [return: System.Xml.Serialization.XmlElementAttribute("RetornoXML")]
+        public string EnvioLoteRPS(int VersaoSchema, string MensagemXML)
+        {
+            object[] results = this.Invoke("EnvioLoteRPS", new object[] { VersaoSchema, MensagemXML });
+            return ((string)(results[0]));
+        }
+
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://www.prefeitura.sp.gov.br/nfe/ws/testeenvio", RequestElementName="TesteEnvioLoteRPSRequest", RequestNamespace="http://www.prefeitura.sp.gov.br/nfe", ResponseElementName="TesteEnvioLoteRPSResponse", ResponseNamespace="http://www.prefeitura.sp.gov.br/nfe", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
         [return: System.Xml.Serialization.XmlElementAttribute("RetornoXML")]
         public string TesteEnvioLoteRPS(int VersaoSchema, string MensagemXML)

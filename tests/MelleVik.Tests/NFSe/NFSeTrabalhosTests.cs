@@ -235,11 +235,12 @@ namespace MelleVik.Tests.NFSe
             {
                 var certificado = T.CertificadoDeTeste();
                 var emitente = Emitente(EnumTipoSistema.SaoPaulo, VersaoSchemaNfse.V201);
-                var lote = T.Processador(EnumTipoSistema.SaoPaulo, TipoProcessamento.NotaEspecifica, VersaoSchemaNfse.V201, certificado).ObterLote(
+                var pedido =
                     "<PedidoEnvioRPS xmlns=\"http://www.prefeitura.sp.gov.br/nfe\"><Cabecalho xmlns=\"\" Versao=\"1\"><CPFCNPJRemetente><CNPJ>10426147000100</CNPJ></CPFCNPJRemetente></Cabecalho>"
                     + "<RPS xmlns=\"\"><Assinatura></Assinatura><ChaveRPS><InscricaoPrestador>12345678</InscricaoPrestador><SerieRPS>A</SerieRPS><NumeroRPS>15</NumeroRPS></ChaveRPS><TipoRPS>RPS</TipoRPS>"
                     + "<DataEmissao>2026-12-14</DataEmissao><StatusRPS>N</StatusRPS><TributacaoRPS>T</TributacaoRPS><ValorServicos>100.00</ValorServicos><ValorDeducoes>0.00</ValorDeducoes><CodigoServico>02660</CodigoServico>"
-                    + "<AliquotaServicos>0.02</AliquotaServicos><ISSRetido>false</ISSRetido><CPFCNPJTomador><CNPJ>11222333000181</CNPJ></CPFCNPJTomador><Discriminacao>Suporte tecnico</Discriminacao></RPS></PedidoEnvioRPS>");
+                    + "<AliquotaServicos>0.02</AliquotaServicos><ISSRetido>false</ISSRetido><CPFCNPJTomador><CNPJ>11222333000181</CNPJ></CPFCNPJTomador><Discriminacao>Suporte tecnico</Discriminacao></RPS></PedidoEnvioRPS>";
+                var lote = T.Processador(EnumTipoSistema.SaoPaulo, TipoProcessamento.NotaEspecifica, VersaoSchemaNfse.V201, certificado).ObterLote(pedido);
 
                 var envio = FactoryEnvioLoteNFSe.NewEnvioLote(EnumTipoSistema.SaoPaulo, 1, servidor.Endereco + "ws/lotenfe.asmx", certificado, null);
                 ((IEnvioSaoPaulo)envio).SetarDados(emitente, TipoProcessamento.NotaEspecifica);
@@ -247,6 +248,12 @@ namespace MelleVik.Tests.NFSe
 
                 Assert.False(retorno.Erro, retorno.MensagemRetorno);
                 Assert.Equal(1, lote.ListaDeNotasFiscaisServico.Single().NumeroNota);
+
+                // The batch (schema other than 3.01) goes out in production too.
+                var loteRps = T.Processador(EnumTipoSistema.SaoPaulo, TipoProcessamento.Assincrono, VersaoSchemaNfse.V201, certificado).ObterLote(pedido.Replace("PedidoEnvioRPS", "PedidoEnvioLoteRPS")
+                    .Replace("</CPFCNPJRemetente>", "</CPFCNPJRemetente><QtdRPS>1</QtdRPS>").Replace("<NumeroRPS>15<", "<NumeroRPS>16<"));
+                var retornoLote = envio.TransmitirEnviarLote(TipoProcessamento.Assincrono, loteRps);
+                Assert.False(retornoLote.Erro, retornoLote.MensagemRetorno);
 
                 // Schema 2.02: an RPS never sent is a failed query.
                 var consulta = FactoryConsultaNotaRpsNFSe.NewConsultaNotaRpsNFSe(Emitente(EnumTipoSistema.SaoPaulo, VersaoSchemaNfse.V202), 1, servidor.Endereco + "ws/lotenfe.asmx", certificado, null).ConsultarNFseRps(99, "A");
