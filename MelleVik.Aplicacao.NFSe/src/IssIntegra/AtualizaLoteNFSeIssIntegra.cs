@@ -42,11 +42,14 @@ namespace MelleVik.Aplicacao.NFSe.IssIntegra
         {
             try
             {
-                // Every returned XML is applied to the first invoice of the lot, so with several
-                // XMLs the last one wins. An empty invoice list makes First throw.
+                // Each returned XML is applied to the invoice of the lot with its RPS number, or to
+                // the first invoice when none matches. An empty invoice list makes First throw.
                 foreach (string xmlNota in retornoConsulta.XmlNotas)
                 {
-                    NotaFiscalServico nota = lote.ListaDeNotasFiscaisServico.First();
+                    string numeroRps = XDocument.Parse(xmlNota).Descendants().FirstOrDefault(e => e.Name.LocalName == "IdentificacaoRps")?
+                                                .Elements().FirstOrDefault(e => e.Name.LocalName == "Numero")?.Value;
+                    NotaFiscalServico nota = lote.ListaDeNotasFiscaisServico.FirstOrDefault(n => n.NumeroRps.ToString() == numeroRps)
+                                             ?? lote.ListaDeNotasFiscaisServico.First();
                     nota = ObterNotaAtualizada(nota, xmlNota);
                 }
             }

@@ -167,6 +167,24 @@ namespace MelleVik.Tests.NFSe
             Assert.Equal(new[] { 10, 11 }, lote.ListaDeNotasFiscaisServico.OrderBy(n => n.NumeroRps).Select(n => n.NumeroNota));
         }
 
+        // IssIntegra: each returned note goes onto the note of the batch with its RPS number, not all onto the first.
+        [Fact]
+        public void IssIntegra_atualizacao_do_lote_casa_cada_nota_pelo_rps()
+        {
+            var lote = new LoteNFSe();
+            lote.IncluirNotaFiscalServico(new NotaFiscalServico { NumeroRps = 1 });
+            lote.IncluirNotaFiscalServico(new NotaFiscalServico { NumeroRps = 2 });
+            Func<int, int, string> comp = (rps, numero) => "<CompNfse xmlns=\"urn:IssIntel\"><Nfse><InfNfse><Numero>2026" + numero + "</Numero><CodigoVerificacao>C" + numero
+                + "</CodigoVerificacao><IdentificacaoRps><Numero>" + rps + "</Numero><Serie>A</Serie><Tipo>1</Tipo></IdentificacaoRps></InfNfse></Nfse></CompNfse>";
+            var consulta = new RetornoConsultaLoteNFSe();
+            consulta.XmlNotas.Add(comp(2, 11));
+            consulta.XmlNotas.Add(comp(1, 10));
+            var atualiza = FactoryAtualizaLoteNFSe.NewAtualizaLoteNFSe(EnumTipoSistema.IssIntegra);
+            ((IAtualizaLoteNFSeIssIntegra)atualiza).SetarTipoAmbiente(1);
+            atualiza.RealizaAtualizacaoLote(lote, consulta);
+            Assert.Equal(new[] { 10, 11 }, lote.ListaDeNotasFiscaisServico.OrderBy(n => n.NumeroRps).Select(n => n.NumeroNota));
+        }
+
         // The service hands DSF the whole unified XML; the lot goes out by enviar, the single note by the same call for GerarNotaFiscal.
         [Theory]
         [InlineData(TipoProcessamento.Assincrono)]
