@@ -119,70 +119,56 @@ namespace MelleVik.Tests.NFSe
             }
         }
 
-        // Each returned note goes onto the note of the batch with its RPS number, whatever the order of the reply.
-        [Fact]
-        public void Ginfes_atualizacao_do_lote_casa_cada_nota_pelo_rps()
+        // A lot of RPS 1 and 2, updated with the replies for RPS 2 (note 11) and RPS 1 (note 10), in that order;
+        // gives the note numbers in RPS order.
+        private static IEnumerable<int> NumerosAposAtualizar(IAtualizaLoteNFSe atualiza, Func<int, int, string> xmlNota)
         {
             var lote = new LoteNFSe();
             lote.IncluirNotaFiscalServico(new NotaFiscalServico { NumeroRps = 1 });
             lote.IncluirNotaFiscalServico(new NotaFiscalServico { NumeroRps = 2 });
+            var consulta = new RetornoConsultaLoteNFSe();
+            consulta.XmlNotas.Add(xmlNota(2, 11));
+            consulta.XmlNotas.Add(xmlNota(1, 10));
+            atualiza.RealizaAtualizacaoLote(lote, consulta);
+            return lote.ListaDeNotasFiscaisServico.OrderBy(n => n.NumeroRps).Select(n => n.NumeroNota);
+        }
+
+        // Each returned note goes onto the note of the batch with its RPS number, whatever the order of the reply.
+        [Fact]
+        public void Ginfes_atualizacao_do_lote_casa_cada_nota_pelo_rps()
+        {
             Func<int, int, string> comp = (rps, numero) => "<CompNfse xmlns=\"http://www.ginfes.com.br/tipos_v03.xsd\"><Nfse><InfNfse><Numero>" + numero + "</Numero><CodigoVerificacao>C" + numero
                 + "</CodigoVerificacao><IdentificacaoRps><Numero>" + rps + "</Numero><Serie>A</Serie><Tipo>1</Tipo></IdentificacaoRps></InfNfse></Nfse></CompNfse>";
-            var consulta = new RetornoConsultaLoteNFSe();
-            consulta.XmlNotas.Add(comp(2, 11));
-            consulta.XmlNotas.Add(comp(1, 10));
-            new AtualizaLoteNFSeGinfes().RealizaAtualizacaoLote(lote, consulta);
-            Assert.Equal(new[] { 10, 11 }, lote.ListaDeNotasFiscaisServico.OrderBy(n => n.NumeroRps).Select(n => n.NumeroNota));
+            Assert.Equal(new[] { 10, 11 }, NumerosAposAtualizar(new AtualizaLoteNFSeGinfes(), comp));
         }
 
         [Fact]
         public void Betha_atualizacao_do_lote_casa_cada_nota_pelo_rps()
         {
-            var lote = new LoteNFSe();
-            lote.IncluirNotaFiscalServico(new NotaFiscalServico { NumeroRps = 1 });
-            lote.IncluirNotaFiscalServico(new NotaFiscalServico { NumeroRps = 2 });
             Func<int, int, string> nfse = (rps, numero) => "<Nfse xmlns=\"http://www.betha.com.br/e-nota-contribuinte-ws\"><InfNfse><Numero>" + numero + "</Numero><CodigoVerificacao>C" + numero
                 + "</CodigoVerificacao><DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps><IdentificacaoRps><Numero>" + rps + "</Numero><Serie>A</Serie><Tipo>1</Tipo></IdentificacaoRps>"
                 + "</Rps></InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse>";
-            var consulta = new RetornoConsultaLoteNFSe();
-            consulta.XmlNotas.Add(nfse(2, 11));
-            consulta.XmlNotas.Add(nfse(1, 10));
-            new Aplicacao.NFSe.Betha.AtualizaLoteNFSeBetha().RealizaAtualizacaoLote(lote, consulta);
-            Assert.Equal(new[] { 10, 11 }, lote.ListaDeNotasFiscaisServico.OrderBy(n => n.NumeroRps).Select(n => n.NumeroNota));
+            Assert.Equal(new[] { 10, 11 }, NumerosAposAtualizar(new Aplicacao.NFSe.Betha.AtualizaLoteNFSeBetha(), nfse));
         }
 
         // Publica: each returned note goes onto the note of the batch with its RPS number, not all onto the first.
         [Fact]
         public void Publica_atualizacao_do_lote_casa_cada_nota_pelo_rps()
         {
-            var lote = new LoteNFSe();
-            lote.IncluirNotaFiscalServico(new NotaFiscalServico { NumeroRps = 1 });
-            lote.IncluirNotaFiscalServico(new NotaFiscalServico { NumeroRps = 2 });
             Func<int, int, string> comp = (rps, numero) => "<CompNfse xmlns=\"http://www.publica.inf.br\"><Nfse><InfNfse><Numero>2026" + numero + "</Numero><CodigoVerificacao>C" + numero
                 + "</CodigoVerificacao><IdentificacaoRps><Numero>" + rps + "</Numero><Serie>5000</Serie><Tipo>1</Tipo></IdentificacaoRps></InfNfse></Nfse></CompNfse>";
-            var consulta = new RetornoConsultaLoteNFSe();
-            consulta.XmlNotas.Add(comp(2, 11));
-            consulta.XmlNotas.Add(comp(1, 10));
-            FactoryAtualizaLoteNFSe.NewAtualizaLoteNFSe(EnumTipoSistema.Publica).RealizaAtualizacaoLote(lote, consulta);
-            Assert.Equal(new[] { 10, 11 }, lote.ListaDeNotasFiscaisServico.OrderBy(n => n.NumeroRps).Select(n => n.NumeroNota));
+            Assert.Equal(new[] { 10, 11 }, NumerosAposAtualizar(FactoryAtualizaLoteNFSe.NewAtualizaLoteNFSe(EnumTipoSistema.Publica), comp));
         }
 
         // IssIntegra: each returned note goes onto the note of the batch with its RPS number, not all onto the first.
         [Fact]
         public void IssIntegra_atualizacao_do_lote_casa_cada_nota_pelo_rps()
         {
-            var lote = new LoteNFSe();
-            lote.IncluirNotaFiscalServico(new NotaFiscalServico { NumeroRps = 1 });
-            lote.IncluirNotaFiscalServico(new NotaFiscalServico { NumeroRps = 2 });
             Func<int, int, string> comp = (rps, numero) => "<CompNfse xmlns=\"urn:IssIntel\"><Nfse><InfNfse><Numero>2026" + numero + "</Numero><CodigoVerificacao>C" + numero
                 + "</CodigoVerificacao><IdentificacaoRps><Numero>" + rps + "</Numero><Serie>A</Serie><Tipo>1</Tipo></IdentificacaoRps></InfNfse></Nfse></CompNfse>";
-            var consulta = new RetornoConsultaLoteNFSe();
-            consulta.XmlNotas.Add(comp(2, 11));
-            consulta.XmlNotas.Add(comp(1, 10));
             var atualiza = FactoryAtualizaLoteNFSe.NewAtualizaLoteNFSe(EnumTipoSistema.IssIntegra);
             ((IAtualizaLoteNFSeIssIntegra)atualiza).SetarTipoAmbiente(1);
-            atualiza.RealizaAtualizacaoLote(lote, consulta);
-            Assert.Equal(new[] { 10, 11 }, lote.ListaDeNotasFiscaisServico.OrderBy(n => n.NumeroRps).Select(n => n.NumeroNota));
+            Assert.Equal(new[] { 10, 11 }, NumerosAposAtualizar(atualiza, comp));
         }
 
         // The service hands DSF the whole unified XML; the lot goes out by enviar, the single note by the same call for GerarNotaFiscal.
