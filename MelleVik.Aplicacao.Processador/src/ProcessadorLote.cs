@@ -47,7 +47,7 @@ namespace MelleVik.Aplicacao.Processador
             
             // A missing, non-numeric or out-of-range idLote surfaces here as a wrapped exception.
             // DataHora has already been set by then.
-            loteAProcessar.Sequencia = Convert.ToInt32(id_lote);
+            loteAProcessar.Sequencia = Convert.ToInt64(id_lote);
             }
             catch(XmlException ex)
             {

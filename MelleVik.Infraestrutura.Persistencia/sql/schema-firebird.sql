@@ -74,7 +74,7 @@ create table Lote (
         IdLote INTEGER not null,
        Versao INTEGER not null,
        NumeroRecebido VARCHAR(50) not null,
-       Sequencia INTEGER not null,
+       Sequencia BIGINT not null,
        StatusLote INTEGER not null,
        XmlLoteGerado BLOB SUB_TYPE 1,
        IdCertificado INTEGER,

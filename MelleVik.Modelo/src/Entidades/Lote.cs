@@ -20,7 +20,7 @@ namespace MelleVik.Modelo.Entidades
 		public virtual Emitente Emitente { get; set; }
 		public virtual Certificado Certificado { get; set; }
 		public virtual WebService WebService { get; set; }
-		public virtual int Sequencia { get; set; }
+		public virtual long Sequencia { get; set; }
 		public virtual StatusLote StatusLote { get; set; }
 		public virtual string NumeroRecibo { get; set; }
 		protected virtual IList<NotaFiscal> NotasFiscais { get; set; }

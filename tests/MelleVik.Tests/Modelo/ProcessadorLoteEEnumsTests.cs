@@ -38,6 +38,8 @@ namespace MelleVik.Tests.Modelo
             Assert.Equal(StatusLote.Falha, semSerie.StatusLote);
             Assert.Contains("série", semSerie.MensagemErro);
             Assert.Throws<Exception>(() => new ProcessadorLote().ObterLote("<enviNFe xmlns='http://www.portalfiscal.inf.br/nfe'><idLote>1</idLote></enviNFe>"));
+            // idLote takes up to fifteen digits.
+            Assert.Equal(123456789012345, new ProcessadorLote().ObterLote(Lote(string.Format(Nota, chave, 1, 5)).Replace("<idLote>42<", "<idLote>123456789012345<")).Sequencia);
         }
 
         // Names that the processor, the service, the SEFAZ and the NFS-e clients write and read for one value, and values fixed by the NF-e layout.
