@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.ServiceModel;
@@ -253,7 +254,18 @@ namespace MelleVik.Aplicacao.NFSe.SilTecnologia
                     throw new ApplicationException("Retorno vazio do WebService da Prefeitura!");
 
                 //Verifica se o retorno é um xml
-                try { var x = XDocument.Parse(_xmlRetorno); }
+                try
+                {
+                    // Read like the nfdSaida reply: nfdok confirms the cancellation, nfderro carries
+                    // the error code in codigoerro. Any other XML is a failure whose message is the
+                    // reply itself.
+                    var x = XDocument.Parse(_xmlRetorno);
+                    var nfdErro = x.Descendants(XName.Get("nfderro")).FirstOrDefault();
+                    oRetorno.Data = System.DateTime.Now;
+                    oRetorno.Sucesso = nfdErro == null && x.Descendants(XName.Get("nfdok")).Any();
+                    oRetorno.MensagemRetorno = oRetorno.Sucesso ? "NFSe Cancelada com sucesso" : nfdErro != null ? "Código: " + nfdErro.Attribute(XName.Get("codigoerro"))?.Value : _xmlRetorno;
+                    oRetorno.XmlRetorno = oRetorno.Sucesso ? x.Root.ToString() : string.Empty;
+                }
                 catch
                 {
                     // A reply that is not XML is treated as an error text. It becomes the message,

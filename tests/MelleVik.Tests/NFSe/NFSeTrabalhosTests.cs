@@ -7,6 +7,7 @@ using MelleVik.Aplicacao.NFSe.Factories;
 using MelleVik.Aplicacao.NFSe.Ginfes;
 using MelleVik.Aplicacao.NFSe.Interfaces;
 using MelleVik.Aplicacao.NFSe.Schema;
+using MelleVik.Aplicacao.NFSe.SilTecnologia;
 using MelleVik.Modelo.Entidades;
 using MelleVik.Modelo.Entidades.NFSe;
 using NFSeStub;
@@ -223,6 +224,38 @@ namespace MelleVik.Tests.NFSe
                 var retorno = new ConsultaNotaRpsNFSeAbrasf(Emitente(EnumTipoSistema.Jose, VersaoSchemaNfse.V201), ambiente, servidor.Endereco + "nfse.asmx", T.CertificadoDeTeste(), null).ConsultarNFseRps(15, "A");
                 Assert.False(retorno.Erro, retorno.MensagemRetorno);
                 Assert.Contains("<Numero>7</Numero>", retorno.XmlNotas);
+            }
+            finally
+            {
+                servidor.Parar();
+            }
+        }
+
+        // SilTecnologia answers each call with the reply the test sets (nfd cancel: schemas 1.00, 2.02, 2.04; national send).
+        class ServidorSilTecnologia : ServidorSoap
+        {
+            public string Resposta;
+            public ServidorSilTecnologia(int porta) : base(porta) { }
+            protected override XName ElementoRetorno(string operacao, XNamespace nsOperacao) { return "return"; }
+            protected override string Operar(string operacao, IList<string> argumentos) { return Resposta; }
+        }
+
+        // The nfd cancel reply is read like the nfdSaida one: nfdok is a cancelled note, nfderro carries the error code.
+        [Theory]
+        [InlineData("<retorno><nfdok numeronfd=\"1\"/></retorno>", true, "Cancelada")]
+        [InlineData("<retorno><nfderro numeronfd=\"1\" codigoerro=\"E10\"/></retorno>", false, "E10")]
+        public void SilTecnologia_cancelamento_nfd_le_a_resposta(string resposta, bool sucesso, string mensagem)
+        {
+            var servidor = new ServidorSilTecnologia(18187) { Resposta = resposta };
+            servidor.Iniciar();
+            try
+            {
+                var cancelamento = new CancelamentoNFSeSilTecnologia(Emitente(EnumTipoSistema.SilTecnologia, VersaoSchemaNfse.Abrasf202), 2, servidor.Endereco + "WSEntrada", T.CertificadoDeTeste(), null, "1");
+                cancelamento.SetarDadosUsuario("55555555555", "1234", "3201308", new Certificado());
+                cancelamento.ConverteXmlCancelaNFSePadrao("<NOTA_FISCAL Id=\"n1\"><NumeroNota>1</NumeroNota></NOTA_FISCAL>");
+                var retorno = cancelamento.CancelarNFse();
+                Assert.Equal(sucesso, retorno.Sucesso);
+                Assert.Contains(mensagem, retorno.MensagemRetorno ?? "");
             }
             finally
             {
