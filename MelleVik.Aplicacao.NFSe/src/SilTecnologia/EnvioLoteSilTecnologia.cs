@@ -738,18 +738,18 @@ namespace MelleVik.Aplicacao.NFSe.SilTecnologia
 
                     // The match is exact and case sensitive. A reply without a Status element ends
                     // in the catch below and is reported as an error carrying the raw reply. Any
-                    // other status value leaves the result as initialized, with Erro false.
-                    if (statusNfseNode.Equals("ERRO"))
+                    // status other than PROCESSADO_COM_SUCESSO is an error.
+                    if (!statusNfseNode.Equals("PROCESSADO_COM_SUCESSO"))
                     {
                         retorno.Erro = true;
-                        // The message comes from MensagemErro as sent and can be null if that
-                        // element is absent.
-                        retorno.MensagemRetorno = mensagemErroNode;
+                        // The message comes from MensagemErro as sent, or is the raw reply when
+                        // that element is absent.
+                        retorno.MensagemRetorno = mensagemErroNode ?? _xmlRetornoServico;
                         retorno.Protocolo = string.Empty;
                         retorno.XmlReciboProtocolo = string.Empty;
                         retorno.RetNotaXMLAutorizado = string.Empty;
                     }
-                    else if (statusNfseNode.Equals("PROCESSADO_COM_SUCESSO"))
+                    else
                     {
 
                         // The XML declaration is left out so the stored reply starts directly at

@@ -263,6 +263,30 @@ namespace MelleVik.Tests.NFSe
             }
         }
 
+        // The national send is a success only with PROCESSADO_COM_SUCESSO; any other status is an error with a message.
+        [Theory]
+        [InlineData("PROCESSADO_COM_SUCESSO", false)]
+        [InlineData("EM_PROCESSAMENTO", true)]
+        public void SilTecnologia_envio_nacional_so_aceita_processado_com_sucesso(string status, bool erro)
+        {
+            var servidor = new ServidorSilTecnologia(18188) { Resposta = "<retorno><Status>" + status + "</Status><chaveAcesso>32000000000000000000000000000000000000000000000001</chaveAcesso></retorno>" };
+            servidor.Iniciar();
+            try
+            {
+                var envio = new EnvioLoteSilTecnologia(2, servidor.Endereco + "nacional", T.CertificadoDeTeste(), null, EnumTipoSistema.SilTecnologia);
+                envio.SetarDadosAcesso(null, null, 3201308, Emitente(EnumTipoSistema.SilTecnologia, VersaoSchemaNfse.NFseNacional200), new Certificado());
+                var lote = new LoteNFSe();
+                lote.SetXmlLoteGerado("<DPS/>");
+                var retorno = envio.TransmitirGerarNota(lote);
+                Assert.Equal(erro, retorno.Erro);
+                Assert.Contains(status, retorno.MensagemRetorno + retorno.XmlReciboProtocolo);
+            }
+            finally
+            {
+                servidor.Parar();
+            }
+        }
+
         [Fact]
         public void Sao_Paulo_gera_a_nota_do_rps()
         {
