@@ -136,7 +136,7 @@ namespace MelleVik.Aplicacao.NFSe.EddyData
         data += " }";
         #endregion
 
-        HttpClient httpClient = new HttpClient();
+        HttpClient httpClient = new HttpClient(new HttpClientHandler { Proxy = UtilNFSe.GetProxy(_configProxy) });
         // The call blocks on the result. A non-success HTTP status does not throw here, so the
         // outcome is decided only by the body. Network failures arrive as exceptions and go to the
         // catch block.

@@ -179,7 +179,7 @@ namespace MelleVik.Aplicacao.NFSe.EddyData
                 JSONPOST += "\"cod_verificacao\": \"" + EscaparJson(codVerificacao) + "\"";
                 JSONPOST += " }";
 
-                HttpClient Cliente = new HttpClient();
+                HttpClient Cliente = new HttpClient(new HttpClientHandler { Proxy = UtilNFSe.GetProxy(_configProxy) });
                 HttpResponseMessage result = Cliente.PostAsync(_urlWebService, new StringContent(JSONPOST, Encoding.UTF8, "application/json")).Result;
                 string resultRetorno = result.Content.ReadAsStringAsync().Result;
 

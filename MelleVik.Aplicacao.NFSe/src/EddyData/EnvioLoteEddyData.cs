@@ -165,7 +165,7 @@ namespace MelleVik.Aplicacao.NFSe.EddyData
                 // the process, including the status query, which does not set it.
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
 
-                HttpClient Cliente = new HttpClient();
+                HttpClient Cliente = new HttpClient(new HttpClientHandler { Proxy = UtilNFSe.GetProxy(_configProxy) });
                 HttpContent requestContent = new StringContent(JSONPOST, Encoding.UTF8, "application/json");
                 HttpResponseMessage result = Cliente.PostAsync(_urlWebService, requestContent).Result;
                 string resultRetorno = result.Content.ReadAsStringAsync().Result;

@@ -1,8 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using MelleVik.Aplicacao.NFSe.Abrasf;
+using MelleVik.Aplicacao.NFSe.EddyData;
 using MelleVik.Aplicacao.NFSe.Factories;
 using MelleVik.Aplicacao.NFSe.Ginfes;
 using MelleVik.Aplicacao.NFSe.Interfaces;
@@ -284,6 +290,46 @@ namespace MelleVik.Tests.NFSe
             finally
             {
                 servidor.Parar();
+            }
+        }
+
+        // A deployment behind a proxy: the EddyData send goes to the stored proxy, which answers for the API.
+        [Fact]
+        public void EddyData_envio_passa_pelo_proxy_configurado()
+        {
+            var proxy = new TcpListener(IPAddress.Loopback, 18189);
+            proxy.Start();
+            string pedido = null;
+            var atendimento = Task.Run(() =>
+            {
+                using (var conexao = proxy.AcceptTcpClient())
+                using (var fluxo = conexao.GetStream())
+                {
+                    var leitor = new StreamReader(fluxo, Encoding.ASCII);
+                    pedido = leitor.ReadLine();
+                    int tamanho = 0;
+                    for (var linha = leitor.ReadLine(); linha != ""; linha = leitor.ReadLine())
+                        if (linha.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase)) tamanho = int.Parse(linha.Substring(15));
+                    leitor.ReadBlock(new char[tamanho], 0, tamanho);
+                    var corpo = "{\"success\": true, \"message\": \"Numero: 42 : Cod.Verificacao: ABC123\"}";
+                    var resposta = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: " + corpo.Length + "\r\nConnection: close\r\n\r\n" + corpo);
+                    fluxo.Write(resposta, 0, resposta.Length);
+                }
+            });
+            try
+            {
+                var processador = T.Processador(EnumTipoSistema.EddyData, TipoProcessamento.Normal, VersaoSchemaNfse.V201);
+                var unificado = T.Unificado.Replace("<Ixvinia_EnderecoPrestador>", "<Ixvinia_EnderecoPrestador><Ixvinia_Numero>1</Ixvinia_Numero><Ixvinia_CodMunicipio>3550308</Ixvinia_CodMunicipio>");
+                var lote = processador.ObterLote(processador.TransformarXmlLotePadraoEmXmlEspecifico(XDocument.Parse(unificado).Root.Element(XName.Get("EnviarLoteRpsEnvio", T.Host)).ToString()));
+                var configProxy = new ConfiguracaoProxy { UsaProxy = true, UsaPorta = true, Endereco = "127.0.0.1", PortaProxy = 18189 };
+                var retorno = new EnvioLoteEddyData(2, "http://eddydata.invalid/api/nfse", null, configProxy, EnumTipoSistema.EddyData).TransmitirEnviarLote(TipoProcessamento.Normal, lote);
+                Assert.False(retorno.Erro, retorno.MensagemRetorno);
+                Assert.StartsWith("POST http://eddydata.invalid/api/nfse", pedido);
+                Assert.Equal(42, lote.ListaDeNotasFiscaisServico.Single().NumeroNota);
+            }
+            finally
+            {
+                proxy.Stop();
             }
         }
 
