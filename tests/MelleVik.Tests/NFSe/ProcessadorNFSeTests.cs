@@ -39,6 +39,7 @@ namespace MelleVik.Tests.NFSe
         // The lot-based layouts get the EnviarLoteRpsEnvio element, DSF and Nacional the whole unified XML (as the service hands them).
         [Theory]
         [InlineData(EnumTipoSistema.Abrasf202, TipoProcessamento.Assincrono, VersaoSchemaNfse.v2_02, true, "EnviarLoteRpsEnvio", "http://www.abrasf.org.br/nfse.xsd", "Numero")]
+        [InlineData(EnumTipoSistema.Ginfes, TipoProcessamento.Assincrono, VersaoSchemaNfse.V201, true, "EnviarLoteRpsEnvio", "http://www.ginfes.com.br/servico_enviar_lote_rps_envio_v03.xsd", "Numero")]
         [InlineData(EnumTipoSistema.Ginfes, TipoProcessamento.Assincrono, VersaoSchemaNfse.VersaoGinfes204, true, "EnviarLoteRpsEnvio", "http://www.giss.com.br/enviar-lote-rps-envio-v2_04.xsd", "Numero")]
         [InlineData(EnumTipoSistema.DSF, TipoProcessamento.Assincrono, VersaoSchemaNfse.NaoDefinido, false, "ReqEnvioLoteRPS", "http://localhost:8080/WsNFe2/lote", "NumeroRPS")]
         [InlineData(EnumTipoSistema.Nacional, TipoProcessamento.NotaEspecifica, VersaoSchemaNfse.NaoDefinido, false, "DPS", "http://www.sped.fazenda.gov.br/nfse", "nDPS")]

@@ -50,7 +50,8 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Ginfes
     private const string xmlns = @"http://www.ginfes.com.br/servico_enviar_lote_rps_envio_v03.xsd";
     private const string xmlnstipos = @"http://www.ginfes.com.br/tipos_v03.xsd";
     /// <summary>
-    /// Namespace of the standard input XML that the 2.03 and 2.04 builders read every field from.
+    /// Namespace of the standard input XML that the default, 2.03 and 2.04 builders read every
+    /// field from.
     /// </summary>
     private const string xmlnsPadrao = "http://www.ixvinia.com.br/HostNFe";
 
@@ -355,24 +356,24 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Ginfes
         {
           throw new ApplicationException( "Não identificado grupo LoteRps. XML: " + xmlPadrao );
         }
-        XElement elNumeroLote = elLoteRps.Element( XName.Get( "NumeroLote", xmlns ) );
+        XElement elNumeroLote = elLoteRps.Element( XName.Get( "NumeroLote", xmlnsPadrao ) );
         if (elNumeroLote == null)
         {
           throw new ApplicationException( "Não foi possível determinar o número do Lote: " + xmlPadrao );
         }
 
-        XElement elListaRps = elLoteRps.Element( XName.Get( "ListaRps", xmlns ) );
+        XElement elListaRps = elLoteRps.Element( XName.Get( "ListaRps", xmlnsPadrao ) );
         if (elListaRps == null)
         {
           throw new ApplicationException( "Não foi possível determinar Lista de Rps: " + xmlPadrao );
         }
 
-        var elInfDecs = elListaRps.Elements( XName.Get( "infDeclaracaoPrestacaoServico", xmlns ) );
+        var elInfDecs = elListaRps.Elements( XName.Get( "InfDeclaracaoPrestacaoServico", xmlnsPadrao ) );
         if (elInfDecs == null)
         {
           throw new ApplicationException( "Não foi possível determinar Relação de Rps: " + xmlPadrao );
         }
-        XElement elQtdeRps = elLoteRps.Element( XName.Get( "QuantidadeRps", xmlns ) );
+        XElement elQtdeRps = elLoteRps.Element( XName.Get( "QuantidadeRps", xmlnsPadrao ) );
         // If QuantidadeRps is absent, "1" is written. The count is never taken from the number of
         // entries; the 2.03 and 2.04 builders follow the same rule.
         string qtdeRps = elQtdeRps != null ? elQtdeRps.Value : "1";
@@ -609,48 +610,48 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Ginfes
     {
       StringBuilder retorno = new StringBuilder();
 
-      XElement elPrestador = elInfDec.Element( XName.Get( "Prestador", xmlns ) );
-      XElement elTomador = elInfDec.Element( XName.Get( "TomadorServico", xmlns ) );
-      XElement elConstrucaoCivil = elInfDec.Element( XName.Get( "ContrucaoCivil", xmlns ) );
-      XElement elServico = elInfDec.Element( XName.Get( "Servico", xmlns ) );
+      XElement elPrestador = elInfDec.Element( XName.Get( "Prestador", xmlnsPadrao ) );
+      XElement elTomador = elInfDec.Element( XName.Get( "TomadorServico", xmlnsPadrao ) );
+      XElement elConstrucaoCivil = elInfDec.Element( XName.Get( "ContrucaoCivil", xmlnsPadrao ) );
+      XElement elServico = elInfDec.Element( XName.Get( "Servico", xmlnsPadrao ) );
 
 
       // The Id attribute is looked up in the xmlns namespace. An unqualified Id attribute does not
       // match, and idInfDec is then null.
       string idInfDec = elInfDec.Attribute( XName.Get( "Id", xmlns ) )?.Value;
 
-      XElement elRps = elInfDec.Element( XName.Get( "Rps", xmlns ) );
+      XElement elRps = elInfDec.Element( XName.Get( "Rps", xmlnsPadrao ) );
 
-      XElement elIdentificacaoRps = elRps.Element( XName.Get( "IdentificacaoRps", xmlns ) );
-      string numeroRps = elIdentificacaoRps.Element( XName.Get( "Numero", xmlns ) ).Value;
+      XElement elIdentificacaoRps = elRps.Element( XName.Get( "IdentificacaoRps", xmlnsPadrao ) );
+      string numeroRps = elIdentificacaoRps.Element( XName.Get( "Numero", xmlnsPadrao ) ).Value;
 
-      string serieRps = elIdentificacaoRps.Element( XName.Get( "Serie", xmlns ) ).Value;
+      string serieRps = elIdentificacaoRps.Element( XName.Get( "Serie", xmlnsPadrao ) ).Value;
 
-      string tipoRps = elIdentificacaoRps.Element( XName.Get( "TipoRps", xmlns ) ).Value;
+      string tipoRps = elIdentificacaoRps.Element( XName.Get( "TipoRps", xmlnsPadrao ) ).Value;
 
-      string dataEmissao = elRps.Element( XName.Get( "DataEmissao", xmlns ) ).Value;
+      string dataEmissao = elRps.Element( XName.Get( "DataEmissao", xmlnsPadrao ) ).Value;
 
-      string status = elRps.Element( XName.Get( "Status", xmlns ) ).Value;
+      string status = elRps.Element( XName.Get( "Status", xmlnsPadrao ) ).Value;
 
       // NaturezaOperacao takes the ExigibilidadeIss value. It falls back to "1" when that element
       // is absent.
-      string naturezaOperacao = elServico.Element( XName.Get( "ExigibilidadeIss", xmlns ) ) != null ? elServico.Element( XName.Get( "ExigibilidadeIss", xmlns ) ).Value : "1";
+      string naturezaOperacao = elServico.Element( XName.Get( "ExigibilidadeIss", xmlnsPadrao ) ) != null ? elServico.Element( XName.Get( "ExigibilidadeIss", xmlnsPadrao ) ).Value : "1";
 
-      string itemListaServico = elServico.Element( XName.Get( "ItemListaServico", xmlns ) ).Value;
+      string itemListaServico = elServico.Element( XName.Get( "ItemListaServico", xmlnsPadrao ) ).Value;
 
-      string codigoCnae = elServico.Element( XName.Get( "CodigoCnae", xmlns ) ).Value;
+      string codigoCnae = elServico.Element( XName.Get( "CodigoCnae", xmlnsPadrao ) ).Value;
 
-      string codigoTributacaoMunicipio = elServico.Element( XName.Get( "CodigoTributacaoMunicipio", xmlns ) ).Value;
+      string codigoTributacaoMunicipio = elServico.Element( XName.Get( "CodigoTributacaoMunicipio", xmlnsPadrao ) ).Value;
 
-      string discriminacao = elServico.Element( XName.Get( "Discriminacao", xmlns ) ).Value;
+      string discriminacao = elServico.Element( XName.Get( "Discriminacao", xmlnsPadrao ) ).Value;
 
-      string codigoMunicipio = elServico.Element( XName.Get( "CodigoMunicipio", xmlns ) ).Value;
+      string codigoMunicipio = elServico.Element( XName.Get( "CodigoMunicipio", xmlnsPadrao ) ).Value;
 
-      string regimeEspecialTributacao = elInfDec.Element( XName.Get( "RegimeEspecialTributacao", xmlns ) ).Value;
+      string regimeEspecialTributacao = elInfDec.Element( XName.Get( "RegimeEspecialTributacao", xmlnsPadrao ) ).Value;
 
-      string optanteSimples = elInfDec.Element( XName.Get( "OptanteSimplesNacional", xmlns ) ).Value;
+      string optanteSimples = elInfDec.Element( XName.Get( "OptanteSimplesNacional", xmlnsPadrao ) ).Value;
 
-      string incentivador = elInfDec.Element( XName.Get( "IncentivoFiscal", xmlns ) ).Value;
+      string incentivador = elInfDec.Element( XName.Get( "IncentivoFiscal", xmlnsPadrao ) ).Value;
 
       //Adequado layout de acordo com o padrão do município
       if (codIbgePrestador == "3524303")
@@ -721,41 +722,41 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Ginfes
     {
       StringBuilder retorno = new StringBuilder();
 
-      XElement elValores = elServico.Element( XName.Get( "Valores", xmlns ) );
+      XElement elValores = elServico.Element( XName.Get( "Valores", xmlnsPadrao ) );
 
-      string BaseCalculo = elServico.Element( XName.Get( "Ixvinia_BaseCalculo", xmlns ) ).Value;
+      string BaseCalculo = elServico.Element( XName.Get( "Ixvinia_BaseCalculo", xmlnsPadrao ) ).Value;
 
-      string issRetido = elServico.Element( XName.Get( "IssRetido", xmlns ) ).Value;
+      string issRetido = elServico.Element( XName.Get( "IssRetido", xmlnsPadrao ) ).Value;
 
-      string ValorLiquidoNfse = elServico.Element( XName.Get( "Ixvinia_ValorLiquidoNfse", xmlns ) ).Value;
+      string ValorLiquidoNfse = elServico.Element( XName.Get( "Ixvinia_ValorLiquidoNfse", xmlnsPadrao ) ).Value;
 
-      string ValorIssRetido = elServico.Element( XName.Get( "Ixvinia_ValorIssRetido", xmlns ) ).Value;
+      string ValorIssRetido = elServico.Element( XName.Get( "Ixvinia_ValorIssRetido", xmlnsPadrao ) ).Value;
 
-      string valorServicos = elValores.Element( XName.Get( "ValorServicos", xmlns ) ).Value;
+      string valorServicos = elValores.Element( XName.Get( "ValorServicos", xmlnsPadrao ) ).Value;
 
-      string valorDeducoes = elValores.Element( XName.Get( "ValorDeducoes", xmlns ) ).Value;
+      string valorDeducoes = elValores.Element( XName.Get( "ValorDeducoes", xmlnsPadrao ) ).Value;
 
-      string valorPis = elValores.Element( XName.Get( "ValorPis", xmlns ) ).Value;
+      string valorPis = elValores.Element( XName.Get( "ValorPis", xmlnsPadrao ) ).Value;
 
-      string valorCofins = elValores.Element( XName.Get( "ValorCofins", xmlns ) ).Value;
+      string valorCofins = elValores.Element( XName.Get( "ValorCofins", xmlnsPadrao ) ).Value;
 
-      string valorInss = elValores.Element( XName.Get( "ValorInss", xmlns ) ).Value;
+      string valorInss = elValores.Element( XName.Get( "ValorInss", xmlnsPadrao ) ).Value;
 
-      string valorIr = elValores.Element( XName.Get( "ValorIr", xmlns ) ).Value;
+      string valorIr = elValores.Element( XName.Get( "ValorIr", xmlnsPadrao ) ).Value;
 
-      string valorCsll = elValores.Element( XName.Get( "ValorCsll", xmlns ) ).Value;
+      string valorCsll = elValores.Element( XName.Get( "ValorCsll", xmlnsPadrao ) ).Value;
 
-      string outrasRetencoes = elValores.Element( XName.Get( "OutrasRetencoes", xmlns ) ).Value;
+      string outrasRetencoes = elValores.Element( XName.Get( "OutrasRetencoes", xmlnsPadrao ) ).Value;
 
-      string valTotTributos = elValores.Element( XName.Get( "ValTotTributos", xmlns ) ).Value;
+      string valTotTributos = elValores.Element( XName.Get( "ValTotTributos", xmlnsPadrao ) ).Value;
 
-      string valorIss = elValores.Element( XName.Get( "ValorIss", xmlns ) ).Value;
+      string valorIss = elValores.Element( XName.Get( "ValorIss", xmlnsPadrao ) ).Value;
 
-      string aliquota = elValores.Element( XName.Get( "Aliquota", xmlns ) ).Value;
+      string aliquota = elValores.Element( XName.Get( "Aliquota", xmlnsPadrao ) ).Value;
 
-      string descontoIncondicionado = elValores.Element( XName.Get( "DescontoIncondicionado", xmlns ) ).Value;
+      string descontoIncondicionado = elValores.Element( XName.Get( "DescontoIncondicionado", xmlnsPadrao ) ).Value;
 
-      string descontoCondicionado = elValores.Element( XName.Get( "DescontoCondicionado", xmlns ) ).Value;
+      string descontoCondicionado = elValores.Element( XName.Get( "DescontoCondicionado", xmlnsPadrao ) ).Value;
 
       retorno.AppendLine( "<tipos:Valores>" );
       retorno.AppendLine( "<tipos:ValorServicos>" + EscaparXml( valorServicos ) + "</tipos:ValorServicos>" );
@@ -816,14 +817,14 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Ginfes
 
       retorno.AppendLine( "<tipos:Tomador><tipos:IdentificacaoTomador><tipos:CpfCnpj>" );
 
-      XElement elIdentificacaoTomador = elTomador.Element( XName.Get( "IdentificacaoTomador", xmlns ) );
-      XElement elCpfCnpjTomador = elIdentificacaoTomador.Element( XName.Get( "CpfCnpj", xmlns ) );
-      XElement elCpf = elCpfCnpjTomador.Element( XName.Get( "Cpf", xmlns ) );
-      XElement elCnpj = elCpfCnpjTomador.Element( XName.Get( "Cnpj", xmlns ) );
-      XElement elInscMunicipalTomador = elIdentificacaoTomador.Element( XName.Get( "InscricaoMunicipal", xmlns ) );
-      XElement elEndereco = elTomador.Element( XName.Get( "Endereco", xmlns ) );
-      XElement elContato = elTomador.Element( XName.Get( "Contato", xmlns ) );
-      XElement elRazaoSocial = elTomador.Element( XName.Get( "RazaoSocial", xmlns ) );
+      XElement elIdentificacaoTomador = elTomador.Element( XName.Get( "IdentificacaoTomador", xmlnsPadrao ) );
+      XElement elCpfCnpjTomador = elIdentificacaoTomador.Element( XName.Get( "CpfCnpj", xmlnsPadrao ) );
+      XElement elCpf = elCpfCnpjTomador.Element( XName.Get( "Cpf", xmlnsPadrao ) );
+      XElement elCnpj = elCpfCnpjTomador.Element( XName.Get( "Cnpj", xmlnsPadrao ) );
+      XElement elInscMunicipalTomador = elIdentificacaoTomador.Element( XName.Get( "InscricaoMunicipal", xmlnsPadrao ) );
+      XElement elEndereco = elTomador.Element( XName.Get( "Endereco", xmlnsPadrao ) );
+      XElement elContato = elTomador.Element( XName.Get( "Contato", xmlnsPadrao ) );
+      XElement elRazaoSocial = elTomador.Element( XName.Get( "RazaoSocial", xmlnsPadrao ) );
 
       if (elCpf != null)
         retorno.AppendLine( "<tipos:Cpf>" + EscaparXml( elCpf.Value ) + "</tipos:Cpf>" );
@@ -857,13 +858,13 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Ginfes
     {
       StringBuilder retorno = new StringBuilder();
 
-      XElement elEnderecoRua = elemento.Element( XName.Get( "Endereco", xmlns ) );
-      XElement elEnderecoNumero = elemento.Element( XName.Get( "Numero", xmlns ) );
-      XElement elEnderecoComplemento = elemento.Element( XName.Get( "Complemento", xmlns ) );
-      XElement elEnderecoBairro = elemento.Element( XName.Get( "Bairro", xmlns ) );
-      XElement elEnderecoCdMunicipio = elemento.Element( XName.Get( "CodigoMunicipio", xmlns ) );
-      XElement elEnderecoUf = elemento.Element( XName.Get( "Uf", xmlns ) );
-      XElement elEnderecoCep = elemento.Element( XName.Get( "Cep", xmlns ) );
+      XElement elEnderecoRua = elemento.Element( XName.Get( "Endereco", xmlnsPadrao ) );
+      XElement elEnderecoNumero = elemento.Element( XName.Get( "Numero", xmlnsPadrao ) );
+      XElement elEnderecoComplemento = elemento.Element( XName.Get( "Complemento", xmlnsPadrao ) );
+      XElement elEnderecoBairro = elemento.Element( XName.Get( "Bairro", xmlnsPadrao ) );
+      XElement elEnderecoCdMunicipio = elemento.Element( XName.Get( "CodigoMunicipio", xmlnsPadrao ) );
+      XElement elEnderecoUf = elemento.Element( XName.Get( "Uf", xmlnsPadrao ) );
+      XElement elEnderecoCep = elemento.Element( XName.Get( "Cep", xmlnsPadrao ) );
 
       retorno.AppendLine( "<tipos:Endereco>" );
       retorno.AppendLine( "<tipos:Endereco>" + EscaparXml( elEnderecoRua?.Value ) + "</tipos:Endereco>" );
@@ -888,8 +889,8 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Ginfes
       {
         StringBuilder retorno = new StringBuilder();
 
-        XElement elTelefone = elContato.Element( XName.Get( "Telefone", xmlns ) );
-        XElement elEmail = elContato.Element( XName.Get( "Email", xmlns ) );
+        XElement elTelefone = elContato.Element( XName.Get( "Telefone", xmlnsPadrao ) );
+        XElement elEmail = elContato.Element( XName.Get( "Email", xmlnsPadrao ) );
 
         retorno.AppendLine( "<tipos:Contato>" );
         if (elTelefone != null)
@@ -914,8 +915,8 @@ namespace MelleVik.Aplicacao.NFSe.Processador.Ginfes
       {
         StringBuilder retorno = new StringBuilder();
 
-        XElement codigoObra = elConstrucao.Element( XName.Get( "CodigoObra", xmlns ) );
-        XElement art = elConstrucao.Element( XName.Get( "Art", xmlns ) );
+        XElement codigoObra = elConstrucao.Element( XName.Get( "CodigoObra", xmlnsPadrao ) );
+        XElement art = elConstrucao.Element( XName.Get( "Art", xmlnsPadrao ) );
 
         retorno.AppendLine( "<tipos:ConstrucaoCivil>" );
         retorno.AppendLine( "<tipos:CodigoObra>" + EscaparXml( codigoObra.Value ) + "</tipos:CodigoObra>" );
