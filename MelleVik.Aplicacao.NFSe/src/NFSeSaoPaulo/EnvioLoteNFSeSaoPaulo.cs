@@ -483,8 +483,8 @@ namespace MelleVik.Aplicacao.NFSe.NFSeSaoPaulo
         }
 
         /// <summary>
-        /// Builds the result of the async production send. Erro depends only on whether Erro
-        /// entries are present; Cabecalho.Sucesso is not read, and Protocolo stays empty.
+        /// Builds the result of the async production send. A failed Cabecalho or any Erro entry
+        /// sets Erro; a successful Cabecalho gives the lot's NumeroProtocolo as Protocolo.
         /// </summary>
         public RetornoEnvioLoteNFSe ObterRetornoEnvioLote(EnvioLoteRPSResponseAsyncRetornoXML retorno)
         {
@@ -500,7 +500,11 @@ namespace MelleVik.Aplicacao.NFSe.NFSeSaoPaulo
             // converter o retorno em XML
             this.ObterXmlRetorno(retorno);
 
-            if (retorno.Erro.Length > 0)
+            envioLote.Erro = !retorno.Cabecalho.Sucesso;
+            if (retorno.Cabecalho.Sucesso)
+                envioLote.Protocolo = retorno.Cabecalho.InformacoesLote.NumeroProtocolo;
+
+            if (retorno.Erro?.Length > 0)
             {
                 envioLote.Erro = true;
                 foreach (var eventoAsync in retorno.Erro)

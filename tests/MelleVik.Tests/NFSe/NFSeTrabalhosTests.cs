@@ -371,5 +371,21 @@ namespace MelleVik.Tests.NFSe
                 servidor.Parar();
             }
         }
+
+        // Schema 3.01, the batch in production (asynchronous): an accepted lot gives its protocol, which the lot query needs;
+        // a failed header without Erro entries is a failure.
+        [Fact]
+        public void Sao_Paulo_lote_assincrono_le_o_protocolo_e_a_falha_do_cabecalho()
+        {
+            Func<string, Aplicacao.NFSe.WSSaoPauloRTCAsync.EnvioLoteRPSResponseAsyncRetornoXML> retorno = cabecalho => (Aplicacao.NFSe.WSSaoPauloRTCAsync.EnvioLoteRPSResponseAsyncRetornoXML)
+                new System.Xml.Serialization.XmlSerializer(typeof(Aplicacao.NFSe.WSSaoPauloRTCAsync.EnvioLoteRPSResponseAsyncRetornoXML)).Deserialize(new System.IO.StringReader(
+                    "<EnvioLoteRPSResponseAsyncRetornoXML xmlns=\"http://www.prefeitura.sp.gov.br/nfe\"><Cabecalho xmlns=\"\">" + cabecalho + "</Cabecalho></EnvioLoteRPSResponseAsyncRetornoXML>"));
+            var envio = new Aplicacao.NFSe.NFSeSaoPaulo.EnvioLoteNFSeSaoPaulo(1, "http://127.0.0.1:18184/ws/lotenfe.asmx", null, null, EnumTipoSistema.SaoPaulo);
+
+            var aceito = envio.ObterRetornoEnvioLote(retorno("<Sucesso>true</Sucesso><InformacoesLote><NumeroProtocolo>2026000001</NumeroProtocolo></InformacoesLote>"));
+            Assert.False(aceito.Erro, aceito.MensagemRetorno);
+            Assert.Equal("2026000001", aceito.Protocolo);
+            Assert.True(envio.ObterRetornoEnvioLote(retorno("<Sucesso>false</Sucesso>")).Erro);
+        }
     }
 }
