@@ -682,7 +682,8 @@ namespace MelleVik.Aplicacao.NFSe.NFSeSaoPaulo
             elChaveNFeRps = root.Element(XName.Get("ChaveNFeRPS", xmlns));
             if (elChaveNFeRps == null) elChaveNFeRps = root.Element(XName.Get("ChaveNFeRPS"));
 
-            // The key fields are assigned only when ChaveNFeRPS exists.
+            // The key fields are cleared, then assigned only when ChaveNFeRPS exists.
+            elChaveNFe = elChaveRps = null;
             if (elChaveNFeRps!=null)
             {
                 elChaveNFe = elChaveNFeRps.Element(XName.Get("ChaveNFe", xmlns));

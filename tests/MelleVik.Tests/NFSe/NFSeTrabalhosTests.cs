@@ -362,6 +362,14 @@ namespace MelleVik.Tests.NFSe
                 var retornoLote = envio.TransmitirEnviarLote(TipoProcessamento.Assincrono, loteRps);
                 Assert.False(retornoLote.Erro, retornoLote.MensagemRetorno);
 
+                // Schema 3.01, synchronous, one sender: the RPS again is refused, with its own errors and no key of the first reply.
+                var rtc = FactoryEnvioLoteNFSe.NewEnvioLote(EnumTipoSistema.SaoPaulo, 1, servidor.Endereco + "ws/lotenfe.asmx", certificado, null);
+                ((IEnvioSaoPaulo)rtc).SetarDados(Emitente(EnumTipoSistema.SaoPaulo, VersaoSchemaNfse.v3_01), TipoProcessamento.NotasSincrono);
+                var loteRtc = T.Processador(EnumTipoSistema.SaoPaulo, TipoProcessamento.NotaEspecifica, VersaoSchemaNfse.V201, certificado).ObterLote(pedido.Replace("<NumeroRPS>15<", "<NumeroRPS>17<"));
+                Assert.False(string.IsNullOrEmpty(rtc.TransmitirEnviarLote(TipoProcessamento.NotasSincrono, loteRtc).Protocolo));
+                var recusa = rtc.TransmitirEnviarLote(TipoProcessamento.NotasSincrono, loteRtc);
+                Assert.True(recusa.Erro && recusa.Protocolo == "" && recusa.MensagemRetorno.Contains("1107"), recusa.Protocolo + " " + recusa.MensagemRetorno);
+
                 // Schema 2.02: an RPS never sent is a failed query.
                 var consulta = FactoryConsultaNotaRpsNFSe.NewConsultaNotaRpsNFSe(Emitente(EnumTipoSistema.SaoPaulo, VersaoSchemaNfse.V202), 1, servidor.Endereco + "ws/lotenfe.asmx", certificado, null).ConsultarNFseRps(99, "A");
                 Assert.True(consulta.Erro, consulta.MensagemRetorno);
