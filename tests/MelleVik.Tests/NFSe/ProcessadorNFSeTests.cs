@@ -118,6 +118,8 @@ namespace MelleVik.Tests.NFSe
 
             Assert.Equal(15, processador.ObterLote(xml).ListaDeNotasFiscaisServico.Single().NumeroRps);
             Assert.Equal(100.0, processador.ObterGerarNFSe().ws_001_in_nfse_valor_bruto);
+            // IssRetido 2: not withheld, so no withholding location and no rate.
+            Assert.Equal(new object[] { "", 0.0 }, new object[] { processador.ObterGerarNFSe().ws_001_in_nfse_local_retencao, processador.ObterGerarNFSe().ws_001_in_nfse_aliquota_aplicada });
         }
 
         internal static X509Certificate2 CertificadoDeTeste()

@@ -222,9 +222,9 @@
           _gerarNFSe.ws_001_in_nfse_valor_bruto = (double)valorBruto;
           _gerarNFSe.ws_001_in_nfse_valor_deducoes = (double)valorDeducoes;
 
-          // Only the presence of IssRetido is checked, not its value. Missing or empty means no
-          // withholding location is sent.
-          if (string.IsNullOrEmpty(issRetido))
+          // Only IssRetido 1 means withheld. Any other value (missing, empty, 2 for not
+          // withheld) sends no withholding location.
+          if (issRetido != "1")
           {
             _gerarNFSe.ws_001_in_nfse_local_retencao = string.Empty;
           }
