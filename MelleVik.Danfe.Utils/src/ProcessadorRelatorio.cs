@@ -271,8 +271,9 @@ namespace MelleVik.Danfe.Utils
                             // references, the tributable unit and the ICMS detail text. The
                             // counting rules here must follow the generating rules there;
                             // otherwise qtdPaginas no longer matches the rows that
-                            // CorrigirItensNasNotas distributes.
-                            if (!Configuracao.NaoImprimirInfoAdcionaisProduto) qtdInfoAdicionais = ObterInfoAdicionais(ds.Tables["det"]);
+                            // CorrigirItensNasNotas distributes. With NaoImprimirInfoAdcionaisProduto
+                            // only infAdProd is left out; the other rows are still generated.
+                            qtdInfoAdicionais = ObterInfoAdicionais(ds.Tables["det"]);
 
                             int qtdTotalizacao = 0;
                             // Besides returning a row count, this fills ListaAliquotaCST, which
@@ -630,8 +631,9 @@ namespace MelleVik.Danfe.Utils
 
         private int ObterInfoAdicionais(DataTable tabela)
         {
-            // Counts the rows GerarDadosItens adds from infAdProd, the order reference, the
-            // tributable unit and, for third-party notes, the ICMS detail text.
+            // Counts the rows GerarDadosItens adds from infAdProd (unless
+            // NaoImprimirInfoAdcionaisProduto is set), the order reference, the tributable unit
+            // and, for third-party notes, the ICMS detail text.
             int qtd = 0;
 
             string[] sep = new string[] { "### " };
@@ -648,7 +650,7 @@ namespace MelleVik.Danfe.Utils
                 DataRow rowProduto = row.GetChildRows("det_prod")[0];
                 DataRow rowImposto = row.GetChildRows("det_imposto")[0];
 
-                string infAdProd = TratarCampo(row, "infAdProd");
+                string infAdProd = Configuracao.NaoImprimirInfoAdcionaisProduto ? string.Empty : TratarCampo(row, "infAdProd");
                 string uCom = TratarCampo(rowProduto, "uCom");
                 string uTrib = TratarCampo(rowProduto, "uTrib");
                 // Mirrors the extra tributable-unit row from GerarInformacoesUnidadeTrib: one row

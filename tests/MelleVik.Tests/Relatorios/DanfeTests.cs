@@ -8,12 +8,12 @@ namespace MelleVik.Tests.Relatorios
     public class DanfeTests
     {
         /// <summary>The service's path (ImpressaoDanfe): web mode, one combined PDF stream at position 0.</summary>
-        private static string Imprimir(string xml, bool cancelada)
+        private static string Imprimir(string xml, bool cancelada, Configuracoes configuracao = null, string cnpjImpressao = "12345678000195")
         {
             Amostras.EmPortugues();
-            var processador = new ProcessadorRelatorio(new Configuracoes(), true);
+            var processador = new ProcessadorRelatorio(configuracao ?? new Configuracoes(), true);
             processador.SetarConfigDanfe(null, null);
-            processador.SetarCnpjImpressao("12345678000195", "12345678000195");
+            processador.SetarCnpjImpressao(cnpjImpressao, "12345678000195");
             Assert.True(processador.ProcessarDanfe(new List<ListaDanfe> { new ListaDanfe { XmlDanfe = xml, FlagCancelada = cancelada } }));
             var stream = processador.GetListDanfeStream()[0];
             var pdf = new byte[stream.Length];
@@ -40,6 +40,18 @@ namespace MelleVik.Tests.Relatorios
         public void NotaCanceladaSaiMarcadaCancelada()
         {
             Assert.Contains("Mensagem: NOTA FISCAL CANCELADA", Imprimir(Amostras.NFe(), true));
+        }
+
+        /// <summary>
+        /// The page count follows the rows the items get (two rows per page here): the order
+        /// reference with the products' extra information off.
+        /// </summary>
+        [Fact]
+        public void PaginasContamAsLinhasQueOsItensGeram()
+        {
+            var comPedido = Amostras.NFe().Replace("<indTot>1</indTot></prod>", "<indTot>1</indTot><xPed>55</xPed><nItemPed>1</nItemPed></prod>");
+            Assert.Contains("TotalPaginas: 2", Imprimir(comPedido, false, new Configuracoes
+                { RegistroPorPagina = 2, RegistroSegPagina = 2, ImprimirPedidoESequencia = true, NaoImprimirInfoAdcionaisProduto = true }));
         }
 
         /// <summary>
