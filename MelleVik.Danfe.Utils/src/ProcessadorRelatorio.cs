@@ -736,7 +736,7 @@ namespace MelleVik.Danfe.Utils
 
                         if (rowICMS.Table.TableName == "ICMS40" || rowICMS.Table.TableName == "ICMS41" || rowICMS.Table.TableName == "ICMS51")
                         {
-                            string desonMotCalculo = TratarCampo(rowICMS, "motDesCMS", TipoCampo.NumeroValor);
+                            string desonMotCalculo = TratarCampo(rowICMS, "motDesICMS", TipoCampo.NumeroValor);
 
                             if (!string.IsNullOrEmpty(desonMotCalculo))
                                 fieldMotDeson = ChecarMotivoDesoneracao(desonMotCalculo);
@@ -795,17 +795,17 @@ namespace MelleVik.Danfe.Utils
                         if (vlrAliqST > 0)
                         {
                             if (!string.IsNullOrEmpty(fieldMotDeson))
-                                fieldMotDeson += " - Aliq. ICMS ST: " + TratarCampo(rowICMS, "pICMSST", TipoCampo.NumeroValor, "N2");
+                                fieldMotDeson += " - Aliq. ST: " + TratarCampo(rowICMS, "pICMSST", TipoCampo.NumeroValor, "N2");
                             else
-                                fieldMotDeson = "Aliq. ICMS ST: " + TratarCampo(rowICMS, "pICMSST", TipoCampo.NumeroValor, "N2");
+                                fieldMotDeson = "Aliq. ST: " + TratarCampo(rowICMS, "pICMSST", TipoCampo.NumeroValor, "N2");
                         }
 
                         if (vlrBaseST > 0)
                         {
                             if (!string.IsNullOrEmpty(fieldMotDeson))
-                                fieldMotDeson += " - Base ICMS ST: " + TratarCampo(rowICMS, "vBCST", TipoCampo.NumeroValor, "N2");
+                                fieldMotDeson += " - Base ST: " + TratarCampo(rowICMS, "vBCST", TipoCampo.NumeroValor, "N2");
                             else
-                                fieldMotDeson = "Base ICMS ST: " + TratarCampo(rowICMS, "vBCST", TipoCampo.NumeroValor, "N2");
+                                fieldMotDeson = "Base ST: " + TratarCampo(rowICMS, "vBCST", TipoCampo.NumeroValor, "N2");
                         }
 
                         if (!string.IsNullOrEmpty(fieldMotDeson))

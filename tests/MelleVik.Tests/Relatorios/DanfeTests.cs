@@ -42,9 +42,13 @@ namespace MelleVik.Tests.Relatorios
             Assert.Contains("Mensagem: NOTA FISCAL CANCELADA", Imprimir(Amostras.NFe(), true));
         }
 
+        private const string Icms00Item1 = "<ICMS><ICMS00><orig>0</orig><CST>00</CST><modBC>3</modBC><vBC>20.00</vBC><pICMS>18.00</pICMS><vICMS>3.60</vICMS></ICMS00></ICMS>";
+        private const string Icms00Item2 = "<ICMS><ICMS00><orig>0</orig><CST>00</CST><modBC>3</modBC><vBC>15.00</vBC><pICMS>18.00</pICMS><vICMS>2.70</vICMS></ICMS00></ICMS>";
+
         /// <summary>
         /// The page count follows the rows the items get (two rows per page here): the order
-        /// reference with the products' extra information off.
+        /// reference with the products' extra information off; for a note printed by a third
+        /// party, the desoneration reason and the ST text as printed.
         /// </summary>
         [Fact]
         public void PaginasContamAsLinhasQueOsItensGeram()
@@ -52,6 +56,19 @@ namespace MelleVik.Tests.Relatorios
             var comPedido = Amostras.NFe().Replace("<indTot>1</indTot></prod>", "<indTot>1</indTot><xPed>55</xPed><nItemPed>1</nItemPed></prod>");
             Assert.Contains("TotalPaginas: 2", Imprimir(comPedido, false, new Configuracoes
                 { RegistroPorPagina = 2, RegistroSegPagina = 2, ImprimirPedidoESequencia = true, NaoImprimirInfoAdcionaisProduto = true }));
+
+            const string desonerado = "<ICMS><ICMS40><orig>0</orig><CST>40</CST><vICMSDeson>3.60</vICMSDeson><motDesICMS>9</motDesICMS></ICMS40></ICMS>";
+            var texto = Imprimir(Amostras.NFe().Replace(Icms00Item1, desonerado).Replace(Icms00Item2, desonerado), false,
+                new Configuracoes { RegistroPorPagina = 2, RegistroSegPagina = 2 }, "10203040000194");
+            Assert.Contains("xProd: 9=Outros", texto);
+            Assert.Contains("TotalPaginas: 2", texto);
+
+            // 124 characters of ST text: three rows of 42, so the note's five rows fit on one page.
+            const string st = "<ICMS><ICMS70><orig>0</orig><CST>70</CST><modBC>3</modBC><pRedBC>10.00</pRedBC><vBC>18.00</vBC><pICMS>18.00</pICMS><vICMS>3.24</vICMS>"
+                + "<modBCST>4</modBCST><pMVAST>40.00</pMVAST><pRedBCST>10.00</pRedBCST><vBCST>100.00</vBCST><pICMSST>18.00</pICMSST><vICMSST>7.20</vICMSST></ICMS70></ICMS>";
+            texto = Imprimir(Amostras.NFe().Replace(Icms00Item1, st), false, new Configuracoes { RegistroPorPagina = 5, RegistroSegPagina = 5 }, "10203040000194");
+            Assert.Contains("Valor ICMS ST: 7,20", texto);
+            Assert.Contains("TotalPaginas: 1", texto);
         }
 
         /// <summary>
