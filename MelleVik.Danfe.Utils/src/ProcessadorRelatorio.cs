@@ -3313,10 +3313,10 @@ namespace MelleVik.Danfe.Utils
                         volumes.marca = marca_Single;
                         volumes.qVol = tipoPagina == TipoPagina.Ultima ? TratarValor(qtdVol_Total.ToString(), TipoCampo.Texto, null, null) : "*********";
                         volumes.nVol = tipoPagina == TipoPagina.Ultima ? nVol_Single : "*********";
-                        // Decimal addition keeps the largest scale of its operands. "10.500" plus
-                        // "2.250" gives 12.750, whose digits 12750 fill the mask as 12,750.
-                        volumes.pesoL = tipoPagina == TipoPagina.Ultima ? TratarValor(pesoL_Total.ToString(), TipoCampo.Texto, null, null) : "*********";
-                        volumes.pesoB = tipoPagina == TipoPagina.Ultima ? TratarValor(pesoB_Total.ToString(), TipoCampo.Texto, null, null) : "*********";
+                        // As in the detailed branch, N3 gives the sum three decimals whatever
+                        // scale the XML used, so "10" plus "2" gives 12,000 in the mask.
+                        volumes.pesoL = tipoPagina == TipoPagina.Ultima ? TratarValor(pesoL_Total.ToString(CultureInfo.InvariantCulture), TipoCampo.NumeroValor, "N3", null) : "*********";
+                        volumes.pesoB = tipoPagina == TipoPagina.Ultima ? TratarValor(pesoB_Total.ToString(CultureInfo.InvariantCulture), TipoCampo.NumeroValor, "N3", null) : "*********";
 
                         if (tipoPagina == TipoPagina.Ultima)
                         {

@@ -71,6 +71,17 @@ namespace MelleVik.Tests.Relatorios
             Assert.Contains("TotalPaginas: 1", texto);
         }
 
+        /// <summary>Volumes without detail: the summed weights print with their three decimals.</summary>
+        [Fact]
+        public void VolumesSemDetalheSomamOsPesos()
+        {
+            var texto = Imprimir(Amostras.NFe().Replace("<transp><modFrete>9</modFrete></transp>", "<transp><modFrete>0</modFrete>"
+                + "<vol><qVol>1</qVol><pesoL>10</pesoL><pesoB>11</pesoB></vol><vol><qVol>1</qVol><pesoL>2</pesoL><pesoB>2.5</pesoB></vol></transp>"),
+                false, new Configuracoes { DetalharEmbalagens = false });
+            Assert.Contains("pesoL: 12,000", texto);
+            Assert.Contains("pesoB: 13,500", texto);
+        }
+
         /// <summary>
         /// The monitor's export (desktop mode): one PDF per note named by its access key, holding
         /// only that note; a note whose "-can.xml" lies in the Cancelado folder prints cancelled;
