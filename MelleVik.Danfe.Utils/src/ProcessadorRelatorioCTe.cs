@@ -20,8 +20,8 @@ namespace MelleVik.Danfe.Utils
         #region | Variáveis |
 
         /// <summary>
-        /// Rows accumulate across ProcessarDacte calls; nothing shown clears them. Readers such as
-        /// GerarNomeArquivoPdf take index 0, which is the first document added.
+        /// Holds the rows of the document of the last ProcessarDacte call, which clears it first.
+        /// Readers such as GerarNomeArquivoPdf take index 0, which is that document.
         /// </summary>
         private readonly DataSetDACTE dsDacte;
         /// <summary>
@@ -81,12 +81,13 @@ namespace MelleVik.Danfe.Utils
 
         /// <summary>
         /// idCte is local and incremented once, so every row written for a document carries IdCte
-        /// "1". CriarDataSet passes the same 1.
+        /// "1". CriarDataSet passes the same 1, so dsDacte is cleared of the previous document.
         /// </summary>
         private bool ProcessarDacte(ListaDanfe umDacte)
         {
             ushort idCte = 0;
             bool adicionarProximo = false;
+            this.dsDacte.Clear();
 
             // Incrementar o ID do CTe a ser processado
             idCte++;

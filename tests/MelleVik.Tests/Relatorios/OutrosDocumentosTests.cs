@@ -32,6 +32,15 @@ namespace MelleVik.Tests.Relatorios
             pdf = new byte[stream.Length];
             stream.Read(pdf, 0, pdf.Length);
             Assert.Contains("CNPJ: 123.456.789-09", Amostras.Texto(pdf));
+
+            // The same instance then prints the next document alone.
+            Assert.True(processador.ProcessarDacte(Amostras.CTe));
+            stream = processador.GetDancteStream();
+            pdf = new byte[stream.Length];
+            stream.Read(pdf, 0, pdf.Length);
+            texto = Amostras.Texto(pdf);
+            Assert.Contains("CNPJ: 98.765.432/0001-98", texto);
+            Assert.DoesNotContain("123.456.789-09", texto);
         }
 
         [Fact]
