@@ -496,7 +496,7 @@ namespace MelleVik.Danfe.Utils
 
                 descricaoItem = TratarCampo(rowProduto, "xProd");
                 string cProduto = TratarCampo(rowProduto, "cProd");
-                string nFci = TratarCampo(rowProduto, "nFCI");
+                string nFci = string.IsNullOrEmpty(TratarCampo(rowProduto, "nFCI")) ? string.Empty : "FCI: " + TratarCampo(rowProduto, "nFCI");
 
                 qtdNovaDesc = 0;
                 infoProduto = string.Empty;
@@ -533,8 +533,8 @@ namespace MelleVik.Danfe.Utils
                 //Refaz a mesma operação agora para a descrição do FCI - Ficha de Conteúdo de Importação
                 if (nFci.Length > Configuracao.QtdCharDescricaoProdutos)
                 {
-                    // The raw nFCI is measured here without the "FCI: " prefix. The first FCI line
-                    // is counted in ObterQtdLinhasNota; this loop counts only the overflow.
+                    // nFCI is measured with the "FCI: " prefix GerarDadosItens prints. The first FCI
+                    // line is counted in ObterQtdLinhasNota; this loop counts only the overflow.
                     qtdNovaDesc = nFci.Length - Configuracao.QtdCharDescricaoProdutos;
                     infoProduto = nFci.Substring(Configuracao.QtdCharDescricaoProdutos, qtdNovaDesc);
 

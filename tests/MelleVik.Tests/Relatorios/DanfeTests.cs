@@ -69,6 +69,11 @@ namespace MelleVik.Tests.Relatorios
             texto = Imprimir(Amostras.NFe().Replace(Icms00Item1, st), false, new Configuracoes { RegistroPorPagina = 5, RegistroSegPagina = 5 }, "10203040000194");
             Assert.Contains("Valor ICMS ST: 7,20", texto);
             Assert.Contains("TotalPaginas: 1", texto);
+
+            // "FCI: " and the 36-character number make two rows at 40 characters: four rows in all.
+            var comFci = Amostras.NFe().Replace("<vUnTrib>10.00</vUnTrib><indTot>1</indTot>", "<vUnTrib>10.00</vUnTrib><indTot>1</indTot><nFCI>B01F70AF-10BF-4B1F-848C-65FF57F616FE</nFCI>");
+            Assert.Contains("TotalPaginas: 2", Imprimir(comFci, false, new Configuracoes { RegistroPorPagina = 3, RegistroSegPagina = 3, QtdCharDescricaoProdutos = 40 }));
+
         }
 
         /// <summary>Volumes without detail: the summed weights print with their three decimals.</summary>
