@@ -569,8 +569,8 @@ namespace MelleVik.Danfe.Utils
         private int ObterQtdLinhasNota(DataSet dsXml)
         {
             // Base row count: one row per det, plus one for each product with an nFCI, plus one
-            // for each item with a nonzero Simples Nacional credit. The last two mirror the FCI
-            // row and the credit row built in GerarDadosItens.
+            // for each item with a nonzero Simples Nacional credit unless NaoImprimirCreditoSN is
+            // set. The last two mirror the FCI row and the credit row built in GerarDadosItens.
             int qtd = 0;
 
             if (dsXml.Tables.Contains("det"))
@@ -617,7 +617,7 @@ namespace MelleVik.Danfe.Utils
                     // uses does not change the result.
                     decimal.TryParse(vlrCred, out vlrCreditoSN);
 
-                    if (vlrCreditoSN == 0)
+                    if (vlrCreditoSN == 0 || Configuracao.NaoImprimirCreditoSN)
                     {
                         continue;
                     }

@@ -46,9 +46,9 @@ namespace MelleVik.Tests.Relatorios
         private const string Icms00Item2 = "<ICMS><ICMS00><orig>0</orig><CST>00</CST><modBC>3</modBC><vBC>15.00</vBC><pICMS>18.00</pICMS><vICMS>2.70</vICMS></ICMS00></ICMS>";
 
         /// <summary>
-        /// The page count follows the rows the items get (two rows per page here): the order
-        /// reference with the products' extra information off; for a note printed by a third
-        /// party, the desoneration reason and the ST text as printed.
+        /// The page count follows the rows the items get: the order reference with the products'
+        /// extra information off; for a note printed by a third party, the desoneration reason and
+        /// the ST text as printed; the FCI text as printed; no credit row when it is off.
         /// </summary>
         [Fact]
         public void PaginasContamAsLinhasQueOsItensGeram()
@@ -74,6 +74,10 @@ namespace MelleVik.Tests.Relatorios
             var comFci = Amostras.NFe().Replace("<vUnTrib>10.00</vUnTrib><indTot>1</indTot>", "<vUnTrib>10.00</vUnTrib><indTot>1</indTot><nFCI>B01F70AF-10BF-4B1F-848C-65FF57F616FE</nFCI>");
             Assert.Contains("TotalPaginas: 2", Imprimir(comFci, false, new Configuracoes { RegistroPorPagina = 3, RegistroSegPagina = 3, QtdCharDescricaoProdutos = 40 }));
 
+            // With the Simples Nacional credit off, its rows are neither printed nor counted.
+            const string sn = "<ICMS><ICMSSN101><orig>0</orig><CSOSN>101</CSOSN><pCredSN>2.00</pCredSN><vCredICMSSN>0.40</vCredICMSSN></ICMSSN101></ICMS>";
+            Assert.Contains("TotalPaginas: 1", Imprimir(Amostras.NFe().Replace(Icms00Item1, sn).Replace(Icms00Item2, sn), false,
+                new Configuracoes { RegistroPorPagina = 2, RegistroSegPagina = 2, NaoImprimirCreditoSN = true }));
         }
 
         /// <summary>Volumes without detail: the summed weights print with their three decimals.</summary>
