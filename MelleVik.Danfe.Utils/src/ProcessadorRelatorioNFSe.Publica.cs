@@ -172,7 +172,7 @@ namespace MelleVik.Danfe.Utils
                 discriminacao = TratarCampo(servicoXml.Element(XName.Get("Discriminacao", xmlns)), TipoCampo.Texto);
             // When the qualified Discriminacao is missing or empty, the unqualified element is
             // tried.
-            if (string.IsNullOrEmpty(discriminacao)) discriminacao = TratarCampo(servicoXml.Element(XName.Get("Discriminacao")), TipoCampo.Texto);
+            if (servicoXml != null && string.IsNullOrEmpty(discriminacao)) discriminacao = TratarCampo(servicoXml.Element(XName.Get("Discriminacao")), TipoCampo.Texto);
 
             var totalPaginas = 0;
             // Without a Servico element the page count stays 0. The loop below then adds no extra
@@ -306,7 +306,7 @@ namespace MelleVik.Danfe.Utils
             string discriminacao = string.Empty;
             if (servicoXml != null)
                 discriminacao = TratarCampo(servicoXml.Element(XName.Get("Discriminacao", xmlns)), TipoCampo.Texto);
-            if (string.IsNullOrEmpty(discriminacao)) discriminacao = TratarCampo(servicoXml.Element(XName.Get("Discriminacao")), TipoCampo.Texto);
+            if (servicoXml != null && string.IsNullOrEmpty(discriminacao)) discriminacao = TratarCampo(servicoXml.Element(XName.Get("Discriminacao")), TipoCampo.Texto);
 
             var totalPaginas = 0;
             if (servicoXml != null)
@@ -574,7 +574,7 @@ namespace MelleVik.Danfe.Utils
             // asterisk text.
             drServicoValores.ValorServicos = tipoPagina == TipoPagina.Normal ? "R$ " + vlrServicos : textoAsterisco;
             drServicoValores.DescontoCondicionado = tipoPagina == TipoPagina.Normal ? TratarCampo(elValores.Element(XName.Get("DescontoCondicionado", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
-            drServicoValores.DescontoIncondicionado = tipoPagina == TipoPagina.Normal ? TratarCampo(elValores.Element(XName.Get("DescontoIncondicionao", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
+            drServicoValores.DescontoIncondicionado = tipoPagina == TipoPagina.Normal ? TratarCampo(elValores.Element(XName.Get("DescontoIncondicionado", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
             drServicoValores.BaseCalculo = tipoPagina == TipoPagina.Normal ? TratarCampo(elValores.Element(XName.Get("BaseCalculo", xmlns)), TipoCampo.NumeroValor, "N2") : textoAsterisco;
             // Aliquota is printed as raw XML text with the decimal point turned into a comma, so
             // "2.5" becomes "2,5". A missing element leaves the field null.

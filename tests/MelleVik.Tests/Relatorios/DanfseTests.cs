@@ -106,6 +106,22 @@ namespace MelleVik.Tests.Relatorios
             Assert.Contains("ValorIss: 10,00", Imprimir(EnumTipoSistema.Publica, xml.Replace("urn:IssIntel", "http://www.publica.inf.br"), false));
         }
 
+        /// <summary>Publica: the unconditional discount is printed; a note without Servico prints without service rows.</summary>
+        [Fact]
+        public void NotaPublicaSaiComDescontoIncondicionadoEMesmoSemServico()
+        {
+            var xml =
+@"<CompNfse xmlns=""http://www.publica.inf.br""><Nfse><InfNfse><Numero>999900000043</Numero><CodigoVerificacao>XY13</CodigoVerificacao><DataEmissao>2024-12-10T10:00:00</DataEmissao>
+<Servico><Valores><ValorServicos>500.00</ValorServicos><DescontoIncondicionado>25.00</DescontoIncondicionado><ValorIss>9.50</ValorIss></Valores><Discriminacao>CONSULTORIA</Discriminacao></Servico>
+<TomadorServico><IdentificacaoTomador><CpfCnpj><Cnpj>98765432000198</Cnpj></CpfCnpj></IdentificacaoTomador><RazaoSocial>TOMADOR TESTE</RazaoSocial><Endereco><Endereco>RUA B</Endereco></Endereco></TomadorServico>
+</InfNfse></Nfse></CompNfse>";
+            Assert.Contains("DescontoIncondicionado: 25,00", Imprimir(EnumTipoSistema.Publica, xml, false));
+
+            var texto = Imprimir(EnumTipoSistema.Publica, System.Text.RegularExpressions.Regex.Replace(xml, "<Servico>.*</Servico>", ""), false);
+            Assert.Contains("Numero: 43", texto);
+            Assert.Contains("RazaoSocial: TOMADOR TESTE", texto);
+        }
+
         /// <summary>The pre-view of an RPS batch in the service's own layout, through the service for the Nacional emitter of
         /// seed-nfse.sql and its DANFSE setting.</summary>
         [Fact]
