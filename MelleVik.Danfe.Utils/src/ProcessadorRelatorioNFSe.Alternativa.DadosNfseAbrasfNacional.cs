@@ -592,7 +592,7 @@ namespace MelleVik.Danfe.Utils
                     }
                 }
 
-                resumo.TotalImpFedRetidos = "0,00";
+                resumo.TotalImpFedRetidos = (irrf + pisRetido + cofinsRetido + csll + inss).ToString("N2");
                 resumo.TotalPisCofinsDevido = totalImpfed.ToString("N2");
             }
 
